@@ -1,0 +1,5 @@
+public enum ApproachMode
+{
+    Navigation,
+    Adjacent
+}
