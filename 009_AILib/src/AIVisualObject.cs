@@ -66,14 +66,14 @@ public class AIVisualObject : AIVisualBase, IValidated
 
     // Compat setters for models / saves still using the old JSON key names.
     [JsonProperty("OnTopOfObject")]
-    [ExcludeFromSerialization(SerializationType.ALL)]
+    [ExcludeFromSerialization(SerializationType.All)]
     private PelnoRoObjRef OnTopOfObjectCompat { set { if (ParentObject == null) ParentObject = value; } }
     /// <summary>
     /// Unlike the OnTopOf setter, this setter also forces InsideOf mounting, so old saves keep
     /// their containment even if ParentObject was already set.
     /// </summary>
     [JsonProperty("InsideOfObject")]
-    [ExcludeFromSerialization(SerializationType.ALL)]
+    [ExcludeFromSerialization(SerializationType.All)]
     private PelnoRoObjRef InsideOfObjectCompat
     {
         set

@@ -9,7 +9,7 @@ using PelnoRo.Models;
 /// Each tier has a fixed credit cost per media category.
 /// The player can mix tiers per category at cutscene time.
 /// </summary>
-public static class GenerationTierConfig
+public static partial class GenerationTierConfig
 {
     // ─── Pricing (data-driven, server source of truth) ──────────────
 

@@ -90,10 +90,10 @@ namespace AILib
         public bool ContainsLocations;
         
         // Internal
-        [ExcludeFromSerialization(SerializationType.JSON)]
+        [ExcludeFromSerialization(SerializationType.JsonOnly)]
         public string ImagePath;
         [ExcludeFromSerialization] private ImageData image; // Loaded from ImagePath
-        [ExcludeFromSerialization(SerializationType.JSON)]
+        [ExcludeFromSerialization(SerializationType.JsonOnly)]
         private object sprite;
         /// <summary>
         /// Loaded lazily and cached, so a later change to ImagePath will not reload an image that

@@ -266,7 +266,7 @@ namespace AILib
         /// RequiresRegeneration is set only by the factories and is excluded from JSON along with
         /// the other bookkeeping fields below.
         /// </summary>
-        [ExcludeFromSerialization(SerializationType.Json)]
+        [ExcludeFromSerialization(SerializationType.JsonOnly)]
         public bool RequiresRegeneration { get; set; }
 
         /// <summary>
@@ -296,17 +296,17 @@ namespace AILib
         /// These check results are excluded from JSON, so they do not travel with the serialized
         /// size and view fields.
         /// </summary>
-        [ExcludeFromSerialization(SerializationType.Json)]
+        [ExcludeFromSerialization(SerializationType.JsonOnly)]
         public bool generationIsCorrect { get; set; }
-        [ExcludeFromSerialization(SerializationType.Json)]
+        [ExcludeFromSerialization(SerializationType.JsonOnly)]
         public string generationProblems { get; set; }
-        [ExcludeFromSerialization(SerializationType.Json)]
+        [ExcludeFromSerialization(SerializationType.JsonOnly)]
         public string objectDescription { get; set; }
-        [ExcludeFromSerialization(SerializationType.Json)]
+        [ExcludeFromSerialization(SerializationType.JsonOnly)]
         public string UpdatedPrompt { get; set; } = "";
-        [ExcludeFromSerialization(SerializationType.Json)]
+        [ExcludeFromSerialization(SerializationType.JsonOnly)]
         public string Reason { get; set; } = "";
-        [ExcludeFromSerialization(SerializationType.Json)]
+        [ExcludeFromSerialization(SerializationType.JsonOnly)]
         public string FailedImagePath { get; set; } = "";
     }
 

@@ -1,0 +1,102 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using PelnoRo.Models;
+
+namespace PelnoRo
+{
+    /// <summary>Log sink the host installs (the engine's console in the game).</summary>
+    public interface ICoreLogger
+    {
+        void Log(string message);
+        void LogWarning(string message);
+        void LogError(string message);
+    }
+
+    /// <summary>Plain HTTP the library uses for downloads and JSON posts; null on failure.</summary>
+    public interface ICoreHttpClient
+    {
+        Task<byte[]> GetBytesAsync(string url, CancellationToken ct = default);
+        Task<string> PostJsonAsync(string url, string json, Dictionary<string, string> headers = null, CancellationToken ct = default);
+    }
+
+    /// <summary>Mesh post-processing: bounds and turntable renders of a GLB.</summary>
+    public interface IMeshProcessor
+    {
+        Bounds GetBounds(byte[] glbBytes);
+        Task<byte[][]> RenderAnglesAsync(byte[] glbBytes, MeshRenderSettings settings, CancellationToken ct = default);
+    }
+
+    /// <summary>Persistence: the local data folder and the backend's blobs and asset library.</summary>
+    public interface IFileService
+    {
+        string GetBasePath();
+        Task<(byte[] bytes, string metadataJson)> DownloadAssetAsync(string assetPath);
+        Task UploadAssetAsync(byte[] data, string assetPath, string metadataJson);
+        Task UploadBlobOnlyAsync(byte[] data, string blobPath);
+        Task<List<AssetSearchResult>> SearchAssetsByKeywordsAsync(AssetKeywordSearchRequest request);
+        Task<List<AssetCatalogEntry>> GetAssetCatalogAsync(string assetType);
+        Task<string> GetGenreCatalogAsync();
+    }
+
+    /// <summary>Loads a mesh file into the host as a scene object (returned as object).</summary>
+    public interface ICoreMeshLoader
+    {
+        bool SupportsLoading { get; }
+        string LastError { get; }
+        Task<object> LoadAsync(string category, string name, string provider, string path, bool isCharacter = false, MeshAlphaMode alphaMode = MeshAlphaMode.Opaque);
+        Task<string> ExtractTextureDataUriAsync(string path, object loadedMesh);
+        void DestroyLoadedMesh(object loadedMesh);
+        string GetRenderedImagePath(object loadedMesh);
+        void SetRenderedImagePath(object loadedMesh, string path);
+    }
+
+    /// <summary>Signed-in access to the game's backend.</summary>
+    public interface ICoreAuthProvider
+    {
+        string ApiBaseUrl { get; }
+        Task<string> AcquireTokenAsync();
+    }
+
+    /// <summary>Analytics emitter.</summary>
+    public interface ICoreAnalytics
+    {
+    }
+
+    /// <summary>Voice chat service.</summary>
+    public interface ICoreAudioService
+    {
+    }
+
+    /// <summary>Image decoding, encoding and compositing in the host.</summary>
+    public interface ICoreImageProcessor
+    {
+        ImageData LoadFromBytes(byte[] bytes);
+        ImageData LoadFromPath(string path);
+        byte[] EncodeToJPG(ImageData image, int quality);
+        byte[] EncodeToJPGCapped(ImageData image);
+        float[] GetColumnContentRatios(ImageData image, int columns);
+        ImageData CreateSideBySide(ImageData left, ImageData right);
+    }
+
+    /// <summary>Host popups the library asks the player through.</summary>
+    public interface ICoreUI
+    {
+        Task<bool> ConfirmAsync(string message, string title, string yesLabel = "Yes", string noLabel = "No");
+        Task<string> SelectFromDropdownAsync(string message, string title, List<string> options, string defaultOption, int defaultIndex);
+    }
+
+    /// <summary>System clipboard.</summary>
+    public interface IClipboard
+    {
+        void Copy(string text);
+    }
+
+    /// <summary>How a loaded mesh's materials treat alpha.</summary>
+    public enum MeshAlphaMode
+    {
+        Opaque,
+        Mask,
+        Blend,
+    }
+}
