@@ -5,7 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using PelnoRo;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using Utils;
 using Newtonsoft.Json;

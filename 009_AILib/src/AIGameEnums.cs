@@ -67,7 +67,15 @@ public enum AIGameEventType
 
     /// <summary>Permanently remove a story object or inventory item from play. Set Target to the object/item ID and EffectType to the visual particle (Fire, Explosion, Smoke, Sparks, Electricity — same as ApplyEffect). The effect plays at the object's position when it is still in the room (visible) and is removed after a few seconds; if the item is only in the player inventory, it is removed silently with no effect. After this event, the target must not appear in later steps or events — use ChangeObjectState instead if the prop should remain visible in an altered form.</summary>
     [Description("Permanently remove a story object or inventory item from play. Set Target to the object/item ID and EffectType to the visual particle (Fire, Explosion, Smoke, Sparks, Electricity — same as ApplyEffect). The effect plays at the object's position when it is still in the room (visible) and is removed after a few seconds; if the item is only in the player inventory, it is removed silently with no effect. After this event, the target must not appear in later steps or events — use ChangeObjectState instead if the prop should remain visible in an altered form.")]
-    DestroyObject
+    DestroyObject,
+
+    /// <summary>Set by the game itself, never generated: a disguised or hidden character is revealed, and the name it went by leaves the scene.</summary>
+    [Description("Set by the game itself. Never generate this event.")]
+    CharacterReveal,
+
+    /// <summary>Set by the game itself, never generated: a character is taken out of the scene without walking out.</summary>
+    [Description("Set by the game itself. Never generate this event.")]
+    CharacterRemoval
 }
 
 /// <summary>
@@ -166,5 +174,33 @@ public enum AILogType
     /// <summary>
     /// Reserved for test runs so their output can be filtered out of normal logs.
     /// </summary>
-    Test
+    Test,
+    Debug,
+    DebugSimple,
+    Trace,
+    Info,
+    Warning,
+    Error,
+    Normal,
+    Low,
+    All,
+    Reasoning,
+    Request,
+    Prompt,
+    AI,
+    AIFunctionResponse,
+    Utility,
+    Progress,
+    Objects,
+    ObjectCleaner,
+    Character,
+    NPCRelated,
+    Image,
+    SpriteGeneration,
+    Creative,
+    GameGeneration,
+    GameMaker,
+    GameEvent,
+    Event,
+    PlayerSpokenMessage
 }

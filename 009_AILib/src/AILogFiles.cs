@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 
 /// <summary>
 /// Shared engine for per-game AI prompt/response logging. Captures entries in

@@ -498,14 +498,14 @@ public static class AIStepUtils
 		}
 
 		if (evt.SoliloquyLine.IsSet()) AddField(rows, baseIndent + 2, "Soliloquy Line", evt.SoliloquyLine);
-		if (evt.SoliloquyStyle != SoliloquyStyle.Default) AddField(rows, baseIndent + 2, "Soliloquy Style", evt.SoliloquyStyle.ToString());
+		if (evt.SoliloquyStyle != TalkingStyle.Neutral) AddField(rows, baseIndent + 2, "Soliloquy Style", evt.SoliloquyStyle.ToString());
 
 		if (evt.NarrationText.IsSet()) AddField(rows, baseIndent + 2, "Narration Text", evt.NarrationText);
 		if (evt.CutsceneData != null) AddField(rows, baseIndent + 2, "Cutscene Data", FormatCutscene(evt.CutsceneData));
 		if (evt.UltraCutsceneData != null) AddField(rows, baseIndent + 2, "Ultra Cutscene Data", FormatUltraCutscene(evt.UltraCutsceneData));
 
 		if (evt.EntranceObject.IsSet()) AddField(rows, baseIndent + 2, "Entrance Object", evt.EntranceObject, DetailValueHint.Object);
-		if (evt.EffectType != PlayerEffectType.None) AddField(rows, baseIndent + 2, "Effect Type", evt.EffectType.ToString());
+		if (evt.EffectType != VisualEffectType.None) AddField(rows, baseIndent + 2, "Effect Type", evt.EffectType.ToString());
 		if (evt.EffectDurationSeconds > 0) AddField(rows, baseIndent + 2, "Effect Duration (s)", evt.EffectDurationSeconds.ToString("0.##"));
 		if (evt.RoomEffectType != RoomEffectType.None) AddField(rows, baseIndent + 2, "Room Effect Type", evt.RoomEffectType.ToString());
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 
-using static LanriNia;
+using LanriNia;
 
 using JsonIgnore = Newtonsoft.Json.JsonIgnoreAttribute;
 

@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-using static LanriNia;
+using LanriNia;
 
 /// <summary>
 /// Overview entry type; separate from AIStoryElementBase, so it carries no custom actions or

@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 
 /// <summary>
 /// Central routing and fallback layer for all AI generation providers.

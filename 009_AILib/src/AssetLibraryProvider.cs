@@ -885,7 +885,7 @@ public class AssetLibraryProvider : IImageGenerator, IVideoGenerator, IMusicGene
 
     int IImageGenerator.MaxInputImages => 0;
 
-    public async Task<(PelnoRo.AudioData, byte[])> GenerateSoundEffect(
+    public async Task<(PelnoRo.AudioData audioData, byte[] rawData)> GenerateSoundEffect(
         string prompt = null, double? duration = null, string assetPath = null, string mediaType = null)
     {
         // A cached asset path whose bytes decode to audio short-circuits the search. If decoding
@@ -918,7 +918,7 @@ public class AssetLibraryProvider : IImageGenerator, IVideoGenerator, IMusicGene
             : (null, null);
     }
 
-    public async Task<(PelnoRo.AudioData, byte[])> SynthesizeMusic(
+    public async Task<(PelnoRo.AudioData audioData, byte[] rawData)> SynthesizeMusic(
         bool forceInstrumental = true,
         string lyrics = null,
         string prompt = null,

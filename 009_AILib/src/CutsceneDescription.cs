@@ -5,7 +5,7 @@ using System.Text;
 
 using PelnoRo;
 
-using static LanriNia;
+using LanriNia;
 
 using JsonIgnore = Newtonsoft.Json.JsonIgnoreAttribute;
 

@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using PelnoRo;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using Newtonsoft.Json;
 
 [Description("A description of the voice including gender, age, tone, accent, and any unique vocal traits. For non-human characters use extreme inhuman vocal descriptors.")]

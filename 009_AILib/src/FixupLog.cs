@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using PelnoRo;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 
 /// <summary>
 /// Captures fixup actions/warnings/errors encountered during game setup (character/object/base game validation).

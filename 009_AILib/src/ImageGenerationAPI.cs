@@ -1,5 +1,5 @@
 using PelnoRo;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using System;
 using System.Collections.Generic;
@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Utils;
-using Logger = PelnoRo.CoreServices.Logger;
 
 /// <summary>
 /// Sends image requests to the product's own backend with a bearer token; loadingCallback is set

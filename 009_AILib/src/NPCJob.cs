@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 
-using static LanriNia;
+using LanriNia;
 
 using JsonIgnore = Newtonsoft.Json.JsonIgnoreAttribute;
 

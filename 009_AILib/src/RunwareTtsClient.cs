@@ -1,6 +1,6 @@
 using PelnoRo;
 using AILib.Internal;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using PelnoRo.Utils;
 using PelnoRo.Models;
 using Newtonsoft.Json.Linq;
@@ -142,7 +142,7 @@ public class RunwareTtsClient : RunwareClient, ITtsGenerator
     }
 
     // Not served by the TTS model (speech-only).
-    public Task<(AudioData, byte[])> SynthesizeSFX(string prompt = null, string assetPath = null)
+    public Task<(AudioData Audio, byte[] Data)> SynthesizeSFX(string prompt = null, string assetPath = null)
         => Task.FromResult((null as AudioData, null as byte[]));
 
     // Voice design and cloning are not supported here; the default voice is returned.

@@ -1,7 +1,7 @@
 using System.Net.Http.Headers;
 using AILib.Internal;
 using PelnoRo;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Utils;
@@ -9,7 +9,6 @@ using System;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using Logger = PelnoRo.CoreServices.Logger;
 
 public class StabilityClient
 {

@@ -291,7 +291,7 @@ namespace LanriNia
                     CleanedMeshGenerationResult meshResult = await LanriNia.ObjectGenerator.Obj.GenerateSingleObject(prompt, obj, element.Story, roomImages);
                     // A null result marks the object Failed without throwing. Mesh and alt-state
                     // reports are then skipped.
-                    obj.GenerationStatus = (meshResult != null) ? VisualGenerationStatus.Finished : VisualGenerationStatus.Failed;
+                    obj.GenerationStatus = (meshResult != null) ? VisualGenerationStatus.Completed : VisualGenerationStatus.Failed;
 
                     if (meshResult != null)
                     {

@@ -66,7 +66,7 @@ namespace LanriNia
                 characterName: character.VisualName);
 
             // Build asset paths: use character's Name-based path for cross-game reuse
-            string genderKey = character.Gender != Gender.None ? character.Gender.ToString().ToLowerInvariant() : null;
+            string genderKey = character.Gender != Gender.Undefined ? character.Gender.ToString().ToLowerInvariant() : null;
             var imageKeywords = character.KeywordList;
             // Both paths are keyed on the character name only, not on the game, so a character
             // with the same name in another game resolves to the same cached image and mesh.
@@ -144,7 +144,7 @@ namespace LanriNia
                 var meshResult = await gens.Mesh.ImageToCharacter(
                     image,
                     (float p, string s) => setProgress(p * 0.5f, s),
-                    (forceGen ? GenerationFlags.None : GenerationFlags.UseCache),
+                    (forceGen ? GenerationFlags.None : GenerationFlags.AllowCache),
                     meshMetadata.category, meshMetadata.assetName, meshMetadata.assetPath,
                     characterDetails,
                     additionalKeywords: character.KeywordList.Append(genderKey),
@@ -462,7 +462,7 @@ namespace LanriNia
             var parts = new List<string>();
 
             // Include gender context
-            if (character.Gender != Gender.None)
+            if (character.Gender != Gender.Undefined)
             {
                 parts.Add($"A {character.Gender.ToString().ToLowerInvariant()} voice.");
             }

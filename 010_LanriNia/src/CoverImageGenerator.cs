@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using AILib;
 using Backend;
 using PelnoRo;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using Utils;
 

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Backend;
 using PelnoRo;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using Utils;
 using SwitchboardConfig = PelnoRo.Models.SwitchboardConfig;

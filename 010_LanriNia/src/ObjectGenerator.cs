@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using AILib;
 using Backend;
 using PelnoRo;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using PelnoRo.SwitchBoard;
 using FileUtils;
@@ -65,7 +65,7 @@ namespace LanriNia
                 .Select(x => x.Image)
                 .ToList();
 
-            visual.GenerationStatus = VisualGenerationStatus.Generating;
+            visual.GenerationStatus = VisualGenerationStatus.InProgress;
 
             try
             {
@@ -73,7 +73,7 @@ namespace LanriNia
 
                 // A null result without an exception counts as Failed and is not added to
                 // GeneratedResults.
-                visual.GenerationStatus = result != null ? VisualGenerationStatus.Generated : VisualGenerationStatus.Failed;
+                visual.GenerationStatus = result != null ? VisualGenerationStatus.Completed : VisualGenerationStatus.Failed;
 
                 if (result != null) GeneratedResults.Add(result);
 

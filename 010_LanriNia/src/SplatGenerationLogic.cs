@@ -4,7 +4,7 @@ using TextUtils;
 using AILib;
 using Backend;
 using PelnoRo;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using PelnoRo.SwitchBoard;
 using FileUtils;
 

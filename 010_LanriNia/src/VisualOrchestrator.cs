@@ -75,7 +75,7 @@ namespace LanriNia
 
             // Only unprocessed visuals are picked up, so visuals already generated or in progress
             // are skipped.
-            if (visual.GenerationStatus != VisualGenerationStatus.Unprocessed)
+            if (visual.GenerationStatus != VisualGenerationStatus.NotStarted)
                 return false;
 
             // Characters: only need VisualDescription

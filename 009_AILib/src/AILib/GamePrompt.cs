@@ -170,7 +170,7 @@ public class GamePrompt
     {
         // Resets all three tracking fields together so a cleared prompt is never treated as
         // resumable or tied to an old environment.
-        GenerationStatus = GenerationStatus.None;
+        GenerationStatus = GenerationStatus.NotStarted;
         GenerationStartedAt = null;
         GenerationEnvironment = null;
         Save();

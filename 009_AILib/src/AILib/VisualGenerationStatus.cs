@@ -17,5 +17,7 @@ public enum VisualGenerationStatus
     [Description("Visual element is currently being generated")]
     InProgress,
     [Description("Visual element has been generated and is ready for use")]
-    Completed
+    Completed,
+    [Description("Generating the visual element failed")]
+    Failed
 }

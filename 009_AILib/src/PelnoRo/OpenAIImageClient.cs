@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using PelnoRo.Utils;
 using Newtonsoft.Json.Linq;

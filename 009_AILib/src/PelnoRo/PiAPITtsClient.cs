@@ -85,7 +85,7 @@ public class PiAPITtsClient : ITtsGenerator
 		CancellationToken cancellationToken = default)
 		=> Task.FromResult<SynthesisWithTimestampsResult?>(null);
 
-	public Task<(AudioData audioData, byte[] bytes)> SynthesizeSFX(string? prompt = null, string? assetPath = null) => Task.FromResult<(AudioData audioData, byte[] bytes)>((null!, null!));
+	public Task<(AudioData Audio, byte[] Data)> SynthesizeSFX(string? prompt = null, string? assetPath = null) => Task.FromResult<(AudioData Audio, byte[] Data)>((null!, null!));
 	/// <summary>
 	/// Both overloads ignore their inputs and return the default reference, because this provider
 	/// does no voice cloning.

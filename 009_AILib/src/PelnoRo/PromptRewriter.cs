@@ -2,7 +2,7 @@ namespace PelnoRo;
 
 using System;
 using System.Threading.Tasks;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using static GeneratedImage;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using PelnoRo.AI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -105,7 +105,7 @@ namespace PelnoRo
         /// <summary>
         /// Sound effects are not supported; both tuple fields are always null.
         /// </summary>
-        public Task<(AudioData audio, byte[] sfxBytes)> SynthesizeSFX(string prompt = null, string assetPath = null)
+        public Task<(AudioData Audio, byte[] Data)> SynthesizeSFX(string prompt = null, string assetPath = null)
             => Task.FromResult<(AudioData, byte[])>((null, null));
 
         /// <summary>

@@ -25,7 +25,7 @@ namespace LanriNia.Internal
         {
             foreach (var evt in AIGameEventUtils.AllEvents(game))
             {
-                if (evt.EventType == AIGameEventType.ChangeState
+                if (evt.EventType == AIGameEventType.ChangeObjectState
                     && evt.Target.IsSet() && evt.StateDescription.IsSet())
                 {
                     var element = game.GetElement((string)evt.Target);
@@ -60,7 +60,7 @@ namespace LanriNia.Internal
                     removed.Add(evt.RoomEffectType);
                 }
 
-                if (evt.EventType == AIGameEventType.RemoveVisualEffect
+                if (evt.EventType == AIGameEventType.RemoveEffect
                     && evt.Target.IsSet() && evt.EffectType != VisualEffectType.None)
                 {
                     // Matching is by the exact pair of target and effect. A remove on a different
@@ -77,7 +77,7 @@ namespace LanriNia.Internal
                     (evt.EventType == AIGameEventType.ApplyRoomEffect
                      && evt.RoomEffectType != RoomEffectType.None
                      && !removed.Contains(evt.RoomEffectType))
-                    || (evt.EventType == AIGameEventType.ApplyVisualEffect
+                    || (evt.EventType == AIGameEventType.ApplyEffect
                         && evt.EffectType != VisualEffectType.None
                         && evt.EffectDurationSeconds <= 0
                         && !removedEffects.Contains(((string)evt.Target, evt.EffectType)))

@@ -368,7 +368,7 @@ namespace LanriNia.Internal
                             inRoom = true;
                             enteredDuringOpening = true;
                         }
-                        else if (ev.EventType == AIGameEventType.CharacterLeave ||
+                        else if (ev.EventType == AIGameEventType.CharacterExit ||
                                  ev.EventType == AIGameEventType.CharacterRemoval)
                         {
                             inRoom = false;

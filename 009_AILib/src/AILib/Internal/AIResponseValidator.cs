@@ -1,4 +1,4 @@
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

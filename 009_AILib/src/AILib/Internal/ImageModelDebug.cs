@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PelnoRo;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 
 namespace AILib.Internal
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 
 namespace AILib.Internal
 {

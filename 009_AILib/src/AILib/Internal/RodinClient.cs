@@ -10,7 +10,7 @@ using AILib.Providers;
 using AILib.Internal;
 using AILib.Models;
 using PelnoRo;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

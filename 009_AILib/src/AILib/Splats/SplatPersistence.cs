@@ -1,8 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 using PelnoRo.Models;
+using Splats.Internal;
 
 namespace AILib.Splats {
 	/// <summary>

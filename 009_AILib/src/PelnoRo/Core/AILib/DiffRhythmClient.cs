@@ -25,7 +25,7 @@ public class DiffRhythmClient : IMusicGenerator
     /// <summary>
     /// DiffRhythm-specific music generation using RunPod audio API
     /// </summary>
-    public async Task<(AudioData audioData, byte[] jsonData)> SynthesizeMusic(
+    public async Task<(AudioData audioData, byte[] rawData)> SynthesizeMusic(
         bool forceInstrumental = true,
         string lyrics = null,
         string prompt = null,

@@ -1,0 +1,13 @@
+using System.ComponentModel;
+
+/// <summary>
+/// Title and outcome of one of the game's endings.
+/// </summary>
+public class EndingInfo
+{
+    [Description("A unique, evocative title for this ending.")]
+    public string EndingTitle;
+
+    [Description("A brief description of the outcome.")]
+    public string EndingDescription;
+}
