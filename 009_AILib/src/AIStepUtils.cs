@@ -1,4 +1,5 @@
 using System;
+using AILib;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;

@@ -1,3 +1,5 @@
+using AILib;
+using PelnoRo;
 using System.ComponentModel;
 
 /// <summary>

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Linq;
 using LanriNia;
 using AILib;
+using PelnoRo;
 using Newtonsoft.Json;
 
 /// <summary>

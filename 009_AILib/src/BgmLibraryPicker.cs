@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using PelnoRo;
 using PelnoRo.Models;
-using PelnoRo.Services;
 
 /// <summary>
 /// Shared helper: asks the LLM to rank bundled background-music tracks against a

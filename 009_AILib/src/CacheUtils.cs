@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using PelnoRo.CLI;
 using PelnoRo;
 using PelnoRo.Models;
-using PelnoRo.Services;
-using Assets.Scripts.Common.ParsedTypes;
 using Path = System.IO.Path;
 using AILib;
 

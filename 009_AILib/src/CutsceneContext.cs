@@ -1,4 +1,5 @@
 using System;
+using AILib;
 using Backend;
 
 public class CutsceneContext

@@ -1,7 +1,6 @@
 using PelnoRo;
 using AILib.Internal;
 using static PelnoRo.CoreServices;
-using PelnoRo.Utils;
 using PelnoRo.Models;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;

@@ -7,9 +7,7 @@ using System.Threading.Tasks;
 
 using Backend;
 using PelnoRo;
-using PelnoRo.Interfaces;
 using PelnoRo.Models;
-using PelnoRo.Shared;
 using AILib;
 using Newtonsoft.Json;
 

@@ -1,5 +1,4 @@
 using AILib;
-using Shared;
 
 namespace LanriNia;
 

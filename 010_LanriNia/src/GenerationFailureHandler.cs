@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using AILib;
-using PelnoRo.Shared;
 using Utils;
 using static PelnoRo.CoreServices;
 

@@ -6,7 +6,7 @@ using LanriNia.Internal;
 using PelnoRo;
 using PelnoRo.Models;
 using TextUtils = global::TextUtils;
-using FileUtils = global::FileUtils;
+using FileUtils = PelnoRo.FileUtils;
 
 namespace LanriNia
 {

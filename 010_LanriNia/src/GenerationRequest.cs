@@ -1,4 +1,5 @@
 using PelnoRo;
+using AILib;
 using PelnoRo.Models;
 
 namespace LanriNia

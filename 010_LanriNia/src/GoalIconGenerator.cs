@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 
-using PelnoRo.Shared.Assets;
 using AILib;
-using AISwitchboard.Obj;
 
 namespace LanriNia
 {
@@ -58,7 +56,7 @@ namespace LanriNia
                 string fileName = FileUtils.FileFriendlyName(goalTitle);
                 string assetPath = Backend.GamePersistenceUtils.BuildAssetPath("Images/Goals", $"{fileName}.jpg");
 
-                List<GeneratedImage> images = await MeshInputImageGenerator.GenerateImages(
+                List<GeneratedImage> images = await AISwitchboard.Obj.MeshInputImageGenerator.GenerateImages(
                     null, "Images", "Images/Goals", displaySize, false, outputData, false,
                     iconPrompt, fileName, assetPath);
 

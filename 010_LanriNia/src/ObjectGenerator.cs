@@ -6,9 +6,8 @@ using Backend;
 using PelnoRo;
 using static PelnoRo.CoreServices;
 using PelnoRo.Models;
-using PelnoRo.SwitchBoard;
-using FileUtils;
-using TextUtils;
+using static PelnoRo.FileUtils;
+using static TextUtils;
 
 namespace LanriNia
 {

@@ -1,12 +1,11 @@
 using System;
 using System.Threading.Tasks;
-using TextUtils;
+using static TextUtils;
 using AILib;
 using Backend;
 using PelnoRo;
 using static PelnoRo.CoreServices;
-using PelnoRo.SwitchBoard;
-using FileUtils;
+using static PelnoRo.FileUtils;
 
 namespace LanriNia
 {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Text;
-using PelnoRo.Core.Utils;
-using PelnoRo.Shared.Utils;
 using Newtonsoft.Json;
 
 namespace AILib;

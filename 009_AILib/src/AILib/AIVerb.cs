@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using LanriNia;
-using PelnoRo.Shared.Utils;
 
 namespace AILib;
 

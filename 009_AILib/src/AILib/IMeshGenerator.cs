@@ -16,7 +16,7 @@ namespace AILib
         bool RequiresInputImage { get; }
 
         /// <summary>True when generated meshes should go through the object cleaner.</summary>
-        bool RequiresCleaning { get; }
+        bool RequiresCleaning => true;
 
         Task<ModelGenerationResult> ImageToGameObject(
             ImageData image, Action<float, string> progress, GenerationFlags flags,

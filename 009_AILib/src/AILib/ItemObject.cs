@@ -2,10 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using Newtonsoft.Json;
 using PelnoRo;
-using PelnoRo.Shared;
-using PelnoRo.Core.Utils;
 using LanriNia;
-using PelnoRo.Shared.Utils;
 
 namespace AILib;
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using PelnoRo;
-using PelnoRo.Backend;
 using PelnoRo.Models;
 
 namespace AILib

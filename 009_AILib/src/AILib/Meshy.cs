@@ -1,6 +1,5 @@
 using AILib;
 using PelnoRo.Models;
-using PelnoRo.Services;
 using Newtonsoft.Json;
 using System;
 using System.ComponentModel;

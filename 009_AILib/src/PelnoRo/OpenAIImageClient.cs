@@ -6,9 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using static PelnoRo.CoreServices;
 using PelnoRo.Models;
-using PelnoRo.Utils;
 using Newtonsoft.Json.Linq;
-using Shared;
 using AILib.Internal;
 using Utils;
 

@@ -2,11 +2,9 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using static PelnoRo.CoreServices;
-using PelnoRo.AI;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PelnoRo.Models;
-using PelnoRo.Utils;
 
 namespace PelnoRo
 {

@@ -7,12 +7,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using PelnoRo;
 using PelnoRo.Models;
-using PelnoRo.Native;
-using AILib.Native;
 using AILib.Internal;
-using AILib.Out;
-using AILib.Text.Out;
-using AILib.Media.Out;
 
 namespace AILib.Internal
 {

@@ -4,20 +4,12 @@ using System.IO;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
-using AILib.Helpers;
-using AILib.Utils;
-using AILib.Providers;
 using AILib.Internal;
-using AILib.Models;
 using PelnoRo;
 using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using AILib.Settings.Resources.Models;
-using PelnoRo.Utils;
-using AILib.Settings.Provider.Models;
-using PelnoRo.Types;
 
 namespace AILib.Internal
 {

@@ -7,11 +7,8 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Diagnostics;
-using AILib.Utils;
 using PelnoRo;
-using PelnoRo.Code;
 using PelnoRo.Models;
-using PelnoRo.Utils;
 using System.Collections.Generic;
 
 namespace AILib.Internal

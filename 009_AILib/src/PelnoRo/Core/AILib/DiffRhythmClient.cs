@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Threading.Tasks;
-using PelnoRo.Core.Utils;
 
 namespace PelnoRo.Core.AILib;
 
