@@ -1,1 +1,16 @@
-public static class Program { public static int Main(string[] args) { return 0; } }
+// The start: the Unity player's part. Sets up the engine stand-in, builds the main scene's root objects and runs the player loop;
+// standard input is the host console (one command a line, between frames).
+using System;
+using UnityEngine;
+
+public static class Program
+{
+    // Root objects of the main scene, in the order a scene would hold them: one line per object,
+    // e.g. SceneLoader.Root(typeof(GlobalControl)) or SceneLoader.Root("UI", typeof(UIDocument), typeof(MainMenuUI)).
+    // Each part's helper adds the objects its part needs.
+    public static readonly SceneRoot[] MainScene =
+    {
+    };
+
+    public static int Main(string[] args) => PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In);
+}
