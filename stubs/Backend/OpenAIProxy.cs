@@ -1,0 +1,205 @@
+// Stand-in for the game's server: the LLM proxies in OpenAI shapes (Responses API, chat completions — also used by the
+// OpenAI-compatible providers — and Anthropic-style messages) plus OpenAI images and speech. Answers are computed
+// from each request: structured output fills the request's JSON schema, tool calls fill the tool's parameters.
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Backend
+{
+    internal static class OpenAIProxy
+    {
+        public static void Map(WebApplication app, State state)
+        {
+            foreach (var prefix in new[] { "/api/{service}/responses", "/api/{service}/v1/responses" })
+            {
+                app.MapPost(prefix, async (HttpContext ctx, string service) =>
+                {
+                    var (payload, context) = Web.Unwrap(await Web.ReadJson(ctx.Request));
+                    var resp = Responses(state, (JObject)payload);
+                    Web.RecordAiCall(state, ctx, service, context, (double)resp["usage"]["input_tokens"], (double)resp["usage"]["output_tokens"], 0);
+                    return Web.Json(resp);
+                });
+                app.MapGet(prefix + "/{id}", (string service, string id) =>
+                    state.Tasks.TryGetValue("resp:" + id, out var r) ? Web.Json(r) : Web.Error(404, "no such response"));
+            }
+
+            foreach (var route in new[] { "/api/{service}/chat/completions", "/api/{service}/v1/chat/completions" })
+                app.MapPost(route, async (HttpContext ctx, string service) =>
+                {
+                    var (payload, context) = Web.Unwrap(await Web.ReadJson(ctx.Request));
+                    var resp = Chat((JObject)payload);
+                    Web.RecordAiCall(state, ctx, service, context, (double)resp["usage"]["prompt_tokens"], (double)resp["usage"]["completion_tokens"], 0);
+                    return Web.Json(resp);
+                });
+
+            foreach (var route in new[] { "/api/{service}/messages", "/api/{service}/v1/messages" })
+                app.MapPost(route, async (HttpContext ctx, string service) =>
+                {
+                    var (payload, context) = Web.Unwrap(await Web.ReadJson(ctx.Request));
+                    var resp = Messages((JObject)payload);
+                    Web.RecordAiCall(state, ctx, service, context, (double)resp["usage"]["input_tokens"], (double)resp["usage"]["output_tokens"], 0);
+                    return Web.Json(resp);
+                });
+
+            app.MapPost("/api/openai/images/generations", async (HttpContext ctx) =>
+            {
+                var (payload, context) = Web.Unwrap(await Web.ReadJson(ctx.Request));
+                if (string.IsNullOrWhiteSpace((string)payload["prompt"])) return Web.Error(400, "prompt is required");
+                return Images(state, ctx, context, (string)payload["size"], payload.Value<int?>("n") ?? 1, (string)payload["response_format"]);
+            });
+            foreach (var kind in new[] { "edits", "variations" })
+                app.MapPost("/api/openai/images/" + kind, async (HttpContext ctx) =>
+                {
+                    if (!ctx.Request.HasFormContentType) return Web.Error(400, "multipart form expected");
+                    var form = await ctx.Request.ReadFormAsync();
+                    if (form.Files.Count == 0) return Web.Error(400, "image is required");
+                    if (kind == "edits" && string.IsNullOrWhiteSpace(form["prompt"])) return Web.Error(400, "prompt is required");
+                    JObject context = null;
+                    if (!string.IsNullOrEmpty(form["context"])) (_, context) = Web.Unwrap(JToken.Parse(form["context"]));
+                    return Images(state, ctx, context, form["size"], int.TryParse(form["n"], out var n) ? n : 1, form["response_format"]);
+                });
+
+            app.MapPost("/api/openai/audio/speech", async (HttpContext ctx) =>
+            {
+                var (payload, context) = Web.Unwrap(await Web.ReadJson(ctx.Request));
+                var text = (string)payload["input"];
+                if (string.IsNullOrWhiteSpace(text)) return Web.Error(400, "input is required");
+                Web.RecordAiCall(state, ctx, "openai", context, text.Length, 0, 0);
+                return Results.File(Media.Wav(Media.SpeechSeconds(text)), "audio/wav");
+            });
+        }
+
+        static IResult Images(State state, HttpContext ctx, JObject context, string size, int n, string format)
+        {
+            var (w, h) = Media.Size(size == "auto" ? null : size);
+            var data = new JArray();
+            for (int i = 0; i < Math.Clamp(n, 1, 10); i++)
+            {
+                var png = Media.Png(w, h);
+                data.Add(format == "url" ? new JObject { ["url"] = state.SaveMedia(png, "png") } : new JObject { ["b64_json"] = Convert.ToBase64String(png) });
+            }
+            Web.RecordAiCall(state, ctx, "openai", context, n, 0, 0);
+            return Web.Json(new JObject { ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["data"] = data, ["output_format"] = "png", ["size"] = $"{w}x{h}" });
+        }
+
+        /// <summary>What the model "decides": a tool call (name + arguments), a schema-shaped JSON text, or plain text.</summary>
+        internal sealed class Answer
+        {
+            public string ToolName, Arguments, Text;
+            public int InputTokens, OutputTokens;
+        }
+
+        /// <summary>
+        /// Decides the answer for a request. Tools given as (name, description, parameters); a forced tool name when the
+        /// request names one; a response schema when structured output is asked.
+        /// </summary>
+        internal static Answer Decide(string text, List<(string name, string description, JObject parameters)> tools, bool toolRequired, string forcedTool, JObject schema, bool jsonMode)
+        {
+            var filler = new SchemaFiller(text, schema);
+            var answer = new Answer { InputTokens = Math.Max(1, Web.WordCount(text) * 4 / 3) };
+            if (tools.Count > 0 && (toolRequired || forcedTool != null || schema == null))
+            {
+                var tool = tools.FirstOrDefault(t => t.name == forcedTool);
+                if (tool.name == null)
+                {
+                    var lower = text.ToLowerInvariant();
+                    tool = tools.OrderByDescending(t => lower.Contains(t.name.ToLowerInvariant()) ? 2 : Overlap(lower, t.description)).First();
+                }
+                answer.ToolName = tool.name;
+                answer.Arguments = new SchemaFiller(text, tool.parameters).Fill(tool.parameters ?? new JObject { ["type"] = "object" }, tool.name).ToString(Formatting.None);
+            }
+            else if (schema != null)
+                answer.Text = filler.Fill(schema).ToString(Formatting.None);
+            else if (jsonMode)
+                answer.Text = new JObject { ["answer"] = filler.Sentence() }.ToString(Formatting.None);
+            else
+                answer.Text = filler.Sentence(16);
+            answer.OutputTokens = Math.Max(1, ((answer.Text ?? answer.Arguments).Length + 3) / 4);
+            return answer;
+        }
+
+        static int Overlap(string text, string description) =>
+            string.IsNullOrEmpty(description) ? 0 : description.ToLowerInvariant().Split(' ').Count(w => w.Length > 3 && text.Contains(w)) > 2 ? 1 : 0;
+
+        static JObject Responses(State state, JObject req)
+        {
+            var text = SchemaFiller.TextOf(new JObject { ["instructions"] = req["instructions"], ["input"] = req["input"] });
+            if (req["previous_response_id"] is JValue prev && state.Tasks.TryGetValue("resp:" + (string)prev, out var earlier))
+                text += "\n" + SchemaFiller.TextOf(earlier["output"]);
+            var tools = (req["tools"] as JArray ?? new JArray()).OfType<JObject>().Where(t => (string)t["type"] == "function")
+                .Select(t => ((string)t["name"], (string)t["description"], t["parameters"] as JObject)).ToList();
+            var choice = req["tool_choice"];
+            string forced = choice is JObject co ? (string)co["name"] : null;
+            var format = req["text"]?["format"] as JObject;
+            var schema = (string)format?["type"] == "json_schema" ? format["schema"] as JObject : null;
+            var answer = Decide(text, tools, (string)choice == "required", forced, schema, (string)format?["type"] == "json_object");
+            var id = "resp_" + State.NewId();
+            var output = new JArray();
+            if (answer.ToolName != null)
+                output.Add(new JObject { ["type"] = "function_call", ["id"] = "fc_" + State.NewId(), ["call_id"] = "call_" + State.NewId(), ["name"] = answer.ToolName, ["arguments"] = answer.Arguments, ["status"] = "completed" });
+            else
+                output.Add(new JObject
+                {
+                    ["type"] = "message", ["id"] = "msg_" + State.NewId(), ["role"] = "assistant", ["status"] = "completed",
+                    ["content"] = new JArray(new JObject { ["type"] = "output_text", ["text"] = answer.Text, ["annotations"] = new JArray() }),
+                });
+            var resp = new JObject
+            {
+                ["id"] = id, ["object"] = "response", ["created_at"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["status"] = "completed",
+                ["model"] = req["model"], ["output"] = output, ["output_text"] = answer.Text ?? "", ["previous_response_id"] = req["previous_response_id"],
+                ["usage"] = new JObject { ["input_tokens"] = answer.InputTokens, ["output_tokens"] = answer.OutputTokens, ["total_tokens"] = answer.InputTokens + answer.OutputTokens },
+            };
+            state.Tasks["resp:" + id] = resp;
+            return resp;
+        }
+
+        static JObject Chat(JObject req)
+        {
+            var text = SchemaFiller.TextOf(req["messages"]);
+            var tools = (req["tools"] as JArray ?? new JArray()).OfType<JObject>().Select(t => t["function"] as JObject ?? t)
+                .Select(f => ((string)f["name"], (string)f["description"], f["parameters"] as JObject)).Where(t => t.Item1 != null).ToList();
+            var choice = req["tool_choice"];
+            string forced = (string)(choice as JObject)?["function"]?["name"];
+            var rf = req["response_format"] as JObject;
+            var schema = rf?["json_schema"]?["schema"] as JObject;
+            var answer = Decide(text, tools, (string)choice == "required", forced, schema, (string)rf?["type"] == "json_object");
+            var message = new JObject { ["role"] = "assistant", ["content"] = answer.Text };
+            if (answer.ToolName != null)
+                message["tool_calls"] = new JArray(new JObject
+                {
+                    ["id"] = "call_" + State.NewId(), ["type"] = "function",
+                    ["function"] = new JObject { ["name"] = answer.ToolName, ["arguments"] = answer.Arguments },
+                });
+            return new JObject
+            {
+                ["id"] = "chatcmpl-" + State.NewId(), ["object"] = "chat.completion", ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["model"] = req["model"],
+                ["choices"] = new JArray(new JObject { ["index"] = 0, ["message"] = message, ["finish_reason"] = answer.ToolName != null ? "tool_calls" : "stop" }),
+                ["usage"] = new JObject { ["prompt_tokens"] = answer.InputTokens, ["completion_tokens"] = answer.OutputTokens, ["total_tokens"] = answer.InputTokens + answer.OutputTokens },
+            };
+        }
+
+        static JObject Messages(JObject req)
+        {
+            var text = SchemaFiller.TextOf(new JObject { ["system"] = req["system"], ["messages"] = req["messages"] });
+            var tools = (req["tools"] as JArray ?? new JArray()).OfType<JObject>()
+                .Select(t => ((string)t["name"], (string)t["description"], t["input_schema"] as JObject)).Where(t => t.Item1 != null).ToList();
+            var choice = req["tool_choice"] as JObject;
+            string forced = (string)choice?["type"] == "tool" ? (string)choice["name"] : null;
+            var schema = req["output_format"]?["schema"] as JObject;
+            var answer = Decide(text, tools, (string)choice?["type"] == "any", forced, schema, false);
+            var content = new JArray();
+            if (answer.ToolName != null)
+                content.Add(new JObject { ["type"] = "tool_use", ["id"] = "toolu_" + State.NewId(), ["name"] = answer.ToolName, ["input"] = JObject.Parse(answer.Arguments) });
+            else
+                content.Add(new JObject { ["type"] = "text", ["text"] = answer.Text });
+            return new JObject
+            {
+                ["id"] = "msg_" + State.NewId(), ["type"] = "message", ["role"] = "assistant", ["model"] = req["model"], ["content"] = content,
+                ["stop_reason"] = answer.ToolName != null ? "tool_use" : "end_turn",
+                ["usage"] = new JObject { ["input_tokens"] = answer.InputTokens, ["output_tokens"] = answer.OutputTokens },
+            };
+        }
+    }
+}

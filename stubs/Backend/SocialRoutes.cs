@@ -1,0 +1,259 @@
+// Stand-in for the game's server: social (likes, comments, plays, follows, public profiles, referrals) and the
+// DreamScore entries these award.
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Newtonsoft.Json.Linq;
+
+namespace Backend
+{
+    internal static class SocialRoutes
+    {
+        public const int MaxCommentLength = 500;
+
+        public static void Map(WebApplication app, State state)
+        {
+            // Toggles the caller's like; returns {liked, likeCount}.
+            app.MapPost("/games/{gameId}/like", (HttpContext ctx, string gameId) =>
+            {
+                var me = PlayerRoutes.Caller(state, ctx);
+                if (me == null) return Web.Error(401, "not signed in");
+                var game = Visible(state, gameId, (string)me["playerId"]);
+                if (game == null) return Web.Error(404, "no such game");
+                string myId = (string)me["playerId"], key = gameId + "|" + myId;
+                bool liked = state.Likes.Get(key) == null;
+                if (liked) state.Likes.Put(key, new JObject { ["gameId"] = gameId, ["playerId"] = myId, ["at"] = DateTime.UtcNow });
+                else state.Likes.Remove(key);
+                state.UpdatePlayer(myId, p =>
+                {
+                    var list = (JArray)p["likedGameIds"];
+                    foreach (var t in list.Where(t => (string)t == gameId).ToList()) t.Remove();
+                    if (liked) list.Add(gameId);
+                });
+                var creator = (string)game["creatingUserId"];
+                if (liked && creator != myId)
+                {
+                    state.UpdatePlayer(creator, p => p["likesReceived"] = (int)p["likesReceived"] + 1);
+                    DreamScore.Award(state, creator, DreamScore.Likes, 10, "likes:" + gameId, gameId, (string)game["name"], "A player liked your game");
+                    _ = NotificationRoutes.Add(state, creator, "like", "New like", $"{me["displayName"]} liked {game["name"]}", myId, (string)me["displayName"], gameId, 10);
+                }
+                return Web.Json(new JObject { ["liked"] = liked, ["likeCount"] = state.Likes.All(l => (string)l["gameId"] == gameId).Count });
+            });
+
+            app.MapGet("/games/{gameId}/comments", (HttpContext ctx, string gameId) =>
+            {
+                int skip = int.TryParse(ctx.Request.Query["skip"], out var s) ? s : 0, take = int.TryParse(ctx.Request.Query["take"], out var t) ? t : 50;
+                return Web.Json(new JArray(state.Comments.All(c => (string)c["gameId"] == gameId).OrderByDescending(c => (DateTime)c["createdAt"])
+                    .Skip(skip).Take(take).Select(c => Comment(state, c))));
+            });
+
+            app.MapPost("/games/{gameId}/comments", async (HttpContext ctx, string gameId) =>
+            {
+                var me = PlayerRoutes.Caller(state, ctx);
+                if (me == null) return Web.Error(401, "not signed in");
+                var game = Visible(state, gameId, (string)me["playerId"]);
+                if (game == null) return Web.Error(404, "no such game");
+                var body = await Web.ReadJson(ctx.Request);
+                var text = (body?.Type == JTokenType.String ? (string)body : (string)body?["text"])?.Trim();
+                if (string.IsNullOrEmpty(text)) return Web.Error(400, "comment text is required");
+                if (text.Length > MaxCommentLength) return Web.Error(400, $"comment is longer than {MaxCommentLength} characters");
+                var id = State.NewId("c_");
+                var row = new JObject { ["commentId"] = id, ["gameId"] = gameId, ["playerId"] = me["playerId"], ["text"] = text, ["createdAt"] = DateTime.UtcNow };
+                state.Comments.Put(id, row);
+                var creator = (string)game["creatingUserId"];
+                if (creator != (string)me["playerId"])
+                {
+                    state.UpdatePlayer(creator, p => p["commentsReceived"] = (int)p["commentsReceived"] + 1);
+                    DreamScore.Award(state, creator, DreamScore.Comments, 10, "comments:" + gameId, gameId, (string)game["name"], "A player commented on your game");
+                    await NotificationRoutes.Add(state, creator, "comment", "New comment", text, (string)me["playerId"], (string)me["displayName"], gameId, 10);
+                }
+                return Web.Json(Comment(state, row));
+            });
+
+            app.MapDelete("/games/{gameId}/comments/{commentId}", (HttpContext ctx, string gameId, string commentId) =>
+            {
+                var me = Web.CallerId(ctx);
+                if (me == null) return Web.Error(401, "not signed in");
+                var c = state.Comments.Get(commentId);
+                if (c == null || (string)c["gameId"] != gameId) return Web.Error(404, "no such comment");
+                var game = state.Games.Get(gameId);
+                if ((string)c["playerId"] != me && (string)game?["creatingUserId"] != me) return Web.Error(403, "not your comment");
+                state.Comments.Remove(commentId);
+                return Web.Json(new JObject { ["deleted"] = true });
+            });
+
+            app.MapPost("/games/{gameId}/play", (HttpContext ctx, string gameId) =>
+            {
+                var me = Web.CallerId(ctx);
+                if (me == null) return Web.Error(401, "not signed in");
+                if (Visible(state, gameId, me) == null) return Web.Error(404, "no such game");
+                return Web.Json(RecordPlay(state, me, gameId));
+            });
+
+            app.MapPost("/games/{gameId}/ending", async (HttpContext ctx, string gameId) =>
+            {
+                var me = Web.CallerId(ctx);
+                if (me == null) return Web.Error(401, "not signed in");
+                var game = Visible(state, gameId, me);
+                if (game == null) return Web.Error(404, "no such game");
+                var ending = (string)(await Web.ReadJson(ctx.Request))?["ending"] ?? "ending";
+                state.UpdatePlayer(me, p => { p["endingCount"] = (int)p["endingCount"] + 1; p["lastEndingUtc"] = DateTime.UtcNow; p["gamesCompleted"] = (int)p["gamesCompleted"] + 1; });
+                return Web.Json(DreamScore.Award(state, me, DreamScore.Endings, 20, "endings:" + gameId + ":" + ending, gameId, (string)game["name"], "Reached an ending"));
+            });
+
+            app.MapPost("/social/follow/{playerId}", (HttpContext ctx, string playerId) => SetFollow(state, ctx, playerId, true));
+            app.MapDelete("/social/follow/{playerId}", (HttpContext ctx, string playerId) => SetFollow(state, ctx, playerId, false));
+            app.MapGet("/social/followers", (HttpContext ctx) => People(state, ctx, e => (bool)e["followedBy"]));
+            app.MapGet("/social/following", (HttpContext ctx) => People(state, ctx, e => (bool)e["following"]));
+            app.MapGet("/social/friends", (HttpContext ctx) => People(state, ctx, e => (bool)e["following"] && (bool)e["followedBy"]));
+
+            app.MapGet("/social/profile/{playerId}", (HttpContext ctx, string playerId) =>
+            {
+                var me = Web.CallerId(ctx);
+                var p = state.Players.Get(playerId);
+                if (p == null) return Web.Error(404, "no such player");
+                var edge = me == null ? null : state.Follows.Get(me + "|" + playerId);
+                return Web.Json(new JObject
+                {
+                    ["playerId"] = playerId, ["displayName"] = p["displayName"], ["dreamLevel"] = p["dreamLevel"], ["profileImagePath"] = p["profileImagePath"],
+                    ["followerCount"] = p["followerCount"], ["followingCount"] = p["followingCount"], ["friendCount"] = p["friendCount"],
+                    ["gamesCreated"] = state.Games.All(g => (string)g["creatingUserId"] == playerId && !(bool)g["archived"]).Count,
+                    ["createdAtUtc"] = p["createdAtUtc"],
+                    ["relation"] = new JObject { ["following"] = edge?["following"] ?? false, ["followedBy"] = edge?["followedBy"] ?? false, ["blocked"] = edge?["blocked"] ?? false },
+                });
+            });
+
+            // Invites a friend by email (or just makes a code); the inviter's referral balance grows when the friend signs in.
+            app.MapPost("/referral", async (HttpContext ctx) =>
+            {
+                var me = PlayerRoutes.Caller(state, ctx);
+                if (me == null) return Web.Error(401, "not signed in");
+                var email = (string)(await Web.ReadJson(ctx.Request))?["email"];
+                if (email != null && !System.Text.RegularExpressions.Regex.IsMatch(email, @"^[^@\s]+@[^@\s]+\.[^@\s]+$"))
+                    return Web.Error(400, "not an email address");
+                if (email != null && state.Referrals.All(r => string.Equals((string)r["email"], email, StringComparison.OrdinalIgnoreCase)).Count > 0)
+                    return Web.Error(409, "already invited");
+                var code = State.NewId().Substring(0, 8).ToUpperInvariant();
+                state.Referrals.Put(code, new JObject { ["code"] = code, ["inviterId"] = me["playerId"], ["email"] = email, ["createdAt"] = DateTime.UtcNow });
+                return Web.Json(new JObject { ["success"] = true, ["referralCode"] = code, ["referralUrl"] = state.BaseUrl + "/r/" + code, ["email"] = email });
+            });
+        }
+
+        static JObject Visible(State state, string gameId, string viewer)
+        {
+            var g = state.Games.Get(gameId);
+            return g != null && !(bool)g["archived"] && ((bool)g["isPublic"] || (string)g["creatingUserId"] == viewer) ? g : null;
+        }
+
+        static JObject Comment(State state, JObject c)
+        {
+            var p = state.Players.Get((string)c["playerId"]);
+            return new JObject
+            {
+                ["commentId"] = c["commentId"], ["playerId"] = c["playerId"], ["playerName"] = p?["displayName"] ?? "",
+                ["playerDreamLevel"] = p?["dreamLevel"] ?? 1, ["text"] = c["text"], ["createdAt"] = c["createdAt"],
+            };
+        }
+
+        public static JObject RecordPlay(State state, string playerId, string gameId)
+        {
+            var game = gameId == null ? null : state.Games.Get(gameId);
+            bool first = false;
+            var me = state.UpdatePlayer(playerId, p =>
+            {
+                p["gamesPlayed"] = (int)p["gamesPlayed"] + 1;
+                if (gameId == null) return;
+                var played = (JArray)p["playedGameIds"];
+                first = !played.Any(t => (string)t == gameId);
+                if (first) { played.Add(gameId); p["uniqueGamesPlayed"] = (int)p["uniqueGamesPlayed"] + 1; }
+            });
+            if (game == null) return me;
+            state.Games.Update(gameId, g => g["playCount"] = (g.Value<int?>("playCount") ?? 0) + 1);
+            var creator = (string)game["creatingUserId"];
+            if (first && creator != playerId)
+            {
+                state.UpdatePlayer(creator, p => p["uniquePlayersAttracted"] = (int)p["uniquePlayersAttracted"] + 1);
+                DreamScore.Award(state, creator, DreamScore.Players, 15, "players:" + gameId, gameId, (string)game["name"], "A new player played your game");
+            }
+            return state.Players.Get(playerId);
+        }
+
+        static IResult SetFollow(State state, HttpContext ctx, string otherId, bool follow)
+        {
+            var me = PlayerRoutes.Caller(state, ctx);
+            if (me == null) return Web.Error(401, "not signed in");
+            string myId = (string)me["playerId"];
+            if (otherId == myId) return Web.Error(400, "cannot follow yourself");
+            var other = state.Players.Get(otherId);
+            if (other == null) return Web.Error(404, "no such player");
+            JObject Edge(string owner, string o, JObject op) => new()
+            {
+                ["id"] = owner + "|" + o, ["ownerId"] = owner, ["otherId"] = o, ["following"] = false, ["followedBy"] = false, ["blocked"] = false,
+                ["createdAtUtc"] = DateTime.UtcNow, ["lastSeenActivityUtc"] = DateTime.UtcNow, ["otherNameSnapshot"] = op["displayName"],
+            };
+            var mine = state.Follows.Update(myId + "|" + otherId, e => e["following"] = follow, () => Edge(myId, otherId, other));
+            state.Follows.Update(otherId + "|" + myId, e => e["followedBy"] = follow, () => Edge(otherId, myId, me));
+            foreach (var id in new[] { myId, otherId })
+            {
+                var edges = state.Follows.All(e => (string)e["ownerId"] == id);
+                state.UpdatePlayer(id, p =>
+                {
+                    p["followingCount"] = edges.Count(e => (bool)e["following"]);
+                    p["followerCount"] = edges.Count(e => (bool)e["followedBy"]);
+                    p["friendCount"] = edges.Count(e => (bool)e["following"] && (bool)e["followedBy"]);
+                });
+            }
+            if (follow) _ = NotificationRoutes.Add(state, otherId, "follow", "New follower", $"{me["displayName"]} follows you", myId, (string)me["displayName"], null, 0);
+            return Web.Json(new JObject { ["following"] = mine["following"], ["followedBy"] = mine["followedBy"], ["blocked"] = mine["blocked"] });
+        }
+
+        static IResult People(State state, HttpContext ctx, Func<JObject, bool> which)
+        {
+            var me = Web.CallerId(ctx);
+            if (me == null) return Web.Error(401, "not signed in");
+            return Web.Json(new JArray(state.Follows.All(e => (string)e["ownerId"] == me && which(e)).Select(e =>
+            {
+                var p = state.Players.Get((string)e["otherId"]);
+                return new JObject
+                {
+                    ["playerId"] = e["otherId"], ["displayName"] = p?["displayName"] ?? e["otherNameSnapshot"], ["dreamLevel"] = p?["dreamLevel"] ?? 1,
+                    ["profileImagePath"] = p?["profileImagePath"], ["isFollowing"] = e["following"], ["isFollowedBy"] = e["followedBy"],
+                    ["lastSeenActivityUtc"] = e["lastSeenActivityUtc"],
+                };
+            })));
+        }
+    }
+
+    /// <summary>DreamScore: points go to the player's ledger (recentScoreEntries, grouped by key) and raise the level.</summary>
+    internal static class DreamScore
+    {
+        public const int Likes = 0, Comments = 1, Players = 2, Creations = 3, Endings = 4;
+        /// <summary>Score needed for each level above 1; each level-up adds credits.</summary>
+        public const int PointsPerLevel = 100, CreditsPerLevel = 10, MaxEntries = 50;
+
+        public static JObject Award(State state, string playerId, int category, int points, string groupKey, string gameId, string gameName, string description) =>
+            state.UpdatePlayer(playerId, p =>
+            {
+                var entries = (JArray)p["recentScoreEntries"];
+                var e = entries.FirstOrDefault(x => (string)x["groupKey"] == groupKey) as JObject;
+                if (e == null)
+                {
+                    e = new JObject { ["category"] = category, ["points"] = 0, ["iconIndex"] = category, ["iconCount"] = 1, ["groupKey"] = groupKey, ["gameId"] = gameId ?? "", ["gameName"] = gameName ?? "", ["count"] = 0, ["description"] = description, ["iconPath"] = "" };
+                    entries.Insert(0, e);
+                }
+                e["points"] = (int)e["points"] + points;
+                e["count"] = (int)e["count"] + 1;
+                e["updatedUtc"] = DateTime.UtcNow;
+                while (entries.Count > MaxEntries) entries.Last.Remove();
+                long score = (long)p["dreamScore"] + points;
+                p["dreamScore"] = score;
+                int level = (int)p["dreamLevel"], newLevel = 1 + (int)(score / PointsPerLevel);
+                if (newLevel > level)
+                {
+                    p["pendingLevelUpFrom"] = level;
+                    p["pendingLevelUpCredits"] = (newLevel - level) * CreditsPerLevel;
+                    p["availableCredits"] = (int)p["availableCredits"] + (newLevel - level) * CreditsPerLevel;
+                    p["dreamLevel"] = newLevel;
+                }
+            });
+    }
+}
