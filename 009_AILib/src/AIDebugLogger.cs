@@ -109,7 +109,7 @@ public static class AIDebugLogger
     /// </summary>
     /// <param name="title">Title to put at the top of the log (i.e. "Chat GPT Request")</param>
     /// <param name="rawJson">Raw json of the request</param>
-    public static void LogRequest(string title, string rawJson, AILogType logType, string model = null)
+    public static void LogRequest(string title, string rawJson, AILogType logType = AILogType.General, string model = null)
     {
         // SuppressLogs is volatile so a change made on another thread is seen on the next call. It
         // silences both the console and the panel, but only for requests and responses.

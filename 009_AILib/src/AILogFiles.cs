@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 
 using static PelnoRo.CoreServices;
+using File = System.IO.File;
 
 /// <summary>
 /// Shared engine for per-game AI prompt/response logging. Captures entries in

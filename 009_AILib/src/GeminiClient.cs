@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using PelnoRo;
 using PelnoRo.Models;
 using Utils;
+using AILib;
 
 /// <summary>
 /// Gemini through the backend's Gemini proxy: a language model (/api/gemini/responses) and, with

@@ -32,6 +32,10 @@ public static class LinqUtils
     public static IEnumerable<TResult> SelectNonNull<T, TResult>(this IEnumerable<T> source, Func<T, TResult> selector)
         => source.Select(selector).Where(x => x != null);
 
+    /// <summary>Adds amount to the count stored for key (starting from 0).</summary>
+    public static void Increment<TKey>(this IDictionary<TKey, int> counts, TKey key, int amount = 1)
+        => counts[key] = counts.TryGetValue(key, out var current) ? current + amount : amount;
+
     /// <summary>The value for key, or fallback when the key is null or absent.</summary>
     public static TValue GetOrDefault<TKey, TValue>(this IDictionary<TKey, TValue> dict, TKey key, TValue fallback = default)
         => key != null && dict != null && dict.TryGetValue(key, out var value) ? value : fallback;

@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using PelnoRo.Models;
 using Utils;
 using static PelnoRo.CoreServices;
+using AILib;
 
 /// <summary>
 /// PiAPI tasks through the backend proxy: POST /api/piapi/task creates one, GET

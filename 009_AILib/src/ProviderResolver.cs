@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using PelnoRo;
 
 /// <summary>
 /// Shared resolver that maps model name strings to generator instances.

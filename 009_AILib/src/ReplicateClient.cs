@@ -2,10 +2,12 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using AILib.Internal;
+using PelnoRo;
 using Newtonsoft.Json.Linq;
 using PelnoRo.Models;
 using Utils;
 using static PelnoRo.CoreServices;
+using AILib;
 
 /// <summary>
 /// Replicate predictions through the backend proxy: POST /api/replicate/predictions starts one,

@@ -9,6 +9,7 @@ using PelnoRo;
 using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using Utils;
+using File = System.IO.File;
 
 namespace LanriNia
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using RoomGen;
+using PelnoRo;
 
 /// <summary>
 /// Static rule tables and the need calculation for room furniture, decorations, lights and wall

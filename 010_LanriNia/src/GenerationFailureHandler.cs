@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using AILib;
 using Utils;
 using static PelnoRo.CoreServices;
+using File = System.IO.File;
 
 namespace LanriNia;
 

@@ -5,7 +5,6 @@ using AILib;
 using LanriNia.Internal;
 using PelnoRo;
 using PelnoRo.Models;
-using TextUtils = global::TextUtils;
 using FileUtils = PelnoRo.FileUtils;
 
 namespace LanriNia

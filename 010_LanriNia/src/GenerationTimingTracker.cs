@@ -9,6 +9,7 @@ using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using Utils;
 using SwitchboardConfig = PelnoRo.Models.SwitchboardConfig;
+using File = System.IO.File;
 
 namespace LanriNia
 {

@@ -5,6 +5,7 @@ using System.Linq;
 using Newtonsoft.Json;
 
 using AILib;
+using PelnoRo;
 
 namespace LanriNia
 {

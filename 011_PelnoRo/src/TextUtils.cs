@@ -22,6 +22,10 @@ public static class TextUtils
     public static string CommaList<T>(this IEnumerable<T> items)
         => items == null ? "" : string.Join(", ", items.Where(i => i != null).Select(i => i.ToString()));
 
+    /// <summary>The items joined with separator; null for a null sequence.</summary>
+    public static string CommaList<T>(this IEnumerable<T> items, string separator)
+        => items == null ? null : string.Join(separator, items.Where(i => i != null).Select(i => i.ToString()));
+
     /// <summary>One item a line, each indented by indent levels of two spaces.</summary>
     public static string NewlineList<T>(this IEnumerable<T> items, int indent = 0)
     {

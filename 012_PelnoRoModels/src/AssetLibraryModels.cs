@@ -35,5 +35,16 @@ namespace PelnoRo.Models
         public string AssetPath { get; set; }
         public string Genre { get; set; }
         public float Score { get; set; }
+        public string AssetName { get; set; }
+        public string AssetGenre { get; set; }
+        public float GenreWeight { get; set; }
+        public List<string> AssetKeywords { get; set; }
+        public List<string> MatchedKeywords { get; set; }
+        public int MatchCount { get; set; }
+        public float WeightedScore { get; set; }
+        /// <summary>How the hit matched (e.g. "Exact", "Partial"), as the library reports it.</summary>
+        public string MatchTier { get; set; }
+        /// <summary>How many assets of the type were considered.</summary>
+        public int TotalCandidates { get; set; }
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using LanriNia;
 using Backend;
 using PelnoRo.Models;
+using PelnoRo;
 
 namespace AILib
 {

@@ -15,5 +15,9 @@ namespace AILib
 
         [Description("True for the one character the player plays.")]
         public bool IsPlayer;
+
+        /// <summary>The character's id in the generated cast (lowercase, underscores), once known.</summary>
+        [ExcludeFromSerialization]
+        public string NameID;
     }
 }

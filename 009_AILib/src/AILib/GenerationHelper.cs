@@ -12,7 +12,7 @@ namespace AILib
         /// </summary>
         /// <returns>(shouldGenerate, cacheResult) - if cacheResult is set, the caller is meant to check it</returns>
         public static async Task<(bool shouldGenerate, ModelGenerationResult cacheResult)> PerformPreGenerationChecks(
-            string category, string name, GenerationFlags flags, string serviceName, 
+            string category, string name, GenerationFlags flags, string serviceName = null, 
             string costDescription = "40 cents", Action<float, string> setProgress = null)
         {
             // A cache hit returns shouldGenerate=false together with the cached result, and skips

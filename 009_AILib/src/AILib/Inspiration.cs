@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
+using PelnoRo;
 
 /// <summary>
 /// The player's gathered material: text entries, images and voices. Every mutator recalculates the

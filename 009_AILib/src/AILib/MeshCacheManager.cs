@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using PelnoRo;
 using PelnoRo.Models;
+using Backend;
 
 namespace AILib
 {

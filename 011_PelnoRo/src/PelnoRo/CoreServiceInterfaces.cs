@@ -77,6 +77,10 @@ namespace PelnoRo
         byte[] EncodeToJPGCapped(ImageData image);
         float[] GetColumnContentRatios(ImageData image, int columns);
         ImageData CreateSideBySide(ImageData left, ImageData right);
+        /// <summary>A copy scaled down so its longer side is at most maxDimension (the image itself when already small enough).</summary>
+        ImageData ScaleToMaxDim(ImageData image, int maxDimension);
+        /// <summary>A copy with the title drawn in a band across the image (fontResourcePath null for the default font).</summary>
+        ImageData BurnTitleText(ImageData image, string title, string fontResourcePath, string primaryColor, string outlineColor, float outlineThickness, float characterSpacing);
     }
 
     /// <summary>Host popups the library asks the player through.</summary>
@@ -98,5 +102,7 @@ namespace PelnoRo
         Opaque,
         Mask,
         Blend,
+        /// <summary>As the GLB's own materials declare.</summary>
+        Gltf,
     }
 }

@@ -66,6 +66,14 @@ namespace PelnoRo
             Array.Copy(colors, pixels, pixels.Length);
         }
 
+        /// <summary>Releases the pixel data; the image is no longer readable afterwards.</summary>
+        public void Dispose()
+        {
+            pixels = new Color[0];
+            width = height = 0;
+            isReadable = false;
+        }
+
         /// <summary>Pixels are kept in memory; nothing to upload.</summary>
         public void Apply() { }
 

@@ -10,6 +10,8 @@ using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using File = System.IO.File;
+using Utils;
 
 namespace AILib.Internal
 {

@@ -10,6 +10,7 @@ using System.Diagnostics;
 using PelnoRo;
 using PelnoRo.Models;
 using System.Collections.Generic;
+using Utils;
 
 namespace AILib.Internal
 {

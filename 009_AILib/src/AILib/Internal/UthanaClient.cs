@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using PelnoRo.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using PelnoRo;
 
 namespace AILib.Internal
 {

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using static PelnoRo.CoreServices;
 using PelnoRo.Models;
 using Splats.Internal;
+using File = System.IO.File;
 
 namespace AILib.Splats {
 	/// <summary>

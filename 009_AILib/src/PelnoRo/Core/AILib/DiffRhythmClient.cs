@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Threading.Tasks;
+using Utils;
 
 namespace PelnoRo.Core.AILib;
 
