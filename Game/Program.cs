@@ -12,5 +12,5 @@ public static class Program
     {
     };
 
-    public static int Main(string[] args) => PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In);
+    public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));
 }

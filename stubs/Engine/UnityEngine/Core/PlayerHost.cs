@@ -35,7 +35,16 @@ namespace UnityEngine
         {
             Boot(game, mainSceneRoots);
             if (input != null) HostConsole.Attach(input);
+            Console.CancelKeyPress += (_, e) => { e.Cancel = true; Application.Quit(); };
             return PlayerLoopRunner.Run();
+        }
+
+        /// <summary>Ends the process with the code once the quit sequence is done (threads the game left running do not hold it open).</summary>
+        public static int Exit(int code)
+        {
+            Console.Out.Flush();
+            Environment.Exit(code);
+            return code;
         }
 
         /// <summary>Everything before the first frame (used by Run and by tests that then step frames themselves).</summary>

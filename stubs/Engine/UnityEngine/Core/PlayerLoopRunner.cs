@@ -66,7 +66,7 @@ namespace UnityEngine
                     Context.WaitForWork(TimeSpan.FromSeconds(Math.Min(next - now, 0.05)));
                     continue;
                 }
-                float dt = s_LastFrameAt == 0 && Time.frameCount == 0 ? 0f : (float)(now - s_LastFrameAt);
+                float dt = Time.frameCount == 0 ? 1f / fps : (float)(now - s_LastFrameAt);
                 s_LastFrameAt = now;
                 Frame(dt);
                 RunBetweenFrames();
@@ -95,9 +95,22 @@ namespace UnityEngine
             IsActive = true;
             for (int i = 0; i < frames && !Application.s_QuitRequested; i++)
             {
-                Frame(Time.frameCount == 0 ? 0f : deltaTime);
+                Frame(deltaTime);
                 RunBetweenFrames();
             }
+        }
+
+        /// <summary>Sends OnApplicationFocus(focus) to every live script (Application.focusChanged too).</summary>
+        public static void SetFocus(bool focus)
+        {
+            Application.RaiseFocus(focus);
+            foreach (var b in s_Behaviours.ToList()) if (!b.m_Destroyed && b.m_Awoken) Lifecycle.Call(b, "OnApplicationFocus", focus);
+        }
+
+        /// <summary>Sends OnApplicationPause(paused) to every live script.</summary>
+        public static void SetPause(bool paused)
+        {
+            foreach (var b in s_Behaviours.ToList()) if (!b.m_Destroyed && b.m_Awoken) Lifecycle.Call(b, "OnApplicationPause", paused);
         }
 
         /// <summary>Runs the quit sequence: OnApplicationQuit, Application.quitting, then destroys every object.</summary>

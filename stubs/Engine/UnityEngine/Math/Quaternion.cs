@@ -103,7 +103,7 @@ namespace UnityEngine
         {
             a %= 360f;
             if (a < 0) a += 360f;
-            if (a >= 359.9999f) a = 0f;
+            if (a >= 359.9999f || (a < 0.0001f && a > -0.0001f)) a = 0f;
             return a;
         }
 
