@@ -80,7 +80,10 @@ namespace Backend
             OpenAIProxy.Map(app, state);
             GeminiProxy.Map(app, state);
             MeshProxies.Map(app, state);
+            MediaProxies.Map(app, state);
             app.MapHub<SwitchboardHub>("/hubs/switchboard");
+            app.MapHub<RealtimeHub>("/hubs/realtime");
+            app.MapHub<RealtimeHub>("/hubs/inference");
             app.MapHub<NotificationHub>("/hubs/notifications");
 
             var host = new BackendHost(app, state);

@@ -170,6 +170,25 @@ namespace Backend
             return ms.ToArray();
         }
 
+        /// <summary>A silent MPEG-1 Layer III stream (128 kbit/s, 44.1 kHz, mono) of the given length.</summary>
+        public static byte[] Mp3(double seconds)
+        {
+            const int frameBytes = 417;
+            int frames = Math.Max(1, (int)Math.Ceiling(Math.Clamp(seconds, 0.1, 600) * 44100 / 1152));
+            var bytes = new byte[frames * frameBytes];
+            for (int f = 0; f < frames; f++)
+            {
+                int o = f * frameBytes;
+                bytes[o] = 0xFF; bytes[o + 1] = 0xFB; bytes[o + 2] = 0x90; bytes[o + 3] = 0xC4;
+            }
+            return bytes;
+        }
+
+        /// <summary>Audio in the wanted format ("mp3"/"mpeg" or WAV) as (bytes, extension).</summary>
+        public static (byte[] bytes, string ext) Audio(double seconds, string format) =>
+            format != null && (format.Contains("mp3", StringComparison.OrdinalIgnoreCase) || format.Contains("mpeg", StringComparison.OrdinalIgnoreCase))
+                ? (Mp3(seconds), "mp3") : (Wav(seconds), "wav");
+
         /// <summary>Seconds of speech for a text at an ordinary speaking rate.</summary>
         public static double SpeechSeconds(string text) => Math.Max(0.5, Web.WordCount(text) / 2.5);
 

@@ -13,6 +13,9 @@ namespace Backend
         {
             MapTripo(app, state);
             MapMeshy(app, state);
+            MapRodin(app, state);
+            MapTrellis(app, state);
+            MapUthana(app, state);
         }
 
         static string Glb(State state, string name) => state.SaveMedia(Media.Glb(name), "glb");
@@ -164,6 +167,149 @@ namespace Backend
             using var ms = new MemoryStream();
             await file.CopyToAsync(ms);
             return ms.ToArray();
+        }
+    
+        // ---------------- Rodin: multipart submit → {uuid, jobs}; status by subscription key; download list ----------------
+
+        static void MapRodin(WebApplication app, State state)
+        {
+            app.MapPost("/api/rodin/rodin", async (HttpContext ctx) =>
+            {
+                if (!ctx.Request.HasFormContentType) return Web.Json(new JObject { ["error"] = "multipart form expected" }, 400);
+                var form = await ctx.Request.ReadFormAsync();
+                if (form.Files.Count == 0 && string.IsNullOrWhiteSpace(form["prompt"])) return Web.Json(new JObject { ["error"] = "images or prompt required" }, 400);
+                JObject context = null;
+                if (!string.IsNullOrEmpty(form["context"])) (_, context) = Web.Unwrap(JToken.Parse(form["context"]));
+                var outputs = new JObject
+                {
+                    ["list"] = new JArray(
+                        new JObject { ["url"] = Glb(state, (string)context?["taskName"] ?? "rodin"), ["name"] = "base_basic_pbr.glb" },
+                        new JObject { ["url"] = state.SaveMedia(Media.Png(512, 512), "png"), ["name"] = "preview.png" }),
+                };
+                var id = Tasks.Create(state, "rodin", "rodin", outputs);
+                var key = "sub_" + id;
+                state.Tasks["rodinkey:" + key] = new JObject { ["task"] = id };
+                Web.RecordAiCall(state, ctx, "rodin", context, 1, 0, 0);
+                return Web.Json(new JObject { ["uuid"] = id, ["error"] = null, ["jobs"] = new JObject { ["uuids"] = new JArray(id + "-geometry", id + "-texture"), ["subscription_key"] = key } });
+            });
+
+            app.MapPost("/api/rodin/status", async (HttpContext ctx) =>
+            {
+                var (payload, _) = Web.Unwrap(await Web.ReadJson(ctx.Request));
+                var key = (string)payload["subscription_key"];
+                if (key == null || !state.Tasks.TryGetValue("rodinkey:" + key, out var link)) return Web.Json(new JObject { ["error"] = "unknown subscription_key" }, 404);
+                var task = Tasks.Get(state, (string)link["task"]);
+                var (done, progress) = Tasks.Progress(state, task);
+                return Web.Json(new JObject
+                {
+                    ["error"] = null,
+                    ["jobs"] = new JArray(
+                        new JObject { ["uuid"] = task["id"] + "-geometry", ["status"] = done || progress >= 50 ? "Done" : "Generating" },
+                        new JObject { ["uuid"] = task["id"] + "-texture", ["status"] = done ? "Done" : progress == 0 ? "Waiting" : "Generating" }),
+                });
+            });
+
+            app.MapPost("/api/rodin/download", async (HttpContext ctx) =>
+            {
+                var (payload, _) = Web.Unwrap(await Web.ReadJson(ctx.Request));
+                var task = Tasks.Get(state, (string)payload["task_uuid"]);
+                if (task == null) return Web.Json(new JObject { ["error"] = "unknown task_uuid" }, 404);
+                if (!Tasks.Progress(state, task).done) return Web.Json(new JObject { ["error"] = "task not finished" }, 409);
+                return Web.Json(new JObject { ["error"] = null, ["list"] = task["outputs"]["list"] });
+            });
+        }
+
+        // ---------------- Trellis (fal-style queue) and RunPod Trellis ----------------
+
+        static void MapTrellis(WebApplication app, State state)
+        {
+            foreach (var route in new[] { "/api/trellis/trellis", "/api/trellis/trellis/multi" })
+                app.MapPost(route, async (HttpContext ctx) =>
+                {
+                    var (payload, context) = Web.Unwrap(await Web.ReadJson(ctx.Request));
+                    if (payload["image_url"] == null && payload["image_urls"] == null) return Web.Json(new JObject { ["detail"] = "image_url is required" }, 422);
+                    var glb = Glb(state, (string)context?["taskName"] ?? "trellis");
+                    var file = new JObject { ["url"] = glb, ["content_type"] = "model/gltf-binary", ["file_name"] = "model.glb" };
+                    var id = Tasks.Create(state, "trellis", "trellis", new JObject { ["model_mesh"] = file }, (JObject)payload);
+                    Web.RecordAiCall(state, ctx, "trellis", context, 1, 0, 0);
+                    var baseUrl = $"{state.BaseUrl}/queue/trellis/{id}";
+                    return Web.Json(new JObject { ["request_id"] = id, ["status"] = "IN_QUEUE", ["status_url"] = baseUrl + "/status", ["response_url"] = baseUrl });
+                });
+            app.MapPost("/api/trellis/fetch", (HttpContext ctx) => MediaProxies.QueueFetch(state, ctx));
+
+            app.MapPost("/api/runpodtrellis/run", async (HttpContext ctx) =>
+            {
+                var (payload, context) = Web.Unwrap(await Web.ReadJson(ctx.Request));
+                if (payload["input"] == null) return Web.Error(400, "input is required");
+                var id = Tasks.Create(state, "runpodtrellis", "trellis", new JObject { ["url"] = Glb(state, (string)context?["taskName"] ?? "trellis") }, (JObject)payload);
+                Web.RecordAiCall(state, ctx, "runpodtrellis", context, 1, 0, 0);
+                return Web.Json(new JObject { ["jobID"] = id, ["status"] = "IN_QUEUE", ["status_url"] = state.BaseUrl + "/runpod/status/" + id });
+            });
+            app.MapPost("/api/runpodtrellis/fetch", (HttpContext ctx) => MediaProxies.RunPodStatus(state, ctx));
+        }
+
+        // ---------------- Uthana (GraphQL: create_character, create_text_to_motion, motion) ----------------
+
+        static void MapUthana(WebApplication app, State state)
+        {
+            app.MapPost("/api/uthana/graphql", async (HttpContext ctx) =>
+            {
+                JObject op;
+                JObject context = null;
+                byte[] upload = null;
+                if (ctx.Request.HasFormContentType)
+                {
+                    var form = await ctx.Request.ReadFormAsync();
+                    op = JObject.Parse(form["operations"].ToString() is { Length: > 0 } o ? o : "{}");
+                    if (!string.IsNullOrEmpty(form["context"])) (_, context) = Web.Unwrap(JToken.Parse(form["context"]));
+                    var file = form.Files.FirstOrDefault();
+                    if (file != null) { using var ms = new MemoryStream(); await file.CopyToAsync(ms); upload = ms.ToArray(); }
+                }
+                else
+                {
+                    var (payload, c) = Web.Unwrap(await Web.ReadJson(ctx.Request));
+                    op = payload as JObject ?? new JObject();
+                    context = c;
+                }
+                var query = (string)op["query"] ?? "";
+                var vars = op["variables"] as JObject ?? new JObject();
+                Web.RecordAiCall(state, ctx, "uthana", context, 1, 0, 0);
+                if (query.Contains("create_character"))
+                {
+                    if (upload == null || upload.Length == 0) return Web.Json(new JObject { ["errors"] = new JArray(new JObject { ["message"] = "file is required" }) }, 400);
+                    var id = "c" + State.NewId();
+                    state.Tasks["uthana:char:" + id] = new JObject { ["name"] = vars["name"], ["file"] = state.SaveMedia(upload, "glb") };
+                    return Web.Json(new JObject { ["data"] = new JObject { ["create_character"] = new JObject { ["character"] = new JObject { ["id"] = id, ["name"] = vars["name"] } } } });
+                }
+                if (query.Contains("create_text_to_motion"))
+                {
+                    var prompt = (string)vars["prompt"];
+                    if (string.IsNullOrWhiteSpace(prompt)) return Web.Json(new JObject { ["errors"] = new JArray(new JObject { ["message"] = "prompt is required" }) }, 400);
+                    var id = "m" + State.NewId();
+                    state.Tasks["uthana:motion:" + id] = new JObject { ["name"] = prompt, ["created"] = DateTime.UtcNow, ["duration"] = Math.Max(2, Web.WordCount(prompt)) };
+                    return Web.Json(new JObject { ["data"] = new JObject { ["create_text_to_motion"] = new JObject { ["motion"] = new JObject { ["id"] = id, ["name"] = prompt } } } });
+                }
+                if (query.Contains("motion("))
+                {
+                    var id = (string)vars["id"];
+                    if (id == null || !state.Tasks.TryGetValue("uthana:motion:" + id, out var m)) return Web.Json(new JObject { ["data"] = new JObject { ["motion"] = null } });
+                    return Web.Json(new JObject { ["data"] = new JObject { ["motion"] = new JObject { ["id"] = id, ["name"] = m["name"], ["created"] = m["created"], ["duration"] = m["duration"] } } });
+                }
+                return Web.Json(new JObject { ["errors"] = new JArray(new JObject { ["message"] = "unsupported operation" }) }, 400);
+            });
+
+            app.MapGet("/api/uthana/motion/bundle/{characterId}/character.glb", async (HttpContext ctx, string characterId) =>
+            {
+                if (!state.Tasks.TryGetValue("uthana:char:" + characterId, out var c)) return Web.Error(404, "no such character");
+                var file = Path.Combine(state.MediaDir, ((string)c["file"]).Split('/').Last());
+                return Results.File(await File.ReadAllBytesAsync(file), "model/gltf-binary");
+            });
+
+            app.MapGet("/api/uthana/motion/file/motion_viewer/{characterId}/{motionId}/glb/{fileName}", (string characterId, string motionId) =>
+            {
+                if (!state.Tasks.ContainsKey("uthana:char:" + characterId) || !state.Tasks.ContainsKey("uthana:motion:" + motionId)) return Web.Error(404, "no such motion");
+                return Results.File(Media.Glb(motionId), "model/gltf-binary");
+            });
         }
     }
 }

@@ -6,9 +6,9 @@ namespace Backend
 {
     internal static class Tasks
     {
-        public static string Create(State state, string service, string kind, JObject outputs, JObject input = null)
+        public static string Create(State state, string service, string kind, JObject outputs, JObject input = null, string id = null)
         {
-            var id = Guid.NewGuid().ToString();
+            id ??= Guid.NewGuid().ToString();
             state.Tasks["task:" + id] = new JObject
             {
                 ["id"] = id, ["service"] = service, ["kind"] = kind, ["created"] = DateTime.UtcNow, ["outputs"] = outputs, ["input"] = input ?? new JObject(),

@@ -84,7 +84,7 @@ namespace Backend
                 ["at"] = DateTime.UtcNow,
             };
             state.AiCalls.Put(State.NewId("call_"), row);
-            if (costUsd > 0)
+            if (costUsd > 0 && !ctx.Response.HasStarted)
                 ctx.Response.Headers["X-AI-Cost-USD"] = costUsd.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
 
