@@ -4,5 +4,6 @@ namespace PelnoRo.Models
     public enum PlayerUpdateOperation
     {
         AddSubscriptionReceipt,
+        AddPurchaseReceipt,
     }
 }

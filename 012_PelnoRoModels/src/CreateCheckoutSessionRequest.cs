@@ -1,0 +1,8 @@
+namespace PelnoRo.Models
+{
+    [System.Serializable]
+    public class CreateCheckoutSessionRequest
+    {
+        public string productId;
+    }
+}

@@ -1,0 +1,27 @@
+using System;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+/// <summary>
+/// The app's log handler: stamps every message with the time since start-up and the frame, then hands it on to
+/// the handler it replaces, so earlier filtering and file logging keep working.
+/// </summary>
+public class CustomLogHandler : ILogHandler
+{
+    private readonly ILogHandler inner;
+
+    public CustomLogHandler()
+    {
+        inner = Debug.unityLogger.logHandler;
+    }
+
+    public void LogFormat(LogType logType, Object context, string format, params object[] args)
+    {
+        inner.LogFormat(logType, context, $"[{Time.realtimeSinceStartup:F2}s f{Time.frameCount}] " + format, args);
+    }
+
+    public void LogException(Exception exception, Object context)
+    {
+        inner.LogException(exception, context);
+    }
+}
