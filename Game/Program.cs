@@ -10,6 +10,7 @@ public static class Program
     // Each part's helper adds the objects its part needs.
     public static readonly SceneRoot[] MainScene =
     {
+        SceneLoader.Root("IngameDebugConsole", typeof(IngameDebugConsole.DebugLogManager)),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));
