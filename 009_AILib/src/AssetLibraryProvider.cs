@@ -647,7 +647,7 @@ public class AssetLibraryProvider : IImageGenerator, IVideoGenerator, IMusicGene
                     ["ranking"]     = new JArray(ranked.Select(r => r.AssetName))
                 };
                 AIDebugLogger.LogResponse($"AssetLibrary:{mediaType}", selection, logPayload,
-                    elapsedSeconds: sw.ElapsedMilliseconds / 1000f);
+                    timingSeconds: sw.ElapsedMilliseconds / 1000f);
                 return (bytes, localPath);
             }
         }
@@ -712,7 +712,7 @@ public class AssetLibraryProvider : IImageGenerator, IVideoGenerator, IMusicGene
             AIDebugLogger.LogResponse($"AssetLibrary:{mediaType}",
                 logOp,
                 new JObject { ["result"] = "miss", ["candidates"] = candidates, ["keywords"] = new JArray(keywords) },
-                elapsedSeconds: searchMs / 1000f);
+                timingSeconds: searchMs / 1000f);
             return null;
         }
 
@@ -728,7 +728,7 @@ public class AssetLibraryProvider : IImageGenerator, IVideoGenerator, IMusicGene
                              $"\n  <color=#88CC88>Timing:</color> search {searchMs}ms | download {downloadMs - searchMs}ms";
             AIDebugLogger.LogResponse($"AssetLibrary:{mediaType}", failLog,
                 new JObject { ["result"] = "download_failed", ["assetPath"] = matchedPath, ["assetName"] = results[0].AssetName },
-                elapsedSeconds: downloadMs / 1000f);
+                timingSeconds: downloadMs / 1000f);
             return null;
         }
 
@@ -773,7 +773,7 @@ public class AssetLibraryProvider : IImageGenerator, IVideoGenerator, IMusicGene
                      + $"\n  <color=#88CC88>Asset keywords:</color>  [{assetList}]"
                      + $"\n  <color=#88CC88>Timing:</color> search {searchMs}ms | download {downloadMs - searchMs}ms";
         AIDebugLogger.LogResponse($"AssetLibrary:{mediaType}", logOp1, rawOp,
-            elapsedSeconds: downloadMs / 1000f);
+            timingSeconds: downloadMs / 1000f);
 
         return (bytesResult, localPathResult, metadataResult, logOp1);
     }
@@ -859,7 +859,7 @@ public class AssetLibraryProvider : IImageGenerator, IVideoGenerator, IMusicGene
                          $"\n  <color=#88CC88>Timing:</color> search {searchMs}ms | import {importMs}ms";
             AIDebugLogger.LogResponse($"AssetLibrary:{meshType}", logMsg,
                 new JObject { ["result"] = "import_failed", ["path"] = localPath, ["sizeKB"] = bytes.Length / 1024, ["error"] = err },
-                elapsedSeconds: sw.ElapsedMilliseconds / 1000f);
+                timingSeconds: sw.ElapsedMilliseconds / 1000f);
 
             return AILib.ModelGenerationResult.Failed($"GLB import failed for '{assetName}' ({bytes.Length / 1024}KB @ {localPath}): {err}");
         }
@@ -876,7 +876,7 @@ public class AssetLibraryProvider : IImageGenerator, IVideoGenerator, IMusicGene
             var logMsg2 = $"<color=#88CC88>Asset bytes returned</color> (no local import) for {category}/{assetName}: {localPath} ({bytes.Length / 1024}KB)";
             AIDebugLogger.LogResponse($"AssetLibrary:{meshType}", logMsg2,
                 new JObject { ["result"] = "bytes_only", ["path"] = localPath, ["sizeKB"] = bytes.Length / 1024 },
-                elapsedSeconds: sw.ElapsedMilliseconds / 1000f);
+                timingSeconds: sw.ElapsedMilliseconds / 1000f);
         }
 
         progress?.Invoke(1f, $"Done ({assetName})");

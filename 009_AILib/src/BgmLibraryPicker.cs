@@ -48,7 +48,7 @@ internal static class BgmLibraryPicker
             $"Library ({candidates.Count} tracks, format: number. name [genre]: keywords):\n{string.Join("\n", lines)}\n\n" +
             $"Weigh genre and mood fit first, then instrumentation — treat related instruments and moods as equivalent (e.g. trumpet matches saxophone, melancholic matches moody). Return the 3 best track numbers in RankedTrackNumbers ordered best-first, and a one-line Reason for the top pick.";
 
-        var response = await LLMDefault.Instance.Get<BgmPickResponse>(prompt, "Background Music Selection", AILogType.General, null, 1024);
+        var response = await LLMDefault.Instance.Get<BgmPickResponse>(prompt, "Background Music Selection", AILogType.General, (PelnoRo.ImageData[])null, 1024);
 
         var rankedNumbers = response?.RankedTrackNumbers ?? [];
 

@@ -108,11 +108,11 @@ public static class ILLMExtensions
                     // Get the batch's entries, validating the entire batch (count + each element) via ILLM retry.
                     var entries = await client.Get<List<TOutput>>(
                         prompt,
-                        name: name,
+                        logTitle: name,
                         logType: logType,
                         images: null,
-                        max_tokens: 1024,
-                        model: null,
+                        maxImageDimension: 1024,
+                        instructions: null,
                         threadId: threadId,
                         validate: async (x) =>
                         {

@@ -187,14 +187,14 @@ public static class OpenAIJsonHelper
             // self-contained schema with no definitions section.
             var ctx = new SchemaContext { EnableRefs = false };
             JsonSchemaBuilder.CountTypeUsage(new[] { structuredType }, ctx);
-            object schemaJObject = JsonSchemaBuilder.BuildTypeSchema(structuredType, null, ctx, isTopLevel: true, forceNoAny: false, isArrayItem: false);
+            object schemaJObject = JsonSchemaBuilder.BuildTypeSchema(structuredType, null, ctx, wrapPrimitivesForResponses: true);
 
             // A top-level array or list is wrapped, since the structured output format needs an
             // object at the root; replies therefore arrive wrapped, which
             // DeserializeArrayOrWrapped undoes.
             if (JsonSchemaBuilder.IsArrayOrList(structuredType))
             {
-                schemaJObject = JsonSchemaBuilder.WrapArraySchema(schemaJObject, inlineArrays: false);
+                schemaJObject = JsonSchemaBuilder.WrapArraySchema(schemaJObject, excludeAdditionalProperties: false);
             }
 
             // TypeNameHandling.None keeps "$type" metadata out of the schema JSON, where strict
@@ -322,9 +322,9 @@ public static class OpenAIJsonHelper
         {
             var ctx = new SchemaContext { EnableRefs = false };
             JsonSchemaBuilder.CountTypeUsage(new[] { structuredType }, ctx);
-            object schemaJObject = JsonSchemaBuilder.BuildTypeSchema(structuredType, null, ctx, isTopLevel: true, forceNoAny: false, isArrayItem: false);
+            object schemaJObject = JsonSchemaBuilder.BuildTypeSchema(structuredType, null, ctx, wrapPrimitivesForResponses: true);
             if (JsonSchemaBuilder.IsArrayOrList(structuredType))
-                schemaJObject = JsonSchemaBuilder.WrapArraySchema(schemaJObject, inlineArrays: false);
+                schemaJObject = JsonSchemaBuilder.WrapArraySchema(schemaJObject, excludeAdditionalProperties: false);
 
             var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.None };
             var jObject = JObject.FromObject(schemaJObject, JsonSerializer.Create(settings));

@@ -71,7 +71,7 @@ public static class ProviderResolver
                     GetOrCreate(cache, $"{name}:img", () => new RunwareGenericClients.ImageClient(def, name)),
 
                 "OpenAI" when ModelRegistry.OpenAIImageModels.TryGetValue(model, out var m) =>
-                    GetOrCreate(cache, $"{name}:img", () => new OpenAIImageClient(Model: m, Label: name)),
+                    GetOrCreate(cache, $"{name}:img", () => new OpenAIImageClient(model: m, providerName: name)),
 
                 _ => null
             };
@@ -370,19 +370,19 @@ public static class ProviderResolver
 
             return llmModel switch
             {
-                LLMModel.GPT4o or LLMModel.GPT52 or
+                LLMModel.OpenAI_GPT4o or LLMModel.GPT52 or
                 LLMModel.Llama3_3_70b or
                 LLMModel.DeepSeek or
                 LLMModel.QwenPlus =>
                     (ILLM)new OpenAIRestClient(Model: apiString) { ProviderName = name },
 
-                LLMModel.Gemini25Flash or LLMModel.Gemini25Pro or
-                LLMModel.Gemini3Pro or LLMModel.Gemini3Flash or
-                LLMModel.Gemini3DeepThink or LLMModel.GeminiLive =>
+                LLMModel.Gemini_25Flash or LLMModel.Gemini_25Pro or
+                LLMModel.Gemini_3Pro or LLMModel.Gemini_3Flash or
+                LLMModel.Gemini3DeepThink or LLMModel.Gemini_Realtime =>
                     new GeminiClient(Model: apiString) { ProviderName = name },
 
                 LLMModel.Claude45Opus or LLMModel.Claude45Sonnet or
-                LLMModel.Claude45Haiku or LLMModel.Claude4Opus =>
+                LLMModel.Claude45Haiku or LLMModel.Claude_Opus4 =>
                     new AILib.ClaudeClient(Model: apiString) { ProviderName = name },
 
                 LLMModel.Grok4 or LLMModel.Grok4Fast =>

@@ -26,7 +26,7 @@ public static class StoryGenerator
 		HashSet<string> entrySet = new HashSet<string>(allEntries, StringComparer.OrdinalIgnoreCase);
 		// The validator rejects a response whose player name is set but matches no known entry
 		// (case-insensitive), feeding the error text back; an empty or missing player name passes.
-		AIStoryScreenplay aIStoryScreenplay = await LLMDefault.Instance.Get<AIStoryScreenplay>(prompt, "Generate Screenplay", AILogType.Debug, null, 1024, null, "Default", (AIStoryScreenplay sp) => (sp.Player != null && TextUtils.IsSet(sp.Player.Name) && !entrySet.Contains(sp.Player.Name)) ? Task.FromResult("Player name '" + sp.Player.Name + "' doesn't match any known character. Must be one of: " + TextUtils.CommaList(allEntries, ", ")) : Task.FromResult<string>(null));
+		AIStoryScreenplay aIStoryScreenplay = await LLMDefault.Instance.Get<AIStoryScreenplay>(prompt, "Generate Screenplay", AILogType.Debug, (PelnoRo.ImageData[])null, 1024, null, "Default", (AIStoryScreenplay sp) => (sp.Player != null && TextUtils.IsSet(sp.Player.Name) && !entrySet.Contains(sp.Player.Name)) ? Task.FromResult("Player name '" + sp.Player.Name + "' doesn't match any known character. Must be one of: " + TextUtils.CommaList(allEntries, ", ")) : Task.FromResult<string>(null));
 		// Null lists become "none" in the log, assuming CommaList returns null for a null
 		// sequence.
 		string characterNames = TextUtils.CommaList(aIStoryScreenplay.Characters?.Select((AIStoryCharacterNPC c) => c.Name), ", ") ?? "none";

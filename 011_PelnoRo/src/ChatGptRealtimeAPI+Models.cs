@@ -53,7 +53,17 @@ public enum LLMModel
     [Disabled] Claude_Sonnet35,
     Claude_Haiku35,
     [Disabled] Grok_3,
-    Grok_3Fast
+    Grok_3Fast,
+    [Disabled] GPT52 = 21,
+    [Disabled] Llama3_3_70b,
+    [Disabled] DeepSeek,
+    [Disabled] QwenPlus,
+    [Disabled] Gemini3DeepThink,
+    [Disabled] Claude45Opus,
+    [Disabled] Claude45Sonnet,
+    [Disabled] Claude45Haiku,
+    [Disabled] Grok4,
+    [Disabled] Grok4Fast
 }
 
 public enum HintDeliveryMode

@@ -39,7 +39,7 @@ internal static class PromptRewriter
 		// no trimming or parsing.
 		instruction += "\nReturn only the rewritten prompt text, nothing else.";
 
-		string? rewritten = (await llm.Get<string>(instruction, "Prompt Rewrite (Content Policy)", logType: AILogType.General, maxTokens: 1024));
+		string? rewritten = (await llm.Get<string>(instruction, "Prompt Rewrite (Content Policy)", logType: AILogType.General, maxImageDimension: 1024));
 		// An identical rewrite would probably be rejected again, so it counts as no rewrite. The
 		// comparison is exact, so a rewrite that differs only by whitespace still passes.
 		if (string.IsNullOrWhiteSpace(rewritten) || rewritten == originalPrompt)

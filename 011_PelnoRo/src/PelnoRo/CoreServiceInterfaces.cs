@@ -18,6 +18,14 @@ namespace PelnoRo
     {
         Task<byte[]> GetBytesAsync(string url, CancellationToken ct = default);
         Task<string> PostJsonAsync(string url, string json, Dictionary<string, string> headers = null, CancellationToken ct = default);
+        /// <summary>Like PostJsonAsync, also returning the response headers. A non-success status throws BackendHttpException.</summary>
+        Task<(string body, IReadOnlyDictionary<string, string> headers)> PostJsonWithHeadersAsync(string url, string json, Dictionary<string, string> headers = null, CancellationToken ct = default);
+        Task<string> GetStringAsync(string url, Dictionary<string, string> headers = null, CancellationToken ct = default);
+        /// <summary>Multipart form POST; a field value that is a (bytes, fileName, mimeType) tuple, or a list of them, is sent as file parts.</summary>
+        Task<string> PostMultipartAsync(string url, Dictionary<string, object> formFields, Dictionary<string, string> headers = null, CancellationToken ct = default);
+        Task<(string body, IReadOnlyDictionary<string, string> headers)> PostMultipartWithHeadersAsync(string url, Dictionary<string, object> formFields, Dictionary<string, string> headers = null, CancellationToken ct = default);
+        /// <summary>True when the DELETE succeeded.</summary>
+        Task<bool> DeleteAsync(string url, Dictionary<string, string> headers = null, CancellationToken ct = default);
     }
 
     /// <summary>Mesh post-processing: bounds and turntable renders of a GLB.</summary>

@@ -106,6 +106,10 @@ namespace PelnoRo
             return ms.ToArray();
         }
 
+        /// <summary>A data URI of the file at path with the given media type; null when the file is missing.</summary>
+        public static string ToDataUri(string path, string mimeType)
+            => File.Exists(path) ? $"data:{mimeType ?? "application/octet-stream"};base64,{Convert.ToBase64String(File.ReadAllBytes(path))}" : null;
+
         /// <summary>A JPEG data URI of the image, for requests that take inline images.</summary>
         public string ToDataUri(int quality = 85) => "data:image/jpeg;base64," + Convert.ToBase64String(EncodeToJPG(quality));
     }

@@ -365,7 +365,7 @@ public class MeshyClient : IMeshGenerator, ICharacterRigger {
 			image_url = imageDataUri,
 			should_texture = true,
 			target_polycount = 30000
-		}, PelnoRo.Models.FeatureIds.Image3D, PelnoRo.Models.TaskType.Generate, meshName, AIGameDefinition.CurrentGameId, assetPath, provider: ProviderName);
+		}, PelnoRo.Models.FeatureIds.Image3D, PelnoRo.Models.TaskType.Generate, meshName, AIGameDefinition.CurrentGameId, assetPath, providerName: ProviderName);
 
 		string body = Utils.AiPayloadBuilder.ToAiJson(req);
 
@@ -398,7 +398,7 @@ public class MeshyClient : IMeshGenerator, ICharacterRigger {
 		// The loop exits only on a terminal status or a failed request. Cancellation comes from
 		// Task.Delay throwing OperationCanceledException, not from a failed result.
 		while (true) {
-			var req = Utils.AiPayloadBuilder.WithContext(new { }, PelnoRo.Models.FeatureIds.Image3D, PelnoRo.Models.TaskType.Generate, meshName, AIGameDefinition.CurrentGameId, assetPath, provider: ProviderName);
+			var req = Utils.AiPayloadBuilder.WithContext(new { }, PelnoRo.Models.FeatureIds.Image3D, PelnoRo.Models.TaskType.Generate, meshName, AIGameDefinition.CurrentGameId, assetPath, providerName: ProviderName);
 			string body = Utils.AiPayloadBuilder.ToAiJson(req);
 
 			var result = await BackendNetworkUtils.HttpPostJsonWithBearer(
@@ -544,7 +544,7 @@ public class MeshyClient : IMeshGenerator, ICharacterRigger {
 		var req = Utils.AiPayloadBuilder.WithContext(new {
 			rig_task_id = rigTaskId,
 			action_id = actionId
-		}, PelnoRo.Models.FeatureIds.Image3D, PelnoRo.Models.TaskType.Animate, $"{meshName}_{actionId}", AIGameDefinition.CurrentGameId, assetPath, provider: ProviderName);
+		}, PelnoRo.Models.FeatureIds.Image3D, PelnoRo.Models.TaskType.Animate, $"{meshName}_{actionId}", AIGameDefinition.CurrentGameId, assetPath, providerName: ProviderName);
 		string body = Utils.AiPayloadBuilder.ToAiJson(req);
 
 		var result = await BackendNetworkUtils.HttpPostJsonWithBearer(
@@ -573,7 +573,7 @@ public class MeshyClient : IMeshGenerator, ICharacterRigger {
 
 		while (true) {
 			// The task id serves as the name here, because this method receives no mesh name.
-			var req = Utils.AiPayloadBuilder.WithContext(new { }, PelnoRo.Models.FeatureIds.Image3D, PelnoRo.Models.TaskType.Animate, animTaskId, AIGameDefinition.CurrentGameId, assetPath, provider: ProviderName);
+			var req = Utils.AiPayloadBuilder.WithContext(new { }, PelnoRo.Models.FeatureIds.Image3D, PelnoRo.Models.TaskType.Animate, animTaskId, AIGameDefinition.CurrentGameId, assetPath, providerName: ProviderName);
 			string body = Utils.AiPayloadBuilder.ToAiJson(req);
 
 			var result = await BackendNetworkUtils.HttpPostJsonWithBearer(

@@ -293,7 +293,7 @@ namespace AILib.Internal
             CancellationToken ct = default)
         {
             var preCheck = await GenerationHelper.PerformPreGenerationChecks(category, assetName, flags);
-            if (!preCheck.Proceed) return preCheck.Result;
+            if (!preCheck.shouldGenerate) return preCheck.cacheResult;
 
             var sw = System.Diagnostics.Stopwatch.StartNew();
 
@@ -376,7 +376,7 @@ namespace AILib.Internal
                     $"Rodin Mesh ({assetName})",
                     $"Generated in {sw.Elapsed.TotalSeconds:F2}s",
                     null,
-                    duration: (float)sw.Elapsed.TotalSeconds);
+                    timingSeconds: (float)sw.Elapsed.TotalSeconds);
 
                 return new ModelGenerationResult(loadedObj, savedPath) { MeshBytes = meshBytes, SourceProvider = ProviderName };
             }

@@ -76,7 +76,7 @@ namespace AILib.Internal
 		{
 			// Cache check / cancel / availability.
 			var pre = await GenerationHelper.PerformPreGenerationChecks(category, assetName, flags, null);
-			if (!pre.shouldContinue) return pre.result;
+			if (!pre.shouldGenerate) return pre.cacheResult;
 
 			var stopWatch = Stopwatch.StartNew();
 			progress?.Invoke(0f, $"Submitting Trellis job ({assetName})");
@@ -138,7 +138,7 @@ namespace AILib.Internal
 		private async Task<ModelGenerationResult> DoImageToGameObjectRunPod(ImageData image, Action<float, string> progress, string costDescription, GenerationFlags flags, string category = null, string assetName = null, string assetPath = null, CancellationToken ct = default)
 		{
 			var pre = await GenerationHelper.PerformPreGenerationChecks(category, assetName, flags, "RunPod Trellis");
-			if (!pre.shouldContinue) return pre.result;
+			if (!pre.shouldGenerate) return pre.cacheResult;
 
 			var stopWatch = Stopwatch.StartNew();
 			progress?.Invoke(0f, $"Submitting RunPod Trellis job ({assetName})");
@@ -204,7 +204,7 @@ namespace AILib.Internal
 		{
 			// Cache check / cancel / availability.
 			var pre = await GenerationHelper.PerformPreGenerationChecks(category, assetName, flags, null);
-			if (!pre.shouldContinue) return pre.result;
+			if (!pre.shouldGenerate) return pre.cacheResult;
 
 			var stopWatch = Stopwatch.StartNew();
 			progress?.Invoke(0f, $"Submitting Trellis job ({assetName})");
