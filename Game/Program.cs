@@ -11,6 +11,7 @@ public static class Program
     public static readonly SceneRoot[] MainScene =
     {
         SceneLoader.Root("IngameDebugConsole", typeof(IngameDebugConsole.DebugLogManager)),
+        SceneLoader.Root(typeof(SteamManager)),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));
