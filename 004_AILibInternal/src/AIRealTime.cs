@@ -153,6 +153,7 @@ namespace AILib.Internal
             };
             
             await channel.ConnectAsync();
+            await channel.StartAsync();
             // The connection only counts as ready once session.created arrives or the wait times
             // out.
             await sessionCreatedTask.Task.AsTask().WithTimeout();

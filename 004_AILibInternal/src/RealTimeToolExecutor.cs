@@ -47,7 +47,7 @@ namespace AILib.Internal
                 return null;
             }
             
-            return tool.MapArguments(parsedArgs);
+            return JsonSchemaBuilder.MapArguments(tool, parsedArgs);
         }
         
         /// <summary>
@@ -87,7 +87,7 @@ namespace AILib.Internal
             }
             
             // if it's an async method, wait for it to finish
-            output = await output.AwaitIfUniTask();
+            output = await UniTaskUtils.AwaitIfUniTask(output);
             
             // A null or void result still needs some output for the call_id, so a fixed success
             // text is sent.

@@ -1,5 +1,5 @@
 using Cysharp.Threading.Tasks;
-using PelnoRo.Core.Utils;
+using PelnoRo;
 using PelnoRo.Models;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;

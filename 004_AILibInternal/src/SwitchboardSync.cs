@@ -2,7 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
-using PelnoRo.Core.Utils;
+using PelnoRo;
 using PelnoRo.Models;
 using Microsoft.AspNetCore.SignalR.Client;
 using UnityEngine;
@@ -129,7 +129,7 @@ namespace AILib.Internal
 
                 // Parsing and re-serializing normalizes the text, so formatting-only differences
                 // do not count as a change.
-                var config = response.FromJson();
+                var config = SwitchboardConfigExtensions.FromJson(response);
                 var json = config.ToJson();
 
                 // An unchanged config fires nothing; lastJson is reset on stop, so the first fetch

@@ -50,7 +50,7 @@ namespace AILib
             toolRegistry = new RealTimeToolRegistry();
             transport = new RealTimeTransport(
                 toolRegistry, loggingConfig,
-                getCurrentGameId: () => AIGameDefinition.CurrentGameId,
+                getGameId: () => AIGameDefinition.CurrentGameId,
                 onError: msg => OnError?.Invoke(msg)
             );
             toolExecutor = new RealTimeToolExecutor(

@@ -1,0 +1,32 @@
+using System.Threading;
+using PelnoRo;
+using UnityEngine;
+using UnityEngine.Networking;
+
+/// <summary>
+/// Installs the engine side of <see cref="CoreServices"/> before the first scene loads, so that nothing reads an
+/// unset service.
+/// </summary>
+public static class HostServicesInstaller
+{
+    static CancellationTokenSource lifetime;
+
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+    public static void Install()
+    {
+        CoreServices.Logger = new UnityCoreLogger();
+        CoreServices.Http = new UnityHttpClient();
+        CoreServices.File = new UnityFileService();
+        CoreServices.ImageProcessor = new UnityImageProcessor();
+        CoreServices.Clipboard = new UnityClipboard();
+        CoreServices.IsEditor = Application.isEditor;
+        CoreServices.IsBatchMode = () => Application.isBatchMode;
+
+        lifetime?.Dispose();
+        lifetime = new CancellationTokenSource();
+        CoreServices.AppLifetimeToken = lifetime.Token;
+        Application.quitting += lifetime.Cancel;
+
+        Browser.Install();
+    }
+}
