@@ -78,9 +78,10 @@ public class UnityHttpClient : ICoreHttpClient
                 case null:
                     break;
                 case ValueTuple<byte[], string, string> file:
-                    var part = new ByteArrayContent(file.Item1 ?? Array.Empty<byte>());
-                    part.Headers.ContentType = new MediaTypeHeaderValue(string.IsNullOrEmpty(file.Item3) ? "application/octet-stream" : file.Item3);
-                    form.Add(part, name, string.IsNullOrEmpty(file.Item2) ? name : file.Item2);
+                    AddFile(form, name, file);
+                    break;
+                case IEnumerable<ValueTuple<byte[], string, string>> files:
+                    foreach (var f in files) AddFile(form, name, f);
                     break;
                 case byte[] bytes:
                     form.Add(new ByteArrayContent(bytes), name, name);
@@ -92,6 +93,13 @@ public class UnityHttpClient : ICoreHttpClient
         }
         using var response = await Send(HttpMethod.Post, url, form, headers, ct);
         return (await ReadOrThrow(response, url, ct), ResponseHeaders(response));
+    }
+
+    static void AddFile(MultipartFormDataContent form, string name, (byte[] data, string fileName, string mimeType) file)
+    {
+        var part = new ByteArrayContent(file.data ?? Array.Empty<byte>());
+        part.Headers.ContentType = new MediaTypeHeaderValue(string.IsNullOrEmpty(file.mimeType) ? "application/octet-stream" : file.mimeType);
+        form.Add(part, name, string.IsNullOrEmpty(file.fileName) ? name : file.fileName);
     }
 
     public async Task<bool> DeleteAsync(string url, Dictionary<string, string> headers = null, CancellationToken ct = default)

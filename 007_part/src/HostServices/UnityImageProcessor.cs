@@ -73,6 +73,19 @@ public class UnityImageProcessor : ICoreImageProcessor
         return result;
     }
 
+    /// <summary>Burns the title with the engine's text renderer (<see cref="ImageProcessingUtils.BurnTitleText"/>).</summary>
+    public ImageData BurnTitleText(ImageData image, string title, string fontResourcePath, string primaryColor, string outlineColor, float outlineThickness, float characterSpacing)
+    {
+        if (image == null || string.IsNullOrEmpty(title)) return image;
+        var texture = new UnityEngine.Texture2D(2, 2);
+        UnityEngine.ImageConversion.LoadImage(texture, image.EncodeToPNG());
+        var burned = ImageProcessingUtils.BurnTitleText(texture, title, fontResourcePath, primaryColor, outlineColor, outlineThickness, characterSpacing);
+        var result = new ImageData(2, 2) { name = image.name };
+        result.LoadImage(UnityEngine.ImageConversion.EncodeToPNG(burned));
+        UnityEngine.Object.Destroy(burned);
+        return result;
+    }
+
     static Color Average(ImageData src, float x0, float y0, float x1, float y1)
     {
         int ix0 = (int)x0, iy0 = (int)y0, ix1 = Math.Min(src.width, Math.Max(ix0 + 1, (int)Math.Ceiling(x1))), iy1 = Math.Min(src.height, Math.Max(iy0 + 1, (int)Math.Ceiling(y1)));
