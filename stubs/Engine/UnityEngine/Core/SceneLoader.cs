@@ -103,8 +103,7 @@ namespace UnityEngine
         private static object FromHierarchy(Component c, FieldInfo f)
         {
             var t = f.FieldType;
-            if (!(typeof(Component).IsAssignableFrom(t) || (t.IsInterface && !t.Namespace?.StartsWith("System") == true))) return null;
-            if (typeof(Transform).IsAssignableFrom(t)) return null;
+            if (!typeof(Component).IsAssignableFrom(t) || typeof(Transform).IsAssignableFrom(t) || t.IsAssignableFrom(c.GetType())) return null;
             return c.GetComponentInChildren(t, true) ?? c.GetComponentInParent(t, true);
         }
 
