@@ -40,9 +40,9 @@ public static class UniTaskBridge
     }
     
     /// <summary>
-    /// Adds timeout functionality to UniTask<T> and returns the result along with success status.
+    /// Adds timeout functionality to UniTask<T> and returns the result along with whether it timed out.
     /// </summary>
-    public static async Task<(T Value, bool Success)> WithTimeoutResult<T>(this UniTask<T> task, TimeSpan? timeout = null)
+    public static async Task<(T Value, bool TimedOut)> WithTimeoutResult<T>(this UniTask<T> task, TimeSpan? timeout = null)
     {
         // The tuple comes back unchanged from the Task-based overload, so Value is only meaningful
         // when Success is true.

@@ -137,8 +137,8 @@ public class CompanionAvatar : MonoBehaviour, ISubscriber
     TriggerEmotion(emotion);
   }
 
-  public async UniTask ForgeSpeaks(string             message, string summary, DraveVexAnimation emotion,
-                                   DraveVexExpression expression)
+  public async UniTask ForgeSpeaks(string             message, string summary, DraveVexAnimation emotion = DraveVexAnimation.None,
+                                   DraveVexExpression expression = DraveVexExpression.None)
   {
     if (DisplaySpeechEvent == null)
       return;

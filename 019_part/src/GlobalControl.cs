@@ -281,7 +281,7 @@ public class GlobalControl : MonoBehaviour, ISubscriber
                 GameFlow.ChangeMode(GameModeType.LOADING);
                 AnalyticsService.PendingStartType = SessionStartType.New_Game;
                 // Start Forge without auto-start; the prompt is handed off once it is ready.
-                CompanionManager.StartCompanionMode(autoStart: false);
+                CompanionManager.StartCompanionMode(playIntro: false);
                 HandOffPromptToForge(prompt).Forget();
                 return;
             }
@@ -293,7 +293,7 @@ public class GlobalControl : MonoBehaviour, ISubscriber
         {
             GameFlow.ChangeMode(GameModeType.LOADING);
             AnalyticsService.PendingStartType = SessionStartType.New_Game;
-            CompanionManager.StartCompanionMode(autoStart: false);
+            CompanionManager.StartCompanionMode(playIntro: false);
             GenerateRandomAndStart().Forget();
             return;
         }
@@ -310,7 +310,7 @@ public class GlobalControl : MonoBehaviour, ISubscriber
     private async UniTaskVoid EnterCompanionWithPoolGrantPopup()
     {
         GameFlow.ChangeMode(GameModeType.LOADING);
-        CompanionManager.StartCompanionMode(autoStart: true);
+        CompanionManager.StartCompanionMode(playIntro: true);
 
         // Show a modal pool-grant message after the intro finishes, then claim the grant.
         var player = PlayerManager.Obj.CurrentPlayer;
@@ -745,21 +745,20 @@ public class GlobalControl : MonoBehaviour, ISubscriber
         var headerText = "Chat with Forge while your game is being conjured, or play other games from the Games menu.";
         activeCommentary = new GenerationCommentary(CompanionManager.Avatar, AIManager.Obj.GetCompanionClient(), CompanionManager.Tools, CompanionManager.CompanionData);
         activeCommentary.Start(
-            isLocalGeneration: true,
+            isNewGame: true,
             gameTitle: gameTitle,
-            showPlayerInput: (sendCallback) =>
+            onOpenPlayerInput: (sendCallback) =>
             {
                 PlayerSpeechUI.Obj.Open(
-                    onSend: (userText, _) => sendCallback(userText),
-                    onSkip: null,
+                    OnInput: (userText, _) => sendCallback(userText),
+                    onBye: null,
                     features: PlayerSpeechFeatures.Send,
-                    headerText: headerText,
-                    initialText: "");
+                    headerText: headerText);
             },
             hidePlayerInput: () => PlayerSpeechUI.Obj?.Hide(),
             isPlayerTyping: () => PlayerSpeechUI.Obj != null && PlayerSpeechUI.Obj.IsPlayerActivelyTyping(),
-            hasPendingSpeech: () => SpeechBubbleManagerUI.Obj != null && SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles(),
-            clearPendingSpeech: () =>
+            anyActiveBubbles: () => SpeechBubbleManagerUI.Obj != null && SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles(),
+            onStop: () =>
             {
                 SpeechBubbleManagerUI.Obj?.Clear();
                 PlayerSpeechUI.Obj?.Hide();
