@@ -81,6 +81,7 @@ namespace Backend
             GeminiProxy.Map(app, state);
             MeshProxies.Map(app, state);
             MediaProxies.Map(app, state);
+            ProviderProxies.Map(app, state);
             app.MapHub<SwitchboardHub>("/hubs/switchboard");
             app.MapHub<RealtimeHub>("/hubs/realtime");
             app.MapHub<RealtimeHub>("/hubs/inference");

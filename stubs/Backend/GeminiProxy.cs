@@ -11,7 +11,8 @@ namespace Backend
         public static void Map(WebApplication app, State state)
         {
             // /api/gemini/[v1beta/]models/{model}:{action}
-            app.MapPost("/api/gemini/{**rest}", async (HttpContext ctx, string rest) =>
+            foreach (var route in new[] { "/api/gemini/models/{**rest}", "/api/gemini/v1beta/models/{**rest}", "/api/gemini/v1/models/{**rest}" })
+            app.MapPost(route, async (HttpContext ctx, string rest) =>
             {
                 var path = Uri.UnescapeDataString(rest ?? "");
                 var colon = path.LastIndexOf(':');

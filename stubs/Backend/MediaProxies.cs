@@ -86,47 +86,76 @@ namespace Backend
             return Web.Json(resp);
         }
 
-        static double Seconds(JToken t, double fallback)
+        public static double Seconds(JToken t, double fallback)
         {
             if (t == null || t.Type == JTokenType.Null) return fallback;
             var s = t.ToString().Trim().TrimEnd('s', 'S');
             return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && v > 0 ? v : fallback;
         }
 
+        /// <summary>What a generation request makes, from the model name and the request's fields: mesh, video, speech, audio or image.</summary>
+        public static string Kind(string modelHint, JObject p)
+        {
+            var m = (modelHint ?? "").ToLowerInvariant();
+            if (m.Contains("trellis") || m.Contains("3d") || m.Contains("hunyuan") || m.Contains("mesh")) return "mesh";
+            if (m.Contains("tts") || m.Contains("speech") || (p["text"] != null && p["prompt"] == null) || p["gen_text"] != null) return "speech";
+            if (m.Contains("audio") || m.Contains("music") || m.Contains("sound") || m.Contains("sfx") || m.Contains("beatoven") || m.Contains("cassette")
+                || m.Contains("suno") || p["lyrics"] != null || p["seconds_total"] != null) return "audio";
+            if (m.Contains("video") || m.Contains("kling") || m.Contains("veo") || m.Contains("wan") || m.Contains("hailuo") || p["start_image_url"] != null) return "video";
+            return "image";
+        }
+
+        /// <summary>A placeholder output file for a request: (url, kind, extension, seconds).</summary>
+        public static (string url, string kind, string ext, double seconds) Make(State state, string modelHint, JObject p)
+        {
+            var kind = Kind(modelHint, p);
+            var m = (modelHint ?? "").ToLowerInvariant();
+            switch (kind)
+            {
+                case "mesh":
+                    return (state.SaveMedia(Media.Glb("mesh"), "glb"), kind, "glb", 0);
+                case "video":
+                {
+                    double s = Seconds(p["duration"], 5);
+                    return (state.SaveMedia(Media.Mp4(s), "mp4"), kind, "mp4", s);
+                }
+                case "speech":
+                case "audio":
+                {
+                    double s = kind == "speech"
+                        ? Media.SpeechSeconds((string)p["gen_text"] ?? (string)p["text"] ?? (string)p["prompt"] ?? SchemaFiller.TextOf(p))
+                        : Seconds(p["duration"] ?? p["seconds_total"] ?? p["total_seconds"], m.Contains("music") || p["lyrics"] != null ? 30 : 5);
+                    var (bytes, ext) = Media.Audio(s, (string)p["output_format"] ?? (m.Contains("minimax-music") ? "mp3" : "wav"));
+                    return (state.SaveMedia(bytes, ext), kind, ext, s);
+                }
+                default:
+                {
+                    var (w, h) = ImageSize(p);
+                    return (state.SaveMedia(Media.Png(w, h), "png"), kind, "png", 0);
+                }
+            }
+        }
+
         /// <summary>The result body of a queue job, by what the model makes (mesh, video, audio or image).</summary>
         static JObject QueueResult(State state, string modelPath, JObject p)
         {
-            var m = modelPath.ToLowerInvariant();
-            var text = SchemaFiller.TextOf(p);
-            if (m.Contains("trellis") || m.Contains("3d") || m.Contains("hunyuan") || m.Contains("mesh"))
+            var (url, kind, ext, seconds) = Make(state, modelPath, p);
+            switch (kind)
             {
-                var glb = state.SaveMedia(Media.Glb("mesh"), "glb");
-                var file = new JObject { ["url"] = glb, ["content_type"] = "model/gltf-binary", ["file_name"] = "model.glb" };
-                return new JObject { ["model_mesh"] = file, ["model_glb"] = file.DeepClone() };
-            }
-            bool audio = m.Contains("audio") || m.Contains("music") || m.Contains("tts") || m.Contains("speech") || m.Contains("sound")
-                         || m.Contains("sfx") || m.Contains("beatoven") || m.Contains("cassette");
-            if (!audio && (m.Contains("video") || m.Contains("kling") || m.Contains("veo") || m.Contains("wan") || m.Contains("hailuo")))
-            {
-                var url = state.SaveMedia(Media.Mp4(Seconds(p["duration"], 5)), "mp4");
-                return new JObject { ["video"] = new JObject { ["url"] = url, ["content_type"] = "video/mp4", ["file_name"] = "video.mp4" } };
-            }
-            if (audio)
-            {
-                bool speech = m.Contains("tts") || m.Contains("speech");
-                double seconds = speech ? Media.SpeechSeconds((string)p["gen_text"] ?? (string)p["text"] ?? (string)p["prompt"] ?? text)
-                    : Seconds(p["duration"] ?? p["seconds_total"] ?? p["total_seconds"], m.Contains("music") ? 30 : 5);
-                var (bytes, ext) = Media.Audio(seconds, (string)p["output_format"] ?? (m.Contains("minimax-music") ? "mp3" : "wav"));
-                var url = state.SaveMedia(bytes, ext);
-                JObject File() => new() { ["url"] = url, ["content_type"] = ext == "mp3" ? "audio/mpeg" : "audio/wav", ["file_name"] = "audio." + ext, ["duration"] = seconds };
-                return new JObject { ["audio"] = File(), ["audio_file"] = File(), ["audio_url"] = File() };
+                case "mesh":
+                    var file = new JObject { ["url"] = url, ["content_type"] = "model/gltf-binary", ["file_name"] = "model.glb" };
+                    return new JObject { ["model_mesh"] = file, ["model_glb"] = file.DeepClone() };
+                case "video":
+                    return new JObject { ["video"] = new JObject { ["url"] = url, ["content_type"] = "video/mp4", ["file_name"] = "video.mp4" } };
+                case "speech":
+                case "audio":
+                    JObject File() => new() { ["url"] = url, ["content_type"] = ext == "mp3" ? "audio/mpeg" : "audio/wav", ["file_name"] = "audio." + ext, ["duration"] = seconds };
+                    return new JObject { ["audio"] = File(), ["audio_file"] = File(), ["audio_url"] = File() };
             }
             var (w, h) = ImageSize(p);
             int n = Math.Clamp(p.Value<int?>("num_images") ?? 1, 1, 4);
-            var images = new JArray(Enumerable.Range(0, n).Select(_ => new JObject
-            {
-                ["url"] = state.SaveMedia(Media.Png(w, h), "png"), ["width"] = w, ["height"] = h, ["content_type"] = "image/png",
-            }));
+            var images = new JArray(new JObject { ["url"] = url, ["width"] = w, ["height"] = h, ["content_type"] = "image/png" });
+            for (int i = 1; i < n; i++) images.Add(new JObject { ["url"] = state.SaveMedia(Media.Png(w, h), "png"), ["width"] = w, ["height"] = h, ["content_type"] = "image/png" });
             return new JObject { ["images"] = images, ["image"] = images[0].DeepClone(), ["prompt"] = p["prompt"], ["seed"] = p["seed"] ?? 0 };
         }
 

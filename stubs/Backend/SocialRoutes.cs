@@ -89,15 +89,65 @@ namespace Backend
                 return Web.Json(RecordPlay(state, me, gameId));
             });
 
-            app.MapPost("/games/{gameId}/ending", async (HttpContext ctx, string gameId) =>
+            // An ending reached: first earn of (game, ending) counts and awards DreamScore. gameId from the query, path or body.
+            foreach (var route in new[] { "/api/endings/record", "/api/endings/record/{gameId}" })
+                app.MapPost(route, async (HttpContext ctx) =>
+                {
+                    var me = Web.CallerId(ctx);
+                    if (me == null) return Web.Error(401, "not signed in");
+                    var req = await Web.ReadJson(ctx.Request) as JObject ?? new JObject();
+                    var gameId = (string)ctx.Request.RouteValues["gameId"] ?? (string)ctx.Request.Query["gameId"] ?? (string)req["gameId"];
+                    int index = req.Value<int?>("endingIndex") ?? 0, count = req.Value<int?>("endingCount") ?? 0;
+                    if (string.IsNullOrEmpty(gameId)) return Web.Error(400, "gameId is required");
+                    if (index < 1 || (count > 0 && index > count)) return Web.Error(400, "endingIndex out of range");
+                    var game = Visible(state, gameId, me);
+                    var docId = $"ending|{me}|{gameId}|{index}";
+                    bool isNew = state.Messages.Get(docId) == null;
+                    if (isNew)
+                    {
+                        state.Messages.Put(docId, new JObject
+                        {
+                            ["kind"] = "ending", ["playerId"] = me, ["gameId"] = gameId, ["gameTitle"] = (string)req["gameTitle"] ?? (string)game?["name"] ?? "",
+                            ["endingIndex"] = index, ["endingTitle"] = req["endingTitle"] ?? "", ["endingCount"] = count, ["dateEarned"] = DateTime.UtcNow,
+                        });
+                        state.UpdatePlayer(me, p => { p["endingCount"] = (int)p["endingCount"] + 1; p["lastEndingUtc"] = DateTime.UtcNow; });
+                        int bonus = Math.Clamp(req.Value<int?>("dreamScoreBonus") ?? 20, 0, 100);
+                        DreamScore.Award(state, me, DreamScore.Endings, bonus, $"endings:{gameId}:{index}", gameId, (string)req["gameTitle"] ?? (string)game?["name"], "Reached an ending");
+                    }
+                    return Web.Json(new JObject
+                    {
+                        ["playerId"] = me, ["docId"] = docId, ["isNewEarn"] = isNew, ["reconcileError"] = null,
+                        ["newEndingCount"] = state.Messages.All(m => (string)m["kind"] == "ending" && (string)m["playerId"] == me).Count,
+                    });
+                });
+
+            app.MapGet("/api/endings/player", (HttpContext ctx) =>
             {
                 var me = Web.CallerId(ctx);
                 if (me == null) return Web.Error(401, "not signed in");
-                var game = Visible(state, gameId, me);
-                if (game == null) return Web.Error(404, "no such game");
-                var ending = (string)(await Web.ReadJson(ctx.Request))?["ending"] ?? "ending";
-                state.UpdatePlayer(me, p => { p["endingCount"] = (int)p["endingCount"] + 1; p["lastEndingUtc"] = DateTime.UtcNow; p["gamesCompleted"] = (int)p["gamesCompleted"] + 1; });
-                return Web.Json(DreamScore.Award(state, me, DreamScore.Endings, 20, "endings:" + gameId + ":" + ending, gameId, (string)game["name"], "Reached an ending"));
+                var who = (string)ctx.Request.Query["playerId"] ?? me;
+                var rows = state.Messages.All(m => (string)m["kind"] == "ending" && (string)m["playerId"] == who).OrderByDescending(m => (DateTime)m["dateEarned"]).ToList();
+                if (ctx.Request.Query["grouped"] == "true")
+                    return Web.Json(new JArray(rows.GroupBy(r => (string)r["gameId"]).Select(g =>
+                    {
+                        var game = state.Games.Get(g.Key);
+                        var cover = (string)game?["coverImagePath"];
+                        return new JObject
+                        {
+                            ["gameId"] = g.Key, ["gameTitle"] = g.First()["gameTitle"], ["coverImagePath"] = cover,
+                            ["coverImageUrl"] = cover != null && BlobRoutes.BlobExists(state, cover) ? state.BlobUrl(cover) : null,
+                            ["badgeSheetPath"] = null, ["badgeSheetUrl"] = null, ["endingCount"] = g.Max(r => (int)r["endingCount"]),
+                            ["endings"] = new JArray(g.Select(r => new JObject { ["endingIndex"] = r["endingIndex"], ["endingTitle"] = r["endingTitle"], ["dateEarned"] = r["dateEarned"] })),
+                        };
+                    })));
+                return Web.Json(new JObject
+                {
+                    ["endings"] = new JArray(rows.Select(r => new JObject
+                    {
+                        ["gameId"] = r["gameId"], ["gameTitle"] = r["gameTitle"], ["endingIndex"] = r["endingIndex"], ["endingTitle"] = r["endingTitle"],
+                        ["endingCount"] = r["endingCount"], ["dateEarned"] = r["dateEarned"],
+                    })),
+                });
             });
 
             app.MapPost("/social/follow/{playerId}", (HttpContext ctx, string playerId) => SetFollow(state, ctx, playerId, true));
