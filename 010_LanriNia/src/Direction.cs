@@ -1,14 +1,16 @@
 namespace LanriNia;
 
 /// <summary>
-/// An axis direction: positive or negative X, Y or Z.
+/// An axis direction. Left is +X and Right is -X, Top is +Y and Bottom is -Y, Forward is +Z and
+/// Back is -Z (see AxisExtensions.MakeVec). None is what Invert gives for anything unlisted.
 /// </summary>
 public enum Direction
 {
-    X,
-    NegX,
-    Y,
-    NegY,
-    Z,
-    NegZ
+    None,
+    Left,
+    Right,
+    Top,
+    Bottom,
+    Forward,
+    Back
 }

@@ -5,6 +5,6 @@ namespace LanriNia;
 /// </summary>
 public class Directions
 {
-    public static Direction[] All = new Direction[] { Direction.X, Direction.NegX, Direction.Y, Direction.NegY, Direction.Z, Direction.NegZ };
-    public static Direction[] XZ = new Direction[] { Direction.X, Direction.NegX, Direction.Z, Direction.NegZ };
+    public static Direction[] All = new Direction[] { Direction.Left, Direction.Right, Direction.Top, Direction.Bottom, Direction.Forward, Direction.Back };
+    public static Direction[] XZ = new Direction[] { Direction.Left, Direction.Right, Direction.Forward, Direction.Back };
 }

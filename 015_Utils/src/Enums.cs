@@ -19,7 +19,18 @@ public enum GameModeType
     None,
     Companion,
     Generation,
-    Game
+    Game,
+    Gameplay,
+    RegularGame,
+    Conjuring,
+    Dating,
+    Forge,
+    MainMenu,
+    Remote,
+    RPG,
+    World,
+    LOADING,
+    LOADED
 }
 
 /// <summary>

@@ -140,7 +140,7 @@ public class EscapeMenuPanelUI : MonoBehaviour
         AddVolumeSlider(container, "Overall Volume", MASTER_VOLUME_KEY, DEFAULT_VOLUME,
             v => SetMixer(AudioSourceType.Master, v));
         AddVolumeSlider(container, "Music", MUSIC_VOLUME_KEY, MUSIC_DEFAULT_VOLUME,
-            v => { SetMixer(AudioSourceType.Music, v); SetMixer(AudioSourceType.MusicLoop, v); });
+            v => { SetMixer(AudioSourceType.BackgroundMusic, v); SetMixer(AudioSourceType.MusicLoop, v); });
         AddVolumeSlider(container, "Sound Effects", SFX_VOLUME_KEY, DEFAULT_VOLUME,
             v => SetMixer(AudioSourceType.SoundEffect, v));
         AddVolumeSlider(container, "Voice", VOICE_VOLUME_KEY, DEFAULT_VOLUME,
@@ -276,7 +276,7 @@ public class EscapeMenuPanelUI : MonoBehaviour
         var voice = PlayerPrefs.GetFloat(VOICE_VOLUME_KEY, DEFAULT_VOLUME);
         SetMixer(AudioSourceType.Master, master);
         SetMixer(AudioSourceType.MusicLoop, music);
-        SetMixer(AudioSourceType.Music, music);
+        SetMixer(AudioSourceType.BackgroundMusic, music);
         SetMixer(AudioSourceType.SoundEffect, sfx);
         SetMixer(AudioSourceType.Voice, voice);
     }

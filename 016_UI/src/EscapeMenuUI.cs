@@ -90,7 +90,7 @@ public class EscapeMenuUI : Singleton<EscapeMenuUI>
 			// The panel is handed flags read at the moment of opening; they are not refreshed
 			// while it stays open.
 			var isConjuring = GameFlow.CurrentMode == GameModeType.Conjuring;
-			var isPlaying = GameFlow.CurrentMode == GameModeType.Play;
+			var isPlaying = GameFlow.CurrentMode == GameModeType.Gameplay;
 			var avatarConjuring = CompanionManager.Obj?.Avatar?.IsConjuring ?? false;
 			var titleFlowActive = TitleUI.Obj != null && TitleUI.Obj.IsTitleFlowActive;
 			var showPauseToggle = isPlaying && !avatarConjuring && !titleFlowActive;
@@ -120,7 +120,7 @@ public class EscapeMenuUI : Singleton<EscapeMenuUI>
 	{
 		// In play mode, returning skips the confirmation popup and only leaves preview or
 		// conjuring.
-		if (GameFlow.CurrentMode == GameModeType.Play)
+		if (GameFlow.CurrentMode == GameModeType.Gameplay)
 		{
 			ReturnToForgeFromConjuring();
 			return;

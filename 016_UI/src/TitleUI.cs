@@ -267,7 +267,7 @@ public class TitleUI : Singleton<TitleUI>
         }
 
         // Check if theme song finished playing
-        if (isThemePlaying && !Singleton<AudioManager>.Obj.Sources.IsPlaying(AudioSourceType.Theme))
+        if (isThemePlaying && !Singleton<AudioManager>.Obj.Sources.IsPlaying(AudioSourceType.ThemeSong))
         {
             OnThemeSongCompleted();
         }
@@ -291,16 +291,16 @@ public class TitleUI : Singleton<TitleUI>
         // is nothing to fade.
         if (isThemePlaying)
         {
-            Singleton<AudioManager>.Obj.Sources.FadeOut(AudioSourceType.Theme, CrossFadeDuration);
+            Singleton<AudioManager>.Obj.Sources.FadeOut(AudioSourceType.ThemeSong, CrossFadeDuration);
         }
         isThemePlaying = false;
 
         var backgroundMusic = Singleton<AudioManager>.Obj.Generation.CurrentBackgroundMusic;
         // Does not restart music that is already playing, so repeated calls (Go, skip, exit) do
         // not stack fades.
-        if (backgroundMusic != null && !Singleton<AudioManager>.Obj.Sources.IsPlaying(AudioSourceType.Music))
+        if (backgroundMusic != null && !Singleton<AudioManager>.Obj.Sources.IsPlaying(AudioSourceType.BackgroundMusic))
         {
-            Singleton<AudioManager>.Obj.Sources.FadeIn(AudioSourceType.Music, backgroundMusic, MaxMusicVolume, CrossFadeDuration);
+            Singleton<AudioManager>.Obj.Sources.FadeIn(AudioSourceType.BackgroundMusic, backgroundMusic, MaxMusicVolume, CrossFadeDuration);
         }
 
         hasStartedBackgroundMusic = true;
@@ -326,8 +326,8 @@ public class TitleUI : Singleton<TitleUI>
         if (themeClip == null) return;
 
         HideReplayButton();
-        Singleton<AudioManager>.Obj.Sources.FadeOut(AudioSourceType.Music, CrossFadeDuration);
-        Singleton<AudioManager>.Obj.Sources.Play(AudioSourceType.Theme, themeClip).Forget();
+        Singleton<AudioManager>.Obj.Sources.FadeOut(AudioSourceType.BackgroundMusic, CrossFadeDuration);
+        Singleton<AudioManager>.Obj.Sources.Play(AudioSourceType.ThemeSong, themeClip).Forget();
         isThemePlaying = true;
     }
 
@@ -348,7 +348,7 @@ public class TitleUI : Singleton<TitleUI>
         }
 
         // Start theme song - no need for full fade out first since we're coming from black
-        Singleton<AudioManager>.Obj.Sources.Play(AudioSourceType.Theme, themeClip).Forget();
+        Singleton<AudioManager>.Obj.Sources.Play(AudioSourceType.ThemeSong, themeClip).Forget();
         isThemePlaying = true;
     }
 
@@ -415,7 +415,7 @@ public class TitleUI : Singleton<TitleUI>
         // Checks the AudioManager for null since Finish can run during teardown.
         if (isThemePlaying && Singleton<AudioManager>.Obj != null)
         {
-            Singleton<AudioManager>.Obj.Sources.Stop(AudioSourceType.Theme);
+            Singleton<AudioManager>.Obj.Sources.Stop(AudioSourceType.ThemeSong);
             isThemePlaying = false;
         }
 

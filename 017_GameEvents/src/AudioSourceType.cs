@@ -7,5 +7,10 @@ public enum AudioSourceType
     ThemeSong = 1,
     BackgroundMusic = 2,
     SoundEffect = 3,
+    MusicLoop = 5,
+    OneShot = 6,
+    PLAYER = 7,
+    SpeechUI = 8,
+    UI = 9,
     Master = 4
 }

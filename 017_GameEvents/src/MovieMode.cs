@@ -37,7 +37,7 @@ public static class MovieMode {
 
     private static void OnModeChanged(GameModeType mode) {
         // Any mode other than Play turns movie mode off; entering Play never turns it on.
-        if (mode != GameModeType.Play) {
+        if (mode != GameModeType.Gameplay) {
             SetEnabled(false);
         }
     }

@@ -61,7 +61,7 @@ public class SoundEffectsCommands
                 DreamFile.Save(audioBuf, metadata, encrypt: false);
 
             var clip = audioData.ToAudioClip();
-            AudioManager.Obj.Sources.Play(AudioSourceType.Effect, clip, loop: false).Forget();
+            AudioManager.Obj.Sources.Play(AudioSourceType.SoundEffect, clip, loop: false).Forget();
             CreateFloatingText($"Playing {clip.length:F1}s sound effect!",
                 new Vector2(Screen.width * 0.5f, Screen.height * 0.3f), duration: 2f);
         }

@@ -78,7 +78,7 @@ public class GlobalControl : MonoBehaviour, ISubscriber
         if (GameConfig.Obj.Mode == StartupMode.UIDev)
         {
             Debug.Log("<color=magenta>[GlobalControl] UI Dev Mode - skipping all game flow initialization</color>");
-            GameFlow.ChangeMode(GameModeType.NONE);
+            GameFlow.ChangeMode(GameModeType.None);
             return;
         }
 
@@ -100,7 +100,7 @@ public class GlobalControl : MonoBehaviour, ISubscriber
         SubscriptionTracker.Subscribe(this, GenerationFailureHandler.RetryRequested, () => { CleanupFailedGeneration(); StartGame(prompt, null).Forget(); });
         SubscriptionTracker.Subscribe(this, GenerationFailureHandler.ReturnToForgeRequested, () => { CleanupFailedGeneration(); ReturnToForge(true, showFeedback: false); });
         SubscriptionTracker.Subscribe<GamePrompt>(this, CompanionManager.GenerationStartedEvent, (p) => {
-            AnalyticsService.PendingStartType = SessionStartType.New_Game;
+            AnalyticsService.PendingStartType = SessionStartType.NewGame;
             StartGame(p, null).Forget();
         });
         CompanionUI.OnConjuringCleanup += PauseCommentary;
@@ -254,7 +254,7 @@ public class GlobalControl : MonoBehaviour, ISubscriber
             // not reload the same game over and over.
             GameConfig.Obj.LoadGameId = null;
             GameConfig.Obj.Save();
-            AnalyticsService.PendingStartType = SessionStartType.URL_Load;
+            AnalyticsService.PendingStartType = SessionStartType.DeepLink;
             LoadGameByIdAndStart(gameId).Forget();
             return;
         }
@@ -279,7 +279,7 @@ public class GlobalControl : MonoBehaviour, ISubscriber
             if (prompt.IsValid())
             {
                 GameFlow.ChangeMode(GameModeType.LOADING);
-                AnalyticsService.PendingStartType = SessionStartType.New_Game;
+                AnalyticsService.PendingStartType = SessionStartType.NewGame;
                 // Start Forge without auto-start; the prompt is handed off once it is ready.
                 CompanionManager.StartCompanionMode(playIntro: false);
                 HandOffPromptToForge(prompt).Forget();
@@ -292,7 +292,7 @@ public class GlobalControl : MonoBehaviour, ISubscriber
         if (initialStart && GameConfig.Obj.Mode == StartupMode.RandomPrompt)
         {
             GameFlow.ChangeMode(GameModeType.LOADING);
-            AnalyticsService.PendingStartType = SessionStartType.New_Game;
+            AnalyticsService.PendingStartType = SessionStartType.NewGame;
             CompanionManager.StartCompanionMode(playIntro: false);
             GenerateRandomAndStart().Forget();
             return;

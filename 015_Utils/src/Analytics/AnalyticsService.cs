@@ -6,7 +6,7 @@ namespace Analytics
     /// <summary>
     /// How the current gameplay session was started.
     /// </summary>
-    public enum SessionStartType { NewGame, Library, DeepLink }
+    public enum SessionStartType { NewGame, CommunityLibrary, DeepLink, Generator }
 
     /// <summary>
     /// Thin static facade over GameAnalyticsSDK.GameAnalytics for gameplay session analytics

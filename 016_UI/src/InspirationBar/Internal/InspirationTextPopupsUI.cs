@@ -128,7 +128,7 @@ namespace InspirationBar.Internal
             }
             else
             {
-                UIInterface.CreateFloatingTextAtScreenPosition?.Invoke(text, spawnPosition, true, 5f, FloatCorner.BottomLeft, EntryTextFontSize);
+                UIInterface.CreateFloatingTextAtScreenPosition?.Invoke(text, spawnPosition, true, 5f, FloatCorner.LowerLeft, EntryTextFontSize);
                 // Without a target nothing flies to the bar, so arrival is reported immediately.
                 OnPopupReachedBar?.Invoke();
             }
@@ -152,7 +152,7 @@ namespace InspirationBar.Internal
             }
             else
             {
-                UIInterface.CreateFloatingTextAtScreenPosition?.Invoke(bonusText, spawnPosition, true, 5f, FloatCorner.BottomLeft, BonusTextFontSize);
+                UIInterface.CreateFloatingTextAtScreenPosition?.Invoke(bonusText, spawnPosition, true, 5f, FloatCorner.LowerLeft, BonusTextFontSize);
                 OnPopupReachedBar?.Invoke();
             }
         }

@@ -112,7 +112,7 @@ namespace Managers.Internal {
                 // Pivotal conversations get a generously-sized popup in the middle of
                 // the screen so the player can't miss that this talk matters.
                 var popupPos = new Vector3(Screen.width / 2f, Screen.height * 0.5f, 0);
-                FloatingText.CreateFloatingTextAtScreenPosition(popupText, popupPos, true, 8f, FloatCorner.BottomLeft, 22f, true, "💬", "Pivotal Conversation", 28f, false, TMPro.TextAlignmentOptions.Center);
+                FloatingText.CreateFloatingTextAtScreenPosition(popupText, popupPos, true, 8f, FloatCorner.LowerLeft, 22f, true, "💬", "Pivotal Conversation", 28f, false, TMPro.TextAlignmentOptions.Center);
                 // A short sound accompanies the popup on every pivotal conversation.
                 if (PivotalConversationSound != null)
                     Singleton<AudioManager>.Obj.Sources.PlayOneShot(AudioSourceType.SoundEffect, PivotalConversationSound);
@@ -467,7 +467,7 @@ namespace Managers.Internal {
             // holding the character just talked to.
             var topOfHead = Singleton<GameManager>.Obj.GetCharacterTopPosition(currentConversationTarget);
             var screenPosition = Camera.main.WorldToScreenPoint(topOfHead);
-            UIInterface.CreateFloatingTextAtScreenPosition(ConversationFailedText, screenPosition, true, 2.5f, FloatCorner.BottomLeft, 0);
+            UIInterface.CreateFloatingTextAtScreenPosition(ConversationFailedText, screenPosition, true, 2.5f, FloatCorner.LowerLeft, 0);
 
             if (ConversationFailureSound != null)
                 Singleton<AudioManager>.Obj.Sources.PlayOneShot(AudioSourceType.SoundEffect, ConversationFailureSound);
@@ -503,7 +503,7 @@ namespace Managers.Internal {
         /// </summary>
         static void ShowConversationSucceededPopup(string stepName) {
             Vector3 popupPos = new Vector3(Screen.width / 2f, Screen.height * 0.5f, 0);
-            FloatingText.CreateFloatingTextAtScreenPosition(ConversationSucceededText, popupPos, true, 2.5f, FloatCorner.BottomLeft, 56f, false, null, null, 0f, false, TMPro.TextAlignmentOptions.Center);
+            FloatingText.CreateFloatingTextAtScreenPosition(ConversationSucceededText, popupPos, true, 2.5f, FloatCorner.LowerLeft, 56f, false, null, null, 0f, false, TMPro.TextAlignmentOptions.Center);
 
             // Also show the step-completion feedback for the named step.
             if (stepName != null)

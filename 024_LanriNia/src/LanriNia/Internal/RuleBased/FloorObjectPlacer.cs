@@ -379,10 +379,10 @@ namespace LanriNia.Internal.RuleBased
         {
             var corners = new[]
             {
-                DirectionsWithCornersXZ.LeftBack,
-                DirectionsWithCornersXZ.RightBack,
-                DirectionsWithCornersXZ.RightForward,
-                DirectionsWithCornersXZ.LeftForward,
+                DirectionsWithCornersXZ.TopLeft,
+                DirectionsWithCornersXZ.TopRight,
+                DirectionsWithCornersXZ.BottomRight,
+                DirectionsWithCornersXZ.BottomLeft,
             };
 
             int filled = 0;

@@ -200,9 +200,9 @@ namespace LanriNia.Internal.RuleBased
                 return e.Direction switch
                 {
                     Direction.Right => Mathf.Abs(p.z - roomBounds.min.z) < 0.08f,
-                    Direction.Down => Mathf.Abs(p.z - roomBounds.max.z) < 0.08f,
+                    Direction.Bottom => Mathf.Abs(p.z - roomBounds.max.z) < 0.08f,
                     Direction.Left => Mathf.Abs(p.x - roomBounds.min.x) < 0.08f,
-                    Direction.Up => Mathf.Abs(p.x - roomBounds.max.x) < 0.08f,
+                    Direction.Top => Mathf.Abs(p.x - roomBounds.max.x) < 0.08f,
                     _ => false,
                 };
             }
@@ -227,9 +227,9 @@ namespace LanriNia.Internal.RuleBased
             foreach (var pct in pcts)
             {
                 yield return new DirectedRay(new Vector3(Mathf.Lerp(bounds.min.x, bounds.max.x, pct), edgeY, bounds.min.z), Direction.Right);
-                yield return new DirectedRay(new Vector3(Mathf.Lerp(bounds.min.x, bounds.max.x, pct), edgeY, bounds.max.z), Direction.Down);
+                yield return new DirectedRay(new Vector3(Mathf.Lerp(bounds.min.x, bounds.max.x, pct), edgeY, bounds.max.z), Direction.Bottom);
                 yield return new DirectedRay(new Vector3(bounds.min.x, edgeY, Mathf.Lerp(bounds.min.z, bounds.max.z, pct)), Direction.Left);
-                yield return new DirectedRay(new Vector3(bounds.max.x, edgeY, Mathf.Lerp(bounds.min.z, bounds.max.z, pct)), Direction.Up);
+                yield return new DirectedRay(new Vector3(bounds.max.x, edgeY, Mathf.Lerp(bounds.min.z, bounds.max.z, pct)), Direction.Top);
             }
         }
     }
