@@ -7,7 +7,7 @@ namespace UnityEngine
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
     public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
 
-    public class Texture : Object
+    public partial class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
@@ -19,14 +19,17 @@ namespace UnityEngine
         public Vector2 texelSize => new Vector2(width > 0 ? 1f / width : 0, height > 0 ? 1f / height : 0);
     }
 
-    public class Texture2D : Texture
+    public partial class Texture2D : Texture
     {
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
 
         internal static Texture2D Placeholder(string file)
         {
+            var tex = new Texture2D(2, 2) { name = Path.GetFileNameWithoutExtension(file) };
+            if (tex.LoadImage(File.ReadAllBytes(file))) return tex;
             var (w, h) = ReadImageSize(file);
-            return new Texture2D(w, h) { name = Path.GetFileNameWithoutExtension(file) };
+            tex.Reinitialize(w, h);
+            return tex;
         }
 
         private static (int, int) ReadImageSize(string file)
