@@ -58,9 +58,12 @@ namespace Backend
                 if (demoted)
                 {
                     var config = Config(state);
-                    var list = (JArray)(config["DemotedProviders"] ??= new JArray());
-                    if (!list.Any(t => (string)t["Category"] == category && (string)t["Provider"] == provider))
-                        list.Add(new JObject { ["Category"] = category, ["Provider"] = provider, ["AtUtc"] = DateTime.UtcNow });
+                    foreach (var tier in (config["Routes"]?[category] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
+                        if (tier.Value is JArray chain && chain.Count > 1 && chain.FirstOrDefault(t => (string)t == provider) is JToken hit)
+                        {
+                            hit.Remove();
+                            chain.Add(provider);
+                        }
                     SaveConfig(state, config);
                     state.Votes.Remove(key);
                     await state.Hub<SwitchboardHub>().Clients.All.SendAsync("RefreshConfig");
@@ -121,11 +124,51 @@ namespace Backend
                     c.Value<double?>("DemotionVoteWindowMinutes") is double w && w > 0 ? w : 30);
         }
 
-        /// <summary>The switchboard config: {data}/switchboard.json as the admins last saved it ({} before that).</summary>
+        /// <summary>The switchboard config: {data}/switchboard.json as the admins last saved it (the starting config before that).</summary>
         public static JObject Config(State state)
         {
             var path = Path.Combine(state.DataDir, "switchboard.json");
-            return File.Exists(path) ? JObject.Parse(File.ReadAllText(path)) : new JObject();
+            if (!File.Exists(path)) SaveConfig(state, StartingConfig());
+            return JObject.Parse(File.ReadAllText(path));
+        }
+
+        public static readonly string[] Tiers = { "Draft", "Local", "Lite", "Standard", "Normal", "Medium", "High", "Excellent", "Ultra", "MaxQualityVideo", "Unlimited" };
+        public static readonly string[] DisplayCategories = { "StoryStep", "Object", "Mesh", "Voice", "Cutscene", "CutscenePic" };
+
+        /// <summary>
+        /// The config a new server starts with: a provider chain per category (Lite and up, High and up), the credit
+        /// price of each display category per tier, and the demotion vote rules.
+        /// </summary>
+        static JObject StartingConfig()
+        {
+            var chains = new (string[] categories, string[] lite, string[] high)[]
+            {
+                (new[] { "StoryLLM", "CompanionLLM", "GameplayLLM" }, new[] { "Gemini:2.5Flash", "OpenAI:GPT4oMini" }, new[] { "Gemini:2.5Pro", "OpenAI:GPT4o" }),
+                (new[] { "CoverImage", "CutsceneImage", "MeshInputImage", "CharacterRefImage", "RoomTexture", "UIRestyler", "UIStyle" },
+                    new[] { "Gemini:Flash", "Fal:FluxSchnell" }, new[] { "Gemini:Pro", "OpenAI:GPTImage2" }),
+                (new[] { "ObjectMesh", "CharacterMesh" }, new[] { "Trellis", "Tripo" }, new[] { "Tripo", "Meshy" }),
+                (new[] { "CharacterRig" }, new[] { "Tripo", "Meshy" }, new[] { "Meshy", "Tripo" }),
+                (new[] { "Video", "CoverVideo" }, new[] { "Fal:Kling3" }, new[] { "Fal:Veo" }),
+                (new[] { "TTS" }, new[] { "Hume", "ElevenLabs" }, new[] { "ElevenLabs", "Hume" }),
+                (new[] { "ThemeMusic", "BackgroundMusic" }, new[] { "Fal:AceStep", "Fal:MinMaxMusic" }, new[] { "Fal:MinMaxMusic", "Fal:AceStep" }),
+                (new[] { "SoundEffects" }, new[] { "Fal:Beatoven", "Fal:CassetteAI" }, new[] { "Fal:CassetteAI", "Fal:Beatoven" }),
+                (new[] { "Splats" }, new[] { "Marble" }, new[] { "Marble" }),
+            };
+            var routes = new JObject();
+            foreach (var (categories, lite, high) in chains)
+                foreach (var c in categories)
+                    routes[c] = new JObject { ["Lite"] = new JArray(lite), ["High"] = new JArray(high) };
+            var baseCredits = new Dictionary<string, int> { ["StoryStep"] = 4, ["Object"] = 2, ["Mesh"] = 3, ["Voice"] = 1, ["Cutscene"] = 3, ["CutscenePic"] = 2 };
+            var tierFactor = new Dictionary<string, int> { ["Lite"] = 1, ["Standard"] = 2, ["Normal"] = 2, ["Medium"] = 3, ["High"] = 4, ["Excellent"] = 5, ["Ultra"] = 6 };
+            var cells = new JObject();
+            foreach (var (tier, factor) in tierFactor)
+                cells[tier] = new JObject(baseCredits.Select(kv => new JProperty(kv.Key, new JObject { ["Credits"] = kv.Value * factor })));
+            return new JObject
+            {
+                ["Routes"] = routes, ["ProviderSettings"] = new JObject(), ["MaxConcurrent"] = new JObject(), ["Timeouts"] = new JArray(),
+                ["Pricing"] = new JObject { ["Cells"] = cells, ["VipDiscountFraction"] = 0.2 },
+                ["DemotionQuorum"] = 3, ["DemotionVoteWindowMinutes"] = 30,
+            };
         }
 
         static void SaveConfig(State state, JObject config) =>

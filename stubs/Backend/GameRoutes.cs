@@ -35,7 +35,6 @@ namespace Backend
                     g["updatedAt"] = DateTime.UtcNow;
                 }, () =>
                 {
-                    state.UpdatePlayer((string)me["playerId"], p => p["gamesCreated"] = (int)p["gamesCreated"] + 1);
                     return new JObject
                     {
                         ["id"] = gameId, ["creatingUserId"] = me["playerId"], ["createdAt"] = DateTime.UtcNow,

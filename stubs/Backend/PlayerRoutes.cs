@@ -151,11 +151,21 @@ namespace Backend
             });
 
             // A game created or played counts on the player's record.
+            // {gameId, notifyFollowers, conversationScore}: counts the game, awards creation points, tells followers.
             app.MapPost("/players/me/game-created", async (HttpContext ctx) =>
             {
                 var me = Caller(state, ctx);
                 if (me == null) return Web.Error(401, "not signed in");
-                return Web.Json(state.UpdatePlayer((string)me["playerId"], p => p["gamesCreated"] = (int)p["gamesCreated"] + 1));
+                var body = await Web.ReadJson(ctx.Request) as JObject ?? new JObject();
+                string id = (string)me["playerId"], gameId = (string)body["gameId"];
+                var game = gameId == null ? null : state.Games.Get(gameId);
+                state.UpdatePlayer(id, p => p["gamesCreated"] = (int)p["gamesCreated"] + 1);
+                int points = 25 + Math.Clamp(body.Value<int?>("conversationScore") ?? 0, 0, 25);
+                var updated = DreamScore.Award(state, id, DreamScore.Creations, points, "creations:" + (gameId ?? State.NewId()), gameId, (string)game?["name"], "Created a game");
+                if (body.Value<bool?>("notifyFollowers") == true)
+                    foreach (var edge in state.Follows.All(e => (string)e["ownerId"] == id && (bool)e["followedBy"]))
+                        await NotificationRoutes.Add(state, (string)edge["otherId"], "friend_game", "New game", $"{me["displayName"]} made {game?["name"] ?? "a new game"}", id, (string)me["displayName"], gameId, 0);
+                return Web.Json(WithUnseen(state, updated));
             });
 
             app.MapPost("/players/me/game-played", async (HttpContext ctx) =>
@@ -170,7 +180,7 @@ namespace Backend
             {
                 var me = Caller(state, ctx);
                 if (me == null) return Web.Error(401, "not signed in");
-                int cost = Pricing.GameCreationCost(me);
+                int cost = Pricing.GameCreation(state, me, null);
                 return Web.Json(new JObject { ["GamesRemaining"] = cost == 0 ? 0 : (int)me["availableCredits"] / cost, ["GamesPerPlayerLimit"] = Pricing.GamesPerPlayerLimit });
             });
 
@@ -186,31 +196,65 @@ namespace Backend
                 return updated == null ? Web.Error(404, "no such player") : Web.Json(updated);
             });
 
-            app.MapGet("/products", () => Web.Json(Pricing.Products()));
+            app.MapGet("/products", () => Web.Json(Pricing.Products(state)));
 
-            // Spends credits on a product (game creation, asset regeneration); 402 when the balance is short.
-            app.MapPost("/products/{productId}/buy", (HttpContext ctx, string productId) => Spend(state, ctx, productId, null));
+            // Spends credits on a product (game creation at the chosen tiers, asset regeneration); 402 when the balance is short.
+            app.MapPost("/products/{productId}/buy", async (HttpContext ctx, string productId) =>
+            {
+                if (productId != "game-creation") return Web.Error(404, "no such product: " + productId);
+                var body = await Web.ReadJson(ctx.Request) as JObject;
+                return Spend(state, ctx, me => Pricing.GameCreation(state, me, body?["selections"] as JObject));
+            });
             app.MapPost("/products/regen-asset", async (HttpContext ctx) =>
             {
                 var body = await Web.ReadJson(ctx.Request) as JObject;
-                return Spend(state, ctx, "regen-asset", body);
+                return Spend(state, ctx, me => Pricing.Regen(state, me, body));
+            });
+
+            // Developer tools: internal players only.
+            app.MapPost("/players/me/dev/{tool}", async (HttpContext ctx, string tool) =>
+            {
+                var me = Caller(state, ctx);
+                if (me == null) return Web.Error(401, "not signed in");
+                if (me.Value<bool?>("isInternal") != true) return Web.Error(403, "developer tools are for internal players");
+                var body = await Web.ReadJson(ctx.Request) as JObject;
+                var id = (string)me["playerId"];
+                switch (tool)
+                {
+                    case "award-dream-score":
+                        return Web.Json(DreamScore.Award(state, id, DreamScore.Creations, Math.Clamp(body?.Value<int?>("amount") ?? 10, 1, 100000), "dev:" + State.NewId(), null, null, "Developer award"));
+                    case "award-social":
+                        int n = Math.Clamp(body?.Value<int?>("count") ?? 1, 1, 100);
+                        for (int i = 0; i < n; i++) DreamScore.Award(state, id, i % 3, 10, new[] { "likes", "comments", "players" }[i % 3] + ":dev", null, "Developer game", "Developer social activity");
+                        return Web.Json(state.Players.Get(id));
+                    case "seed-point-sources":
+                        foreach (var c in new[] { DreamScore.Likes, DreamScore.Comments, DreamScore.Players, DreamScore.Creations, DreamScore.Endings })
+                            DreamScore.Award(state, id, c, 5, "seed:" + c, null, "Developer game", "Developer point source");
+                        return Web.Json(state.Players.Get(id));
+                    case "engagement":
+                        return Web.Json(state.UpdatePlayer(id, p => { p["likesReceived"] = (int)p["likesReceived"] + 1; p["commentsReceived"] = (int)p["commentsReceived"] + 1; p["uniquePlayersAttracted"] = (int)p["uniquePlayersAttracted"] + 1; }));
+                    case "grant-achievement":
+                        return Web.Json(state.UpdatePlayer(id, p => DreamScore.UnlockNext(p)));
+                    case "clear-achievements":
+                        return Web.Json(state.UpdatePlayer(id, p => p["unlockedAchievements"] = new JArray()));
+                    default:
+                        return Web.Error(404, "no such developer tool: " + tool);
+                }
             });
         }
 
-        static IResult Spend(State state, HttpContext ctx, string productId, JObject request)
+        static IResult Spend(State state, HttpContext ctx, Func<JObject, int> priceFor)
         {
             var me = Caller(state, ctx);
             if (me == null) return Web.Error(401, "not signed in");
-            int? price = productId == "regen-asset" ? Pricing.RegenCost(me, request) : Pricing.Price(me, productId);
-            if (price == null) return Web.Error(404, "no such product: " + productId);
-            JObject updated = null;
+            int price = priceFor(me);
             bool enough = false;
-            updated = state.UpdatePlayer((string)me["playerId"], p =>
+            var updated = state.UpdatePlayer((string)me["playerId"], p =>
             {
-                enough = (int)p["availableCredits"] >= price.Value;
+                enough = (int)p["availableCredits"] >= price;
                 if (!enough) return;
-                p["availableCredits"] = (int)p["availableCredits"] - price.Value;
-                p["creditsSpent"] = (int)p["creditsSpent"] + price.Value;
+                p["availableCredits"] = (int)p["availableCredits"] - price;
+                p["creditsSpent"] = (int)p["creditsSpent"] + price;
             });
             return enough ? Web.Json(updated) : Web.Error(402, $"not enough credits: {price} needed", "insufficient_credits");
         }
@@ -223,40 +267,47 @@ namespace Backend
         }
     }
 
-    /// <summary>Credit prices of the server's own products (game creation, asset regeneration).</summary>
+    /// <summary>Credit prices from the switchboard config's pricing grid (credits per display category per tier).</summary>
     internal static class Pricing
     {
         public const int GamesPerPlayerLimit = 1000;
-        static readonly (string id, int price, string description)[] Catalog =
-        {
-            ("game-creation", 10, "Create a game"),
-            ("regen-asset", 2, "Regenerate one asset"),
-        };
+        const string DefaultTier = "Standard";
 
-        public static JArray Products() => new(Catalog.Select(c => new JObject { ["id"] = c.id, ["price"] = c.price, ["description"] = c.description }));
+        static int Cell(JObject config, string tier, string category) =>
+            config["Pricing"]?["Cells"]?[tier]?[category]?.Value<int?>("Credits") ?? 0;
 
-        public static int? Price(JObject player, string productId)
+        static string Name(JToken value, string[] names, string fallback) =>
+            value?.Type == JTokenType.Integer && (int)value >= 0 && (int)value < names.Length ? names[(int)value]
+            : value?.Type == JTokenType.String && names.Contains((string)value) ? (string)value : fallback;
+
+        /// <summary>One game at the chosen tier per display category (each missing category at the default tier).</summary>
+        public static int GameCreation(State state, JObject player, JObject selections)
         {
-            foreach (var c in Catalog)
-                if (c.id == productId) return Discounted(player, c.price);
-            return null;
+            var config = ConfigRoutes.Config(state);
+            int total = ConfigRoutes.DisplayCategories.Sum(c => Cell(config, Name(selections?[c], ConfigRoutes.Tiers, DefaultTier), c));
+            return Discounted(config, player, total);
         }
 
-        public static int GameCreationCost(JObject player) => Price(player, "game-creation") ?? 0;
-
-        /// <summary>Regeneration costs more at higher quality tiers (the request's Tier, 0-based).</summary>
-        public static int RegenCost(JObject player, JObject request)
+        /// <summary>Regenerating one asset: its category's price at its tier, at least one credit.</summary>
+        public static int Regen(State state, JObject player, JObject request)
         {
-            int tier = request?["Tier"]?.Type == JTokenType.Integer ? (int)request["Tier"] : 1;
-            return Discounted(player, (Price(null, "regen-asset") ?? 2) * Math.Max(1, tier + 1));
+            var config = ConfigRoutes.Config(state);
+            var cat = Name(request?["Category"], ConfigRoutes.DisplayCategories, "Object");
+            var tier = Name(request?["Tier"], ConfigRoutes.Tiers, DefaultTier);
+            return Math.Max(1, Discounted(config, player, Cell(config, tier, cat)));
         }
 
-        /// <summary>VIP halves prices, only while the VIP period the server recorded is running.</summary>
-        static int Discounted(JObject player, int price)
+        public static JArray Products(State state) => new(
+            new JObject { ["id"] = "game-creation", ["price"] = GameCreation(state, null, null), ["description"] = "Create a game (" + DefaultTier + " quality)" },
+            new JObject { ["id"] = "regen-asset", ["price"] = Regen(state, null, null), ["description"] = "Regenerate one asset" });
+
+        /// <summary>VIP takes the config's discount off, only while the VIP period the server recorded is running.</summary>
+        static int Discounted(JObject config, JObject player, int price)
         {
             bool vip = player != null && player.Value<bool?>("isVip") == true &&
                        (player["vipExpirationUtc"]?.Type != JTokenType.Date || (DateTime)player["vipExpirationUtc"] > DateTime.UtcNow);
-            return vip ? (price + 1) / 2 : price;
+            double off = config["Pricing"]?.Value<double?>("VipDiscountFraction") ?? 0;
+            return vip ? (int)Math.Ceiling(price * (1 - Math.Clamp(off, 0, 1))) : price;
         }
     }
 }

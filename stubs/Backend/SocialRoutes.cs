@@ -33,8 +33,8 @@ namespace Backend
                 if (liked && creator != myId)
                 {
                     state.UpdatePlayer(creator, p => p["likesReceived"] = (int)p["likesReceived"] + 1);
-                    DreamScore.Award(state, creator, DreamScore.Likes, 10, "likes:" + gameId, gameId, (string)game["name"], "A player liked your game");
-                    _ = NotificationRoutes.Add(state, creator, "like", "New like", $"{me["displayName"]} liked {game["name"]}", myId, (string)me["displayName"], gameId, 10);
+                    DreamScore.Award(state, creator, DreamScore.Likes, DreamScore.PointsPerLike, "likes:" + gameId, gameId, (string)game["name"], "A player liked your game");
+                    _ = NotificationRoutes.Add(state, creator, "like", "New like", $"{me["displayName"]} liked {game["name"]}", myId, (string)me["displayName"], gameId, DreamScore.PointsPerLike);
                 }
                 return Web.Json(new JObject { ["liked"] = liked, ["likeCount"] = state.Likes.All(l => (string)l["gameId"] == gameId).Count });
             });
@@ -63,8 +63,8 @@ namespace Backend
                 if (creator != (string)me["playerId"])
                 {
                     state.UpdatePlayer(creator, p => p["commentsReceived"] = (int)p["commentsReceived"] + 1);
-                    DreamScore.Award(state, creator, DreamScore.Comments, 10, "comments:" + gameId, gameId, (string)game["name"], "A player commented on your game");
-                    await NotificationRoutes.Add(state, creator, "comment", "New comment", text, (string)me["playerId"], (string)me["displayName"], gameId, 10);
+                    DreamScore.Award(state, creator, DreamScore.Comments, DreamScore.PointsPerComment, "comments:" + gameId, gameId, (string)game["name"], "A player commented on your game");
+                    await NotificationRoutes.Add(state, creator, "comment", "New comment", text, (string)me["playerId"], (string)me["displayName"], gameId, DreamScore.PointsPerComment);
                 }
                 return Web.Json(Comment(state, row));
             });
@@ -222,7 +222,7 @@ namespace Backend
             if (first && creator != playerId)
             {
                 state.UpdatePlayer(creator, p => p["uniquePlayersAttracted"] = (int)p["uniquePlayersAttracted"] + 1);
-                DreamScore.Award(state, creator, DreamScore.Players, 15, "players:" + gameId, gameId, (string)game["name"], "A new player played your game");
+                DreamScore.Award(state, creator, DreamScore.Players, DreamScore.PointsPerUniquePlayer, "players:" + gameId, gameId, (string)game["name"], "A new player played your game");
             }
             return state.Players.Get(playerId);
         }
@@ -271,39 +271,5 @@ namespace Backend
                 };
             })));
         }
-    }
-
-    /// <summary>DreamScore: points go to the player's ledger (recentScoreEntries, grouped by key) and raise the level.</summary>
-    internal static class DreamScore
-    {
-        public const int Likes = 0, Comments = 1, Players = 2, Creations = 3, Endings = 4;
-        /// <summary>Score needed for each level above 1; each level-up adds credits.</summary>
-        public const int PointsPerLevel = 100, CreditsPerLevel = 10, MaxEntries = 50;
-
-        public static JObject Award(State state, string playerId, int category, int points, string groupKey, string gameId, string gameName, string description) =>
-            state.UpdatePlayer(playerId, p =>
-            {
-                var entries = (JArray)p["recentScoreEntries"];
-                var e = entries.FirstOrDefault(x => (string)x["groupKey"] == groupKey) as JObject;
-                if (e == null)
-                {
-                    e = new JObject { ["category"] = category, ["points"] = 0, ["iconIndex"] = category, ["iconCount"] = 1, ["groupKey"] = groupKey, ["gameId"] = gameId ?? "", ["gameName"] = gameName ?? "", ["count"] = 0, ["description"] = description, ["iconPath"] = "" };
-                    entries.Insert(0, e);
-                }
-                e["points"] = (int)e["points"] + points;
-                e["count"] = (int)e["count"] + 1;
-                e["updatedUtc"] = DateTime.UtcNow;
-                while (entries.Count > MaxEntries) entries.Last.Remove();
-                long score = (long)p["dreamScore"] + points;
-                p["dreamScore"] = score;
-                int level = (int)p["dreamLevel"], newLevel = 1 + (int)(score / PointsPerLevel);
-                if (newLevel > level)
-                {
-                    p["pendingLevelUpFrom"] = level;
-                    p["pendingLevelUpCredits"] = (newLevel - level) * CreditsPerLevel;
-                    p["availableCredits"] = (int)p["availableCredits"] + (newLevel - level) * CreditsPerLevel;
-                    p["dreamLevel"] = newLevel;
-                }
-            });
     }
 }

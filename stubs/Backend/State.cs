@@ -113,7 +113,7 @@ namespace Backend
         public IHubContext<T> Hub<T>() where T : Hub => (IHubContext<T>)Services.GetService(typeof(IHubContext<T>));
 
         public JObject UpdatePlayer(string playerId, Action<JObject> change) =>
-            Players.Update(playerId, p => { change(p); p["updatedAtUtc"] = DateTime.UtcNow; });
+            Players.Update(playerId, p => { change(p); DreamScore.Settle(p); p["updatedAtUtc"] = DateTime.UtcNow; });
 
         public static string NewId(string prefix = "") => prefix + Guid.NewGuid().ToString("N").Substring(0, 20);
 
