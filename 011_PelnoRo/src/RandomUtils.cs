@@ -20,7 +20,7 @@ public static class RandomUtils
     }
 
     /// <summary>A random item of the list drawn from the given generator, for seeded placement.</summary>
-    public static T PickRandom<T>(IList<T> items, Random rng)
+    public static T PickRandom<T>(this IList<T> items, Random rng)
     {
         if (items == null || items.Count == 0) return default;
         return items[(rng ?? Shared).Next(items.Count)];

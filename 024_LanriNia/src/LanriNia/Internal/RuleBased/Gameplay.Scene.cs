@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using LanriNia.Internal.RuleBased;
 using LanriNia.Internal.SmartBased;
-using BoundsExtensions;
+using static BoundsExtensions;
 using PelnoRo.Core.AILib;
 using PelnoRo.Core.Players;
 using PelnoRo.Core.SceneManagement.Generators;
