@@ -11,7 +11,7 @@ export GAME_DATA_DIR="${GAME_DATA_DIR:-$PWD/.data/game}"
 export GAME_BACKEND_URL="http://127.0.0.1:$BACKEND_PORT"
 mkdir -p "$BACKEND_DATA_DIR" "$GAME_DATA_DIR"
 
-dotnet build Game.sln -nologo -v q -clp:"ErrorsOnly;NoSummary" >&2
+if ! built=$(dotnet build Game.sln -nologo -v q 2>&1); then echo "$built" >&2; exit 1; fi
 
 dotnet stubs/Backend/bin/Debug/net10.0/Backend.dll >"$BACKEND_DATA_DIR/../backend.log" 2>&1 &
 backend=$!

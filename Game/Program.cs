@@ -12,6 +12,9 @@ public static class Program
     {
         SceneLoader.Root("IngameDebugConsole", typeof(IngameDebugConsole.DebugLogManager)),
         SceneLoader.Root(typeof(SteamManager)),
+        SceneLoader.Root(typeof(BackendAuthProvider)),
+        SceneLoader.Root(typeof(PlayerManager)),
+        SceneLoader.Root(typeof(BasicBackendAuthConnection)),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));

@@ -5,7 +5,7 @@ using UnityEngine.Networking;
 
 /// <summary>
 /// Installs the engine side of <see cref="CoreServices"/> before the first scene loads, so that nothing reads an
-/// unset service.
+/// unset service (the image processor installs itself the same way).
 /// </summary>
 public static class HostServicesInstaller
 {
@@ -17,7 +17,6 @@ public static class HostServicesInstaller
         CoreServices.Logger = new UnityCoreLogger();
         CoreServices.Http = new UnityHttpClient();
         CoreServices.File = new UnityFileService();
-        CoreServices.ImageProcessor = new UnityImageProcessor();
         CoreServices.Clipboard = new UnityClipboard();
         CoreServices.IsEditor = Application.isEditor;
         CoreServices.IsBatchMode = () => Application.isBatchMode;

@@ -10,6 +10,9 @@ public class UnityImageProcessor : ICoreImageProcessor
     public const int CappedMaxDimension = 1024;
     public const int CappedJpgQuality = 85;
 
+    [UnityEngine.RuntimeInitializeOnLoadMethod(UnityEngine.RuntimeInitializeLoadType.BeforeSceneLoad)]
+    static void Install() => CoreServices.ImageProcessor = new UnityImageProcessor();
+
     public ImageData LoadFromBytes(byte[] bytes)
     {
         if (bytes == null || bytes.Length == 0) return null;
