@@ -407,8 +407,8 @@ public class GameCompletedUI : Singleton<GameCompletedUI>, ISubscriber
         bool wantsPublish = await PopupUI.YesNo(
             $"Make \"{shared.title}\" public so other players can discover and play it? You'll earn Dream Score every time someone likes it.",
             "Share with the Community?",
-            yesLabel: "Share",
-            noLabel: "Not Now");
+            yesStr: "Share",
+            noStr: "Not Now");
 
         if (!wantsPublish)
             return;

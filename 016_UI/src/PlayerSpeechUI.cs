@@ -12,15 +12,6 @@ using UnityEngine.UI;
 using static UI.UIUtils;
 using LeTai.Asset.TranslucentImage;
 
-[Flags]
-public enum PlayerSpeechFeatures
-{
-    None = 0,
-    Suggestions = 1 << 0,
-    ImageUpload = 1 << 1,
-    CloseOnEscape = 1 << 2
-}
-
 public class PlayerSpeechUI : Singleton<PlayerSpeechUI>, ISubscriber
 {
     [Header("Controllers")]

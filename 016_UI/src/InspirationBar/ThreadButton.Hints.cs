@@ -60,7 +60,7 @@ namespace InspirationBar
                         InspirationCategory.Character => "👤 Tell me about a character you'd like to meet!",
                         InspirationCategory.Relationship => "💕 What connections between characters intrigue you?",
                         InspirationCategory.Goal => "🎯 What goals or challenges sound exciting?",
-                        InspirationCategory.Setting => "🏰 Describe a place you'd love to explore!",
+                        InspirationCategory.Location => "🏰 Describe a place you'd love to explore!",
                         _ => null
                     };
 

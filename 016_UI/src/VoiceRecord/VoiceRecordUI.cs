@@ -349,7 +349,7 @@ namespace VoiceRecord
 
             var inspiration = Singleton<CompanionManager>.Obj?.CompanionData?.Inspiration;
             var entry = inspiration?.InspirationEntries.FirstOrDefault(e =>
-                e.Category == InspirationCategory.CHARACTER &&
+                e.Category == InspirationCategory.Character &&
                 string.Equals(e.CharacterName, characterName, StringComparison.OrdinalIgnoreCase));
             var emoji = TextUtils.ResolveEmojis(entry?.Emojis) ?? "\ud83c\udfad";
             var nameWithEmoji = FormatCharacterName(characterName) + " " + emoji;

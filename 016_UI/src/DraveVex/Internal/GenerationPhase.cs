@@ -11,6 +11,15 @@ namespace DraveVex.Internal
         CreatingCharacters,
         CreatingObjects,
         ComposingMusic,
-        BuildingCover
+        BuildingCover,
+
+        // The pipeline's names for the same seven steps, as the progress bar bands them.
+        Start = WritingStory,
+        GenerateCode = CraftingPlotTwists,
+        GenerateMetadata = DesigningWorld,
+        GenerateImage = CreatingCharacters,
+        ProcessMesh = CreatingObjects,
+        GenerateScene = ComposingMusic,
+        Finalize = BuildingCover
     }
 }

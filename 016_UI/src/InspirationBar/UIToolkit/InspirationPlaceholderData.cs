@@ -20,7 +20,7 @@ public static class InspirationPlaceholderData
         // Characters (category 0)
         inspiration.InspirationEntries.Add(new InspirationEntry
         {
-            Category = InspirationCategory.Characters,
+            Category = InspirationCategory.Character,
             Inspiration = "A brave knight named Sir Galahad who wields a legendary sword and protects the innocent",
             InspirationSummary = "Sir Galahad the Knight",
             Emojis = "⚔️🛡️",
@@ -32,7 +32,7 @@ public static class InspirationPlaceholderData
         // for the meter.
         inspiration.InspirationEntries.Add(new InspirationEntry
         {
-            Category = InspirationCategory.Characters,
+            Category = InspirationCategory.Character,
             Inspiration = "A wise wizard named Merlin who studies ancient magic and guides heroes on their quests",
             InspirationSummary = "Merlin the Wizard",
             Emojis = "🧙✨",
@@ -43,7 +43,7 @@ public static class InspirationPlaceholderData
         // CharacterName is set only on Characters entries; the other categories leave it unset.
         inspiration.InspirationEntries.Add(new InspirationEntry
         {
-            Category = InspirationCategory.Characters,
+            Category = InspirationCategory.Character,
             Inspiration = "A cunning rogue named Shadow who steals from the rich and helps the poor",
             InspirationSummary = "Shadow the Rogue",
             Emojis = "🗡️🌙",
@@ -54,7 +54,7 @@ public static class InspirationPlaceholderData
         // Relationships (category 1)
         inspiration.InspirationEntries.Add(new InspirationEntry
         {
-            Category = InspirationCategory.Relationships,
+            Category = InspirationCategory.Relationship,
             Inspiration = "Sir Galahad and Merlin share a deep mentor-student bond, with Merlin teaching Galahad about ancient prophecies",
             InspirationSummary = "Mentor Bond",
             Emojis = "🤝📚",
@@ -65,7 +65,7 @@ public static class InspirationPlaceholderData
         // link.
         inspiration.InspirationEntries.Add(new InspirationEntry
         {
-            Category = InspirationCategory.Relationships,
+            Category = InspirationCategory.Relationship,
             Inspiration = "Shadow and Galahad have a rivalry that slowly turns into mutual respect and friendship",
             InspirationSummary = "Rivalry to Friendship",
             Emojis = "⚔️💫",
@@ -75,7 +75,7 @@ public static class InspirationPlaceholderData
         // Goals (category 2)
         inspiration.InspirationEntries.Add(new InspirationEntry
         {
-            Category = InspirationCategory.Goals,
+            Category = InspirationCategory.Goal,
             Inspiration = "Find the lost Crystal of Eternity hidden deep within the ancient ruins",
             InspirationSummary = "Find the Crystal",
             Emojis = "💎🏛️",
@@ -86,7 +86,7 @@ public static class InspirationPlaceholderData
         // up when the data is tried.
         inspiration.InspirationEntries.Add(new InspirationEntry
         {
-            Category = InspirationCategory.Goals,
+            Category = InspirationCategory.Goal,
             Inspiration = "Defeat the dark sorcerer who threatens to plunge the kingdom into eternal darkness",
             InspirationSummary = "Defeat Dark Sorcerer",
             Emojis = "👹⚡",
@@ -97,7 +97,7 @@ public static class InspirationPlaceholderData
         // varies.
         inspiration.InspirationEntries.Add(new InspirationEntry
         {
-            Category = InspirationCategory.Goals,
+            Category = InspirationCategory.Goal,
             Inspiration = "Restore peace to the warring kingdoms by uniting them under a common cause",
             InspirationSummary = "Unite Kingdoms",
             Emojis = "🕊️👑",
@@ -107,7 +107,7 @@ public static class InspirationPlaceholderData
         // Places (category 3)
         inspiration.InspirationEntries.Add(new InspirationEntry
         {
-            Category = InspirationCategory.Places,
+            Category = InspirationCategory.Location,
             Inspiration = "The mystical Forest of Whispers where ancient trees hold secrets and magical creatures roam",
             InspirationSummary = "Forest of Whispers",
             Emojis = "🌲🔮",
@@ -117,7 +117,7 @@ public static class InspirationPlaceholderData
         // Summaries are kept short for display, while Inspiration holds the full description.
         inspiration.InspirationEntries.Add(new InspirationEntry
         {
-            Category = InspirationCategory.Places,
+            Category = InspirationCategory.Location,
             Inspiration = "The towering Castle Ravenstone, a fortress built on a cliff overlooking the sea",
             InspirationSummary = "Castle Ravenstone",
             Emojis = "🏰🌊",
@@ -128,7 +128,7 @@ public static class InspirationPlaceholderData
         // score.
         inspiration.InspirationEntries.Add(new InspirationEntry
         {
-            Category = InspirationCategory.Places,
+            Category = InspirationCategory.Location,
             Inspiration = "The underground city of Glimmerdeep, a hidden civilization of dwarves and miners",
             InspirationSummary = "Glimmerdeep City",
             Emojis = "⛏️💎",

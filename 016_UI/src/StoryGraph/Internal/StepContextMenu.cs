@@ -127,12 +127,12 @@ namespace StoryGraph.Internal
         /// </summary>
         private static bool HasUnresolvedExplicitBranch(AIStep step) =>
             step.Branches?.Options?.Count > 0
-            && step.Branches.Type == BranchType.EXPLICIT
+            && step.Branches.Type == BranchType.Explicit
             && !step.Branches.HasChosenBranch;
 
         private static bool HasUnresolvedConversationBranch(AIStep step) =>
             step.Branches?.Options?.Count > 0
-            && step.Branches.Type == BranchType.CONVERSATION
+            && step.Branches.Type == BranchType.Conversation
             && !step.Branches.HasChosenBranch;
 
         private static void ShowToast(VisualElement parent, string message)

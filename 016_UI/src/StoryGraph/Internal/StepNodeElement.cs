@@ -83,7 +83,7 @@ namespace StoryGraph.Internal
             // Branch badge
             if (step.Branches?.Options?.Count > 0)
             {
-                var typeLabel = step.Branches.Type == BranchType.Choice ? "Choice" : "Conv";
+                var typeLabel = step.Branches.Type == BranchType.Explicit ? "Choice" : "Conv";
                 var badge = new Label($"BRANCH ({typeLabel}, {step.Branches.Options.Count})");
                 badge.AddToClassList("sg-branch-badge");
                 card.Add(badge);
@@ -217,7 +217,7 @@ namespace StoryGraph.Internal
             // Top-left: branch icon
             if (step.Branches?.Options?.Count > 0)
             {
-                string branchIcon = step.Branches.Type == BranchType.Choice ? "🔀" : "💬";
+                string branchIcon = step.Branches.Type == BranchType.Explicit ? "🔀" : "💬";
                 AddIcon(branchIcon, "sg-icon-tl");
             }
 

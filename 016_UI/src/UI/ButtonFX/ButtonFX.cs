@@ -223,7 +223,7 @@ namespace UI.ButtonFX
 
         public void OnPointerMove(PointerEventData eventData)
         {
-            if (!this.isHovered || this.glintMat == null || this.Config.HoverEffect != HoverMode.Cursor) return;
+            if (!this.isHovered || this.glintMat == null || this.Config.HoverEffect != HoverMode.CursorGlow) return;
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(
                 this.rectTransform, eventData.position, eventData.pressEventCamera, out var localPoint)) return;
             var rect = this.rectTransform.rect;

@@ -56,7 +56,7 @@ namespace UI.ButtonFX
             // Glow starts at zero intensity so nothing shows until hover raises it.
             mat.SetFloat(PropGlowIntensity, 0f);
             // Radial glow maps to 0 and every other hover mode to 1.
-            mat.SetFloat(PropHoverMode, config.HoverEffect == HoverMode.RadialGlow ? 0f : 1f);
+            mat.SetFloat(PropHoverMode, config.HoverEffect == HoverMode.CursorGlow ? 0f : 1f);
 
             if (config.GlintTexture != null)
                 mat.SetTexture("_GlintTex", config.GlintTexture);

@@ -306,7 +306,7 @@ namespace UI.ButtonFX
         private void UpdateGlowPosition(Vector2 localPos)
         {
             // Only the radial-glow mode follows the cursor.
-            if (glowOverlay == null || Cfg.HoverEffect != HoverMode.RadialGlow) return;
+            if (glowOverlay == null || Cfg.HoverEffect != HoverMode.CursorGlow) return;
 
             var size = target.contentRect;
             // Skips elements that have no layout size yet.

@@ -41,8 +41,8 @@ namespace InspirationBar.UIToolkit.Internal
 
             bool useMyVoice = await PopupUI.YesNo(
                 "Want to use your voice as the main character's voice in the game?",
-                yesOption: "Yes, use my voice",
-                noOption: "No thanks");
+                yesStr: "Yes, use my voice",
+                noStr: "No thanks");
 
             if (!useMyVoice)
                 _playerOptedOutOfVoiceCloning = true;

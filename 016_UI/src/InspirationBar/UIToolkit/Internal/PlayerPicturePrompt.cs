@@ -52,7 +52,7 @@ namespace InspirationBar.UIToolkit.Internal
             inspiration.AddInspiration(new InspirationEntry
             {
                 Id = "char_player",
-                Category = InspirationCategory.Person,
+                Category = InspirationCategory.Character,
                 CharacterName = name,
                 Inspiration = "The player's character in the story.",
                 InspirationSummary = "The protagonist",

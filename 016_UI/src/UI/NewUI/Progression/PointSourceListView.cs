@@ -78,7 +78,7 @@ namespace UI.NewUI.Progression {
         /// </summary>
         private static (string label, int sortOrder) CategoryDisplay(PointCategory category) {
             switch (category) {
-                case PointCategory.Finished: return ("Finished", 0);
+                case PointCategory.Completed: return ("Finished", 0);
                 case PointCategory.Created:  return ("Created", 1);
                 case PointCategory.Liked:    return ("Liked", 2);
                 case PointCategory.Commented:return ("Commented", 3);
@@ -96,7 +96,7 @@ namespace UI.NewUI.Progression {
                 case PointCategory.Liked:     return count == 1 ? "1 new like" : $"{count} new likes";
                 case PointCategory.Commented: return count == 1 ? "1 new comment" : $"{count} new comments";
                 case PointCategory.Played:    return count == 1 ? "1 new play" : $"{count} new plays";
-                case PointCategory.Finished:  return count == 1 ? "Reached an ending" : $"Reached {count} endings";
+                case PointCategory.Completed:  return count == 1 ? "Reached an ending" : $"Reached {count} endings";
                 case PointCategory.Created:   return "Created";
                 default:                      return "Other";
             }

@@ -122,8 +122,8 @@ namespace GameEditor.Internal.Views.Rows
                 groupIdOverride: "opening_cutscene");
 
             var mode = result.Tier == GenerationQuality.MaxQualityVideo
-                ? MediaGenerationMode.VideoOnly
-                : MediaGenerationMode.ImageOnly;
+                ? MediaGenerationMode.Videos
+                : MediaGenerationMode.Images;
 
             // The tier override applies only for the duration of the render, and disposing the
             // scope ends it even if the render throws.

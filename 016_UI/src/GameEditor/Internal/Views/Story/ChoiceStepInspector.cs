@@ -68,7 +68,7 @@ namespace GameEditor.Internal.Views.Story
                 () => step.NewInformationLearned, v => step.NewInformationLearned = v, multiline: true));
 
             // Conversation branches edit a hint; every other branch type edits the choice prompt.
-            if (branches.Type == BranchType.ConversationChoice)
+            if (branches.Type == BranchType.Conversation)
             {
                 Root.Add(InspectorFields.TextRow(session, "Conversation Hint",
                     () => branches.ConversationHint, v => branches.ConversationHint = v, multiline: false));

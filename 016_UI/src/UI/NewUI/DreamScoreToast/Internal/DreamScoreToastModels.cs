@@ -76,15 +76,15 @@ namespace UI.NewUI.DreamScoreToast.Internal
             var named = string.IsNullOrEmpty(gameName) ? null : "\"" + gameName + "\"";
             switch (category)
             {
-                case PointCategory.Endings:
+                case PointCategory.Completed:
                     return named != null ? "Reached ending in " + named : "Reached ending";
-                case PointCategory.Creations:
+                case PointCategory.Created:
                     return named != null ? "Created " + named : "Created game";
-                case PointCategory.Likes:
+                case PointCategory.Liked:
                     return FormatSocial("Liked", "New likes on", countDelta, named);
-                case PointCategory.Comments:
+                case PointCategory.Commented:
                     return FormatSocial("New comment on", "New comments on", countDelta, named);
-                case PointCategory.Players:
+                case PointCategory.Played:
                     return FormatSocial("New player tried", "New players tried", countDelta, named);
                 default:
                     return string.IsNullOrEmpty(fallbackDescription) ? "Dream Score earned" : fallbackDescription;

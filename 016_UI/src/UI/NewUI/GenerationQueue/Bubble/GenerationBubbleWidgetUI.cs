@@ -568,8 +568,8 @@ namespace UI.NewUI.GenerationQueue.Bubble
             var confirmed = await PopupUI.YesNo(
                 $"Stop creating {name}? This can't be undone, and the credits you spent won't be refunded.",
                 "Stop Generating?",
-                yesLabel: "Stop",
-                noLabel:  "Keep Going");
+                yesStr: "Stop",
+                noStr:  "Keep Going");
             if (!confirmed) return;
 
             // A false result is logged rather than shown; the bubble itself is removed only
