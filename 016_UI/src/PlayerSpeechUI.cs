@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using PelnoRo;
+using Vector3 = UnityEngine.Vector3;
 using PlayerSpeech.Internal;
 using SceneManagement.Generators;
 using TMPro;

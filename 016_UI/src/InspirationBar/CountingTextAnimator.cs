@@ -1,5 +1,6 @@
 using DG.Tweening;
 using PelnoRo;
+using Color = UnityEngine.Color;
 using PlayerSpeech.Internal;
 using UnityEngine;
 

@@ -3,6 +3,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using PelnoRo;
+using Color = UnityEngine.Color;
 
 namespace InspirationBar
 {

@@ -4,6 +4,7 @@ using UnityEngine.UI;
 using Utils;
 using PlayerSpeech.Internal;
 using PelnoRo;
+using Vector3 = UnityEngine.Vector3;
 
 namespace PlayerSpeech.Internal
 {

@@ -514,7 +514,7 @@ namespace UnityEngine.UIElements
 
     public class ScrollView : VisualElement
     {
-        public new static readonly string ussClassName = "unity-scroll-view";
+        public static readonly string ussClassName = "unity-scroll-view";
         private readonly VisualElement m_Viewport;
         private readonly VisualElement m_Content;
         private Vector2 m_Offset;
