@@ -1,7 +1,7 @@
 namespace PelnoRo.Models
 {
     /// <summary>
-    /// Response for GET /endings/summary: every ending the player earned, grouped by game.
+    /// Every ending the player earned, grouped by game (from GET /api/endings/player?grouped=true).
     /// </summary>
     [System.Serializable]
     public class PlayerEndingsSummaryDto

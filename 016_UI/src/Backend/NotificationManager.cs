@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Cysharp.Threading.Tasks;
 using PelnoRo.Models;
+using PelnoRo.Shared;
 
 namespace Backend
 {
@@ -19,6 +20,13 @@ namespace Backend
         public event Action OnNotificationsChanged;
 
         public int UnseenCount { get; private set; }
+
+        public NotificationManager()
+        {
+            // Live arrivals come from the notification hub; after a reconnect the count is read again.
+            NotificationSync.NotificationArrived += OnLiveNotification;
+            NotificationSync.Reconnected += () => RefreshUnseenCount().Forget();
+        }
 
         /// <summary>The newest <paramref name="take"/> notifications; empty when the request fails.</summary>
         public async UniTask<List<NotificationDocument>> GetNotifications(int take = 100)

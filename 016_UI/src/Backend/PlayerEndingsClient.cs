@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using PelnoRo.Models;
 
@@ -8,8 +10,13 @@ namespace Backend
     /// </summary>
     public static class PlayerEndingsClient
     {
-        public static Task<PlayerEndingsSummaryDto> GetSummary() =>
-            BackendUtils.GetAsync<PlayerEndingsSummaryDto>("endings/summary");
+        /// <summary>The player's endings grouped by game; null when the request fails.</summary>
+        public static async Task<PlayerEndingsSummaryDto> GetSummary()
+        {
+            var groups = await BackendUtils.GetAsync<List<PlayerEndingsGameGroupDto>>("api/endings/player?grouped=true");
+            if (groups == null) return null;
+            return new PlayerEndingsSummaryDto { games = groups, totalEndings = groups.Sum(g => g.endings?.Count ?? 0) };
+        }
 
         /// <summary>
         /// Records that the player reached ending <paramref name="endingIndex"/> of the game. The game id
@@ -27,7 +34,7 @@ namespace Backend
                 dreamScoreBonus = dreamScoreBonus,
             };
             var (success, response) = await BackendUtils.PostWithResultAsync<RecordEndingResponseDto>(
-                $"endings/record?gameId={BackendNetworkUtils.Escape(gameId)}", request);
+                $"api/endings/record?gameId={BackendNetworkUtils.Escape(gameId)}", request);
             if (!success)
                 throw new System.InvalidOperationException($"Recording ending {endingIndex} of {gameId} failed");
             return response;
