@@ -48,11 +48,14 @@ namespace UnityEngine.UIElements
         public float scaledPixelsPerPoint => 1f;
         public float SortingOrder => (Owner != null ? Owner.sortingOrder : 0f) + (Owner?.panelSettings != null ? Owner.panelSettings.sortingOrder : 0f);
 
+        /// <summary>Theme used when the panel settings name none (Resources/UI/DefaultTheme.uss), as a project's default runtime theme.</summary>
+        public const string DefaultThemePath = "UI/DefaultTheme";
+
         internal IEnumerable<StyleSheet> ThemeSheets
         {
             get
             {
-                var theme = Owner?.panelSettings?.themeStyleSheet;
+                var theme = (StyleSheet)Owner?.panelSettings?.themeStyleSheet ?? Resources.Load<StyleSheet>(DefaultThemePath);
                 if (theme != null) yield return theme;
             }
         }

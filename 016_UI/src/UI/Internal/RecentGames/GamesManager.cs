@@ -11,7 +11,7 @@ using UnityEngine.UIElements;
 
 namespace UI.Internal.RecentGames
 {
-    public class GameDetailPopupController
+    public partial class GameDetailPopupController
     {
         const int MaxPreviewComments = 3;
         const string CommentInputFocusedClass = "comment-input--focused";
