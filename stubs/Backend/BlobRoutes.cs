@@ -108,37 +108,53 @@ namespace Backend
             app.MapPost("/assets/searchByKeywords", async (HttpContext ctx) =>
             {
                 var q = await Web.ReadJson(ctx.Request) as JObject ?? new JObject();
-                var words = (q["Keywords"] as JArray ?? new JArray()).Select(k => ((string)k ?? "").ToLowerInvariant()).Where(k => k.Length > 0).ToList();
+                var words = (q["Keywords"] as JArray ?? new JArray()).Select(k => ((string)k ?? "").Trim().ToLowerInvariant()).Where(k => k.Length > 0).Distinct().ToList();
                 var weights = q["KeywordWeights"] as JObject;
+                var genreWeights = q["GenreWeights"] as JObject;
                 var exclude = (q["ExcludePaths"] as JArray)?.Select(p => (string)p).ToHashSet() ?? new HashSet<string>();
-                string type = (string)q["AssetType"], name = (string)q["Name"];
+                string type = (string)q["AssetType"], name = ((string)q["Name"])?.ToLowerInvariant(), gender = ((string)q["Gender"])?.ToLowerInvariant();
                 bool validated = q.Value<bool?>("RequireGenerationValidated") ?? false;
-                var candidates = state.Assets.All(a => (type == null || string.Equals((string)a["metadata"]?["assetType"], type, StringComparison.OrdinalIgnoreCase)
-                                                        || string.Equals((string)a["metadata"]?["category"], type, StringComparison.OrdinalIgnoreCase))
-                                                       && !exclude.Contains((string)a["assetPath"])
-                                                       && (!validated || a["metadata"]?.Value<bool?>("generationIsValidated") == true));
-                var scored = candidates.Select(a =>
+                var candidates = state.Assets.All(a => type == null || string.Equals((string)a["metadata"]?["assetType"], type, StringComparison.OrdinalIgnoreCase)
+                                                       || string.Equals((string)a["metadata"]?["category"], type, StringComparison.OrdinalIgnoreCase));
+                var hits = new List<JObject>();
+                foreach (var a in candidates)
                 {
-                    var m = a["metadata"];
-                    var hay = string.Join(" ", new[] { (string)m?["assetName"], (string)m?["assetDescription"], (string)m?["prompt"] }
-                        .Concat((m?["keywords"] as JArray)?.Select(k => (string)k) ?? Enumerable.Empty<string>())).ToLowerInvariant();
-                    double score = words.Where(w => hay.Contains(w)).Sum(w => weights?.Value<double?>(w) ?? 1.0);
-                    if (name != null && hay.Contains(name.ToLowerInvariant())) score += 1;
-                    return (a, score);
-                }).Where(x => x.score > 0).OrderByDescending(x => x.score).Take(q.Value<int?>("Limit") ?? 10).ToList();
-                return Web.Json(new JArray(scored.Select(x => new JObject
-                {
-                    ["AssetPath"] = x.a["assetPath"], ["AssetName"] = x.a["metadata"]?["assetName"], ["Score"] = x.score,
-                    ["TotalCandidates"] = candidates.Count, ["Metadata"] = x.a["metadata"],
-                })));
+                    var m = a["metadata"] as JObject ?? new JObject();
+                    if (exclude.Contains((string)a["assetPath"]) || (validated && m.Value<bool?>("generationIsValidated") != true)) continue;
+                    var keywords = (m["keywords"] as JArray)?.Select(k => ((string)k ?? "").ToLowerInvariant()).ToList() ?? new List<string>();
+                    var text = string.Join(" ", new[] { (string)m["assetName"], (string)m["assetDescription"], (string)m["prompt"] }).ToLowerInvariant();
+                    var otherGender = gender == "male" ? "female" : gender == "female" ? "male" : null;
+                    if (otherGender != null && keywords.Contains(otherGender)) continue;
+                    var matched = words.Where(w => keywords.Contains(w) || text.Contains(w)).ToList();
+                    if (name != null && text.Contains(name) && !matched.Contains(name)) matched.Add(name);
+                    if (matched.Count == 0) continue;
+                    var genre = (string)m["genre"];
+                    float genreWeight = genre != null ? genreWeights?.Value<float?>(genre) ?? 1f : 1f;
+                    float weighted = matched.Sum(w => weights?.Value<float?>(w) ?? 1f) * genreWeight;
+                    hits.Add(new JObject
+                    {
+                        ["AssetPath"] = a["assetPath"], ["AssetName"] = m["assetName"], ["Genre"] = genre, ["AssetGenre"] = genre,
+                        ["GenreWeight"] = genreWeight, ["AssetKeywords"] = new JArray(keywords), ["MatchedKeywords"] = new JArray(matched),
+                        ["MatchCount"] = matched.Count, ["Score"] = words.Count == 0 ? 1f : (float)matched.Count / words.Count, ["WeightedScore"] = weighted,
+                        ["MatchTier"] = matched.Count >= words.Count ? "Exact" : "Partial", ["TotalCandidates"] = candidates.Count,
+                    });
+                }
+                var best = hits.OrderByDescending(h => (float)h["WeightedScore"]).Take(Math.Max(1, q.Value<int?>("Limit") ?? 1)).ToList();
+                if (best.Count == 0) best.Add(new JObject { ["AssetPath"] = null, ["TotalCandidates"] = candidates.Count, ["MatchCount"] = 0 });
+                return Web.Json(new JArray(best));
             });
 
             app.MapGet("/assets/catalog", (HttpContext ctx) =>
             {
                 string cat = ctx.Request.Query["category"];
-                return Web.Json(new JArray(state.Assets.All(a => cat == null || string.Equals((string)a["metadata"]?["mediaCategory"], cat, StringComparison.OrdinalIgnoreCase)
-                                                                 || string.Equals((string)a["metadata"]?["category"], cat, StringComparison.OrdinalIgnoreCase))
-                    .Select(a => a["metadata"])));
+                return Web.Json(new JArray(state.Assets.All(a => cat == null || string.Equals((string)a["metadata"]?["assetType"], cat, StringComparison.OrdinalIgnoreCase)
+                                                                 || string.Equals((string)a["metadata"]?["category"], cat, StringComparison.OrdinalIgnoreCase)
+                                                                 || string.Equals((string)a["metadata"]?["mediaCategory"], cat, StringComparison.OrdinalIgnoreCase))
+                    .Select(a => new JObject
+                    {
+                        ["AssetPath"] = a["assetPath"], ["AssetName"] = a["metadata"]?["assetName"], ["Genre"] = a["metadata"]?["genre"],
+                        ["Keywords"] = a["metadata"]?["keywords"] as JArray ?? new JArray(),
+                    })));
             });
 
             // {operation: "delete"|"update", assets:[{id, gameId, ...fields}]}
