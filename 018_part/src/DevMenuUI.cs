@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using Attributes;
 using Backend;
 using Cysharp.Threading.Tasks;
 using StoryGraph;

@@ -5,7 +5,6 @@ using PelnoRo.Models;
 using UnityEngine;
 using Steamworks;
 using System.Linq;
-using UnityEngine.Purchasing;
 using UnityEngine.Networking;
 public class StoreProductManager : Singleton<StoreProductManager>
 {
