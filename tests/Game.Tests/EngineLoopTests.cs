@@ -52,7 +52,7 @@ namespace Game.Tests
             int code;
             try
             {
-                code = PlayerHost.Run(typeof(Program).Assembly, new[] { SceneLoader.Root(typeof(Probe)) }, new StringReader("wait 0.5\n"));
+                code = PlayerHost.Run(typeof(EngineLoopTests).Assembly, new[] { SceneLoader.Root(typeof(Probe)) }, new StringReader("wait 0.5\n"));
             }
             finally { SynchronizationContext.SetSynchronizationContext(previous); }
 

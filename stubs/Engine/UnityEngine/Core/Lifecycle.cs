@@ -15,10 +15,16 @@ namespace UnityEngine
         {
             return s_Methods.GetOrAdd((type, name), key =>
             {
+                MethodInfo withArg = null;
                 for (var t = key.Item1; t != null && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
                     foreach (var m in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (m.Name == key.Item2 && m.GetParameters().Length <= 1 && !m.IsAbstract && !m.ContainsGenericParameters) return m;
-                return null;
+                    {
+                        if (m.Name != key.Item2 || m.IsAbstract || m.ContainsGenericParameters) continue;
+                        int n = m.GetParameters().Length;
+                        if (n == 0) return m;
+                        if (n == 1 && withArg == null) withArg = m;
+                    }
+                return withArg;
             });
         }
 
