@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Backend;
+using Cysharp.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class BootTests
+    {
+        /// <summary>Runs <paramref name="work"/> on the player loop's main thread, stepping frames until it ends.</summary>
+        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
+        {
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                PlayerLoopRunner.Step();
+                var task = work().AsTask();
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline)
+                {
+                    PlayerLoopRunner.Step();
+                    Thread.Sleep(5);
+                }
+                Assert.True(task.IsCompleted, "timed out");
+                return task.GetAwaiter().GetResult();
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "boot-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        [Fact]
+        public void VersionWithNoBackendStopsTheStartWithVersionMismatch()
+        {
+            var backendDir = TempDir();
+            File.WriteAllText(Path.Combine(backendDir, "retired-versions.txt"), Application.version + "\n");
+            using var backend = new Disposer(BackendHost.Start(0, backendDir));
+            OutsideHosts.BackendUrl = backend.Host.BaseUrl;
+            Application.DataRoot = TempDir();
+
+            int mismatches = 0, failures = 0;
+            Action onMismatch = () => mismatches++;
+            Action<string> onFailed = _ => failures++;
+            BasicBackendAuthConnection.VersionMismatch += onMismatch;
+            BasicBackendAuthConnection.LoginFailed += onFailed;
+            try
+            {
+                OnLoop(async () =>
+                {
+                    SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(BackendAuthProvider)), SceneLoader.Root(typeof(BasicBackendAuthConnection)) });
+                    await UniTask.WaitUntil(() => mismatches > 0).Timeout(TimeSpan.FromSeconds(20));
+                    return 0;
+                });
+            }
+            finally
+            {
+                BasicBackendAuthConnection.VersionMismatch -= onMismatch;
+                BasicBackendAuthConnection.LoginFailed -= onFailed;
+            }
+            Assert.Equal(1, mismatches);
+            Assert.Equal(0, failures);
+        }
+
+        [Fact]
+        public void TokenIsRefreshedOnlyWithinTwoMinutesOfExpiry()
+        {
+            using var backend = new Disposer(BackendHost.Start(0, TempDir()));
+            OutsideHosts.BackendUrl = backend.Host.BaseUrl;
+            Application.DataRoot = TempDir();
+            Browser.Install();
+            var cache = Path.Combine(Application.persistentDataPath, BackendAuthSettings.CacheFileName);
+
+            var (beforeLogin, signedIn, fresh, refreshed) = OnLoop(async () =>
+            {
+                var auth = new GameObject("auth", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
+                Assert.Equal(RemoteConfigResult.Success, await auth.InitializeAsync());
+                var none = await auth.TryAcquireTokenAsync();
+                bool ok = await auth.InteractiveLoginAsync();
+                var first = await auth.TryAcquireTokenAsync();
+
+                // Four minutes left: still fresh. One minute left: inside the skew, so it is refreshed.
+                var cached = JObject.Parse(File.ReadAllText(cache));
+                cached["expires_on"] = DateTimeOffset.UtcNow.AddMinutes(4);
+                File.WriteAllText(cache, cached.ToString());
+                await auth.InitializeAsync();
+                var stillFirst = await auth.TryAcquireTokenAsync();
+                cached["expires_on"] = DateTimeOffset.UtcNow.AddMinutes(1);
+                File.WriteAllText(cache, cached.ToString());
+                await auth.InitializeAsync();
+                var second = await auth.TryAcquireTokenAsync();
+                return (none, ok ? first : null, stillFirst, second);
+            });
+
+            Assert.Null(beforeLogin);
+            Assert.NotNull(signedIn);
+            Assert.Equal(signedIn, fresh);
+            Assert.NotNull(refreshed);
+            Assert.NotEqual(signedIn, refreshed);
+            Assert.True((DateTimeOffset)JObject.Parse(File.ReadAllText(cache))["expires_on"] > DateTimeOffset.UtcNow.AddMinutes(30));
+        }
+
+        sealed class Disposer : IDisposable
+        {
+            public readonly BackendHost Host;
+            public Disposer(BackendHost host) { Host = host; }
+            public void Dispose() => Host.StopAsync().GetAwaiter().GetResult();
+        }
+    }
+}
