@@ -98,8 +98,18 @@ namespace UnityEngine
                 {
                     if (f.IsInitOnly || f.IsNotSerialized) continue;
                     if (!f.IsPublic && f.GetCustomAttribute<SerializeField>() == null && f.GetCustomAttribute<SerializeReference>() == null) continue;
+                    if (!Serializable(f.FieldType) && f.GetCustomAttribute<SerializeReference>() == null) continue;
                     f.SetValue(dst, CopyValue(f.GetValue(src), map));
                 }
+        }
+
+        private static bool Serializable(Type t)
+        {
+            if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType());
+            if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
+            if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
+            if (t.IsGenericType || t.IsInterface || t.IsAbstract || typeof(Delegate).IsAssignableFrom(t)) return false;
+            return t.IsSerializable || (t.IsValueType && t.Namespace == "UnityEngine");
         }
 
         private static object CopyValue(object v, Dictionary<Object, Object> map)
