@@ -183,12 +183,11 @@ public class AIManager : Singleton<AIManager>
         var modelString = model.ToApiString();
         var llm = model switch
         {
-            LLMModel.GPTRealTime => OAIRealTimeClient,
-            LLMModel.GPTRealTimeMini => OAIRealTimeClient,
-            LLMModel.GPT4o or LLMModel.GPT4oMini or LLMModel.GPT41 or LLMModel.GPT41Mini or LLMModel.GPT41Nano => new OpenAIRestClient(modelString) { ProviderName = providerName },
-            LLMModel.Gemini20Flash or LLMModel.Gemini25Flash or LLMModel.Gemini25Pro or LLMModel.GeminiFlashLite or LLMModel.Gemini30Pro or LLMModel.Gemini3Flash => new GeminiClient(modelString) { ProviderName = providerName },
-            LLMModel.ClaudeHaiku35 or LLMModel.ClaudeSonnet35 or LLMModel.ClaudeSonnet4 or LLMModel.ClaudeOpus45 => new ClaudeClient(modelString) { ProviderName = providerName },
-            LLMModel.Grok3Fast or LLMModel.Grok4 => new GrokClient(modelString) { ProviderName = providerName },
+            LLMModel.OpenAI_Realtime => OAIRealTimeClient,
+            LLMModel.OpenAI_GPT4o or LLMModel.OpenAI_GPT4oMini or LLMModel.OpenAI_GPT54Nano or LLMModel.OpenAI_GPT54Mini or LLMModel.OpenAI_GPT55 or LLMModel.GPT52 => new OpenAIRestClient(modelString) { ProviderName = providerName },
+            LLMModel.Gemini_25Flash or LLMModel.Gemini_25Pro or LLMModel.Gemini_25FlashLite or LLMModel.Gemini_3Pro or LLMModel.Gemini_3Flash or LLMModel.Gemini_31FlashLite or LLMModel.Gemini_35Flash => new GeminiClient(modelString) { ProviderName = providerName },
+            LLMModel.Claude_Haiku35 or LLMModel.Claude_Sonnet35 or LLMModel.Claude_Sonnet4 or LLMModel.Claude45Opus => new ClaudeClient(modelString) { ProviderName = providerName },
+            LLMModel.Grok_3Fast or LLMModel.Grok4 => new GrokClient(modelString) { ProviderName = providerName },
             _ => new GeminiClient(modelString) { ProviderName = providerName }
         };
 
@@ -253,7 +252,7 @@ public class AIManager : Singleton<AIManager>
 
     public ITtsGenerator ResolveTtsByName(string name)
         => ProviderResolver.ResolveTts(name, compoundClientCache,
-            overrides: BuildUnityOverrides().Tts);
+            platformOverride: BuildUnityOverrides().Tts);
 
     public IMeshGenerator ResolveObjectMeshByName(string name)
         => ProviderResolver.ResolveObjectMesh(name, compoundClientCache, BuildUnityOverrides().ObjectMesh);

@@ -56,7 +56,7 @@ namespace AILib.Utils
         public static async UniTask<Mesh> DecimateToCap(
             Mesh source,
             int triangleCap,
-            bool preserveSurface)
+            bool preserveSurface = true)
         {
             if (!Enabled)
             {

@@ -115,7 +115,7 @@ namespace AILib {
 
         public static async UniTask<GameObject> Do(
             string category, string name, string prompt, string meshPath,
-            bool isCharacter,
+            bool isCharacter = false,
             PelnoRo.MeshAlphaMode alphaMode = PelnoRo.MeshAlphaMode.Opaque
         ) {
             // Cleared before waiting for a slot. Because the field is static, a concurrent call
@@ -252,7 +252,7 @@ namespace AILib {
                         // decimated from this already-capped mesh down to 100 triangles, with
                         // silhouette protection turned off because it is never drawn.
                         meshFilter.mesh = await MeshDecimationUtils.DecimateToCap(meshFilter.mesh, 10_000);
-                        colliderMesh = await MeshDecimationUtils.DecimateToCap(meshFilter.mesh, 100, protectSilhouette: false);
+                        colliderMesh = await MeshDecimationUtils.DecimateToCap(meshFilter.mesh, 100, preserveSurface: false);
 
                         var collider = meshFilter.gameObject.AddComponent<MeshCollider>();
                         collider.sharedMesh = colliderMesh;
