@@ -60,6 +60,21 @@ namespace Backend
                 return Web.Json(new JObject { ["marked"] = n });
             });
 
+            // Developer tool (internal players only): a few notifications of each kind from the player's own activity.
+            app.MapPost("/notifications/dev/seed", async (HttpContext ctx) =>
+            {
+                var me = PlayerRoutes.Caller(state, ctx);
+                if (me == null) return Web.Error(401, "not signed in");
+                if (me.Value<bool?>("isInternal") != true) return Web.Error(403, "developer tools are for internal players");
+                string id = (string)me["playerId"], name = (string)me["displayName"];
+                var game = state.Games.All(g => (string)g["creatingUserId"] == id).FirstOrDefault();
+                var gameId = (string)game?["id"];
+                await Add(state, id, "like", "New like", $"{name} liked {game?["name"] ?? "your game"}", id, name, gameId, DreamScore.PointsPerLike);
+                await Add(state, id, "comment", "New comment", $"{name} commented on {game?["name"] ?? "your game"}", id, name, gameId, DreamScore.PointsPerComment);
+                await Add(state, id, "follow", "New follower", $"{name} follows you", id, name, null, 0);
+                return Web.Json(new JObject { ["added"] = 3 });
+            });
+
             app.MapDelete("/notifications", (HttpContext ctx) =>
             {
                 var me = Web.CallerId(ctx);

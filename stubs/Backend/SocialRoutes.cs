@@ -156,6 +156,42 @@ namespace Backend
             app.MapGet("/social/following", (HttpContext ctx) => People(state, ctx, e => (bool)e["following"]));
             app.MapGet("/social/friends", (HttpContext ctx) => People(state, ctx, e => (bool)e["following"] && (bool)e["followedBy"]));
 
+            // Developer tools (internal players only): follow other internal players, drop every follow edge.
+            app.MapPost("/social/dev/random-follows", async (HttpContext ctx) =>
+            {
+                var me = PlayerRoutes.Caller(state, ctx);
+                if (me == null) return Web.Error(401, "not signed in");
+                if (me.Value<bool?>("isInternal") != true) return Web.Error(403, "developer tools are for internal players");
+                var body = await Web.ReadJson(ctx.Request) as JObject;
+                int count = Math.Clamp(body?.Value<int?>("count") ?? 1, 1, 50);
+                bool mutual = body?.Value<bool?>("mutual") ?? false;
+                string myId = (string)me["playerId"];
+                var others = state.Players.All(p => (string)p["playerId"] != myId && p.Value<bool?>("isInternal") == true
+                                                     && state.Follows.Get(myId + "|" + (string)p["playerId"])?.Value<bool?>("following") != true).Take(count).ToList();
+                foreach (var o in others)
+                {
+                    Link(state, me, o, true);
+                    if (mutual) Link(state, o, me, true);
+                }
+                return Web.Json(new JObject { ["added"] = others.Count });
+            });
+            app.MapDelete("/social/dev/follows", (HttpContext ctx) =>
+            {
+                var me = PlayerRoutes.Caller(state, ctx);
+                if (me == null) return Web.Error(401, "not signed in");
+                if (me.Value<bool?>("isInternal") != true) return Web.Error(403, "developer tools are for internal players");
+                string myId = (string)me["playerId"];
+                var touched = new HashSet<string> { myId };
+                foreach (var e in state.Follows.All(e => (string)e["ownerId"] == myId || (string)e["otherId"] == myId))
+                {
+                    state.Follows.Remove((string)e["id"]);
+                    touched.Add((string)e["ownerId"]);
+                    touched.Add((string)e["otherId"]);
+                }
+                foreach (var id in touched) Recount(state, id);
+                return Web.Json(new JObject { ["removed"] = true });
+            });
+
             app.MapGet("/social/profile/{playerId}", (HttpContext ctx, string playerId) =>
             {
                 var me = Web.CallerId(ctx);
@@ -235,25 +271,36 @@ namespace Backend
             if (otherId == myId) return Web.Error(400, "cannot follow yourself");
             var other = state.Players.Get(otherId);
             if (other == null) return Web.Error(404, "no such player");
+            var mine = Link(state, me, other, follow);
+            if (follow) _ = NotificationRoutes.Add(state, otherId, "follow", "New follower", $"{me["displayName"]} follows you", myId, (string)me["displayName"], null, 0);
+            return Web.Json(new JObject { ["following"] = mine["following"], ["followedBy"] = mine["followedBy"], ["blocked"] = mine["blocked"] });
+        }
+
+        /// <summary>Sets whether <paramref name="from"/> follows <paramref name="to"/> (both edges) and recounts both players.</summary>
+        static JObject Link(State state, JObject from, JObject to, bool follow)
+        {
+            string a = (string)from["playerId"], b = (string)to["playerId"];
             JObject Edge(string owner, string o, JObject op) => new()
             {
                 ["id"] = owner + "|" + o, ["ownerId"] = owner, ["otherId"] = o, ["following"] = false, ["followedBy"] = false, ["blocked"] = false,
                 ["createdAtUtc"] = DateTime.UtcNow, ["lastSeenActivityUtc"] = DateTime.UtcNow, ["otherNameSnapshot"] = op["displayName"],
             };
-            var mine = state.Follows.Update(myId + "|" + otherId, e => e["following"] = follow, () => Edge(myId, otherId, other));
-            state.Follows.Update(otherId + "|" + myId, e => e["followedBy"] = follow, () => Edge(otherId, myId, me));
-            foreach (var id in new[] { myId, otherId })
+            var mine = state.Follows.Update(a + "|" + b, e => e["following"] = follow, () => Edge(a, b, to));
+            state.Follows.Update(b + "|" + a, e => e["followedBy"] = follow, () => Edge(b, a, from));
+            Recount(state, a);
+            Recount(state, b);
+            return mine;
+        }
+
+        static void Recount(State state, string id)
+        {
+            var edges = state.Follows.All(e => (string)e["ownerId"] == id);
+            state.UpdatePlayer(id, p =>
             {
-                var edges = state.Follows.All(e => (string)e["ownerId"] == id);
-                state.UpdatePlayer(id, p =>
-                {
-                    p["followingCount"] = edges.Count(e => (bool)e["following"]);
-                    p["followerCount"] = edges.Count(e => (bool)e["followedBy"]);
-                    p["friendCount"] = edges.Count(e => (bool)e["following"] && (bool)e["followedBy"]);
-                });
-            }
-            if (follow) _ = NotificationRoutes.Add(state, otherId, "follow", "New follower", $"{me["displayName"]} follows you", myId, (string)me["displayName"], null, 0);
-            return Web.Json(new JObject { ["following"] = mine["following"], ["followedBy"] = mine["followedBy"], ["blocked"] = mine["blocked"] });
+                p["followingCount"] = edges.Count(e => (bool)e["following"]);
+                p["followerCount"] = edges.Count(e => (bool)e["followedBy"]);
+                p["friendCount"] = edges.Count(e => (bool)e["following"] && (bool)e["followedBy"]);
+            });
         }
 
         static IResult People(State state, HttpContext ctx, Func<JObject, bool> which)
