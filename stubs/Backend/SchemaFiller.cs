@@ -18,7 +18,7 @@ namespace Backend
         };
 
         readonly List<string> words;
-        readonly List<string> names;
+        readonly List<string> names, ids;
         readonly JObject root;
         int cursor;
 
@@ -26,9 +26,24 @@ namespace Backend
         {
             requestText ??= "";
             root = rootSchema;
-            names = Regex.Matches(requestText, "\"([^\"\\n]{2,40})\"|'([^'\\n]{2,40})'")
-                .Select(m => (m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).Trim())
-                .Where(n => n.Length > 1 && !n.Contains('{') && !n.Contains(':')).Distinct().ToList();
+            // Quoted strings of the request: values under id-like keys are what id fields refer to; other short values are names.
+            names = new List<string>();
+            ids = new List<string>();
+            string lastKey = null;
+            foreach (Match m in Regex.Matches(requestText, "\"((?:[^\"\\\\\\n]|\\\\.){1,80})\""))
+            {
+                var value = m.Groups[1].Value.Trim();
+                int next = m.Index + m.Length;
+                while (next < requestText.Length && char.IsWhiteSpace(requestText[next])) next++;
+                if (next < requestText.Length && requestText[next] == ':') { lastKey = value; continue; }
+                bool idKey = lastKey != null && Regex.IsMatch(lastKey, "(Id|ID|_id|^id)$");
+                if (idKey) ids.Add(value);
+                else if (value.Length is > 1 and <= 40 && !value.Contains('{') && !value.Contains(':')) names.Add(value);
+                lastKey = null;
+            }
+            foreach (Match m in Regex.Matches(requestText, "\\b\\w*(?:Id|ID)\\s*[:=]\\s*([A-Za-z0-9_\\-]{1,64})\\b")) ids.Add(m.Groups[1].Value);
+            names = names.Distinct().ToList();
+            ids = ids.Distinct().ToList();
             words = Regex.Matches(requestText, @"\p{L}[\p{L}']{2,}").Select(m => m.Value.ToLowerInvariant())
                 .Where(w => !Stop.Contains(w)).Distinct().ToList();
             if (words.Count == 0) words.AddRange(new[] { "quiet", "story", "place" });
@@ -146,8 +161,10 @@ namespace Backend
             if (value == null)
             {
                 var lower = name.ToLowerInvariant();
-                bool nameLike = lower.EndsWith("name") || lower.EndsWith("title") || lower.EndsWith("id") || lower.EndsWith("ref") || lower is "target" or "character" or "object" or "speaker";
-                if (nameLike && names.Count > 0) value = names[cursor++ % names.Count];
+                bool idLike = lower.EndsWith("id") || lower.EndsWith("ids") || lower.EndsWith("ref");
+                bool nameLike = idLike || lower.EndsWith("name") || lower.EndsWith("title") || lower is "target" or "character" or "object" or "speaker";
+                if (idLike && ids.Count > 0) value = ids[cursor++ % ids.Count];
+                else if (nameLike && names.Count > 0) value = names[cursor++ % names.Count];
                 else if (nameLike) value = Title(NextWord()) + (lower.EndsWith("id") ? "_" + NextWord() : " " + Title(NextWord()));
                 else if (lower.Contains("description") || lower.Contains("text") || lower.Contains("summary") || lower.Contains("prompt")
                          || lower.Contains("dialog") || lower.Contains("line") || lower.Contains("message") || lower.Contains("story") || lower.Contains("content"))
