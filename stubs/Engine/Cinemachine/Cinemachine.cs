@@ -274,6 +274,7 @@ namespace Unity.Cinemachine
         public ICinemachineCamera ActiveVirtualCamera { get; private set; }
         public bool IsBlending => m_Blend != null && !m_Blend.IsComplete;
         public CinemachineBlend ActiveBlend { get => IsBlending ? m_Blend : null; set => m_Blend = value; }
+        public Camera OutputCamera => GetComponent<Camera>();
         public bool IsLiveChild(ICinemachineCamera cam, bool dominantChildOnly = false) => ReferenceEquals(ActiveVirtualCamera, cam);
         public void ManualUpdate() => LateUpdate();
 

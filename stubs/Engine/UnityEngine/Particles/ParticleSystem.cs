@@ -144,3 +144,14 @@ namespace UnityEngine
         private void Awake() { }
     }
 }
+
+namespace UnityEngine
+{
+    public partial class ParticleSystemRenderer : Renderer
+    {
+        public ParticleSystemRenderMode renderMode { get; set; }
+        public Mesh mesh { get; set; }
+        public float minParticleSize { get; set; }
+        public float maxParticleSize { get; set; } = 0.5f;
+    }
+}
