@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using AILib.Internal;
 using Cysharp.Threading.Tasks;
 using PelnoRo;
-using glTFast;
+using GLTFast;
 using Microsoft.CognitiveServices.Speech.Transcription;
 using Newtonsoft.Json.Linq;
 using Utils;
