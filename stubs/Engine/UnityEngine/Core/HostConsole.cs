@@ -57,6 +57,11 @@ namespace UnityEngine
             reader.Start();
         }
 
+        private static System.Threading.Tasks.Task s_Hold;
+
+        /// <summary>The next command waits until <paramref name="work"/> ends (a command's own running job).</summary>
+        public static void HoldUntil(System.Threading.Tasks.Task work) => s_Hold = work;
+
         /// <summary>Queues a command line as if typed (tests, scripts).</summary>
         public static void Enqueue(string line) { Hook(); s_Lines.Enqueue(line); }
 
@@ -70,6 +75,7 @@ namespace UnityEngine
         private static void Pump()
         {
             if (Time.realtimeSinceStartupAsDouble < s_WaitUntil) return;
+            if (s_Hold != null && !s_Hold.IsCompleted) return;
             if (!s_Lines.TryDequeue(out var line)) return;
             if (line == EndOfInput) { Application.Quit(); return; }
             Execute(line);
