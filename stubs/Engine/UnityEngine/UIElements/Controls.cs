@@ -222,7 +222,7 @@ namespace UnityEngine.UIElements
         public Color selectionColor { get; set; }
         public Color cursorColor { get; set; }
         public bool autoCorrection { get; set; }
-        public TouchScreenKeyboard touchScreenKeyboard => null;
+        public UnityEngine.TouchScreenKeyboard touchScreenKeyboard => null;
         public TextEdition textEdition { get; } = new TextEdition();
         public TextSelection textSelection { get; } = new TextSelection();
         public void SelectAll() { selectIndex = 0; cursorIndex = text?.Length ?? 0; }
@@ -245,9 +245,6 @@ namespace UnityEngine.UIElements
         public int selectIndex { get; set; }
         public void SelectAll() { }
     }
-
-    /// <summary>Placeholder for the mobile keyboard (none in the stand-in).</summary>
-    public sealed class TouchScreenKeyboard { }
 
     public class TextField : TextInputBaseField<string>
     {
