@@ -2,7 +2,6 @@ using System;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UIUtils;
 using UI.ButtonFX;
 
 /// <summary>

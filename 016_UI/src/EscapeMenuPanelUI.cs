@@ -1,5 +1,4 @@
 using System;
-using PelnoRo.Utils;
 using UI.ButtonFX;
 using UI.Dialogs.Internal;
 using UnityEngine;

@@ -3,7 +3,6 @@ using System.Linq;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using PelnoRo.Models;
-using Scripts.UI.FX.Ceremony;
 using Utils;
 using TMPro;
 using UnityEngine;

@@ -5,13 +5,11 @@ using System.Text;
 using AILib;
 using Backend;
 using Cysharp.Threading.Tasks;
-using Gameplay.Internal;
 using PelnoRo.Models;
 using UI;
 using UI.ButtonFX;
 using UI.Dialogs.Internal;
 using UI.NewUI.Blur;
-using UI.NewUI.Secondary.Dialogs.Entities;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using PelnoRo.Models;
-using PelnoRo.Utils;
 using UI.ButtonFX;
 using UI.Dialogs.Internal;
 using UnityEngine;

@@ -1,9 +1,6 @@
 using System.IO;
-using UI.NewUI.Generators;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
-using Services;
-using UI.UIUtils;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Video;

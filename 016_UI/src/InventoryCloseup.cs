@@ -11,11 +11,9 @@ using UnityEngine.UI;
 using AILib;
 
 using HighlightPlus;
-using UIUtils;
 using Utils;
 using Cysharp.Threading.Tasks;
 using LanriNia;
-using PelnoRo.Utils;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

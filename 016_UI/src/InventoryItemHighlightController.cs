@@ -1,10 +1,8 @@
 using LanriNia;
-using UIUtils;
 using Utils;
 
 using System.Linq;
 using LanriNia;
-using UIUtils;
 using UnityEngine;
 using Utils;
 using Random = UnityEngine.Random;

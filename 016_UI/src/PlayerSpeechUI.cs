@@ -5,12 +5,10 @@ using System.Collections.Generic;
 using PelnoRo;
 using Vector3 = UnityEngine.Vector3;
 using PlayerSpeech.Internal;
-using SceneManagement.Generators;
 using TMPro;
 using UI;
 using UnityEngine;
 using UnityEngine.UI;
-using static UI.UIUtils;
 using LeTai.Asset.TranslucentImage;
 
 public class PlayerSpeechUI : Singleton<PlayerSpeechUI>, ISubscriber

@@ -4,7 +4,6 @@ using Gameplay.GameFramework;
 using Gameplay.Player;
 using System.Collections.Generic;
 using System.Linq;
-using UIUtils;
 using Unity.AI.Navigation;
 using UnityEngine;
 using Utils;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Scripts.SceneManagement.Generators;
 using UnityEngine;
 using Cysharp.Threading.Tasks;
 

@@ -1,5 +1,4 @@
 using System;
-using PelnoRo.UIUtils;
 using Gameplay.GameFramework;
 using LeTai.Asset.TranslucentImage;
 using UnityEngine;

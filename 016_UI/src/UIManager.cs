@@ -2,7 +2,6 @@ using Cysharp.Threading.Tasks;
 using System;
 using DG.Tweening;
 using System.Collections.Generic;
-using UIUtils;
 using UnityEngine;
 using Random = UnityEngine.Random;
 

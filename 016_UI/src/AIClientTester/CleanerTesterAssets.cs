@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using PelnoRo;
 using PelnoRo.Models;
-using PelnoRo.StaticAI;
 using Newtonsoft.Json;
 using UnityEngine;
 

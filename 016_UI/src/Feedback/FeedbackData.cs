@@ -1,8 +1,5 @@
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
-using Monetization;
-using RalvafenUI;
-using Scripts.UI.FX;
 using UnityEngine;
 using UnityEngine.UI;
 

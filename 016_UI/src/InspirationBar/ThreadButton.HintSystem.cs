@@ -4,10 +4,7 @@ using System.Collections.Generic;
 using TMPro;
 using Cysharp.Threading.Tasks;
 using AILib;
-using UIUtils;
 using DG.Tweening;
-using AIGame.AIManager;
-using Backend.API;
 using Backend;
 
 namespace InspirationBar

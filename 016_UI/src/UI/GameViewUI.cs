@@ -9,8 +9,6 @@ using UnityEngine.UIElements;
 using PelnoRo.Models;
 using Backend;
 using Analytics;
-using Scripts.SceneManagement;
-using Scripts.SceneManagement.Generators;
 using UI.Dialogs.Internal;
 using UI.ButtonFX;
 using UI.Internal.RecentGames;

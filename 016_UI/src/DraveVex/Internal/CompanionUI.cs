@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using AILib;
 using PelnoRo;
 using LanriNia;
-using AIGame.AIManager;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using InspirationBar;
 using TMPro;
 using UI.NewUI.GenerationQueue;
 using UI.NewUI.GenerationQueue.Bubble;
-using UIUtils;
 using UnityEngine;
 using UnityEngine.UI;
 

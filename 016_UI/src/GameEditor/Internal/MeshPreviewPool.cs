@@ -1,6 +1,5 @@
 using AILib;
 using Cysharp.Threading.Tasks;
-using PelnoRo.Core.Utils;
 using UnityEngine;
 
 namespace GameEditor.Internal

@@ -5,7 +5,6 @@ using AILib;
 using LanriNia;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Scripts.Common.Core;
 using PelnoRo.Core.AILib;
 
 namespace StoryGraph.Internal

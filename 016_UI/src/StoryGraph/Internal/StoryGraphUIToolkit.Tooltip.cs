@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using PelnoRo.Core.AILib;
-using UIUtils;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -1,6 +1,5 @@
 using Utils;
 using DG.Tweening;
-using UI.Audio;
 using UnityEngine;
 
 namespace UI.ButtonFX

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UI.Scripts.UI.FX;
 using Utils;
 using DG.Tweening;
-using UI.Audio;
 
 namespace UI.ButtonFX
 {

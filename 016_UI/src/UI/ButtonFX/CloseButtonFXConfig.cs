@@ -1,5 +1,3 @@
-using UI.Audio;
-using UI.Scripts.UI.FX;
 using UnityEngine;
 
 namespace UI.ButtonFX

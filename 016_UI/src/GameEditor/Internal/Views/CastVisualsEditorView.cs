@@ -1,4 +1,3 @@
-using AIGame;
 using AILib;
 using PelnoRo.Models;
 using GameEditor.Internal;

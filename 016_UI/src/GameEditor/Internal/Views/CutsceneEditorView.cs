@@ -1,4 +1,3 @@
-using AIGame;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;

@@ -1,11 +1,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using AIGame.AIManager;
 using PelnoRo.Shared;
 using GameEvents.Internal;
-using LLMRequests;
-using RoomGeometry;
 using UI.NewUI.Notifications;
 using UnityEngine;
 using UnityEngine.UI;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Backend;
 using Cysharp.Threading.Tasks;
-using Scripts.UI;
 using PelnoRo.Models;
 using UI.ButtonFX;
 using UnityEngine.UIElements;

@@ -4,8 +4,6 @@ using System.Linq;
 using Cysharp.Threading.Tasks;
 using PelnoRo.Models;
 using UI.ButtonFX;
-using UI.Common;
-using UI.FX.Internal;
 using UnityEngine;
 using UnityEngine.UIElements;
 

@@ -1,5 +1,4 @@
 using PelnoRo.Models;
-using Gameplay.Playmode;
 using UnityEngine.UIElements;
 
 namespace UI.Internal.RecentGames

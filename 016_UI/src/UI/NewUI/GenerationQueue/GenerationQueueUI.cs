@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using UI.Dialogs.Internal;
 using UI.NewUI.GenerationQueue.Internal;
-using UI.Utils;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UIElements;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Backend;
 using PelnoRo.Models;
-using UI.NewUI.BugReports;
 using UI.NewUI.DreamScoreToast;
 using UI.NewUI.DreamScoreToast.Internal;
 using UnityEngine;

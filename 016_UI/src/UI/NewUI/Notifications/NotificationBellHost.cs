@@ -1,4 +1,3 @@
-using PelnoRo.Shared.Constants;
 using UI.Dialogs.Internal;
 using UnityEngine;
 using UnityEngine.UIElements;

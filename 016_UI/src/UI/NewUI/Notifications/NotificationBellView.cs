@@ -1,5 +1,4 @@
 using Backend;
-using PelnoRo.Shared.Constants;
 using UnityEngine.UIElements;
 
 namespace UI.NewUI.Notifications

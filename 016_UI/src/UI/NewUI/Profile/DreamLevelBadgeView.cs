@@ -1,4 +1,3 @@
-using UI.Styling.NewUI.Elements;
 using UnityEngine;
 using UnityEngine.UIElements;
 using BadgeSlicer = UI.NewUI.Profile.Internal.DreamLevelBadgeSlicer;

@@ -1,4 +1,3 @@
-using UI.Styling.NewUI.Elements;
 using UnityEngine;
 using UnityEngine.UI;
 using UIElement = UnityEngine.UIElements.VisualElement;

@@ -6,7 +6,6 @@ using Cysharp.Threading.Tasks;
 using PelnoRo.Models;
 using UI.Internal.RecentGames;
 using UI.NewUI.Profile.Internal;
-using UI.Styling.NewUI.Elements;
 using UnityEngine;
 using UnityEngine.UIElements;
 

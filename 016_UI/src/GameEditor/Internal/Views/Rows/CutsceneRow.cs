@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using PelnoRo;
-using PelnoRo.Core.Generators;
 using PelnoRo.Models;
 using GameLogic.Internal;
 using UnityEngine.UIElements;

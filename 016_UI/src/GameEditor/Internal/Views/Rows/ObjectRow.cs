@@ -1,6 +1,5 @@
 using Cysharp.Threading.Tasks;
 using PelnoRo;
-using PelnoRo.Core.Generators;
 using PelnoRo.Models;
 using System.Collections.Generic;
 using UnityEngine.UIElements;

@@ -5,16 +5,10 @@ using System.Globalization;
 using System.Linq;
 using Cysharp.Threading.Tasks;
 using PelnoRo.Models;
-using Scripts.UI.FX.Ceremony;
 using UI.Internal.RecentGames;
-using UI.NewUI.AppMenu.Card;
-using UI.NewUI.GamePage.Internal;
 using UI.NewUI.LevelUp;
 using UI.NewUI.Profile.Internal;
 using UI.NewUI.Progression;
-using UI.NewUI.QuickBar.MiniPlayer.Internal;
-using UIUtils;
-using UIUtils.Internal;
 using UnityEngine;
 using UnityEngine.UIElements;
 

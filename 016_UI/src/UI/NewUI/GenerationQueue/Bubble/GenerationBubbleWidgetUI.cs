@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using DraveVex.Internal;
 using Cysharp.Threading.Tasks;
-using PelnoRo.UI.UIToolkit;
-using GameFlow;
 using UI.NewUI.DreamScoreToast;
 using UI.NewUI.DreamScoreToast.Internal;
 using LeTai.Asset.TranslucentImage;

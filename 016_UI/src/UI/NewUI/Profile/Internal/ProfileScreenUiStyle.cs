@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using TMPro;
-using UI.NewUI.Profile.Components;
 using UI.NewUI.Profile.Internal;
 using UnityEngine;
 using UnityEngine.UI;
