@@ -93,7 +93,7 @@ public class SittingController : MonoBehaviour
         if (seatInfo == null) return false;
 
         // Facing is locked for the whole sit so other facing requests cannot turn the seated body.
-        facingController?.Face(null, initialFacingOnly: true);
+        facingController?.Face(null, setLookTarget: false);
         bodyLock = facingController?.LockBody();
         pendingSeatInfo = seatInfo.Value;
         transitionCoroutine = StartCoroutine(SitDownCoroutine());

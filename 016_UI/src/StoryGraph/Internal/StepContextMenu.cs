@@ -94,7 +94,7 @@ namespace StoryGraph.Internal
 
             // Complete the prerequisites first
             await StepCompleter.FastForwardSteps(prereqs, forceAll: true,
-                exceptStepName: includeTarget ? null : stepName);
+                exemptStepName: includeTarget ? null : stepName);
             // Runs after the prerequisites so the graph refreshes before the target's own
             // completion, which may wait for a branch choice.
             onCompleted?.Invoke();

@@ -247,13 +247,13 @@ namespace Behaviour.NPC
             // If no speech display exists, nothing is enqueued and onComplete never fires, so the
             // awaiting loop waits without end.
             UIInterface.SpeechDisplay?.Enqueue(
-                speakerName: speaker.PelnoRoObj.Name,
-                message: text,
-                muteSound: false,
-                showSpeechBubble: () => speaker.SetTalking(true, talkingStyle),
-                onSubtitlesComplete: _ => onComplete?.Invoke(),
-                onHideSpeechBubbleComplete: () => speaker.SetTalking(false),
-                waitForPreviousMessages: true,
+                character: speaker.PelnoRoObj.Name,
+                text: text,
+                stageAction: false,
+                onStart: () => speaker.SetTalking(true, talkingStyle),
+                onComplete: _ => onComplete?.Invoke(),
+                onAudioComplete: () => speaker.SetTalking(false),
+                skipFocus: false,
                 performance: performance);
         }
 

@@ -13,12 +13,12 @@ namespace GameEvents.Internal
 
             var tcs = new UniTaskCompletionSource();
             UIInterface.SpeechDisplay?.Enqueue(
-                speakerName: speaker.Name,
-                content: text,
-                narration: false,
-                onDisplay: () => Gameplay.Animations.Playables.CharacterTalkAnimUtil.SetTalking(speaker, true),
+                character: speaker.Name,
+                text: text,
+                stageAction: false,
+                onStart: () => Gameplay.Animations.Playables.CharacterTalkAnimUtil.SetTalking(speaker, true),
                 onComplete: _ => tcs.TrySetResult(),
-                onForceDisplayed: () => Gameplay.Animations.Playables.CharacterTalkAnimUtil.SetTalking(speaker, false));
+                onAudioComplete: () => Gameplay.Animations.Playables.CharacterTalkAnimUtil.SetTalking(speaker, false));
 
             // Resolves only when the speech display reports completion; if no display exists this
             // await never ends.

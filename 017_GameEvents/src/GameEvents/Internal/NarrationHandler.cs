@@ -35,7 +35,7 @@ namespace GameEvents.Internal
 
             var tcs = new UniTaskCompletionSource();
             UIInterface.SpeechDisplay.Enqueue(
-                "Narrator", narrationText,
+                "Narrator", narrationText, false,
                 onComplete: delegate { tcs.TrySetResult(); });
 
             // The loop ends either when the speech display calls back or when fast-forward starts

@@ -74,7 +74,7 @@ namespace GameEvents.Internal
             await UniTask.Delay(200);
 
             // Face the target and wait until the character is aligned.
-            facingController.Face(targetObj.transform, force: true);
+            facingController.Face(targetObj.transform);
             // The wait also ends on fast-forward, so a character that never aligns cannot hang the
             // event while skipping.
             await UniTask.WaitUntil(() => facingController.IsAligned || GameFlow.FastForward);
@@ -141,7 +141,7 @@ namespace GameEvents.Internal
                 // finish on its own.
                 if (GameFlow.FastForward) UIInterface.SpeechDisplay?.Exit();
                 workingController.StopWorking();
-                facingController.Face(null, force: true);
+                facingController.Face(null);
                 npcBehaviour?.SetScriptedMode(false);
                 if (!isPlayer)
                 {

@@ -38,7 +38,7 @@ namespace Gameplay.Controllers.Internal
 
             // Turn to face the other character before stepping back
             var facingController = character1.gameObject.GetOrAddComponent<FacingController>();
-            facingController.Face(character2, smooth: true);
+            facingController.Face(character2);
             
             // Waits every frame until aligned; there is no timeout, so a controller that never
             // aligns keeps this task pending.
@@ -48,7 +48,7 @@ namespace Gameplay.Controllers.Internal
             }
             
             // Release the facing target before the step back
-            facingController.Face(null, smooth: true);
+            facingController.Face(null);
             
             await PlayStepBackAnimation(player, character1, character2, threshold);
         }
