@@ -8,6 +8,9 @@ namespace Backend
 {
     internal static class PaymentRoutes
     {
+        /// <summary>A checkout session not paid within this time expires.</summary>
+        static readonly TimeSpan SessionLifetime = TimeSpan.FromHours(24);
+
         /// <summary>The product list kept in {data}/products.json; written with this starting catalog the first time.</summary>
         static List<JObject> Products(State state)
         {
@@ -73,6 +76,8 @@ namespace Backend
                 if (me == null) return Web.Error(401, "not signed in");
                 var p = state.Purchases.Get(purchaseId);
                 if (p == null || (string)p["playerId"] != me) return Web.Error(404, "no such purchase");
+                if ((string)p["status"] == "Pending" && (DateTime)p["createdAt"] < DateTime.UtcNow - SessionLifetime)
+                    p = state.Purchases.Update(purchaseId, x => x["status"] = "Expired");
                 return Web.Json(new JObject { ["purchaseId"] = purchaseId, ["status"] = p["status"], ["vipActivated"] = p.Value<bool?>("vipActivated") ?? false });
             });
 
@@ -95,7 +100,7 @@ namespace Backend
         public static bool MarkPaid(State state, string purchaseId)
         {
             var p = state.Purchases.Get(purchaseId);
-            if (p == null || (string)p["status"] != "Pending") return false;
+            if (p == null || (string)p["status"] != "Pending" || (DateTime)p["createdAt"] < DateTime.UtcNow - SessionLifetime) return false;
             var product = Products(state).FirstOrDefault(x => (string)x["productId"] == (string)p["productId"]);
             Grant(state, (string)p["playerId"], product, "stripe");
             state.Purchases.Update(purchaseId, x => { x["status"] = "Completed"; x["vipActivated"] = product.Value<bool?>("isVIP") == true; x["paidAt"] = DateTime.UtcNow; });

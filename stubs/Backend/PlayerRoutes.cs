@@ -259,9 +259,11 @@ namespace Backend
             return enough ? Web.Json(updated) : Web.Error(402, $"not enough credits: {price} needed", "insufficient_credits");
         }
 
+        /// <summary>The record as sent: unseen notifications counted, a lapsed VIP period shown as not VIP.</summary>
         public static JObject WithUnseen(State state, JObject player)
         {
             var id = (string)player["playerId"];
+            if (player["vipExpirationUtc"]?.Type == JTokenType.Date && (DateTime)player["vipExpirationUtc"] <= DateTime.UtcNow) player["isVip"] = false;
             player["unseenNotificationCount"] = state.Notifications.All(n => (string)n["recipientId"] == id && !(bool)n["seen"]).Count;
             return player;
         }
