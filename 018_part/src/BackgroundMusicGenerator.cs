@@ -14,7 +14,6 @@ using Backend;
 using Utils;
 using AILib;
 using PelnoRo.Models;
-using PelnoRo.Utils;
 
 /// <summary>
 /// Editor-side tool that imports clips as WAV files into the local generation cache, has the AI

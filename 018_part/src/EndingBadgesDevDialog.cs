@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AIGame.AIManager;
 using Backend;
 using Cysharp.Threading.Tasks;
 using UnityEngine;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using LanriNia;
 using AILib;
 using Backend;
-using Gameplay.UI;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.Rendering;
 using UnityEngine.Profiling;
-using UnityEngine.LowLevel;
 using TMPro;
 
 /// <summary>

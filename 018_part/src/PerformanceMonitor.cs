@@ -1,10 +1,6 @@
 using System.Collections.Generic;
 using System.Text;
 using LanriNia;
-using AIGame.AIManager;
-using AIGame.AILib;
-using PelnoRo.AILibrary;
-using PelnoRo.Shared.Utils;
 using UnityEngine;
 using UnityEngine.Profiling;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
-using PelnoRo.Shared.Utils;
 using UnityEngine;
 using UnityEngine.Profiling;
 using UnityEngine.SceneManagement;

@@ -4,9 +4,8 @@ using IngameDebugConsole;
 using PelnoRo;
 using Backend;
 using AILib;
-using UIUtils;
 using UnityEngine;
-using static UIUtils.UIInterface;
+using static UIInterface;
 
 [DevCommands]
 public class SoundEffectsCommands
