@@ -10,6 +10,13 @@ namespace Backend
 {
     internal static class MediaProxies
     {
+        /// <summary>Providers with routes of their own; any other service name is a fal-style queue.</summary>
+        static readonly HashSet<string> NotQueues = new(StringComparer.OrdinalIgnoreCase)
+        {
+            "openai", "gemini", "claude", "grok", "tripo", "meshy", "rodin", "trellis", "runpodtrellis", "uthana", "runware",
+            "runpoddiffrhythm", "replicate", "piapi", "hume", "elevenlabs", "worldlabs", "endings",
+        };
+
         public static void Map(WebApplication app, State state)
         {
             app.MapPost("/api/runware/v1", async (HttpContext ctx) =>
@@ -47,6 +54,7 @@ namespace Backend
             // fal-style queue submit on any provider service name and model path.
             app.MapPost("/api/{service}/{**model}", async (HttpContext ctx, string service, string model) =>
             {
+                if (NotQueues.Contains(service)) return Web.Error(404, $"no route /api/{service}/{model}");
                 model = Uri.UnescapeDataString(model ?? "");
                 var (payload, context) = Web.Unwrap(await Web.ReadJson(ctx.Request));
                 var p = payload as JObject ?? new JObject();

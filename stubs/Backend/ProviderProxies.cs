@@ -67,6 +67,7 @@ namespace Backend
                 var gens = new JArray(Enumerable.Range(0, n).Select(_ =>
                 {
                     var gid = State.NewId();
+                    state.Tasks["humegen:" + gid] = new JObject { ["text"] = text };
                     return new JObject
                     {
                         ["generation_id"] = gid, ["duration"] = seconds, ["file_size"] = bytes.Length,
@@ -87,6 +88,7 @@ namespace Backend
                 var (payload, _) = Web.Unwrap(await Web.ReadJson(ctx.Request));
                 var name = (string)payload["name"];
                 if (string.IsNullOrWhiteSpace(name)) return Web.Error(400, "name is required");
+                if (!state.Tasks.ContainsKey("humegen:" + (string)payload["generation_id"])) return Web.Error(404, "no such generation_id");
                 var id = Guid.NewGuid().ToString();
                 state.Tasks["voice:" + id] = new JObject { ["id"] = id, ["name"] = name, ["provider"] = "CUSTOM_VOICE" };
                 return Web.Json(state.Tasks["voice:" + id]);

@@ -68,6 +68,33 @@ namespace Backend
         }
     }
 
+    /// <summary>Rows only ever added (AI call records): kept in memory and appended to {dataDir}/{name}.jsonl.</summary>
+    internal sealed class Log
+    {
+        readonly string path;
+        readonly object gate = new();
+        readonly List<JObject> rows = new();
+
+        public Log(string dataDir, string name)
+        {
+            path = Path.Combine(dataDir, name + ".jsonl");
+            if (File.Exists(path))
+                foreach (var line in File.ReadLines(path))
+                    if (!string.IsNullOrWhiteSpace(line)) rows.Add(JObject.Parse(line));
+        }
+
+        public void Add(JObject row)
+        {
+            lock (gate)
+            {
+                rows.Add(row);
+                File.AppendAllText(path, row.ToString(Formatting.None) + "\n");
+            }
+        }
+
+        public List<JObject> All(Func<JObject, bool> where) { lock (gate) return rows.Where(where).ToList(); }
+    }
+
     internal sealed class State
     {
         public readonly string DataDir;
@@ -75,7 +102,8 @@ namespace Backend
         public IServiceProvider Services;
 
         public readonly Table Players, Games, Comments, Likes, Follows, Notifications, Purchases, Feedback,
-            Referrals, Assets, AiCalls, Votes, Products, Messages;
+            Referrals, Assets, Votes, Products, Messages;
+        public readonly Log AiCalls;
         public readonly ConcurrentDictionary<string, bool> AcceptedTransactions = new();
         public readonly ConcurrentDictionary<string, JObject> Tasks = new();
         public readonly ConcurrentDictionary<string, AuthCode> AuthCodes = new();
@@ -102,7 +130,7 @@ namespace Backend
             Feedback = new Table(DataDir, "feedback");
             Referrals = new Table(DataDir, "referrals");
             Assets = new Table(DataDir, "assets");
-            AiCalls = new Table(DataDir, "aicalls");
+            AiCalls = new Log(DataDir, "aicalls");
             Votes = new Table(DataDir, "votes");
             Products = new Table(DataDir, "products");
             Messages = new Table(DataDir, "messages");

@@ -83,7 +83,7 @@ namespace Backend
                 ["player"] = CallerId(ctx),
                 ["at"] = DateTime.UtcNow,
             };
-            state.AiCalls.Put(State.NewId("call_"), row);
+            state.AiCalls.Add(row);
             if (costUsd > 0 && !ctx.Response.HasStarted)
                 ctx.Response.Headers["X-AI-Cost-USD"] = costUsd.ToString(System.Globalization.CultureInfo.InvariantCulture);
         }
