@@ -6,6 +6,7 @@ using Cysharp.Threading.Tasks;
 using PelnoRo.Models;
 using UnityEngine;
 using UnityEngine.Networking;
+using PelnoRo;
 
 /// <summary>
 /// Owns the current theme and background clips; Cleanup destroys them, while Clear only drops the

@@ -6,7 +6,6 @@ using System.Text;
 using AILib;
 using Cysharp.Threading.Tasks;
 using PelnoRo;
-using PelnoRo.Input;
 using UnityEngine;
 
 using Debug = UnityEngine.Debug;

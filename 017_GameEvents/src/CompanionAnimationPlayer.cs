@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 
 using PelnoRo;
-using PelnoRo.Input;
 
 using Gameplay.Animations.Playables.Internal;
 

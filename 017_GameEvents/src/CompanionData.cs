@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using AILib;
-using AIManagement.Tasks;
 using Backend;
 using Cysharp.Threading.Tasks;
 using UnityEngine;

@@ -5,6 +5,7 @@ using AILib;
 using Backend;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
+using PelnoRo;
 
 public class CompanionTools : ISubscriber
 {

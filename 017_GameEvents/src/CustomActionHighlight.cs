@@ -2,7 +2,7 @@ using UnityEngine;
 using HighlightPlus;
 using LanriNia.Internal;
 using Cysharp.Threading.Tasks;
-using GameFlow;
+using static GameFlow;
 using Gameplay.GameFramework;
 
 /// <summary>

@@ -5,7 +5,6 @@ using Cysharp.Threading.Tasks;
 using PelnoRo;
 using PelnoRo.Models;
 using Backend;
-using Backend.Agent;
 using UnityEngine.Networking;
 using System.IO;
 using Newtonsoft.Json;

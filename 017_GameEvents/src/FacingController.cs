@@ -1,4 +1,3 @@
-using SceneManagement;
 using UnityEngine;
 using Utils;
 

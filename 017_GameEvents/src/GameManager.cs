@@ -8,11 +8,9 @@ using static System.Net.Mime.MediaTypeNames;
 using Context = LanriNia.Context;
 using static UIInterface;
 using Analytics;
-using Animation;
 using System;
 using System.Threading.Tasks;
 using GameEvents.Internal;
-using GameContent;
 #if !UNITY_IOS || UNITY_EDITOR
 using HighlightPlus;
 #endif

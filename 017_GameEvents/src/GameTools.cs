@@ -169,7 +169,7 @@ public class GameTools : Singleton<GameTools>
             ? $"Game: {AIGameDefinition.CurrentGame.StoryBrief?.StoryTitle ?? "Unknown"}"
             : "No active game";
 
-        Backend.AIFeatureRequestClient.QueueFeatureRequest(new Backend.AIFeatureRequestData
+        Backend.AIFeatureRequestClient.QueueFeatureRequest(new PelnoRo.AIFeatureRequestData
         {
             GameId = AIGameDefinition.CurrentGameId,
             Category = category ?? "general",

@@ -5,7 +5,6 @@ using LanriNia;
 using CameraSystem.Internal;
 using PelnoRo.Shared;
 using Gameplay.GameFramework;
-using SceneManagement;
 using Unity.Cinemachine;
 using UnityEngine;
 

@@ -1,10 +1,10 @@
 using LanriNia;
 using Gameplay.Player;
-using JetBrains.Annotations;
 using UnityEngine;
 using Cysharp.Threading.Tasks;
 using System.Linq;
 using System;
+using AILib;
 
 public class ItemController : Singleton<ItemController>
 {

@@ -1,4 +1,5 @@
 using UnityEngine;
+using PelnoRo;
 
 /// <summary>
 /// Lightweight per-light animation driven from Update.

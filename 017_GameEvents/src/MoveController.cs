@@ -1,9 +1,8 @@
 using LanriNia;
 using Cysharp.Threading.Tasks;
-using PelnoRo.Utils;
 using Gameplay.Animations.Playables;
 using Gameplay.Controllers.Internal;
-using Gameplay.Controllers.Move.Internal;
+using Controllers.Move.Internal;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

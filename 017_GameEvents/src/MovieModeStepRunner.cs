@@ -3,10 +3,9 @@ using System.Threading;
 using LanriNia;
 using Cysharp.Threading.Tasks;
 using Gameplay;
-using Gameplay.Conversation;
-using Gameplay.Dialog;
 using Gameplay.Player;
 using UnityEngine;
+using AILib;
 
 /// <summary>Performs an open step's verb: walk to the target, then do the action (talk, pick up,
 /// examine, use, give or a custom action). The queued work is awaited before returning, so the

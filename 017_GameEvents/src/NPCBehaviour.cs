@@ -5,12 +5,12 @@ using System.Threading;
 using LanriNia;
 using Behaviour.NPC;
 using Behaviour.NPC.Internal;
-using Core.AI;
-using Core.Utils;
 using Cysharp.Threading.Tasks;
 using Gameplay.Animations.Playables;
 using Gameplay.Controllers.Internal;
 using UnityEngine;
+using AILib;
+using PelnoRo;
 
 /// <summary>
 /// Drives one room character by cycling through its behaviours each frame; stands aside while

@@ -2,10 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LanriNia;
-using Core.AI;
-using Core.Utils;
 using UnityEngine;
 using UnityEngine.AI;
+using AILib;
 
 /// <summary>
 /// Picks and times this character's jobs at room objects. It claims each target so two characters

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Backend;
 using UnityEngine;
+using AILib;
 
 /// <summary>
 /// Singleton class for managing the current room

@@ -6,6 +6,7 @@ using Backend;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
 using UnityEngine;
+using Utils;
 
 /// <summary>
 /// Keeps played games on this device (one JSON file a game, progress included) and starts a game

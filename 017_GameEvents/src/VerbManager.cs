@@ -1,10 +1,10 @@
-using AIGame.AIManager;
 using LanriNia;
 using Cysharp.Threading.Tasks;
 using PelnoRo;
 using Managers.Internal;
 using Steps.Internal;
 using Utils;
+using AILib;
 
 /// <summary>
 /// Handles game-level actions, such as receiving input from player via command/query and converting that into actions based on results from an LLM

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AILib;
-using AILib.AI;
 using LanriNia;
 using LanriNia.Internal;
 using Cysharp.Threading.Tasks;

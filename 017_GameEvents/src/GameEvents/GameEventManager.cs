@@ -4,6 +4,7 @@ using LanriNia;
 using GameLogic;
 using GameEvents.Internal;
 using UnityEngine;
+using AILib;
 
 namespace GameEvents
 {

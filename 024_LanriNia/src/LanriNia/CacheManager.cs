@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using AILib;
+using PelnoRo;
 
 
 namespace LanriNia

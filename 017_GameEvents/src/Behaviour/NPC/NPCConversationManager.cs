@@ -5,6 +5,7 @@ using LanriNia;
 using Cysharp.Threading.Tasks;
 using Gameplay.Animations.Playables;
 using UnityEngine;
+using AILib;
 
 namespace Behaviour.NPC
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Gameplay.Room;
 using UnityEngine;
 using Utils;
 

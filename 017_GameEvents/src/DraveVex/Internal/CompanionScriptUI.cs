@@ -1,6 +1,5 @@
 using AILib;
 using UI;
-using UIUtils;
 using UnityEngine;
 using TMPro;
 using UnityEngine.SceneManagement;

@@ -5,6 +5,7 @@ using Cysharp.Threading.Tasks;
 using Gameplay.GameFramework;
 using UnityEngine;
 using Utils;
+using AILib;
 
 namespace GameEvents.Internal
 {

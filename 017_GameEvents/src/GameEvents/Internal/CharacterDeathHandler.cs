@@ -3,6 +3,7 @@ using System.ComponentModel;
 using Gameplay.Animations.Playables;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
+using AILib;
 
 namespace GameEvents.Internal
 {

@@ -6,6 +6,7 @@ using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.AI;
 using Utils;
+using AILib;
 
 namespace GameEvents.Internal
 {

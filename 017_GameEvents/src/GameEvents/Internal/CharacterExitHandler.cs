@@ -5,6 +5,7 @@ using Gameplay.Animations.Playables;
 using Gameplay.GameFramework;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
+using AILib;
 
 namespace GameEvents.Internal
 {

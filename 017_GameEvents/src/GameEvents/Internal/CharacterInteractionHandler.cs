@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using AIGame.GameEvents;
 using Cysharp.Threading.Tasks;
 using Gameplay.Animations.Playables;
 using UnityEngine;
 using UnityEngine.AI;
+using AILib;
 
 namespace GameEvents.Internal;
 

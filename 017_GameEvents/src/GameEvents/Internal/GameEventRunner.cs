@@ -4,7 +4,7 @@ using LanriNia;
 using Cysharp.Threading.Tasks;
 using Gameplay.GameFramework;
 using UnityEngine;
-using UIUtils;
+using AILib;
 
 namespace GameEvents.Internal
 {

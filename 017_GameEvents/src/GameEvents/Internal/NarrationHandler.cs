@@ -1,6 +1,7 @@
 using LanriNia;
 using Cysharp.Threading.Tasks;
 using Gameplay.GameFramework;
+using AILib;
 
 namespace GameEvents.Internal
 {

@@ -3,6 +3,7 @@ using Cysharp.Threading.Tasks;
 using GameEvents.Internal;
 using Gameplay.GameFramework;
 using UnityEngine;
+using AILib;
 
 namespace GameEvents.Internal
 {

@@ -4,6 +4,7 @@ using Cysharp.Threading.Tasks;
 using Gameplay.GameFramework;
 using LanriNia;
 using UnityEngine;
+using AILib;
 
 namespace GameEvents.Internal
 {

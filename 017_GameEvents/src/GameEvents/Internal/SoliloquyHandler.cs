@@ -1,5 +1,6 @@
 using Cysharp.Threading.Tasks;
 using Gameplay.GameFramework;
+using AILib;
 
 namespace GameEvents.Internal
 {

@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using LanriNia;
 using Cysharp.Threading.Tasks;
-using PelnoRo.Core.Utils;
 using UnityEngine;
+using AILib;
 
 namespace GameEvents.Internal
 {

@@ -9,6 +9,7 @@ using Cysharp.Threading.Tasks;
 using PelnoRo.Models;
 using UnityEngine;
 using Utils;
+using PelnoRo;
 
 namespace GameLogic.Internal
 {

@@ -7,7 +7,6 @@ using Backend;
 using Cysharp.Threading.Tasks;
 using PelnoRo;
 using PelnoRo.Models;
-using Cyreren;
 using UnityEngine;
 using Utils;
 

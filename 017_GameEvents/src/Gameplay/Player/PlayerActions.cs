@@ -2,6 +2,7 @@ using System.Linq;
 using Cysharp.Threading.Tasks;
 using LanriNia;
 using UnityEngine;
+using AILib;
 
 namespace Gameplay.Player
 {

@@ -9,7 +9,6 @@ using Backend;
 using DraveVex;
 using AILib;
 using UI;
-using UIUtils;
 using UnityEngine;
 using UnityEngine.Audio;
 

@@ -3,6 +3,7 @@ using LanriNia;
 using Gameplay;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
+using AILib;
 
 namespace Steps.Internal
 {

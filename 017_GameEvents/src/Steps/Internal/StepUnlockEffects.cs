@@ -1,6 +1,7 @@
 using System.Linq;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
+using AILib;
 
 namespace Steps.Internal
 {

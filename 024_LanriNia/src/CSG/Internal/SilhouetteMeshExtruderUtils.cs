@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Scripts.RuntimeCSG.Core;
 using UnityEngine;
 
 namespace CSG.Internal

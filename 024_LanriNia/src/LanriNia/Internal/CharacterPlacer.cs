@@ -2,10 +2,10 @@ using System;
 using System.Linq;
 using Utils;
 using LanriNia;
-using AIManager;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.AI;
+using AILib;
 using Debug = UnityEngine.Debug;
 using Random = UnityEngine.Random;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Utils;
 using LanriNia;
-using AIManager;
 using Cysharp.Threading.Tasks;
 using Unity.AI.Navigation;
 using UnityEngine;

@@ -1,7 +1,6 @@
 using System;
 using Cysharp.Threading.Tasks;
 using RootMotion.FinalIK;
-using ThirdParty.RootMotion;
 using UnityEngine;
 
 namespace Controllers.PickUp.Internal

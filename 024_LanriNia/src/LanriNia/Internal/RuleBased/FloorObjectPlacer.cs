@@ -4,6 +4,9 @@ using System.Linq;
 using LanriNia;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
+using PelnoRo;
+using Vector3 = UnityEngine.Vector3;
+using Bounds = UnityEngine.Bounds;
 
 namespace LanriNia.Internal.RuleBased
 {

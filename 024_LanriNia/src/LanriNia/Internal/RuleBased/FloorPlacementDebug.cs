@@ -1,6 +1,6 @@
 using LanriNia;
 using Cysharp.Threading.Tasks;
-using GameConfig;
+using static GameConfig;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,6 @@
 using UnityEngine;
 using Cysharp.Threading.Tasks;
-using GameConfig;
+using static GameConfig;
 using Utils;
 
 namespace LanriNia.Internal.RuleBased

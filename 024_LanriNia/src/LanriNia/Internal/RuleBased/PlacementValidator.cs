@@ -5,8 +5,6 @@ using System.Linq;
 using UnityEngine;
 using Utils;
 using LanriNia;
-using LanriNia.Edge;
-using Gameplay.Props.Furniture;
 
 namespace LanriNia.Internal.RuleBased
 {

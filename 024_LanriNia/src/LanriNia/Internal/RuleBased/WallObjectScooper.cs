@@ -1,5 +1,4 @@
 using UnityEngine;
-using LanriNia.Edge;
 
 namespace LanriNia.Internal.RuleBased
 {

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using Gameplay.Controllers.Internal;
-using Gameplay.Config;
 using UnityEngine;
 using Utils;
 
 using Debug = UnityEngine.Debug;
 
-using Gameplay.GameplayObjects;
 using Managers;
 
 namespace Gameplay.Controllers.Internal.Sitting

@@ -1,5 +1,9 @@
 using System.Collections.Generic;
 using UnityEngine;
+using PelnoRo;
+using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
+using Bounds = UnityEngine.Bounds;
 
 namespace LanriNia.Internal.RuleBased.TabletopPlacement
 {

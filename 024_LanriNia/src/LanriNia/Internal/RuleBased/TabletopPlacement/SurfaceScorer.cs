@@ -4,6 +4,11 @@ using System.Linq;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using Utils;
+using PelnoRo;
+using Vector3 = UnityEngine.Vector3;
+using Color = UnityEngine.Color;
+using Bounds = UnityEngine.Bounds;
+using Quaternion = UnityEngine.Quaternion;
 
 namespace LanriNia.Internal.RuleBased.TabletopPlacement {
 
