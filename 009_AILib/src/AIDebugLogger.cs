@@ -171,7 +171,7 @@ public static class AIDebugLogger
     /// <param name="logType">Log category</param>
     /// <param name="timingSeconds">Optional timing information in seconds</param>
     /// <param name="callerStackTrace">Optional caller stack trace appended to the console output</param>
-    public static void LogResponse(string title, string responseContent, JObject jsonResponse, AILogType logType, float? timingSeconds = null, string callerStackTrace = null)
+    public static void LogResponse(string title, string responseContent, JObject jsonResponse, AILogType logType = AILogType.General, float? timingSeconds = null, string callerStackTrace = null)
     {
         if (SuppressLogs) return;
 

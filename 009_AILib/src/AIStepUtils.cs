@@ -391,11 +391,11 @@ public static class AIStepUtils
 			// to other verbs.
 			if (step.Verb is not TalkToVerb)
 			{
-				var invObjects = step.Verb.ObjectsRequired.Where(r => r.type == ItemRequirementType.InInventory).Select(r => r.target).ToList();
+				var invObjects = step.Verb.ObjectsRequired.Where(r => r.type == ItemRequirementType.InInventory).Select(r => r.Name).ToList();
 				if (invObjects.Count > 0)
 					AddField(rows, 1, "Inventory items", TextUtils.CommaList(invObjects), DetailValueHint.Object);
 
-				var worldObjects = step.Verb.ObjectsRequired.Where(r => r.type != ItemRequirementType.InInventory).Select(r => r.target).ToList();
+				var worldObjects = step.Verb.ObjectsRequired.Where(r => r.type != ItemRequirementType.InInventory).Select(r => r.Name).ToList();
 				if (worldObjects.Count > 0)
 					AddField(rows, 1, "World target(s)", TextUtils.CommaList(worldObjects), DetailValueHint.Object);
 

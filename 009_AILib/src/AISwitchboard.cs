@@ -108,7 +108,7 @@ public class AISwitchboard
         public bool WasFallback;
         public string PrimaryProvider;
         public List<string> FailedProviders; // only set when WasFallback is true
-        public List<(string Name, float ElapsedMs, bool TimedOut, string Error)> FailedAttempts; // per-attempt timing
+        public List<(string Provider, float ElapsedMs, bool WasTimeout, string Reason)> FailedAttempts; // per-attempt timing
         public float WinningElapsedMs;
     }
 

@@ -1026,10 +1026,10 @@ public class AssetLibraryProvider : IImageGenerator, IVideoGenerator, IMusicGene
                 // own size.
                 var img = new PelnoRo.ImageData(2, 2);
                 img.LoadImage(cached);
-                var localPath = Path.Combine(PathLocations.GenerationCacheRoot, assetPath);
+                var cachedPath = Path.Combine(PathLocations.GenerationCacheRoot, assetPath);
                 return new List<GeneratedImage>
                 {
-                    new GeneratedImage { Texture = img, Path = localPath, ImageBytes = null, FromAssetDB = true }
+                    new GeneratedImage { Texture = img, Path = cachedPath, ImageBytes = null, FromAssetDB = true }
                 };
             }
         }

@@ -6,7 +6,7 @@ using PelnoRo;
 /// One generated (or library) image: the decoded image, the encoded bytes when new, the local file
 /// path and the reported cost.
 /// </summary>
-public class GeneratedImage
+public struct GeneratedImage
 {
     /// <summary>Why a provider refused or botched an image.</summary>
     public enum FailureTypes

@@ -5,8 +5,6 @@ public enum ItemRequirementType
 {
     /// <summary>The player must have the item in the inventory.</summary>
     InInventory,
-    /// <summary>The player must be holding the item in hand.</summary>
-    Held,
     /// <summary>The item may be in the inventory or in the room.</summary>
     Either
 }

@@ -8,7 +8,7 @@ using System.Linq;
 public static class LinqUtils
 {
     /// <summary>Both sequences in order; a null one counts as empty.</summary>
-    public static IEnumerable<T> ConcatNullSafe<T>(IEnumerable<T> first, IEnumerable<T> second)
+    public static IEnumerable<T> ConcatNullSafe<T>(this IEnumerable<T> first, IEnumerable<T> second)
         => (first ?? Enumerable.Empty<T>()).Concat(second ?? Enumerable.Empty<T>());
 
     /// <summary>The items in random order (a new list; the source is not changed).</summary>

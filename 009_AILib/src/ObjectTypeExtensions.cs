@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Reflection;
 using System.Text.RegularExpressions;
 
 /// <summary>
@@ -30,6 +32,10 @@ public static class ObjectTypeExtensions
     /// <summary>Floor-standing decoration that can fill the middle of the room.</summary>
     public static bool IsFloorDecoration(this ObjectType type) => type is ObjectType.Statue or ObjectType.Sculpture
         or ObjectType.Vase or ObjectType.TallTorch or ObjectType.Column;
+
+    /// <summary>Tall floor furniture that stands against a bare wall to fill it.</summary>
+    public static bool IsWallFillable(this ObjectType type) => type is ObjectType.Cabinet or ObjectType.Dresser
+        or ObjectType.Bookcase or ObjectType.Shelf;
 
     public static bool IsFixture(this ObjectType type) => type == ObjectType.Fixture;
 
@@ -82,5 +88,12 @@ public static class ObjectTypeExtensions
         if (type.IsCeilingMounted() || mounting == ObjectMounting.Ceiling)
             return $"- {subject} the {type.ToStringNoCamel()} from slightly below, hanging from its top.\n";
         return $"- {subject} the whole {type.ToStringNoCamel()} from the front and slightly above, standing upright on its base.\n";
+    }
+
+    /// <summary>What the type is, from its [Description], as a prompt line: "- wall painting: A painting hanging on a wall.".</summary>
+    public static string GetPromptDescription(this ObjectType type)
+    {
+        var description = typeof(ObjectType).GetField(type.ToString())?.GetCustomAttribute<DescriptionAttribute>()?.Description;
+        return $"- {type.ToStringNoCamel()}: {description ?? type.ToStringNoCamel()}\n";
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PelnoRo;
+using PelnoRo.Core.AILib;
 
 /// <summary>
 /// Shared resolver that maps model name strings to generator instances.

@@ -12,6 +12,10 @@ public class StepBranches
     [ExcludeFromSerialization]
     public BranchType Type;
 
+    /// <summary>Name of the step this fork belongs to.</summary>
+    [ExcludeFromSerialization(SerializationType.AI)]
+    public string StepName;
+
     [Description("The options at this fork, one per branch.")]
     public List<BranchOption> Options = new();
 

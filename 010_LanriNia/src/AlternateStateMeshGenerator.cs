@@ -133,7 +133,7 @@ public static class AlternateStateMeshGenerator
     /// </summary>
     public static async Task LoadAlternateStateObjects(AIGameDefinition game)
     {
-        (byte[] bytes, string filePath) = await DreamFile.Load(game.GameId + "/" + AlternateStateObjectsFileName);
+        (byte[] bytes, AssetMetadata filePath) = await DreamFile.Load(game.GameId + "/" + AlternateStateObjectsFileName);
         // A missing or empty cache file is treated as nothing to restore.
         if (bytes == null || bytes.Length == 0)
             return;
@@ -267,7 +267,7 @@ public static class AlternateStateMeshGenerator
                 ImageAssetPath,
                 Visual.Name,
                 Visual.Category,
-                filterForReuse: null,
+                mediaCategory: null,
                 Visual.ObjectType.ToString(),
                 Visual.VisualDescription,
                 text);
@@ -279,9 +279,9 @@ public static class AlternateStateMeshGenerator
                 "Objects",
                 FileUtils.FileFriendlyName(Visual.Category), 
                 512,
-                saveImageFilesToFolder: true,
-                fromLeft: null,
-                overwriteIfPresent: false,
+                forceGenerate: true,
+                outputData: null,
+                ignoreSimilarCache: false,
                 text, 
                 Visual.Name, 
                 ImageAssetPath, null);

@@ -45,7 +45,7 @@ namespace LanriNia
         {
             // The cache check comes before the prompt check, so a stored track is returned even
             // when the brief's description is empty.
-            var (cachedBytes, _, _) = await DreamFile.Load(audioPath);
+            var (cachedBytes, _) = await DreamFile.Load(audioPath);
             if (cachedBytes != null && cachedBytes.Length > 0)
             {
                 return new MusicGenerationResult { AudioBytes = cachedBytes, AssetPath = audioPath, FromCache = true };
@@ -202,7 +202,7 @@ namespace LanriNia
 
                 if (libraryResults.Count > 0)
                 {
-                    var (libBytes, _, _) = await DreamFile.Load(libraryResults[0].AssetPath);
+                    var (libBytes, _) = await DreamFile.Load(libraryResults[0].AssetPath);
                     // A library entry whose file loads empty falls through to generation instead
                     // of returning silence.
                     if (libBytes != null && libBytes.Length > 0)

@@ -101,7 +101,7 @@ namespace LanriNia
                 // mesh-input one. Size 512 and a square output are fixed here, and the prompt
                 // passed in comes from the metadata, which holds promptText and not the text
                 // argument.
-                var generatedImages = await (picsRaw.Any() ? gens.RefImage : gens.MeshInput).GenerateImages(picsRaw, "Meshes", "Images/Character", 512, forceGen, OutputData.Square, savePromptFileIfExists: false, prompt: imageMetadata?.prompt, assetName: imageMetadata?.assetName, assetPath: imageMetadata?.assetPath, tag: AILogType.Character);
+                var generatedImages = await (picsRaw.Any() ? gens.RefImage : gens.MeshInput).GenerateImages(picsRaw, "Meshes", "Images/Character", 512, forceGen, OutputData.Square, ignoreSimilarCache: false, prompt: imageMetadata?.prompt, assetName: imageMetadata?.assetName, assetPath: imageMetadata?.assetPath, logType: AILogType.Character);
                 var capturedImage = generatedImages?.FirstOrDefault();
                 var generatedKeywords = capturedImage?.Keywords;
                 if (generatedKeywords != null && generatedKeywords.Any())
@@ -110,13 +110,13 @@ namespace LanriNia
                     // generated image also feed the mesh keywords built later in meshGen.
                     imageKeywords = generatedKeywords;
                 }
-                imageMetadata.keywords = AssetLibraryProvider.BuildKeywords(imageKeywords, text, "Character", characterName, genderKey: genderKey);
+                imageMetadata.keywords = AssetLibraryProvider.BuildKeywords(imageKeywords, text, "Character", characterName, characterType: genderKey);
 
                 // The image is persisted only when real bytes came back; an empty or null result
                 // still sets RenderedImagePath and returns the texture, which may be null.
                 if (capturedImage?.ImageBytes != null && capturedImage.Value.ImageBytes.Length > 0)
                 {
-                    Backend.DreamFile.Save(capturedImage.Value.ImageBytes, imageMetadata, renewTimestamp: false);
+                    Backend.DreamFile.Save(capturedImage.Value.ImageBytes, imageMetadata, localOnly: false);
                 }
 
                 character.RenderedImagePath = imageMetadata.assetPath;
@@ -131,7 +131,7 @@ namespace LanriNia
             {
                 // The gender key is prefixed with "biped", giving "biped " followed by nothing
                 // when the gender is None, because genderKey is then null.
-                meshMetadata.keywords = AssetLibraryProvider.BuildKeywords(imageKeywords, promptText, "Character", characterName, genderKey: $"biped {genderKey}");
+                meshMetadata.keywords = AssetLibraryProvider.BuildKeywords(imageKeywords, promptText, "Character", characterName, characterType: $"biped {genderKey}");
                 meshMetadata.characterType = "biped";
  
                 // Visual description combined with the story description
@@ -147,7 +147,7 @@ namespace LanriNia
                     (forceGen ? GenerationFlags.None : GenerationFlags.AllowCache),
                     meshMetadata.category, meshMetadata.assetName, meshMetadata.assetPath,
                     characterDetails,
-                    additionalKeywords: character.KeywordList.Append(genderKey),
+                    keywords: character.KeywordList.Append(genderKey),
                     keywordWeights: character.KeywordWeightMap,
                     identityKeywords: character.IdentityList.Append(genderKey));
                 // The timer is disposed by hand here rather than through using, so the mesh
@@ -173,8 +173,8 @@ namespace LanriNia
                         meshResult.FilePath,
                         (float p, string s) => setProgress(0.5f + p * 0.5f, s),
                         meshMetadata.category, meshMetadata.assetName, meshMetadata.assetPath,
-                        taskId: meshResult.GenerationTaskId,
-                        sourceProvider: meshResult.SourceProvider);
+                        meshGenerationTaskId: meshResult.GenerationTaskId,
+                        meshProviderName: meshResult.SourceProvider);
                     GenerationTimingTracker.PushFallbackFromUsageLog(parentTrackName, "Rig", "CharacterRig");
                     if (meshResult.GeneratedObj != null)
                     {
@@ -222,7 +222,7 @@ namespace LanriNia
                 bool isNewlyGenerated = !result.FromAssetLibrary && result.MeshBytes != null && result.MeshBytes.Length > 0;
                 if (isNewlyGenerated)
                 {
-                    Backend.DreamFile.Save(result.MeshBytes, meshMetadata, renewTimestamp: false);
+                    Backend.DreamFile.Save(result.MeshBytes, meshMetadata, localOnly: false);
                 }
 
                 return new CharacterGenerationResult
@@ -323,7 +323,7 @@ namespace LanriNia
             imageMetadata.assetPath = targetImagePath;
             imageMetadata.imagePath = targetImagePath;
 
-            Backend.DreamFile.Save(imageBytes, imageMetadata, renewTimestamp: false);
+            Backend.DreamFile.Save(imageBytes, imageMetadata, localOnly: false);
             CoreServices.MeshLoader.SetRenderedImagePath(generatedObj, targetImagePath);
         }
 

@@ -131,9 +131,9 @@ namespace LanriNia
                 if (coverVideo != null && coverVideo.Length > 0)
                 {
                     // With overwrite false, an existing file at this path is not replaced.
-                    DreamFile.Save(coverVideo, videoMetadata, overwrite: false);
+                    DreamFile.Save(coverVideo, videoMetadata, localOnly: false);
                     game.CoverVideoPath = coverVideoPath;
-                    AIGameDefinition.OnGameDefGeneratedOrUpdated(game);
+                    AIGameDefinition.OnGameDefGeneratedOrUpdated.Invoke(game);
                 }
             }
         }
@@ -284,7 +284,7 @@ namespace LanriNia
             var toSend = visualsWithPrompts.Where(x => x.Image != null).ToList();
 
                 var coverImageMetadata = AssetMetadataBuilder.BuildBase(
-                    coverImagePath, coverName, "Cover Image", MediaCategory.CoverImage, sourceTitle: game.StoryBrief.StoryTitle,
+                    coverImagePath, coverName, "Cover Image", MediaCategory.CoverImage, assetDescription: game.StoryBrief.StoryTitle,
                     prompt: coverPrompt);
                 coverImageMetadata.imagePath = coverImagePath;
                 coverImageMetadata.quality = "1024";
@@ -292,7 +292,7 @@ namespace LanriNia
                 // The prompt is passed as overridePrompt from the metadata, so the text sent is
                 // the full coverPrompt built above.
                 var generatedImages = await AISwitchboard.Obj.CoverImageGenerator
-                .GenerateImagesWithPrompts(toSend, "Images", "Cover Image", 512, true, OutputData.Widescreen, overridePrompt: coverImageMetadata?.prompt,
+                .GenerateImagesWithPrompts(toSend, "Images", "Cover Image", 512, true, OutputData.Widescreen, prompt: coverImageMetadata?.prompt,
                     assetName: coverImageMetadata?.assetName, assetPath: coverImageMetadata?.assetPath)
                 .Track("GenerateCoverImage");
 
@@ -363,14 +363,14 @@ namespace LanriNia
             // below.
             if (firstResult.ImageBytes != null && firstResult.ImageBytes.Length > 0)
             {
-                DreamFile.Save(firstResult.ImageBytes, coverImageMetadata, overwrite: false);
+                DreamFile.Save(firstResult.ImageBytes, coverImageMetadata, localOnly: false);
             }
 
             // The path is set even when no file was written, because the in-memory CoverImage is
             // already usable.
             game.CoverImagePath = coverImagePath;
 
-            AIGameDefinition.OnGameDefGeneratedOrUpdated(game);
+            AIGameDefinition.OnGameDefGeneratedOrUpdated.Invoke(game);
         }
 
         private static async Task RestyleUIAtlas(ImageData coverImage)

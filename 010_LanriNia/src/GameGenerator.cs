@@ -121,7 +121,7 @@ public class GameGenerator
 
         AppendFixupSummary(game, implicitStepsByItem);
 
-        AIGameDefinition.OnGameDefGeneratedOrUpdated(game);
+        AIGameDefinition.OnGameDefGeneratedOrUpdated.Invoke(game);
     }
 
     public static void LogFatalError(string phase, Exception ex)
@@ -242,7 +242,7 @@ public class GameGenerator
             "=== Game Prompt (fed to AI) ===\n" + inspirationPrompt + "\n=== End Game Prompt ===\n\n";
         GenerationSummaryFile.Append(summaryBlock);
 
-        await LLMDefault.Instance.StoreContextOnly(inspirationPrompt);
+        await LLMDefault.Instance.StoreContextOnly(inspirationPrompt, AILogType.Story);
     }
 
     private static string BuildInspirationPrompt(GamePrompt prompt)

@@ -21,7 +21,7 @@ namespace LanriNia
             if (llm == null) return;
             // The prompt asks for JSON-shaped status output. The response is discarded, because a
             // successful round trip is the only check.
-            await llm.Get<PreflightResponse>("Respond with status 'ok'.", "LLM Preflight", default(AILogType), null, 1024, null, "Preflight", null, ct);
+            await llm.Get<PreflightResponse>("Respond with status 'ok'.", "LLM Preflight", default(AILogType), (PelnoRo.ImageData[])null, 1024, null, "Preflight", null, ct);
             PelnoRo.CoreServices.Logger.Log($"[Preflight] StoryLLM ready: {llm.Model}");
         }
 

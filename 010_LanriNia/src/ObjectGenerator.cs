@@ -6,6 +6,7 @@ using Backend;
 using PelnoRo;
 using static PelnoRo.CoreServices;
 using PelnoRo.Models;
+using Utils;
 using static PelnoRo.FileUtils;
 using static TextUtils;
 
@@ -111,8 +112,8 @@ namespace LanriNia
 
             var result = await Pipeline.Generate(
                 director,
-                textToImageGenerator: ctx.TextToImage,
-                imageToMeshGenerator: ctx.ImageToMesh
+                textToImage: ctx.TextToImage,
+                imageToMesh: ctx.ImageToMesh
                 ).Track("Pipeline: " + visual.VisualName);
 
             if (result is not null)
@@ -226,9 +227,9 @@ namespace LanriNia
                     assetPath: MeshAssetPath,
                     assetName: visual.Name,
                     category: visual.Category,
-                    assetType: MediaCategory.GlbModel,
-                    objectType: visual.ObjectType.ToString(),
-                    description: visual.VisualDescription,
+                    mediaCategory: MediaCategory.GlbModel,
+                    mediaType: visual.ObjectType.ToString(),
+                    assetDescription: visual.VisualDescription,
                     prompt: prompt,
                     keywords: visual.KeywordList);
 
@@ -244,9 +245,9 @@ namespace LanriNia
                     assetPath: ImageAssetPath,
                     assetName: Visual.Name,
                     category: Visual.Category,
-                    assetType: MediaCategory.JpegImage,
-                    objectType: Visual.ObjectType.ToString(),
-                    description: Visual.VisualDescription,
+                    mediaCategory: MediaCategory.JpegImage,
+                    mediaType: Visual.ObjectType.ToString(),
+                    assetDescription: Visual.VisualDescription,
                     prompt: text,
                     keywords: ImageKeywords);
 
@@ -258,15 +259,15 @@ namespace LanriNia
                 var images = await AISwitchboard.Obj.MeshInputImageGenerator.GenerateImages(
                     inputImages: Visual.DescriptionInPicture.IsSet() ? RoomImages : null,
 
-                    category: PelnoRo.AssetType.Objects.ToString(),
-                    assetType: Visual.Category.FileFriendlyName(),
-                    imageSize: 512,
-                    forceGen: forceGen,
-                    optionalOutput: null,
-                    useNaturalSize: false,
-                    textToImage: text,
-                    name: Visual.Name,
-                    describedLocation: ImageAssetPath);
+                    rootFolder: PelnoRo.AssetType.Objects.ToString(),
+                    foldername: Visual.Category.FileFriendlyName(),
+                    maxInputResolution: 512,
+                    forceGenerate: forceGen,
+                    outputData: null,
+                    ignoreSimilarCache: false,
+                    prompt: text,
+                    assetName: Visual.Name,
+                    assetPath: ImageAssetPath);
 
                 var renderedImage = images?.FirstOrDefault();
 
@@ -305,17 +306,17 @@ namespace LanriNia
                     Visual.AlphaMode.ToFlags();
 
                 var result = await AISwitchboard.Obj.ObjectMeshGenerator.ImageToGameObject(
-                    inputImage: image,
-                    setProgress: setProgress,
+                    image: image,
+                    progress: setProgress,
                     flags: flags,
                     category: MeshMetadata.category,
                     assetName: MeshMetadata.assetName,
                     assetPath: MeshMetadata.assetPath,
-                    prompt: mergedDescription,
+                    description: mergedDescription,
                     assetType: MeshMetadata.assetType,
                     keywords: Visual.KeywordList,
                     keywordWeights: Visual.KeywordWeightMap,
-                    identities: Visual.IdentityList);
+                    identityKeywords: Visual.IdentityList);
 
                 return result;
             }

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-public static class AudioUtils
+public static partial class AudioUtils
 {
     // Warm, engaging target for voice/foreground audio with headroom for game sounds
     // -16 LUFS is the streaming standard (Spotify, YouTube) - warm and present

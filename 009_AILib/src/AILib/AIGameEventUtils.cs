@@ -18,7 +18,7 @@ public static class AIGameEventUtils
     /// Branch lists are included so callers that lint or transform events don't miss
     /// content tucked under a branch.
     /// </summary>
-    public static IEnumerable<(List<AIGameEvent> Events, string Label)> AllEventLists(AIGameDefinition game)
+    public static IEnumerable<(List<AIGameEvent> Events, string Label)> AllEventLists(this AIGameDefinition game)
     {
         // The opening list comes first, so labels and event order follow the play order: intro,
         // then steps, with each step's branches after its own events.
@@ -62,7 +62,7 @@ public static class AIGameEventUtils
     /// Enumerates all events in a step including branch option events.
     /// Used for character-scoped presence checks where branch events should count.
     /// </summary>
-    public static IEnumerable<AIGameEvent> AllStepEvents(AIStep step)
+    public static IEnumerable<AIGameEvent> AllStepEvents(this AIStep step)
     {
         // Unlike AllEventLists, null lists are skipped but empty ones need no special case; step
         // events always come before branch events.
@@ -144,7 +144,7 @@ public static class AIGameEventUtils
     /// <summary>
     /// Returns true if any step has a CharacterEntrance event for the given character.
     /// </summary>
-    public static bool HasEntranceEvent(IEnumerable<AIStep>? steps, string characterName)
+    public static bool HasEntranceEvent(this IEnumerable<AIStep>? steps, string characterName)
     {
         if (steps == null) return false;
         // Compared with ==, unlike the opening-event checks, which ignore case; "Bob" does not

@@ -16,6 +16,9 @@ namespace AILib
         [Description("True for the one character the player plays.")]
         public bool IsPlayer;
 
+        [Description("True when the inspiration holds a picture of this character.")]
+        public bool HasPicture;
+
         /// <summary>The character's id in the generated cast (lowercase, underscores), once known.</summary>
         [ExcludeFromSerialization]
         public string NameID;

@@ -97,7 +97,7 @@ public abstract class AIVisualBase
 	/// as these statuses are meaningless between sessions.
 	/// </summary>
 	[JsonIgnore]
-	public VisualGenerationStatus GenerationStatus { get; set; } = null;
+	public VisualGenerationStatus GenerationStatus { get; set; } = VisualGenerationStatus.NotStarted;
 	[JsonIgnore]
 	[ExcludeFromSerialization(SerializationType.None)]
 	public object GeneratedObject { get; set; }

@@ -56,7 +56,7 @@ namespace Backend
             return bytes != null && bytes.Length > 0;
         }
 
-        public static async Task<(byte[] data, AssetMetadata metadata)> Load(string path)
+        public static async Task<(byte[] Data, AssetMetadata Metadata)> Load(string path)
         {
             // Rejected paths return (null, null) without touching disk or network.
             if (!FileUtils.ValidateRelativePath(path))

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using PelnoRo;
+using AILib;
 
 namespace LanriNia.Internal
 {
@@ -79,7 +80,7 @@ namespace LanriNia.Internal
             var result = await LLMDefault.Instance.Get<StepBranches>(
                 prompt.ToString(),
                 $"Branch Presentation: {step.Name}",
-                validateAndFix: r => ValidatePresentation(r, step.Branches, isConversation));
+                validate: r => ValidatePresentation(r, step.Branches, isConversation));
 
             if (result is null) return;
 
@@ -200,7 +201,7 @@ namespace LanriNia.Internal
 
             var events = await LLMDefault.Instance.Get<List<AIGameEvent>>(
                 prompt, $"Branch Events: {option.Name}",
-                validateAndFix: result => Task.FromResult(
+                validate: result => Task.FromResult(
                     result == null || result.Count == 0 ? "Generate at least 2 opening events" :
                     result.Count > 6 ? $"Too many events ({result.Count}), keep it to 2-4" :
                     result.Count(e => e.EventType == AIGameEventType.Cutscene) > 1 ? "At most one cutscene per branch opening" :
@@ -267,7 +268,7 @@ namespace LanriNia.Internal
             int expectedCount = endingSteps.Count;
             var endings = await LLMDefault.Instance.Get<List<EndingInfo>>(prompt.ToString(),
                 "Generate Ending Titles",
-                validateAndFix: result =>
+                validate: result =>
                 {
                     // Only too few endings is rejected. Extra entries pass and are ignored,
                     // because endings map to steps by index below.

@@ -214,8 +214,8 @@ namespace LanriNia.Internal
                 // Only items the player must be holding are auto-consumed; other requirement types
                 // never are.
                 var requiredItems = steps[i].Verb?.ObjectsRequired
-                    .Where(r => r.RequirementType == ItemRequirementType.Held)
-                    .Select(r => r.ItemName).ToList();
+                    .Where(r => r.type == ItemRequirementType.InInventory)
+                    .Select(r => r.Name).ToList();
                 if (requiredItems == null || requiredItems.Count == 0) continue;
 
                 foreach (var requiredItem in requiredItems)

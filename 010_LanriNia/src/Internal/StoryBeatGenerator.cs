@@ -143,7 +143,7 @@ namespace LanriNia.Internal
             // The trunk's steps are already committed here, so branch expansion builds on them.
             // Expansion adds each new phase to allPhases and its steps to allSteps.
             await ExpandBranches(trunk, sharedPrompt, allPhases, allSteps, usedNames, gameDef,
-                                 phaseName: "Default", branchTypes: branchTypes, phaseCounter: phaseCounter);
+                                 depth: 0, parentThreadId: "Default", branchTypes: branchTypes, phaseCounter: phaseCounter);
 
             // Flatten all phases into one beat list for assembly
             var allBeats = allPhases.SelectMany(p => p.Beats).ToList();
@@ -170,7 +170,7 @@ namespace LanriNia.Internal
             prompt,
             label,
             AILogType.Debug,
-            null, 1024, null, threadId,
+            (ImageData[])null, 1024, null, threadId,
             async result =>
             {
                 // A null result or a null beat list fails before any count runs, so the checks
@@ -243,7 +243,7 @@ namespace LanriNia.Internal
 
                 return null; // passed
             },
-            cancellationToken: default);
+            ct: default);
 
             return result;
         }

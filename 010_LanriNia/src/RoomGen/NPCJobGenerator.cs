@@ -81,7 +81,7 @@ public static class NPCJobGenerator
 			prompt,
 			$"Generate NPC Jobs - {npc.Name}",
 			AILogType.Normal,
-			null,
+			(PelnoRo.ImageData[])null,
 			1024,
 			null,
 			null);

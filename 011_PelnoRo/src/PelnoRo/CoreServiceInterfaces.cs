@@ -33,6 +33,8 @@ namespace PelnoRo
     {
         Bounds GetBounds(byte[] glbBytes);
         Task<byte[][]> RenderAnglesAsync(byte[] glbBytes, MeshRenderSettings settings, CancellationToken ct = default);
+        /// <summary>Turns the GLB file in place about the vertical axis.</summary>
+        void RotateGlb(string glbPath, float yDegrees) => AILib.Internal.GlbRotation.RotateY(glbPath, yDegrees);
     }
 
     /// <summary>Persistence: the local data folder and the backend's blobs and asset library.</summary>

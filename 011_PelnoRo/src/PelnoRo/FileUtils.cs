@@ -439,7 +439,7 @@ namespace PelnoRo
         /// <summary>
         /// Converts a rooted local path to an asset path; relative or empty paths are returned unchanged.
         /// </summary>
-        public static string? ToAssetPath(string? path)
+        public static string? ToAssetPath(this string? path)
         {
             if (string.IsNullOrEmpty(path) || !Path.IsPathRooted(path))
                 return path;

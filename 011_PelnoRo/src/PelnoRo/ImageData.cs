@@ -16,6 +16,10 @@ namespace PelnoRo
         public int width { get; private set; }
         public int height { get; private set; }
         public bool isReadable { get; private set; } = true;
+        /// <summary>Has a size and pixels that can be read.</summary>
+        public bool IsValid => width > 0 && height > 0 && isReadable;
+        /// <summary>The raw RGBA pixel bytes, top row first; null once released.</summary>
+        public byte[] Bytes => isReadable ? ToRgbaTopDown() : null;
         private Color[] pixels;
 
         public ImageData(int width, int height)

@@ -114,6 +114,19 @@ namespace Utils
             return result;
         }
 
+        /// <summary>The JSON text without every property of that name, at any depth (for logs); text that is not JSON comes back as is.</summary>
+        public static string RemoveProperty(this string json, string name)
+        {
+            if (!LooksLikeJson(json)) return json;
+            JToken root;
+            try { root = JToken.Parse(json); }
+            catch (JsonException) { return json; }
+            if (root is not JContainer container) return json;
+            foreach (var prop in container.DescendantsAndSelf().OfType<JProperty>().Where(p => p.Name == name).ToList())
+                prop.Remove();
+            return root.ToString(Formatting.None);
+        }
+
         /// <summary>A deep copy through the game's own JSON form.</summary>
         public static T DeepClone<T>(T value)
         {

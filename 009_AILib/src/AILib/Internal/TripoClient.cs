@@ -380,7 +380,7 @@ namespace AILib.Internal
 
             // Import the rigged .glb — Tripo did the actual rigging; the importer tags it rigged.
             progress?.Invoke(0.97f, $"Importing rigged character ({assetName})");
-            var gameObject = await MeshLoader.LoadAsync(category, assetName, "tripo", finalPath, rigged: true);
+            var gameObject = await MeshLoader.LoadAsync(category, assetName, "tripo", finalPath, isCharacter: true);
             if (gameObject == null && MeshLoader.SupportsLoading)
                 return ModelGenerationUtils.Fail($"Rig import failed ({assetName}): {MeshLoader?.LastError ?? "unknown"}", progress);
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using LanriNia.Internal.Fixer.Internal;
+using AILib;
 
 namespace LanriNia.Internal.Fixer
 {

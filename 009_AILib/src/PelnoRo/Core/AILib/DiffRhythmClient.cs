@@ -169,7 +169,7 @@ public class DiffRhythmClient : IMusicGenerator
                 Models.TaskType.RunPod,
                 audioName,
                 AIGameDefinition.CurrentGameId,
-                jsonKey: assetPath,
+                createdAssetId: assetPath,
                 ProviderName
             );
 
@@ -230,7 +230,7 @@ public class DiffRhythmClient : IMusicGenerator
             Models.TaskType.RunPod,
             audioName,
             AIGameDefinition.CurrentGameId,
-            jsonKey: assetPath,
+            createdAssetId: assetPath,
             ProviderName
         );
         AIDebugLogger.LogRequest(logTitle, Utils.AiPayloadBuilder.ToAiJson(wrapped));
