@@ -11,6 +11,7 @@ using AILib.Internal;
 
 namespace AILib.Internal
 {
+    using Utils = global::Utils;
     public abstract class RunwareClient : IPermanentErrorReporter
     {
         private const string ServiceName = "runware";

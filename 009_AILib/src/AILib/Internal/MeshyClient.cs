@@ -11,6 +11,7 @@ using AILib.Internal;
 using PelnoRo;
 using Newtonsoft.Json;
 namespace AILib.Internal {
+    using Utils = global::Utils;
 /// <summary>
 /// Produces meshes from a single input image and rigs or animates them through the backend proxy.
 /// Text prompts and multi-image input are refused with a failed result rather than an exception.

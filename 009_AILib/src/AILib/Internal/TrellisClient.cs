@@ -14,6 +14,7 @@ using Utils;
 
 namespace AILib.Internal
 {
+    using Utils = global::Utils;
 	// fal.ai Trellis provider. Uses a submit/poll/fetch-result flow.
 	// Supports image-to-3D (single or multi-image).
 	public class TrellisClient : IMeshGenerator

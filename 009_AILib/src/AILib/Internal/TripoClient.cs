@@ -13,6 +13,7 @@ using Object = System.Object;
 
 namespace AILib.Internal
 {
+    using Utils = global::Utils;
     // Minimal DTOs needed for parsing.
     [Serializable]
     internal class TripoStatusResponse

@@ -12,6 +12,7 @@ using PelnoRo;
 
 namespace AILib.Internal
 {
+    using Utils = global::Utils;
     /// <summary>
     /// Rigs a character mesh through the backend's Uthana proxy and optionally generates
     /// text-to-motion clips for it.
