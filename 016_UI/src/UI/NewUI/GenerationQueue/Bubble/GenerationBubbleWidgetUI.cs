@@ -9,6 +9,7 @@ using System.Threading;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.UIElements;
+using Button = UnityEngine.UIElements.Button;
 
 namespace UI.NewUI.GenerationQueue.Bubble
 {
