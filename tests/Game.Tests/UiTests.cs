@@ -1,0 +1,213 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using Backend;
+using Cysharp.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using PelnoRo;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>The screens' jobs and the rules under them, against the backend stand-in with a signed-in player.</summary>
+    public class UiTests : IClassFixture<UiTests.SignedIn>
+    {
+        private readonly SignedIn s;
+        public UiTests(SignedIn fixture) { s = fixture; }
+
+        public sealed class SignedIn : IDisposable
+        {
+            public readonly BackendHost Host;
+            public readonly string PlayerId;
+
+            public SignedIn()
+            {
+                Host = BackendHost.Start(0, TempDir());
+                OutsideHosts.BackendUrl = Host.BaseUrl;
+                Application.DataRoot = TempDir();
+                Browser.Install();
+                HostServicesInstaller.Install();
+                PlayerId = OnLoop(async () =>
+                {
+                    var auth = new GameObject("auth", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
+                    new GameObject("players", typeof(PlayerManager));
+                    CoreServices.Auth = new Bridge();
+                    await auth.InitializeAsync();
+                    Assert.True(await auth.InteractiveLoginAsync());
+                    var player = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                    return player.playerId;
+                });
+            }
+
+            public void Dispose() => Host.StopAsync().GetAwaiter().GetResult();
+
+            sealed class Bridge : ICoreAuthProvider
+            {
+                public string ApiBaseUrl => Singleton<BackendAuthProvider>.Obj.ApiBaseUrl;
+                public async Task<string> AcquireTokenAsync() => await Singleton<BackendAuthProvider>.Obj.AcquireTokenAsync();
+            }
+        }
+
+        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ui-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        /// <summary>Runs <paramref name="work"/> on the player loop's main thread, stepping frames until it ends.</summary>
+        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
+        {
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                PlayerLoopRunner.Step();
+                var task = work().AsTask();
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline)
+                {
+                    PlayerLoopRunner.Step();
+                    Thread.Sleep(5);
+                }
+                Assert.True(task.IsCompleted, "timed out");
+                return task.GetAwaiter().GetResult();
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        /// <summary>Signs another player in straight through the OAuth routes; returns that player's id.</summary>
+        string OtherPlayer(string email)
+        {
+            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            var redirect = "http://127.0.0.1/cb";
+            var authorize = http.GetAsync($"{s.Host.BaseUrl}/oauth/authorize?response_type=code&redirect_uri={Uri.EscapeDataString(redirect)}&login_hint={Uri.EscapeDataString(email)}").Result;
+            var code = System.Web.HttpUtility.ParseQueryString(authorize.Headers.Location.Query)["code"];
+            var token = JObject.Parse(http.PostAsync($"{s.Host.BaseUrl}/oauth/token", new FormUrlEncodedContent(new[]
+            {
+                new System.Collections.Generic.KeyValuePair<string, string>("grant_type", "authorization_code"),
+                new System.Collections.Generic.KeyValuePair<string, string>("code", code),
+                new System.Collections.Generic.KeyValuePair<string, string>("redirect_uri", redirect),
+            })).Result.Content.ReadAsStringAsync().Result);
+            var req = new HttpRequestMessage(HttpMethod.Get, $"{s.Host.BaseUrl}/players/me");
+            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", (string)(token["access_token"] ?? token["id_token"]));
+            return (string)JObject.Parse(http.SendAsync(req).Result.Content.ReadAsStringAsync().Result)["playerId"];
+        }
+
+        [Fact]
+        public void ReferralInviteGoesOutForAnEmailAndIsRefusedForABadOne()
+        {
+            var (sent, refused) = OnLoop(async () =>
+                (await ReferralManager.Obj.CreateReferralAsync("friend@example.com"), await ReferralManager.Obj.CreateReferralAsync("not an address")));
+            Assert.True(sent);
+            Assert.False(refused);
+        }
+
+        [Fact]
+        public void FollowingAPlayerShowsOnTheirProfileAndInTheListsUntilUnfollowed()
+        {
+            var other = OtherPlayer("friend-to-follow@localhost");
+            var (relation, profile, following, unfollowed, after) = OnLoop(async () =>
+            {
+                var r = await FollowManager.Obj.Follow(other);
+                var p = await FollowClient.GetPublicProfile(other);
+                var list = await FollowManager.Obj.GetFollowing();
+                var u = await FollowManager.Obj.Unfollow(other);
+                var l2 = await FollowManager.Obj.GetFollowing();
+                return (r, p, list, u, l2);
+            });
+            Assert.True(relation.following);
+            Assert.True(profile.relation.following);
+            Assert.Equal(1, profile.followerCount);
+            Assert.Contains(following, p => p.playerId == other);
+            Assert.True(unfollowed);
+            Assert.DoesNotContain(after, p => p.playerId == other);
+        }
+
+        [Fact]
+        public void NotificationsCountAsUnseenUntilThePanelMarksThemSeen()
+        {
+            s.Host.NotifyAsync(s.PlayerId, "like", "New like", "Someone liked your game").GetAwaiter().GetResult();
+            var (items, unseenBefore, unseenAfter, serverUnseen) = OnLoop(async () =>
+            {
+                var manager = NotificationManager.Obj;
+                var list = await manager.GetNotifications(30);
+                int before = manager.UnseenCount;
+                await manager.MarkSeen();
+                int after = manager.UnseenCount;
+                await manager.RefreshUnseenCount();
+                return (list, before, after, manager.UnseenCount);
+            });
+            Assert.Contains(items, n => n.title == "New like" && !n.seen);
+            Assert.True(unseenBefore >= 1);
+            Assert.Equal(0, unseenAfter);
+            Assert.Equal(0, serverUnseen);
+        }
+
+        [Fact]
+        public void ALiveNotificationRaisesTheArrivalAndAddsToTheUnseenCount()
+        {
+            var manager = NotificationManager.Obj;
+            PelnoRo.Models.NotificationDocument arrived = null;
+            int changes = 0;
+            void OnArrived(PelnoRo.Models.NotificationDocument n) => arrived = n;
+            void OnChanged() => changes++;
+            manager.OnNotificationArrived += OnArrived;
+            manager.OnNotificationsChanged += OnChanged;
+            try
+            {
+                int before = manager.UnseenCount;
+                manager.OnLiveNotification(new PelnoRo.Models.NotificationDocument { type = "FriendLikedGame", title = "A friend liked a game" });
+                Assert.Equal("A friend liked a game", arrived?.title);
+                Assert.Equal(before + 1, manager.UnseenCount);
+                Assert.Equal(1, changes);
+            }
+            finally
+            {
+                manager.OnNotificationArrived -= OnArrived;
+                manager.OnNotificationsChanged -= OnChanged;
+            }
+        }
+
+        [Fact]
+        public void AnEndingIsRecordedOnceAndTheProfileGroupsItUnderItsGame()
+        {
+            var (first, again, summary) = OnLoop(async () =>
+            {
+                var a = await PlayerEndingsClient.RecordEnding("game-endings-test", 1, "The Quiet Dawn", 3, "Lighthouse");
+                var b = await PlayerEndingsClient.RecordEnding("game-endings-test", 1, "The Quiet Dawn", 3, "Lighthouse");
+                return (a, b, await PlayerEndingsClient.GetSummary());
+            });
+            Assert.True(first.isNewEarn);
+            Assert.False(again.isNewEarn);
+            var group = Assert.Single(summary.games, g => g.gameId == "game-endings-test");
+            Assert.Equal(3, group.endingCount);
+            Assert.Equal("The Quiet Dawn", Assert.Single(group.endings).endingTitle);
+        }
+
+        [Fact]
+        public void EscapeRunsTheHighestApplicableHandlerAndStopsUnlessItPassesOn()
+        {
+            var ran = new System.Collections.Generic.List<string>();
+            object menu = new object(), popup = new object(), closed = new object();
+            EscapeHandler.Register(EscapeHandler.Priority.MenuOpen, () => true, () => ran.Add("menu"), menu, consume: false);
+            EscapeHandler.Register(EscapeHandler.Priority.High, () => false, () => ran.Add("closed"), closed);
+            EscapeHandler.Register(EscapeHandler.Priority.Popup, () => true, () => ran.Add("popup"), popup);
+            try
+            {
+                Assert.True(EscapeHandler.HandleEscape());
+                Assert.Equal(new[] { "popup" }, ran);
+
+                EscapeHandler.Unregister(popup);
+                ran.Clear();
+                Assert.True(EscapeHandler.HandleEscape());
+                Assert.Equal(new[] { "menu" }, ran);
+            }
+            finally
+            {
+                EscapeHandler.Unregister(menu);
+                EscapeHandler.Unregister(closed);
+                EscapeHandler.Unregister(popup);
+            }
+        }
+    }
+}
