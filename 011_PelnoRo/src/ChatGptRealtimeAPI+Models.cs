@@ -68,8 +68,8 @@ public enum LLMModel
 
 public enum HintDeliveryMode
 {
-    Automatic,   // Show hints automatically on repeated failures
-    Manual,      // Only show hints when player clicks hint button  
+    AutomaticOnly,   // Show hints automatically on repeated failures
+    ManualOnly,      // Only show hints when player clicks hint button  
     Both         // Allow both automatic and manual triggering
 }
 
@@ -78,6 +78,7 @@ public enum CutsceneMode
     Preload, // default - cutscenes are preloaded
     GenerateOnDemand, // only generate on demand - good if you just want to debug, and test cut scene ux
     AlwaysRegenerate, // generate on every visit - good for rapid development
+    Generate, // cutscene media is generated (pre-rendered ahead of play)
 }
 
 public enum MediaGenerationMode
@@ -85,5 +86,9 @@ public enum MediaGenerationMode
     None,
     Images,
     Videos,
-    Ultra
+    Ultra,
+    Full,
+    Cached,
+    AlreadyRequested,
+    VideoModel
 }

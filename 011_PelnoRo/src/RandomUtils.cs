@@ -13,7 +13,7 @@ public static class RandomUtils
     }
 
     /// <summary>A random item of the list; default for a null or empty list.</summary>
-    public static T Random<T>(IList<T> items)
+    public static T Random<T>(this IList<T> items)
     {
         if (items == null || items.Count == 0) return default;
         return items[Range(0, items.Count)];

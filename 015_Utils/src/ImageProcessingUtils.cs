@@ -233,7 +233,7 @@ public static class ImageProcessingUtils
         FileUtils.WriteAllBytesWithDirectory(filename, texture.EncodeToJPG(quality));
     }
 
-    public static Texture2D LoadTextureFromPath(string filePath)
+    public static Texture2D LoadTextureFromPath(this string filePath)
     {
         if (string.IsNullOrEmpty(filePath))
             return null;

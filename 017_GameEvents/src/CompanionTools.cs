@@ -436,8 +436,7 @@ public class CompanionTools : ISubscriber
 			prompt+" No markdown or formatting. Only use the information below:\n\n"+entry.Inspiration,
 			$"{entry.Category} Summary",
 			AILogType.GameMaker,
-			defaultMaxTokens:1024,
-			systemPrompt:"You are a text summarizer producing short UI labels. Respond with ONLY the label text, no field names (no 'Name:', 'Role:', 'Description:'), no quotes.");
+			instructions:"You are a text summarizer producing short UI labels. Respond with ONLY the label text, no field names (no 'Name:', 'Role:', 'Description:'), no quotes.");
 
 		// An empty or failed result leaves the existing summary in place.
 		if(string.IsNullOrEmpty(result))

@@ -300,7 +300,7 @@ public class SpeechController : Singleton<SpeechController>, ISubscriber
             // Not awaited. The reply arrives only through the registered tools (Say,
             // YieldConversation and so on), so nothing after this line waits for the model.
             AIManager.Obj.GameplayLLM.GetToolCallsOnly(ContextMode.Minimal, prefix,
-                $"Player speaks to {GameState.InteractTargetObj?.Name}", AILogType.PlayerSpokenMessage, maxTokens: 1024);
+                $"Player speaks to {GameState.InteractTargetObj?.Name}", AILogType.PlayerSpokenMessage);
             if (TextUtils.IsSet(speech))
             {
                 UIInterface.SpeechDisplay.PlayerGeneratedSpeech = true;

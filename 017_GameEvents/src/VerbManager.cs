@@ -41,7 +41,7 @@ public static class VerbManager {
 		query += "\nCall 'YieldToPlayer' tool when finished and no more commands need to be issued.";
 
 		// Ask LLM to perform action
-		await Singleton<AIManager>.Obj.GameplayLLM.GetToolCallsOnly(query: query, prompt: command, logType: AILogType.Low, images: images, instructions: instructions).Track("AI ToolCalls: " + command);
+		await Singleton<AIManager>.Obj.GameplayLLM.GetToolCallsOnly(ContextMode.Default, query: query, logTitle: command, logType: AILogType.Low, images: images, instructions: instructions).Track("AI ToolCalls: " + command);
 
 		// Handle any steps that ended due to the activity
 		await StepCompletionDetector.CheckCompletedVerb(verb);

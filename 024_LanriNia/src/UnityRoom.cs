@@ -107,7 +107,7 @@ public class UnityRoom : MonoBehaviour
             polygon = saved.Select(v => new Vector2(v[0], v[1])).ToArray();
         else
         {
-            polygon = ShapeOutline(shape, dimensions.x, dimensions.z);
+            polygon = ShapeOutline(shape, dimensions.x, dimensions.z, placeableObjects);
             if (game?.RoomDescription != null)
                 game.RoomDescription.WallVertices = polygon.Select(v => new[] { v.x, v.y }).ToArray();
         }
@@ -131,7 +131,7 @@ public class UnityRoom : MonoBehaviour
         if (requiredHeight <= Dimensions.y) return;
         Dimensions = new Vector3(Dimensions.x, requiredHeight, Dimensions.z);
         foreach (var wall in Walls.Concat(FacadeWalls)) wall.Height = requiredHeight;
-        foreach (var wall in Walls) PlaceWallObject(wall);
+        foreach (var wall in Walls) wall.ApplyTransform();
         if (Ceiling != null) Ceiling.transform.localPosition = new Vector3(0, requiredHeight, 0);
     }
 
@@ -235,18 +235,17 @@ public class UnityRoom : MonoBehaviour
         FacadeWalls.Clear();
         WallAssociatedObjects.Clear();
 
-        bool ccw = GeometryUtils.Area(floorPolygon) > 0;
         for (int i = 0; i < floorPolygon.Length; i++)
         {
             var a = floorPolygon[i];
             var b = floorPolygon[(i + 1) % floorPolygon.Length];
-            var d = (b - a).normalized;
-            var inward = ccw ? new Vector2(-d.y, d.x) : new Vector2(d.y, -d.x);
-            var wall = new RoomWall { Index = i, Start = a, End = b, Height = Dimensions.y, Thickness = WallThickness, Normal = inward };
-            wall.WallObject = CreateWallObject(i);
-            PlaceWallObject(wall);
+            var wall = new RoomWall(a, b, Dimensions.y) { WallObject = CreateWallObject(i) };
+            wall.SetPolygonVertices(floorPolygon);
+            wall.WallObject.transform.SetParent(transform, false);
+            wall.ApplyTransform();
             Walls.Add(wall);
-            FacadeWalls.Add(new RoomWall { Index = i, Start = b, End = a, Height = Dimensions.y, Thickness = WallThickness, Normal = -inward, WallObject = wall.WallObject });
+            var facade = new RoomWall(b, a, Dimensions.y) { WallObject = wall.WallObject };
+            FacadeWalls.Add(facade);
             WallAssociatedObjects[i] = new List<PelnoRoObj>();
         }
 
@@ -278,26 +277,14 @@ public class UnityRoom : MonoBehaviour
         else
         {
             go = new GameObject();
-            go.transform.SetParent(transform, false);
-            go.AddComponent<MeshFilter>().sharedMesh = PolygonMeshBox();
+            go.AddComponent<MeshFilter>().sharedMesh = WallBoxMesh(WallThickness);
             go.AddComponent<MeshRenderer>();
-            go.AddComponent<BoxCollider>();
+            go.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, WallThickness);
         }
         go.name = $"Wall {index}";
         go.tag = "Wall";
         if (go.GetComponentInChildren<ObjectFade>() == null) go.AddComponent<ObjectFade>();
         return go;
-    }
-
-    /// <summary>The wall box stands outside the floor edge, its inner face on the edge.</summary>
-    private void PlaceWallObject(RoomWall wall)
-    {
-        if (wall.WallObject == null) return;
-        var mid = wall.Center - wall.Normal * (wall.Thickness / 2f);
-        var t = wall.WallObject.transform;
-        t.localPosition = new Vector3(mid.x, wall.Height / 2f, mid.y);
-        t.localRotation = Quaternion.LookRotation(wall.Normal3D, Vector3.up);
-        t.localScale = new Vector3(wall.Length + wall.Thickness, wall.Height, wall.Thickness);
     }
 
     private static void ApplyMaterial(GameObject target, Material material)
@@ -307,10 +294,11 @@ public class UnityRoom : MonoBehaviour
         if (renderer != null) renderer.sharedMaterial = material;
     }
 
-    private static Mesh PolygonMeshBox()
+    /// <summary>A 1 x 1 box <paramref name="thickness"/> deep; the wall stretches it along its length and height.</summary>
+    private static Mesh WallBoxMesh(float thickness)
     {
         var v = new List<Vector3>();
-        for (int i = 0; i < 8; i++) v.Add(new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, (i & 4) == 0 ? -0.5f : 0.5f));
+        for (int i = 0; i < 8; i++) v.Add(new Vector3((i & 1) == 0 ? -0.5f : 0.5f, (i & 2) == 0 ? -0.5f : 0.5f, ((i & 4) == 0 ? -0.5f : 0.5f) * thickness));
         var mesh = new Mesh { name = "WallBox", vertices = v.ToArray() };
         mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
         mesh.RecalculateBounds();
@@ -332,31 +320,22 @@ public class UnityRoom : MonoBehaviour
         return mesh;
     }
 
-    /// <summary>Floor outline of a room shape inside a width x depth box, counter-clockwise from (0, 0).</summary>
-    public static Vector2[] ShapeOutline(RoomShape shape, float w, float d)
+    /// <summary>Floor outline of a room shape inside a width x depth box, shaped around the room's objects where the shape allows.</summary>
+    public static Vector2[] ShapeOutline(RoomShape shape, float w, float d, IEnumerable<PelnoRoObj> objects = null)
     {
-        Vector2 P(float fx, float fz) => new Vector2(fx * w, fz * d);
-        Vector2[] Regular(int n, float phase)
-        {
-            var pts = new Vector2[n];
-            for (int i = 0; i < n; i++)
-            {
-                float a = phase + i * Mathf.PI * 2f / n;
-                pts[i] = new Vector2(w / 2f + Mathf.Cos(a) * w / 2f, d / 2f + Mathf.Sin(a) * d / 2f);
-            }
-            return pts;
-        }
-
+        var metrics = objects != null ? RoomShapes.CalculateMetrics(objects) : (RoomObjectMetrics?)null;
         return shape switch
         {
-            RoomShape.LShape => new[] { P(0, 0), P(1, 0), P(1, 0.55f), P(0.55f, 0.55f), P(0.55f, 1), P(0, 1) },
-            RoomShape.TShape => new[] { P(0.3f, 0), P(0.7f, 0), P(0.7f, 0.55f), P(1, 0.55f), P(1, 1), P(0, 1), P(0, 0.55f), P(0.3f, 0.55f) },
-            RoomShape.Cross => new[] { P(0.3f, 0), P(0.7f, 0), P(0.7f, 0.3f), P(1, 0.3f), P(1, 0.7f), P(0.7f, 0.7f), P(0.7f, 1), P(0.3f, 1), P(0.3f, 0.7f), P(0, 0.7f), P(0, 0.3f), P(0.3f, 0.3f) },
-            RoomShape.Pentagon => Regular(5, -Mathf.PI / 2f),
-            RoomShape.Hexagon => Regular(6, 0f),
-            RoomShape.Octagon => Regular(8, Mathf.PI / 8f),
-            RoomShape.AngularCutout => new[] { P(0, 0), P(0.7f, 0), P(1, 0.3f), P(1, 1), P(0, 1) },
-            _ => new[] { P(0, 0), P(1, 0), P(1, 1), P(0, 1) },
+            RoomShape.LShape => RoomShapes.LShape(w, d, metrics),
+            RoomShape.TShape => RoomShapes.TShape(w, d, metrics),
+            RoomShape.Cross => RoomShapes.Cross(w, d, metrics),
+            RoomShape.Pentagon => RoomShapes.Pentagon(w, d),
+            RoomShape.Hexagon => RoomShapes.Hexagon(w, d),
+            RoomShape.Octagon => RoomShapes.Octagon(w, d),
+            RoomShape.AngularCutout => RoomShapes.AngularCutout(w, d),
+            RoomShape.CornerColumns => RoomShapes.CornerColumns(w, d, metrics),
+            RoomShape.Stage => RoomShapes.Stage(w, d),
+            _ => RoomShapes.Rectangle(w, d),
         };
     }
 }

@@ -425,7 +425,7 @@ namespace PelnoRo
         /// <summary>
         /// Resolves an asset path against the generation cache root; rooted paths are returned unchanged.
         /// </summary>
-        public static string? GetLocalPathFromAssetPath(string? assetPath)
+        public static string? GetLocalPathFromAssetPath(this string? assetPath)
         {
             if (string.IsNullOrEmpty(assetPath))
                 return null;

@@ -180,7 +180,7 @@ namespace Utils
         /// to case, e.g. Hologram picks Custom/Hologram. Unknown names or a missing shader leave
         /// the renderer unchanged.
         /// </summary>
-        public static void ApplyShader<T>(Renderer renderer, T shaderType, Color glowColor) where T : Enum
+        public static void ApplyShader<T>(this Renderer renderer, T shaderType, Color glowColor) where T : Enum
         {
             if (renderer == null) return;
             string shaderName = shaderType.ToString();

@@ -322,7 +322,7 @@ namespace Utils
             }
         }
 
-        public static Vector3 GetApproachPosition(Vector3 walkerPosition, GameObject target, float targetRadius, List<Vector3> nearbyPositions = null)
+        public static Vector3 GetApproachPosition(this Vector3 walkerPosition, GameObject target, float targetRadius, List<Vector3> nearbyPositions = null)
         {
             // Snap walkerPosition onto the NavMesh first so the angular probes in
             // every direction produce similar estimated path lengths. Otherwise, if the

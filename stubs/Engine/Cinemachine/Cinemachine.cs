@@ -243,8 +243,21 @@ namespace Unity.Cinemachine
 
     public partial class CinemachineInputAxisController : MonoBehaviour
     {
+        [Serializable]
+        public class Controller
+        {
+            public string Name;
+            public bool Enabled = true;
+            public float Gain = 1f;
+        }
+
         public bool SuppressInputWhileBlending = true;
         public bool IgnoreTimeScale;
+        /// <summary>One input driver per axis: horizontal, vertical, radial.</summary>
+        public List<Controller> Controllers = new List<Controller>
+        {
+            new Controller { Name = "Look Orbit X" }, new Controller { Name = "Look Orbit Y" }, new Controller { Name = "Orbit Scale" },
+        };
     }
 
     public partial struct CinemachineBlendDefinition

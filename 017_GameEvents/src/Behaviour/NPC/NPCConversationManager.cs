@@ -307,9 +307,7 @@ namespace Behaviour.NPC
                 return await Singleton<AIManager>.Obj.LLM.Get<List<NPCConversationLine>>(
                     sb.ToString(),
                     "NPC Group Conversation",
-                    AILogType.NPCRelated,
-                    faceImages: null,
-                    maxTokens: 1024);
+                    AILogType.NPCRelated);
             }
             catch (System.Exception ex)
             {

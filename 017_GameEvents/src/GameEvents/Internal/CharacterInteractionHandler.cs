@@ -44,8 +44,8 @@ public static class CharacterInteractionHandler
     /// </summary>
     private const float HandContactReachFraction = 0.9f;
 
-    private static readonly HashSet<AIGame.AIManager.LanriNia.PelnoRoObj> busyCharacters =
-        new HashSet<AIGame.AIManager.LanriNia.PelnoRoObj>();
+    private static readonly HashSet<LanriNia.PelnoRoObj> busyCharacters =
+        new HashSet<LanriNia.PelnoRoObj>();
 
     /// <summary>
     /// Bone pair whose reach decides the stand distance for each interaction
@@ -135,8 +135,8 @@ public static class CharacterInteractionHandler
     /// snapped to the navmesh. Also returns the direction the receiver faces.
     /// </summary>
     private static (Vector3 stand, Vector3 receiverFacing) ComputeStandPosition(
-        AIGame.AIManager.LanriNia.PelnoRoObj performer,
-        AIGame.AIManager.LanriNia.PelnoRoObj receiver,
+        LanriNia.PelnoRoObj performer,
+        LanriNia.PelnoRoObj receiver,
         CharacterInteractionType type,
         AnimationClip performerClip,
         AnimationClip receiverClip)
@@ -197,8 +197,8 @@ public static class CharacterInteractionHandler
     /// turns the performer to face the receiver.
     /// </summary>
     private static async UniTask PositionFaceToFace(
-        AIGame.AIManager.LanriNia.PelnoRoObj performer, MoveController performerMove, NPCBehaviour performerNpc,
-        AIGame.AIManager.LanriNia.PelnoRoObj receiver,
+        LanriNia.PelnoRoObj performer, MoveController performerMove, NPCBehaviour performerNpc,
+        LanriNia.PelnoRoObj receiver,
         CharacterInteractionType type, AnimationClip performerClip, AnimationClip receiverClip)
     {
         var (stand, receiverFacing) = ComputeStandPosition(
@@ -257,8 +257,8 @@ public static class CharacterInteractionHandler
     /// receiver, snapped to the navmesh, then turns to the receiver's facing.
     /// </summary>
     private static async UniTask PositionSideBySide(
-        AIGame.AIManager.LanriNia.PelnoRoObj performer, MoveController performerMove,
-        AIGame.AIManager.LanriNia.PelnoRoObj receiver)
+        LanriNia.PelnoRoObj performer, MoveController performerMove,
+        LanriNia.PelnoRoObj receiver)
     {
         var faceDir = receiver.transform.forward;
         faceDir.y = 0f;
@@ -311,7 +311,7 @@ public static class CharacterInteractionHandler
     /// Collision radius in world units: the CharacterController radius scaled
     /// by the larger horizontal lossy scale. 0.3 for characters without one.
     /// </summary>
-    private static float CollisionRadius(AIGame.AIManager.LanriNia.PelnoRoObj character)
+    private static float CollisionRadius(LanriNia.PelnoRoObj character)
     {
         var controller = character.GetComponent<CharacterController>();
         if (controller == null)
@@ -340,8 +340,8 @@ public static class CharacterInteractionHandler
     /// <see cref="HandContactLockDist"/>. Both distances scale with the larger
     /// of the two collision radii.
     /// </summary>
-    private static float HandContactWeight(float gap, AIGame.AIManager.LanriNia.PelnoRoObj performer,
-        AIGame.AIManager.LanriNia.PelnoRoObj receiver)
+    private static float HandContactWeight(float gap, LanriNia.PelnoRoObj performer,
+        LanriNia.PelnoRoObj receiver)
     {
         float k = Mathf.Max(CollisionRadius(performer), CollisionRadius(receiver)) / 0.3f;
         float lock_ = HandContactLockDist * k, engage = HandContactEngageDist * k;
@@ -360,7 +360,7 @@ public static class CharacterInteractionHandler
     }
 
     private static async UniTask PlayLethalReactionAfter(
-        AIGame.AIManager.LanriNia.PelnoRoObj receiver, Animator receiverAnimator, AnimationClip clip, float delaySeconds)
+        LanriNia.PelnoRoObj receiver, Animator receiverAnimator, AnimationClip clip, float delaySeconds)
     {
         await UniTask.Delay(Mathf.RoundToInt(delaySeconds * 1000f));
         // If fast forward started or the receiver died during the delay, nothing plays here. The
@@ -400,8 +400,8 @@ public static class CharacterInteractionHandler
     /// participant is busy in another one.
     /// </summary>
     public static async UniTask PerformInteraction(
-        AIGame.AIManager.LanriNia.PelnoRoObj performer,
-        AIGame.AIManager.LanriNia.PelnoRoObj receiver,
+        LanriNia.PelnoRoObj performer,
+        LanriNia.PelnoRoObj receiver,
         CharacterInteractionType type,
         List<ScriptedDialogLine> before = null,
         List<ScriptedDialogLine> after = null)
@@ -439,8 +439,8 @@ public static class CharacterInteractionHandler
     }
 
     private static async UniTask PerformInteractionCore(
-        AIGame.AIManager.LanriNia.PelnoRoObj performer,
-        AIGame.AIManager.LanriNia.PelnoRoObj receiver,
+        LanriNia.PelnoRoObj performer,
+        LanriNia.PelnoRoObj receiver,
         CharacterInteractionType type,
         List<ScriptedDialogLine> before,
         List<ScriptedDialogLine> after)
@@ -479,7 +479,7 @@ public static class CharacterInteractionHandler
         if (!isPerformerPlayer)
         {
             InteractionFocusUtil.SetInteractTargetAndFacingToMultiple(
-                performer, new AIGame.AIManager.LanriNia.PelnoRoObj[] { receiver });
+                performer, new LanriNia.PelnoRoObj[] { receiver });
         }
         UnityUtils.GetOrAddComponent<FacingController>(performer.gameObject).Face(receiver.transform, true);
         // In a side-by-side exchange the receiver keeps its own facing, and the performer lines up
@@ -539,7 +539,7 @@ public static class CharacterInteractionHandler
                 if (!isPerformerPlayer)
                 {
                     InteractionFocusUtil.SetInteractTargetAndFacingToMultiple(
-                        performer, new AIGame.AIManager.LanriNia.PelnoRoObj[] { receiver });
+                        performer, new LanriNia.PelnoRoObj[] { receiver });
                 }
                 performer.gameObject.GetComponent<FacingController>().Face(receiver.transform, true);
                 if (!IsSideBySide(type))
@@ -742,7 +742,7 @@ public static class CharacterInteractionHandler
         /// over the clip; otherwise the bone's current position.
         /// </summary>
         public static (float ahead, float sideways, float head) Measure(
-            AIGame.AIManager.LanriNia.PelnoRoObj character, AnimationClip clip, HumanBodyBones bone, bool reaching)
+            LanriNia.PelnoRoObj character, AnimationClip clip, HumanBodyBones bone, bool reaching)
         {
             var animator = character.GetComponentInChildren<Animator>();
             if (animator == null || !animator.isHuman)

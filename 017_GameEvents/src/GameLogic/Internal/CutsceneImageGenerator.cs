@@ -247,7 +247,7 @@ Return panels in reading order: left-to-right, top-to-bottom.";
         {
             var response = await AIManager.Obj.LLM.Get<PanelRectsResponse>(
                 prompt,
-                title: "Detect Panel Rects",
+                logTitle: "Detect Panel Rects",
                 logType: AILogType.Prompt,
                 new[] { image.ToImageData() });
 

@@ -54,8 +54,7 @@ namespace LanriNia.Internal
                 describePrompt.ToString(),
                 $"Describe Front: {objectName}",
                 AILogType.Reasoning,
-                describeImages,
-                max_tokens: 1536);
+                describeImages);
             describeSw.Stop();
 
             diagnostics?.Add(new DiagnosticStep
@@ -103,8 +102,7 @@ namespace LanriNia.Internal
                 matchPrompt.ToString(),
                 $"Match Front: {objectName}",
                 AILogType.Reasoning,
-                matchImages,
-                max_tokens: 2048);
+                matchImages);
             describeSw.Stop();
 
             diagnostics?.Add(new DiagnosticStep
@@ -176,8 +174,7 @@ namespace LanriNia.Internal
                 prompt.ToString(),
                 $"Orientation Markers: {objectName}",
                 AILogType.Reasoning,
-                images,
-                max_tokens: 2048);
+                images);
             markerSw.Stop();
 
             diagnostics?.Add(new DiagnosticStep
@@ -252,8 +249,7 @@ namespace LanriNia.Internal
                     prompt.ToString(),
                     $"Orientation Binary {i + 1}: {objectName}",
                     AILogType.Reasoning,
-                    images,
-                    max_tokens: 1536).AsUniTask();
+                    images).AsUniTask();
             }
 
             // The stopwatch starts after the tasks were created, so time spent before the WhenAll
@@ -345,8 +341,7 @@ namespace LanriNia.Internal
                 prompt.ToString(),
                 $"Orientation Composite: {objectName}",
                 AILogType.Reasoning,
-                images,
-                max_tokens: 2048);
+                images);
             compositeSw.Stop();
 
             diagnostics?.Add(new DiagnosticStep

@@ -7,7 +7,7 @@ namespace Gameplay.Animations.Playables
     /// </summary>
     public static class CharacterTalkAnimUtil
     {
-        public static void SetTalking(GameObject character, bool talking, string style = null)
+        public static void SetTalking(this GameObject character, bool talking, string style = null)
         {
             if (character == null) return;
 
@@ -24,7 +24,7 @@ namespace Gameplay.Animations.Playables
         /// Handles a null or destroyed Component by passing null through, which the GameObject
         /// overload then ignores.
         /// </summary>
-        public static void SetTalking(Component character, bool talking, string style = null)
+        public static void SetTalking(this Component character, bool talking, string style = null)
             => SetTalking(character == null ? null : character.gameObject, talking, style);
 
         public static void SetListening(GameObject character, bool listening, string variant = null)

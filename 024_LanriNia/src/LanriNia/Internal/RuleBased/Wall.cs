@@ -16,8 +16,6 @@ namespace LanriNia
             End = end;
         }
 
-        public Wall(RoomWall wall) : this(wall.Index, wall.Start, wall.End) { }
-
         public float Length => Vector2.Distance(Start, End);
 
         public override bool Equals(object obj) => obj is Wall w && w.Index == Index && w.Start == Start && w.End == End;

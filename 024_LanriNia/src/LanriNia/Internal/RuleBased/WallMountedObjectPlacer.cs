@@ -27,9 +27,9 @@ namespace LanriNia.Internal.RuleBased
         public static async UniTask<WallPlacementState> PlaceObjects(UnityRoom room)
         {
             var openSpaces = new Dictionary<int, List<FloatRange>>();
-            foreach (var wall in room.Walls)
-                openSpaces[wall.Index] = wall.Length > 2 * Margin
-                    ? new List<FloatRange> { new FloatRange(Margin, wall.Length - Margin) }
+            for (int i = 0; i < room.Walls.Count; i++)
+                openSpaces[i] = room.Walls[i].Length > 2 * Margin
+                    ? new List<FloatRange> { new FloatRange(Margin, room.Walls[i].Length - Margin) }
                     : new List<FloatRange>();
             var placedOnWalls = new Dictionary<ObjectType, Dictionary<int, List<float>>>();
 
@@ -45,12 +45,12 @@ namespace LanriNia.Internal.RuleBased
                 var type = obj.AIVisualObject.ObjectType;
                 var usedWalls = placedOnWalls.TryGetValue(type, out var byWall) ? byWall.Keys.ToHashSet() : new HashSet<int>();
 
-                var candidate = room.Walls
-                    .SelectMany(w => openSpaces[w.Index].Select(r => (wall: w, range: r)))
+                var candidate = Enumerable.Range(0, room.Walls.Count)
+                    .SelectMany(w => openSpaces[w].Select(r => (wall: w, range: r)))
                     .Where(c => c.range.Length >= size.x)
-                    .OrderBy(c => usedWalls.Contains(c.wall.Index) ? 1 : 0)
+                    .OrderBy(c => usedWalls.Contains(c.wall) ? 1 : 0)
                     .ThenByDescending(c => c.range.Length)
-                    .Select(c => ((RoomWall wall, FloatRange range)?)c)
+                    .Select(c => ((int wall, FloatRange range)?)c)
                     .FirstOrDefault();
 
                 if (candidate == null || size.y > room.Dimensions.y - CeilingClearance)
@@ -61,11 +61,11 @@ namespace LanriNia.Internal.RuleBased
                     continue;
                 }
 
-                var (wallRef, range) = candidate.Value;
+                var (wallIndex, range) = candidate.Value;
                 float along = range.Center;
-                Hang(room, obj, wallRef, along, size);
+                Hang(room, obj, wallIndex, along, size);
 
-                var spaces = openSpaces[wallRef.Index];
+                var spaces = openSpaces[wallIndex];
                 spaces.Remove(range);
                 var left = new FloatRange(range.Min, along - size.x / 2f - Gap);
                 var right = new FloatRange(along + size.x / 2f + Gap, range.Max);
@@ -73,7 +73,7 @@ namespace LanriNia.Internal.RuleBased
                 if (right.Length > 0.01f) spaces.Add(right);
 
                 if (!placedOnWalls.TryGetValue(type, out byWall)) placedOnWalls[type] = byWall = new Dictionary<int, List<float>>();
-                if (!byWall.TryGetValue(wallRef.Index, out var positions)) byWall[wallRef.Index] = positions = new List<float>();
+                if (!byWall.TryGetValue(wallIndex, out var positions)) byWall[wallIndex] = positions = new List<float>();
                 positions.Add(along);
             }
 
@@ -84,9 +84,10 @@ namespace LanriNia.Internal.RuleBased
             return new WallPlacementState(openSpaces, placedOnWalls);
         }
 
-        /// <summary>Puts <paramref name="obj"/> on <paramref name="wall"/> at <paramref name="along"/> metres from its start.</summary>
-        public static void Hang(UnityRoom room, PelnoRoObj obj, RoomWall wall, float along, Vector3 size)
+        /// <summary>Puts <paramref name="obj"/> on wall <paramref name="wallIndex"/> at <paramref name="along"/> metres from its start.</summary>
+        public static void Hang(UnityRoom room, PelnoRoObj obj, int wallIndex, float along, Vector3 size)
         {
+            var wall = room.Walls[wallIndex];
             var type = obj.AIVisualObject.ObjectType;
             bool embedded = type.IsWallEmbedded();
             float centerY = embedded && type != ObjectType.Window
@@ -94,7 +95,7 @@ namespace LanriNia.Internal.RuleBased
                 : type == ObjectType.Window ? WindowCenterHeight : EyeLevel;
             centerY = Mathf.Clamp(centerY, size.y / 2f, room.Dimensions.y - CeilingClearance - size.y / 2f);
 
-            var p = wall.PointAt(along) + wall.Normal * (embedded ? 0f : size.z / 2f);
+            var p = wall.Start + wall.Direction * along + wall.Normal * (embedded ? 0f : size.z / 2f);
             var roomPos = room.transform.position;
             var rot = Quaternion.LookRotation(wall.Normal3D, Vector3.up);
             obj.transform.rotation = rot;
@@ -105,7 +106,7 @@ namespace LanriNia.Internal.RuleBased
 
             obj.gameObject.SetActive(true);
             obj.Placed = true;
-            obj.PlacedOnWallIndex = wall.Index;
+            obj.PlacedOnWallIndex = wallIndex;
             obj.PlacedOnCeiling = false;
         }
 

@@ -24,9 +24,9 @@ namespace LanriNia.Internal.RuleBased
             if (sources.Count == 0) return;
 
             int next = 0;
-            foreach (var wall in room.Walls)
+            for (int wallIndex = 0; wallIndex < room.Walls.Count; wallIndex++)
             {
-                if (!state.OpenSpaces.TryGetValue(wall.Index, out var spaces)) continue;
+                if (!state.OpenSpaces.TryGetValue(wallIndex, out var spaces)) continue;
                 foreach (var range in spaces.Where(r => r.Length >= MinStretch).OrderByDescending(r => r.Length).ToList())
                 {
                     var source = sources[next++ % sources.Count];
@@ -41,13 +41,13 @@ namespace LanriNia.Internal.RuleBased
                     var dup = ObjectDuplicator.CreateDuplicate(source, room, "wall");
                     if (dup == null) continue;
                     room.Register(dup);
-                    WallMountedObjectPlacer.Hang(room, dup, wall, range.Center, new Vector3(width, size.y, Mathf.Min(size.x, size.z)));
+                    WallMountedObjectPlacer.Hang(room, dup, wallIndex, range.Center, new Vector3(width, size.y, Mathf.Min(size.x, size.z)));
                     spaces.Remove(range);
                     spaces.Add(new FloatRange(range.Min, range.Center - width / 2f));
                     spaces.Add(new FloatRange(range.Center + width / 2f, range.Max));
                     WallMountedObjectPlacer.PostPlacement(room, dup);
                     if (!state.PlacedOnWalls.TryGetValue(type, out var byWall)) state.PlacedOnWalls[type] = byWall = new();
-                    if (!byWall.TryGetValue(wall.Index, out var list)) byWall[wall.Index] = list = new();
+                    if (!byWall.TryGetValue(wallIndex, out var list)) byWall[wallIndex] = list = new();
                     list.Add(range.Center);
                 }
             }

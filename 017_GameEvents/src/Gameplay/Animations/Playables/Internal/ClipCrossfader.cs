@@ -44,7 +44,7 @@ namespace Gameplay.Animations.Playables.Internal
         }
 
         /// <summary>Start a blend from the current clip to <paramref name="clip"/> going to full weight.</summary>
-        public void CrossfadeTo(AnimationClip clip, float duration, bool loop, Action onComplete)
+        public void CrossfadeTo(AnimationClip clip, float duration, bool loop, Action onComplete = null)
         {
             // Killing the old tween skips its OnComplete, so an interrupted blend never promotes
             // its clip or runs its callback.
