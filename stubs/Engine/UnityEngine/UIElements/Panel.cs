@@ -204,6 +204,9 @@ namespace UnityEngine.UIElements
 
         private void Build()
         {
+            // A document no scene linked to a view shows the one named after its object (clones included).
+            if (sourceAsset == null)
+                sourceAsset = Resources.Load<VisualTreeAsset>(ViewReferences.DocumentsPath + gameObject.name.Replace("(Clone)", "").Trim());
             m_Root = new TemplateContainer(sourceAsset != null ? sourceAsset.name : gameObject.name) { name = gameObject.name + "-container", pickingMode = PickingMode.Ignore };
             m_Root.style.flexGrow = 1;
             m_Root.style.position = Position.Absolute;
