@@ -2,13 +2,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
 /// <summary>
-/// What a story beat is: something the player does, a step, an action by others, or a move to a new room.
+/// What a story beat is: something the player does, or something that happens in the scene.
 /// </summary>
 [JsonConverter(typeof(StringEnumConverter))]
 public enum BeatType
 {
     PlayerAction,
-    Step,
-    Action,
-    NewRoom
+    Event
 }

@@ -107,6 +107,7 @@ public class GeminiClient : LLMRestClient, IImageGenerator, IPermanentErrorRepor
         float? cost = BackendNetworkUtils.CostFromHeaders(result.ResponseHeaders);
         AIDebugLogger.LogResponse($"{Label} Image", $"Generated in {sw.Elapsed.TotalSeconds:F2}s",
             new JObject { ["bytes"] = bytes.Length, ["resolution"] = $"{texture.width}x{texture.height}", ["cost"] = cost }, logType, (float)sw.Elapsed.TotalSeconds);
-        return new List<GeneratedImage> { new GeneratedImage { Texture = texture, ImageBytes = bytes, Path = path, CostUsd = cost } };
+        string textPart = string.Concat(partsOut.Select(p => (string)p["text"] ?? ""));
+        return new List<GeneratedImage> { new GeneratedImage { Texture = texture, ImageBytes = bytes, Path = path, CostUsd = cost, Text = textPart.IsSet() ? textPart.Trim() : null } };
     }
 }

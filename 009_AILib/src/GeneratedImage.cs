@@ -32,6 +32,8 @@ public struct GeneratedImage
     public bool FromAssetDB;
     /// <summary>Search keywords describing the image, when the provider gives them.</summary>
     public List<string> Keywords;
+    /// <summary>Text the provider returned beside the image (a multimodal answer's text part), if any.</summary>
+    public string Text;
 
     /// <summary>
     /// Writes the bytes under the generation cache: at assetPath when given, else at

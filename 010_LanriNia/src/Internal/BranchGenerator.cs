@@ -230,7 +230,7 @@ namespace LanriNia.Internal
             var beats = gameDef.StoryBrief?.StoryBeats;
             var endingNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (beats is not null)
-                foreach (var b in beats.Where(b => b.Type == BeatType.Step && b.IsEndingStep))
+                foreach (var b in beats.Where(b => b.Type == BeatType.PlayerAction && b.IsEndingStep))
                     endingNames.Add(b.Name);
 
             // Step names are compared without regard to case, following the set's comparer.

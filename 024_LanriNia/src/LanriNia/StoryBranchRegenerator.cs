@@ -147,7 +147,7 @@ namespace LanriNia
                     {
                         Name = choiceStep.Name,
                         Description = choiceStep.Description ?? "",
-                        Type = BeatType.NewRoom,
+                        Type = BeatType.PlayerAction,
                         IsBranchingStep = true,
                         BranchType = choiceStep.Branches.Type,
                         BranchDescription = choicePrompt,

@@ -16,7 +16,7 @@ namespace LanriNia.Internal.StoryBeatGeneration
             ResolvePhraseDependencies(phase);
 
             // A phase with no action beat gets no orphan wiring and no branching or ending flag.
-            var lastAction = phase.Beats.LastOrDefault(b => b.Type == BeatType.Action);
+            var lastAction = phase.Beats.LastOrDefault(b => b.Type == BeatType.PlayerAction);
             if (lastAction == null)
             {
                 return;
@@ -28,7 +28,7 @@ namespace LanriNia.Internal.StoryBeatGeneration
 
         internal static string ValidateBeatDependencies(List<StoryBeat> beats)
         {
-            var actionBeats = beats.Where(b => b.Type == BeatType.Action).ToList();
+            var actionBeats = beats.Where(b => b.Type == BeatType.PlayerAction).ToList();
 
             foreach (var actionBeat in actionBeats)
             {
@@ -94,7 +94,7 @@ namespace LanriNia.Internal.StoryBeatGeneration
                 {
                     break;
                 }
-                if (b.Type == BeatType.Action)
+                if (b.Type == BeatType.PlayerAction)
                 {
                     patternInsertionPoint = b.Name;
                 }
@@ -108,7 +108,7 @@ namespace LanriNia.Internal.StoryBeatGeneration
             // Final fallback is the first action with no requirements; null when every action has
             // some.
             var firstUnrequiredAction = beats.FirstOrDefault(b =>
-                b.Type == BeatType.Action &&
+                b.Type == BeatType.PlayerAction &&
                 (b.RequiresSteps == null || b.RequiresSteps.Count == 0));
             return firstUnrequiredAction?.Name;
         }
@@ -160,13 +160,13 @@ namespace LanriNia.Internal.StoryBeatGeneration
         {
             var parentName = phase.ParentBeatName;
             var actionNames = phase.Beats
-                .Where(b => b.Type == BeatType.Action)
+                .Where(b => b.Type == BeatType.PlayerAction)
                 .Select(b => b.Name)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
             foreach (var beat in phase.Beats)
             {
-                if (beat.Type != BeatType.Action) continue;
+                if (beat.Type != BeatType.PlayerAction) continue;
 
                 beat.RequiresSteps ??= new List<string>();
                 // Iterates backwards so RemoveAt does not shift entries not yet visited.
@@ -213,7 +213,7 @@ namespace LanriNia.Internal.StoryBeatGeneration
 
         private static void WireOrphanBeatsToFinalBeat(List<StoryBeat> beats, StoryBeat lastAction)
         {
-            var nonFinalActions = beats.Where(b => b.Type == BeatType.Action && b != lastAction).ToList();
+            var nonFinalActions = beats.Where(b => b.Type == BeatType.PlayerAction && b != lastAction).ToList();
             if (nonFinalActions.Count == 0)
             {
                 return;
