@@ -284,7 +284,7 @@ public class CompanionManager : Singleton<CompanionManager>, ISubscriber
             }
         }
 
-        await avatarInstance.ForgeSpeaks(confirmationAnnouncement, "Forge is conjuring your game...", animation: DraveVexAnimation.Comeon, expression: DraveVexExpression.Grin);
+        await avatarInstance.ForgeSpeaks(confirmationAnnouncement, "Forge is conjuring your game...", emotion: DraveVexAnimation.Comeon, expression: DraveVexExpression.Grin);
 
         ForgeConversationEndTime = DateTime.UtcNow;
 
@@ -345,7 +345,7 @@ public class CompanionManager : Singleton<CompanionManager>, ISubscriber
 
         // The LLM result is handed to SuggestGame unchecked; these rules constrain what a
         // generated game can support.
-        GameSuggestion suggestion = await Singleton<AIManager>.Obj.LLM.Get<GameSuggestion>(randomSuggestionPrompt, "Start Game Now", AILogType.Creative, null, 1024, null, "Default");
+        GameSuggestion suggestion = await Singleton<AIManager>.Obj.LLM.Get<GameSuggestion>(randomSuggestionPrompt, "Start Game Now", AILogType.Creative, (ImageData[])null, 1024, null, "Default");
 
         Tools.SuggestGame(suggestion);
     }

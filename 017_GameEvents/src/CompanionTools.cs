@@ -7,7 +7,7 @@ using Cysharp.Threading.Tasks;
 using UnityEngine;
 using PelnoRo;
 
-public class CompanionTools : ISubscriber
+public partial class CompanionTools : ISubscriber
 {
 	public System.Action PlayerInformationUpdatedEvent;
 	// Fires when the AI decides the image submit button should be highlighted,

@@ -31,7 +31,7 @@ public class CustomActionHighlight : MonoBehaviour
     {
         if (_highlight == null) return;
 
-        if (!_forceShow && (ActionQueue.IsBusy || GameState.InteractTarget != null))
+        if (!_forceShow && (GameFlow.ActionQueue.IsBusy || GameState.InteractTarget != null))
         {
             // Pulse time is held while hidden, so the pulse resumes from the same phase.
             _highlight.innerGlow = 0f;
@@ -90,7 +90,7 @@ public class CustomActionHighlight : MonoBehaviour
             bool isInInventory = RoomManager.Obj?.Player?.Inventory?.Contains(targetName) == true;
             if (!isInInventory)
             {
-                ActionQueue.Enqueue(async () =>
+                GameFlow.ActionQueue.Enqueue(async () =>
                 {
                     await FocusWithHighlight(obj);
                 }, $"Camera focus on '{targetName}' (new custom action: {customActionName})").Forget();

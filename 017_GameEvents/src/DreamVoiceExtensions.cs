@@ -35,7 +35,7 @@ public static class DreamVoiceExtensions
 
         TTS($"Speak '{characterName}': clip={clip?.length:F2}s, playing...");
         // The clip is destroyed only after playback is awaited, so audio is never cut off partway.
-        await Backend.Singleton<AudioManager>.Obj.Sources.Play(AudioSourceType.Voice, clip);
+        await Singleton<AudioManager>.Obj.Sources.Play(AudioSourceType.Voice, clip);
         TTS($"Speak '{characterName}': playback complete");
         if (clip != null)
             UnityEngine.Object.Destroy(clip);
@@ -58,7 +58,7 @@ public static class DreamVoiceExtensions
         TTS($"SpeakStreaming '{characterName}': voiceId={voiceId}, starting stream...");
 
         // Stream into the AudioManager voice source and wait until it stops playing.
-        var source = Backend.Singleton<AudioManager>.Obj.Sources.GetSource(AudioSourceType.Voice);
+        var source = Singleton<AudioManager>.Obj.Sources.GetSource(AudioSourceType.Voice);
         // Audio is streamed straight into the shared voice source, so any other voice line on that
         // source will be interrupted.
         var clip = humeClient.SynthesizeStreaming(text, voiceId, dataOutput: source, cancellationToken: cancellationToken);
@@ -109,6 +109,6 @@ public static class DreamVoiceExtensions
         string ext = (audioData.Bytes.Length > 4 && audioData.Bytes[0] == 0x52 && audioData.Bytes[1] == 0x49 && audioData.Bytes[2] == 0x46 && audioData.Bytes[3] == 0x46) ? ".wav" : ".mp3";
         var assetPath = GamePersistenceUtils.BuildAssetPath(gameSubdirectory, FileUtils.FileFriendlyName(fileName) + ext);
         // The stored description joins the speaker and the full line, so it stays complete.
-        return Backend.Singleton<AudioManager>.Obj.SaveAudio(audioData.Bytes, fileName, assetPath, "Cutscene Audio", "VoiceOver", $"{characterName}: {text}");
+        return Singleton<AudioManager>.Obj.SaveAudio(audioData.Bytes, fileName, assetPath, "Cutscene Audio", "VoiceOver", $"{characterName}: {text}");
     }
 }

@@ -7,7 +7,6 @@ using Unity.Cinemachine;
 using LanriNia;
 using Gameplay.GameFramework;
 using Utils;
-using UnityUtils = Internal.Runtime.Utils.UnityUtils;
 
 /// <summary>
 /// Manages object visibility based on player/camera positions.

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using static System.Net.Mime.MediaTypeNames;
-using Context = LanriNia.Context;
 using static UIInterface;
 using Analytics;
 using System;

@@ -35,3 +35,12 @@ public static class GameObjectExtensions
         return inserted;
     }
 }
+
+public static class EnumerableItemExtensions
+{
+    /// <summary>A sequence holding just <paramref name="item"/>.</summary>
+    public static System.Collections.Generic.IEnumerable<T> SingleItemAsEnumerable<T>(this T item)
+    {
+        yield return item;
+    }
+}

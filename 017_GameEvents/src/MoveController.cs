@@ -55,7 +55,7 @@ public class MoveController : MonoBehaviour, ISubscriber, IDebugMove
     FacingController facingController;
 
     // Extracted helpers
-    Gameplay.Controllers.Move.Internal.NavMeshFollower follower;
+    Controllers.Move.Internal.NavMeshFollower follower;
     StuckHandler stuckHandler;
     internal bool HasPendingMove => hasMoveTarget;
     internal float LastStuckTime => stuckHandler?.LastStuckTime ?? -1f;
@@ -170,7 +170,7 @@ public class MoveController : MonoBehaviour, ISubscriber, IDebugMove
         }
         else
         {
-            targetRadius = target.GetBoundingRadius();
+            targetRadius = BoundsUtils.GetBoundingRadius(target);
             // Character targets stop short to account for movement.
             if (target.GetComponent<CharacterController>() != null)
                 targetRadius += CharacterStopPadding;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using AILib;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using UnityEngine;

@@ -15,7 +15,7 @@ using Random = UnityEngine.Random;
 /// Highlights objectives by adding a spotlight and an inner glow (HighlightEffect) with pulsing animation.
 /// Targets are the objects named by hintable open steps, including their numbered copies.
 /// </summary>
-public class ObjectiveHighlighter : ISubscriber
+public partial class ObjectiveHighlighter : ISubscriber
 {
     // Pulse timing
     private static readonly float _PulseDurationBase = 5f;

@@ -246,7 +246,7 @@ public class OrbitalCameraController : MonoBehaviour, ISubscriber
     /// <summary>
     /// Returns (horizontalAngle, verticalAngle, radialDistance).
     /// </summary>
-    public (float hAngle, float vAngle, float radial) GetOrbitState()
+    public (float horizontalAngle, float verticalAngle, float radius) GetOrbitState()
     {
         if (orbitalFollow == null) return (0f, 0f, 0f);
         return (orbitalFollow.HorizontalAxis.Value, orbitalFollow.VerticalAxis.Value, orbitalFollow.RadialAxis.Value);

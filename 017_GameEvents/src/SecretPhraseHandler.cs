@@ -65,6 +65,6 @@ public static class SecretPhraseHandler
     /// </summary>
     private static void ShowInspirationScreen(CompanionManager manager)
     {
-        manager.ShowInspirationScreenRequest();
+        manager.ShowInspirationScreenRequest.Invoke();
     }
 }

@@ -417,10 +417,10 @@ public class SpeechController : Singleton<SpeechController>, ISubscriber
             var player = Singleton<RoomManager>.Obj?.Player;
             if (player != null)
             {
-                player.gameObject.GetOrAddComponent<FacingController>().Face(speakerObj.transform, warp: true);
+                player.gameObject.GetOrAddComponent<FacingController>().Face(speakerObj.transform);
             }
 
-            speakerObj.GetOrAddComponent<FacingController>().Face(player?.transform, warp: true);
+            speakerObj.GetOrAddComponent<FacingController>().Face(player?.transform);
         }
 
         System.Action onStart = () =>

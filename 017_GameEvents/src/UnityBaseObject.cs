@@ -5,6 +5,7 @@ using PelnoRo;
 using HighlightPlus;
 using UnityEngine;
 using Utils;
+using Color = UnityEngine.Color;
 
 public class UnityBaseObject : MonoBehaviour, PelnoRoObj.IWatchPelnoRo, ISubscriber {
 	List<System.Action> ISubscriber.UnsubscribeActions { get; set; }

@@ -16,6 +16,7 @@ namespace Utils
         private float intensity;
         private float pulseMin, pulseMax = 1f, pulseSpeed = 1f, glowFraction = 1f;
         private float pulseTime;
+        private int pulsesLeft;
 
         public bool IsPulsing { get; private set; }
         public float Intensity => intensity;
@@ -28,6 +29,16 @@ namespace Utils
         }
 
         public void SetEmissionColor(Color color) { emissionColor = color; Apply(); }
+
+        public Color GetEmissionColor() => emissionColor;
+
+        /// <summary>Pulses <paramref name="times"/> times (0 = until stopped) at <paramref name="speed"/> cycles a second between <paramref name="min"/> and <paramref name="max"/>.</summary>
+        public void StartPulsing(int times, float min, float max, float speed)
+        {
+            SetPulseRange(min, max, speed, 1f);
+            pulsesLeft = times;
+            SetPulsing(true);
+        }
 
         public void SetIntensity(float value) { intensity = Mathf.Max(0f, value); Apply(); }
 
@@ -48,6 +59,7 @@ namespace Utils
         {
             if (!IsPulsing) return;
             pulseTime += Time.deltaTime;
+            if (pulsesLeft > 0 && pulseTime * pulseSpeed >= pulsesLeft) { pulsesLeft = 0; intensity = pulseMin; SetPulsing(false); return; }
             float t = 0.5f - 0.5f * Mathf.Cos(pulseTime * pulseSpeed * Mathf.PI * 2f);
             intensity = Mathf.Lerp(pulseMin, pulseMax, t) * glowFraction;
             Apply();

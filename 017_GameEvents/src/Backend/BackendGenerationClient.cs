@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using AILib;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 

@@ -64,6 +64,7 @@ namespace Unity.Cinemachine
         /// <summary>Writes this component's contribution into the camera state.</summary>
         internal virtual void Apply(CinemachineCamera cam, ref CameraState state) { }
         internal virtual int Stage => 0;
+        public virtual void ForceCameraPosition(Vector3 pos, Quaternion rot) { }
     }
 
     public partial class CinemachineCamera : CinemachineVirtualCameraBase
@@ -275,6 +276,7 @@ namespace Unity.Cinemachine
         public float TimeInBlend { get; set; }
         public float Duration { get; set; }
         public bool IsComplete => TimeInBlend >= Duration;
+        public float BlendWeight => Duration > 0f ? Mathf.Clamp01(TimeInBlend / Duration) : 1f;
     }
 
     public partial class CinemachineBrain : MonoBehaviour

@@ -130,12 +130,12 @@ namespace GameEvents.Internal
                 UniTaskCompletionSource tcs = new UniTaskCompletionSource();
 
                 UIInterface.SpeechDisplay.Enqueue(
-                    speakerName: character.Name,
+                    character: character.Name,
                     text: dialog.ExitLine,
-                    player: false,
-                    onStarted: () => CharacterTalkAnimUtil.SetTalking(character, true),
+                    stageAction: false,
+                    onStart: () => CharacterTalkAnimUtil.SetTalking(character, true),
                     onComplete: _ => tcs.TrySetResult(),
-                    onDismissed: () => CharacterTalkAnimUtil.SetTalking(character, false));
+                    onAudioComplete: () => CharacterTalkAnimUtil.SetTalking(character, false));
 
                 // The talking animation is ended on dismissal, which may happen separately from
                 // completion.

@@ -99,7 +99,7 @@ namespace GameEvents.Internal
             if (!speechDone)
             {
                 UIInterface.SpeechDisplay?.Enqueue(
-                    character.name, interactLine!,
+                    character.name, interactLine!, false,
                     onComplete: _ => speechDone = true,
                     performance: interactLinePerformance);
             }

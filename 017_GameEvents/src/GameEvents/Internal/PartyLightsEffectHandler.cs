@@ -413,11 +413,11 @@ namespace GameEvents.Internal
             savedBgVolume = sources.GetVolume(AudioSourceType.BackgroundMusic);
 
             // Fade out existing bg, then fade in party music.
-            sources.FadeOut(AudioSourceType.BackgroundMusic, MusicFadeDuration, blockCall: true)
+            sources.FadeOut(AudioSourceType.BackgroundMusic, MusicFadeDuration)
                 .OnComplete(() =>
                 {
                     sources.FadeIn(AudioSourceType.BackgroundMusic, partyMusicClip,
-                        PartyMusicVolume, MusicFadeDuration, blockCall: true);
+                        PartyMusicVolume, MusicFadeDuration);
                 });
         }
 
@@ -436,16 +436,16 @@ namespace GameEvents.Internal
 
             if (restore)
             {
-                sources.FadeOut(AudioSourceType.BackgroundMusic, MusicFadeDuration, blockCall: true)
+                sources.FadeOut(AudioSourceType.BackgroundMusic, MusicFadeDuration)
                     .OnComplete(() =>
                     {
                         sources.FadeIn(AudioSourceType.BackgroundMusic, clipToRestore!,
-                            volumeToRestore, MusicFadeDuration, blockCall: true);
+                            volumeToRestore, MusicFadeDuration);
                     });
             }
             else
             {
-                sources.FadeOut(AudioSourceType.BackgroundMusic, MusicFadeDuration, blockCall: true);
+                sources.FadeOut(AudioSourceType.BackgroundMusic, MusicFadeDuration);
             }
         }
 

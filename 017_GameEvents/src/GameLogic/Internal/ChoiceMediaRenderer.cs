@@ -147,7 +147,7 @@ namespace GameLogic.Internal
             if (referenceImages.Any()) prompt += "\nUse the attached images as reference for the characters and objects shown.";
 
             string imagePath = GamePersistenceUtils.BuildAssetPath("Choices", $"{FileUtils.FileFriendlyName(step.Name)}/choice.png");
-            var images = await AISwitchboard.Obj.CutsceneImageGenerator.GenerateImagesWithPrompts(referenceImages, "Choices", stepFolder, 512, saveImages: true, outputData: OutputData.Widescreen, autoGenerate: true, prompt: prompt, imageId: $"Choice_{step.Name}", storageFile: imagePath);
+            var images = await AISwitchboard.Obj.CutsceneImageGenerator.GenerateImagesWithPrompts(referenceImages, "Choices", stepFolder, 512, forceGenerate: true, outputData: OutputData.Widescreen, prompt: prompt, assetName: $"Choice_{step.Name}", assetPath: imagePath);
 
             if (images == null || images.Count == 0)
             {

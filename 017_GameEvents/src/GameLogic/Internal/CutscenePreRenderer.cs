@@ -263,7 +263,7 @@ namespace GameLogic.Internal
 					{
 						if (step.Events[i].EventType == AIGameEventType.Cutscene)
 						{
-							global::AIGameEvent evt = step.Events[i];
+							AILib.AIGameEvent evt = step.Events[i];
 							string stepName = step.Name;
 							int index = i;
 							// The name is both the in-progress key and the log name, so it must be

@@ -110,9 +110,9 @@ namespace GameLogic.Internal
 			try
 			{
 				return await Singleton<AIManager>.Obj.LLM.Get<UltraCutsceneDescription>(
-					prompt: prompt,
-					details: "Ultra Cutscene Script Generation",
-					customLogType: AILogType.GameEvent);
+					query: prompt,
+					logTitle: "Ultra Cutscene Script Generation",
+					logType: AILogType.GameEvent);
 			}
 			catch (System.Exception e)
 			{
@@ -173,13 +173,12 @@ namespace GameLogic.Internal
 				prompt += "\nUse the attached images as reference for the characters and objects shown.";
 
 			var imageMetadata = AssetMetadataBuilder.BuildBase(
-				savePath: imagePath,
+				assetPath: imagePath,
 				assetName: $"{ctx.Name}_clip{clipIndex}",
-				createdByStep: "Ultra Cutscene",
-				category: MediaCategory.UltraCutscene,
+				category: "Ultra Cutscene",
+				mediaCategory: MediaCategory.UltraCutscene,
 				prompt: "Ultra Cutscene Image",
-				userPrompt: clip.ImageDescription,
-				generatedPrompt: prompt);
+				assetDescription: clip.ImageDescription);
 			imageMetadata.imagePath = imagePath;
 			imageMetadata.quality = "1024";
 
@@ -253,13 +252,12 @@ namespace GameLogic.Internal
 				motionPrompt += $" Ambient sounds: {clip.SoundEffect}";
 
 			var videoMetadata = AssetMetadataBuilder.BuildBase(
-				savePath: videoPath,
+				assetPath: videoPath,
 				assetName: $"{ctx.Name}_clip{clipIndex}",
-				createdByStep: "Ultra Cutscene Video",
-				category: MediaCategory.UltraCutsceneVideo,
+				category: "Ultra Cutscene Video",
+				mediaCategory: MediaCategory.UltraCutsceneVideo,
 				prompt: "Ultra Cutscene Video",
-				userPrompt: clip.MotionDescription,
-				generatedPrompt: motionPrompt);
+				assetDescription: clip.MotionDescription);
 			videoMetadata.duration = 8;
 			videoMetadata.quality = "1080";
 

@@ -93,7 +93,7 @@ namespace Steps.Internal
             Debug.Log($"<color=orange>CONVERSATION PREVENTED:</color> {characterName} has locked step '{lockedStep.Name}'\n{preventionPrompt}");
             
             // Generate prevention response - only dialogue and tools
-            var response = await Singleton<AIManager>.Obj.GameplayLLM
+            await Singleton<AIManager>.Obj.GameplayLLM
                 .GetToolCallsOnly(AILib.ContextMode.GameWorld, preventionPrompt, "Conversation Prevention - " + characterName);
         }
 

@@ -78,7 +78,7 @@ namespace Steps.Internal
                         string missingPrompt = BuildMissingItemPrompt(talkVerb, activeConversation,
                             activeTalk.RequiredInventoryItem, targetObj);
                         Debug.Log($"<color=orange>CONVERSATION PREVENTED:</color> Never held required item '{activeTalk.RequiredInventoryItem}' for step '{activeConversation.Name}'\n{missingPrompt}");
-                        _ = await Singleton<AIManager>.Obj.GameplayLLM
+                        await Singleton<AIManager>.Obj.GameplayLLM
                             .GetToolCallsOnly(AILib.ContextMode.GameWorld, missingPrompt, $"Missing Item Prevention - {activeConversation.Name}");
                         // The floating hint waits until the generated speech has finished so the
                         // two do not overlap.
@@ -118,7 +118,7 @@ namespace Steps.Internal
             Debug.Log($"<color=orange>ACTION PREVENTED:</color> '{verb.VerbName}' matches locked step '{lockedStep.Name}'\n{preventionPrompt}");
             
             // Generate prevention response - only dialogue and tools
-            var prevention = await Singleton<AIManager>.Obj.GameplayLLM
+            await Singleton<AIManager>.Obj.GameplayLLM
                 .GetToolCallsOnly(AILib.ContextMode.GameWorld, preventionPrompt, $"Locked Step Prevention - {lockedStep.Name}");
             // The player still sees the hint even if the model produced no line, because it is
             // queued regardless of the response.

@@ -1,3 +1,4 @@
+using Cysharp.Threading.Tasks;
 using LanriNia;
 
 namespace Behaviour.NPC.Internal

@@ -1,0 +1,8 @@
+public partial class CompanionTools
+{
+	public CompanionTools(CompanionData data, CompanionAvatar avatar)
+	{
+		companionData = data;
+		this.avatar = avatar;
+	}
+}

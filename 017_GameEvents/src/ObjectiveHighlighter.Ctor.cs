@@ -1,0 +1,7 @@
+public partial class ObjectiveHighlighter
+{
+    public ObjectiveHighlighter(HintManager manager)
+    {
+        this.manager = manager;
+    }
+}
