@@ -183,7 +183,7 @@ public class AIManager : Singleton<AIManager>
         var modelString = model.ToApiString();
         var llm = model switch
         {
-            LLMModel.OpenAI_Realtime => OAIRealTimeClient,
+            LLMModel.OpenAI_Realtime => (ILLM)OAIRealTimeClient,
             LLMModel.OpenAI_GPT4o or LLMModel.OpenAI_GPT4oMini or LLMModel.OpenAI_GPT54Nano or LLMModel.OpenAI_GPT54Mini or LLMModel.OpenAI_GPT55 or LLMModel.GPT52 => new OpenAIRestClient(modelString) { ProviderName = providerName },
             LLMModel.Gemini_25Flash or LLMModel.Gemini_25Pro or LLMModel.Gemini_25FlashLite or LLMModel.Gemini_3Pro or LLMModel.Gemini_3Flash or LLMModel.Gemini_31FlashLite or LLMModel.Gemini_35Flash => new GeminiClient(modelString) { ProviderName = providerName },
             LLMModel.Claude_Haiku35 or LLMModel.Claude_Sonnet35 or LLMModel.Claude_Sonnet4 or LLMModel.Claude45Opus => new ClaudeClient(modelString) { ProviderName = providerName },

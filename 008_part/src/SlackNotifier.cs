@@ -8,7 +8,7 @@ using PelnoRo.Models;
 using Gameplay;
 using Newtonsoft.Json;
 using UnityEngine;
-using TextUtils = AILib.TextUtils;
+using TextUtils = global::TextUtils;
 
 public static class SlackNotifier
 {

@@ -14,6 +14,8 @@ public static class ImageDataExtensions
         return tex;
     }
 
+    public static Texture2D[] ToTextures(this ImageData[] images) => images.Select(ToTexture2D).ToArray();
+
     public static ImageData ToImageData(this Texture2D texture)
     {
         if (texture == null) return null;

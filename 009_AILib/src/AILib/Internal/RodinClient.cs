@@ -360,15 +360,15 @@ namespace AILib.Internal
 
                 progress?.Invoke(0.97f, $"Importing mesh ({assetName})");
 
-                var loadedObj = await MeshLoader.LoadAsync(
+                var loadedObj = await CoreServices.MeshLoader.LoadAsync(
                     category, assetName, "rodin", savedPath,
                     false, default(MeshAlphaMode));
 
                 // A null object counts as failure only when the loader can load meshes; otherwise
                 // the result still succeeds with just the saved path and bytes.
-                if (loadedObj == null && MeshLoader.SupportsLoading)
+                if (loadedObj == null && CoreServices.MeshLoader.SupportsLoading)
                     return ModelGenerationUtils.Fail("Mesh import failed (" + assetName + "): " +
-                                                     (MeshLoader.LastError ?? "unknown"), progress);
+                                                     (CoreServices.MeshLoader.LastError ?? "unknown"), progress);
 
                 progress?.Invoke(1f, $"Done ({assetName})");
                 sw.Stop();

@@ -196,11 +196,11 @@ namespace AILib.Internal
 
             // Import through the mesh host.
             progress?.Invoke(0.97f, $"Importing mesh ({assetName})");
-            var gameObject = await MeshLoader.LoadAsync(category, assetName, "tripo", savedPath);
+            var gameObject = await CoreServices.MeshLoader.LoadAsync(category, assetName, "tripo", savedPath);
             // A null object is a failure only where the loader can load. Otherwise the result
             // still carries the saved path and bytes with a null object.
-            if (gameObject == null && MeshLoader.SupportsLoading)
-                return ModelGenerationUtils.Fail($"Mesh import failed ({assetName}): {MeshLoader?.LastError ?? "unknown"}", progress);
+            if (gameObject == null && CoreServices.MeshLoader.SupportsLoading)
+                return ModelGenerationUtils.Fail($"Mesh import failed ({assetName}): {CoreServices.MeshLoader?.LastError ?? "unknown"}", progress);
 
             progress?.Invoke(1f, $"Done ({assetName})");
             sw.Stop();
@@ -381,9 +381,9 @@ namespace AILib.Internal
 
             // Import the rigged .glb — Tripo did the actual rigging; the importer tags it rigged.
             progress?.Invoke(0.97f, $"Importing rigged character ({assetName})");
-            var gameObject = await MeshLoader.LoadAsync(category, assetName, "tripo", finalPath, isCharacter: true);
-            if (gameObject == null && MeshLoader.SupportsLoading)
-                return ModelGenerationUtils.Fail($"Rig import failed ({assetName}): {MeshLoader?.LastError ?? "unknown"}", progress);
+            var gameObject = await CoreServices.MeshLoader.LoadAsync(category, assetName, "tripo", finalPath, isCharacter: true);
+            if (gameObject == null && CoreServices.MeshLoader.SupportsLoading)
+                return ModelGenerationUtils.Fail($"Rig import failed ({assetName}): {CoreServices.MeshLoader?.LastError ?? "unknown"}", progress);
 
             progress?.Invoke(1f, $"Done ({assetName})");
             // GenerationTaskId is the model task id, not the rigging task id, so a later rig call
