@@ -8,6 +8,7 @@ using System.Threading;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using AILib.Splats;
 using Splats.Internal;
 using Utils;
 using UnityEngine;
@@ -214,7 +215,7 @@ namespace Splats
         public static async UniTask<(bool ok, string error)> DownloadSplatAsync(string spzUrl, string savePath)
         {
             var r = await FileUtils.DownloadFileAsync(spzUrl, savePath);
-            return (r.ok, r.error);
+            return (r.success, r.error);
         }
 
         // ---------------- http ----------------

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using Cysharp.Threading.Tasks;
 using PelnoRo;
-using PelnoRo.Splats;
+using AILib.Splats;
 using Gsplat;
 using Newtonsoft.Json.Linq;
 using Splats.Internal;

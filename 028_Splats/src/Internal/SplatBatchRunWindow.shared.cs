@@ -1,5 +1,4 @@
 using Cysharp.Threading.Tasks;
-using PelnoRo.AILib;
 using PelnoRo.Shared;
 using Newtonsoft.Json.Linq;
 using System;

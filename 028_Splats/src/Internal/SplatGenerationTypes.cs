@@ -113,7 +113,7 @@ namespace Splats.Internal
         /// </summary>
         static async Cysharp.Threading.Tasks.UniTask<bool> HasLibraryMatch(string description, List<string> keywords)
         {
-            var (keywordList, keywordRankTable) = AssetLibraryProvider.BuildSearchKeywords(keywords, description);
+            var (keywordList, keywordRankTable) = AssetLibraryProvider.BuildSearchKeywords(keywords, description, null);
             // Only one result is asked for, because any single hit counts as coverage.
             var results = await Backend.DreamFile.LoadAssetByKeywords(keywordList, "Splats", 1, null, null, null, keywordRankTable, true);
             // Results with an empty asset path do not count as a match.

@@ -181,7 +181,7 @@ namespace Splats.Internal
             if (string.IsNullOrEmpty(imageUrl)) return;
             // new Uri throws on a relative or malformed URL. AbsoluteUri gives the escaped
             // absolute form.
-            var texture = await MemoryEfficientTextureLoader.LoadFromUrl(new Uri(imageUrl).AbsoluteUri, makeNoLongerReadable: true);
+            var texture = await MemoryEfficientTextureLoader.LoadFromUrl(new Uri(imageUrl).AbsoluteUri, nonReadable: true);
             // A detached cell (grid rebuilt or window closed) gets no texture or click handler.
             if (texture == null || preview.panel == null) return;
             preview.image = texture;

@@ -45,7 +45,7 @@ namespace Splats.Internal
             var spzBytes = File.ReadAllBytes(spzPath);
 
             var metadata = AssetMetadataBuilder.BuildBase(
-                assetPath, id, "Splats", MediaCategory.Splat, null, description, description, keywords?.ToList());
+                assetPath, id, "Splats", MediaCategory.Splats, null, description, description, keywords?.ToList());
             metadata.generationIsValidated = true;
 
             // Source image first, so the .spz's catalog entry can reference it.

@@ -1,4 +1,5 @@
 using System;
+using AILib.Splats;
 using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;

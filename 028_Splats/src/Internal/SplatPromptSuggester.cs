@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PelnoRo.Core.AI;
-using PelnoRo.Splats;
+using AILib.Splats;
 using Newtonsoft.Json;
 
 namespace Splats.Internal;

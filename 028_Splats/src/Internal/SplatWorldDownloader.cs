@@ -1,6 +1,6 @@
 using System.IO;
 using Cysharp.Threading.Tasks;
-using PelnoRo.Splats;
+using AILib.Splats;
 using UnityEngine;
 
 namespace Splats.Internal
@@ -16,7 +16,7 @@ namespace Splats.Internal
     {
         public static async UniTask<string> DownloadAsync(SplatWorldInfo info)
         {
-            var folder = await SplatWorldFolders.PrepareAsync(info);
+            var folder = await SplatWorldFolders.PrepareAsync(info, null);
 
             if (!string.IsNullOrEmpty(info.RawJson))
                 File.WriteAllText(SplatWorldPaths.Info(folder), info.RawJson);

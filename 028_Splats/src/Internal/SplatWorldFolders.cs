@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using AILib.Splats;
 using Cysharp.Threading.Tasks;
 using PelnoRo.Shared;
 using UnityEngine;

@@ -10,7 +10,7 @@ namespace AILib.Splats {
 	/// every accessor here is null-tolerant because fields are missing depending on
 	/// whether the work is still generating or only partially complete.
 	/// </summary>
-	public static class SplatResponseParser {
+	public static partial class SplatResponseParser {
 
 		//Re-hydrates a saved world record off disk without making any network calls -
 		//the offline path for an already-generated world.
