@@ -8,6 +8,7 @@ using System.Threading;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using PelnoRo;
 using AILib.Splats;
 using Splats.Internal;
 using Utils;

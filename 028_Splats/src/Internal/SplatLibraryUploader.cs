@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using AILib;
 using Cysharp.Threading.Tasks;
+using PelnoRo;
 using PelnoRo.Models;
 using Newtonsoft.Json;
 

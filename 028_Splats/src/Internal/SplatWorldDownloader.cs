@@ -1,5 +1,6 @@
 using System.IO;
 using Cysharp.Threading.Tasks;
+using PelnoRo;
 using AILib.Splats;
 using UnityEngine;
 

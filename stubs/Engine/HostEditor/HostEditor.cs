@@ -23,7 +23,7 @@ namespace UnityEngine
         internal static void Install()
         {
             HostConsole.Register("menu", args => HostConsole.HoldUntil(Menu(args)),
-                "menu <Component> <item>  run a component's [ContextMenu] item (the component is created on a new GameObject if none exists)");
+                "menu <Component> [item]  run a component's [ContextMenu] item, or list its items (the component is created on a new GameObject if none exists)");
             HostConsole.Register("call", args => HostConsole.HoldUntil(Call(args)),
                 "call <Type.Method> [args]  run a public static method; its result (and any StringBuilder it fills) is printed");
         }
@@ -39,6 +39,11 @@ namespace UnityEngine
             string item = string.Join(" ", words.Skip(1));
             if (item.Length == 0)
             {
+                if (Object.FindObjectOfType(type, true) == null)
+                {
+                    new GameObject(type.Name).AddComponent(type);
+                    HostConsole.Out.WriteLine($"menu: added {type.Name} on a new GameObject");
+                }
                 foreach (var (name, _) in items) HostConsole.Out.WriteLine($"{type.Name}: {name}");
                 return;
             }

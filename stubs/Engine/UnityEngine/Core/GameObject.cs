@@ -76,6 +76,22 @@ namespace UnityEngine
             else if (wasActive && !nowActive) Lifecycle.Deactivate(this);
         }
 
+        /// <summary>A primitive shape: its mesh on a MeshFilter, a MeshRenderer and the matching collider.</summary>
+        public static GameObject CreatePrimitive(PrimitiveType type)
+        {
+            var go = new GameObject(type.ToString());
+            go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type);
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            switch (type)
+            {
+                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
+                case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
+                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
+                default: go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh; break;
+            }
+            return go;
+        }
+
         // ---- components ----
         internal List<Component> ComponentsSnapshot() => m_Components.ToList();
 
