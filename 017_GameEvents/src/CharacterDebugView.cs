@@ -1,5 +1,4 @@
 using UnityEngine;
-using static AILib.DraveVex;
 
 public class CharacterDebugView : MonoBehaviour
 {

@@ -7,7 +7,6 @@ using UnityEngine.AI;
 using Cysharp.Threading.Tasks;
 using System.Threading.Tasks;
 using PelnoRo;
-using static AILib.DraveVex;
 using Backend;
 
 public class CompanionManager : Singleton<CompanionManager>, ISubscriber

@@ -14,7 +14,7 @@ public class LightAnimator : MonoBehaviour
     private Light _light;
 
     public float BaseIntensity = 1f;
-    public LightData.LightAnimationType AnimationType = LightData.LightAnimationType.Basic;
+    public LightData.LightAnimationType AnimationType = LightData.LightAnimationType.None;
 
     // Slow sine glow
     public float GlowAmplitude = 0.2f;
@@ -56,12 +56,12 @@ public class LightAnimator : MonoBehaviour
     private void Update()
     {
         // Basic is left alone, so whatever intensity the light already has stays untouched.
-        if (_light == null || AnimationType == LightData.LightAnimationType.Basic)
+        if (_light == null || AnimationType == LightData.LightAnimationType.None)
             return;
 
         switch (AnimationType)
         {
-            case LightData.LightAnimationType.ControlDiegeticLightPrompt:
+            case LightData.LightAnimationType.Glow:
             {
                 // Slow glow: sin modulation scaled by glow amplitude
                 float sinValue = Mathf.Sin((Time.time + _noiseTime) * Mathf.PI * 2f * GlowSpeed) * GlowAmplitude;

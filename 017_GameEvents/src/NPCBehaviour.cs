@@ -219,7 +219,7 @@ public class NPCBehaviour : MonoBehaviour, PelnoRoObj.IWatchPelnoRo, ISubscriber
         // relaxing that is under way.
         if (behaviors.Count == 1 && behaviors[0] is RelaxBehavior) return;
         StopActiveBehavior();
-        behaviors = new List<INPCBehavior> { NPCBehaviorType.Relax.MakeBehavior() };
+        behaviors = new List<INPCBehavior> { NPCBehaviorType.Relaxing.MakeBehavior() };
         nextBehaviorIndex = 0;
         state = NpcState.Idle;
     }

@@ -19,7 +19,7 @@ public class RoomManager : Singleton<RoomManager>, ISubscriber
     /// </summary>
     public IEnumerable<LanriNia.PelnoRoObj> ActiveCharacters =>
         CurrentRoom?.AllObjects.Where(obj =>
-            obj.AIObjectType == LanriNia.AIObjectType.AIObjectCharacter &&
+            obj.AIObjectType == LanriNia.AIObjectType.Character &&
             obj.Placed &&
             obj.gameObject.activeInHierarchy) ?? Enumerable.Empty<LanriNia.PelnoRoObj>();
 

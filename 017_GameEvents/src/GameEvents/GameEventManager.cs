@@ -38,7 +38,7 @@ namespace GameEvents
 			foreach (var step in game.Steps)
 			{
 				if (step.Events == null) continue;
-				foreach (var evt in step.Events.Where(e => e.Timing == AIEventTiming.ImmediateOrRepeating))
+				foreach (var evt in step.Events.Where(e => e.Timing == AIEventTiming.OnStepAvailable))
 					stepAvailableEvents.Add((step, evt));
 			}
 
@@ -72,7 +72,7 @@ namespace GameEvents
 				.ToList();
 
 			if (events.Count > 0)
-				GameEventRunner.EnqueueEvents(events, step, AIEventTiming.ImmediateOrRepeating);
+				GameEventRunner.EnqueueEvents(events, step, AIEventTiming.OnStepAvailable);
 		}
 	}
 }

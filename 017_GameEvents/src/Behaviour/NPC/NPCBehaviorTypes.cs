@@ -25,8 +25,8 @@ namespace Behaviour.NPC
         {
             return type switch
             {
-                NPCBehaviorType.ExecuteJob => new Internal.JobBehavior(),
-                NPCBehaviorType.Relax => new Internal.RelaxBehavior(),
+                NPCBehaviorType.Jobs => new Internal.JobBehavior(),
+                NPCBehaviorType.Relaxing => new Internal.RelaxBehavior(),
                 _ => throw new ArgumentOutOfRangeException(nameof(type), type, null)
             };
         }

@@ -307,7 +307,7 @@ namespace GameEvents.Internal
                     continue;
                 }
 
-                if (obj.AIObjectType != LanriNia.AIObjectType.OBJECT || !obj.Placed || !obj.gameObject.activeInHierarchy)
+                if (obj.AIObjectType != LanriNia.AIObjectType.Object || !obj.Placed || !obj.gameObject.activeInHierarchy)
                 {
                     continue;
                 }

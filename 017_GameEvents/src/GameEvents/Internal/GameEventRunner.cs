@@ -100,7 +100,7 @@ namespace GameEvents.Internal
                 return;
 
             // Null entries and EventTypeNull entries are dropped before logging and queuing.
-            var list = events.Where(e => e != null && e.EventType != AIGameEventType.EventTypeNull).ToList();
+            var list = events.Where(e => e != null && e.EventType != AIGameEventType.None).ToList();
 
             if (list.Count == 0)
                 return;
@@ -189,7 +189,7 @@ namespace GameEvents.Internal
         }
 
         private static bool IsSpeakingEvent(AIGameEventType type) =>
-            type == AIGameEventType.Dialog || type == AIGameEventType.Soliloquy;
+            type == AIGameEventType.ScriptedConversation || type == AIGameEventType.Soliloquy;
 
         private static async UniTask DispatchEvent(AIGameEvent evt, AIStep contextStep = null)
         {
@@ -199,13 +199,13 @@ namespace GameEvents.Internal
                 case AIGameEventType.Narration:
                     await NarrationHandler.HandleNarration(evt);
                     break;
-                case AIGameEventType.Entrance:
+                case AIGameEventType.CharacterEntrance:
                     await CharacterEntranceHandler.HandleEntrance(evt);
                     break;
-                case AIGameEventType.Exit:
+                case AIGameEventType.CharacterExit:
                     await CharacterExitHandler.HandleExit(evt);
                     break;
-                case AIGameEventType.Death:
+                case AIGameEventType.CharacterDeath:
                     await CharacterDeathHandler.HandleDeath(evt);
                     break;
                 case AIGameEventType.Cutscene:
@@ -214,10 +214,10 @@ namespace GameEvents.Internal
                 case AIGameEventType.Soliloquy:
                     await SoliloquyHandler.HandleSoliloquy(evt);
                     break;
-                case AIGameEventType.Dialog:
+                case AIGameEventType.ScriptedConversation:
                     await ScriptedConversationHandler.HandleScriptedConversation(evt);
                     break;
-                case AIGameEventType.Interaction:
+                case AIGameEventType.CharacterInteraction:
                     await CharacterInteractionHandler.HandleInteraction(evt);
                     break;
                 case AIGameEventType.ApplyEffect:
@@ -235,7 +235,7 @@ namespace GameEvents.Internal
                 case AIGameEventType.ObjectInteraction:
                     await ObjectInteractionHandler.HandleInteraction(evt);
                     break;
-                case AIGameEventType.ChangeState:
+                case AIGameEventType.ChangeObjectState:
                     await ChangeStateHandler.HandleChangeState(evt);
                     break;
                 case AIGameEventType.DestroyObject:
@@ -279,8 +279,8 @@ namespace GameEvents.Internal
 
         private static string TimingLabel(AIEventTiming? timing) => timing switch
         {
-            AIEventTiming.ConcurrentStepStart => " (start)",
-            AIEventTiming.ConcurrentStepCompletion => " (completion)",
+            AIEventTiming.OnStepAvailable => " (start)",
+            AIEventTiming.OnStepCompleted => " (completion)",
             _ => "",
         };
 
@@ -292,19 +292,19 @@ namespace GameEvents.Internal
             return evt.EventType switch
             {
                 AIGameEventType.Narration => $"Narration: \"{evt.NarrationText?.Truncate(30)}\"",
-                AIGameEventType.Entrance => $"Entrance: {evt.Target}",
-                AIGameEventType.Exit => $"Exit: {evt.Target}",
-                AIGameEventType.Death => $"Death: {evt.Target}",
+                AIGameEventType.CharacterEntrance => $"Entrance: {evt.Target}",
+                AIGameEventType.CharacterExit => $"Exit: {evt.Target}",
+                AIGameEventType.CharacterDeath => $"Death: {evt.Target}",
                 AIGameEventType.Cutscene => $"Cutscene: {(evt.Target.IsSet() ? evt.Target.ToString() : evt.Description?.Truncate(30))}",
                 AIGameEventType.Soliloquy => $"Soliloquy: {evt.Target}",
-                AIGameEventType.Dialog => $"Conversation: {evt.Target} → {evt.SecondaryTarget}",
-                AIGameEventType.Interaction => $"Interaction: {evt.Target} {evt.InteractionType} → {evt.SecondaryTarget}",
+                AIGameEventType.ScriptedConversation => $"Conversation: {evt.Target} → {evt.SecondaryTarget}",
+                AIGameEventType.CharacterInteraction => $"Interaction: {evt.Target} {evt.InteractionType} → {evt.SecondaryTarget}",
                 AIGameEventType.ApplyEffect => $"ApplyEffect: {evt.EffectType} on {evt.Target}{(evt.EffectDurationSeconds > 0f ? $" ({evt.EffectDurationSeconds:0.##}s)" : "")}",
                 AIGameEventType.RemoveEffect => $"RemoveEffect: {evt.EffectType} on {evt.Target}",
                 AIGameEventType.ApplyRoomEffect => $"ApplyRoomEffect: {evt.RoomEffectType}",
                 AIGameEventType.RemoveRoomEffect => $"RemoveRoomEffect: {evt.RoomEffectType}",
                 AIGameEventType.ObjectInteraction => $"Interaction: {evt.Target} → {evt.TargetObject}",
-                AIGameEventType.ChangeState => $"ChangeState: {evt.Target}",
+                AIGameEventType.ChangeObjectState => $"ChangeState: {evt.Target}",
                 AIGameEventType.DestroyObject => $"DestroyObject: {evt.Target} ({evt.EffectType})",
                 _ => $"Event: {evt.EventType}"
             };
@@ -315,19 +315,19 @@ namespace GameEvents.Internal
             return evt.EventType switch
             {
                 AIGameEventType.Narration => $"Narration: \"{evt.NarrationText?.Truncate(60)}\"",
-                AIGameEventType.Entrance => $"Entrance: '{evt.Target}'{(evt.EntranceObject.IsSet() ? $" from '{evt.EntranceObject}'" : " via door")}",
-                AIGameEventType.Exit => $"Exit: '{evt.Target}'",
-                AIGameEventType.Death => $"Death: '{evt.Target}' — {evt.Description?.Truncate(50)}",
+                AIGameEventType.CharacterEntrance => $"Entrance: '{evt.Target}'{(evt.EntranceObject.IsSet() ? $" from '{evt.EntranceObject}'" : " via door")}",
+                AIGameEventType.CharacterExit => $"Exit: '{evt.Target}'",
+                AIGameEventType.CharacterDeath => $"Death: '{evt.Target}' — {evt.Description?.Truncate(50)}",
                 AIGameEventType.Cutscene => $"Cutscene: target='{evt.Target}', desc='{evt.Description?.Truncate(60)}', hasData={evt.CutsceneData != null}",
                 AIGameEventType.Soliloquy => $"Soliloquy: '{evt.Target}' says \"{evt.SoliloquyLine?.Truncate(50)}\" ({evt.SoliloquyStyle})",
-                AIGameEventType.Dialog => $"Conversation: '{evt.Target}' → '{evt.SecondaryTarget}', {evt.DialogLines?.Count ?? 0} lines",
-                AIGameEventType.Interaction => $"Interaction: '{evt.Target}' {evt.InteractionType} '{evt.SecondaryTarget}'",
+                AIGameEventType.ScriptedConversation => $"Conversation: '{evt.Target}' → '{evt.SecondaryTarget}', {evt.DialogLines?.Count ?? 0} lines",
+                AIGameEventType.CharacterInteraction => $"Interaction: '{evt.Target}' {evt.InteractionType} '{evt.SecondaryTarget}'",
                 AIGameEventType.ApplyEffect => $"ApplyEffect: {evt.EffectType} on '{evt.Target}'{(evt.EffectDurationSeconds > 0f ? $" ({evt.EffectDurationSeconds:0.##}s)" : "")}",
                 AIGameEventType.RemoveEffect => $"RemoveEffect: {evt.EffectType} from '{evt.Target}'",
                 AIGameEventType.ApplyRoomEffect => $"ApplyRoomEffect: {evt.RoomEffectType}",
                 AIGameEventType.RemoveRoomEffect => $"RemoveRoomEffect: {evt.RoomEffectType}",
                 AIGameEventType.ObjectInteraction => $"Interaction: '{evt.Target}' acts on '{evt.TargetObject}'",
-                AIGameEventType.ChangeState => $"ChangeState: '{evt.Target}' → \"{evt.StateDescription?.Truncate(50)}\"",
+                AIGameEventType.ChangeObjectState => $"ChangeState: '{evt.Target}' → \"{evt.StateDescription?.Truncate(50)}\"",
                 AIGameEventType.DestroyObject => $"DestroyObject: '{evt.Target}' effect={evt.EffectType}",
                 _ => $"{evt.EventType}: Target='{evt.Target}'"
             };

@@ -99,7 +99,7 @@ namespace GameEvents.Internal
             // Prevent stacking of the exact same effect
             if (tracker.ActiveEffects.ContainsKey(effectType)) return;
 
-            if (effectType == RoomEffectType.Blackout)
+            if (effectType == RoomEffectType.PowerBlackout)
             {
                 var handler = UnityUtils.GetOrAddComponent<BlackoutEffectHandler>(room.gameObject);
                 handler.ApplyBlackout();
@@ -112,7 +112,7 @@ namespace GameEvents.Internal
                 return;
             }
 
-            if (effectType == RoomEffectType.Party_Lights)
+            if (effectType == RoomEffectType.PartyLights)
             {
                 var handler = UnityUtils.GetOrAddComponent<PartyLightsEffectHandler>(room.gameObject);
                 handler.ApplyEffect(room.Bounds);
@@ -233,7 +233,7 @@ namespace GameEvents.Internal
             if (tracker == null || !tracker.ActiveEffects.TryGetValue(effectType, out var roomEffect))
                 return UniTask.CompletedTask;
 
-            if (effectType == RoomEffectType.Blackout)
+            if (effectType == RoomEffectType.PowerBlackout)
             {
                 var handler = currentRoom.GetComponent<BlackoutEffectHandler>();
                 if (handler != null) handler.RemoveBlackout();
@@ -242,7 +242,7 @@ namespace GameEvents.Internal
                 return UniTask.CompletedTask;
             }
 
-            if (effectType == RoomEffectType.Party_Lights)
+            if (effectType == RoomEffectType.PartyLights)
             {
                 var handler = currentRoom.GetComponent<PartyLightsEffectHandler>();
                 if (handler != null) handler.RemoveEffect();

@@ -209,7 +209,7 @@ namespace GameLogic.Internal
 
       // The final argument is passed as 1024 to the LLM call together with the log category.
       return await AIManager.Obj.LLM.Get<CutsceneDescription>(
-        request, "Cutscene Description Generation", AILogType.Cutscene, null, 1024);
+        request, "Cutscene Description Generation", AILogType.Cutscene, (PelnoRo.ImageData[])null, 1024);
     }
 
     // -----------------------------------------------------------------------------------------

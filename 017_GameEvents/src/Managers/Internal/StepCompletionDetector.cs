@@ -517,7 +517,7 @@ namespace Managers.Internal {
             // Only Gated timing counts among whole-step events; events with other timings don't
             // close the dialog.
             bool hasWholeStepEvent = step.Events?.Any(e =>
-                e.Timing == AIEventTiming.Gated) == true;
+                e.Timing == AIEventTiming.OnStepCompleted) == true;
             bool hasConsequenceEvent = step.Branches?.Options?.Any(o => o.Events?.Count > 0) == true;
             return hasWholeStepEvent || hasConsequenceEvent;
         }

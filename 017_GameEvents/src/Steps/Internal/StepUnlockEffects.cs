@@ -92,9 +92,9 @@ namespace Steps.Internal
 
             // Execute completion events for the step.
             var completionEvents = step.Events?
-                .Where(e => e.Timing == AIEventTiming.onCompleted && EventMatchesBranch(e, step))
+                .Where(e => e.Timing == AIEventTiming.OnStepCompleted && EventMatchesBranch(e, step))
                 .ToList();
-            LogStepChange("Completed", step, AIEventTiming.onCompleted);
+            LogStepChange("Completed", step, AIEventTiming.OnStepCompleted);
 
             // A null Events list gives a null list here, and the null-conditional Count comparison
             // then yields false, so nothing is queued.
@@ -113,7 +113,7 @@ namespace Steps.Internal
                     }, $"EnableFF:{step.Name}").Forget();
                 }
                 GameEvents.Internal.GameEventRunner.EnqueueEvents(
-                    completionEvents, step, AIEventTiming.onCompleted);
+                    completionEvents, step, AIEventTiming.OnStepCompleted);
             }
 
             // Items handoff:
@@ -267,8 +267,8 @@ namespace Steps.Internal
                 }
                 else
                 {
-                    var avail = step.Events.Where(e => e.Timing == AIEventTiming.onAvailable).Select(e => e.EventType.ToString()).ToList();
-                    var done = step.Events.Where(e => e.Timing == AIEventTiming.onCompleted).Select(e => e.EventType.ToString()).ToList();
+                    var avail = step.Events.Where(e => e.Timing == AIEventTiming.OnStepAvailable).Select(e => e.EventType.ToString()).ToList();
+                    var done = step.Events.Where(e => e.Timing == AIEventTiming.OnStepCompleted).Select(e => e.EventType.ToString()).ToList();
                     if (avail.Count > 0) parts.Add($"onAvailable: [{avail.CommaList()}]");
                     if (done.Count > 0) parts.Add($"onCompleted: [{done.CommaList()}]");
                 }
