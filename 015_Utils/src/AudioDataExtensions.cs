@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 
 using DALib = PelnoRo;
+using FileUtils = PelnoRo.FileUtils;
 
 /// <summary>
 /// Bridges PelnoRo.AudioData  (plain byte[] DLL type)

@@ -8,6 +8,7 @@ using UnityEngine;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.UI;
 using Utils;
+using FileUtils = PelnoRo.FileUtils;
 
 public static class ImageProcessingUtils
 {

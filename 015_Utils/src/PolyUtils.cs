@@ -1,4 +1,3 @@
-using PelnoRo.Core.Gameplay.Domains;
 using UnityEngine;
 
 public static class PolyUtils

@@ -1,4 +1,3 @@
-using Doublsb.Dialog;
 using Object = UnityEngine.Object;
 using System;
 using TMPro;

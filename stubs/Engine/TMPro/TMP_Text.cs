@@ -41,6 +41,7 @@ namespace TMPro
         public bool HasCharacter(char character) => true;
         public bool HasCharacters(string text) => true;
         public bool HasCharacters(string text, out List<char> missingCharacters) { missingCharacters = new List<char>(); return true; }
+        public void ClearFontAssetData(bool setAtlasSizeToZero = false) { }
         public static TMP_FontAsset CreateFontAsset(Font font) => font == null ? null : new TMP_FontAsset { name = font.name, sourceFontFile = font };
     }
 

@@ -56,9 +56,10 @@ namespace Gsplat
     public partial class GsplatCutout : MonoBehaviour
     {
         public enum Type { Box = 0, Sphere = 1, Prism = 2 }
-        public enum Target { Inside = 0, Outside = 1 }
+        public enum Target { Inside = 0, Outside = 1, Group = 2 }
         public Type m_Type = Type.Box;
         public Target m_Target = Target.Inside;
+        public bool m_Invert;
         public Vector4[] m_PrismEdges = Array.Empty<Vector4>();
         public float m_PrismYMin;
         public float m_PrismYMax;

@@ -29,6 +29,7 @@ namespace HighlightPlus
         public bool targetFX;
         public void SetHighlighted(bool state) => highlighted = state;
         public void Refresh() { }
+        public void Refresh(bool discardCachedMeshes) { }
         public void ProfileLoad(HighlightProfile profile) => this.profile = profile;
         public void UpdateMaterialProperties() { }
     }
@@ -73,4 +74,3 @@ namespace LeTai.Asset.TranslucentImage
     }
 }
 
-namespace Doublsb.Dialog { }

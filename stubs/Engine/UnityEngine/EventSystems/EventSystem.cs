@@ -55,7 +55,7 @@ namespace UnityEngine.EventSystems
         public GameObject gameObject { get; set; }
         public BaseRaycaster module { get; set; }
         public float distance { get; set; }
-        public int index { get; set; }
+        public float index { get; set; }
         public int depth { get; set; }
         public int sortingLayer { get; set; }
         public int sortingOrder { get; set; }
@@ -247,5 +247,15 @@ namespace UnityEngine.EventSystems
                 if (CanHandleEvent<T>(t.gameObject)) return t.gameObject;
             return null;
         }
+    }
+}
+
+namespace UnityEngine.UIElements
+{
+    /// <summary>Raycaster for UI Toolkit panels; the panels' own pointer handling is done by the UI Toolkit stand-in.</summary>
+    public class PanelRaycaster : EventSystems.BaseRaycaster
+    {
+        public override Camera eventCamera => null;
+        public override void Raycast(EventSystems.PointerEventData eventData, System.Collections.Generic.List<EventSystems.RaycastResult> resultAppendList) { }
     }
 }

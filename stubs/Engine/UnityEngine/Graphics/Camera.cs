@@ -29,6 +29,7 @@ namespace UnityEngine
         public Rect rect { get; set; } = new Rect(0, 0, 1, 1);
         public bool allowHDR { get; set; }
         public bool allowMSAA { get; set; }
+        public bool allowDynamicResolution { get; set; }
         public bool useOcclusionCulling { get; set; } = true;
         public DepthTextureMode depthTextureMode { get; set; }
         public int targetDisplay { get; set; }

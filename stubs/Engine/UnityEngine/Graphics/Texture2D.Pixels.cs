@@ -23,6 +23,7 @@ namespace UnityEngine
     {
         /// <summary>Pixels bottom row first; null for a texture with no CPU copy.</summary>
         internal Color[] m_Pixels;
+        public virtual UnityEngine.Experimental.Rendering.GraphicsFormat graphicsFormat => UnityEngine.Experimental.Rendering.GraphicsFormat.R8G8B8A8_SRGB;
 
         internal void EnsurePixels()
         {

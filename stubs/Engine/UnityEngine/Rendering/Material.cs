@@ -146,6 +146,7 @@ namespace UnityEngine
         public void SetOverrideTag(string tag, string value) => m_Props.Put("tag:" + tag, value);
         public string GetTag(string tag, bool searchFallbacks, string defaultValue = "") => m_Props.Get("tag:" + tag, defaultValue);
         public void SetShaderPassEnabled(string passName, bool enabled) { }
+        public bool SetPass(int pass) => true;
 
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);

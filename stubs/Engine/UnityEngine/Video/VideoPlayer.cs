@@ -9,6 +9,7 @@ namespace UnityEngine.Video
     public enum VideoAudioOutputMode { None = 0, AudioSource = 1, Direct = 2, APIOnly = 3 }
     public enum VideoAspectRatio { NoScaling = 0, FitVertically = 1, FitHorizontally = 2, FitInside = 3, FitOutside = 4, Stretch = 5 }
     public enum VideoTimeReference { Freerun = 0, InternalTime = 1, ExternalTime = 2 }
+    public enum VideoTimeUpdateMode { DSPTime = 0, GameTime = 1, UnscaledGameTime = 2 }
 
     public partial class VideoClip : Object
     {
@@ -54,6 +55,8 @@ namespace UnityEngine.Video
         public bool isLooping { get; set; }
         public bool waitForFirstFrame { get; set; } = true;
         public bool skipOnDrop { get; set; } = true;
+        public bool canSetSkipOnDrop => true;
+        public VideoTimeUpdateMode timeUpdateMode { get; set; } = VideoTimeUpdateMode.GameTime;
         public bool sendFrameReadyEvents { get; set; }
         public float playbackSpeed { get; set; } = 1f;
         public bool isPrepared { get; private set; }
