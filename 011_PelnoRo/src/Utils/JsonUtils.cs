@@ -35,11 +35,12 @@ namespace Utils
         private static readonly ExclusionResolver PersistenceResolver = new ExclusionResolver(SerializationType.InternalPersistence);
         private static bool initialized;
 
-        /// <summary>Settings for JSON exchanged with AI APIs: enums by name, nulls left out, AI-excluded members left out.</summary>
+        /// <summary>Settings for JSON exchanged with AI APIs: enums by name, nulls left out, AI-excluded members left out,
+        /// abstract members read as the concrete type the answer names ("kind") or matches.</summary>
         public static JsonSerializerSettings CreateAIApiSettings() => new JsonSerializerSettings
         {
             ContractResolver = AIResolver,
-            Converters = { new StringEnumConverter() },
+            Converters = { new StringEnumConverter(), new PolymorphicJsonConverter() },
             NullValueHandling = NullValueHandling.Ignore,
             ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
             MissingMemberHandling = MissingMemberHandling.Ignore,

@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using AILib;
+using AILib.Internal;
+using Backend;
+using Cysharp.Threading.Tasks;
+using LanriNia;
+using PelnoRo;
+using PelnoRo.Models;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class GeneratorTests
+    {
+        static GeneratorTests()
+        {
+            Application.DataRoot = TempDir();
+            HostServicesInstaller.Install();
+        }
+
+        static T OnLoop<T>(Func<UniTask<T>> work, int seconds)
+        {
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                PlayerLoopRunner.Step();
+                var task = work().AsTask();
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline)
+                {
+                    PlayerLoopRunner.Step();
+                    Thread.Sleep(5);
+                }
+                Assert.True(task.IsCompleted, "timed out");
+                return task.GetAwaiter().GetResult();
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gen-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        static async UniTask SignIn()
+        {
+            int failures = 0;
+            Action<string> onFailed = _ => failures++;
+            BasicBackendAuthConnection.LoginFailed += onFailed;
+            try
+            {
+                SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(BackendAuthProvider)), SceneLoader.Root(typeof(BasicBackendAuthConnection)) });
+                await UniTask.WaitUntil(() => failures > 0).Timeout(TimeSpan.FromSeconds(20));
+            }
+            finally { BasicBackendAuthConnection.LoginFailed -= onFailed; }
+            Assert.True(await Singleton<BackendAuthProvider>.Obj.InteractiveLoginAsync());
+        }
+
+        /// <summary>Signs in on the backend stand-in and sets up the switchboard the way the game does on a config push.</summary>
+        static async UniTask<AISwitchboard> SignInAndSetUpSwitchboard()
+        {
+            await SignIn();
+            SwitchboardConfig config = null;
+            Action<SwitchboardConfig> onConfig = c => config = c;
+            SwitchboardSync.ConfigReceived += onConfig;
+            try { await SwitchboardSync.RefreshFromServerAsync(true); }
+            finally { SwitchboardSync.ConfigReceived -= onConfig; }
+            Assert.NotNull(config);
+            var switchboard = ProviderResolver.InitializeSwitchboard(config, SwitchboardConfigExtensions.ActiveQualityLevel, new Dictionary<string, object>());
+            LLMDefault.Instance = switchboard.StoryLLM;
+            return switchboard;
+        }
+
+        static AIGameDefinition Game(params (string name, ObjectType type)[] objects)
+        {
+            // A cover image is set so validation does not go to the disk for one.
+            var game = new AIGameDefinition { Steps = new List<AIStep>(), Prompt = new GamePrompt { Room = "clock shop" }, CoverImage = new ImageData(1, 1) };
+            foreach (var (name, type) in objects)
+            {
+                var element = game.GetOrAddElement(name);
+                element.Visual = new AIVisualObject { Name = name, ObjectType = type, ImmediatelyAvailable = true };
+                element.Story = new AIStoryObject { Name = name };
+            }
+            return game;
+        }
+
+        static AIStep Step(string name, AIVerb verb, params string[] requires) =>
+            new AIStep { Name = name, Description = name, Verb = verb, RequiresSteps = requires.ToList(), Events = new List<AIGameEvent>() };
+
+        [Fact]
+        public void ValidatorMarksTargetedObjectsUniqueTheLastRealStepFinalAndKeepsOneCutscene()
+        {
+            var game = Game(("brass_key", ObjectType.Static), ("old_desk", ObjectType.Desk));
+            var cutscene = new AIGameEvent { EventType = AIGameEventType.Cutscene, Description = "The clock strikes" };
+            var examine = Step("examine_desk", new ExamineVerb { Target = "old_desk" });
+            examine.Events.AddRange(new[] { cutscene, new AIGameEvent { EventType = AIGameEventType.Cutscene, Description = "Again" } });
+            var pickUp = Step("pick_up_key", new PickUpVerb { Target = "brass_key" }, "examine_desk");
+            pickUp.IsImplicit = true;
+            game.Steps.AddRange(new[] { examine, pickUp });
+
+            GameValidator.Validate(game).GetAwaiter().GetResult();
+
+            Assert.True(((AIVisualObject)game.GetElement("old_desk").Visual).UniqueInRoom);
+            Assert.True(examine.IsFinalStep);
+            Assert.False(pickUp.IsFinalStep);
+            Assert.Equal(new[] { cutscene }, examine.Events);
+        }
+
+        [Fact]
+        public void FixerAddsAPickUpStepForAnInventoryItemNoStepProvides()
+        {
+            var game = Game(("brass_key", ObjectType.Static), ("clock_case", ObjectType.Cabinet));
+            game.Steps.Add(Step("open_case", new UseOnTargetVerb { Target = "clock_case", Item = "brass_key" }));
+
+            var implicitByItem = StoryGenerator.DoAIFixups(game).GetAwaiter().GetResult();
+
+            var pickUp = game.Steps.Single(s => s.IsImplicit);
+            Assert.Equal(pickUp.Name, implicitByItem["brass_key"]);
+            Assert.Equal("brass_key", ((PickUpVerb)pickUp.Verb).Target);
+            Assert.Contains(pickUp.Name, game.Steps.Single(s => s.Name == "open_case").RequiresSteps);
+            Assert.True(((AIStoryObject)game.GetElement("brass_key").Story).CanBeInInventories);
+        }
+
+        [Fact]
+        public void BranchExpanderFlipsTheLastForkToExplicitWhenNoneIs()
+        {
+            var beats = new List<StoryBeat>
+            {
+                new StoryBeat { Name = "a", Type = BeatType.PlayerAction, IsBranchingStep = true, BranchType = BranchType.Conversation },
+                new StoryBeat { Name = "b", Type = BeatType.PlayerAction, IsBranchingStep = true, BranchType = BranchType.Conversation },
+                new StoryBeat { Name = "c", Type = BeatType.PlayerAction },
+            };
+
+            LanriNia.Internal.StoryBeatGeneration.BranchExpander.SafeFlipToExplicitIfNeeded(beats);
+
+            Assert.Equal(BranchType.Conversation, beats[0].BranchType);
+            Assert.Equal(BranchType.Explicit, beats[1].BranchType);
+            Assert.Null(beats[2].BranchType);
+        }
+
+        /// <summary>A switchboard whose mesh-input images go to Gemini first, then to fal.</summary>
+        static AISwitchboard ImageSwitchboard(float? geminiTimeoutMinutes = null)
+        {
+            var config = new SwitchboardConfig();
+            config.Routes["MeshInputImage"] = new Dictionary<string, List<string>> { ["High"] = new List<string> { "Gemini:Flash", "Fal:FluxSchnell" } };
+            if (geminiTimeoutMinutes is float minutes)
+                config.Timeouts.Add(new SwitchboardConfig.ProviderTimeout { Provider = "Gemini:Flash", Category = "MeshInputImage", TimeoutMinutes = minutes });
+            return ProviderResolver.InitializeSwitchboard(config, GenerationQuality.High, new Dictionary<string, object>());
+        }
+
+        static T WithSignedInBackend<T>(Func<UniTask<T>> work)
+        {
+            var host = BackendHost.Start(0, TempDir());
+            try
+            {
+                OutsideHosts.BackendUrl = host.BaseUrl;
+                Application.DataRoot = TempDir();
+                return OnLoop(async () => { await SignIn(); return await work(); }, 120);
+            }
+            finally { host.StopAsync().GetAwaiter().GetResult(); }
+        }
+
+        static async UniTask<List<GeneratedImage>> KeyImage(AISwitchboard switchboard) =>
+            await switchboard.MeshInputImageGenerator.GenerateImages(null, "Images", "Test", 512, true, OutputData.Square, false, "a brass key", "brass_key");
+
+        [Fact]
+        public void SwitchboardFallsBackToTheNextProviderWhenTheFirstFails()
+        {
+            AISwitchboard.ResetUsageLog();
+            SwitchboardQueryTracker.SetForceFail("Gemini:Flash", true);
+            try
+            {
+                var images = WithSignedInBackend(() => KeyImage(ImageSwitchboard()));
+
+                Assert.NotNull(Assert.Single(images).Texture);
+                var use = Assert.Single(AISwitchboard.GetUsageLog());
+                Assert.Equal("Fal:FluxSchnell", use.Provider);
+                Assert.True(use.WasFallback);
+                Assert.Equal(new[] { "Gemini:Flash" }, use.FailedProviders);
+            }
+            finally { SwitchboardQueryTracker.SetForceFail("Gemini:Flash", false); }
+        }
+
+        [Fact]
+        public void ATimedOutProviderIsReportedForDemotionAndReplaced()
+        {
+            var (images, votes) = WithSignedInBackend(async () =>
+            {
+                var result = await KeyImage(ImageSwitchboard(geminiTimeoutMinutes: 0f));
+                await UniTask.WaitUntil(() => AISwitchboard.GetDemotionLog().Any(d => d.Provider == "Gemini:Flash")).Timeout(TimeSpan.FromSeconds(10));
+                string votesJson = null;
+                for (int i = 0; i < 50 && (votesJson == null || !votesJson.Contains("Gemini:Flash")); i++)
+                {
+                    await UniTask.Delay(100);
+                    votesJson = await BackendUtils.GetAsync<string>("switchboard/votes");
+                }
+                return (result, votesJson);
+            });
+
+            Assert.NotNull(Assert.Single(images).Texture);
+            var demotion = AISwitchboard.GetDemotionLog().Last(d => d.Provider == "Gemini:Flash");
+            Assert.Equal("MeshInputImage", demotion.Category);
+            Assert.Equal("Fal:FluxSchnell", demotion.ReplacedBy);
+            Assert.Contains("Gemini:Flash", votes);
+        }
+    }
+}
