@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using AILib;
 using Cysharp.Threading.Tasks;
 using TMPro;
 using UI.Internal.RecentGames;

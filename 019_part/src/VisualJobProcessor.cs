@@ -10,6 +10,7 @@ using LanriNia;
 using PelnoRo;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using Vector3 = UnityEngine.Vector3;
 
 /// <summary>
 /// Turns the game's visuals into scene objects while the game definition is still being written. Each character
