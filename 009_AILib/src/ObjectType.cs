@@ -81,5 +81,7 @@ public enum ObjectType
     [Description("Something a character can pass through into or out of the room.")]
     Portal,
     [Description("A marker used for walking paths; not a visible object.")]
-    Navigation
+    Navigation,
+    [Description("A rug, carpet or mat lying flat on the floor; characters walk over it.")]
+    Rug
 }

@@ -29,6 +29,25 @@ public static class ObjectTypeExtensions
 
     public static bool IsSmallSeating(this ObjectType type) => type is ObjectType.Chair or ObjectType.Stool or ObjectType.BarStool;
 
+    /// <summary>Chairs, stools and sofas: things a character sits on.</summary>
+    public static bool IsSeating(this ObjectType type) => type.IsSmallSeating() || type == ObjectType.Seating;
+
+    /// <summary>Flat pieces characters walk over; they get no colliders and only keep clear of each other.</summary>
+    public static bool CanWalkOn(this ObjectType type) => type is ObjectType.Rug or ObjectType.Navigation;
+
+    /// <summary>Tall narrow pieces that are tried in the room's corners after the main pass.</summary>
+    public static bool IsCornerPlacement(this ObjectType type) => type is ObjectType.TallTorch or ObjectType.Statue
+        or ObjectType.Sculpture or ObjectType.Column;
+
+    /// <summary>Order in which surfaces take tabletop objects: 1 for tables and counters, 2 for the tops of storage
+    /// furniture, -1 for anything that is not a tabletop surface.</summary>
+    public static int TableTopPriority(this ObjectType type) => type switch
+    {
+        _ when type.IsTable() => 1,
+        ObjectType.Cabinet or ObjectType.Dresser or ObjectType.Shelf or ObjectType.Bookcase => 2,
+        _ => -1
+    };
+
     /// <summary>Floor-standing decoration that can fill the middle of the room.</summary>
     public static bool IsFloorDecoration(this ObjectType type) => type is ObjectType.Statue or ObjectType.Sculpture
         or ObjectType.Vase or ObjectType.TallTorch or ObjectType.Column;

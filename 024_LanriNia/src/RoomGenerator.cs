@@ -7,7 +7,7 @@ using LanriNia.Internal;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using static LanriNia.Internal.RuleBased.TabletopPlacement;
+using LanriNia.Internal.RuleBased.TabletopPlacement;
 
 public class RoomGenerator : Singleton<RoomGenerator>
 {

@@ -58,7 +58,7 @@ namespace LanriNia
 
         public Vector3 Size => BoundsUtils.Bounds(gameObject).size;
 
-        public ObjectMounting Mounting => AIVisualObject?.ObjectMounting ?? ObjectMounting.OnFloor;
+        public ObjectMounting Mounting => AIVisualObject?.ObjectMounting ?? ObjectMounting.Floor;
 
         public event Action InventoryChanged;
 

@@ -7,7 +7,7 @@ using UnityEngine;
 using Utils;
 using static LanriNia.CacheManager;
 using Cysharp.Threading.Tasks;
-using static AIGame.AIManager.GenerationTimingTracker;
+using static LanriNia.GenerationTimingTracker;
 
 
 namespace LanriNia

@@ -10,7 +10,7 @@ using PelnoRo;
 using PelnoRo.Models;
 using Utils;
 using Cysharp.Threading.Tasks;
-using static AIGame.AIManager.GenerationTimingTracker;
+using static LanriNia.GenerationTimingTracker;
 
 
 namespace LanriNia

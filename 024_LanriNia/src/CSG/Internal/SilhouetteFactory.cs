@@ -1,7 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
-using VectorUtils = CSGUtility.VectorUtils;
+using VectorUtils = global::VectorUtils;
 
 namespace CSG.Internal
 {

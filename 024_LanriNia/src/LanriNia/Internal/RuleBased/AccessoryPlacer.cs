@@ -133,7 +133,7 @@ namespace LanriNia.Internal.RuleBased
 			Vector3 basePosWorld = parentObj.transform.position + rotatedLocalPos;
 			Quaternion placementRot = parentRot;
 			// Facing away only applies to horizontal sides; a Y side keeps the parent's rotation.
-			if(need.FacingStyle == FurnitureRules.RequiredAccessory.FacingStyles.AwayFromParent && side.GetAxis() != Axis.Y)
+			if(need.FacingStyle == FurnitureRules.RequiredAccessory.FacingStyles.FacingUs && side.GetAxis() != Axis.Y)
 				placementRot = VectorUtils.QuaternionFacing(basePosWorld, parentObj.transform.position);
 			// Nudge outward along the side's axis by half the extent along that axis + separation
 			float nudge = smallBoundsPreRot.size.AxisVal(side.GetAxis()) / 2f;

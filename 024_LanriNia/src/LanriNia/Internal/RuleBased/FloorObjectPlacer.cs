@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using AILib;
 using LanriNia;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
@@ -336,7 +337,7 @@ namespace LanriNia.Internal.RuleBased
                 ctx.Room.Bounds,
                 pos.WithY(0),
                 corner.Invert().ToQuaternion(),
-                label: $"Room corner {corner}");
+                placementContext: $"Room corner {corner}");
         }
 
         static void ConvertSmallObjectsToTabletop(UnityRoom room)
@@ -355,7 +356,7 @@ namespace LanriNia.Internal.RuleBased
                 // limit to become tabletop items.
                 if (size.y < smallObjectMaxHeight && (isStoryUnique || (size.x <= smallObjectMaxFootprint && size.z <= smallObjectMaxFootprint)))
                 {
-                    obj.AIVisualObject.ObjectMounting = ObjectMounting.Surface;
+                    obj.AIVisualObject.ObjectMounting = ObjectMounting.OnSurface;
                     FloorPlacementDebug.ConvertedToTabletop(obj, size);
                 }
             }

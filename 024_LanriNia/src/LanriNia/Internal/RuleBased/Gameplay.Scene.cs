@@ -90,20 +90,20 @@ namespace LanriNia.Internal.RuleBased
 
                         break;
 
-                    case FurnitureRules.FurnitureRule.PlacementRules.CornerFacingCorner:
-                    case FurnitureRules.FurnitureRule.PlacementRules.CornerFacingCenter:
+                    case FurnitureRules.FurnitureRule.PlacementRules.Corner:
+                    case FurnitureRules.FurnitureRule.PlacementRules.CornerRotated:
                         // A corner needs the section to be at least twice the object's size on
                         // both axes. For example, a 1 x 0.8 object needs a section of at least 2 x
                         // 1.6, otherwise this section is skipped.
                         if (sectionBounds.size.x < localBounds.size.x * 2 || sectionBounds.size.z < localBounds.size.z * 2)
                             continue;
 
-                        if (await TryCornerPlacement(ctx, sectionBounds, localBounds, obj, placementRule == FurnitureRules.FurnitureRule.PlacementRules.CornerFacingCenter))
+                        if (await TryCornerPlacement(ctx, sectionBounds, localBounds, obj, placementRule == FurnitureRules.FurnitureRule.PlacementRules.CornerRotated))
                             return (true, sectionBounds);
 
                         break;
 
-                    case FurnitureRules.FurnitureRule.PlacementRules.SignPlacement:
+                    case FurnitureRules.FurnitureRule.PlacementRules.Edge:
                         if (await TryEdgePlacement(ctx, sectionBounds, localBounds, obj))
                             return (true, sectionBounds);
 
@@ -173,7 +173,7 @@ namespace LanriNia.Internal.RuleBased
                 float offsetDist = localBounds.Rotate(rot).size.AxisVal(ray.Direction.GetAxis()) / 2f;
                 var pos = ray.Position + offsetDist * ray.Direction.Invert().ToVec3();
 
-                if (await PlacementValidator.TryPlace(ctx, obj, section, pos.WithY(0), rot, $"Edge {ray.Direction}, facing {ray.Direction.Invert()}", isSignPlacement: true))
+                if (await PlacementValidator.TryPlace(ctx, obj, section, pos.WithY(0), rot, $"Edge {ray.Direction}, facing {ray.Direction.Invert()}", isEdgePlacement: true))
                     return true;
             }
 

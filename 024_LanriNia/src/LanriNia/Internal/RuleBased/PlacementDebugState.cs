@@ -35,7 +35,7 @@ namespace LanriNia.Internal.RuleBased
         public static bool SkipRemainingDebugSteps;
 
         // Best candidate so far: bounds, rotation and status label.
-        public static (Bounds roomWorldBounds, Quaternion rotation, string statusLabel)? BestSoFarVisual;
+        public static (Bounds bounds, Quaternion rotation, string label)? BestSoFarVisual;
 
         /// <summary>True while at least one scene placement debug session is active (see ReleaseDebugSession).</summary>
         public static bool HasActivePlacementDebugSession => debugSessionRefCount > 0;

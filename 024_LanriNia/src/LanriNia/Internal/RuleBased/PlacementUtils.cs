@@ -18,7 +18,7 @@ namespace LanriNia.Internal.RuleBased
             // first only to break ties within the same Index.
             return objects
                 .OrderByDescending(obj => obj.AIVisualObject.IsCenterpiece)          // 1) Centerpieces first
-                .ThenByDescending(obj => obj.AIVisualObject.ObjectType == ObjectType.CHAIR)  // 2) Chairs next
+                .ThenByDescending(obj => obj.AIVisualObject.ObjectType == ObjectType.Chair)  // 2) Chairs next
                 .ThenBy(obj => obj.Index)                                             // 3) Original AI placement order
                 .ThenByDescending(obj => obj.gameObject.Bounds().Volume());            // 4) Largest volume within same index
         }

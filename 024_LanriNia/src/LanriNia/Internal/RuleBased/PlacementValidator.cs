@@ -172,7 +172,7 @@ namespace LanriNia.Internal.RuleBased
                     committedBounds.max.y + probeLift,
                     committedBounds.center.z));
 
-                foreach (global::LanriNia.PelnoRoObj go in ctx.Room.AllObjects.Where(x => x.AIVisualObject?.ObjectMounting == ObjectMounting.WallMounted))
+                foreach (global::LanriNia.PelnoRoObj go in ctx.Room.AllObjects.Where(x => x.AIVisualObject?.ObjectMounting == ObjectMounting.OnWall))
                 {
                     if (WallObjectScooper.BoundsOverlapXZ(probeBounds, go.gameObject.Bounds())
                         && WallObjectScooper.BoundsOverlapY(probeBounds, go.gameObject.Bounds()))
@@ -252,7 +252,7 @@ namespace LanriNia.Internal.RuleBased
 
             // Edge-only means every allowed placement is Edge and there is at least one; an empty
             // or missing list does not count.
-            bool isEdgeOnly = FurnitureRules.RequiredAccessories.GetOrDefault(obj.AIVisualObject?.ObjectType ?? ObjectType.None)?.AllowedPlacements is { Count: > 0 } allowed
+            bool isEdgeOnly = FurnitureRules.RequiredAccessories.GetOrDefault(obj.AIVisualObject?.ObjectType ?? ObjectType.Unknown)?.AllowedPlacements is { Count: > 0 } allowed
                 && allowed.All(p => p == FurnitureRules.FurnitureRule.PlacementRules.Edge);
 
             while (true)

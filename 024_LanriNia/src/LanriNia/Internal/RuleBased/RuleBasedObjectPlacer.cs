@@ -147,7 +147,7 @@ namespace LanriNia.Internal.RuleBased
 
             // Pillars are refitted even when the height is unchanged, so they always match the
             // final room height.
-            foreach (var cylEl in placedObjects.Where(o => o.AIVisualObject?.ObjectType == ObjectType.PILLAR))
+            foreach (var cylEl in placedObjects.Where(o => o.AIVisualObject?.ObjectType == ObjectType.Pillar))
             {
                 PillarFitter.FitToRoomHeight(cylEl, room.Dimensions.y);
             }

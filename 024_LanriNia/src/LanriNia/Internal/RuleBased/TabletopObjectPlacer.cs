@@ -25,7 +25,7 @@ public static class TabletopObjectPlacer
         var surfaceName = preferredSurface?.AIVisualObject?.Name;
 
         var existingObjects = room.AllObjects
-            .Where(obj => obj.AIObjectType != AIObjectType.None && obj.Placed)
+            .Where(obj => obj.AIObjectType != AIObjectType.UnkownOrMisc && obj.Placed)
             .ToList();
 
         var player = Singleton<RoomManager>.Obj.Player;

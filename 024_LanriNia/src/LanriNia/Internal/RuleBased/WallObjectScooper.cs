@@ -16,7 +16,7 @@ namespace LanriNia.Internal.RuleBased
             global::UnityRoom room)
         {
             if (wallObj?.AIVisualObject == null) return false;
-            if (wallObj.AIVisualObject.ObjectMounting != ObjectMounting.WallMounted) return false;
+            if (wallObj.AIVisualObject.ObjectMounting != ObjectMounting.OnWall) return false;
             if (wallObj.AIVisualObject.ObjectType.IsWallEmbedded()) return false;
             if (wallObj.AIVisualObject.ObjectType.IsFixture()) return false;
 

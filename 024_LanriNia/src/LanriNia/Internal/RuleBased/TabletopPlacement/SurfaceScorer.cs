@@ -35,8 +35,8 @@ namespace LanriNia.Internal.RuleBased.TabletopPlacement {
       }
       var surfaceMeshBounds = surfaceMesh.Bounds();
 
-      var objType = obj.AIVisualObject?.ObjectType ?? ObjectType.None;
-      var objMounting = obj.AIVisualObject?.ObjectMounting ?? ObjectMounting.Unset;
+      var objType = obj.AIVisualObject?.ObjectType ?? ObjectType.Unknown;
+      var objMounting = obj.AIVisualObject?.ObjectMounting ?? ObjectMounting.None;
       var pref = TabletopPlacementRules.GetPreference(objType, objMounting);
       // mountOffset is used below as the object's footprint and height after mounting, not as a
       // translation.
