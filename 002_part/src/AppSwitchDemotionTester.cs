@@ -315,7 +315,7 @@ public class AppSwitchDemotionTester : MonoBehaviour
         try
         {
             // A missing entry leaves the count at 0, so "expired" and "never voted" read the same.
-            var votesResponse = await BackendUtils.GetAsync<VotesResponse>("switchboard/votes", needsToken: false);
+            var votesResponse = await BackendUtils.GetAsync<VotesResponse>("switchboard/votes");
             var count = 0;
             if (votesResponse?.votes != null)
             {
@@ -346,7 +346,7 @@ public class AppSwitchDemotionTester : MonoBehaviour
     {
         try
         {
-            var current = await BackendUtils.GetAsync<SwitchboardConfig>("switchboard", needsToken: false);
+            var current = await BackendUtils.GetAsync<SwitchboardConfig>("switchboard");
             // A null GET result counts as failure, so nothing is posted.
             if (current == null) { Log("<color=red>Failed to GET switchboard config</color>"); return false; }
 

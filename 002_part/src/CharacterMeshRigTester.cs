@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Reflection;
 using AILib;
 using AILib.Internal;
+using PelnoRo;
+using Vector3 = UnityEngine.Vector3;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 
@@ -93,8 +95,8 @@ public class CharacterMeshRigTester : MonoBehaviour
             var rigResult = await AISwitchboard.Obj.CharacterRigGenerator.RigAndAnimate(
                 meshResult.FilePath, LogProgress,
                 "MeshRigTest", characterName, $"MeshRigTest/{characterName}.glb",
-                generationTaskId: meshResult.GenerationTaskId,
-                sourceProvider: meshResult.SourceProvider);
+                meshGenerationTaskId: meshResult.GenerationTaskId,
+                meshProviderName: meshResult.SourceProvider);
             lastRigTimeSeconds = (float)rigSw.Elapsed.TotalSeconds;
 
             if (rigResult != null && rigResult.Success)
@@ -197,8 +199,8 @@ public class CharacterMeshRigTester : MonoBehaviour
             var result = await rigger.RigAndAnimate(
                 lastMeshPath, LogProgress,
                 "MeshRigTest", $"{characterName}_{name}", $"MeshRigTest/{characterName}_{name}_rig.glb",
-                generationTaskId: lastMeshGenerationTaskId,
-                sourceProvider: lastMeshSourceProvider);
+                meshGenerationTaskId: lastMeshGenerationTaskId,
+                meshProviderName: lastMeshSourceProvider);
             lastRigTimeSeconds = (float)sw.Elapsed.TotalSeconds;
 
             if (result != null && result.Success)

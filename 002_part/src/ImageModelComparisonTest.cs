@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using AIGame.Utils;
+using Debug = UnityEngine.Debug;
 using AILib;
 using Cysharp.Threading.Tasks;
 using PelnoRo;
@@ -164,13 +164,10 @@ public class ImageModelComparisonTest : MonoBehaviour
                 featureName,
                 providerOverride,
                 512,
-                pixelate: true,
                 outputData: outputData,
-                isRefinement: true,
                 prompt: prompt,
                 assetName: assetName,
-                name: $"{featureOverride}/{providerOverride}/{assetName}.jpg",
-                outputLocation: null,
+                assetPath: $"{featureOverride}/{providerOverride}/{assetName}.jpg",
                 logType: AILogType.Image);
 
             sw.Stop();

@@ -2,15 +2,14 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Core.Logging;
 using Cysharp.Threading.Tasks;
+using FileUtils = PelnoRo.FileUtils;
 using PelnoRo.Core.AILib;
 using GLTFast;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 using Utils;
-using ImageAsset = AILib.ImageAsset;
 using MeshLoader = AILib.MeshLoader;
-using MeshGenerator = AILib.MeshGenerator;
 
 /// <summary>
 /// Editor preview that turns a text description into an image, a textured mesh, a rig and a looping
@@ -110,13 +109,10 @@ public class QuadrupedGenerationPreview : MonoBehaviour
             "Local",
             "Animals",
             512,
-            pixelate: true,
             outputData: OutputData.Square,
-            isRefinement: false,
             prompt: imagePrompt,
             assetName: safeName,
-            name: $"Local/{safeName}_{timestamp}.jpg",
-            outputLocation: null,
+            assetPath: $"Local/{safeName}_{timestamp}.jpg",
             logType: AILogType.Image);
 
         // Only the first generated image is used; an empty or null list reaches Fail through the
@@ -163,7 +159,7 @@ public class QuadrupedGenerationPreview : MonoBehaviour
         if (!meshOk) { Fail($"Mesh generation failed: {meshError}"); return; }
 
         var meshPath = Path.Combine(runFolder, safeName + "_mesh.glb");
-        var meshDownload = await BackendNetworkUtils.HttpGetBinaryWithRetry(meshUrl, timeoutSec: 60);
+        var meshDownload = await BackendNetworkUtils.HttpGetBinaryWithRetry(meshUrl, timeoutSeconds: 60);
         if (!meshDownload.Success) { Fail($"Mesh download failed: {meshDownload.ErrorMessage}"); return; }
         File.WriteAllBytes(meshPath, meshDownload.Data);
         Debug.Log($"<color=lime>✓ Mesh saved → {meshPath}</color>");
@@ -188,7 +184,7 @@ public class QuadrupedGenerationPreview : MonoBehaviour
         if (!rigOk) { Fail($"Rigging failed: {rigError}"); return; }
 
         var rigPath = Path.Combine(runFolder, safeName + "_rigged.glb");
-        var rigDownload = await BackendNetworkUtils.HttpGetBinaryWithRetry(rigUrl, timeoutSec: 60);
+        var rigDownload = await BackendNetworkUtils.HttpGetBinaryWithRetry(rigUrl, timeoutSeconds: 60);
         if (!rigDownload.Success) { Fail($"Rigged model download failed: {rigDownload.ErrorMessage}"); return; }
         File.WriteAllBytes(rigPath, rigDownload.Data);
         Debug.Log($"<color=lime>✓ Rigged model saved → {rigPath}</color>");
@@ -223,7 +219,7 @@ public class QuadrupedGenerationPreview : MonoBehaviour
         if (string.IsNullOrEmpty(animUrl)) { Fail("All animation presets failed"); return; }
 
         var animPath = Path.Combine(runFolder, safeName + "_animated.glb");
-        var animDownload = await BackendNetworkUtils.HttpGetBinaryWithRetry(animUrl, timeoutSec: 60);
+        var animDownload = await BackendNetworkUtils.HttpGetBinaryWithRetry(animUrl, timeoutSeconds: 60);
         if (!animDownload.Success) { Fail($"Animated model download failed: {animDownload.ErrorMessage}"); return; }
         File.WriteAllBytes(animPath, animDownload.Data);
         Debug.Log($"<color=lime>✓ Animated model saved → {animPath}</color>");
@@ -339,16 +335,16 @@ public class QuadrupedGenerationPreview : MonoBehaviour
             new { },
             PelnoRo.Models.FeatureIds.AssetGeneration,
             PelnoRo.Models.TaskType.Mesh,
-            assetName: name,
+            baseName: name,
             gameId: AIGameDefinition.CurrentGameId,
-            submissionId: null,
+            createdAssetId: null,
             providerName: nameof(PelnoRo.Models.AssetSources.Tripo));
         var formFields = new System.Collections.Generic.Dictionary<string, string>
         {
             ["file"] = tempPath,
             ["context"] = Utils.JsonUtils.SerializeForAI(new { payload })
         };
-        var result = await BackendNetworkUtils.HttpPostMultipartWithBearer(url, formFields, timeoutSec: 60);
+        var result = await BackendNetworkUtils.HttpPostMultipartWithBearer(url, formFields, timeoutSeconds: 60);
         // If the request throws, this line is skipped and the temp file is left behind.
         File.Delete(tempPath);
 
@@ -363,16 +359,16 @@ public class QuadrupedGenerationPreview : MonoBehaviour
             payload,
             PelnoRo.Models.FeatureIds.AssetGeneration,
             PelnoRo.Models.TaskType.Mesh,
-            assetName: name,
+            baseName: name,
             gameId: AIGameDefinition.CurrentGameId,
-            submissionId: null,
+            createdAssetId: null,
             providerName: nameof(PelnoRo.Models.AssetSources.Tripo));
         var jsonBody = Utils.AiPayloadBuilder.ToAiJson(tripoEnvelope);
 
         Debug.Log($"<color=white>[QuadrupedGen] Creating task → {jsonBody}</color>");
 
         var url = Singleton<BackendAuthProvider>.Obj.ApiBaseUrl + "/api/tripo/task";
-        var result = await BackendNetworkUtils.HttpPostJsonWithBearer(url, jsonBody, timeoutSec: 60);
+        var result = await BackendNetworkUtils.HttpPostJsonWithBearer(url, jsonBody, timeoutSeconds: 60);
 
         if (!result.Success)
         {
@@ -410,13 +406,13 @@ public class QuadrupedGenerationPreview : MonoBehaviour
                 new { },
                 PelnoRo.Models.FeatureIds.AssetGeneration,
                 PelnoRo.Models.TaskType.Mesh,
-                assetName: name,
+                baseName: name,
                 gameId: AIGameDefinition.CurrentGameId,
-                submissionId: null,
+                createdAssetId: null,
                 providerName: nameof(PelnoRo.Models.AssetSources.Tripo)));
             // The same request start time is sent on every poll of this task.
             var url = $"{Singleton<BackendAuthProvider>.Obj.ApiBaseUrl}/api/tripo/fetch?url={BackendNetworkUtils.Escape(statusUrl)}&requestStartTime={requestStart:O}";
-            var result = await BackendNetworkUtils.HttpPostJsonWithBearer(url, pollJson, timeoutSec: 600);
+            var result = await BackendNetworkUtils.HttpPostJsonWithBearer(url, pollJson, timeoutSeconds: 600);
 
             if (!result.Success)
             {

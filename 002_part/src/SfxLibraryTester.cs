@@ -58,7 +58,7 @@ public class SfxLibraryTester : MonoBehaviour
         // A null audioData means the library had no match; rawBytes is not used here.
         var (audioData, rawBytes) = await AISwitchboard.Obj.SfxGenerator.GenerateSoundEffect(
             description,
-            durationSeconds: durationSeconds);
+            duration: durationSeconds);
 
         // Elapsed time covers only the awaited search, not the clip conversion or playback.
         var elapsed = (float)sw.Elapsed.TotalSeconds;
@@ -112,7 +112,7 @@ public class SfxLibraryTester : MonoBehaviour
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
             var (audioData, _) = await AISwitchboard.Obj.SfxGenerator.GenerateSoundEffect(
-                desc, durationSeconds: durationSeconds);
+                desc, duration: durationSeconds);
             var t = sw.Elapsed.TotalSeconds;
 
             if (audioData != null)
@@ -152,7 +152,7 @@ public class SfxLibraryTester : MonoBehaviour
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
             var (audioData, _) = await AISwitchboard.Obj.SfxGenerator.GenerateSoundEffect(
-                desc, durationSeconds: durationSeconds);
+                desc, duration: durationSeconds);
             var t = sw.Elapsed.TotalSeconds;
 
             if (audioData != null)

@@ -66,6 +66,12 @@ namespace PelnoRo.Models
 
         public PricingOverrides Pricing { get; set; }
 
+        /// <summary>Distinct players whose timeout reports within the vote window demote a provider.</summary>
+        public int DemotionQuorum { get; set; } = 3;
+
+        /// <summary>How long a demotion vote counts, in minutes.</summary>
+        public double DemotionVoteWindowMinutes { get; set; } = 30;
+
         public static bool TryParseCategory(string label, out MediaCategory category)
             => Enum.TryParse(label, out category);
 

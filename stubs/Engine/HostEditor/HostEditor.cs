@@ -41,7 +41,7 @@ namespace UnityEngine
             {
                 if (Object.FindObjectOfType(type, true) == null)
                 {
-                    new GameObject(type.Name).AddComponent(type);
+                    Create(type);
                     HostConsole.Out.WriteLine($"menu: added {type.Name} on a new GameObject");
                 }
                 foreach (var (name, _) in items) HostConsole.Out.WriteLine($"{type.Name}: {name}");
@@ -58,7 +58,7 @@ namespace UnityEngine
             var component = (Component)Object.FindObjectOfType(type, true);
             if (component == null)
             {
-                component = new GameObject(type.Name).AddComponent(type);
+                component = Create(type);
                 await UniTask.NextFrame();
             }
             HostConsole.Out.WriteLine($"menu {type.Name} \"{item}\"");
@@ -75,6 +75,9 @@ namespace UnityEngine
             }
             catch (Exception e) { Report($"menu {type.Name} \"{item}\"", e); }
         }
+
+        /// <summary>A new root object holding the component, created as the start creates scene objects (references filled, then woken).</summary>
+        private static Component Create(Type type) => SceneLoader.CreateRoots(new[] { SceneLoader.Root(type) })[0].GetComponent(type);
 
         /// <summary>Runs a public static method with the arguments converted to its parameter types.</summary>
         public static async Task Call(string args)
