@@ -12,6 +12,7 @@ public static class Program
     {
         SceneLoader.Root("IngameDebugConsole", typeof(IngameDebugConsole.DebugLogManager)),
         SceneLoader.Root(typeof(SteamManager)),
+        SceneLoader.Root("Store", typeof(StoreProductManager), typeof(SteamPurchaseProvider), typeof(PurchaseCallbacks)),
         SceneLoader.Root(typeof(BackendAuthProvider)),
         SceneLoader.Root(typeof(PlayerManager)),
         SceneLoader.Root(typeof(BasicBackendAuthConnection)),

@@ -1,11 +1,72 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Cysharp.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
 namespace Game.Tests
 {
-    public class FlowAndStoreTests
+    /// <summary>The game's top-level flow, the store and the dev tools, against the backend stand-in with a signed-in player.</summary>
+    public class FlowAndStoreTests : IClassFixture<UiTests.SignedIn>
     {
+        private readonly UiTests.SignedIn s;
+        public FlowAndStoreTests(UiTests.SignedIn fixture) { s = fixture; }
+
+        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
+        {
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                PlayerLoopRunner.Step();
+                var task = work().AsTask();
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline)
+                {
+                    PlayerLoopRunner.Step();
+                    Thread.Sleep(5);
+                }
+                Assert.True(task.IsCompleted, "timed out");
+                return task.GetAwaiter().GetResult();
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        [Fact]
+        public void WithoutSteamACreditPackIsSoldThroughWebCheckoutAndGrantedOnlyOncePaid()
+        {
+            string opened = null;
+            var browser = Application.UrlOpener;
+            Application.UrlOpener = url => { opened = url; browser?.Invoke(url); };
+            try
+            {
+                var (usesCheckout, credits, before, whileUnpaid, afterPaid) = OnLoop(async () =>
+                {
+                    SceneLoader.CreateRoots(new[] { SceneLoader.Root("Store", typeof(StoreProductManager), typeof(SteamPurchaseProvider), typeof(PurchaseCallbacks)) });
+                    var store = StoreProductManager.Obj;
+                    await store.LoadStoreProducts();
+                    var pack = store.CreditProducts.First();
+                    int start = (await PlayerManager.Obj.FetchPlayerFromBackend()).availableCredits;
+
+                    store.PurchaseConsumable(pack.productId);
+                    await UniTask.WaitUntil(() => opened != null);
+                    await UniTask.Delay(4000);
+                    int unpaid = (await PlayerManager.Obj.FetchPlayerFromBackend()).availableCredits;
+
+                    Assert.True(s.Host.MarkPurchasePaid(opened.Split('/').Last()));
+                    await UniTask.WaitUntil(() => PlayerManager.Obj.CurrentPlayer.availableCredits != unpaid).Timeout(TimeSpan.FromSeconds(15));
+                    return (store.GetComponent<StripePurchaseProvider>() != null && store.IsIAPInitialized,
+                        pack.creditAmount ?? 0, start, unpaid, PlayerManager.Obj.CurrentPlayer.availableCredits);
+                });
+
+                Assert.True(usesCheckout);
+                Assert.Equal(before, whileUnpaid);
+                Assert.Equal(before + credits, afterPaid);
+            }
+            finally { Application.UrlOpener = browser; }
+        }
+
         [Fact]
         public void LinesTheHostConsoleDoesNotKnowRunConsoleMethods()
         {
