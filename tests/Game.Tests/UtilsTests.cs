@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class UtilsTests
+    {
+        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 30)
+        {
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                PlayerLoopRunner.Step();
+                var task = work().AsTask();
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline)
+                {
+                    PlayerLoopRunner.Step(1, 1f / 30f);
+                    Thread.Sleep(1);
+                }
+                Assert.True(task.IsCompleted, "timed out");
+                return task.GetAwaiter().GetResult();
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        static Texture2D Gradient(int w, int h)
+        {
+            var t = new Texture2D(w, h);
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                    t.SetPixel(x, y, new Color32((byte)(x * 40), (byte)(y * 40), 0, 255));
+            return t;
+        }
+
+        [Fact]
+        public void FaderScaleClamperAndTooltipRunInThePlayerLoopWithoutErrors()
+        {
+            var errors = new List<string>();
+            Application.LogCallback onLog = (msg, trace, type) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(msg); };
+            Application.logMessageReceived += onLog;
+            try
+            {
+                var (alpha, width) = OnLoop(async () =>
+                {
+                    var fader = new GameObject("Fader", typeof(CanvasGroup), typeof(FullscreenFader));
+                    var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(UIScaleClamper));
+                    TooltipPopup.Close();
+                    await FullscreenFader.Obj.FadeToBlack();
+                    return (FullscreenFader.Obj.Alpha, UIScaleClamper.ReferenceResolutionWidth);
+                });
+                Assert.Equal(1f, alpha);
+                Assert.True(width > 0f);
+            }
+            finally { Application.logMessageReceived -= onLog; }
+            Assert.Empty(errors);
+        }
+
+        [Fact]
+        public void CropReadsTheRegionFromTheBottomLeftAndScaleOnlyShrinks()
+        {
+            var src = Gradient(4, 4);
+            var crop = ImageProcessingUtils.CropToPixelRegion(src, 1, 2, 2, 2);
+            Assert.Equal((2, 2), (crop.width, crop.height));
+            Assert.Equal((Color32)src.GetPixel(1, 2), (Color32)crop.GetPixel(0, 0));
+            Assert.Equal((Color32)src.GetPixel(2, 3), (Color32)crop.GetPixel(1, 1));
+
+            var wide = ImageProcessingUtils.ScaleToMaxDim(Gradient(8, 4), 4);
+            Assert.Equal((4, 2), (wide.width, wide.height));
+            var small = Gradient(3, 3);
+            Assert.Same(small, ImageProcessingUtils.ScaleToMaxDim(small, 10));
+            Assert.Equal(3, small.width);
+        }
+
+        [Fact]
+        public void ProgressEstimateFillsHalfLinearlyThenStoresElapsedPlusFifteenPercent()
+        {
+            ProgressWaiter.timingCache.Remove("utils-test");
+            var (half, stored) = OnLoop(async () =>
+            {
+                var go = new GameObject("Progress", typeof(Slider), typeof(ProgressEstimateUpdater));
+                var updater = go.GetComponent<ProgressEstimateUpdater>();
+                updater.Begin("utils-test", 1f);
+                PlayerLoopRunner.Step(15, 1f / 30f);
+                float value = go.GetComponent<Slider>().value;
+                updater.Complete();
+                await UniTask.Yield();
+                return (value, ProgressWaiter.timingCache["utils-test"]);
+            });
+            Assert.InRange(half, 0.45f, 0.55f);
+            Assert.InRange(stored, 0.5f * 1000f * 1.15f * 0.9f, 0.5f * 1000f * 1.15f * 1.1f);
+        }
+
+        [Fact]
+        public void PrefsCacheWritesItsDefaultOnlyWhenNothingIsStored()
+        {
+            var key = "utils-test-" + Guid.NewGuid().ToString("N");
+            var first = new PrefsCache<List<int>>(key, new List<int> { 1 });
+            Assert.Equal(new List<int> { 1 }, first.Get());
+            var second = new PrefsCache<List<int>>(key, new List<int> { 2 });
+            Assert.Equal(new List<int> { 1 }, second.Get());
+            second.Clear();
+            Assert.Null(second.Get());
+            Assert.False(PlayerPrefs.HasKey(key));
+        }
+
+        [Fact]
+        public void InitializerRunsWaitersOnceAndLateCallersAtOnce()
+        {
+            var a = new Initializer();
+            var b = new Initializer();
+            int single = 0, all = 0;
+            a.RunIfOrWhenInitialized(null, () => single++);
+            Initializer.WhenAll(null, new[] { a, b }, () => all++);
+            a.Initialize();
+            Assert.Equal((1, 0), (single, all));
+            b.Initialize();
+            Assert.Equal(1, all);
+            int late = 0;
+            b.RunOnceWhenInitializedThenRemove(() => late++);
+            Assert.Equal(1, late);
+            a.Reset();
+            a.Initialize();
+            Assert.Equal(2, single);
+        }
+
+        [Fact]
+        public void TypographySnapsToTheNearestTokenAndUnsetToBody()
+        {
+            Assert.Equal(Typography.Body, Typography.Normalize(0f));
+            Assert.Equal(Typography.Small, Typography.Normalize(15f));
+            Assert.Equal(Typography.Body, Typography.Normalize(20f));
+            Assert.Equal(Typography.Hero, Typography.Normalize(90f));
+        }
+
+        [Fact]
+        public void RoomOutlineScaledToAreaKeepsItsCentreAndSplitsIntoConvexPieces()
+        {
+            var l = new[] { new Vector2(0, 0), new Vector2(4, 0), new Vector2(4, 2), new Vector2(2, 2), new Vector2(2, 4), new Vector2(0, 4) };
+            var scaled = GeometryUtils.ScalePolygonToArea(l, 24f);
+            Assert.Equal(24f, GeometryUtils.Area(scaled), 3);
+            Assert.True(GeometryUtils.PointInPolygon(new Vector2(1, 1), scaled));
+            Assert.False(GeometryUtils.PointInPolygon(new Vector2(3.8f, 3.8f), scaled));
+
+            float total = 0f;
+            foreach (var piece in GeometryUtils.ConvexDecomposition(l))
+            {
+                total += GeometryUtils.Area(piece);
+                foreach (var plane in GeometryUtils.ConvexHalfPlanes(piece))
+                    foreach (var v in piece)
+                        Assert.True(plane.x * v.x + plane.y * v.y <= plane.z + 1e-4f);
+            }
+            Assert.Equal(12f, total, 3);
+        }
+    }
+}
