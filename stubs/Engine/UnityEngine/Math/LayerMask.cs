@@ -12,6 +12,7 @@ namespace UnityEngine
         {
             var n = new string[32];
             n[0] = "Default"; n[1] = "TransparentFX"; n[2] = "Ignore Raycast"; n[4] = "Water"; n[5] = "UI";
+            n[6] = "Wall"; n[7] = "Characters"; n[8] = "Preview";
             return n;
         }
 
