@@ -10,4 +10,7 @@ public class EndingInfo
 
     [Description("A brief description of the outcome.")]
     public string EndingDescription;
+
+    [Description("Extra Dream Score points for reaching this ending: 0 for an ordinary ending, more for a rare or hard-won one.")]
+    public int DreamScoreBonus;
 }

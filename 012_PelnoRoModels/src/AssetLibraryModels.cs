@@ -46,5 +46,9 @@ namespace PelnoRo.Models
         public string MatchTier { get; set; }
         /// <summary>How many assets of the type were considered.</summary>
         public int TotalCandidates { get; set; }
+        /// <summary>The request's keywords the asset did not match.</summary>
+        public List<string> UnmatchedKeywords { get; set; }
+        /// <summary>Whether the asset's generation was checked as correct.</summary>
+        public bool GenerationIsValidated { get; set; }
     }
 }

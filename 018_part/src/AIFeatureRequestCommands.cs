@@ -1,4 +1,5 @@
 using Backend;
+using PelnoRo;
 using System;
 using System.Text;
 using UnityEngine;

@@ -11,6 +11,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using Random = UnityEngine.Random;
 using Backend;
+using PelnoRo;
 using Utils;
 using AILib;
 using PelnoRo.Models;

@@ -20,7 +20,7 @@ public static class BranchingDevCommands
 
         // Find all choice-type branch steps
         var branchSteps = gameDef.Steps
-            ?.Where(s => s.Branches?.Options?.Count > 0 && s.Branches.Type == BranchType.Choice)
+            ?.Where(s => s.Branches?.Options?.Count > 0 && s.Branches.Type == BranchType.Explicit)
             .ToList();
 
         // Steps is null-conditional, so a game with no step list ends up here too.

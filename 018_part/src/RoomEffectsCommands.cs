@@ -19,7 +19,7 @@ public static class RoomEffectsCommands
     [DevCommand("Toggle Blackout", "World/Effects")]
     private static void ToggleBlackout()
     {
-        ToggleRoomEffect(RoomEffectType.Blackout);
+        ToggleRoomEffect(RoomEffectType.PowerBlackout);
     }
 
     [DevCommand("Toggle Party Lights", "World/Effects")]

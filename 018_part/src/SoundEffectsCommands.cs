@@ -57,7 +57,7 @@ public class SoundEffectsCommands
         {
             // A null or empty buffer skips saving but the clip still plays if audioData came back.
             if (audioBuf is { Length: > 0 })
-                DreamFile.Save(audioBuf, metadata, encrypt: false);
+                DreamFile.Save(audioBuf, metadata);
 
             var clip = audioData.ToAudioClip();
             AudioManager.Obj.Sources.Play(AudioSourceType.SoundEffect, clip, loop: false).Forget();
