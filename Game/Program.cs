@@ -16,6 +16,7 @@ public static class Program
         SceneLoader.Root(typeof(BackendAuthProvider)),
         SceneLoader.Root(typeof(PlayerManager)),
         SceneLoader.Root(typeof(BasicBackendAuthConnection)),
+        SceneLoader.Root(typeof(AIManager)),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));

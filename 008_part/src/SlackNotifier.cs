@@ -8,7 +8,6 @@ using PelnoRo.Models;
 using Gameplay;
 using Newtonsoft.Json;
 using UnityEngine;
-using TextUtils = global::TextUtils;
 
 public static class SlackNotifier
 {

@@ -3,6 +3,8 @@ using System.IO;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using AILib;
+using AILib.Internal;
 using Backend;
 using Cysharp.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -104,6 +106,45 @@ namespace Game.Tests
             Assert.NotNull(refreshed);
             Assert.NotEqual(signedIn, refreshed);
             Assert.True((DateTimeOffset)JObject.Parse(File.ReadAllText(cache))["expires_on"] > DateTimeOffset.UtcNow.AddMinutes(30));
+        }
+
+        [Fact]
+        public void StartWithSavedSessionSignsInAndReachesAiReady()
+        {
+            using var backend = new Disposer(BackendHost.Start(0, TempDir()));
+            OutsideHosts.BackendUrl = backend.Host.BaseUrl;
+            Application.DataRoot = TempDir();
+            HostServicesInstaller.Install();
+
+            bool ready = false;
+            Action onReady = () => ready = true;
+            AIManager.AiReady.SubscribePermanent(onReady);
+            try
+            {
+                var (player, switchboard) = OnLoop(async () =>
+                {
+                    // A previous run's sign-in leaves the session in the data folder.
+                    var earlier = new GameObject("earlier run", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
+                    await earlier.InitializeAsync();
+                    Assert.True(await earlier.InteractiveLoginAsync());
+                    UnityEngine.Object.Destroy(earlier.gameObject);
+
+                    var roots = SceneLoader.CreateRoots(Program.MainScene);
+                    await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
+                    var loaded = (PlayerManager.Obj.CurrentPlayer, AIManager.Obj.Switchboard);
+
+                    // Closes the hub connections, so that the backend stand-in stops at once.
+                    await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
+                    await SwitchboardSync.StopAsync();
+                    await PelnoRo.Shared.NotificationSync.StopAsync();
+                    foreach (var root in roots) UnityEngine.Object.Destroy(root);
+                    return loaded;
+                });
+                Assert.NotNull(player);
+                Assert.NotNull(switchboard);
+                Assert.True(AIManager.Init.Initialized);
+            }
+            finally { AIManager.AiReady.Handlers -= onReady; }
         }
 
         sealed class Disposer : IDisposable

@@ -4,6 +4,7 @@ using System.IO;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using Utils.Audio;
+using FileUtils = PelnoRo.FileUtils;
 
 namespace AILib
 {
@@ -148,9 +149,9 @@ namespace AILib
             samples = AudioClipUtils.CompressInternalSilence(
                 samples,
                 SampleRate,
-                gateThreshold: 0.02f,
-                minSilenceMs: 500,
-                keepMs: 200
+                silenceThreshold: 0.02f,
+                maxSilenceMs: 500,
+                keepSilenceMs: 200
             );
             // Returning null here makes WriteWavTo return null instead of writing an empty file.
             if (samples.Length == 0) return null; // was all silence — nothing worth uploading
@@ -165,12 +166,12 @@ namespace AILib
             AudioClipUtils.NormalizeVoiceLoudness(
                 samples,
                 SampleRate,
-                minPeak: 0.15f,
-                maxPeak: 0.85f,
-                ceiling: 0.95f,
-                gateThreshold: 0.02f,
+                targetRms: 0.15f,
+                limiterKnee: 0.85f,
+                peakCeiling: 0.95f,
+                silenceThreshold: 0.02f,
                 maxGain: 8f,
-                framesPerSec: 20
+                frameMs: 20
             );
 
             // Mono, at the same 16 kHz rate as the buffer, with no streaming, so SetData can fill
