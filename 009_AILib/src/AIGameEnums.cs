@@ -141,7 +141,10 @@ public static class AIGameEventTypeUtils
         OnStepAvailable,
         /// <summary>Event triggers after the step is completed (after the player performs the action). Default for most events.</summary>
         [Description("Event triggers after the step is completed (after the player performs the action). Default for most events.")]
-        OnStepCompleted
+        OnStepCompleted,
+        /// <summary>Event triggers at once, outside the step flow; not for story steps (direct interactions only).</summary>
+        [Description("Event triggers at once, outside the step flow; not for story steps (direct interactions only).")]
+        Immediate
     }
 
 /// <summary>

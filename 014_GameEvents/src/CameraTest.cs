@@ -1,13 +1,10 @@
 using LanriNia;
 using AILib;
-using PelnoRo.Core.Utils;
 using GLTFast;
 using Gameplay.GameFramework;
 using UI;
-using UIUtils;
 using UnityEngine;
 using UnityEngine.EventSystems;
-using CimTrans;
 
 /// <summary>
 /// Simple test script for camera displacement when clicking on objects

@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using AILib;
-using AILib.AILib;
 using Backend;
 using Cysharp.Threading.Tasks;
+using PelnoRo;
 using PelnoRo.Models;
-using PelnoRo.Utils;
 using UnityEngine;
-using UnityEngine.Windows;
 
 /// <summary>
 /// Test harness for character generation prompting using existing LanriNia infrastructure.
@@ -128,14 +126,13 @@ public class CharacterGenerationPromptTest : MonoBehaviour
         string outputPath = GamePersistenceUtils.BuildAssetPath(outputSubfolder, FileUtils.FileFriendlyName(characterName) + ".jpg");
 
         AssetMetadata metadata = AssetMetadataBuilder.BuildBase(
-            path: outputPath,
-            name: characterName,
-            assetType: "Character",
-            actionItemCategory: MediaCategory.Character,
+            assetPath: outputPath,
+            assetName: characterName,
+            mediaType: "Character",
+            mediaCategory: MediaCategory.Character,
             category: "Character",  // Category for classification
-            description: visualDescription,
-            prompt: finalPrompt,
-            gameFictionGenre: null  // Genre is already baked into the prompt
+            assetDescription: visualDescription,
+            prompt: finalPrompt  // Genre is already baked into the prompt
         );
         
         metadata.imagePath = outputPath;
@@ -143,16 +140,14 @@ public class CharacterGenerationPromptTest : MonoBehaviour
 
         var generator = AISwitchboard.Obj.MeshInputImageGenerator;
         List<GeneratedImage> results = await generator.GenerateImages(
-            seedImages: pics.Select(t => t.ToImageData()).ToList(),
-            outputRootFolder: outputRootFolder,
-            outputSubfolder: outputSubfolder,
-            qualityInt: 512,
-            multiple: true, // generate six views
+            inputImages: pics.Select(t => t.ToImageData()).ToList(),
+            rootFolder: outputRootFolder,
+            foldername: outputSubfolder,
+            maxInputResolution: 512,
             outputData: null,
-            forceThreeDModel: false,
             prompt: metadata.prompt,
             assetName: metadata.assetName,
-            metaDataPath: metadata.assetPath
+            assetPath: metadata.assetPath
         );
 
         if (results != null && results.Any())

@@ -10,8 +10,6 @@ using UnityEngine.Events;
 
 
 using GLTFast;
-using GLTFast.Materials;
-using UIUtils;
 
 using PelnoRo;
 
@@ -128,7 +126,7 @@ public class CleanerTester : MonoBehaviour
             ObjectType = ParseObjectType(metadata.GetObjectType()),
             Size = metadata.GetOriginalSizeArray() ?? new[] { 1f, 1f, 1f },
             // ObjectMounting is now a single value (nullable)
-            ObjectMounting = metadata.GetMounting() ?? default(Mounting)
+            ObjectMounting = metadata.GetMounting() ?? default(ObjectMounting)
         };
 
         // This records on the loaded object the path of the GLB it came from.
@@ -146,14 +144,14 @@ public class CleanerTester : MonoBehaviour
         // Caller is responsible for AILog logging (not done by ObjectCleaner)
         byte[] glbBytes = File.ReadAllBytes(paths.GlbPath);
         var result = await ObjectCleaner.Clean(
-            glbBytes: glbBytes,
-            mimeType: paths.GlbPath,
-            name: metadata.GetName(),
-            object_: aiObject,
-            onProgress: (progress, message) => { },
-            idx: 0,
-            conceptImage: conceptImage?.ToImageData(),
-            originalPrompt: null  // Not used in routing
+            meshBytes: glbBytes,
+            meshPath: paths.GlbPath,
+            meshName: metadata.GetName(),
+            visual: aiObject,
+            progress: (progress, message) => { },
+            retryAttempts: 0,
+            originalRenderedImage: conceptImage?.ToImageData(),
+            descriptionOverride: null  // Not used in routing
         );
 
         stopwatch.Stop();

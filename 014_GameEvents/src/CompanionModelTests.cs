@@ -6,6 +6,7 @@ using System.Text;
 using Cysharp.Threading.Tasks;
 using PelnoRo;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Integration tests for all LLM models used by the Companion system.

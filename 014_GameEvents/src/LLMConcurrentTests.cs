@@ -64,11 +64,11 @@ public static class LLMConcurrentTests
         {
             var task1 = client.Get<LLMTestTypes.IntWrapper>("Return any number between 1-100.",
                 $"{llmName}:ConcurrentVal1",
-                validateResponse: async (LLMTestTypes.IntWrapper r) => r.Value < 1 || r.Value > 100 ? "Number must be 1-100" : null!
+                validate: async (LLMTestTypes.IntWrapper r) => r.Value < 1 || r.Value > 100 ? "Number must be 1-100" : null!
             );
             var task2 = client.Get<LLMTestTypes.IntWrapper>("Return any even number between 1-100.",
                 $"{llmName}:ConcurrentVal2",
-                validateResponse: async (LLMTestTypes.IntWrapper r) => r.Value % 2 != 0 ? "Number must be even" : null!
+                validate: async (LLMTestTypes.IntWrapper r) => r.Value % 2 != 0 ? "Number must be even" : null!
             );
 
             var (result1, result2) = await UniTask.WhenAll(task1.AsUniTask(), task2.AsUniTask());
@@ -115,9 +115,9 @@ public static class LLMConcurrentTests
             // tests out of their answers.
             client.ResetConversation();
             var task1 = client.Get<LLMTestTypes.ColorNumber>("Return GREEN with number 55.",
-                $"{llmName}:SameThread1", textFormat: "Default");
+                $"{llmName}:SameThread1", threadId: "Default");
             var task2 = client.Get<LLMTestTypes.ColorNumber>("Return YELLOW with number 77.",
-                $"{llmName}:SameThread2", textFormat: "Default");
+                $"{llmName}:SameThread2", threadId: "Default");
 
             var (result1, result2) = await UniTask.WhenAll(task1.AsUniTask(), task2.AsUniTask());
 
@@ -138,15 +138,15 @@ public static class LLMConcurrentTests
 
             // First establish context
             await client.Get<string>("Remember this secret code: OMEGA123",
-                $"{llmName}:ContextSetup", textFormat: "Default");
+                $"{llmName}:ContextSetup", threadId: "Default");
 
             // Then two concurrent tasks reading the same secret
             var task1 = client.Get<LLMTestTypes.SecretResponse>(
                 "What was the secret code I told you? Return it as the secret.",
-                $"{llmName}:ContextQuery1", textFormat: "Default");
+                $"{llmName}:ContextQuery1", threadId: "Default");
             var task2 = client.Get<LLMTestTypes.SecretResponse>(
                 "Recall the secret code from earlier. Return it as the secret.",
-                $"{llmName}:ContextQuery2", textFormat: "Default");
+                $"{llmName}:ContextQuery2", threadId: "Default");
 
             var (result1, result2) = await UniTask.WhenAll(task1.AsUniTask(), task2.AsUniTask());
 
@@ -167,7 +167,7 @@ public static class LLMConcurrentTests
             {
                 // Probe call: only NotImplementedException marks custom threads as unsupported;
                 // any other failure leaves supportsThreads true so the test still runs.
-                await client.Get<string>("test", $"{llmName}:ThreadCheck", textFormat: "TestThread");
+                await client.Get<string>("test", $"{llmName}:ThreadCheck", threadId: "TestThread");
             }
             catch (NotImplementedException)
             {
@@ -192,10 +192,10 @@ public static class LLMConcurrentTests
 
             var task1 = client.Get<LLMTestTypes.SecretResponse>(
                 "Remember: code is DELTA. Return 'DELTA' as the secret.",
-                $"{llmName}:ConcurrentThread1", textFormat: "ThreadA");
+                $"{llmName}:ConcurrentThread1", threadId: "ThreadA");
             var task2 = client.Get<LLMTestTypes.SecretResponse>(
                 "Remember: code is EPSILON. Return 'EPSILON' as the secret.",
-                $"{llmName}:ConcurrentThread2", textFormat: "ThreadB");
+                $"{llmName}:ConcurrentThread2", threadId: "ThreadB");
 
             var (result1, result2) = await UniTask.WhenAll(task1.AsUniTask(), task2.AsUniTask());
 
@@ -207,10 +207,10 @@ public static class LLMConcurrentTests
             // Verify correct context per thread
             var verify1 = await client.Get<LLMTestTypes.SecretResponse>(
                 "What code did I give you?",
-                $"{llmName}:VerifyThreadA", textFormat: "ThreadA");
+                $"{llmName}:VerifyThreadA", threadId: "ThreadA");
             var verify2 = await client.Get<LLMTestTypes.SecretResponse>(
                 "What code did I give you?",
-                $"{llmName}:VerifyThreadB", textFormat: "ThreadB");
+                $"{llmName}:VerifyThreadB", threadId: "ThreadB");
 
             LLMTestBase.Assert(verify1?.Secret?.ToUpper().Contains("DELTA") == true,
                 $"ThreadA verify expected DELTA, got: {verify1?.Secret}");

@@ -21,7 +21,7 @@ public static class LLMExtensionTests
             var items = new[] { "apple", "banana", "cherry" };
             var results = await client.GetInBatches<LLMTestTypes.FruitInfo, string>(
                 "Describe each fruit with a color.", llmName + ":Batches", AILogType.Trace,
-                items, input => $"Fruit: {input}", batchSize: 3);
+                items, input => $"Fruit: {input}", null, batchSize: 3);
             
             // One result per input is expected; a null result list fails through the
             // null-conditional count.

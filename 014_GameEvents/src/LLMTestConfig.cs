@@ -8,7 +8,7 @@ public static class LLMTestConfig
     /// </summary>
     public static readonly LLMClient[] ClientsToTest = new[]
     {
-        LLMClient.OpenAI,
+        LLMClient.OpenAIRest,
     };
 
     /// <summary>

@@ -1,3 +1,4 @@
+using AILib;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

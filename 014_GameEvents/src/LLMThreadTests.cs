@@ -30,9 +30,9 @@ public static class LLMThreadTests
             client.ResetConversation();
             // Both calls pass the same thread name "Default" so that the second call sees the
             // first one's history.
-            await client.Get<string>("Remember this secret value: BETA.", llmName + ":Thread1", AILogType.Trace, null, 1024, null, "Default");
+            await client.Get<string>("Remember this secret value: BETA.", llmName + ":Thread1", AILogType.Trace, images: null, 1024, null, "Default");
             var result = await client.Get<LLMTestTypes.SecretResponse>(
-                "What was the secret value I told you to remember? Return just that value.", llmName + ":Thread2", AILogType.Trace, null, 1024, null, "Default");
+                "What was the secret value I told you to remember? Return just that value.", llmName + ":Thread2", AILogType.Trace, images: null, 1024, null, "Default");
             LLMTestBase.Assert(result?.Secret?.ToUpper().Contains("BETA") == true,
                 $"Thread should remember, got: {result?.Secret}");
             // Reset again afterwards so that BETA does not leak into later tests; if the assert

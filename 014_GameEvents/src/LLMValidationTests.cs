@@ -22,7 +22,7 @@ public static class LLMValidationTests
         {
             string prompt = "Return any color and a number between 1-100.";
             var response = await client.Get<LLMTestTypes.ColorNumber>(
-                prompt, $"{llmName}:RangeValidation", AILogType.Test, null, 1024,
+                prompt, $"{llmName}:RangeValidation", AILogType.Test, images: null, 1024,
                 validate: async (obj) =>
                 {
                     // Both bounds are inclusive, so 1 and 100 pass and 0 or 101 are rejected.
@@ -39,7 +39,7 @@ public static class LLMValidationTests
             // can only be caught by the validator.
             string prompt = "Return any number between 1-100.";
             var response = await client.Get<LLMTestTypes.IntWrapper>(
-                prompt, $"{llmName}:RetryOnInvalid", AILogType.Test, null, 1024,
+                prompt, $"{llmName}:RetryOnInvalid", AILogType.Test, images: null, 1024,
                 validate: async (obj) =>
                 {
                     // This works for negative numbers too: -3 % 2 is -1, which is not 0, so it is
@@ -55,7 +55,7 @@ public static class LLMValidationTests
         {
             string prompt = "Return a valid date in 2024.";
             var response = await client.Get<LLMTestTypes.DateResponse>(
-                prompt, $"{llmName}:DateValidation", AILogType.Test, null, 1024,
+                prompt, $"{llmName}:DateValidation", AILogType.Test, images: null, 1024,
                 validate: async (obj) =>
                 {
                     // The checks stop at the first failure and return only that message, so a
@@ -76,7 +76,7 @@ public static class LLMValidationTests
         {
             string prompt = "Return info for a person named 'Alice' who is 25 years old from 'USA'.";
             var response = await client.Get<PersonInfo>(
-                prompt, $"{llmName}:PersonValidation", AILogType.Test, null, 1024,
+                prompt, $"{llmName}:PersonValidation", AILogType.Test, images: null, 1024,
                 validate: async (obj) =>
                 {
                     if (string.IsNullOrWhiteSpace(obj.Name)) return "Name is required";
@@ -98,7 +98,7 @@ public static class LLMValidationTests
             // The validator checks only global bounds, not closeness to the coordinates in the
             // prompt, so any point on the globe passes.
             var response = await client.Get<CoordinateResponse>(
-                prompt, $"{llmName}:CoordinateValidation", AILogType.Test, null, 1024,
+                prompt, $"{llmName}:CoordinateValidation", AILogType.Test, images: null, 1024,
                 validate: async (obj) =>
                 {
                     if (obj.Latitude is < -90 or > 90) return "Latitude must be -90 to 90";
@@ -118,7 +118,7 @@ public static class LLMValidationTests
             string prompt = "Return Status='approved' and Priority='high'.";
             
             var response = await client.Get<LLMTestTypes.EnumLikeResponse>(
-                prompt, $"{llmName}:EnumValidation", AILogType.Test, null, 1024,
+                prompt, $"{llmName}:EnumValidation", AILogType.Test, images: null, 1024,
                 validate: async (obj) =>
                 {
                     // The value is lower-cased before the lookup, so "Approved" is accepted. A
@@ -142,7 +142,7 @@ public static class LLMValidationTests
             // The prompt values are Quantity 5 and DiscountPercent 10. They clear every range
             // check, and because 10 is not above 20 the quantity-10 rule does not apply.
             var response = await client.Get<LLMTestTypes.ProductOrder>(
-                prompt, $"{llmName}:BusinessRuleValidation", AILogType.Test, null, 1024,
+                prompt, $"{llmName}:BusinessRuleValidation", AILogType.Test, images: null, 1024,
                 validate: async (obj) =>
                 {
                     if (string.IsNullOrWhiteSpace(obj.ProductName)) return "ProductName is required";
@@ -169,7 +169,7 @@ public static class LLMValidationTests
             string prompt = @"Return a valid email address for 'test@example.com'.";
             
             var response = await client.Get<LLMTestTypes.EmailResponse>(
-                prompt, $"{llmName}:EmailFormatValidation", AILogType.Test, null, 1024,
+                prompt, $"{llmName}:EmailFormatValidation", AILogType.Test, images: null, 1024,
                 validate: async (obj) =>
                 {
                     // The blank check comes first because Regex.IsMatch throws on a null input.
@@ -186,7 +186,7 @@ public static class LLMValidationTests
             string prompt = @"Return a valid URL: 'https://example.com'.";
             
             var response = await client.Get<LLMTestTypes.UrlResponse>(
-                prompt, $"{llmName}:UrlFormatValidation", AILogType.Test, null, 1024,
+                prompt, $"{llmName}:UrlFormatValidation", AILogType.Test, images: null, 1024,
                 validate: async (obj) =>
                 {
                     if (string.IsNullOrWhiteSpace(obj.Url)) return "URL is required";
@@ -210,7 +210,7 @@ public static class LLMValidationTests
             string prompt = "Return a person: FirstName='John', LastName='Smith', Age=30, Phone='5551234567'.";
             
             var response = await client.Get<LLMTestTypes.MultiConstraintPerson>(
-                prompt, $"{llmName}:MultiConstraintValidation", AILogType.Test, null, 1024,
+                prompt, $"{llmName}:MultiConstraintValidation", AILogType.Test, images: null, 1024,
                 validate: async (obj) =>
                 {
                     // ?? "" turns a null field into a failed match instead of an exception from

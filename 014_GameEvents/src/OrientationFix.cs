@@ -79,7 +79,7 @@ public class OrientationFix : MonoBehaviour
 
         // The backend call takes a list under Items, even for a single asset.
         var result = await BackendUtils.PostWithResultAsync<JObject>("assets/orientation/update", new { Items = new[] { body } });
-        if (result.success)
+        if (result.Success)
             Debug.Log($"<color=green>[OrientationFix] ✓ Saved | id={AssetId} | front={CurrentFrontIndex}</color>");
         else
             Debug.LogError($"[OrientationFix] Failed | id={AssetId}");

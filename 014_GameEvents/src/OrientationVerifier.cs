@@ -2,12 +2,11 @@ using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using GLTFast;
-using GLTFast.Loading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using LanriNia.Internal;
-using PelnoRo.CoreServices;
+using static PelnoRo.CoreServices;
 
 /// <summary>
 /// Test harness for mesh-only cleaning via LanriNia.Internal.ObjectCleaner.
@@ -180,7 +179,7 @@ public class OrientationVerifier : MonoBehaviour
 
                 // A failed write is logged and the loop carries on. CleanSkip still moves past the
                 // page, so those results are not tried again unless CleanSkip is reset by hand.
-                if (dbWritten.success)
+                if (dbWritten.Success)
                     Debug.Log($"<color=green>[OrientationVerifier] Wrote {batchResults.Count} to DB.</color>");
                 else
                     Debug.LogError($"[OrientationVerifier] DB write failed.");
@@ -258,7 +257,7 @@ public class OrientationVerifier : MonoBehaviour
                 "assets/orientation/update",
                 new { assets = batchResults });
 
-            if (dbWritten.success)
+            if (dbWritten.Success)
                 Debug.Log($"<color=green>[OrientationVerifier] Wrote {batchResults.Count} to DB.</color>");
         }
 
@@ -345,14 +344,14 @@ public class OrientationVerifier : MonoBehaviour
                 Description = asset.assetDescription,
                 ObjectType = objType,
                 Size = asset.maximumSize != null ? new float[] { asset.maximumSize.x, asset.maximumSize.y, asset.maximumSize.z } : new float[] { 1, 1, 1 },
-                ObjectMounting = objType.IsWallMounted() ? ObjectMounting.Wall : ObjectMounting.Floor,
+                ObjectMounting = objType.IsWallMounted() ? ObjectMounting.OnWall : ObjectMounting.Floor,
             };
 
             var result = await ObjectCleaner.Clean(
-                glbBytes: glbBytes,
-                id: null,
-                name: asset.assetName,
-                visualObject: visualObject);
+                meshBytes: glbBytes,
+                meshPath: null,
+                meshName: asset.assetName,
+                visual: visualObject);
 
             return (result, glbBytes);
         }

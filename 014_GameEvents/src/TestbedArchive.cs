@@ -4,10 +4,9 @@ using System.ComponentModel;
 using LanriNia;
 using PelnoRo;
 using PelnoRo.Core.AILib;
-using PelnoRo.Core.Services;
 using Newtonsoft.Json;
-using UI.Core.Layout;
 using UnityEngine;
+using Vector3 = UnityEngine.Vector3;
 using Utils;
 
 public class TestbedArchive : MonoBehaviour

@@ -51,7 +51,7 @@ namespace GLTFast
             {
                 var uri = new Uri(url, UriKind.RelativeOrAbsolute);
                 var path = uri.IsAbsoluteUri && uri.IsFile ? uri.LocalPath : url;
-                return LoadGltfBinary(await File.ReadAllBytesAsync(path), importSettings);
+                return LoadBinary(await File.ReadAllBytesAsync(path), importSettings);
             }
             catch (Exception e) when (e is IOException || e is UriFormatException || e is UnauthorizedAccessException)
             {
@@ -61,7 +61,9 @@ namespace GLTFast
             }
         }
 
-        public bool LoadGltfBinary(byte[] data, ImportSettings importSettings = null)
+        public Task<bool> LoadGltfBinary(byte[] data, Uri uri = null, ImportSettings importSettings = null) => Task.FromResult(LoadBinary(data, importSettings));
+
+        bool LoadBinary(byte[] data, ImportSettings importSettings)
         {
             LoadingDone = true;
             try

@@ -1,4 +1,4 @@
-// Stand-in for glTFast: loading by Uri and the GLB's animations as clips (name and length from the keyframe times).
+// Stand-in for glTFast: loading by Uri, instantiating as a task, and the GLB's animations as clips (name and length from the keyframe times).
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -11,6 +11,8 @@ namespace GLTFast
     {
         public Task<bool> Load(Uri url, ImportSettings importSettings = null) =>
             Load(url.IsFile ? url.LocalPath : url.AbsoluteUri, importSettings);
+
+        public Task<bool> InstantiateMainSceneAsync(Transform parent) => Task.FromResult(InstantiateMainScene(parent));
 
         /// <summary>One clip per glTF animation; its length is the latest keyframe time of its samplers.</summary>
         public AnimationClip[] GetAnimationClips()

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using AILib;
 using LanriNia;
 using Cysharp.Threading.Tasks;
 using UnityEngine;

@@ -1,3 +1,4 @@
+using AILib;
 using LanriNia;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
