@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net.WebSockets;
+using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -147,11 +149,105 @@ namespace Game.Tests
             finally { AIManager.AiReady.Handlers -= onReady; }
         }
 
+        [Fact]
+        public void ExpiredRealtimeSessionReconnectsAndRetriesTheRequestOnce()
+        {
+            using var server = new RealtimeRelay();
+            OutsideHosts.BackendUrl = server.Url;
+            Application.DataRoot = TempDir();
+
+            var text = OnLoop(async () =>
+            {
+                new GameObject("auth", typeof(BackendAuthProvider));
+                Assert.Equal(RemoteConfigResult.Success, await BackendAuthProvider.Obj.InitializeAsync());
+                var transport = new RealTimeTransport(new RealTimeToolRegistry(), new RealTimeLoggingConfig(), () => null, _ => { });
+                await transport.Connect("gpt-realtime", "openai", RealTimeContext.Game, useDirect: true);
+                var response = await transport.Send("hello");
+                await transport.Disconnect();
+                return response.Text;
+            });
+
+            Assert.Equal("answer 2", text);
+            Assert.Equal(2, server.Connections);
+            Assert.Equal(2, server.ResponseRequests);
+        }
+
         sealed class Disposer : IDisposable
         {
             public readonly BackendHost Host;
             public Disposer(BackendHost host) { Host = host; }
             public void Dispose() => Host.StopAsync().GetAwaiter().GetResult();
+        }
+
+        /// <summary>A realtime relay whose first session expires at its first response request.</summary>
+        sealed class RealtimeRelay : IDisposable
+        {
+            readonly HttpListener listener = new HttpListener();
+            public readonly string Url;
+            public int Connections, ResponseRequests;
+
+            public RealtimeRelay()
+            {
+                var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                Url = $"http://127.0.0.1:{port}";
+                listener.Prefixes.Add(Url + "/");
+                listener.Start();
+                Task.Run(Serve);
+            }
+
+            async Task Serve()
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = await listener.GetContextAsync(); }
+                    catch (Exception) { return; }
+                    if (ctx.Request.Url.AbsolutePath == "/public/backend-url")
+                    {
+                        var body = Encoding.UTF8.GetBytes(Url);
+                        ctx.Response.OutputStream.Write(body, 0, body.Length);
+                        ctx.Response.Close();
+                    }
+                    else if (ctx.Request.IsWebSocketRequest) _ = Task.Run(() => Session(ctx));
+                    else { ctx.Response.StatusCode = 404; ctx.Response.Close(); }
+                }
+            }
+
+            async Task Session(HttpListenerContext ctx)
+            {
+                var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
+                int session = Interlocked.Increment(ref Connections);
+                await Send(ws, new JObject { ["type"] = "session.created", ["session"] = new JObject { ["id"] = "sess_" + session } });
+                var buffer = new byte[65536];
+                try
+                {
+                    while (ws.State == WebSocketState.Open)
+                    {
+                        var r = await ws.ReceiveAsync(buffer, CancellationToken.None);
+                        if (r.MessageType == WebSocketMessageType.Close) break;
+                        var evt = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, r.Count));
+                        if ((string)evt["type"] == "session.update") await Send(ws, new JObject { ["type"] = "session.updated" });
+                        if ((string)evt["type"] != "response.create") continue;
+                        int n = Interlocked.Increment(ref ResponseRequests);
+                        if (session == 1)
+                        {
+                            await Send(ws, new JObject { ["type"] = "error", ["error"] = new JObject { ["code"] = "session_expired", ["message"] = "expired", ["type"] = "invalid_request_error" } });
+                            continue;
+                        }
+                        await Send(ws, new JObject { ["type"] = "response.output_item.done", ["item"] = new JObject { ["type"] = "message", ["content"] = new JArray(new JObject { ["text"] = "answer " + n }) } });
+                        await Send(ws, new JObject { ["type"] = "response.done", ["response"] = new JObject { ["id"] = "resp_" + n } });
+                    }
+                }
+                catch (WebSocketException) { }
+            }
+
+            static Task Send(WebSocket ws, JObject evt) =>
+                ws.SendAsync(Encoding.UTF8.GetBytes(evt.ToString(Newtonsoft.Json.Formatting.None)), WebSocketMessageType.Text, true, CancellationToken.None);
+
+            public void Dispose() => listener.Close();
         }
     }
 }
