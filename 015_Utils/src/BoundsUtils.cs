@@ -83,7 +83,7 @@ public static class BoundsUtils
     /// Centers of the cells of a cellSize grid laid over the bounds in XZ, at the bounds' center
     /// height. Partial cells at the far edges are left out.
     /// </summary>
-    public static IEnumerable<Vector3> XZGridCenters(UnityEngine.Bounds bounds, float cellSize)
+    public static IEnumerable<Vector3> XZGridCenters(this UnityEngine.Bounds bounds, float cellSize)
     {
         int nx = Mathf.FloorToInt(bounds.size.x / cellSize);
         int nz = Mathf.FloorToInt(bounds.size.z / cellSize);
@@ -103,7 +103,7 @@ public static class BoundsUtils
     /// World bounds of the skinned mesh in its current pose, from the baked vertices rather than
     /// the renderer's loose bounds.
     /// </summary>
-    public static UnityEngine.Bounds GetTightBoundsWorld(SkinnedMeshRenderer renderer)
+    public static UnityEngine.Bounds GetTightBoundsWorld(this SkinnedMeshRenderer renderer)
     {
         var mesh = new Mesh();
         renderer.BakeMesh(mesh);

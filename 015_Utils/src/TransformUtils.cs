@@ -5,7 +5,7 @@ public static class TransformUtils
     /// <summary>
     /// True when obj is parent itself or lies anywhere under it.
     /// </summary>
-    public static bool HasParentOrSelf(GameObject obj, GameObject parent)
+    public static bool HasParentOrSelf(this GameObject obj, GameObject parent)
     {
         if (obj == null || parent == null) return false;
         return obj.transform.IsChildOf(parent.transform);

@@ -5,6 +5,7 @@ using AILib;
 using Backend;
 using UnityEngine;
 using Utils;
+using static PelnoRo.FileUtils;
 using static LanriNia.CacheManager;
 using Cysharp.Threading.Tasks;
 using static LanriNia.GenerationTimingTracker;
@@ -236,7 +237,7 @@ namespace LanriNia
                 var ready = game.AllElements
                     .Where(e => e.Visual is AIVisualObject { AlternateStateDescriptions: { Count: > 0 } } v &&
                                 !processed.Contains(v.Name) &&
-                                v.GenerationStatus == VisualGenerationStatus.Generated &&
+                                v.GenerationStatus == VisualGenerationStatus.Completed &&
                                 v.GeneratedObject != null)
                     .Where(e =>
                     {

@@ -1,7 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 using System.Linq;
-using VectorUtils = global::VectorUtils;
 
 namespace CSG.Internal
 {

@@ -54,7 +54,7 @@ namespace LanriNia.Internal
                     Debug.Log("[Placement] Generating new placements" +
                               (DebugForcesNewPlacement() ? " (debug placer forced)" : " (no valid cache)"));
                 // Debug placer flags also land here, even when a valid cache exists.
-                placements = await RuleBasedObjectPlacer.PlaceObjects(room, roomSize).Track(tag: nameof(RuleBasedObjectPlacer));
+                placements = await RuleBasedObjectPlacer.PlaceObjects(room, roomSize).Track(description: nameof(RuleBasedObjectPlacer));
             }
             // Camera and character setup run on both paths, after objects are in their final
             // positions.

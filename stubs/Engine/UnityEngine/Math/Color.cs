@@ -20,6 +20,7 @@ namespace UnityEngine
         public static Color yellow => new Color(1F, 235F / 255F, 4F / 255F, 1F);
         public static Color cyan => new Color(0F, 1F, 1F, 1F);
         public static Color magenta => new Color(1F, 0F, 1F, 1F);
+        public static Color violet => new Color(0.93F, 0.51F, 0.93F, 1F);
         public static Color gray => new Color(.5F, .5F, .5F, 1F);
         public static Color grey => new Color(.5F, .5F, .5F, 1F);
         public static Color clear => new Color(0F, 0F, 0F, 0F);
