@@ -104,9 +104,9 @@ namespace LanriNia
             // game definition.
             var info = gameObject.GetOrAddComponent<GenerationInfo>();
             if (info.MeshPath.IsSet())
-                AIVisual.MeshPath = info.MeshPath.ToAssetPath();
+                AIVisual.MeshPath = PelnoRo.FileUtils.ToAssetPath(info.MeshPath);
             if (info.RenderedImagePath.IsSet())
-                AIVisual.RenderedImagePath = info.RenderedImagePath.ToAssetPath();
+                AIVisual.RenderedImagePath = PelnoRo.FileUtils.ToAssetPath(info.RenderedImagePath);
 
             // Walkable objects lose their nav mesh modifier and every child collider, so the
             // surface is treated like ordinary walkable geometry.
