@@ -104,9 +104,9 @@ namespace LanriNia
             // game definition.
             var info = gameObject.GetOrAddComponent<GenerationInfo>();
             if (info.MeshPath.IsSet())
-                AIVisual.MeshPath = PelnoRo.FileUtils.ToAssetPath(info.MeshPath);
+                AIVisual.MeshPath = info.MeshPath.ToAssetPath();
             if (info.RenderedImagePath.IsSet())
-                AIVisual.RenderedImagePath = PelnoRo.FileUtils.ToAssetPath(info.RenderedImagePath);
+                AIVisual.RenderedImagePath = info.RenderedImagePath.ToAssetPath();
 
             // Walkable objects lose their nav mesh modifier and every child collider, so the
             // surface is treated like ordinary walkable geometry.
