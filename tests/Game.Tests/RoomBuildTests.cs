@@ -1,0 +1,59 @@
+using System.Linq;
+using LanriNia.Internal.RuleBased;
+using LanriNia.Internal.RuleBased.TabletopPlacement;
+using UnityEngine;
+using Xunit;
+using static LanriNia.Internal.RuleBased.TabletopPlacementRules;
+
+namespace Game.Tests
+{
+    public class RoomBuildTests
+    {
+        [Fact]
+        public void TabletopLampGoesToTheSurfacesBackCorner()
+        {
+            var lamp = GetPreference(ObjectType.TallTorch, ObjectMounting.OnSurface);
+            Assert.Equal(SurfacePosition.Corner, lamp.PreferredPosition);
+            Assert.Equal(SurfacePosition.Center, GetPreference(ObjectType.TallTorch, ObjectMounting.Floor).PreferredPosition);
+
+            var table = new GameObject("table");
+            var top = new Bounds(new Vector3(0, 0.8f, 0), new Vector3(2, 0.1f, 1));
+            float center = ScorePosition(top.center, top, table.transform, lamp);
+            float backCorner = ScorePosition(new Vector3(0.9f, 0.8f, 0.45f), top, table.transform, lamp);
+            float frontCorner = ScorePosition(new Vector3(0.9f, 0.8f, -0.45f), top, table.transform, lamp);
+            Assert.True(backCorner > frontCorner && frontCorner > center);
+        }
+
+        [Fact]
+        public void TallObjectLaidOnASurfaceLiesOnItsSide()
+        {
+            var (rot, size) = MountingCorrection.Get(new Vector3(0.1f, 0.5f, 0.2f), ObjectMounting.OnSurface);
+            Assert.Equal(0.2f, size.y, 3);
+            Assert.Equal(0.5f, size.z, 3);
+            Assert.Equal(0f, (rot * Vector3.up).y, 3);
+            Assert.Equal(new Vector3(0.1f, 0.5f, 0.2f), MountingCorrection.Get(new Vector3(0.1f, 0.5f, 0.2f), ObjectMounting.OnSurfaceUpright).effectiveSize);
+        }
+
+        [Fact]
+        public void RoomShapesKeepTheRequestedFloorArea()
+        {
+            foreach (var shape in new[] { RoomShapes.LShape(8, 6), RoomShapes.TShape(8, 6), RoomShapes.Cross(8, 6), RoomShapes.Hexagon(8, 6), RoomShapes.CornerColumns(8, 6) })
+                Assert.Equal(48f, GeometryUtils.Area(shape), 1);
+        }
+
+        [Fact]
+        public void PlacedFootprintIsCutOutOfTheFreeFloor()
+        {
+            var room = new Bounds(new Vector3(4, 1, 3), new Vector3(8, 2, 6));
+            var sections = Sections.FromSplit(room, Axis.X, 2, 1f);
+            var sofa = new Bounds(new Vector3(2, 0.5f, 3), new Vector3(2, 1, 1));
+            sections.SubtractAndCreateOverlappingXZ(sofa, 0.5f);
+
+            var free = sections.Where(s => !s.IsFullRoom).ToList();
+            Assert.NotEmpty(free);
+            Assert.All(free, s => Assert.False(s.Bounds.min.x < sofa.max.x - 1e-3f && s.Bounds.max.x > sofa.min.x + 1e-3f
+                && s.Bounds.min.z < sofa.max.z - 1e-3f && s.Bounds.max.z > sofa.min.z + 1e-3f));
+            Assert.Contains(free, s => s.Bounds.center.x > 4f && s.Area() > 23f);
+        }
+    }
+}
