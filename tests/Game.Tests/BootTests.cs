@@ -73,6 +73,38 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void StartWithoutBackendReportsItUnreachableAndGoesNoFurther()
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            OutsideHosts.BackendUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+            probe.Stop();
+            Application.DataRoot = TempDir();
+
+            int unreachable = 0, failures = 0;
+            Action onUnreachable = () => unreachable++;
+            Action<string> onFailed = _ => failures++;
+            BasicBackendAuthConnection.BackendUnreachable += onUnreachable;
+            BasicBackendAuthConnection.LoginFailed += onFailed;
+            try
+            {
+                OnLoop(async () =>
+                {
+                    SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(BackendAuthProvider)), SceneLoader.Root(typeof(BasicBackendAuthConnection)) });
+                    await UniTask.WaitUntil(() => unreachable > 0).Timeout(TimeSpan.FromSeconds(20));
+                    return 0;
+                });
+            }
+            finally
+            {
+                BasicBackendAuthConnection.BackendUnreachable -= onUnreachable;
+                BasicBackendAuthConnection.LoginFailed -= onFailed;
+            }
+            Assert.Equal(1, unreachable);
+            Assert.Equal(0, failures);
+        }
+
+        [Fact]
         public void TokenIsRefreshedOnlyWithinTwoMinutesOfExpiry()
         {
             using var backend = new Disposer(BackendHost.Start(0, TempDir()));
