@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using AILib.Splats;
+using Splats.Internal;
 using Gsplat;
 using UnityEngine;
 using UnityEngine.Rendering;

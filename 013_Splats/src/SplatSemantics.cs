@@ -1,5 +1,6 @@
 using System.IO;
 using AILib.Splats;
+using Splats.Internal;
 using UnityEngine;
 
 namespace Splats

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
+using AILib;
 using PelnoRo;
 
 public static class AIVerbTestsBase

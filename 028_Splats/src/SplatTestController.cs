@@ -11,6 +11,8 @@ using Newtonsoft.Json.Linq;
 using Splats.Internal;
 using UnityEngine;
 using UnityEngine.UIElements;
+using Bounds = UnityEngine.Bounds;
+using Vector3 = UnityEngine.Vector3;
 
 namespace Splats
 {

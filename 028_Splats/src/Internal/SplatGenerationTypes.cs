@@ -138,7 +138,7 @@ namespace Splats.Internal
             var set = await llm.Get<SplatPromptSet>(
                 BuildQuery(games),
                 "Splat Prompt Research",
-                cancellationToken: ct);
+                ct: ct);
 
             // Duplicate game ids in the input make ToDictionary throw an ArgumentException.
             var byId = games.ToDictionary(g => g.GameId, g => g);
