@@ -379,7 +379,7 @@ public class AIGameDefinition : IPrettyPrintable
     /// The flag is passed through to subscribers, who decide whether the model should be told of
     /// the change.
     /// </summary>
-    public void MarkUpdated(bool notifyAI)
+    public void MarkUpdated(bool notifyAI = true)
     {
         OnUpdated?.Invoke(notifyAI);
     }

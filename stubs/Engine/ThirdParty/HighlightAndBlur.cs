@@ -12,7 +12,7 @@ namespace HighlightPlus
 
     public partial class HighlightEffect : MonoBehaviour
     {
-        public bool highlighted { get; private set; }
+        public bool highlighted { get; set; }
         public bool ignore;
         public float overlay;
         public Color overlayColor = Color.yellow;

@@ -1,4 +1,5 @@
 using System;
+using DG.Tweening;
 using Gameplay.Animations.Playables.Internal;
 using UnityEngine;
 using UnityEngine.Animations;
