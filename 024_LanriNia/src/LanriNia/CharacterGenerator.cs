@@ -7,6 +7,9 @@ using Backend;
 using Behaviour.NPC;
 using UnityEngine;
 using PelnoRo;
+using Vector3 = UnityEngine.Vector3;
+using Bounds = UnityEngine.Bounds;
+using Color = UnityEngine.Color;
 using PelnoRo.Models;
 using Utils;
 using Cysharp.Threading.Tasks;
@@ -59,7 +62,7 @@ namespace LanriNia
 
             // Status is set before any await so observers see the character as in progress while
             // generation runs.
-            character.GenerationStatus = VisualGenerationStatus.Generating;
+            character.GenerationStatus = VisualGenerationStatus.InProgress;
             
             try
             {
@@ -67,7 +70,7 @@ namespace LanriNia
                 // A null result from generation is treated as failure rather than an exception;
                 // only thrown errors reach the catch block.
                 character.GenerationStatus = gameObject != null
-                    ? VisualGenerationStatus.Generated
+                    ? VisualGenerationStatus.Completed
                     : VisualGenerationStatus.Failed;
                 character.GeneratedObject = gameObject;
                 
@@ -95,7 +98,7 @@ namespace LanriNia
         /// </summary>
         public async UniTask<GameObject> LoadCachedCharacter(GamePrompt gamePrompt, AIVisualCharacter character)
         {
-            character.GenerationStatus = VisualGenerationStatus.Generating;
+            character.GenerationStatus = VisualGenerationStatus.InProgress;
 
             try
             {
@@ -130,7 +133,7 @@ namespace LanriNia
 
                 character.GeneratedObject = gameObject;
                 character.GenerationStatus = gameObject != null
-                    ? VisualGenerationStatus.Generated
+                    ? VisualGenerationStatus.Completed
                     : VisualGenerationStatus.Failed;
                 if (gameObject != null)
                 {
@@ -362,7 +365,7 @@ namespace LanriNia
             pelnoRoObj.AIVisual = visual;
             
             // Setup humanoid
-            root.SetupAsHuman();
+            HumanoidUtility.SetupAsHuman(root);
             
             // Configure character light data
             var skinnedRenderer = root.GetComponentInChildren<SkinnedMeshRenderer>();
