@@ -18,6 +18,8 @@ public static class HostServicesInstaller
         CoreServices.Http = new UnityHttpClient();
         CoreServices.File = new UnityFileService();
         CoreServices.Clipboard = new UnityClipboard();
+        CoreServices.MeshLoader = new UnityMeshLoader();
+        CoreServices.Mesh = new UnityMeshProcessorBridge();
         CoreServices.IsEditor = Application.isEditor;
         CoreServices.IsBatchMode = () => Application.isBatchMode;
 
