@@ -39,8 +39,23 @@ public static class SaveGameManager
         JsonUtils.EnsureInitialized();
         var path = PathFor(game.GameId);
         File.WriteAllText(path, JsonConvert.SerializeObject(game), new UTF8Encoding(false));
+        var progress = new Progress
+        {
+            Complete = game.Steps?.Where(s => s.Complete).Select(s => s.Name).ToList() ?? new(),
+            Open = game.Steps?.Where(s => s.Open).Select(s => s.Name).ToList() ?? new(),
+        };
+        File.WriteAllText(ProgressPathFor(path), JsonConvert.SerializeObject(progress), new UTF8Encoding(false));
         return path;
     }
+
+    /// <summary>Where the player is in a game: the steps completed and opened (not part of the game definition's JSON).</summary>
+    private class Progress
+    {
+        public System.Collections.Generic.List<string> Complete = new();
+        public System.Collections.Generic.List<string> Open = new();
+    }
+
+    private static string ProgressPathFor(string gamePath) => Path.ChangeExtension(gamePath, ".progress");
 
     /// <summary>The game saved on this device under <paramref name="gameId"/>, or null.</summary>
     public static AIGameDefinition LoadGame(string gameId)
@@ -74,7 +89,21 @@ public static class SaveGameManager
     private static AIGameDefinition Read(string path)
     {
         JsonUtils.EnsureInitialized();
-        try { return JsonConvert.DeserializeObject<AIGameDefinition>(File.ReadAllText(path)); }
+        try
+        {
+            var game = JsonConvert.DeserializeObject<AIGameDefinition>(File.ReadAllText(path));
+            var progressPath = ProgressPathFor(path);
+            if (game?.Steps != null && File.Exists(progressPath))
+            {
+                var progress = JsonConvert.DeserializeObject<Progress>(File.ReadAllText(progressPath));
+                foreach (var step in game.Steps)
+                {
+                    step.Complete = progress.Complete.Contains(step.Name);
+                    step.Open = progress.Open.Contains(step.Name);
+                }
+            }
+            return game;
+        }
         catch (Exception e)
         {
             Debug.LogWarning($"[SaveGameManager] Unreadable save '{path}': {e.Message}");
