@@ -36,10 +36,11 @@ public enum PlayerSpeechFeatures
     ImageUpload = 1 << 2,
     CloseOnEscape = 1 << 3,
     GameGeneration = 1 << 4,
+    Send        = 1 << 5,
     /// <summary>
     /// Combines every feature flag except None.
     /// </summary>
-    All         = Suggestions | ImageUpload | CloseOnEscape | GameGeneration
+    All         = Suggestions | ImageUpload | CloseOnEscape | GameGeneration | Send
 }
 
 /// <summary>

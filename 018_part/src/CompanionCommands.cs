@@ -49,8 +49,8 @@ Make the entries diverse across categories. Be creative and specific!";
         // null and empty are rejected below, so out-of-range Progress values pass through to
         // AddInspiration.
         var result = await AIManager.Obj.LLM.Get<RandomInspirationResult>(
-            prompt: prompt,
-            altPrompt: "DevRandomInspiration",
+            query: prompt,
+            logTitle: "DevRandomInspiration",
             logType: AILogType.Request);
 
         if (result?.Entries == null || result.Entries.Count == 0)
@@ -117,8 +117,8 @@ Return a JSON object with:
 Be creative and specific!";
 
         var result = await AIManager.Obj.LLM.Get<InspirationEntry>(
-            prompt: prompt,
-            altPrompt: "DevSingleInspiration",
+            query: prompt,
+            logTitle: "DevSingleInspiration",
             logType: AILogType.Request);
 
         if (result == null)
@@ -163,8 +163,8 @@ Make it cohesive - all entries should work together for one story!";
         // Unlike AddRandomInspirations, an empty Entries list is accepted here and simply adds
         // nothing; the model is asked for exactly four but the count is not checked.
         var result = await AIManager.Obj.LLM.Get<RandomInspirationResult>(
-            prompt: prompt,
-            altPrompt: "DevFillAllCategories",
+            query: prompt,
+            logTitle: "DevFillAllCategories",
             logType: AILogType.Request);
 
         if (result?.Entries == null)
@@ -277,8 +277,8 @@ Notes on the type of game that can be generated:
         // The reply is bound to GameSuggestion; the rules in the prompt are only requests and are
         // not validated before suggesting.
         var result = await AIManager.Obj.LLM.Get<GameSuggestion>(
-            prompt: prompt,
-            altPrompt: "Make Random Game",
+            query: prompt,
+            logTitle: "Make Random Game",
             logType: AILogType.Request);
 
         // On failure the player also gets on-screen feedback, because the earlier "Creating random

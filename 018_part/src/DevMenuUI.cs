@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using AILib;
 using Backend;
 using Cysharp.Threading.Tasks;
 using StoryGraph;

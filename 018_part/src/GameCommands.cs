@@ -54,7 +54,7 @@ public class GameCommands
 		// The loop works on a copy because RemoveItem changes Inventory while it is being walked.
 		foreach (var item in player.Inventory.ToList()) player.RemoveItem(item);
 		if (itemCount > 0) AIGameDefinition.CurrentGame.MarkUpdated();
-		UIInterface.CreateFloatingTextObj($"Cleared {itemCount} items from inventory", player.gameObject, noTimeout: true);
+		UIInterface.CreateFloatingTextObj($"Cleared {itemCount} items from inventory", player.gameObject);
 		Debug.Log($"Cleared {itemCount} items from player inventory");
 	}
 
@@ -118,7 +118,7 @@ public class GameCommands
 		// staying wherever its object already was.
 		if (GameTools.PlaceItemOnSurfaceFunc != null)
 		{
-			await GameTools.PlaceItemOnSurfaceFunc(itemObj, targetObj, applyCommonSense: true);
+			await GameTools.PlaceItemOnSurfaceFunc(itemObj, targetObj, true);
 		}
 		AIGameDefinition.CurrentGame.MarkUpdated();
 		
@@ -195,7 +195,7 @@ public class GameCommands
 			var playerGameObject = RoomManager.Obj.Player?.gameObject;
 			if (playerGameObject != null)
 			{
-				UIInterface.CreateFloatingTextObj($"Voice updated for {selectedDisplayName}!", playerGameObject, noTimeout: true);
+				UIInterface.CreateFloatingTextObj($"Voice updated for {selectedDisplayName}!", playerGameObject);
 			}
 		}
 		else
@@ -204,7 +204,7 @@ public class GameCommands
 			var playerGameObject = RoomManager.Obj.Player?.gameObject;
 			if (playerGameObject != null)
 			{
-				UIInterface.CreateFloatingTextObj($"Failed to update voice for {selectedDisplayName}!", playerGameObject, noTimeout: true);
+				UIInterface.CreateFloatingTextObj($"Failed to update voice for {selectedDisplayName}!", playerGameObject);
 			}
 		}
 	}

@@ -1,3 +1,4 @@
+using AILib;
 using UnityEngine;
 using Cysharp.Threading.Tasks;
 using IngameDebugConsole;

@@ -389,7 +389,7 @@ public class GlobalControl : MonoBehaviour, ISubscriber
         await CompanionManager.Obj.CompanionInit.WaitIfNotReady();
         // The quality tier is set only after companion init, so the active level at hand-off time
         // is the one used.
-        prompt.QualityTier = SwitchboardConfigExtensions.ActiveQualityLevel;
+        prompt.QualityTier = PelnoRo.SwitchboardConfigExtensions.ActiveQualityLevel;
         CompanionManager.CompanionData.GamePrompt = prompt;
         CompanionManager.Obj.GameIdeaConfirmed().Forget();
     }
@@ -963,12 +963,12 @@ public class GlobalControl : MonoBehaviour, ISubscriber
         if (hasImmediateCutscene)
         {
             await GameManager.Obj.PlayImmediateCutscene(game);
-            GameManager.Obj.GameFadedIn(room, game, hasImmediateCutscene: true);
+            GameManager.Obj.GameFadedIn(room, game, skipFirstCutscene: true);
         }
         else
         {
             FullscreenFader.Obj.FadeInView().Forget();
-            GameManager.Obj.GameFadedIn(room, game, hasImmediateCutscene: false);
+            GameManager.Obj.GameFadedIn(room, game, skipFirstCutscene: false);
         }
 
         await UniTask.DelayFrame(10);    // Wait a bit of time for objects to resolve
