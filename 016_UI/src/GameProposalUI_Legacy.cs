@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using AILib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

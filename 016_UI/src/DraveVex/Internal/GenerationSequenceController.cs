@@ -4,6 +4,7 @@ using System.Linq;
 using LanriNia;
 using DG.Tweening;
 using UnityEngine;
+using AILib;
 
 namespace DraveVex.Internal
 {

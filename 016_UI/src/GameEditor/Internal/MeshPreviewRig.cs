@@ -1,6 +1,8 @@
 using UnityEngine;
 using UnityEngine.UIElements;
 using Cysharp.Threading.Tasks;
+using AILib;
+using FileUtils = PelnoRo.FileUtils;
 
 namespace GameEditor.Internal
 {

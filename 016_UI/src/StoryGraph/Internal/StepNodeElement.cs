@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using UnityEngine;
 using UnityEngine.UIElements;
+using AILib;
 
 namespace StoryGraph.Internal
 {

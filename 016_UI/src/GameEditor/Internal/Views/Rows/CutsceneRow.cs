@@ -4,6 +4,7 @@ using PelnoRo;
 using PelnoRo.Models;
 using GameLogic.Internal;
 using UnityEngine.UIElements;
+using AILib;
 
 namespace GameEditor.Internal.Views.Rows
 {
