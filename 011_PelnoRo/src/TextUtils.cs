@@ -26,11 +26,11 @@ public static class TextUtils
     public static string CommaList<T>(this IEnumerable<T> items, string separator)
         => items == null ? null : string.Join(separator, items.Where(i => i != null).Select(i => i.ToString()));
 
-    /// <summary>One item a line, each indented by indent levels of two spaces.</summary>
-    public static string NewlineList<T>(this IEnumerable<T> items, int indent = 0)
+    /// <summary>One item a line, each indented by indent levels of two spaces and preceded by bullet.</summary>
+    public static string NewlineList<T>(this IEnumerable<T> items, int indent = 0, string bullet = "")
     {
         if (items == null) return "";
-        string pad = new string(' ', indent * 2);
+        string pad = new string(' ', indent * 2) + (bullet ?? "");
         return string.Join("\n", items.Where(i => i != null).Select(i => pad + i));
     }
 

@@ -415,7 +415,7 @@ public class GameCompletedUI : Singleton<GameCompletedUI>, ISubscriber
         publishButton.interactable = false;
         try
         {
-            SharedGameDto updated = await Backend.GamePersistenceClient.SetGameVisibility(gameId, isPublic: true);
+            var updated = await Backend.GamePersistenceClient.SetGameVisibility(gameId, isPublic: true);
             if (updated != null)
             {
                 await PopupUI.PopupOk(

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Cysharp.Threading.Tasks;
 using PelnoRo.Models;
 using TMPro;
 using UnityEngine;

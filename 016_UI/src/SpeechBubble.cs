@@ -51,5 +51,6 @@ public enum GameIdeaTheme
     Default,
     Horror,
     SciFi,
-    Mystery
+    Mystery,
+    None
 }

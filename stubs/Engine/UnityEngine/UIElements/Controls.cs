@@ -70,17 +70,8 @@ namespace UnityEngine.UIElements
         public bool isElided => false;
         public bool emojiFallbackSupport { get; set; } = true;
 
-        /// <summary>Approximate text size: 0.55 em per character, one line per newline.</summary>
-        public Vector2 MeasureTextSize(string textToMeasure, float width, MeasureMode widthMode, float height, MeasureMode heightMode)
-        {
-            float fontSize = resolvedStyle.fontSize;
-            var lines = (textToMeasure ?? string.Empty).Split('\n');
-            float w = lines.Max(l => l.Length) * fontSize * 0.55f;
-            float h = lines.Length * fontSize * 1.2f;
-            return new Vector2(widthMode == MeasureMode.Exactly ? width : w, heightMode == MeasureMode.Exactly ? height : h);
-        }
-
-        public enum MeasureMode { Undefined = 0, Exactly = 1, AtMost = 2 }
+        public Vector2 MeasureTextSize(string textToMeasure, float width, MeasureMode widthMode, float height, MeasureMode heightMode) =>
+            TextMeasure.Measure(this, textToMeasure, width, widthMode, height, heightMode);
     }
 
     public class Label : TextElement
@@ -229,6 +220,32 @@ namespace UnityEngine.UIElements
         public void SelectNone() { selectIndex = cursorIndex; }
         public void SelectRange(int start, int end) { selectIndex = start; cursorIndex = end; }
         public abstract string text { get; set; }
+
+        public Vector2 MeasureTextSize(string textToMeasure, float width, MeasureMode widthMode, float height, MeasureMode heightMode) =>
+            TextMeasure.Measure(this, textToMeasure, width, widthMode, height, heightMode);
+    }
+
+    internal static class TextMeasure
+    {
+        /// <summary>Approximate text size: 0.55 em per character, lines wrapped at the width when one is given.</summary>
+        public static Vector2 Measure(VisualElement e, string text, float width, VisualElement.MeasureMode widthMode, float height, VisualElement.MeasureMode heightMode)
+        {
+            float fontSize = e.resolvedStyle.fontSize;
+            float charW = fontSize * 0.55f;
+            int lines = 0;
+            float widest = 0f;
+            foreach (var line in (text ?? string.Empty).Split('\n'))
+            {
+                float w = line.Length * charW;
+                int wraps = widthMode != VisualElement.MeasureMode.Undefined && width > charW ? Mathf.Max(1, Mathf.CeilToInt(w / width)) : 1;
+                lines += wraps;
+                widest = Mathf.Max(widest, wraps > 1 ? width : w);
+            }
+            float h = lines * fontSize * 1.2f;
+            float outW = widthMode == VisualElement.MeasureMode.Exactly ? width : widthMode == VisualElement.MeasureMode.AtMost ? Mathf.Min(width, widest) : widest;
+            float outH = heightMode == VisualElement.MeasureMode.Exactly ? height : heightMode == VisualElement.MeasureMode.AtMost ? Mathf.Min(height, h) : h;
+            return new Vector2(outW, outH);
+        }
     }
 
     public sealed class TextEdition

@@ -441,7 +441,8 @@ namespace UnityEngine.UIElements
         private List<T> m_Value;
         private StyleKeyword m_Keyword;
         public StyleList(List<T> v) { m_Value = v; m_Keyword = StyleKeyword.Undefined; }
-        public StyleList(StyleKeyword keyword) { m_Value = null; m_Keyword = keyword; }
+        // The unused optional parameter keeps `new StyleList<T>(new() { … })` choosing the list constructor.
+        public StyleList(StyleKeyword keyword, int unused = 0) { m_Value = null; m_Keyword = keyword; }
         public List<T> value { get => m_Value; set { m_Value = value; m_Keyword = StyleKeyword.Undefined; } }
         public StyleKeyword keyword { get => m_Keyword; set => m_Keyword = value; }
         public static implicit operator StyleList<T>(StyleKeyword keyword) => new StyleList<T>(keyword);

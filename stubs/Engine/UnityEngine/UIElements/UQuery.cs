@@ -80,24 +80,14 @@ namespace UnityEngine.UIElements
         public static bool operator !=(UQueryBuilder<T> a, UQueryBuilder<T> b) => !a.Equals(b);
     }
 
+    /// <summary>Lookups by name and one class (the forms the game calls).</summary>
     public static class UQueryExtensions
     {
-        public static T Q<T>(this VisualElement e, string name = null, params string[] classes) where T : VisualElement =>
-            e.Query<T>(name, classes).First();
-        public static VisualElement Q(this VisualElement e, string name = null, params string[] classes) => e.Q<VisualElement>(name, classes);
         public static T Q<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement =>
             e.Query<T>(name, className).First();
         public static VisualElement Q(this VisualElement e, string name = null, string className = null) => e.Q<VisualElement>(name, className);
 
-        public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, params string[] classes) => e.Query<VisualElement>(name, classes);
         public static UQueryBuilder<VisualElement> Query(this VisualElement e, string name = null, string className = null) => e.Query<VisualElement>(name, className);
-        public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, params string[] classes) where T : VisualElement
-        {
-            var q = new UQueryBuilder<T>(e);
-            if (!string.IsNullOrEmpty(name)) q = q.Name(name);
-            if (classes != null) foreach (var c in classes) if (!string.IsNullOrEmpty(c)) q = q.Class(c);
-            return q;
-        }
         public static UQueryBuilder<T> Query<T>(this VisualElement e, string name = null, string className = null) where T : VisualElement
         {
             var q = new UQueryBuilder<T>(e);

@@ -523,6 +523,8 @@ namespace UnityEngine.UIElements
         public void ReleaseMouse() => ReleasePointer(PointerId.mousePointerId);
         public bool HasMouseCapture() => HasPointerCapture(PointerId.mousePointerId);
 
+        public enum MeasureMode { Undefined = 0, Exactly = 1, AtMost = 2 }
+
         public override string ToString() => $"{GetType().Name} {(string.IsNullOrEmpty(name) ? "" : "#" + name)}".Trim();
     }
 

@@ -92,7 +92,7 @@ namespace UI.Dialogs.Internal
             panel.style.scale = new Scale(new Vector3(panelFromSc, panelFromSc, 1f));
 
             // Ignoring time scale keeps the entrance playing while the game is paused or slowed.
-            var master = DOTween.Sequence().SetId(root).SetUpdate(ignoreTimeScale: true);
+            var master = DOTween.Sequence().SetId(root).SetUpdate(true);
 
             ApplyBackdrop(root, master);
 

@@ -133,7 +133,7 @@ namespace UI.NewUI.DreamScoreToast
             // The card and other elements come from QueryElements, so this must run after it. The
             // header, badge and labels are used without null checks, so the UXML must define those
             // names.
-            UIToolkitBlurPlate.Attach(card, renderOrder: -100, depth: 0f);
+            UIToolkitBlurPlate.Attach(card, -100, 0f);
             BindLevelHeader();
             BindList();
             BindDismissHandlers();

@@ -120,7 +120,7 @@ namespace GameEditor.Internal.Views.Story
         private static string OptionLabel(BranchOption option)
         {
             // An empty or unset description falls back to the option name in display form.
-            return TextUtils.IsSet(option.Description) ? option.Description : option.Name?.IdToDisplayName() ?? "";
+            return TextUtils.IsSet(option.Description) ? option.Description : (option.Name != null ? StringUtils.IdToDisplayName(option.Name) : null) ?? "";
         }
 
         private static KeyNode FindNextKeyFromOption(BranchOption option, Dictionary<AIStep, KeyNode> nodeByStep,

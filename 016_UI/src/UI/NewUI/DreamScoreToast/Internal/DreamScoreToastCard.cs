@@ -342,7 +342,7 @@ public class DreamScoreToastCard {
 
     private void OpenFullBreakdown() {
         var entries = data.Deltas.Select(d => d.ToEntry()).ToList();
-        DreamScoreBreakdownPopupUI.Show(entries, "Recent Points", showGameArt: true, onGameIconClicked: gameId => {
+        DreamScoreBreakdownPopupUI.Show(entries, "Recent Points", onGameClicked: gameId => {
             GameViewUI.OpenByIdAsync(gameId).Forget();
         });
     }
