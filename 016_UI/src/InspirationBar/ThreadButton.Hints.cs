@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using AILib;
+using EnumUtils = PelnoRo.EnumUtils;
 
 namespace InspirationBar
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using AILib;
 using PelnoRo;
+using Vector3 = UnityEngine.Vector3;
 using LanriNia;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
@@ -469,7 +470,7 @@ namespace DraveVex.Internal
 			// Clean up the progress bar and card/orb visuals so the new companion starts clean.
 			progressBar.Reset();
 			progressBarContainer.SetActive(false);
-			Singleton<GenerationSequenceController>.Obj?.Cleanup(keepAssets: true);
+			Singleton<GenerationSequenceController>.Obj?.Cleanup();
 
 			// --- Wire new events ---
 			Singleton<InspirationPanelController>.Obj.SubscribeToInspirationEvents();
@@ -588,7 +589,7 @@ namespace DraveVex.Internal
 			DismissImageHint();
 
 			// Set up orb/slot state without wiring C# events
-			Singleton<GenerationSequenceController>.Obj?.OnGenerationBegin(isRemotePresentation: true);
+			Singleton<GenerationSequenceController>.Obj?.OnGenerationBegin(isRemote: true);
 
 			// Suppress non-conjuring companion bubbles and interrupt current speech
 			GenerationBubbleWidgetUI.SetSuppressed(true);

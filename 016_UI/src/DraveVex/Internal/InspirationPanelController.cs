@@ -202,8 +202,8 @@ namespace DraveVex.Internal
                         "_FadeAmount", textUI,
                         1f,
                         AnimationCurve.EaseInOut(0, 0, 1, 1),
-                        startAction: () => textUI.enabled = false,
-                        endAction: () => textUI.enabled = true
+                        onStart: () => textUI.enabled = false,
+                        onComplete: () => textUI.enabled = true
                     );
                 }
                 return UniTask.CompletedTask;
@@ -231,8 +231,8 @@ namespace DraveVex.Internal
                         "_FadeAmount", imageUI,
                         1f,
                         AnimationCurve.EaseInOut(0, 0, 1, 1),
-                        startAction: () => imageUI.enabled = false,
-                        endAction: () => imageUI.enabled = true
+                        onStart: () => imageUI.enabled = false,
+                        onComplete: () => imageUI.enabled = true
                     );
                 }
                 return UniTask.CompletedTask;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
+using SwitchboardConfigExtensions = PelnoRo.SwitchboardConfigExtensions;
 
 namespace GameEditor.Internal
 {

@@ -11,6 +11,7 @@ using UI.NewUI.Blur;
 using UI.Dialogs.Internal;
 using UnityEngine;
 using UnityEngine.UIElements;
+using EnumUtils = PelnoRo.EnumUtils;
 
 namespace InspirationBar.UIToolkit
 {

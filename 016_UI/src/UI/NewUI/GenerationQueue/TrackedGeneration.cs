@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using PelnoRo.Models;
 using UnityEngine;
+using SwitchboardConfigExtensions = PelnoRo.SwitchboardConfigExtensions;
 
 namespace UI.NewUI.GenerationQueue
 {

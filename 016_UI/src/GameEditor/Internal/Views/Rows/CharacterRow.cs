@@ -5,6 +5,7 @@ using PelnoRo;
 using PelnoRo.Models;
 using UnityEngine;
 using UnityEngine.UIElements;
+using AILib;
 
 namespace GameEditor.Internal.Views.Rows
 {

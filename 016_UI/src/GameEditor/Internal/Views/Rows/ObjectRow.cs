@@ -3,6 +3,7 @@ using PelnoRo;
 using PelnoRo.Models;
 using System.Collections.Generic;
 using UnityEngine.UIElements;
+using AILib;
 
 namespace GameEditor.Internal.Views.Rows
 {
@@ -60,7 +61,7 @@ namespace GameEditor.Internal.Views.Rows
         private async UniTask BindPreviewAsync()
         {
             // The rig is kept so OpenEditAsync can stop its rotation before regenerating.
-            rig = await MeshPreviewPool.Obj.Acquire(visual, suspendRotation: false);
+            rig = await MeshPreviewPool.Obj.Acquire(visual, false);
             if (rig?.RT != null)
             {
                 // A render-texture preview takes priority; the static rendered image is used only

@@ -1,3 +1,4 @@
+using SwitchboardConfigExtensions = PelnoRo.SwitchboardConfigExtensions;
 namespace GameEditor.Internal.Views.Story
 {
     using System;
