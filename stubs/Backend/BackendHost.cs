@@ -77,6 +77,7 @@ namespace Backend
             NotificationRoutes.Map(app, state);
             PaymentRoutes.Map(app, state);
             FeedbackRoutes.Map(app, state);
+            GameplayRoutes.Map(app, state);
             OpenAIProxy.Map(app, state);
             GeminiProxy.Map(app, state);
             MeshProxies.Map(app, state);
