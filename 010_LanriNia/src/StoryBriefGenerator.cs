@@ -51,12 +51,17 @@ public static class StoryBriefGenerator
         sb.AppendLine("The entire game takes place in exactly one room. There are no other rooms, secret rooms, hidden rooms, adjacent areas, or areas to discover or travel to.");
         if (prompt.GameTitle.IsSet()) sb.AppendLine($"Game idea: {prompt.GameTitle}. {prompt.GameDescription}");
         if (prompt.Objective.IsSet()) sb.AppendLine($"Objective: {prompt.Objective}");
-        if (castCharacters.Count > 0)
-            sb.AppendLine($"Every one of these cast characters must have an entry in Characters (use these exact names, exactly one of them is the player): {string.Join(", ", castCharacters.Select(c => $"\"{c}\""))}");
-        var playerId = prompt.Characters?.FirstOrDefault(c => c.IsPlayer)?.NameID;
-        if (playerId.IsSet()) sb.AppendLine($"The player character is \"{playerId}\".");
         if (castObjects.Count > 0)
             sb.AppendLine($"Objects in the room: {string.Join(", ", castObjects)}");
+        if (castCharacters.Count > 0)
+        {
+            // The cast is listed last, one line each, so every cast character gets its entry under its exact name.
+            var player = prompt.Characters?.FirstOrDefault(c => c.IsPlayer);
+            var playerId = player?.NameID ?? (player?.Name.IsSet() == true ? Validator.NormalizeIdString(player.Name) : game?.PlayerName);
+            sb.AppendLine($"Every cast character must have an entry in Characters under its exact name; exactly one is the player. Create {castCharacters.Count} entries, one each for the following {castCharacters.Count} item(s):");
+            for (int i = 0; i < castCharacters.Count; i++)
+                sb.AppendLine($"{i + 1}. {castCharacters[i]}" + (string.Equals(castCharacters[i], playerId, StringComparison.OrdinalIgnoreCase) ? " (the player)" : ""));
+        }
 
         brief.Overview = await LLMDefault.Instance.Get<AIStoryOverview>(sb.ToString(), "Generate Story Overview", AILogType.Story,
             (ImageData[])null, 1024, null, "Default",

@@ -95,9 +95,9 @@ namespace Backend
         /// Decides the answer for a request. Tools given as (name, description, parameters); a forced tool name when the
         /// request names one; a response schema when structured output is asked.
         /// </summary>
-        internal static Answer Decide(string text, List<(string name, string description, JObject parameters)> tools, bool toolRequired, string forcedTool, JObject schema, bool jsonMode)
+        internal static Answer Decide(string text, List<(string name, string description, JObject parameters)> tools, bool toolRequired, string forcedTool, JObject schema, bool jsonMode, string focus = null)
         {
-            var filler = new SchemaFiller(text, schema);
+            var filler = new SchemaFiller(text, schema, focus);
             var answer = new Answer { InputTokens = Math.Max(1, Web.WordCount(text) * 4 / 3) };
             if (tools.Count > 0 && (toolRequired || forcedTool != null || schema == null))
             {
@@ -108,7 +108,7 @@ namespace Backend
                     tool = tools.OrderByDescending(t => lower.Contains(t.name.ToLowerInvariant()) ? 2 : Overlap(lower, t.description)).First();
                 }
                 answer.ToolName = tool.name;
-                answer.Arguments = new SchemaFiller(text, tool.parameters).Fill(tool.parameters ?? new JObject { ["type"] = "object" }, tool.name).ToString(Formatting.None);
+                answer.Arguments = new SchemaFiller(text, tool.parameters, focus).Fill(tool.parameters ?? new JObject { ["type"] = "object" }, tool.name).ToString(Formatting.None);
             }
             else if (schema != null)
                 answer.Text = filler.Fill(schema).ToString(Formatting.None);
@@ -134,7 +134,9 @@ namespace Backend
             string forced = choice is JObject co ? (string)co["name"] : null;
             var format = req["text"]?["format"] as JObject;
             var schema = (string)format?["type"] == "json_schema" ? format["schema"] as JObject : null;
-            var answer = Decide(text, tools, (string)choice == "required", forced, schema, (string)format?["type"] == "json_object");
+            var lastUser = (req["input"] as JArray)?.OfType<JObject>().LastOrDefault(m => (string)m["role"] == "user");
+            var focus = lastUser != null ? SchemaFiller.TextOf(lastUser) : req["input"]?.Type == JTokenType.String ? (string)req["input"] : null;
+            var answer = Decide(text, tools, (string)choice == "required", forced, schema, (string)format?["type"] == "json_object", focus);
             var id = "resp_" + State.NewId();
             var output = new JArray();
             if (answer.ToolName != null)
@@ -164,7 +166,8 @@ namespace Backend
             string forced = (string)(choice as JObject)?["function"]?["name"];
             var rf = req["response_format"] as JObject;
             var schema = rf?["json_schema"]?["schema"] as JObject;
-            var answer = Decide(text, tools, (string)choice == "required", forced, schema, (string)rf?["type"] == "json_object");
+            var lastUser = (req["messages"] as JArray)?.OfType<JObject>().LastOrDefault(m => (string)m["role"] == "user");
+            var answer = Decide(text, tools, (string)choice == "required", forced, schema, (string)rf?["type"] == "json_object", lastUser != null ? SchemaFiller.TextOf(lastUser) : null);
             var message = new JObject { ["role"] = "assistant", ["content"] = answer.Text };
             if (answer.ToolName != null)
                 message["tool_calls"] = new JArray(new JObject

@@ -1,6 +1,7 @@
 // Stand-in for the game's server: the LLM answer builder. Fills a JSON schema (or a tool's parameters) from the
 // request itself: every property by type, enum values picked, array bounds kept, strings made of the request's
-// own words and quoted names.
+// own words and quoted names. The latest instruction is followed where it is plain: the items it lists, the count
+// it asks for, totals to split, flags to set, and fields to leave empty.
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
@@ -22,10 +23,23 @@ namespace Backend
         readonly JObject root;
         int cursor;
 
-        public SchemaFiller(string requestText, JObject rootSchema = null)
+        // The latest instruction: the items it lists (an id and its whole line), and its text.
+        readonly string focus;
+        readonly List<(string Id, string Line)> items = new();
+        readonly List<(string Heading, List<(string Id, string Line)> Items)> lists;
+        readonly HashSet<string> usedNames = new(StringComparer.OrdinalIgnoreCase);
+        // While an array is filled one element per listed item, those ids are kept for their own elements.
+        readonly HashSet<string> reserved = new(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, int> enumTurns = new();
+        int nameCursor;
+
+        public SchemaFiller(string requestText, JObject rootSchema = null, string focusText = null)
         {
             requestText ??= "";
             root = rootSchema;
+            focus = focusText ?? "";
+            lists = Lists(focus);
+            items = lists.LastOrDefault().Items ?? new List<(string Id, string Line)>();
             // Quoted strings of the request: values under id-like keys are what id fields refer to; other short values are names.
             names = new List<string>();
             ids = new List<string>();
@@ -42,7 +56,12 @@ namespace Backend
                 lastKey = null;
             }
             foreach (Match m in Regex.Matches(requestText, "\\b\\w*(?:Id|ID)\\s*[:=]\\s*([A-Za-z0-9_\\-]{1,64})\\b")) ids.Add(m.Groups[1].Value);
-            names = names.Distinct().ToList();
+            // Names the instruction itself gives come first: its lists (the last one first), then its quoted values.
+            var focusQuoted = Regex.Matches(focus, "\"([^\"\\n]{2,40})\"").Select(m => m.Groups[1].Value.Trim())
+                .Where(v => !v.Contains('{') && !v.Contains(':'));
+            names = items.Select(i => i.Id)
+                .Concat(Enumerable.Reverse(lists).SelectMany(l => l.Items).Select(i => i.Id))
+                .Concat(focusQuoted).Concat(names).Distinct().ToList();
             ids = ids.Distinct().ToList();
             words = Regex.Matches(requestText, @"\p{L}[\p{L}']{2,}").Select(m => m.Value.ToLowerInvariant())
                 .Where(w => !Stop.Contains(w)).Distinct().ToList();
@@ -90,6 +109,9 @@ namespace Backend
 
         static string Title(string w) => w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w.Substring(1);
 
+        // The listed item the element being filled stands for (set while filling an array bound to the items).
+        (string Id, string Line)? boundItem;
+
         public JToken Fill(JToken schema, string name = "value", int depth = 0)
         {
             if (schema is not JObject s || depth > 12) return JValue.CreateNull();
@@ -98,7 +120,7 @@ namespace Backend
             if (s["enum"] is JArray e && e.Count > 0) return PickEnum(e, name);
             foreach (var key in new[] { "anyOf", "oneOf" })
                 if (s[key] is JArray options && options.Count > 0)
-                    return Fill(options.FirstOrDefault(o => TypeOf(o as JObject) != "null") ?? options[0], name, depth + 1);
+                    return Fill(PickOption(options), name, depth + 1);
             if (s["allOf"] is JArray all && all.Count > 0)
             {
                 var merged = new JObject();
@@ -112,25 +134,45 @@ namespace Backend
                 case "object":
                     var obj = new JObject();
                     if (s["properties"] is JObject props)
-                        foreach (var p in props.Properties()) obj[p.Name] = Fill(p.Value, p.Name, depth + 1);
+                        foreach (var p in props.Properties())
+                            obj[p.Name] = LeftEmpty(p.Value as JObject, obj) is JToken empty ? empty : Fill(p.Value, p.Name, depth + 1);
                     foreach (var req in (s["required"] as JArray ?? new JArray()).Select(x => (string)x))
                         if (!obj.ContainsKey(req)) obj[req] = Sentence(2);
                     return obj;
                 case "array":
                     int min = s.Value<int?>("minItems") ?? 0, max = s.Value<int?>("maxItems") ?? int.MaxValue;
-                    int n = Math.Min(Math.Max(min, Math.Min(2, max)), max);
-                    var arr = new JArray();
+                    // Arrays at the top of the answer follow the instruction: one element per listed item when it asks
+                    // for entries, else the count it names for that array ("4-7 beats", "at least 4 ... beats").
+                    bool top = depth <= 1;
+                    int? asked = top ? AskedCount(name) : null;
+                    var boundList = top && asked == null ? ListBoundTo(name) : null;
+                    bool bind = boundList != null;
+                    int n = Math.Min(Math.Max(min, asked ?? (bind ? boundList.Count : Math.Min(2, max))), max);
                     var itemSchema = s["items"] is JArray tuple ? null : s["items"];
+                    if (TypeOf(itemSchema as JObject) == "string" && (itemSchema as JObject)?["enum"] == null && ListFor(name) is { Count: > 0 } introduced)
+                    {
+                        foreach (var id in introduced) usedNames.Add(id);
+                        return new JArray(introduced.Take(Math.Max(1, Math.Min(max, introduced.Count))));
+                    }
+                    var arr = new JArray();
+                    var outer = boundItem;
+                    if (bind) foreach (var item in boundList) reserved.Add(item.Id);
                     for (int i = 0; i < n; i++)
+                    {
+                        if (bind) boundItem = boundList[i];
                         arr.Add(Fill(itemSchema ?? (s["items"] as JArray)?.ElementAtOrDefault(i) ?? new JObject { ["type"] = "string" }, Singular(name), depth + 1));
+                    }
+                    boundItem = outer;
+                    if (bind) reserved.Clear();
                     if (s.Value<bool?>("uniqueItems") == true) arr = new JArray(arr.GroupBy(x => x.ToString()).Select(g => g.First()));
+                    SplitTotals(arr);
                     return arr;
                 case "integer":
                     return (long)Clamp(s, s.Value<double?>("minimum") ?? (s.Value<double?>("exclusiveMinimum") + 1) ?? Math.Min(1, s.Value<double?>("maximum") ?? 1));
                 case "number":
                     return Clamp(s, s.Value<double?>("minimum") is double lo && s.Value<double?>("maximum") is double hi ? (lo + hi) / 2 : s.Value<double?>("minimum") ?? 0.5);
                 case "boolean":
-                    return words.Count % 2 == 0 ^ (name.Length % 2 == 0);
+                    return Flag(name);
                 case "null":
                     return JValue.CreateNull();
                 default:
@@ -162,26 +204,209 @@ namespace Backend
             {
                 var lower = name.ToLowerInvariant();
                 bool idLike = lower.EndsWith("id") || lower.EndsWith("ids") || lower.EndsWith("ref");
-                bool nameLike = idLike || lower.EndsWith("name") || lower.EndsWith("title") || lower is "target" or "character" or "object" or "speaker";
-                if (idLike && ids.Count > 0) value = ids[cursor++ % ids.Count];
-                else if (nameLike && names.Count > 0) value = names[cursor++ % names.Count];
-                else if (nameLike) value = Title(NextWord()) + (lower.EndsWith("id") ? "_" + NextWord() : " " + Title(NextWord()));
+                bool nameLike = idLike || lower.EndsWith("name") || lower.EndsWith("title") || lower.EndsWith("target") || lower.EndsWith("character")
+                                || lower.EndsWith("object") || lower is "speaker" or "item";
+                bool asId = (string)s["description"] is string d && (d.Contains("underscores") || d.Contains(" ID"));
+                if (nameLike && boundItem is { } bound && !usedNames.Contains(bound.Id)) value = bound.Id;
+                else if (idLike && ids.Count > 0) value = ids[cursor++ % ids.Count];
+                // A "Name" names a new entry: one of the listed items not yet used, else new words. Other name-like
+                // fields refer to something the request names.
+                else if (lower == "name") value = items.Select(i => i.Id).FirstOrDefault(i => !usedNames.Contains(i) && !reserved.Contains(i));
+                else if (nameLike) value = NextName();
+                if (value != null && nameLike) usedNames.Add(value);
+                // New words for a name; an id field gets them in its own form (lowercase, underscores).
+                else if (nameLike) value = asId || lower.EndsWith("id") ? NextWord() + "_" + NextWord() : Title(NextWord()) + " " + Title(NextWord());
                 else if (lower.Contains("description") || lower.Contains("text") || lower.Contains("summary") || lower.Contains("prompt")
                          || lower.Contains("dialog") || lower.Contains("line") || lower.Contains("message") || lower.Contains("story") || lower.Contains("content"))
                     value = Sentence(10);
                 else value = Title(NextWord()) + " " + NextWord();
             }
+            if (WordLimit(name) is int limit && value.Split(' ').Length >= limit)
+                value = string.Join(" ", value.Split(' ').Take(Math.Max(1, limit - 1)));
             int minLen = s.Value<int?>("minLength") ?? 0, maxLen = s.Value<int?>("maxLength") ?? int.MaxValue;
             while (value.Length < minLen) value += " " + NextWord();
             if (value.Length > maxLen) value = value.Substring(0, maxLen);
             return value;
         }
 
+        /// <summary>A name from the request not yet used in this answer (listed items first); null when all are used.</summary>
+        string NextName()
+        {
+            for (int k = 0; k < names.Count; k++)
+            {
+                var candidate = names[(nameCursor + k) % names.Count];
+                if (usedNames.Contains(candidate) || reserved.Contains(candidate)) continue;
+                nameCursor = (nameCursor + k + 1) % names.Count;
+                return candidate;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The lines of the instruction's last list (numbered, bulleted, or plain short lines under a line ending in ':'):
+        /// each item's id is its text before any "(", ":" or " - ".
+        /// </summary>
+        static List<(string Heading, List<(string Id, string Line)> Items)> Lists(string text)
+        {
+            var blocks = new List<(string Heading, List<(string Id, string Line)> Items)>();
+            List<(string, string)> current = null;
+            bool underHeading = false;
+            string previous = "";
+            foreach (var raw in text.Split('\n'))
+            {
+                var line = raw.TrimEnd();
+                var m = Regex.Match(line, @"^\s*(?:\d+[.)]|[-*•])\s+(.+)$");
+                string body = m.Success ? m.Groups[1].Value
+                    : underHeading && line.Trim().Length > 0 && line.Trim().Split(' ').Length <= 4 && !line.TrimEnd().EndsWith(":") ? line.Trim() : null;
+                if (body != null)
+                {
+                    var id = Regex.Split(body, @"\s*(?:\(|:| - | — )")[0].Trim().Trim('"', '\'');
+                    if (id.Length is > 0 and <= 40 && id.Split(' ').Length <= 4)
+                    {
+                        if (current == null) blocks.Add((previous, current = new List<(string, string)>()));
+                        current.Add((id, body));
+                        continue;
+                    }
+                }
+                current = null;
+                underHeading = line.TrimEnd().EndsWith(":");
+                previous = line;
+            }
+            return blocks;
+        }
+
+        /// <summary>The ids of a list the instruction introduces by naming the field ("use these exact IDs in CharactersInScene:").</summary>
+        List<string> ListFor(string field) =>
+            field.Length > 3 ? lists.LastOrDefault(l => l.Heading.Contains(field, StringComparison.OrdinalIgnoreCase)).Items?.Select(i => i.Id).ToList() : null;
+
+        /// <summary>
+        /// The listed items an array is filled from, one element each: the last list when the instruction asks for one
+        /// entry per item ("Create N entries"), else the last list introduced as the array's elements ("these options:").
+        /// </summary>
+        List<(string Id, string Line)> ListBoundTo(string arrayName)
+        {
+            if (items.Count > 0 && EntriesAsked() == items.Count) return items;
+            var word = Regex.Replace(arrayName ?? "", "(?<=[a-z])(?=[A-Z])", " ").Split(' ').Last();
+            if (word.Length <= 3) return null;
+            var list = lists.LastOrDefault(l => Regex.IsMatch(l.Heading ?? "", $@"\b{Regex.Escape(word)}\b", RegexOptions.IgnoreCase)).Items;
+            return list is { Count: > 0 } ? list : null;
+        }
+
+        /// <summary>A word limit the instruction sets for a field on the line that names it ("ChoicePrompt ... Keep it under 8 words").</summary>
+        int? WordLimit(string field)
+        {
+            if (field.Length < 4) return null;
+            foreach (var line in focus.Split('\n'))
+                if (line.Contains(field, StringComparison.Ordinal) && Regex.Match(line, @"under (\d+) words", RegexOptions.IgnoreCase) is { Success: true } m)
+                    return int.Parse(m.Groups[1].Value);
+            return null;
+        }
+
+        /// <summary>"Create N entries": the instruction asks for one entry per listed item.</summary>
+        int? EntriesAsked()
+        {
+            var m = Regex.Match(focus, @"\bCreate (\d+) entries", RegexOptions.IgnoreCase);
+            return m.Success ? int.Parse(m.Groups[1].Value) : null;
+        }
+
+        /// <summary>The count the instruction names for an array: "4-7 beats", "at least 4 PlayerAction beats", "N entries".</summary>
+        int? AskedCount(string arrayName)
+        {
+            if (EntriesAsked() is int entries && entries != items.Count) return entries;
+            // A list that is the whole answer takes the count the instruction insists on ("Need exactly 5 endings").
+            if (arrayName == "items" && Regex.Matches(focus, @"\bexactly (\d+)\b", RegexOptions.IgnoreCase) is { Count: > 0 } exact
+                && int.Parse(exact[^1].Groups[1].Value) is > 0 and <= 20 and var exactly)
+                return exactly;
+            var word = Regex.Replace(arrayName ?? "", "(?<=[a-z])(?=[A-Z])", " ").Split(' ').Last().ToLowerInvariant();
+            if (word.Length < 3) return null;
+            var counts = Regex.Matches(focus, $@"\b(?:at least\s+)?(\d+)(?:\s*-\s*\d+)?\s+(?:[A-Za-z]+\s+){{0,3}}?{Regex.Escape(word)}\b", RegexOptions.IgnoreCase)
+                .Select(m => int.TryParse(m.Groups[1].Value, out var n) ? n : 0).Where(n => n is > 0 and <= 20).ToList();
+            return counts.Count > 0 ? counts.Max() : null;
+        }
+
+        /// <summary>
+        /// A field the instruction (or the field's own description) says to leave empty, or one that only applies when a
+        /// flag filled earlier in the same object has the other value ("only if IsEnding is false"). Null: fill it.
+        /// </summary>
+        JToken LeftEmpty(JObject property, JObject filledSoFar)
+        {
+            var description = (string)property?["description"] ?? "";
+            var type = TypeOf(property);
+            var only = Regex.Match(description, @"only if (\w+) is (true|false)", RegexOptions.IgnoreCase);
+            bool skip = only.Success && filledSoFar[only.Groups[1].Value] is JValue flag && flag.Type == JTokenType.Boolean
+                        && (bool)flag != (only.Groups[2].Value.ToLowerInvariant() == "true");
+            // An optional field the description says to leave empty, blank or null is left so.
+            if (!skip && type is "array" or "string" && Regex.IsMatch(description, @"\bleave (?:it |this )?(?:empty|blank|null)\b", RegexOptions.IgnoreCase)) skip = true;
+            if (!skip || property?["enum"] != null) return null;
+            return type switch
+            {
+                "array" => new JArray(),
+                "string" => Regex.IsMatch(description, @"\bleave (?:it |this )?null\b", RegexOptions.IgnoreCase) ? JValue.CreateNull() : "",
+                "object" => JValue.CreateNull(),
+                _ => null,
+            };
+        }
+
+        /// <summary>
+        /// A flag the instruction sets ("set IsEnding=true"), else true when the listed item the element stands for
+        /// mentions it (an item "mira (the player)" for IsPlayer), else false.
+        /// </summary>
+        bool Flag(string name)
+        {
+            var set = Regex.Matches(focus, $@"\b{Regex.Escape(name)}\s*[=:]\s*(true|false)\b", RegexOptions.IgnoreCase);
+            if (set.Count > 0) return set[^1].Groups[1].Value.ToLowerInvariant() == "true";
+            if (boundItem is { } item)
+            {
+                var parts = Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " ").ToLowerInvariant().Split(' ')
+                    .Where(w => w.Length > 2 && w is not ("has" or "can")).ToList();
+                return parts.Count > 0 && parts.All(w => item.Line.Contains(w, StringComparison.OrdinalIgnoreCase));
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Integer fields of the array's elements that the instruction gives a total for ("EndingBudget (minimum 1, they
+        /// must sum to 5)", "Distribute those 3 endings ... via EndingBudget") are split across the elements, each at least 1.
+        /// </summary>
+        void SplitTotals(JArray arr)
+        {
+            var elements = arr.OfType<JObject>().ToList();
+            if (elements.Count == 0) return;
+            foreach (var field in elements[0].Properties().Where(p => p.Value.Type == JTokenType.Integer).Select(p => p.Name).ToList())
+            {
+                var f = Regex.Escape(field);
+                var m = Regex.Match(focus, $@"\b{f}\b[^.]{{0,80}}?sum to (\d+)", RegexOptions.IgnoreCase);
+                if (!m.Success) m = Regex.Match(focus, $@"(\d+)\s+\w+[^.]{{0,60}}?\bvia {f}\b", RegexOptions.IgnoreCase);
+                if (!m.Success || !int.TryParse(m.Groups[1].Value, out var total) || total < elements.Count) continue;
+                for (int i = 0; i < elements.Count; i++)
+                    elements[i][field] = total / elements.Count + (i < total % elements.Count ? 1 : 0);
+            }
+        }
+
+        /// <summary>The variant of a choice the element's listed item names ("AIVisualCharacter"), else the first non-null one.</summary>
+        JToken PickOption(JArray options)
+        {
+            if (boundItem is { } item)
+                foreach (var o in options.OfType<JObject>())
+                {
+                    var kind = o["properties"]?["kind"];
+                    var value = (string)(kind?["const"] ?? (kind?["enum"] as JArray)?.FirstOrDefault());
+                    if (value != null && Regex.IsMatch(item.Line, $@"\b{Regex.Escape(value)}\b")) return o;
+                }
+            return options.FirstOrDefault(o => TypeOf(o as JObject) != "null") ?? options[0];
+        }
+
         /// <summary>An enum value the request mentions, else one chosen by the property name.</summary>
         JToken PickEnum(JArray values, string name)
         {
-            foreach (var v in values)
-                if (v.Type == JTokenType.String && words.Contains(((string)v).ToLowerInvariant())) return v.DeepClone();
+            var mentioned = values.Where(v => v.Type == JTokenType.String && words.Contains(((string)v).ToLowerInvariant())).ToList();
+            // Among many choices, the same field takes the next mentioned value each time, so a list varies.
+            if (mentioned.Count > 0)
+            {
+                int k = values.Count > 3 ? enumTurns.TryGetValue(name, out var t) ? t : 0 : 0;
+                enumTurns[name] = k + 1;
+                return mentioned[k % mentioned.Count].DeepClone();
+            }
             int h = 0;
             foreach (var ch in name + words.Count) h = h * 31 + ch;
             return values[Math.Abs(h % values.Count)].DeepClone();

@@ -74,6 +74,51 @@ namespace Game.Tests
             return switchboard;
         }
 
+        [Fact]
+        public void GameDefinitionIsGeneratedFromAPrompt()
+        {
+            var host = BackendHost.Start(0, TempDir());
+            try
+            {
+                OutsideHosts.BackendUrl = host.BaseUrl;
+                Application.DataRoot = TempDir();
+
+                var game = OnLoop(async () =>
+                {
+                    await SignInAndSetUpSwitchboard();
+                    CoreServices.Logger = new TmpLog(); //TMP
+                    var prompt = new GamePrompt
+                    {
+                        GameTitle = "The Clockmaker's Last Hour",
+                        GameDescription = "In a cluttered clock shop, Mira must find out who sabotaged the great astronomical clock before midnight.",
+                        GameFictionGenre = default,
+                        GameVisualStyle = "storybook watercolor",
+                        Objective = "Find the saboteur before midnight",
+                        Room = "A cluttered clock shop",
+                        Characters = new List<GameCharacter>
+                        {
+                            new GameCharacter { Name = "Mira", ShortDescription = "Curious apprentice", IsPlayer = true },
+                            new GameCharacter { Name = "Otto", ShortDescription = "Grumpy old clockmaker" },
+                        },
+                    };
+                    var def = AIGameDefinition.CreateNew();
+                    AIGameDefinition.SetCurrentGame(def);
+                    await GameGenerator.Obj.GenerateGame(prompt, def);
+                    return def;
+                }, 600);
+
+                Assert.True(game.Characters.Count() >= 2);
+                Assert.NotNull(game.PlayerName);
+                Assert.Contains(game.Objects, o => o.Name.IsSet());
+                Assert.NotEmpty(game.Steps);
+                Assert.All(game.Steps, s => Assert.NotNull(s.Verb));
+                Assert.Contains(game.Steps, s => s.IsFinalStep);
+                var names = game.Steps.Select(s => s.Name).ToHashSet();
+                Assert.All(game.Steps, s => Assert.All(s.RequiresSteps, r => Assert.Contains(r, names)));
+            }
+            finally { host.StopAsync().GetAwaiter().GetResult(); }
+        }
+
         static AIGameDefinition Game(params (string name, ObjectType type)[] objects)
         {
             // A cover image is set so validation does not go to the disk for one.
@@ -206,5 +251,10 @@ namespace Game.Tests
             Assert.Equal("Fal:FluxSchnell", demotion.ReplacedBy);
             Assert.Contains("Gemini:Flash", votes);
         }
+        }
+    class TmpLog : ICoreLogger { //TMP
+        public void Log(string m) { lock (this) System.IO.File.AppendAllText("/tmp/ailib2_log.txt", m + "\n"); }
+        public void LogWarning(string m) => Log("WARN " + m);
+        public void LogError(string m) => Log("ERR " + m);
     }
 }

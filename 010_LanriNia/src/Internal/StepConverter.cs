@@ -37,8 +37,9 @@ namespace LanriNia.Internal
                 return result;
 
             string prompt = BuildPrompt(beats, actionBeats, gameDef, priorSteps);
+            var known = gameDef?.AllElements.Select(e => e.Name).ToHashSet(StringComparer.OrdinalIgnoreCase) ?? new HashSet<string>();
             var answer = await LLMDefault.Instance.Get<StepList>(prompt, "Convert Beats to Steps", AILogType.Story,
-                (ImageData[])null, 1024, null, threadId, list => Task.FromResult(Validate(list, actionBeats)));
+                (ImageData[])null, 1024, null, threadId, list => Task.FromResult(Validate(list, actionBeats, known)));
 
             var generated = answer?.Steps?.Where(s => s != null).ToList() ?? new List<AIStep>();
             var actionNames = actionBeats.Select(b => b.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -118,7 +119,7 @@ namespace LanriNia.Internal
             }
         }
 
-        private static string Validate(StepList list, List<StoryBeat> actionBeats)
+        private static string Validate(StepList list, List<StoryBeat> actionBeats, HashSet<string> known)
         {
             if (list?.Steps == null || list.Steps.Count == 0)
                 return "No steps were written. Write one step for each PlayerAction beat.";
@@ -130,6 +131,13 @@ namespace LanriNia.Internal
                     return $"Step '{step?.Name}' has no Verb. Every step needs the verb the player performs.";
                 if (step.Verb is IValidated validated && validated.Validate() is string error)
                     return $"Step '{step.Name}': {error}";
+                // Targets and items must be characters or objects of the game.
+                var unknown = new[] { step.Verb.GetTarget(), (string)step.Verb.GetCharacter() }.Concat(step.Verb.AllItemsReferenced)
+                    .Concat(step.ReceiveItems ?? new List<string>()).Concat(step.ConsumeItems ?? new List<string>())
+                    .FirstOrDefault(n => n.IsSet() && known.Count > 0 && !known.Contains(n));
+                if (unknown != null)
+                    return $"Step '{step.Name}' refers to '{unknown}', which is not a character or object of this game. Valid references are:\n  " +
+                           string.Join("\n  ", known.Select(k => $"'{k}'"));
             }
             return null;
         }
@@ -140,16 +148,9 @@ namespace LanriNia.Internal
             sb.AppendLine("Now turn each PlayerAction beat below into a playable step: the verb the player performs (with its target character or object), the items the player receives or uses up, what they learn, and a short clue.");
             sb.AppendLine("Name each step exactly like its beat. Use only the characters and objects listed below as targets and items; characters are never items.");
             sb.AppendLine();
-            sb.AppendLine("PlayerAction beats:");
-            foreach (var beat in actionBeats)
-                sb.AppendLine($"- \"{beat.Name}\": {beat.Description}");
             var events = beats.Where(b => b.Type == BeatType.Event).ToList();
             if (events.Count > 0)
-            {
-                sb.AppendLine("Events in this part of the story (not steps; they happen around the player):");
-                foreach (var beat in events)
-                    sb.AppendLine($"- {beat.Description}");
-            }
+                sb.AppendLine("Events in this part of the story (not steps; they happen around the player): " + string.Join(" ", events.Select(e => e.Description)));
 
             var elements = gameDef?.AllElements?.ToList() ?? new List<AIElement>();
             var characters = elements.Where(e => e.IsCharacter).Select(e => $"\"{e.Name}\"").ToList();
@@ -161,6 +162,9 @@ namespace LanriNia.Internal
             var earlierItems = priorSteps?.SelectMany(s => s.AllProvidedItems).Where(i => i.IsSet()).Distinct().ToList();
             if (earlierItems?.Count > 0)
                 sb.AppendLine($"Items the player may already have from earlier steps: {string.Join(", ", earlierItems)}");
+            sb.AppendLine($"Create {actionBeats.Count} entries, one each for the following {actionBeats.Count} PlayerAction beat(s):");
+            for (int i = 0; i < actionBeats.Count; i++)
+                sb.AppendLine($"{i + 1}. {actionBeats[i].Name}: {actionBeats[i].Description}");
             return sb.ToString();
         }
     }

@@ -67,16 +67,16 @@ namespace LanriNia.Internal
             sb.AppendLine("Use OnStepAvailable for events that set the step up (e.g. a character entering so the player can talk to them) and OnStepCompleted for events that result from the player's action.");
             sb.AppendLine("Pick whichever event types best serve each moment (the EventType schema describes what each does). At most one Cutscene per step.");
             sb.AppendLine();
-            foreach (var step in steps)
-            {
-                sb.AppendLine($"Step \"{step.Name}\": {step.Description}");
-                foreach (var description in step.EventDescriptions ?? new List<string>())
-                    sb.AppendLine($"  - described event: {description}");
-            }
             var characters = gameDef?.AllElements?.Where(e => e.IsCharacter).Select(e => $"\"{e.Name}\"").ToList() ?? new List<string>();
             if (characters.Count > 0) sb.AppendLine($"Characters: {string.Join(", ", characters)}");
             if (priorSteps?.Count > 0)
                 sb.AppendLine($"Earlier steps: {priorSteps.Select(s => s.Name).CommaList()}");
+            sb.AppendLine($"Create {steps.Count} entries, one each for the following {steps.Count} step(s):");
+            for (int i = 0; i < steps.Count; i++)
+            {
+                var described = steps[i].EventDescriptions ?? new List<string>();
+                sb.AppendLine($"{i + 1}. {steps[i].Name}: {steps[i].Description}" + (described.Count > 0 ? " Described events: " + string.Join(" ", described) : ""));
+            }
             return sb.ToString();
         }
     }
