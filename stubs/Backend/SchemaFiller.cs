@@ -155,12 +155,14 @@ namespace Backend
                         return new JArray(introduced.Take(Math.Max(1, Math.Min(max, introduced.Count))));
                     }
                     var arr = new JArray();
+                    bool idStrings = TypeOf(itemSchema as JObject) == "string" && ((string)s["description"] ?? "").Contains("underscores");
                     var outer = boundItem;
                     if (bind) foreach (var item in boundList) reserved.Add(item.Id);
                     for (int i = 0; i < n; i++)
                     {
                         if (bind) boundItem = boundList[i];
-                        arr.Add(Fill(itemSchema ?? (s["items"] as JArray)?.ElementAtOrDefault(i) ?? new JObject { ["type"] = "string" }, Singular(name), depth + 1));
+                        var element = Fill(itemSchema ?? (s["items"] as JArray)?.ElementAtOrDefault(i) ?? new JObject { ["type"] = "string" }, Singular(name), depth + 1);
+                        arr.Add(idStrings && element.Type == JTokenType.String ? AsId((string)element) : element);
                     }
                     boundItem = outer;
                     if (bind) reserved.Clear();
@@ -213,9 +215,13 @@ namespace Backend
                 // fields refer to something the request names.
                 else if (lower == "name") value = items.Select(i => i.Id).FirstOrDefault(i => !usedNames.Contains(i) && !reserved.Contains(i));
                 else if (nameLike) value = NextName();
-                if (value != null && nameLike) usedNames.Add(value);
-                // New words for a name; an id field gets them in its own form (lowercase, underscores).
-                else if (nameLike) value = asId || lower.EndsWith("id") ? NextWord() + "_" + NextWord() : Title(NextWord()) + " " + Title(NextWord());
+                if (nameLike)
+                {
+                    if (value != null) usedNames.Add(value);
+                    else value = Title(NextWord()) + " " + Title(NextWord());
+                    // An id field is written in its own form (lowercase, underscores).
+                    if (asId || lower.EndsWith("id")) value = AsId(value);
+                }
                 else if (lower.Contains("description") || lower.Contains("text") || lower.Contains("summary") || lower.Contains("prompt")
                          || lower.Contains("dialog") || lower.Contains("line") || lower.Contains("message") || lower.Contains("story") || lower.Contains("content"))
                     value = Sentence(10);
@@ -228,6 +234,8 @@ namespace Backend
             if (value.Length > maxLen) value = value.Substring(0, maxLen);
             return value;
         }
+
+        static string AsId(string value) => Regex.Replace(value.Trim().ToLowerInvariant(), @"[^\p{L}\p{N}]+", "_").Trim('_');
 
         /// <summary>A name from the request not yet used in this answer (listed items first); null when all are used.</summary>
         string NextName()

@@ -22,6 +22,7 @@ namespace Game.Tests
         {
             Application.DataRoot = TempDir();
             HostServicesInstaller.Install();
+            CoreServices.ImageProcessor = new UnityImageProcessor();
         }
 
         static T OnLoop<T>(Func<UniTask<T>> work, int seconds)
@@ -86,7 +87,6 @@ namespace Game.Tests
                 var game = OnLoop(async () =>
                 {
                     await SignInAndSetUpSwitchboard();
-                    CoreServices.Logger = new TmpLog(); //TMP
                     var prompt = new GamePrompt
                     {
                         GameTitle = "The Clockmaker's Last Hour",
@@ -95,10 +95,10 @@ namespace Game.Tests
                         GameVisualStyle = "storybook watercolor",
                         Objective = "Find the saboteur before midnight",
                         Room = "A cluttered clock shop",
-                        Characters = new List<GameCharacter>
+                        Characters = new List<AILib.GameCharacter>
                         {
-                            new GameCharacter { Name = "Mira", ShortDescription = "Curious apprentice", IsPlayer = true },
-                            new GameCharacter { Name = "Otto", ShortDescription = "Grumpy old clockmaker" },
+                            new AILib.GameCharacter { Name = "Mira", ShortDescription = "Curious apprentice", IsPlayer = true },
+                            new AILib.GameCharacter { Name = "Otto", ShortDescription = "Grumpy old clockmaker" },
                         },
                     };
                     var def = AIGameDefinition.CreateNew();
@@ -121,8 +121,7 @@ namespace Game.Tests
 
         static AIGameDefinition Game(params (string name, ObjectType type)[] objects)
         {
-            // A cover image is set so validation does not go to the disk for one.
-            var game = new AIGameDefinition { Steps = new List<AIStep>(), Prompt = new GamePrompt { Room = "clock shop" }, CoverImage = new ImageData(1, 1) };
+            var game = new AIGameDefinition { Steps = new List<AIStep>(), Prompt = new GamePrompt { Room = "clock shop" } };
             foreach (var (name, type) in objects)
             {
                 var element = game.GetOrAddElement(name);
@@ -251,10 +250,5 @@ namespace Game.Tests
             Assert.Equal("Fal:FluxSchnell", demotion.ReplacedBy);
             Assert.Contains("Gemini:Flash", votes);
         }
-        }
-    class TmpLog : ICoreLogger { //TMP
-        public void Log(string m) { lock (this) System.IO.File.AppendAllText("/tmp/ailib2_log.txt", m + "\n"); }
-        public void LogWarning(string m) => Log("WARN " + m);
-        public void LogError(string m) => Log("ERR " + m);
     }
 }
