@@ -34,6 +34,28 @@ public struct GeneratedImage
     public List<string> Keywords;
     /// <summary>Text the provider returned beside the image (a multimodal answer's text part), if any.</summary>
     public string Text;
+    /// <summary>Why the provider refused or botched this image; None for a usable image.</summary>
+    public FailureTypes FailureType;
+    /// <summary>The provider's own words about the failure, when it gave any.</summary>
+    public string FailureDetail;
+
+    public bool IsFailed => FailureType != FailureTypes.None;
+
+    /// <summary>A readable line for <see cref="FailureType"/>.</summary>
+    public string GetFailureDescription() => FailureType switch
+    {
+        FailureTypes.None => "No failure",
+        FailureTypes.ContentPolicyRejection => "Rejected by the provider's content policy",
+        FailureTypes.SafetyFilter => "Blocked by the provider's safety filter",
+        FailureTypes.CelebrityProperty => "Refused: resembles a celebrity or protected property",
+        FailureTypes.Blacklist => "Refused: prompt contains a blocked term",
+        FailureTypes.Artistry => "Result failed the artistry check",
+        FailureTypes.ReviewConcerns => "Result failed review",
+        FailureTypes.VisualPerspective => "Wrong visual perspective",
+        FailureTypes.ViewingAngle => "Wrong viewing angle",
+        FailureTypes.FacingDirection => "Subject faces the wrong way",
+        _ => FailureType.ToString(),
+    };
 
     /// <summary>
     /// Writes the bytes under the generation cache: at assetPath when given, else at

@@ -23,7 +23,7 @@ namespace UnityEngine
         internal static void Install()
         {
             HostConsole.Register("menu", args => HostConsole.HoldUntil(Menu(args)),
-                "menu <Component> [item]  run a component's [ContextMenu] item, or list its items (the component is created on a new GameObject if none exists)");
+                "menu <Component> [item]  run a component's [ContextMenu] item (or a public method its inspector button calls), or list its items (the component is created on a new GameObject if none exists)");
             HostConsole.Register("call", args => HostConsole.HoldUntil(Call(args)),
                 "call <Type.Method> [args]  run a public static method; its result (and any StringBuilder it fills) is printed");
         }
@@ -48,7 +48,8 @@ namespace UnityEngine
                 return;
             }
             var method = items.FirstOrDefault(i => i.Item1 == item).Item2
-                      ?? items.FirstOrDefault(i => string.Equals(i.Item1, item, StringComparison.OrdinalIgnoreCase)).Item2;
+                      ?? items.FirstOrDefault(i => string.Equals(i.Item1, item, StringComparison.OrdinalIgnoreCase)).Item2
+                      ?? InspectorButton(type, item);
             if (method == null)
             {
                 HostConsole.Out.WriteLine($"menu: {type.Name} has no item \"{item}\"; items: {string.Join(", ", items.Select(i => $"\"{i.Item1}\""))}");
@@ -175,6 +176,12 @@ namespace UnityEngine
                     foreach (var a in m.GetCustomAttributes<ContextMenu>())
                         if (!a.validate && m.GetParameters().Length == 0) yield return (a.menuItem, m);
         }
+
+        /// <summary>A public parameterless instance method by name: what a component's custom inspector button calls.</summary>
+        private static MethodInfo InspectorButton(Type type, string name) =>
+            type.GetMethods(BindingFlags.Instance | BindingFlags.Public)
+                .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == 0 && !m.IsSpecialName && m.DeclaringType != typeof(object)
+                                     && typeof(Component).IsAssignableFrom(m.DeclaringType) && m.DeclaringType.Assembly != typeof(Component).Assembly);
 
         /// <summary>A loaded type by full or plain name; the game's own assembly first.</summary>
         private static Type FindType(string name, Func<Type, bool> fits)
