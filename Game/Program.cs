@@ -16,6 +16,10 @@ public static class Program
         SceneLoader.Root(typeof(BackendAuthProvider)),
         SceneLoader.Root(typeof(PlayerManager)),
         SceneLoader.Root(typeof(BasicBackendAuthConnection)),
+        SceneLoader.Root(typeof(GameCreationLimitTracker)),
+        UiScene.Document("ImagePreviewUI", typeof(ImagePreviewUI)),
+        UiScene.Document("InsufficientCreditsUI", typeof(InsufficientCreditsUI)),
+        UiScene.Store(),
         SceneLoader.Root(typeof(AIManager)),
     };
 

@@ -11,10 +11,17 @@ public class GameCreationLimitTracker : Singleton<GameCreationLimitTracker>
     /// <summary>The last answer from the server; null until the first refresh succeeds.</summary>
     public GameCreationLimitResult Limit { get; private set; }
 
-    void Start()
+    protected override void Initialize()
     {
-        RefreshGameCreationLimit().Forget();
+        BasicBackendAuthConnection.LoginSuccessful += OnLoginSuccessful;
     }
+
+    void OnDestroy()
+    {
+        BasicBackendAuthConnection.LoginSuccessful -= OnLoginSuccessful;
+    }
+
+    private void OnLoginSuccessful() => RefreshGameCreationLimit().Forget();
 
     public async UniTask RefreshGameCreationLimit()
     {

@@ -96,21 +96,46 @@ namespace UnityEngine
             return s.Length > 160 ? s.Substring(0, 157) + "..." : s;
         }
 
-        private static IEnumerable<HostUiNode> All(Func<HostUiNode, bool> match)
+        /// <summary>Shown nodes matching <paramref name="match"/>, each with its ancestors (nearest first), topmost surface first.</summary>
+        private static IEnumerable<(HostUiNode node, List<HostUiNode> ancestors)> All(Func<HostUiNode, bool> match)
         {
             foreach (var root in Roots())
             {
-                var stack = new Stack<HostUiNode>();
-                stack.Push(root.Node);
-                var found = new List<HostUiNode>();
-                while (stack.Count > 0)
+                var found = new List<(HostUiNode, List<HostUiNode>)>();
+                void Walk(HostUiNode n, List<HostUiNode> path)
                 {
-                    var n = stack.Pop();
-                    if (match(n)) found.Add(n);
-                    foreach (var c in n.Children.Reverse()) stack.Push(c);
+                    if (match(n)) found.Add((n, Enumerable.Reverse(path).ToList()));
+                    path.Add(n);
+                    foreach (var c in n.Children) Walk(c, path);
+                    path.RemoveAt(path.Count - 1);
                 }
+                Walk(root.Node, new List<HostUiNode>());
                 foreach (var f in found) yield return f;
             }
+        }
+
+        private static List<HostUiNode> Descendants(HostUiNode n)
+        {
+            var list = new List<HostUiNode>();
+            foreach (var c in n.Children) { list.Add(c); list.AddRange(Descendants(c)); }
+            return list;
+        }
+
+        /// <summary>
+        /// What a click on <paramref name="node"/> acts on: the node itself when it takes clicks, else the nearest ancestor
+        /// that does, else the only clickable thing inside the nearest ancestor that has exactly one (a card's button).
+        /// </summary>
+        private static HostUiNode ClickTarget(HostUiNode node, List<HostUiNode> ancestors)
+        {
+            if (node.Clickable) return node;
+            foreach (var a in ancestors)
+            {
+                if (a.Clickable) return a;
+                var inner = Descendants(a).Where(d => d.Clickable).ToList();
+                if (inner.Count == 1) return inner[0];
+                if (inner.Count > 1) break;
+            }
+            return node;
         }
 
         /// <summary>
@@ -133,7 +158,10 @@ namespace UnityEngine
             {
                 var matches = All(tier).ToList();
                 if (matches.Count == 0) continue;
-                return matches.FirstOrDefault(Wanted) ?? matches[0];
+                if (forTyping) return matches.Select(m => m.node).FirstOrDefault(Wanted) ?? matches[0].node;
+                var direct = matches.FirstOrDefault(m => Wanted(m.node));
+                var chosen = direct.node != null ? direct : matches[0];
+                return ClickTarget(chosen.node, chosen.ancestors);
             }
             return null;
         }
