@@ -21,6 +21,7 @@ public static class Program
         UiScene.Document("InsufficientCreditsUI", typeof(InsufficientCreditsUI)),
         UiScene.Store(),
         SceneLoader.Root(typeof(AIManager)),
+        SceneLoader.Root(typeof(UISpriteRestyler)),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));
