@@ -127,6 +127,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void MeshRigTesterFullPipelinePlacesARiggedMesh()
+        {
+            var placed = OnLoop(async () =>
+            {
+                await HostEditor.Menu("CharacterMeshRigTester \"1. Test Full Pipeline (Switchboard)\"");
+                await UniTask.WaitUntil(() => GameObject.Find("[MeshRigTest] FullPipeline #0") != null).Timeout(TimeSpan.FromSeconds(60));
+                return GameObject.Find("[MeshRigTest] FullPipeline #0");
+            });
+
+            // Placed only after the rig step succeeded (the stand-in's rigged GLB is a plain mesh).
+            Assert.NotNull(placed.GetComponentInChildren<Renderer>(true));
+            Assert.True(File.Exists(Path.Combine(PathLocations.GenerationCacheRoot, "MeshRigTest", "TestCharacter.glb")));
+        }
+
+        [Fact]
         public void SplatToolSyncsTheAccountsWorldIntoTheCache()
         {
             Environment.SetEnvironmentVariable("WORLDLABS_API_KEY", "dev-key");
