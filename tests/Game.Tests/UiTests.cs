@@ -184,6 +184,83 @@ namespace Game.Tests
             Assert.Equal("The Quiet Dawn", Assert.Single(group.endings).endingTitle);
         }
 
+        /// <summary>The store scene (products, purchase callbacks, the popups) once per test class.</summary>
+        static void EnsureStore()
+        {
+            if (PurchaseSubscriptionHandler.Obj != null) return;
+            SceneLoader.CreateRoots(new[] { SceneLoader.Root("Store", typeof(StoreProductManager), typeof(PurchaseCallbacks)), UiScene.Store() });
+        }
+
+        /// <summary>Opens the checkout the store sends the player to and reads the purchase's status from the backend.</summary>
+        (string url, string status, int credits) BuyThrough(Func<UniTask> open, params string[] clicks)
+        {
+            string checkout = null;
+            var previous = Application.UrlOpener;
+            Application.UrlOpener = url => { checkout ??= url; previous?.Invoke(url); };
+            try
+            {
+                return OnLoop(async () =>
+                {
+                    EnsureStore();
+                    await StoreProductManager.Obj.LoadStoreProducts();
+                    await open();
+                    // The popups wire their buttons in Start, on the frame after they are shown.
+                    await UniTask.Yield();
+                    await UniTask.Yield();
+                    foreach (var c in clicks)
+                    {
+                        Assert.StartsWith("clicked", HostUi.ClickElement(c));
+                        await UniTask.Yield();
+                    }
+                    var deadline = DateTime.UtcNow.AddSeconds(20);
+                    while (checkout == null && DateTime.UtcNow < deadline) await UniTask.Delay(50);
+                    Assert.NotNull(checkout);
+                    var purchaseId = checkout.Substring(checkout.LastIndexOf('/') + 1);
+                    var status = await BackendUtils.GetAsync<JObject>($"payments/stripe/purchase-status/{purchaseId}");
+                    var player = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                    return (checkout, (string)status["status"], player.availableCredits);
+                });
+            }
+            finally { Application.UrlOpener = previous; }
+        }
+
+        [Fact]
+        public void ACreditPackIsConfirmedThenLeftUnpaidAtTheCheckout()
+        {
+            int before = OnLoop(async () => (await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend()).availableCredits);
+            var (url, status, after) = BuyThrough(async () => PurchaseSubscriptionHandler.Show(), "120 Credits", "Confirm Purchase");
+            Assert.Contains("/checkout/", url);
+            Assert.Equal("Pending", status);
+            Assert.Equal(before, after);
+        }
+
+        [Fact]
+        public void JoiningVipOpensTheCheckoutAndLeavesThePlayerWithoutVip()
+        {
+            var (url, status, _) = BuyThrough(async () => PurchaseSubscriptionHandler.ShowVip(), "Subscribe");
+            Assert.Contains("/checkout/", url);
+            Assert.Equal("Pending", status);
+            Assert.False(Singleton<PlayerManager>.Obj.CurrentPlayer.isVip);
+        }
+
+        [Fact]
+        public void SettingsShowThePlayersNameAndMembership()
+        {
+            var (name, since) = OnLoop(async () =>
+            {
+                var player = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                var host = new GameObject("SettingsHost", typeof(UnityEngine.UIElements.UIDocument)).GetComponent<UnityEngine.UIElements.UIDocument>();
+                UI.NewUI.Profile.SettingsScreen.Show(host.rootVisualElement);
+                var root = host.rootVisualElement;
+                string n = UnityEngine.UIElements.UQueryExtensions.Q<UnityEngine.UIElements.Label>(root, "settings-username").text;
+                string m = UnityEngine.UIElements.UQueryExtensions.Q<UnityEngine.UIElements.Label>(root, "settings-member-since").text;
+                UnityEngine.Object.Destroy(host.gameObject);
+                return (n == player.displayName ? n : null, m);
+            });
+            Assert.NotNull(name);
+            Assert.StartsWith("Member Since ", since);
+        }
+
         [Fact]
         public void EscapeRunsTheHighestApplicableHandlerAndStopsUnlessItPassesOn()
         {

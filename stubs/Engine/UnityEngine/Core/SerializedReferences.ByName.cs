@@ -25,7 +25,7 @@ namespace UnityEngine
         {
             var t = f.FieldType;
             bool wantsObject = t == typeof(GameObject);
-            if (!wantsObject && (!typeof(Component).IsAssignableFrom(t) || t.IsAssignableFrom(c.GetType()))) return null;
+            if (!wantsObject && !typeof(Component).IsAssignableFrom(t)) return null;
             var wanted = Normalize(f.Name);
             if (wanted.Length == 0) return null;
             foreach (var tr in c.GetComponentsInChildren<Transform>(true))
@@ -33,7 +33,7 @@ namespace UnityEngine
                 if (tr == c.transform || Normalize(tr.name) != wanted) continue;
                 if (wantsObject) return tr.gameObject;
                 var comp = tr.GetComponent(t);
-                if (comp != null) return comp;
+                if (comp != null && comp != c) return comp;
             }
             return null;
         }
