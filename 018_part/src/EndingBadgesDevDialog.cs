@@ -4,7 +4,6 @@ using Backend;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UIElements;
-using UISpriteRestyler = PelnoRo.Core.Generators.UISpriteRestyler;
 
 /// <summary>
 /// In-game grid for previewing per-ending badges. Each card pairs the ending's
