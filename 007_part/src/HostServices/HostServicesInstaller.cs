@@ -20,6 +20,7 @@ public static class HostServicesInstaller
         CoreServices.Clipboard = new UnityClipboard();
         CoreServices.MeshLoader = new UnityMeshLoader();
         CoreServices.Mesh = new UnityMeshProcessorBridge();
+        CoreServices.UI = new UnityCoreUI();
         CoreServices.IsEditor = Application.isEditor;
         CoreServices.IsBatchMode = () => Application.isBatchMode;
 
