@@ -33,6 +33,7 @@ namespace Game.Tests
                 OutsideHosts.BackendUrl = Host.BaseUrl;
                 Application.DataRoot = TempDir();
                 HostServicesInstaller.Install();
+                PelnoRo.CoreServices.UI = null; // the tools run unattended: no player answers cost confirmations
                 bool ready = false;
                 Action onReady = () => ready = true;
                 AIManager.AiReady.SubscribePermanent(onReady);
