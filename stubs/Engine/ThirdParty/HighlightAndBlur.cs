@@ -47,7 +47,7 @@ namespace HighlightPlus
 
 namespace LeTai.Asset.TranslucentImage
 {
-    public partial class ScalableBlurConfig : ScriptableObject
+    public partial class ScalableBlurConfig : BlurConfig
     {
         public float Radius { get; set; } = 4f;
         public int Iteration { get; set; } = 4;
@@ -56,7 +56,7 @@ namespace LeTai.Asset.TranslucentImage
 
     public partial class TranslucentImageSource : MonoBehaviour
     {
-        public ScalableBlurConfig BlurConfig { get; set; }
+        public BlurConfig BlurConfig { get; set; }
         public int Downsample { get; set; }
         public bool SkipCulling { get; set; }
         public float MaxUpdateRate { get; set; } = float.PositiveInfinity;
