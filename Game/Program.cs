@@ -20,7 +20,7 @@ public static class Program
         UiScene.Document("ImagePreviewUI", typeof(ImagePreviewUI)),
         UiScene.Document("InsufficientCreditsUI", typeof(InsufficientCreditsUI)),
         UiScene.Store(),
-        SceneLoader.Root(typeof(AIManager)),
+        SceneLoader.Root(nameof(AIManager), typeof(AIManager), typeof(AzureSpeechClient)),
         SceneLoader.Root(typeof(UISpriteRestyler)),
     };
 

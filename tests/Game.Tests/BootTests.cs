@@ -155,7 +155,7 @@ namespace Game.Tests
             AIManager.AiReady.SubscribePermanent(onReady);
             try
             {
-                var (player, switchboard) = OnLoop(async () =>
+                var (player, switchboard, speech) = OnLoop(async () =>
                 {
                     // A previous run's sign-in leaves the session in the data folder.
                     var earlier = new GameObject("earlier run", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
@@ -165,7 +165,7 @@ namespace Game.Tests
 
                     var roots = SceneLoader.CreateRoots(Program.MainScene);
                     await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
-                    var loaded = (PlayerManager.Obj.CurrentPlayer, AIManager.Obj.Switchboard);
+                    var loaded = (PlayerManager.Obj.CurrentPlayer, AIManager.Obj.Switchboard, AIManager.Obj.AzureSpeechClient);
 
                     // Closes the hub connections, so that the backend stand-in stops at once.
                     await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
@@ -176,6 +176,7 @@ namespace Game.Tests
                 });
                 Assert.NotNull(player);
                 Assert.NotNull(switchboard);
+                Assert.NotNull(speech);
                 Assert.True(AIManager.Init.Initialized);
             }
             finally { AIManager.AiReady.Handlers -= onReady; }
