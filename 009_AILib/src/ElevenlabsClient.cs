@@ -43,10 +43,10 @@ public class ElevenlabsClient : ITtsGenerator
     public async Task<AudioData> Synthesize(string text, string voiceId = null, string performance = null, string assetPath = null)
         => (await SynthesizeWithTimestamps(text, voiceId, performance, CancellationToken.None, assetPath))?.Clip;
 
-    public Task<SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId = null, string performance = null, CancellationToken cancellationToken = default)
+    public Task<PelnoRo.SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId = null, string performance = null, CancellationToken cancellationToken = default)
         => SynthesizeWithTimestamps(text, voiceId, performance, cancellationToken, null);
 
-    private async Task<SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId, string performance, CancellationToken ct, string assetPath)
+    private async Task<PelnoRo.SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId, string performance, CancellationToken ct, string assetPath)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
         if (!SupportsExpressiveText) text = ExpressiveTextUtils.StripExpressiveTags(text);
@@ -69,7 +69,7 @@ public class ElevenlabsClient : ITtsGenerator
         var ends = alignment?["character_end_times_seconds"]?.ToObject<float[]>();
         if (audio != null && audio.Duration <= 0f && ends is { Length: > 0 }) audio.Duration = ends[^1];
 
-        return new SynthesisWithTimestampsResult
+        return new PelnoRo.SynthesisWithTimestampsResult
         {
             Clip = audio,
             Characters = alignment?["characters"]?.ToObject<string[]>() ?? Array.Empty<string>(),

@@ -218,8 +218,8 @@ public static class FalGenericClients
             return audio;
         }
 
-        public Task<SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId = null, string performance = null, CancellationToken cancellationToken = default)
-            => Task.FromResult<SynthesisWithTimestampsResult>(null);
+        public Task<PelnoRo.SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId = null, string performance = null, CancellationToken cancellationToken = default)
+            => Task.FromResult<PelnoRo.SynthesisWithTimestampsResult>(null);
 
         public Task<(AudioData Audio, byte[] Data)> SynthesizeSFX(string prompt = null, string assetPath = null)
             => Task.FromResult<(AudioData Audio, byte[] Data)>((null, null));

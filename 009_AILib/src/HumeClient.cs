@@ -37,7 +37,7 @@ public class HumeClient : ITtsGenerator
         return generation == null ? null : ToAudio(generation, assetPath);
     }
 
-    public async Task<SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId = null, string performance = null, CancellationToken cancellationToken = default)
+    public async Task<PelnoRo.SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId = null, string performance = null, CancellationToken cancellationToken = default)
     {
         var generation = await Generate(text, voiceId, performance, null, cancellationToken);
         if (generation == null) return null;
@@ -47,7 +47,7 @@ public class HumeClient : ITtsGenerator
             .Where(t => t.type == "word").ToList();
         if (words is { Count: > 0 })
         {
-            return new SynthesisWithTimestampsResult
+            return new PelnoRo.SynthesisWithTimestampsResult
             {
                 Clip = audio,
                 Characters = words.Select(w => w.value).ToArray(),
@@ -55,7 +55,7 @@ public class HumeClient : ITtsGenerator
                 CharacterEndTimesSeconds = words.Select(w => w.end).ToArray(),
             };
         }
-        return new SynthesisWithTimestampsResult
+        return new PelnoRo.SynthesisWithTimestampsResult
         {
             Clip = audio,
             Characters = new[] { text },

@@ -39,7 +39,7 @@ public interface ITtsGenerator
     /// Synthesizes text to speech along with per-character timestamps.
     /// </summary>
     /// <param name="cancellationToken">Optional cancellation.</param>
-    Task<SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId = null, string performance = null, CancellationToken cancellationToken = default);
+    Task<PelnoRo.SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId = null, string performance = null, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Returns true if the given voice ID is valid for this TTS provider.

@@ -62,7 +62,7 @@ public class RunwareTtsClient : RunwareClient, ITtsGenerator
     /// Cancellable variant; the timestamps are derived from the synthesized clip duration rather than
     /// taken from the provider.
     /// </summary>
-    public async Task<SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId = null, string performance = null, CancellationToken cancellationToken = default)
+    public async Task<PelnoRo.SynthesisWithTimestampsResult> SynthesizeWithTimestamps(string text, string voiceId = null, string performance = null, CancellationToken cancellationToken = default)
     {
         AudioData audio = await SynthesizeCore(text, performance, null, cancellationToken);
         if (audio == null) return null;
@@ -90,7 +90,7 @@ public class RunwareTtsClient : RunwareClient, ITtsGenerator
             ends[i] = t;
         }
 
-        return new SynthesisWithTimestampsResult { Clip = audio, Characters = sentences.ToArray(), CharacterStartTimesSeconds = starts, CharacterEndTimesSeconds = ends };
+        return new PelnoRo.SynthesisWithTimestampsResult { Clip = audio, Characters = sentences.ToArray(), CharacterStartTimesSeconds = starts, CharacterEndTimesSeconds = ends };
     }
 
     private async Task<AudioData> SynthesizeCore(string text, string performance, string assetPath, CancellationToken ct)
