@@ -76,7 +76,9 @@ namespace Game.Tests
         }
 
         /// <summary>Signs another player in straight through the OAuth routes; returns that player's id.</summary>
-        string OtherPlayer(string email)
+        string OtherPlayer(string email) => OtherPlayerWithToken(email).id;
+
+        (string id, string token) OtherPlayerWithToken(string email)
         {
             using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
             var redirect = "http://127.0.0.1/cb";
@@ -89,8 +91,9 @@ namespace Game.Tests
                 new System.Collections.Generic.KeyValuePair<string, string>("redirect_uri", redirect),
             })).Result.Content.ReadAsStringAsync().Result);
             var req = new HttpRequestMessage(HttpMethod.Get, $"{s.Host.BaseUrl}/players/me");
-            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", (string)(token["access_token"] ?? token["id_token"]));
-            return (string)JObject.Parse(http.SendAsync(req).Result.Content.ReadAsStringAsync().Result)["playerId"];
+            var bearer = (string)(token["access_token"] ?? token["id_token"]);
+            req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", bearer);
+            return ((string)JObject.Parse(http.SendAsync(req).Result.Content.ReadAsStringAsync().Result)["playerId"], bearer);
         }
 
         [Fact]
@@ -259,6 +262,49 @@ namespace Game.Tests
             });
             Assert.NotNull(name);
             Assert.StartsWith("Member Since ", since);
+        }
+
+        [Fact]
+        public void NotEnoughCreditsShowsWhatIsMissingAndLeadsToTheShop()
+        {
+            var (message, shop) = OnLoop(async () =>
+            {
+                EnsureStore();
+                var player = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                var modal = new GameObject("InsufficientCreditsUI", typeof(UnityEngine.UIElements.UIDocument), typeof(InsufficientCreditsUI)).GetComponent<InsufficientCreditsUI>();
+                modal.Show(player.availableCredits + 150);
+                var root = modal.GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement;
+                string m = UnityEngine.UIElements.UQueryExtensions.Q<UnityEngine.UIElements.Label>(root, "insufficient-credits-message").text;
+                HostUi.ClickElement("Get Credits");
+                await UniTask.Yield();
+                bool open = HostUi.Describe().Contains("Credit Shop") && !modal.IsOpen;
+                PurchaseSubscriptionHandler.Obj.Hide();
+                UnityEngine.Object.Destroy(modal.gameObject);
+                return (m, open);
+            });
+            Assert.Contains("150 more", message);
+            Assert.True(shop);
+        }
+
+        [Fact]
+        public void ALikeFromAnotherPlayerReadsAsALikedToastOnTheCreatorsScore()
+        {
+            var gameId = "game-toast-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            OnLoop(async () =>
+            {
+                await BackendUtils.PostAsync<object>("games/uploadGameDef", new PelnoRo.Models.UploadGameDefinitionRequest { gameId = gameId, name = "Lantern Bay", definition = new JObject() });
+                return await GamePersistenceClient.SetGameVisibility(gameId, true);
+            });
+            var (_, token) = OtherPlayerWithToken("liker@localhost");
+            using (var http = new HttpClient())
+            {
+                var like = new HttpRequestMessage(HttpMethod.Post, $"{s.Host.BaseUrl}/games/{gameId}/like");
+                like.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                Assert.True(http.SendAsync(like).Result.IsSuccessStatusCode);
+            }
+            var entry = OnLoop(async () => (await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend()).recentScoreEntries.First(e => e.gameId == gameId));
+            Assert.Equal("Liked \"Lantern Bay\"",
+                UI.NewUI.DreamScoreToast.Internal.DreamScoreToastReason.Describe((PelnoRo.Models.PointCategory)entry.category, entry.gameName, entry.count, entry.description));
         }
 
         [Fact]
