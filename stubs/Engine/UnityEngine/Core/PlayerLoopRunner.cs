@@ -156,6 +156,7 @@ namespace UnityEngine
             RunCoroutines(false);
             RunInvokes();
             CallAll("LateUpdate");
+            GuiPass();
             Context.Drain();
             RunCoroutines(true);
             RunPollers(s_NewEndOfFramePollers, s_EndOfFramePollers);
@@ -175,6 +176,14 @@ namespace UnityEngine
                 steps++;
             }
             if (steps == 10) Time.fixedTime = Time.time;
+        }
+
+        /// <summary>OnGUI once a frame, each script's drawing kept for the host's `ui`/`click` (ImGuiSource).</summary>
+        private static void GuiPass()
+        {
+            foreach (var b in s_Behaviours.ToList())
+                if (!b.m_Destroyed && b.m_Started && b.m_EnableCalled && Lifecycle.Has(b, "OnGUI")) ImGuiSource.Run(b, () => Lifecycle.Call(b, "OnGUI"));
+            ImGuiSource.Prune(b => !b.m_Destroyed && b.m_EnableCalled);
         }
 
         private static void CallAll(string message)

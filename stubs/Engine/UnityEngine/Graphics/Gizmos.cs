@@ -105,16 +105,16 @@ namespace UnityEngine
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
+        public static void Label(Rect position, string text) => ImGuiSource.Label(text);
+        public static void Label(Rect position, string text, GUIStyle style) => ImGuiSource.Label(text);
         public static void Label(Rect position, GUIContent content) { }
         public static void Label(Rect position, GUIContent content, GUIStyle style) { }
         public static void Box(Rect position, string text) { }
         public static void Box(Rect position, string text, GUIStyle style) { }
         public static void Box(Rect position, GUIContent content) { }
         public static void Box(Rect position, GUIContent content, GUIStyle style) { }
-        public static bool Button(Rect position, string text) => false;
-        public static bool Button(Rect position, string text, GUIStyle style) => false;
+        public static bool Button(Rect position, string text) => ImGuiSource.Button(text);
+        public static bool Button(Rect position, string text, GUIStyle style) => ImGuiSource.Button(text);
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static string TextField(Rect position, string text) => text;
@@ -125,9 +125,9 @@ namespace UnityEngine
 
     public static partial class GUILayout
     {
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
+        public static void Label(string text, params GUILayoutOption[] options) => ImGuiSource.Label(text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => ImGuiSource.Label(text);
+        public static bool Button(string text, params GUILayoutOption[] options) => ImGuiSource.Button(text);
         public static void BeginArea(Rect screenRect) { }
         public static void EndArea() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
@@ -152,7 +152,9 @@ namespace UnityEngine
     {
         public int fontSize { get; set; } = 16;
         public bool dynamic => true;
-        public Material material { get; set; }
+        private Material m_Material;
+        /// <summary>The glyph atlas material (every font has one).</summary>
+        public Material material { get => m_Material ??= new Material(Shader.Find("GUI/Text Shader")) { name = name }; set => m_Material = value; }
         public string[] fontNames { get; set; } = Array.Empty<string>();
         public Font() { }
         public Font(string name) { this.name = name; }
