@@ -47,6 +47,9 @@ namespace Game.Tests
                         UnityEngine.Object.Destroy(earlier.gameObject);
                         var made = SceneLoader.CreateRoots(Program.MainScene);
                         await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
+                        // The switchboard is process-wide: this config push makes the tools use this scene's.
+                        await SwitchboardSync.RefreshFromServerAsync(true);
+                        Assert.Same(AIManager.Obj.Switchboard, AISwitchboard.Obj);
                         return made;
                     });
                 }
