@@ -47,9 +47,10 @@ namespace Game.Tests
                         UnityEngine.Object.Destroy(earlier.gameObject);
                         var made = SceneLoader.CreateRoots(Program.MainScene);
                         await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
-                        // The switchboard is process-wide: this config push makes the tools use this scene's.
-                        await SwitchboardSync.RefreshFromServerAsync(true);
-                        Assert.Same(AIManager.Obj.Switchboard, AISwitchboard.Obj);
+                        // SwitchboardSync skips a config it already applied in this process (an earlier test's backend
+                        // sends the same one), so this scene's AIManager gets it as a first push would give it.
+                        var json = await BackendUtils.GetAsync<string>("switchboard/client-config");
+                        AIManager.Obj.ApplySwitchboardConfig(PelnoRo.SwitchboardConfigExtensions.FromJson(json));
                         return made;
                     });
                 }
