@@ -64,6 +64,35 @@ public class HumeClient : ITtsGenerator
         };
     }
 
+    /// <summary>
+    /// Speaks into <paramref name="dataOutput"/>: the source starts at once on a silent clip and plays the speech
+    /// when it arrives; a failed or cancelled synthesis stops it. Returns the clip the source starts on.
+    /// </summary>
+    public UnityEngine.AudioClip SynthesizeStreaming(string text, string voiceId = null, UnityEngine.AudioSource dataOutput = null, CancellationToken cancellationToken = default)
+    {
+        if (string.IsNullOrWhiteSpace(text) || dataOutput == null) return null;
+        var pending = UnityEngine.AudioClip.Create("HumeStream", 24000 * 60, 1, 24000, true);
+        dataOutput.clip = pending;
+        dataOutput.Play();
+        StreamInto(text, voiceId, dataOutput, pending, cancellationToken).Forget();
+        return pending;
+    }
+
+    private async Cysharp.Threading.Tasks.UniTaskVoid StreamInto(string text, string voiceId, UnityEngine.AudioSource output, UnityEngine.AudioClip pending, CancellationToken ct)
+    {
+        UnityEngine.AudioClip clip = null;
+        try
+        {
+            var generation = await Generate(text, voiceId, null, null, ct);
+            if (generation != null && !ct.IsCancellationRequested) clip = await ToAudio(generation, null).ToAudioClipAsync();
+        }
+        catch (OperationCanceledException) { }
+        if (output == null || output.clip != pending) return;
+        if (clip == null) { output.Stop(); return; }
+        output.clip = clip;
+        output.Play();
+    }
+
     public Task<(AudioData Audio, byte[] Data)> SynthesizeSFX(string prompt = null, string assetPath = null)
         => Task.FromResult<(AudioData Audio, byte[] Data)>((null, null));
 
