@@ -708,7 +708,7 @@ public class GlobalControl : MonoBehaviour, ISubscriber
     {
         GenerationSequenceController.Obj.OnGenerationBegin(isRemote);
         PlayerSpeechUI.Obj?.Hide();
-        InspirationPanelController.Obj?.ClearAllPanels(clearSettled: false);
+        InspirationPanelController.Obj?.ClearAllPanels(saveState: false);
         FindObjectOfType<InspirationBarUI>()?.gameObject.SetActive(false);
         GameCoverLoader.ClearCache();
 
