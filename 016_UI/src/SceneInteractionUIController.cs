@@ -85,7 +85,7 @@ public class SceneInteractionUIController : MonoBehaviour, ISubscriber
         if (MovieMode.IsEnabled) active = false;
 
         if (active && !UIUtil.IsOverUI() && !UIUtil.IsMouseOutsideScreen() &&
-            InputUtils.TryGetPointerPosition(ref screenPos))
+            InputUtils.TryGetPointerPosition(out screenPos))
         {
             Ray ray = UnityEngine.Camera.main.ScreenPointToRay(screenPos);
             // Faded-out colliders and door clearance volumes are dropped before sorting, so
@@ -209,7 +209,7 @@ public class SceneInteractionUIController : MonoBehaviour, ISubscriber
             currentInteractionType = null;
             GameState.SetCurrentInteractionType(null);
             target = null;
-            moveController.MoveTo(targetPosition).Forget();
+            moveController.MoveTo(targetPosition, 0f).Forget();
             MoveStarted?.Invoke();
             return;
         }
@@ -257,7 +257,7 @@ public class SceneInteractionUIController : MonoBehaviour, ISubscriber
             // Example: a target with a bounding radius of 1 allows a flat distance of up to 4.
             // Beyond that the action is cancelled and the NPC resumed.
             float dist = VectorUtils.FlatDistance(moveController.transform.position, target.transform.position);
-            float threshold = target.gameObject.GetBoundingRadius() + 3f;
+            float threshold = BoundsUtils.GetBoundingRadius(target.gameObject) + 3f;
             if (dist > threshold)
             {
                 target.GetComponentInParent<NPCBehaviour>()?.Resume();
@@ -277,7 +277,7 @@ public class SceneInteractionUIController : MonoBehaviour, ISubscriber
                 PlayerActions.Examine(target.gameObject).Forget();
                 if (target.StoryObject?.InInventoryOfCharacterOrObject.IsSet() == true)
                 {
-                    Singleton<InventoryCloseup>.Obj.Show(target.gameObject);
+                    Singleton<InventoryCloseup>.Obj.Show(target.gameObject, null);
                 }
                 break;
 

@@ -483,7 +483,7 @@ public class SpeechBubbleManagerUI : Singleton<SpeechBubbleManagerUI>, ISubscrib
             }
             // Short sentences are merged, with at most 20 per chunk. Any chunk over 200 characters
             // is then split again at clause boundaries.
-            var sentences = SentenceSplitter.SplitLongSentencesAtClauses(SentenceSplitter.SplitIntoSentencesCombined(text, maxCombinedCount: 20), 200);
+            var sentences = SentenceSplitter.SplitLongSentencesAtClauses(SentenceSplitter.SplitIntoSentencesCombined(text), 200);
 
             var voiceId = await ResolveVoiceId(request.VoiceID, request.Character);
             var ttsClient = request.UseForgeVoice ? AISwitchboard.Obj.ForgeTtsGenerator : AISwitchboard.Obj.TtsGenerator;
@@ -514,7 +514,7 @@ public class SpeechBubbleManagerUI : Singleton<SpeechBubbleManagerUI>, ISubscrib
                 {
                     using var ttsCts = CancellationTokenSource.CreateLinkedTokenSource(token);
                     ttsCts.CancelAfter(TtsTimeoutMs);
-                    synthesis = await (await ttsClient.SynthesizeWithTimestamps(text, voiceId, performance: request.Performance, cancel: ttsCts.Token)).ToUnitySynthesisResultAsync();
+                    synthesis = await (await ttsClient.SynthesizeWithTimestamps(text, voiceId, performance: request.Performance, cancellationToken: ttsCts.Token)).ToUnitySynthesisResultAsync();
                 }
                 catch (OperationCanceledException) when (!token.IsCancellationRequested)
                 {
@@ -737,7 +737,7 @@ public class SpeechBubbleManagerUI : Singleton<SpeechBubbleManagerUI>, ISubscrib
 
                 float sw = Time.realtimeSinceStartup;
                 TTSStaging($"Cascade[{i}/{sentences.Count}]: launching synthesis");
-                var player = ttsClient.SynthesizeStreaming(sentences[i], voiceId, prosody: null, performance: performance, cancel: token, verbose: true) as StreamingAudioPlayer;
+                var player = ttsClient.SynthesizeStreaming(sentences[i], voiceId, performance: performance, cancellationToken: token) as StreamingAudioPlayer;
                 players[i] = player;
 
                 // Each launch waits for the previous sentence's first chunk. The last sentence has

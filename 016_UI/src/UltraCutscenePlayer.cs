@@ -56,7 +56,7 @@ internal class UltraCutscenePlayer
 
         var voiceSource = Singleton<AudioManager>.Obj?.Sources?.GetSource(AudioSourceType.Voice);
         // Prepared here so PlayClips can start the first clip without preparing it again.
-        await cutsceneVideo.SetupAndPrepareAsync(firstClipPath, loop: false, maxRetries: 3, voiceSource: voiceSource);
+        await cutsceneVideo.SetupAndPrepareAsync(firstClipPath, loop: false, audioSource: voiceSource);
 
         return firstClipPath;
     }
@@ -82,7 +82,7 @@ internal class UltraCutscenePlayer
             // Only re-set the URL if it differs from what's already prepared (skip for first clip)
             if (clipPath != firstClipPath)
             {
-                await cutsceneVideo.SetupAndPrepareAsync(clipPath, loop: false, maxRetries: 3, voiceSource: voiceSource);
+                await cutsceneVideo.SetupAndPrepareAsync(clipPath, loop: false, audioSource: voiceSource);
             }
 
             // Returns early when escape is requested; the loop's check then breaks before the next

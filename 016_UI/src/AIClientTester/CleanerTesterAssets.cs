@@ -74,7 +74,7 @@ namespace AIClientTester
 		public static ObjectType ParseObjectType(string typeString) =>
 			TextUtils.IsSet(typeString) && Enum.TryParse(typeString, true, out ObjectType objectType)
 				? objectType
-				: ObjectType.UNKNOWN;
+				: ObjectType.Unknown;
 
 		/// <summary>Builds the ObjectCleaner visual input from cleaned metadata using the canonical AIVisualObject fields.</summary>
 		public static AIVisualObject BuildVisual(CleanerTestMetadata metadata) => new AIVisualObject

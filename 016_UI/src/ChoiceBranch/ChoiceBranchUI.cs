@@ -353,7 +353,7 @@ namespace ChoiceBranch
 
             // Death sequence: preemptively black out before fading to transparent,
             // so the room behind is black while the UI fades away.
-            if (selected.Events?.FirstOrDefault()?.EventType == AIGameEventType.GameOver)
+            if (selected.Events?.FirstOrDefault()?.EventType == AIGameEventType.CharacterDeath)
                 Singleton<FullscreenFader>.Obj.SetBlack();
 
             // Fade root to transparent

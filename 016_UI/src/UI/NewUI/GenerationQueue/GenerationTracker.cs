@@ -139,7 +139,7 @@ namespace UI.NewUI.GenerationQueue {
                 gen.Objective = prompt.Objective;
                 gen.Room = prompt.Room;
                 gen.VisualStyle = prompt.GameVisualStyle;
-                gen.FictionGenre = prompt.GameFictionGenre != FictionGenre.Unknown
+                gen.FictionGenre = prompt.GameFictionGenre != FictionGenre.None
                     ? prompt.GameFictionGenre.DisplayName() : null;
                 // Character names that are not set are filtered out, so the joined list holds only
                 // named characters.

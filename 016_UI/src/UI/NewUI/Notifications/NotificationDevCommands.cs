@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Backend;
 using PelnoRo.Models;
+using PelnoRo.Shared;
 using UI.NewUI.DreamScoreToast;
 using UnityEngine;
 

@@ -466,7 +466,7 @@ namespace UI.NewUI.Profile
             var localPath = System.IO.Path.Combine(
                 PathLocations.GenerationCacheRoot,
                 blobPath.Replace('/', System.IO.Path.DirectorySeparatorChar));
-            FileUtils.WriteAllBytesWithDirectory(localPath, pngBytes);
+            PelnoRo.FileUtils.WriteAllBytesWithDirectory(localPath, pngBytes);
             // Older cached profile images are removed, keeping the file just written at localPath.
             ProfilePictureCache.CleanOldProfileImages(localPath);
 
