@@ -22,6 +22,7 @@ public static class Program
         UiScene.Store(),
         SceneLoader.Root(nameof(AIManager), typeof(AIManager), typeof(AzureSpeechClient)),
         SceneLoader.Root(typeof(UISpriteRestyler)),
+        FlowScene.DevCanvas(),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));

@@ -114,6 +114,9 @@ namespace Backend
         /// <summary>Marks a checkout purchase paid, as the payment provider's webhook would; credits or VIP are granted.</summary>
         public bool MarkPurchasePaid(string purchaseId) => PaymentRoutes.MarkPaid(State, purchaseId);
 
+        /// <summary>Expires every unpaid checkout session now (its lifetime ended unpaid); returns how many.</summary>
+        public int ExpireCheckouts() => PaymentRoutes.ExpirePending(State);
+
         /// <summary>Accepts a store transaction id, as the store's receipt check would; a later validate-purchase with it succeeds.</summary>
         public void AcceptStoreTransaction(string transactionId) => State.AcceptedTransactions[transactionId] = true;
 

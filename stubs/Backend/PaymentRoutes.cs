@@ -8,8 +8,9 @@ namespace Backend
 {
     internal static class PaymentRoutes
     {
-        /// <summary>A checkout session not paid within this time expires.</summary>
-        static readonly TimeSpan SessionLifetime = TimeSpan.FromHours(24);
+        /// <summary>A checkout session not paid within this time expires (BACKEND_CHECKOUT_SECONDS, default a day).</summary>
+        static readonly TimeSpan SessionLifetime = TimeSpan.FromSeconds(double.TryParse(Environment.GetEnvironmentVariable("BACKEND_CHECKOUT_SECONDS"),
+            System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var s) && s > 0 ? s : 24 * 3600);
 
         /// <summary>The product list kept in {data}/products.json; written with this starting catalog the first time.</summary>
         static List<JObject> Products(State state)
@@ -95,6 +96,18 @@ namespace Backend
                 state.Purchases.Put("tx:" + tx, new JObject { ["purchaseId"] = "tx:" + tx, ["playerId"] = me, ["productId"] = productId, ["store"] = (string)req["store"], ["status"] = "Completed", ["createdAt"] = DateTime.UtcNow });
                 return Web.Json(Grant(state, me, product, (string)req["store"]));
             });
+        }
+
+        /// <summary>Expires every unpaid checkout session now, as the provider does when its lifetime ends; returns how many.</summary>
+        public static int ExpirePending(State state)
+        {
+            int n = 0;
+            foreach (var p in state.Purchases.All().Where(p => (string)p["status"] == "Pending"))
+            {
+                state.Purchases.Update((string)p["purchaseId"], x => x["status"] = "Expired");
+                n++;
+            }
+            return n;
         }
 
         public static bool MarkPaid(State state, string purchaseId)

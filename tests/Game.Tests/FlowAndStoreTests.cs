@@ -68,6 +68,59 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AnUnpaidCheckoutThatExpiresEndsThePurchaseNotCompletedWithoutCredits()
+        {
+            string opened = null;
+            var browser = Application.UrlOpener;
+            Application.UrlOpener = url => { opened = url; browser?.Invoke(url); };
+            bool failed = false;
+            Action onFail = () => failed = true;
+            PurchaseCallbacks.OnCreditPurchaseFail += onFail;
+            try
+            {
+                var (before, after) = OnLoop(async () =>
+                {
+                    if (StoreProductManager.Obj == null)
+                        SceneLoader.CreateRoots(new[] { SceneLoader.Root("Store", typeof(StoreProductManager), typeof(SteamPurchaseProvider), typeof(PurchaseCallbacks)) });
+                    var store = StoreProductManager.Obj;
+                    await store.LoadStoreProducts();
+                    int start = (await PlayerManager.Obj.FetchPlayerFromBackend()).availableCredits;
+                    store.PurchaseSubscription(store.Subscriptions.First().productId);
+                    await UniTask.WaitUntil(() => opened != null);
+                    Assert.True(s.Host.ExpireCheckouts() >= 1);
+                    await UniTask.WaitUntil(() => failed).Timeout(TimeSpan.FromSeconds(15));
+                    var player = await PlayerManager.Obj.FetchPlayerFromBackend();
+                    Assert.False(player.isVip);
+                    return (start, player.availableCredits);
+                });
+                Assert.Equal(before, after);
+            }
+            finally { Application.UrlOpener = browser; PurchaseCallbacks.OnCreditPurchaseFail -= onFail; }
+        }
+
+        [Fact]
+        public void TheDevMenuListsDevCommandsByCategoryAndRunsOne()
+        {
+            PlayerLoopRunner.BindMainThread();
+            var logged = new List<string>();
+            Application.LogCallback onLog = (message, _, _) => logged.Add(message);
+            Application.logMessageReceived += onLog;
+            try
+            {
+                SceneLoader.CreateRoots(new[] { FlowScene.DevCanvas() });
+                PlayerLoopRunner.Step();
+                foreach (var what in new[] { "Dev", "Debug", "► Memory", "Memory Summary" })
+                    Assert.StartsWith("clicked", HostUi.ClickElement(what));
+            }
+            finally { Application.logMessageReceived -= onLog; }
+
+            var menu = HostUi.Describe();
+            Assert.Contains("\"► Danger\"", menu);
+            Assert.Contains("\"▼ Memory\"", menu);
+            Assert.Contains(logged, l => l.Contains("<b>Memory:</b>"));
+        }
+
+        [Fact]
         public void LinesTheHostConsoleDoesNotKnowRunConsoleMethods()
         {
             PlayerLoopRunner.BindMainThread();

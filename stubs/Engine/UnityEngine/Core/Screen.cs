@@ -20,6 +20,7 @@ namespace UnityEngine
         public uint numerator;
         public uint denominator;
         public double value => denominator == 0 ? 0 : (double)numerator / denominator;
+        public override string ToString() => value.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public static class SleepTimeout

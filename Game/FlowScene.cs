@@ -1,0 +1,31 @@
+// The flow's part of the main scene (018/019): the dev canvas with the dev menu and its toggle button, laid out as the
+// scene holds them so that their serialized references resolve.
+using System;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Button = UnityEngine.UI.Button;
+using Image = UnityEngine.UI.Image;
+
+public static class FlowScene
+{
+    /// <summary>The dev canvas: DevMenuUI and the "Dev" button that toggles it (shown while GameConfig.DevMode is on).</summary>
+    public static SceneRoot DevCanvas() =>
+        SceneLoader.Root("DevCanvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster), typeof(DevMenuUI))
+            .With(root =>
+            {
+                root.GetComponent<Canvas>().sortingOrder = 100;
+                var button = Child(root, "ToggleDevMenuButton", typeof(Image), typeof(Button));
+                Child(button, "Label", typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>().text = "Dev";
+            });
+
+    private static GameObject Child(GameObject parent, string name, params Type[] components)
+    {
+        var types = new Type[components.Length + 1];
+        types[0] = typeof(RectTransform);
+        components.CopyTo(types, 1);
+        var go = new GameObject(name, types);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+}
