@@ -75,7 +75,91 @@ public enum AIGameEventType
 
     /// <summary>Set by the game itself, never generated: a character is taken out of the scene without walking out.</summary>
     [Description("Set by the game itself. Never generate this event.")]
-    CharacterRemoval
+    CharacterRemoval,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    StoryTeller,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    GenerateScript,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    Navigation,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    MovingObject,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    KillObject,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    Dialog,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    SimpleDialog,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    BotTasksInteraction,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    ResultNotification,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    Exception,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    NavigateToScene,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    StopSpawnEnemies,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    SpawnEnemies,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    DialogReroll,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    MoveCharacter,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    ShowCharacter,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    HideCharacter,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    CharacterInteract,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    CharacterDialog,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    NarrationPopup,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    NarratorSpeech,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    AnimateCharacter,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    FadeCharacter,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    SpawnParticle,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    FadeRoom,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    FlashPuzzlePieces,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    INFORM,
+
+    [Description("An event kind of games made before the current set. Never generate this event.")]
+    GameOver
 }
 
 /// <summary>

@@ -117,7 +117,7 @@ namespace Backend
             if (schema is not JObject s || depth > 12) return JValue.CreateNull();
             if (s["$ref"] is JValue r) return Fill(Resolve((string)r), name, depth + 1);
             if (s["const"] is JToken c) return c.DeepClone();
-            if (s["enum"] is JArray e && e.Count > 0) return PickEnum(e, name);
+            if (s["enum"] is JArray e && e.Count > 0) return PickEnum(Allowed(e, (string)s["description"]), name);
             foreach (var key in new[] { "anyOf", "oneOf" })
                 if (s[key] is JArray options && options.Count > 0)
                     return Fill(PickOption(options), name, depth + 1);
@@ -402,6 +402,14 @@ namespace Backend
                     if (value != null && Regex.IsMatch(item.Line, $@"\b{Regex.Escape(value)}\b")) return o;
                 }
             return options.FirstOrDefault(o => TypeOf(o as JObject) != "null") ?? options[0];
+        }
+
+        /// <summary>The enum values whose description does not say never to generate them.</summary>
+        static JArray Allowed(JArray values, string description)
+        {
+            if (description == null) return values;
+            var kept = new JArray(values.Where(v => !Regex.IsMatch(description, $@"'{Regex.Escape((string)v ?? "")}' \([^)]*Never generate", RegexOptions.IgnoreCase)));
+            return kept.Count > 0 ? kept : values;
         }
 
         /// <summary>An enum value the request mentions, else one chosen by the property name.</summary>

@@ -3,6 +3,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.UIElements;
 using GameEvents.Internal;
+using AILib;
 
 namespace StoryGraph.Internal
 {

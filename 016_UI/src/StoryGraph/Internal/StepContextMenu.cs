@@ -111,7 +111,7 @@ namespace StoryGraph.Internal
                 }, "DisableFF:BranchTarget").Forget();
 
                 // Fire immediate events first so the user sees them
-                var informEvents = target.Events?.Where(e => e.Timing == AIEventTiming.IMMEDIATELY).ToList();
+                var informEvents = target.Events?.Where(e => e.Timing == AIEventTiming.Immediate).ToList();
                 if (informEvents?.Count > 0)
                     GameEventRunner.EnqueueEvents(informEvents, target);
 

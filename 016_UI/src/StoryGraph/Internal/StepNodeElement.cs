@@ -329,7 +329,7 @@ namespace StoryGraph.Internal
                 string target = step.Verb.GetTarget();
                 string character = step.Verb.GetCharacter();
                 var itemsRequired = step.Verb.ObjectsRequired
-                    .Where(r => r.Item2 == ItemRequirementType.IsRequired)
+                    .Where(r => r.Item2 == ItemRequirementType.InInventory)
                     .Select(r => r.Item1)
                     .ToList();
 

@@ -5,7 +5,7 @@ using UnityEngine.UIElements;
 namespace GameEditor.Internal.Views
 {
     /// <summary>
-    /// Cutscene-only editorView. Every <see cref="AIGameEventType.LoadCutScene"/> event on a
+    /// Cutscene-only editorView. Every <see cref="AIGameEventType.Cutscene"/> event on a
     /// step renders as its own <see cref="GameEditor.Internal.Views.Rows.CutsceneRow"/> here.
     /// </summary>
     internal class CutsceneEditorView : IEditorView
@@ -27,7 +27,7 @@ namespace GameEditor.Internal.Views
                 for (int i = 0; i < step.Events.Count; i++)
                 {
                     var evt = step.Events[i];
-                    if (evt.EventType != AIGameEventType.LoadCutScene) continue;
+                    if (evt.EventType != AIGameEventType.Cutscene) continue;
                     // The index passed is the event's position in the step's full event list, not
                     // its count among cutscenes.
                     var row = new GameEditor.Internal.Views.Rows.CutsceneRow(session, step, evt, i, modalHost);

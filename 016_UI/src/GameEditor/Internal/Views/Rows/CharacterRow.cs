@@ -112,7 +112,7 @@ namespace GameEditor.Internal.Views.Rows
             // instead of the old one.
             MeshPreviewPool.Obj.ReleaseRig(element.Name);
             // Reset so the generator treats the character as having no visual yet.
-            visual.GenerationStatus = VisualGenerationStatus.NoVisualCreated;
+            visual.GenerationStatus = VisualGenerationStatus.NotStarted;
             // The chosen tier applies only inside this scope, around the generation call.
             using (TierOverrideScope.Push(result.Tier))
             {

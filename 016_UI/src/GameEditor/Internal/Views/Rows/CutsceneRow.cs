@@ -118,8 +118,8 @@ namespace GameEditor.Internal.Views.Rows
 
             var ctx = CutsceneContextExtensions.ToCutsceneContext(evt,
                 step.Name, evtIndex,
-                sectionOverride: null,
-                groupIdOverride: "opening_cutscene");
+                optionIndex: null,
+                name: "opening_cutscene");
 
             var mode = result.Tier == GenerationQuality.MaxQualityVideo
                 ? MediaGenerationMode.Videos
