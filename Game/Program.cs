@@ -23,6 +23,9 @@ public static class Program
         SceneLoader.Root(nameof(AIManager), typeof(AIManager), typeof(AzureSpeechClient)),
         SceneLoader.Root(typeof(UISpriteRestyler)),
         FlowScene.DevCanvas(),
+        UtilsScene.TopCanvas(),
+        UtilsScene.Fader(),
+        UtilsScene.Manager(),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));

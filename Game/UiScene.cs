@@ -10,12 +10,13 @@ using UIDocument = UnityEngine.UIElements.UIDocument;
 
 public static class UiScene
 {
-    /// <summary>A screen shown by a UI Toolkit document named after it.</summary>
+    /// <summary>A screen shown by a UI Toolkit document named after it, scaled per platform by UIToolkitScaleClamper.</summary>
     public static SceneRoot Document(string name, params Type[] components)
     {
-        var types = new Type[components.Length + 1];
+        var types = new Type[components.Length + 2];
         types[0] = typeof(UIDocument);
-        components.CopyTo(types, 1);
+        types[1] = typeof(UIToolkitScaleClamper);
+        components.CopyTo(types, 2);
         return SceneLoader.Root(name, types);
     }
 

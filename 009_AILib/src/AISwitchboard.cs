@@ -1375,6 +1375,7 @@ public class AISwitchboard
 
         void UnlockAfterFailure(Exception ex)
         {
+            if (lockedIndex < 0) return;
             var name = providers[lockedIndex].N;
             // This counts as one hard failure toward cooldown, the same as an exhausted provider
             // in the chain.

@@ -229,6 +229,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TwoCallsFailingTogetherOnTheLockedLLMBothFallBack()
+        {
+            var answers = WithSignedInBackend(async () =>
+            {
+                var config = new SwitchboardConfig();
+                config.Routes["StoryLLM"] = new Dictionary<string, List<string>> { ["High"] = new List<string> { "Gemini:2.5Flash", "OpenAI:GPT4oMini" } };
+                var llm = ProviderResolver.InitializeSwitchboard(config, GenerationQuality.High, new Dictionary<string, object>()).StoryLLM;
+                await llm.Get<string>("Say hello", "lock");
+                using var cts = new CancellationTokenSource();
+                var first = llm.Get<string>("Say one", "first", ct: cts.Token);
+                var second = llm.Get<string>("Say two", "second", ct: cts.Token);
+                cts.Cancel();
+                return await System.Threading.Tasks.Task.WhenAll(first, second);
+            });
+            Assert.All(answers, a => Assert.False(string.IsNullOrEmpty(a)));
+        }
+
+        [Fact]
         public void ATimedOutProviderIsReportedForDemotionAndReplaced()
         {
             var (images, votes) = WithSignedInBackend(async () =>

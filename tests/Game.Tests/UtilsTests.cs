@@ -39,23 +39,32 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void FaderScaleClamperAndTooltipRunInThePlayerLoopWithoutErrors()
+        public void TheStartsFaderTooltipFloatingTextAndScaleClamperRunInThePlayerLoopWithoutErrors()
         {
             var errors = new List<string>();
             Application.LogCallback onLog = (msg, trace, type) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(msg); };
             Application.logMessageReceived += onLog;
             try
             {
-                var (alpha, width) = OnLoop(async () =>
+                var (alpha, tip, shown, left, width) = OnLoop(async () =>
                 {
-                    var fader = new GameObject("Fader", typeof(CanvasGroup), typeof(FullscreenFader));
-                    var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(UIScaleClamper));
-                    TooltipPopup.Close();
+                    SceneLoader.CreateRoots(new[] { UtilsScene.TopCanvas(), UtilsScene.Fader(), UtilsScene.Manager() });
+                    await UniTask.Yield();
                     await FullscreenFader.Obj.FadeToBlack();
-                    return (FullscreenFader.Obj.Alpha, UIScaleClamper.ReferenceResolutionWidth);
+                    TooltipPopup.Open("Drag to rotate");
+                    UIInterface.CreateFloatingText("\u2728 Saved", new Vector2(960, 540), 0f, true, 1f);
+                    var text = UIInterface.TopCanvas.GetComponentInChildren<FloatingText>();
+                    var shownTexts = string.Join("|", Array.ConvertAll(text.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text));
+                    string tipText = TooltipPopup.CurrentTooltip.tooltipText.text;
+                    TooltipPopup.Close();
+                    await UniTask.Delay(1500);
+                    return (FullscreenFader.Obj.Alpha, tipText, shownTexts, UIInterface.TopCanvas.GetComponentInChildren<FloatingText>(true), UIScaleClamper.ReferenceResolutionWidth);
                 });
                 Assert.Equal(1f, alpha);
-                Assert.True(width > 0f);
+                Assert.Equal("Drag to rotate", tip);
+                Assert.Equal("\u2728|Saved", shown);
+                Assert.Null(left);
+                Assert.Equal(1080f * 1.8f, width, 2);
             }
             finally { Application.logMessageReceived -= onLog; }
             Assert.Empty(errors);
@@ -94,6 +103,22 @@ namespace Game.Tests
             });
             Assert.InRange(half, 0.45f, 0.55f);
             Assert.InRange(stored, 0.5f * 1000f * 1.15f * 0.9f, 0.5f * 1000f * 1.15f * 1.1f);
+        }
+
+        [Fact]
+        public void WaitWithProgressEstimateUsesTheStoredDurationAndNeverReportsFullBeforeTheEnd()
+        {
+            ProgressWaiter.timingCache["utils-wait"] = 200f;
+            var reports = new List<float>();
+            var work = System.Threading.Tasks.Task.Delay(600).ContinueWith(_ => 7);
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(7, work.WaitWithProgressEstimate(p => { lock (reports) reports.Add(p); }, "utils-wait").GetAwaiter().GetResult());
+            float elapsedMs = (float)clock.Elapsed.TotalMilliseconds;
+            Assert.Equal((0f, 1f), (reports[0], reports[^1]));
+            var during = reports.GetRange(1, reports.Count - 2);
+            Assert.Contains(during, p => p > 0.9f);
+            Assert.All(during, p => Assert.True(p > 0f && p < 1f));
+            Assert.InRange(ProgressWaiter.timingCache["utils-wait"], elapsedMs * 1.15f * 0.9f, elapsedMs * 1.15f + 1f);
         }
 
         [Fact]

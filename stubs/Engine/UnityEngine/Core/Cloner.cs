@@ -146,7 +146,9 @@ namespace UnityEngine
         public static GameObject FromJson(string json, string defaultName)
         {
             var root = JObject.Parse(json);
-            return Build(root, defaultName, null);
+            var go = Build(root, defaultName, null);
+            foreach (var c in go.GetComponentsInChildren<Component>(true)) SerializedReferences.Fill(c);
+            return go;
         }
 
         private static GameObject Build(JObject o, string defaultName, Transform parent)

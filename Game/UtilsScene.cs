@@ -1,0 +1,54 @@
+// The utility layers of the main scene (029, 016 UIManager): the top canvas the floating texts and tooltips go on, the
+// fullscreen fader above everything, and UIManager, which hands the floating-text and tooltip prefabs to UIInterface.
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+using Image = UnityEngine.UI.Image;
+
+public static class UtilsScene
+{
+    /// <summary>The top uGUI canvas, scaled per platform by UIScaleClamper.</summary>
+    public static SceneRoot TopCanvas() =>
+        SceneLoader.Root("TopCanvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster), typeof(UIScaleClamper))
+            .With(root =>
+            {
+                FullScreen(root);
+                root.GetComponent<Canvas>().sortingOrder = 40;
+                root.GetComponent<CanvasScaler>().uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
+                UIInterface.TopCanvas = root.GetComponent<Canvas>();
+            });
+
+    /// <summary>The black layer over the whole screen (on a canvas above everything) with its loading spinner.</summary>
+    public static SceneRoot Fader() =>
+        SceneLoader.Root("FaderCanvas", typeof(RectTransform), typeof(Canvas))
+            .With(root =>
+            {
+                FullScreen(root);
+                root.GetComponent<Canvas>().sortingOrder = 1000;
+                var fader = Child(root, nameof(FullscreenFader), typeof(CanvasGroup), typeof(Image), typeof(FullscreenFader));
+                FullScreen(fader);
+                fader.GetComponent<Image>().color = Color.black;
+                Child(fader, "loadingOverlay", typeof(Image)).SetActive(false);
+            });
+
+    public static SceneRoot Manager() =>
+        SceneLoader.Root(nameof(UIManager), typeof(UIManager)).With(root => root.GetComponent<UIManager>().UIClaims = new UIClaims());
+
+    private static GameObject Child(GameObject parent, string name, params Type[] components)
+    {
+        var types = new Type[components.Length + 1];
+        types[0] = typeof(RectTransform);
+        components.CopyTo(types, 1);
+        var go = new GameObject(name, types);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
+    private static void FullScreen(GameObject go)
+    {
+        var rt = (RectTransform)go.transform;
+        rt.anchorMin = Vector2.zero;
+        rt.anchorMax = Vector2.one;
+        rt.sizeDelta = Vector2.zero;
+    }
+}
