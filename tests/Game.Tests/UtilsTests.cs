@@ -39,16 +39,16 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheStartsFaderTooltipFloatingTextAndScaleClamperRunInThePlayerLoopWithoutErrors()
+        public void TheStartsFaderTooltipFloatingTextAndScaleClampersRunInThePlayerLoopWithoutErrors()
         {
             var errors = new List<string>();
             Application.LogCallback onLog = (msg, trace, type) => { if (type == LogType.Error || type == LogType.Exception) errors.Add(msg); };
             Application.logMessageReceived += onLog;
             try
             {
-                var (alpha, tip, shown, left, width) = OnLoop(async () =>
+                var (alpha, tip, shown, left, width, doc) = OnLoop(async () =>
                 {
-                    SceneLoader.CreateRoots(new[] { UtilsScene.TopCanvas(), UtilsScene.Fader(), UtilsScene.Manager() });
+                    var made = SceneLoader.CreateRoots(new[] { UtilsScene.TopCanvas(), UtilsScene.Fader(), UtilsScene.Manager(), UiScene.Document("ScaleProbe") });
                     await UniTask.Yield();
                     await FullscreenFader.Obj.FadeToBlack();
                     TooltipPopup.Open("Drag to rotate");
@@ -58,13 +58,16 @@ namespace Game.Tests
                     string tipText = TooltipPopup.CurrentTooltip.tooltipText.text;
                     TooltipPopup.Close();
                     await UniTask.Delay(1500);
-                    return (FullscreenFader.Obj.Alpha, tipText, shownTexts, UIInterface.TopCanvas.GetComponentInChildren<FloatingText>(true), UIScaleClamper.ReferenceResolutionWidth);
+                    return (FullscreenFader.Obj.Alpha, tipText, shownTexts, UIInterface.TopCanvas.GetComponentInChildren<FloatingText>(true),
+                        UIScaleClamper.ReferenceResolutionWidth, made[3].GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement);
                 });
                 Assert.Equal(1f, alpha);
                 Assert.Equal("Drag to rotate", tip);
                 Assert.Equal("\u2728|Saved", shown);
                 Assert.Null(left);
                 Assert.Equal(1080f * 1.8f, width, 2);
+                Assert.Equal(1f / 1.8f, doc.transform.scale.x, 3);
+                Assert.Equal(180f, doc.style.width.value.value, 2);
             }
             finally { Application.logMessageReceived -= onLog; }
             Assert.Empty(errors);
