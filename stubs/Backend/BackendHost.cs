@@ -124,6 +124,9 @@ namespace Backend
         public void SetPlayerFlags(string playerId, bool isInternal, bool canEditSwitchboard) =>
             State.UpdatePlayer(playerId, p => { p["isInternal"] = isInternal; p["canEditSwitchboard"] = canEditSwitchboard; });
 
+        /// <summary>The minimal GLB mesh the stand-in's mesh providers answer with.</summary>
+        public static byte[] PlaceholderMesh(string name) => Media.Glb(name);
+
         public Task SetMaintenanceAsync(bool active, string message) =>
             State.Hub<SwitchboardHub>().Clients.All.SendAsync("MaintenanceChanged", active, message);
 

@@ -45,7 +45,7 @@ namespace Backend
             var id = Web.CallerId(ctx);
             if (id == null) return null;
             var claims = Jwt.Read(ctx.Request.Headers.Authorization.ToString().Replace("Bearer ", ""));
-            return state.Players.Get(id) ?? Ensure(state, id, (string)claims?["email"], (string)claims?["name"], false);
+            return StaffAccounts.Mark(state, state.Players.Get(id) ?? Ensure(state, id, (string)claims?["email"], (string)claims?["name"], false));
         }
 
         public static void Map(WebApplication app, State state)

@@ -34,6 +34,7 @@ namespace Game.Tests
                 Application.DataRoot = TempDir();
                 HostServicesInstaller.Install();
                 PelnoRo.CoreServices.UI = null; // the tools run unattended: no player answers cost confirmations
+                PelnoRo.CoreServices.ImageProcessor = new UnityImageProcessor();
                 bool ready = false;
                 Action onReady = () => ready = true;
                 AIManager.AiReady.SubscribePermanent(onReady);
@@ -103,6 +104,27 @@ namespace Game.Tests
             return output.ToString();
         }
 
+        /// <summary>What the game logged while the console line ran, up to the first log line holding one of <paramref name="until"/>.</summary>
+        static string Logged(string line, int seconds, params string[] until)
+        {
+            var log = new StringBuilder();
+            Application.LogCallback onLog = (message, _, _) => { lock (log) log.AppendLine(message); };
+            string Text() { lock (log) return log.ToString(); }
+            Application.logMessageReceivedThreaded += onLog;
+            try
+            {
+                OnLoop(async () =>
+                {
+                    var words = line.Split(' ', 2);
+                    await (words[0] == "menu" ? HostEditor.Menu(words[1]) : words[0] == "call" ? HostEditor.Call(words[1]) : System.Threading.Tasks.Task.Run(() => HostConsole.Execute(line)));
+                    await UniTask.WaitUntil(() => until.Any(Text().Contains)).Timeout(TimeSpan.FromSeconds(seconds));
+                    return 0;
+                }, seconds + 30);
+            }
+            finally { Application.logMessageReceivedThreaded -= onLog; }
+            return Text();
+        }
+
         [Fact]
         public void LlmTestRunnerReportsItsSuites()
         {
@@ -134,15 +156,11 @@ namespace Game.Tests
         [Fact]
         public void MeshRigTesterFullPipelinePlacesARiggedMesh()
         {
-            var placed = OnLoop(async () =>
-            {
-                await HostEditor.Menu("CharacterMeshRigTester \"1. Test Full Pipeline (Switchboard)\"");
-                await UniTask.WaitUntil(() => GameObject.Find("[MeshRigTest] FullPipeline #0") != null).Timeout(TimeSpan.FromSeconds(60));
-                return GameObject.Find("[MeshRigTest] FullPipeline #0");
-            });
+            var log = Logged("menu CharacterMeshRigTester \"1. Test Full Pipeline (Switchboard)\"", 120, "[MeshRigTest] Placed", "FAILED");
 
+            Assert.Contains("Full pipeline SUCCESS", log);
             // Placed only after the rig step succeeded (the stand-in's rigged GLB is a plain mesh).
-            Assert.NotNull(placed.GetComponentInChildren<Renderer>(true));
+            Assert.NotNull(GameObject.Find("[MeshRigTest] FullPipeline #0").GetComponentInChildren<Renderer>(true));
             Assert.True(File.Exists(Path.Combine(PathLocations.GenerationCacheRoot, "MeshRigTest", "TestCharacter.glb")));
         }
 
@@ -173,6 +191,52 @@ namespace Game.Tests
             var folder = Path.Combine(PathLocations.SplatCacheRoot, "Quiet Harbor");
             Assert.Single(Directory.GetFiles(folder, "*.spz"));
             Assert.True(File.Exists(Path.Combine(folder, "collider.glb")));
+        }
+
+        [Fact]
+        public void SpriteSheetPreviewBuildsASheetFromInspectorImages()
+        {
+            var image = Path.Combine(TempDir(), "cover.png");
+            File.WriteAllBytes(image, new Texture2D(64, 64).EncodeToPNG());
+            OnLoop(async () => { HostEditor.Set($"SpriteSheetGenerationPreview referenceAtlas {image} coverImageOverride {image}"); await UniTask.NextFrame(); return 0; });
+
+            var log = Logged("menu SpriteSheetGenerationPreview Generate", 60, "Sprite sheet generation complete", "✗");
+
+            var folder = log.Split("All files saved to: ")[1].Split('<')[0];
+            Assert.True(File.Exists(Path.Combine(folder, "result_final.png")), log);
+        }
+
+        [Fact]
+        public void CleanerTesterSizesAndOrientsAMesh()
+        {
+            var basePath = Path.Combine(TempDir(), "crate");
+            File.WriteAllBytes(basePath + ".glb", BackendHost.PlaceholderMesh("crate"));
+
+            var printed = Printed(() => HostEditor.Call("CleanerTester.RunCleanerTest " + basePath).AsUniTask());
+
+            Assert.Contains("\"generationIsCorrect\": true", printed);
+            Assert.Matches("\"frontViewIndex\": [1-4]", printed);
+        }
+
+        [Fact]
+        public void SwitchboardDemotionTesterDemotesAtQuorumOne()
+        {
+            s.Host.SetPlayerFlags(PlayerManager.Obj.CurrentPlayer.playerId, isInternal: true, canEditSwitchboard: true);
+
+            var log = Logged("menu AppSwitchDemotionTester \"4. Test Quorum=1 (Instant Demotion)\"", 60, "Config restored.");
+
+            Assert.Contains("Config after update: quorum=1", log);
+            Assert.Contains("Vote 1/3: <color=green>demoted=True", log);
+        }
+
+        [Fact]
+        public void PolygonRoomTesterBuildsAnLShapedRoom()
+        {
+            Logged("menu PolygonRoomDebugTester \"Generate L-Shape\"", 20, "Wall Count");
+
+            var room = GameObject.Find("PolygonRoom_Debug").GetComponent<UnityRoom>();
+            Assert.Equal(6, room.WallCount);
+            OnLoop(async () => { await HostEditor.Menu("PolygonRoomDebugTester \"Clean Up\""); return 0; });
         }
     }
 }

@@ -15,7 +15,7 @@ using Newtonsoft.Json;
 
 namespace UnityEngine
 {
-    public static class HostEditor
+    public static partial class HostEditor
     {
 #pragma warning disable CA2255
         [ModuleInitializer]

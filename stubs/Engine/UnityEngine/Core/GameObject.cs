@@ -104,6 +104,8 @@ namespace UnityEngine
                 Debug.LogError($"AddComponent asking for invalid type {componentType}");
                 return null;
             }
+            if (!(m_Transform is RectTransform) && (componentType == typeof(RectTransform) || componentType.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>().Any(r => r.m_Type0 == typeof(RectTransform))))
+                m_Transform = m_Transform.HandOver(new RectTransform { m_GameObject = this }, m_Components);
             if (typeof(Transform).IsAssignableFrom(componentType)) return m_Transform;
             if (Attribute.IsDefined(componentType, typeof(DisallowMultipleComponent), true) && m_Components.Any(c => c.GetType() == componentType))
                 return null;

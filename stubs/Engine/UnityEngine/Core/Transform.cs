@@ -161,6 +161,19 @@ namespace UnityEngine
             if (!wasActive && nowActive) Lifecycle.Activate(go);
             else if (wasActive && !nowActive) Lifecycle.Deactivate(go);
         }
+        /// <summary>Gives this transform's place (pose, parent, children, component slot) to <paramref name="next"/>, as when a
+        /// RectTransform replaces a Transform.</summary>
+        internal Transform HandOver(Transform next, List<Component> components)
+        {
+            next.m_LocalPosition = m_LocalPosition; next.m_LocalRotation = m_LocalRotation; next.m_LocalScale = m_LocalScale;
+            next.m_Parent = m_Parent;
+            if (m_Parent != null) m_Parent.m_Children[m_Parent.m_Children.IndexOf(this)] = next;
+            foreach (var c in m_Children) { c.m_Parent = next; next.m_Children.Add(c); }
+            m_Children.Clear();
+            m_Parent = null;
+            components[components.IndexOf(this)] = next;
+            return next;
+        }
         internal void DetachFromParent()
         {
             m_Parent?.m_Children.Remove(this);

@@ -10,6 +10,7 @@ namespace UnityEngine
 
     public interface ICanvasRaycastFilter { bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera); }
 
+    [RequireComponent(typeof(RectTransform))]
     public sealed partial class Canvas : Behaviour
     {
         public delegate void WillRenderCanvases();
