@@ -590,11 +590,11 @@ public class GameProposalUI : BaseUI<GameProposalUI>
             GameVisualStyle = "Whimsical & Enchanted",
             Objective = "Retrieve the stolen iridescent feather. ✏️",
             Room = "An enchanted, peacock-filled grove. 🌲🦚",
-            Characters = new List<GameCharacter>
+            Characters = new List<AILib.GameCharacter>
             {
-                new GameCharacter { Name = "Amar", ShortDescription = "Adventurous forest explorer", IsPlayer = true },
-                new GameCharacter { Name = "Nisa", ShortDescription = "Regal Empress of Peacocks", IsPlayer = false },
-                new GameCharacter { Name = "Alex", ShortDescription = "Loyal, observant friend", IsPlayer = false }
+                new AILib.GameCharacter { Name = "Amar", ShortDescription = "Adventurous forest explorer", IsPlayer = true },
+                new AILib.GameCharacter { Name = "Nisa", ShortDescription = "Regal Empress of Peacocks", IsPlayer = false },
+                new AILib.GameCharacter { Name = "Alex", ShortDescription = "Loyal, observant friend", IsPlayer = false }
             },
             Length = GameLength.Short
         };

@@ -198,7 +198,7 @@ public class TitleUI : Singleton<TitleUI>
         {
             // Hide video, show image
             CoverImage.gameObject.SetActive(true);
-            CoverImage.SetupImageWithTexture(game.CoverImage?.ToTexture2D());
+            UIUtil.SetupImageWithTexture(CoverImage, game.CoverImage?.ToTexture2D());
             if (CoverVideo != null) CoverVideo.gameObject.SetActive(false);
         }
         else
@@ -244,7 +244,7 @@ public class TitleUI : Singleton<TitleUI>
         titleSetupSource?.TrySetResult();
 
         // Hide loading overlay once the frame rate has settled
-        await UniTaskUtils.WaitForStableFrameRate(threshold: 0.022f, consecutiveFrames: 10, timeoutSeconds: 6f);
+        await UniTaskUtils.WaitForStableFrameRate(stableFrameThreshold: 0.022f, stableFrameCount: 10, maxWaitTime: 6f);
         FullscreenFader.Obj.HideLoadingOverlay();
         FullscreenFader.Obj.FadeInView().Forget();
 

@@ -19,7 +19,8 @@ public enum DraveVexAnimation
     Stretch = 7,
     Turn = 8,
     Welcome = 9,
-    React = 10
+    React = 10,
+    Sad = 11
 }
 
 public enum DraveVexExpression
@@ -43,7 +44,8 @@ public enum DraveVexExpression
     Grin = 13,
     Angry_1 = 14,
     Angry_2 = 15,
-    Annoyed = 16
+    Annoyed = 16,
+    Sad = 17
 }
 
 public enum DraveVexState

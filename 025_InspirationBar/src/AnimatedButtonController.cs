@@ -21,7 +21,17 @@ public class AnimatedButtonController : MonoBehaviour, IPointerEnterHandler, IPo
         Medium,         // State 3
         Strong,         // State 4
         Maximum,        // State 5
-        Generating      // Loading/Processing state
+        Generating,     // Loading/Processing state
+        Empty = None,
+        Off = None,
+        First = Subtle,
+        Second = Medium,
+        Third = Strong,
+        Fourth = Maximum,
+        Foundation = Subtle,
+        Developing = Medium,
+        Excellent = Maximum,
+        Spectacular = Maximum
     }
 
     [Header("Button State")]

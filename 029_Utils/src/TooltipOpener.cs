@@ -1,3 +1,5 @@
+using System;
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 
@@ -10,6 +12,26 @@ public class TooltipOpener : MonoBehaviour, IPointerEnterHandler, IPointerExitHa
     [TextArea] public string text;
 
     private static TooltipOpener pinned;
+    private Func<string> textFunction;
+    private TextAlignmentOptions alignment = TextAlignmentOptions.BottomLeft;
+
+    private string CurrentText => textFunction != null ? textFunction() : text;
+
+    public void SetText(string value)
+    {
+        text = value;
+        textFunction = null;
+    }
+
+    public void SetTextFunction(Func<string> function)
+    {
+        textFunction = function;
+    }
+
+    public void SetAlignment(TextAlignmentOptions value)
+    {
+        alignment = value;
+    }
 
     public static bool IsPinned => pinned != null;
 
@@ -21,7 +43,7 @@ public class TooltipOpener : MonoBehaviour, IPointerEnterHandler, IPointerExitHa
     public void OnPointerEnter(PointerEventData eventData)
     {
         if (IsPinned) return;
-        TooltipPopup.OpenAtObject(text, gameObject);
+        TooltipPopup.OpenAtObject(CurrentText, gameObject, alignment);
     }
 
     public void OnPointerExit(PointerEventData eventData)
@@ -37,7 +59,7 @@ public class TooltipOpener : MonoBehaviour, IPointerEnterHandler, IPointerExitHa
             TooltipPopup.Close();
             return;
         }
-        TooltipPopup.OpenAtObject(text, gameObject);
+        TooltipPopup.OpenAtObject(CurrentText, gameObject, alignment);
         pinned = this;
     }
 

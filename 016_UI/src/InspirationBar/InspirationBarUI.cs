@@ -197,7 +197,7 @@ namespace InspirationBar
             currentScore = inspiration.Score.TotalScore;
             lastQueuedScore = currentScore;
             progressUI?.Initialize(currentScore);
-            animatedButtonController.SetState(InspirationLevelSystem.Levels[CurrentLevel].ButtonState, animated: false, true);
+            animatedButtonController.SetState(InspirationLevelSystem.Levels[CurrentLevel].ButtonState, animate: false, true);
             hintBubble?.UpdateHints(InspirationHintGenerator.Generate(inspiration, currentScore));
 
             // The bar stays visible only while inspiration holds some data.
@@ -223,7 +223,7 @@ namespace InspirationBar
             currentScore = 0f;
             lastQueuedScore = 0f;
             progressUI?.Initialize(0f);
-            animatedButtonController.SetState(AnimatedButtonController.ButtonState.Empty, animated: false, true);
+            animatedButtonController.SetState(AnimatedButtonController.ButtonState.Empty, animate: false, true);
             gameObject.SetActive(false);
         }
 
@@ -289,7 +289,7 @@ namespace InspirationBar
             currentScore = score;
             progressUI?.SetTargetScore(currentScore);
             animatedButtonController.SetState(InspirationLevelSystem.Levels[CurrentLevel].ButtonState,
-                 animated: true, true);
+                 animate: true, true);
         }
 
         private void ApplyNextPendingScore()
@@ -300,7 +300,7 @@ namespace InspirationBar
 
             currentScore = nextScore;
             progressUI?.SetTargetScore(currentScore);
-            animatedButtonController.SetState(InspirationLevelSystem.Levels[CurrentLevel].ButtonState, animated: true, true);
+            animatedButtonController.SetState(InspirationLevelSystem.Levels[CurrentLevel].ButtonState, animate: true, true);
         }
 
         private void QueueScoreUpdatesForPopupHits(float fromScore, float toScore, int popupCount)
@@ -340,7 +340,7 @@ namespace InspirationBar
             lastQueuedScore = 0f;
             pendingScoreUpdates.Clear();
             progressUI?.Reset();
-            animatedButtonController.SetState(AnimatedButtonController.ButtonState.Empty, animated: true, true); // Reset to empty button
+            animatedButtonController.SetState(AnimatedButtonController.ButtonState.Empty, animate: true, true); // Reset to empty button
             // The slide tween is killed as well, so a running slide does not keep moving the
             // hidden container.
             buttonHasAnimatedIn = false;  // Reset so button animates in again on next generation
@@ -356,7 +356,7 @@ namespace InspirationBar
             if (animatedButtonController != null)
             {
                 animatedButtonController.SetState(InspirationLevelSystem.Levels[level].ButtonState,
-                    animated: true, true);
+                    animate: true, true);
             }
             UpdateGenerateButtonVisibility();
         }

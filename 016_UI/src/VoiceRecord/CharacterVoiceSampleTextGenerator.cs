@@ -89,8 +89,7 @@ Generate a monologue where they introduce themselves, share something about thei
                 var result = await AIManager.Obj.LLM.Get<string>(
                     prompt,
                     logTitle,
-                    AILogType.General,
-                    maxTokenCount: 1024
+                    AILogType.General
                 );
 
                 // A null or empty reply is treated like an unavailable model, so the same fallback

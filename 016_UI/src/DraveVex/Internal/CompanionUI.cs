@@ -373,8 +373,8 @@ namespace DraveVex.Internal
 				message,
 				GetCompanionScreenPosition,
 				style: companionStyle,
-				speechAudioPath: forgeVoiceID,
-				onBegin: () =>
+				voiceID: forgeVoiceID,
+				onStart: () =>
 				{
 					onStart?.Invoke();
 					Singleton<CompanionManager>.Obj?.Avatar?.TriggerDelayedEmotion(message, emotion);
@@ -406,9 +406,8 @@ namespace DraveVex.Internal
 					}
 					Singleton<PlayerSpeechUI>.Obj.ShowHeader(summary);
 				},
-				speakerLabel: "Forge",
-				onQueuedComplete: onComplete,
-				fixedPosition: true);
+				speakerName: "Forge",
+				onAudioComplete: onComplete);
 		}
 
 		private Vector2 GetCompanionScreenPosition()

@@ -97,7 +97,7 @@ namespace PlayerSpeech.Internal
 				state = AnimatedButtonController.ButtonState.Fourth;
 			}
 			
-			animatedButtonController.SetState(state, animate: true, updateGlow: true);
+			animatedButtonController.SetState(state, animate: true, updateIdleState: true);
 		}
 
 		#endregion
