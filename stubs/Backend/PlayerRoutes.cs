@@ -11,13 +11,14 @@ namespace Backend
         static readonly string[] ClientFields = { "displayName", "name", "channelName", "profileImagePath" };
 
         public const int StartingCredits = 100;
+        public const int StartingInvites = 3;
 
         public static JObject NewPlayer(string id, string email, string name) => new()
         {
             ["playerId"] = id, ["email"] = email, ["displayName"] = name, ["name"] = name,
             ["availableCredits"] = StartingCredits, ["creditsPurchased"] = 0, ["creditsSpent"] = 0,
             ["gamesCreated"] = 0, ["gamesPlayed"] = 0, ["isInternal"] = false, ["canEditSwitchboard"] = false,
-            ["isVip"] = false, ["vipExpirationUtc"] = null, ["vipPurchaseStore"] = null, ["referralBalance"] = 0,
+            ["isVip"] = false, ["vipExpirationUtc"] = null, ["vipPurchaseStore"] = null, ["referralBalance"] = StartingInvites,
             ["profileImagePath"] = null, ["moneySpentOnCredits"] = 0m, ["totalSpendUsd"] = 0m,
             ["totalForgeConversationCost"] = 0m, ["cappedLlmCostUsd"] = 0m, ["likedGameIds"] = new JArray(),
             ["deviceTokens"] = new JArray(), ["createdAtUtc"] = DateTime.UtcNow, ["lastLoginUtc"] = null,

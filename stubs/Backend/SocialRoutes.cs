@@ -208,7 +208,7 @@ namespace Backend
                 });
             });
 
-            // Invites a friend by email (or just makes a code); the inviter's referral balance grows when the friend signs in.
+            // Invites a friend by email, spending one of the inviter's invites (referralBalance), or just makes a code.
             app.MapPost("/referral", async (HttpContext ctx) =>
             {
                 var me = PlayerRoutes.Caller(state, ctx);
@@ -218,8 +218,10 @@ namespace Backend
                     return Web.Error(400, "not an email address");
                 if (email != null && state.Referrals.All(r => string.Equals((string)r["email"], email, StringComparison.OrdinalIgnoreCase)).Count > 0)
                     return Web.Error(409, "already invited");
+                if (email != null && (int)(me["referralBalance"] ?? 0) <= 0) return Web.Error(403, "no invites left");
                 var code = State.NewId().Substring(0, 8).ToUpperInvariant();
                 state.Referrals.Put(code, new JObject { ["code"] = code, ["inviterId"] = me["playerId"], ["email"] = email, ["createdAt"] = DateTime.UtcNow });
+                if (email != null) { me["referralBalance"] = (int)me["referralBalance"] - 1; state.Players.Put((string)me["playerId"], me); }
                 return Web.Json(new JObject { ["success"] = true, ["referralCode"] = code, ["referralUrl"] = state.BaseUrl + "/r/" + code, ["email"] = email });
             });
         }
