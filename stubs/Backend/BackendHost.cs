@@ -117,6 +117,9 @@ namespace Backend
         /// <summary>Expires every unpaid checkout session now (its lifetime ended unpaid); returns how many.</summary>
         public int ExpireCheckouts() => PaymentRoutes.ExpirePending(State);
 
+        /// <summary>Grants a player free credits from the pool, as the server's pool does; the client shows and claims it.</summary>
+        public void GrantPoolCredits(string playerId, int amount) => PoolGrants.Grant(State, playerId, amount);
+
         /// <summary>Accepts a store transaction id, as the store's receipt check would; a later validate-purchase with it succeeds.</summary>
         public void AcceptStoreTransaction(string transactionId) => State.AcceptedTransactions[transactionId] = true;
 

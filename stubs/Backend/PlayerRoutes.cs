@@ -38,7 +38,7 @@ namespace Backend
             {
                 if (login) p["lastLoginUtc"] = DateTime.UtcNow;
                 p["lastActiveUtc"] = DateTime.UtcNow;
-            }, () => NewPlayer(id, email ?? id + "@localhost", name ?? (email ?? id).Split('@')[0]));
+            }, () => PoolGrants.OnSignUp(NewPlayer(id, email ?? id + "@localhost", name ?? (email ?? id).Split('@')[0])));
 
         /// <summary>The signed-in player's record, made on first sight of a valid token.</summary>
         public static JObject Caller(State state, HttpContext ctx)
