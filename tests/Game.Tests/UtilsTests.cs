@@ -70,7 +70,7 @@ namespace Game.Tests
                 Assert.Equal(180f, doc.style.width.value.value, 2);
             }
             finally { Application.logMessageReceived -= onLog; }
-            Assert.Empty(errors);
+            Assert.True(errors.Count == 0, string.Join("\n", errors));
         }
 
         [Fact]
