@@ -26,6 +26,15 @@ public static class Program
         UtilsScene.TopCanvas(),
         UtilsScene.Fader(),
         UtilsScene.Manager(),
+        CompanionScene.IntroCover(),
+        CompanionScene.Title(),
+        CompanionScene.SpeechBubbles(),
+        CompanionScene.Hub(),
+        CompanionScene.SpeechInput(),
+        CompanionScene.InspirationPanels(),
+        CompanionScene.GenerationSequence(),
+        UiScene.Document(nameof(GameProposalUI), typeof(GameProposalUI)),
+        UiScene.Document(nameof(GenerationQualityInfoUI), typeof(GenerationQualityInfoUI)),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));

@@ -94,13 +94,13 @@ namespace DraveVex.Internal
         [SerializeField] RectTransform panelContainer;
         [SerializeField] RectTransform panelBounds;
 
-        PrefsCache<List<PanelData>> panelStateCache;
-        private List<PanelData> activePanels;
-        private List<TextMeshProUGUI> spawnedEmoji;
-        private List<Image> spawnedImages;
+        PrefsCache<List<PanelData>> panelStateCache = new("InspirationPanelState", new List<PanelData>());
+        private List<PanelData> activePanels = new();
+        private List<TextMeshProUGUI> spawnedEmoji = new();
+        private List<Image> spawnedImages = new();
         
         // Track individual panel sizes to detect changes
-        Dictionary<RectTransform, Vector2> panelSizes;
+        Dictionary<RectTransform, Vector2> panelSizes = new();
         int currentEdgeIndex = 0;
         bool isRestoringState = false;
         bool hasSizeChangeThisFrame = false;
