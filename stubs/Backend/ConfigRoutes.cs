@@ -171,8 +171,12 @@ namespace Backend
             };
         }
 
-        static void SaveConfig(State state, JObject config) =>
-            File.WriteAllText(Path.Combine(state.DataDir, "switchboard.json"), config.ToString());
+        static void SaveConfig(State state, JObject config)
+        {
+            var path = Path.Combine(state.DataDir, "switchboard.json");
+            File.WriteAllText(path + ".tmp", config.ToString());
+            File.Move(path + ".tmp", path, true);
+        }
     }
 
     /// <summary>The switchboard hub: the server pushes RefreshConfig, MaintenanceChanged(bool,string), MaintenanceWarning(string).</summary>

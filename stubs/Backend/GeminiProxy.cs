@@ -56,7 +56,9 @@ namespace Backend
                 if (allowed?.Count > 0) tools = tools.Where(t => allowed.Contains(t.Item1)).ToList();
                 var schema = (config["responseJsonSchema"] ?? config["responseSchema"] ?? config["response_schema"]) as JObject;
                 bool json = ((string)config["responseMimeType"])?.Contains("json") == true;
-                var answer = OpenAIProxy.Decide(text, tools, (string)fcc?["mode"] == "ANY", allowed?.Count == 1 ? allowed[0] : null, schema, json);
+                var lastUser = contents.OfType<JObject>().LastOrDefault(c => (string)c["role"] != "model" && c["parts"]?.Any(p => p["text"] != null) == true);
+                var answer = OpenAIProxy.Decide(text, tools, (string)fcc?["mode"] == "ANY", allowed?.Count == 1 ? allowed[0] : null, schema, json,
+                    tools.Count > 0 && lastUser != null ? SchemaFiller.TextOf(lastUser) : null);
                 if (answer.ToolName != null)
                     parts.Add(new JObject { ["functionCall"] = new JObject { ["name"] = answer.ToolName, ["args"] = JObject.Parse(answer.Arguments) } });
                 else

@@ -104,8 +104,8 @@ namespace Backend
                 var tool = tools.FirstOrDefault(t => t.name == forcedTool);
                 if (tool.name == null)
                 {
-                    var lower = text.ToLowerInvariant();
-                    tool = tools.OrderByDescending(t => lower.Contains(t.name.ToLowerInvariant()) ? 2 : Overlap(lower, t.description)).First();
+                    string lower = text.ToLowerInvariant(), latest = focus?.ToLowerInvariant() ?? "";
+                    tool = tools.OrderByDescending(t => latest.Contains(t.name.ToLowerInvariant()) ? 3 : lower.Contains(t.name.ToLowerInvariant()) ? 2 : Overlap(lower, t.description)).First();
                 }
                 answer.ToolName = tool.name;
                 answer.Arguments = new SchemaFiller(text, tool.parameters, focus).Fill(tool.parameters ?? new JObject { ["type"] = "object" }, tool.name).ToString(Formatting.None);

@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 
 namespace Backend
 {
-    internal sealed class SchemaFiller
+    internal sealed partial class SchemaFiller
     {
         static readonly HashSet<string> Stop = new(StringComparer.OrdinalIgnoreCase)
         {
@@ -57,7 +57,7 @@ namespace Backend
             }
             foreach (Match m in Regex.Matches(requestText, "\\b\\w*(?:Id|ID)\\s*[:=]\\s*([A-Za-z0-9_\\-]{1,64})\\b")) ids.Add(m.Groups[1].Value);
             // Names the instruction itself gives come first: its lists (the last one first), then its quoted values.
-            var focusQuoted = Regex.Matches(focus, "\"([^\"\\n]{2,40})\"").Select(m => m.Groups[1].Value.Trim())
+            var focusQuoted = Regex.Matches(focus, "\"([^\"\\n]{2,40})\"|(?<!\\p{L})'([^'\\n]{2,40})'(?!\\p{L})").Select(m => (m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value.Trim())
                 .Where(v => !v.Contains('{') && !v.Contains(':'));
             names = items.Select(i => i.Id)
                 .Concat(Enumerable.Reverse(lists).SelectMany(l => l.Items).Select(i => i.Id))
@@ -117,6 +117,7 @@ namespace Backend
             if (schema is not JObject s || depth > 12) return JValue.CreateNull();
             if (s["$ref"] is JValue r) return Fill(Resolve((string)r), name, depth + 1);
             if (s["const"] is JToken c) return c.DeepClone();
+            if (Given(s, name) is JToken given) return given;
             if (s["enum"] is JArray e && e.Count > 0) return PickEnum(Allowed(e, (string)s["description"]), name);
             foreach (var key in new[] { "anyOf", "oneOf" })
                 if (s[key] is JArray options && options.Count > 0)

@@ -52,6 +52,7 @@ namespace Game.Tests
                         // sends the same one), so this scene's AIManager gets it as a first push would give it.
                         var json = await BackendUtils.GetAsync<string>("switchboard/client-config");
                         AIManager.Obj.ApplySwitchboardConfig(PelnoRo.SwitchboardConfigExtensions.FromJson(json));
+                        LLMDefault.Instance = AIManager.Obj.LLM;
                         return made;
                     });
                 }
