@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using AILib;
+using Cysharp.Threading.Tasks;
+using InspirationBar;
+using PelnoRo.Models;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>The companion screens: the game proposal with its quality tiers and credit cost, and the inspiration levels.</summary>
+    public class CompanionUiTests : IClassFixture<UiTests.SignedIn>
+    {
+        public CompanionUiTests(UiTests.SignedIn signedIn) { }
+
+        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
+        {
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                PlayerLoopRunner.Step();
+                var task = work().AsTask();
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline) { PlayerLoopRunner.Step(); Thread.Sleep(5); }
+                Assert.True(task.IsCompleted, "timed out");
+                return task.GetAwaiter().GetResult();
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        static GamePrompt Idea() => new GamePrompt
+        {
+            GameTitle = "The Lighthouse Keeper", GameSummary = "Keep the lamp lit through the storm.", GameFictionGenre = FictionGenre.Mystery,
+            GameVisualStyle = "Moody", Objective = "Find who cut the lamp wire.", Room = "The lamp room.",
+            Characters = new List<AILib.GameCharacter> { new() { Name = "Ida", ShortDescription = "Keeper", IsPlayer = true }, new() { Name = "Bram", ShortDescription = "Sailor" } },
+        };
+
+        static string Credits(int n) => n.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>Prices every category at <paramref name="perCategory"/> credits times the tier's rank (Lite 1 … Ultra 5).</summary>
+        static PricingOverrides Pricing(int perCategory)
+        {
+            var p = new PricingOverrides { VipDiscountFraction = 0.2f };
+            foreach (var (tier, rank) in GenerationTierConfig.AllTiers.Select((t, i) => (t, i + 1)))
+                p.Cells[tier.ToString()] = GenerationTierConfig.AllCategories.ToDictionary(c => c.ToString(), c => new PricingOverrides.PricingCell { Credits = perCategory * rank });
+            return p;
+        }
+
+        /// <summary>Opens the proposal for an idea under the given prices, runs the player's clicks, and reads back what it shows.</summary>
+        static (string title, Dictionary<GenerationQuality, string> tiers, string balance, string cost, GamePrompt accepted, bool shortfall) Propose(int perCategory, string pick = null) =>
+            OnLoop(async () =>
+            {
+                GenerationTierConfig.ActivePricing = Pricing(perCategory);
+                var roots = SceneLoader.CreateRoots(new[] { UiScene.Document(nameof(GameProposalUI), typeof(GameProposalUI)), UiScene.Document("InsufficientCreditsUI", typeof(InsufficientCreditsUI)) });
+                await UniTask.Yield();
+                GamePrompt idea = Idea(), accepted = null;
+                GameProposalUI.Obj.Open(idea, () => accepted = idea, null);
+                await UniTask.Delay(200);
+                if (pick != null) Assert.StartsWith("clicked", HostUi.ClickElement(pick));
+                var root = roots[0].GetComponent<UIDocument>().rootVisualElement;
+                var shown = (root.Q<Label>("game-title").text,
+                    GenerationTierConfig.AllTiers.ToDictionary(q => q, q => root.Q(GenerationTierConfig.GetTierElementName(q)).Q<Label>(null, "gp-tier-cost-value").text),
+                    root.Q<Label>("credits-available").text, root.Q<Label>("accept-cost").text);
+                Assert.StartsWith("clicked", HostUi.ClickElement("accept-btn"));
+                await UniTask.Yield();
+                foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                GenerationTierConfig.ActivePricing = null;
+                return (shown.Item1, shown.Item2, shown.Item3, shown.Item4, accepted, InsufficientCreditsUI.Obj.IsOpen);
+            });
+
+        [Fact]
+        public void TheProposalShowsEachTiersCostAndCreatesTheGameAtThePickedTier()
+        {
+            var (title, tiers, balance, cost, accepted, shortfall) = Propose(1, "tier-high");
+            var pricing = Pricing(1);
+            Assert.Equal("The Lighthouse Keeper", title);
+            foreach (var q in GenerationTierConfig.AllTiers)
+                Assert.Equal($"{Credits(pricing.ComputeTotal(GenerationTierConfig.CreateUniform(q)))} Credits", tiers[q]);
+            Assert.Equal(Credits(Singleton<PlayerManager>.Obj.CurrentPlayer.availableCredits), balance);
+            Assert.Equal(Credits(pricing.ComputeTotal(GenerationTierConfig.CreateUniform(GenerationQuality.High))), cost);
+            Assert.Equal(GenerationQuality.High, accepted?.QualityTier);
+            Assert.False(shortfall);
+        }
+
+        [Fact]
+        public void ACostAboveTheBalanceOpensTheCreditShortfallInsteadOfCreating()
+        {
+            var (_, _, _, _, accepted, shortfall) = Propose(1000);
+            Assert.Null(accepted);
+            Assert.True(shortfall);
+        }
+
+        [Fact]
+        public void TheVipOnlyTierCannotBePickedByAPlayerWithoutVip()
+        {
+            var (_, _, _, cost, accepted, _) = Propose(1, "tier-ultra");
+            Assert.Equal(Credits(Pricing(1).ComputeTotal(GenerationTierConfig.CreateUniform(GenerationQuality.Medium))), cost);
+            Assert.Equal(GenerationQuality.Medium, accepted?.QualityTier);
+        }
+
+        [Fact]
+        public void InspirationLevelsRiseWithTheScoreAndLightTheButtonBrighter()
+        {
+            var levels = InspirationLevelSystem.Levels;
+            Assert.Equal(0, InspirationLevelSystem.GetLevelIndex(0f));
+            Assert.Equal(1, InspirationLevelSystem.GetLevelIndex(levels[1].MinScore));
+            Assert.Equal(0, InspirationLevelSystem.GetLevelIndex(levels[1].MinScore - 0.01f));
+            Assert.Equal(levels.Count - 1, InspirationLevelSystem.GetLevelIndex(100000f));
+            for (int i = 1; i < levels.Count; i++)
+                Assert.True((int)levels[i].ButtonState >= (int)levels[i - 1].ButtonState);
+            Assert.Equal(AnimatedButtonController.ButtonState.Maximum, levels[^1].ButtonState);
+        }
+    }
+}
