@@ -138,9 +138,9 @@ namespace Cysharp.Threading.Tasks.CompilerServices
         public void SetResult() => inner.SetResult();
         public void SetException(Exception exception) => inner.SetException(exception);
         public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
-            where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine => inner.AwaitOnCompleted(ref awaiter, ref stateMachine);
+            where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine { bool own = !ExecutionContext.IsFlowSuppressed(); var flow = own ? ExecutionContext.SuppressFlow() : default; try { inner.AwaitOnCompleted(ref awaiter, ref stateMachine); } finally { if (own) flow.Undo(); } }
         public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
-            where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine => inner.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
+            where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine { bool own = !ExecutionContext.IsFlowSuppressed(); var flow = own ? ExecutionContext.SuppressFlow() : default; try { inner.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine); } finally { if (own) flow.Undo(); } }
     }
 
     public struct AsyncUniTaskMethodBuilder<T>
@@ -153,9 +153,9 @@ namespace Cysharp.Threading.Tasks.CompilerServices
         public void SetResult(T result) => inner.SetResult(result);
         public void SetException(Exception exception) => inner.SetException(exception);
         public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
-            where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine => inner.AwaitOnCompleted(ref awaiter, ref stateMachine);
+            where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine { bool own = !ExecutionContext.IsFlowSuppressed(); var flow = own ? ExecutionContext.SuppressFlow() : default; try { inner.AwaitOnCompleted(ref awaiter, ref stateMachine); } finally { if (own) flow.Undo(); } }
         public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
-            where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine => inner.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
+            where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine { bool own = !ExecutionContext.IsFlowSuppressed(); var flow = own ? ExecutionContext.SuppressFlow() : default; try { inner.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine); } finally { if (own) flow.Undo(); } }
     }
 
     /// <summary>async UniTaskVoid: fire and forget; an exception other than cancellation is logged like UniTask's unobserved handler.</summary>
@@ -173,8 +173,8 @@ namespace Cysharp.Threading.Tasks.CompilerServices
             inner.SetResult();
         }
         public void AwaitOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
-            where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine => inner.AwaitOnCompleted(ref awaiter, ref stateMachine);
+            where TAwaiter : INotifyCompletion where TStateMachine : IAsyncStateMachine { bool own = !ExecutionContext.IsFlowSuppressed(); var flow = own ? ExecutionContext.SuppressFlow() : default; try { inner.AwaitOnCompleted(ref awaiter, ref stateMachine); } finally { if (own) flow.Undo(); } }
         public void AwaitUnsafeOnCompleted<TAwaiter, TStateMachine>(ref TAwaiter awaiter, ref TStateMachine stateMachine)
-            where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine => inner.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine);
+            where TAwaiter : ICriticalNotifyCompletion where TStateMachine : IAsyncStateMachine { bool own = !ExecutionContext.IsFlowSuppressed(); var flow = own ? ExecutionContext.SuppressFlow() : default; try { inner.AwaitUnsafeOnCompleted(ref awaiter, ref stateMachine); } finally { if (own) flow.Undo(); } }
     }
 }
