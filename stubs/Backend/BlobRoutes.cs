@@ -73,7 +73,7 @@ namespace Backend
 
             // Multipart: file + metadata (AssetMetadata JSON); the asset is stored at metadata.assetPath.
             app.MapPost("/games/{gameId}/assetUpload", (HttpContext ctx, string gameId) => Upload(state, ctx, gameId));
-            app.MapPost("/assets/upload", async (HttpContext ctx) => await Upload(state, ctx, null));
+            app.MapPost("/assets/upload", async (HttpContext ctx) => { return await Upload(state, ctx, null); });
 
             app.MapGet("/games/asset", (HttpContext ctx) =>
             {

@@ -239,5 +239,20 @@ namespace Game.Tests
             Assert.Equal(6, room.WallCount);
             OnLoop(async () => { await HostEditor.Menu("PolygonRoomDebugTester \"Clean Up\""); return 0; });
         }
+
+        [Fact]
+        public void OrientationVerifierCleansALibraryMeshAndWritesItsFront()
+        {
+            OnLoop(async () =>
+            {
+                await PelnoRo.CoreServices.File.UploadAssetAsync(BackendHost.PlaceholderMesh("lamp"), "game-orient/lamp.glb", "{\"assetType\":\"Object\"}");
+                return 0;
+            });
+
+            var log = Logged("menu OrientationVerifier \"2. Test 5 (clean + spawn + write)\"", 60, "Test done.", "No assets found.");
+
+            Assert.Contains("[OrientationVerifier] Wrote 1 to DB.", log);
+            Assert.Contains("\"verified\": 1", Logged("menu OrientationVerifier \"1. Audit\"", 20, "Audit complete"));
+        }
     }
 }
