@@ -102,6 +102,30 @@ public static class CompanionScene
                 Text(text, "Text", "");
             });
 
+    /// <summary>The inspiration bar: its level, progress fill and title, the hints bubble, level-up celebration and the Generate button.</summary>
+    public static SceneRoot InspirationBar() =>
+        SceneLoader.Root(nameof(InspirationBarUI), typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster), typeof(InspirationBarUI))
+            .With(root =>
+            {
+                root.GetComponent<Canvas>().sortingOrder = 15;
+                var progress = Child(root, "progressUI", typeof(InspirationBar.Internal.InspirationProgressUI));
+                Child(progress, "progressBackground", typeof(Image));
+                Child(progress, "progressForeground", typeof(Image), typeof(InspirationBarVisuals));
+                Text(progress, "levelText", "");
+                Text(progress, "titleText", "");
+                Child(root, "celebrationUI", typeof(InspirationBar.Internal.InspirationCelebrationUI));
+                var popups = Child(root, "textPopupsUI", typeof(InspirationBar.Internal.InspirationTextPopupsUI));
+                Child(popups, "spawnArea");
+                Child(popups, "barTarget");
+                var hint = Child(root, "hintBubble", typeof(HintBubble));
+                Child(ButtonWithLabel(hint, "exclamationButton", "!").gameObject, "exclamationIcon", typeof(Image));
+                var panel = Child(hint, "hintPanel", typeof(CanvasGroup));
+                Text(panel, "hintText", "");
+                var generate = Child(root, "generateButtonContainer");
+                ButtonWithLabel(generate, "generateButton", "Generate");
+                Child(generate, "animatedButtonController", typeof(Image), typeof(AnimatedButtonController));
+            });
+
     /// <summary>The title screen of a generated game: cover image or video, title, loading status, Start and replay-theme buttons.</summary>
     public static SceneRoot Title() =>
         SceneLoader.Root(nameof(TitleUI), typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster), typeof(TitleUI))

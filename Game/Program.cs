@@ -31,10 +31,12 @@ public static class Program
         CompanionScene.SpeechBubbles(),
         CompanionScene.Hub(),
         CompanionScene.SpeechInput(),
+        CompanionScene.InspirationBar(),
         CompanionScene.InspirationPanels(),
         CompanionScene.GenerationSequence(),
         UiScene.Document(nameof(GameProposalUI), typeof(GameProposalUI)),
         UiScene.Document(nameof(GenerationQualityInfoUI), typeof(GenerationQualityInfoUI)),
+        UiScene.Document("ShowInspirationUI", typeof(InspirationBar.UIToolkit.ShowInspirationUI)),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));
