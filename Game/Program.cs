@@ -37,6 +37,14 @@ public static class Program
         UiScene.Document(nameof(GameProposalUI), typeof(GameProposalUI)),
         UiScene.Document(nameof(GenerationQualityInfoUI), typeof(GenerationQualityInfoUI)),
         UiScene.Document("ShowInspirationUI", typeof(InspirationBar.UIToolkit.ShowInspirationUI)),
+        UiScene.Document(nameof(UI.GameViewUI), typeof(UI.GameViewUI)),
+        UiScene.Document(nameof(Feedback.FeedbackUI), typeof(Feedback.FeedbackUI)),
+        UiScene.Document(nameof(PasteGameIdPopupUI), typeof(PasteGameIdPopupUI)),
+        UiScene.BlurBackdrop(),
+        UiScene.Navigation(),
+        UiScene.GameCompleted(),
+        UiScene.DialogPrefabs(nameof(UI.NewUI.Profile.ProfilePanelUI)),
+        UiScene.Document(nameof(UI.NewUI.Notifications.NotificationBellHost), typeof(UI.NewUI.Notifications.NotificationBellHost)),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));

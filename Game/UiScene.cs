@@ -8,7 +8,7 @@ using Button = UnityEngine.UI.Button;
 using Image = UnityEngine.UI.Image;
 using UIDocument = UnityEngine.UIElements.UIDocument;
 
-public static class UiScene
+public static partial class UiScene
 {
     /// <summary>A screen shown by a UI Toolkit document named after it, scaled per platform by UIToolkitScaleClamper.</summary>
     public static SceneRoot Document(string name, params Type[] components)
