@@ -22,10 +22,16 @@ public static partial class UiScene
                 ButtonWithLabel(root, "fastForwardButton", "Fast Forward");
                 Child(Child(root, "aiLoadingSpinner"), "orb", typeof(Image));
 
-                var menu = Child(root, nameof(EscapeMenuUI), typeof(EscapeMenuUI));
-                ButtonWithLabel(menu, "menuButton", "Menu");
-                Child(menu, nameof(EscapeMenuPanelUI), typeof(UIDocument), typeof(EscapeMenuPanelUI));
+                EscapeMenu(root);
             });
+
+    /// <summary>The pause menu under <paramref name="parent"/>: its menu button and the UI Toolkit panel it toggles.</summary>
+    public static void EscapeMenu(GameObject parent)
+    {
+        var menu = Child(parent, nameof(EscapeMenuUI), typeof(EscapeMenuUI));
+        ButtonWithLabel(menu, "menuButton", "Menu");
+        Child(menu, nameof(EscapeMenuPanelUI), typeof(UIDocument), typeof(EscapeMenuPanelUI));
+    }
 
     /// <summary>The end-of-game screen: ending title and text, like/share/follow/publish, a comment box, replay and exits.
     /// Hidden until the game flow shows it.</summary>

@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using PelnoRo;
 using UnityEngine;
 using UnityEngine.Networking;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace Game.Tests
@@ -331,6 +332,167 @@ namespace Game.Tests
                 EscapeHandler.Unregister(closed);
                 EscapeHandler.Unregister(popup);
             }
+        }
+    
+        /// <summary>Steps frames until <paramref name="done"/> holds (or the time runs out).</summary>
+        static async UniTask Until(Func<bool> done, int seconds = 15)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done() && DateTime.UtcNow < deadline) await UniTask.Yield();
+        }
+
+        static async UniTask<string> Upload(string name, bool isPublic = false)
+        {
+            var id = "game-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            await BackendUtils.PostAsync<object>("games/uploadGameDef", new PelnoRo.Models.UploadGameDefinitionRequest { gameId = id, name = name, definition = new JObject { ["GameId"] = id, ["GameName"] = name } });
+            if (isPublic) await GamePersistenceClient.SetGameVisibility(id, true);
+            return id;
+        }
+
+        static string[] CardTitles() => UI.GameViewUI.Obj.GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement
+            .Query<UnityEngine.UIElements.Label>("Title").ToList().Select(l => l.text).ToArray();
+
+        [Fact]
+        public void TheLibraryListsThePlayersGamesAndPlaysThePickedOne()
+        {
+            string played = null;
+            SaveGameManager.OnPlayGame.SubscribePermanent(g => played ??= g.GameId);
+            var (id, listed) = OnLoop(async () =>
+            {
+                var gameId = await Upload("Harbor Lights");
+                var roots = SceneLoader.CreateRoots(new[] { UtilsScene.Fader(), UiScene.Document(nameof(UI.GameViewUI), typeof(UI.GameViewUI)) });
+                UI.GameViewUI.Obj.Open();
+                await Until(() => CardTitles().Contains("Harbor Lights"));
+                var titles = CardTitles();
+                HostUi.ClickElement("Harbor Lights");
+                await Until(() => HostUi.Describe().Contains("play-btn"));
+                HostUi.ClickElement("play-btn");
+                await Until(() => played != null);
+                foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                return (gameId, titles);
+            });
+            Assert.Contains("Harbor Lights", listed);
+            Assert.Equal(id, played);
+        }
+
+        [Fact]
+        public void TheLibrarySearchFiltersByTitleAndSortsByLikesOrNewest()
+        {
+            var (older, newer) = OnLoop(async () => (await Upload("Cove of Echoes", true), await Upload("Cove Lantern", true)));
+            var (_, token) = OtherPlayerWithToken("cove-fan@localhost");
+            using (var http = new HttpClient())
+            {
+                var like = new HttpRequestMessage(HttpMethod.Post, $"{s.Host.BaseUrl}/games/{older}/like");
+                like.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                Assert.True(http.SendAsync(like).Result.IsSuccessStatusCode);
+            }
+            var (searched, newest, liked) = OnLoop(async () =>
+            {
+                var roots = SceneLoader.CreateRoots(new[] { UiScene.Document(nameof(UI.GameViewUI), typeof(UI.GameViewUI)) });
+                UI.GameViewUI.Obj.Open();
+                await Until(() => CardTitles().Contains("Cove Lantern"));
+                HostUi.TypeInto("search-input", "cove");
+                await Until(() => CardTitles().All(t => t.StartsWith("Cove")));
+                var n = CardTitles();
+                HostUi.ClickElement("sort-button");
+                HostUi.ClickElement("sort-most-liked");
+                await UniTask.Yield();
+                var l = CardTitles();
+                HostUi.TypeInto("search-input", "echoes");
+                await Until(() => CardTitles().Length == 1);
+                var e = CardTitles();
+                foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                return (e, n, l);
+            });
+            Assert.Equal(new[] { "Cove Lantern", "Cove of Echoes" }, newest);
+            Assert.Equal(new[] { "Cove of Echoes", "Cove Lantern" }, liked);
+            Assert.Equal(new[] { "Cove of Echoes" }, searched);
+        }
+
+        [Fact]
+        public void TheFeedbackFormRefusesAnUnratedFormAndPostsARatedOne()
+        {
+            Feedback.FeedbackUI.RememberPlayedGameId("game-feedback");
+            var (refusal, stillOpen, closed) = OnLoop(async () =>
+            {
+                var roots = SceneLoader.CreateRoots(new[] { UiScene.BlurBackdrop(), UiScene.Document(nameof(Feedback.FeedbackUI), typeof(Feedback.FeedbackUI)) });
+                var form = Feedback.FeedbackUI.Obj;
+                form.Open();
+                await UniTask.Yield();
+                HostUi.ClickElement("submit-btn");
+                var status = form.GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement.Q<UnityEngine.UIElements.Label>("status").text;
+                bool open = form.gameObject.activeSelf;
+                HostUi.ClickElement("rating-8");
+                HostUi.TypeInto("feature-request-text", "More haunted lighthouses");
+                HostUi.ClickElement("submit-btn");
+                await Until(() => !form.gameObject.activeSelf);
+                bool done = !form.gameObject.activeSelf;
+                foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                return (status, open, done);
+            });
+            Assert.Equal("Please select a rating before submitting.", refusal);
+            Assert.True(stillOpen);
+            Assert.True(closed);
+            Assert.Contains("More haunted lighthouses", File.ReadAllText(Path.Combine(s.Host.DataDir, "feedback.json")));
+        }
+
+        [Fact]
+        public void ThePauseMenuOpensTheProfileWithThePlayersDataAndItsNotifications()
+        {
+            s.Host.NotifyAsync(s.PlayerId, "comment", "New comment", "Someone commented on your game").GetAwaiter().GetResult();
+            var (name, credits, notifications) = OnLoop(async () =>
+            {
+                var player = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                var roots = SceneLoader.CreateRoots(new[]
+                {
+                    UiScene.BlurBackdrop(), UiScene.DialogPrefabs(nameof(UI.NewUI.Profile.ProfilePanelUI)),
+                    SceneLoader.Root("Menu", typeof(RectTransform), typeof(Canvas)).With(UiScene.EscapeMenu),
+                });
+                await UniTask.Yield();
+                HostUi.ClickElement("Menu");
+                await UniTask.Yield();
+                HostUi.ClickElement("Profile");
+                await Until(() => HostUi.Describe().Contains("pt-credits-value"));
+                var root = UnityEngine.Object.FindFirstObjectByType<UI.NewUI.Profile.ProfilePanelUI>().GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement;
+                var n = root.Q<UnityEngine.UIElements.Label>("username").text;
+                var c = root.Q<UnityEngine.UIElements.Label>("pt-credits-value").text;
+                HostUi.ClickElement("bell-hex");
+                await Until(() => HostUi.Describe().Contains("New comment"));
+                var list = HostUi.Describe();
+                ((UI.NewUI.Profile.ProfilePanelUI)UnityEngine.Object.FindFirstObjectByType<UI.NewUI.Profile.ProfilePanelUI>()).ClosePopup();
+                foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                return (n == player.displayName, c == $"{player.availableCredits} Credits", list);
+            });
+            Assert.True(name);
+            Assert.True(credits);
+            Assert.Contains("New comment", notifications);
+        }
+
+        [Fact]
+        public void TheGameCompletedScreenShowsTheEndingAndSendsAComment()
+        {
+            var (title, comments) = OnLoop(async () =>
+            {
+                var gameId = await Upload("Lighthouse Keeper", true);
+                AIGameDefinition.SetCurrentGame(new AIGameDefinition
+                {
+                    GameId = gameId,
+                    Steps = new System.Collections.Generic.List<AIStep> { new AIStep { Complete = true, Ending = new EndingInfo { EndingTitle = "The Lamp Stays Lit" } } },
+                });
+                var roots = SceneLoader.CreateRoots(new[] { UiScene.GameCompleted() });
+                GameCompletedUI.Obj.gameObject.SetActive(true);
+                await UniTask.Yield();
+                var t = GameCompletedUI.Obj.transform.Find("endingTitleText").GetComponent<TMPro.TextMeshProUGUI>().text;
+                HostUi.TypeInto("commentInput", "What a finale");
+                HostUi.ClickElement("commentSendButton");
+                var input = GameCompletedUI.Obj.GetComponentInChildren<TMPro.TMP_InputField>();
+                await Until(() => input.text == "");
+                foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                AIGameDefinition.ClearCurrentGame();
+                return (t, await Backend.SocialClient.GetComments(gameId));
+            });
+            Assert.Equal("The Lamp Stays Lit", title);
+            Assert.Contains(comments, c => c.text == "What a finale");
         }
     }
 }
