@@ -42,5 +42,7 @@ public enum SerializationType
     Both = AI | JsonOnly,
     /// <summary>The default pretty print: the AI form.</summary>
     Default = AI,
-    All = AI | InternalPersistence | JsonOnly | File | AIObjectLoad | LanriNia | Minimal | Verbose | Contextual | Invisible | Serialization,
+    /// <summary>Every kind but the game's own saves: a member under the bare attribute is still saved (events keep their
+    /// rendered cutscenes, steps their requirements and branches); saves leave out only members naming InternalPersistence.</summary>
+    All = AI | JsonOnly | File | AIObjectLoad | LanriNia | Minimal | Verbose | Contextual | Invisible | Serialization,
 }

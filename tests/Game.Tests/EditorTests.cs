@@ -1,0 +1,198 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AILib;
+using AILib.Internal;
+using Backend;
+using Cysharp.Threading.Tasks;
+using GameEditor;
+using PelnoRo;
+using PelnoRo.Models;
+using UnityEngine;
+using UnityEngine.Networking;
+using UnityEngine.UIElements;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>The game editor's job (open a library game, edit, save) and the story-graph and regen rules under it.</summary>
+    public class EditorTests : IClassFixture<EditorTests.SignedIn>
+    {
+        public sealed class SignedIn : IDisposable
+        {
+            public readonly BackendHost Host;
+
+            public SignedIn()
+            {
+                Host = BackendHost.Start(0, TempDir());
+                OutsideHosts.BackendUrl = Host.BaseUrl;
+                Application.DataRoot = TempDir();
+                Browser.Install();
+                HostServicesInstaller.Install();
+                SaveGameManager.Init();
+                OnLoop(async () =>
+                {
+                    var auth = new GameObject("auth", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
+                    new GameObject("players", typeof(PlayerManager));
+                    CoreServices.Auth = new Bridge();
+                    await auth.InitializeAsync();
+                    Assert.True(await auth.InteractiveLoginAsync());
+                    return await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                });
+            }
+
+            public void Dispose() => Host.StopAsync().GetAwaiter().GetResult();
+
+            sealed class Bridge : ICoreAuthProvider
+            {
+                public string ApiBaseUrl => Singleton<BackendAuthProvider>.Obj.ApiBaseUrl;
+                public async Task<string> AcquireTokenAsync() => await Singleton<BackendAuthProvider>.Obj.AcquireTokenAsync();
+            }
+        }
+
+        public EditorTests(SignedIn _) { }
+
+        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
+        {
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                PlayerLoopRunner.Step();
+                var task = work().AsTask();
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline)
+                {
+                    PlayerLoopRunner.Step();
+                    Thread.Sleep(5);
+                }
+                Assert.True(task.IsCompleted, "timed out");
+                return task.GetAwaiter().GetResult();
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        static async UniTask Frames(int n = 3) { for (int i = 0; i < n; i++) await UniTask.Yield(); }
+
+        static string Click(string what) => HostUi.ClickElement(what);
+
+        /// <summary>A start step, a plain step, a choice of two options, and one ending for each option.</summary>
+        static AIGameDefinition ClockShop(string gameId)
+        {
+            AIStep Step(string name, params string[] requires) => new AIStep { Name = name, Description = name, RequiresSteps = requires.ToList(), Events = new List<AIGameEvent>() };
+            var choice = Step("confront_otto", "search_bench");
+            choice.Branches = new StepBranches
+            {
+                StepName = choice.Name, ChoicePrompt = "Accuse Otto or forgive him?",
+                Options = { new BranchOption { Name = "accuse", Description = "Accuse him", UnlocksSteps = { "otto_arrested" } },
+                            new BranchOption { Name = "forgive", Description = "Forgive him", UnlocksSteps = { "clock_restored" } } },
+            };
+            var arrested = Step("otto_arrested", "confront_otto");
+            arrested.Ending = new EndingInfo { EndingTitle = "Justice at Midnight" };
+            var restored = Step("clock_restored", "confront_otto");
+            restored.Ending = new EndingInfo { EndingTitle = "The Clock Chimes Again" };
+            return new AIGameDefinition
+            {
+                GameId = gameId,
+                StoryBrief = new AIStoryBrief { StoryTitle = "The Clock Shop" },
+                Steps = new List<AIStep> { Step("enter_shop"), Step("search_bench", "enter_shop"), choice, arrested, restored },
+            };
+        }
+
+        /// <summary>Puts the game in the player's library on the server only, the way a finished generation leaves it.</summary>
+        static async UniTask<string> InLibrary()
+        {
+            var gameId = "game-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var game = ClockShop(gameId);
+            AIGameDefinition.SetCurrentGame(game);
+            await GamePersistenceClient.UpdateGameDefinition(game);
+            AIGameDefinition.ClearCurrentGame();
+            return gameId;
+        }
+
+        /// <summary>A fresh editor as the scene holds it: created with the scene, hidden until opened.</summary>
+        static GameEditorUI NewEditor()
+        {
+            if (Singleton<GameEditorUI>.Obj != null) UnityEngine.Object.DestroyImmediate(Singleton<GameEditorUI>.Obj.gameObject);
+            var go = new GameObject("GameEditorUI");
+            go.SetActive(false);
+            go.AddComponent<UIDocument>();
+            return go.AddComponent<GameEditorUI>();
+        }
+
+        [Fact]
+        public void EditorOpensALibraryGameAndSavesAnEdit()
+        {
+            var gameId = OnLoop(async () =>
+            {
+                var id = await InLibrary();
+                await NewEditor().Open(id);
+                await Frames();
+                Assert.Contains("clicked", Click("Story Brief"));
+                Assert.Contains("typed", HostUi.TypeInto("The Clock Shop", "The Clockmaker's Shop"));
+                await Frames();
+                Assert.Contains("clicked", Click("save-btn"));
+                await Frames();
+                return id;
+            });
+
+            Assert.False(Singleton<GameEditorUI>.Obj.gameObject.activeSelf);
+            Assert.Equal("The Clockmaker's Shop", SaveGameManager.LoadGame(gameId).StoryBrief.StoryTitle);
+            var reopened = OnLoop(async () => await GamePersistenceClient.LoadGameDefinition(gameId));
+            Assert.Equal("The Clockmaker's Shop", reopened.StoryBrief.StoryTitle);
+        }
+
+        static VisualElement Shown() => Singleton<GameEditorUI>.Obj.GetComponent<UIDocument>().rootVisualElement;
+
+        [Fact]
+        public void StoryGraphShowsOnlyKeyStepsLayeredWithOneLabelledEdgePerOption()
+        {
+            var cards = OnLoop(async () =>
+            {
+                await NewEditor().Open(await InLibrary());
+                await Frames();
+                return Shown().Query<VisualElement>(className: "story-node").ToList()
+                    .Select(c => (title: c.Q<Label>(className: "story-node__title").text, top: c.style.top.value.value, left: c.style.left.value.value)).ToList();
+            });
+
+            Assert.Equal(new[] { "Enter Shop", "Confront Otto", "Justice at Midnight", "The Clock Chimes Again" }, cards.Select(c => c.title));
+            Assert.True(cards[0].top < cards[1].top && cards[1].top < cards[2].top);
+            Assert.Equal(cards[2].top, cards[3].top);
+            Assert.NotEqual(cards[2].left, cards[3].left);
+            Assert.Equal(new[] { "Accuse him", "Forgive him" }, Shown().Query<Label>(className: "story-edge__label").ToList().Select(l => l.text).OrderBy(t => t));
+        }
+
+        [Fact]
+        public void AFailedBranchRegenTellsThePlayerAndKeepsTheCharge()
+        {
+            var (before, after, told) = OnLoop(async () =>
+            {
+                SwitchboardConfig config = null;
+                Action<SwitchboardConfig> onConfig = c => config = c;
+                SwitchboardSync.ConfigReceived += onConfig;
+                try { await SwitchboardSync.RefreshFromServerAsync(true); }
+                finally { SwitchboardSync.ConfigReceived -= onConfig; }
+                GenerationTierConfig.ActivePricing = config.Pricing;
+                int balance = Singleton<PlayerManager>.Obj.CurrentPlayer.availableCredits;
+
+                await NewEditor().Open(await InLibrary());
+                await Frames();
+                Assert.Contains("clicked", Click("Confront Otto"));
+                await Frames();
+                Assert.Contains("clicked", Click("Regenerate Downstream"));
+                await Frames();
+                Assert.Contains("clicked", Click("Regenerate"));
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("regeneration failed")).Timeout(TimeSpan.FromSeconds(20));
+                Assert.Contains("clicked", Click("OK"));
+                return (balance, Singleton<PlayerManager>.Obj.CurrentPlayer.availableCredits, true);
+            });
+
+            Assert.True(told);
+            Assert.Equal(before - GenerationTierConfig.GetCreditCost(SwitchboardConfigExtensions.ActiveQualityLevel, DisplayCategory.CutscenePic), after);
+        }
+    }
+}
