@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using AILib;
-using AILib.Internal;
 using Backend;
 using Cysharp.Threading.Tasks;
 using GameEditor;
@@ -53,7 +52,12 @@ namespace Game.Tests
             }
         }
 
-        public EditorTests(SignedIn _) { }
+        private static SignedIn s;
+        public EditorTests(SignedIn fixture) { s = fixture; }
+
+        /// <summary>The definition the server keeps for the game, or null.</summary>
+        static string OnServer(string gameId) =>
+            Directory.GetFiles(s.Host.DataDir, gameId + ".json", SearchOption.AllDirectories).Select(File.ReadAllText).FirstOrDefault();
 
         static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"))).FullName;
 
@@ -136,7 +140,7 @@ namespace Game.Tests
                 Assert.Contains("typed", HostUi.TypeInto("The Clock Shop", "The Clockmaker's Shop"));
                 await Frames();
                 Assert.Contains("clicked", Click("save-btn"));
-                await Frames();
+                await UniTask.WaitUntil(() => OnServer(id)?.Contains("The Clockmaker's Shop") == true).Timeout(TimeSpan.FromSeconds(20));
                 return id;
             });
 
@@ -171,12 +175,7 @@ namespace Game.Tests
         {
             var (before, after, told) = OnLoop(async () =>
             {
-                SwitchboardConfig config = null;
-                Action<SwitchboardConfig> onConfig = c => config = c;
-                SwitchboardSync.ConfigReceived += onConfig;
-                try { await SwitchboardSync.RefreshFromServerAsync(true); }
-                finally { SwitchboardSync.ConfigReceived -= onConfig; }
-                GenerationTierConfig.ActivePricing = config.Pricing;
+                GenerationTierConfig.ActivePricing = SwitchboardConfigExtensions.FromJson(await BackendUtils.GetAsync<string>("switchboard/client-config")).Pricing;
                 int balance = Singleton<PlayerManager>.Obj.CurrentPlayer.availableCredits;
 
                 await NewEditor().Open(await InLibrary());
