@@ -37,6 +37,7 @@ public static class Program
         UiScene.Document(nameof(GameProposalUI), typeof(GameProposalUI)),
         UiScene.Document(nameof(GenerationQualityInfoUI), typeof(GenerationQualityInfoUI)),
         UiScene.Document("ShowInspirationUI", typeof(InspirationBar.UIToolkit.ShowInspirationUI)),
+        UiScene.Document("VoiceRecordUI", typeof(VoiceRecord.VoiceRecordUI)),
         UiScene.Document(nameof(UI.GameViewUI), typeof(UI.GameViewUI)),
         UiScene.Document(nameof(Feedback.FeedbackUI), typeof(Feedback.FeedbackUI)),
         UiScene.Document(nameof(PasteGameIdPopupUI), typeof(PasteGameIdPopupUI)),
