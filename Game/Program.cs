@@ -39,6 +39,7 @@ public static class Program
         UiScene.Document("ShowInspirationUI", typeof(InspirationBar.UIToolkit.ShowInspirationUI)),
         UiScene.Document("VoiceRecordUI", typeof(VoiceRecord.VoiceRecordUI)),
         UiScene.Document(nameof(UI.GameViewUI), typeof(UI.GameViewUI)),
+        UiScene.Document(nameof(GameEditor.GameEditorUI), typeof(GameEditor.GameEditorUI)),
         UiScene.Document(nameof(Feedback.FeedbackUI), typeof(Feedback.FeedbackUI)),
         UiScene.Document(nameof(PasteGameIdPopupUI), typeof(PasteGameIdPopupUI)),
         UiScene.BlurBackdrop(),
