@@ -494,5 +494,36 @@ namespace Game.Tests
             Assert.Equal("The Lamp Stays Lit", title);
             Assert.Contains(comments, c => c.text == "What a finale");
         }
+
+        [Fact]
+        public void ALevelUpIsCelebratedOnlyForAStepUpAndLeavesTheQueueWhenDismissed()
+        {
+            var gameId = OnLoop(async () => await Upload("Lantern Tides", true));
+            var (_, token) = OtherPlayerWithToken("level-fan@localhost");
+            using (var http = new HttpClient())
+                foreach (var (path, body) in new[] { ("like", "{}"), ("play", "{}"), ("comments", "\"Great\""), ("comments", "\"Again\""), ("comments", "\"More\""), ("comments", "\"Best\"") })
+                {
+                    var req = new HttpRequestMessage(HttpMethod.Post, $"{s.Host.BaseUrl}/games/{gameId}/{path}") { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") };
+                    req.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                    Assert.True(http.SendAsync(req).Result.IsSuccessStatusCode);
+                }
+            var (pending, refused, shown, after) = OnLoop(async () =>
+            {
+                var player = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                UI.NewUI.LevelUp.LevelUpCelebrationUI.Show(player.dreamLevel, player.dreamLevel);
+                bool r = !UI.NewUI.LevelUp.LevelUpCelebrationUI.IsShowing;
+                UI.NewUI.LevelUp.LevelUpCelebrationUI.Show(player.pendingLevelUpFrom, player.dreamLevel, player.recentScoreEntries);
+                await UniTask.Yield();
+                bool sh = UI.NewUI.LevelUp.LevelUpCelebrationUI.IsShowing && HostUi.Describe().Contains("Continue");
+                HostUi.ClickElement("Continue");
+                await Until(() => !UI.NewUI.LevelUp.LevelUpCelebrationUI.IsShowing);
+                await UniTask.Delay(200);
+                return (player.pendingLevelUpFrom, r, sh, (await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend()).pendingLevelUpFrom);
+            });
+            Assert.True(pending > 0);
+            Assert.True(refused);
+            Assert.True(shown);
+            Assert.Equal(0, after);
+        }
     }
 }
