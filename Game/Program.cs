@@ -47,6 +47,17 @@ public static class Program
         UiScene.GameCompleted(),
         UiScene.DialogPrefabs(nameof(UI.NewUI.Profile.ProfilePanelUI)),
         UiScene.Document(nameof(UI.NewUI.Notifications.NotificationBellHost), typeof(UI.NewUI.Notifications.NotificationBellHost)),
+        SceneLoader.Root(typeof(GameManager)),
+        SceneLoader.Root(typeof(RoomManager)),
+        GameScene.Builders(),
+        GameScene.Audio(),
+        GameScene.Cameras(),
+        SceneLoader.Root(typeof(GameTools)),
+        SceneLoader.Root(typeof(SpeechController)),
+        SceneLoader.Root(typeof(InteractionController)),
+        SceneLoader.Root(typeof(ItemController)),
+        GameScene.Emotes(),
+        GameScene.Companion(),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));

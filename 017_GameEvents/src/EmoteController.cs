@@ -34,8 +34,8 @@ public class EmoteController : Singleton<EmoteController>, ISubscriber
     /// </summary>
     [SerializeField] private List<EmoteMapping> emoteMappings;
 
-    private Dictionary<Emote, AnimationClip> emoteToClipMap;
-    private List<IDisposable> toolRegistrations;
+    private Dictionary<Emote, AnimationClip> emoteToClipMap = new();
+    private List<IDisposable> toolRegistrations = new();
 
     #region Unity Lifecycle
     private void OnEnable()
