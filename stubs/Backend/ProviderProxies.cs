@@ -73,11 +73,11 @@ namespace Backend
                         ["generation_id"] = gid, ["duration"] = seconds, ["file_size"] = bytes.Length,
                         ["encoding"] = new JObject { ["format"] = ext, ["sample_rate"] = ext == "mp3" ? 44100 : 22050 },
                         ["audio"] = Convert.ToBase64String(bytes),
-                        ["snippets"] = new JArray(new JArray(utterances.Select((u, i) => new JObject
+                        ["snippets"] = new JArray { new JArray(utterances.Select((u, i) => new JObject
                         {
                             ["id"] = State.NewId(), ["text"] = u["text"], ["generation_id"] = gid, ["utterance_index"] = i,
                             ["audio"] = Convert.ToBase64String(bytes), ["timestamps"] = WordTimes((string)u["text"], seconds),
-                        }))),
+                        })) },
                     };
                 }));
                 Web.RecordAiCall(state, ctx, "hume", context, text.Length, 0, 0);

@@ -64,11 +64,8 @@ namespace Game.Tests
         static async UniTask<AISwitchboard> SignInAndSetUpSwitchboard()
         {
             await SignIn();
-            SwitchboardConfig config = null;
-            Action<SwitchboardConfig> onConfig = c => config = c;
-            SwitchboardSync.ConfigReceived += onConfig;
-            try { await SwitchboardSync.RefreshFromServerAsync(true); }
-            finally { SwitchboardSync.ConfigReceived -= onConfig; }
+            // Read directly: SwitchboardSync would remember this config for the process and skip it for a later test's scene.
+            var config = SwitchboardConfigExtensions.FromJson(await BackendUtils.GetAsync<string>("switchboard/client-config"));
             Assert.NotNull(config);
             var switchboard = ProviderResolver.InitializeSwitchboard(config, SwitchboardConfigExtensions.ActiveQualityLevel, new Dictionary<string, object>());
             LLMDefault.Instance = switchboard.StoryLLM;
