@@ -57,6 +57,7 @@ public static class Program
         SceneLoader.Root(typeof(InteractionController)),
         SceneLoader.Root(typeof(ItemController)),
         GameScene.Emotes(),
+        GameScene.Companion(),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));
