@@ -58,6 +58,8 @@ public static class Program
         SceneLoader.Root(typeof(ItemController)),
         GameScene.Emotes(),
         GameScene.Companion(),
+        SceneLoader.Root(typeof(UIPrefabs)),
+        UiScene.Document(nameof(ChoiceBranch.ChoiceBranchUI), typeof(ChoiceBranch.ChoiceBranchUI)),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));
