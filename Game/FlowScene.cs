@@ -6,6 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Button = UnityEngine.UI.Button;
 using Image = UnityEngine.UI.Image;
+using Object = UnityEngine.Object;
 
 public static class FlowScene
 {
@@ -18,6 +19,16 @@ public static class FlowScene
                 var button = Child(root, "ToggleDevMenuButton", typeof(Image), typeof(Button));
                 Child(button, "Label", typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>().text = "Dev";
             });
+
+    /// <summary>The flow controller; its scene references point at the companion manager and the top and dev canvases.</summary>
+    public static SceneRoot GlobalControl() =>
+        SceneLoader.Root("GlobalControl", typeof(GlobalControl)).With(root =>
+        {
+            var control = root.GetComponent<GlobalControl>();
+            control.CompanionManager = Object.FindFirstObjectByType<CompanionManager>(FindObjectsInactive.Include);
+            control.TopCanvas = GameObject.Find("TopCanvas")?.GetComponent<Canvas>();
+            control.DevCanvas = GameObject.Find("DevCanvas")?.GetComponent<Canvas>();
+        });
 
     private static GameObject Child(GameObject parent, string name, params Type[] components)
     {

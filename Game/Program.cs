@@ -60,6 +60,7 @@ public static class Program
         GameScene.Companion(),
         SceneLoader.Root(typeof(UIPrefabs)),
         UiScene.Document(nameof(ChoiceBranch.ChoiceBranchUI), typeof(ChoiceBranch.ChoiceBranchUI)),
+        FlowScene.GlobalControl(),
     };
 
     public static int Main(string[] args) => PlayerHost.Exit(PlayerHost.Run(typeof(Program).Assembly, MainScene, Console.In));

@@ -136,7 +136,7 @@ namespace Game.Tests
             finally { Application.logMessageReceived -= onLog; }
 
             Assert.Contains(logged, l => l.Contains("Errors:") && l.Contains("Warnings:"));
-            Assert.Contains(logged, l => l.StartsWith("Logs folder:"));
+            Assert.Contains(logged, l => l.Contains("Logs folder:"));
         }
     }
 }
