@@ -205,7 +205,7 @@ public class UnityRoom : MonoBehaviour
         {
             Floor = Child("Floor");
             Floor.AddComponent<MeshFilter>();
-            Floor.AddComponent<MeshRenderer>();
+            Floor.AddComponent<MeshRenderer>().sharedMaterial = NewSurfaceMaterial("Floor");
             Floor.AddComponent<MeshCollider>();
         }
         if (Floor.GetComponent<NavMeshSurface>() == null) Floor.AddComponent<NavMeshSurface>();
@@ -213,7 +213,7 @@ public class UnityRoom : MonoBehaviour
         {
             Ceiling = Child("Ceiling");
             Ceiling.AddComponent<MeshFilter>();
-            Ceiling.AddComponent<MeshRenderer>();
+            Ceiling.AddComponent<MeshRenderer>().sharedMaterial = NewSurfaceMaterial("Ceiling");
             Ceiling.AddComponent<ObjectFade>();
         }
     }
@@ -278,7 +278,7 @@ public class UnityRoom : MonoBehaviour
         {
             go = new GameObject();
             go.AddComponent<MeshFilter>().sharedMesh = WallBoxMesh(WallThickness);
-            go.AddComponent<MeshRenderer>();
+            go.AddComponent<MeshRenderer>().sharedMaterial = NewSurfaceMaterial("Wall");
             go.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, WallThickness);
         }
         go.name = $"Wall {index}";
@@ -286,6 +286,9 @@ public class UnityRoom : MonoBehaviour
         if (go.GetComponentInChildren<ObjectFade>() == null) go.AddComponent<ObjectFade>();
         return go;
     }
+
+    private static Material NewSurfaceMaterial(string surface) =>
+        new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = surface };
 
     private static void ApplyMaterial(GameObject target, Material material)
     {
