@@ -1,4 +1,5 @@
 using System.Linq;
+using LanriNia;
 using LanriNia.Internal.RuleBased;
 using LanriNia.Internal.RuleBased.TabletopPlacement;
 using UnityEngine;
@@ -9,6 +10,23 @@ namespace Game.Tests
 {
     public class RoomBuildTests
     {
+        [Fact]
+        public void GeneratedWallTextureTilesEachWallByItsLength()
+        {
+            var room = Object.Instantiate(Resources.Load<GameObject>("Prefabs/RoomTemplate")).GetComponent<UnityRoom>();
+            room.InitializeFromPolygon(RoomShapes.LShape(8, 6), 3f);
+            var wallTex = new LanriNia.Internal.WallTextureResult { BaseColor = new PelnoRo.ImageData(4, 4), MetersPerTile = 2f };
+            room.ApplyWallTextures(wallTex, null, null, null);
+            room.WallTexturePending();
+            Assert.All(room.Walls, w =>
+            {
+                var mat = w.WallObject.GetComponent<Renderer>().material;
+                Assert.NotNull(mat.mainTexture);
+                Assert.Equal(w.Length / 2f, mat.mainTextureScale.x, 3);
+                Assert.Equal(1.5f, mat.mainTextureScale.y, 3);
+            });
+        }
+
         [Fact]
         public void TabletopLampGoesToTheSurfacesBackCorner()
         {
