@@ -222,6 +222,13 @@ namespace Game.Tests
                     var purchaseId = checkout.Substring(checkout.LastIndexOf('/') + 1);
                     var status = await BackendUtils.GetAsync<JObject>($"payments/stripe/purchase-status/{purchaseId}");
                     var player = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                    bool told = false;
+                    Action onFail = () => told = true;
+                    PurchaseCallbacks.OnCreditPurchaseFail += onFail;
+                    s.Host.ExpireCheckouts();
+                    for (var end = DateTime.UtcNow.AddSeconds(10); !told && DateTime.UtcNow < end;) await UniTask.Delay(100);
+                    PurchaseCallbacks.OnCreditPurchaseFail -= onFail;
+                    Assert.True(told, "the expired checkout was not told");
                     return (checkout, (string)status["status"], player.availableCredits);
                 });
             }

@@ -48,6 +48,7 @@ namespace Game.Tests
             {
                 var (alpha, tip, shown, left, width, doc) = OnLoop(async () =>
                 {
+                    Time.timeScale = 1f;
                     var made = SceneLoader.CreateRoots(new[] { UtilsScene.TopCanvas(), UtilsScene.Fader(), UtilsScene.Manager(), UiScene.Document("ScaleProbe") });
                     await UniTask.Yield();
                     await FullscreenFader.Obj.FadeToBlack();
@@ -57,7 +58,7 @@ namespace Game.Tests
                     var shownTexts = string.Join("|", Array.ConvertAll(text.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text));
                     string tipText = TooltipPopup.CurrentTooltip.tooltipText.text;
                     TooltipPopup.Close();
-                    await UniTask.Delay(1500);
+                    await UniTask.Delay(3000);
                     return (FullscreenFader.Obj.Alpha, tipText, shownTexts, UIInterface.TopCanvas.GetComponentInChildren<FloatingText>(true),
                         UIScaleClamper.ReferenceResolutionWidth, made[3].GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement);
                 });
