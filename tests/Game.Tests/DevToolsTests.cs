@@ -75,6 +75,9 @@ namespace Game.Tests
 
         static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N"))).FullName;
 
+        /// <summary>Game time a loop step stands for (a test may fast-forward a tool's own waits).</summary>
+        static float frame = 1f / 60f;
+
         static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 90)
         {
             var previous = SynchronizationContext.Current;
@@ -85,7 +88,7 @@ namespace Game.Tests
                 var deadline = DateTime.UtcNow.AddSeconds(seconds);
                 while (!task.IsCompleted && DateTime.UtcNow < deadline)
                 {
-                    PlayerLoopRunner.Step();
+                    PlayerLoopRunner.Step(1, frame);
                     Thread.Sleep(5);
                 }
                 Assert.True(task.IsCompleted, "timed out");
@@ -118,7 +121,7 @@ namespace Game.Tests
                 {
                     var words = line.Split(' ', 2);
                     await (words[0] == "menu" ? HostEditor.Menu(words[1]) : words[0] == "call" ? HostEditor.Call(words[1]) : System.Threading.Tasks.Task.Run(() => HostConsole.Execute(line)));
-                    await UniTask.WaitUntil(() => until.Any(Text().Contains)).Timeout(TimeSpan.FromSeconds(seconds));
+                    await UniTask.WaitUntil(() => until.Any(Text().Contains)).Timeout(TimeSpan.FromSeconds(seconds), DelayType.Realtime);
                     return 0;
                 }, seconds + 30);
             }
@@ -253,6 +256,19 @@ namespace Game.Tests
 
             Assert.Contains("[OrientationVerifier] Wrote 1 to DB.", log);
             Assert.Contains("\"verified\": 1", Logged("menu OrientationVerifier \"1. Audit\"", 20, "Audit complete"));
+        }
+
+        [Fact]
+        public void ObjRefValidatorGetsTheToolCallsItAsksFor()
+        {
+            frame = 0.3f; // its lead tests wait 30 s of game time each for tools it never registers
+            string log;
+            try { log = Logged("call PelnoRoObjRefValidatorTest.RunTests", 60, "Test tools unregistered"); }
+            finally { frame = 1f / 60f; }
+
+            Assert.Contains("Test 2 Results: TransferItem | Calls: 1 | Objects: player, fake_chest", log);
+            Assert.Contains("Test 6 Results: MoveObject | Calls: 1 | Objects: player", log);
+            Assert.Contains("Test 8: Function 'CompleteLead' not called yet", log);
         }
     }
 }
