@@ -105,7 +105,8 @@ namespace Backend
                 if (tool.name == null)
                 {
                     string lower = text.ToLowerInvariant(), latest = focus?.ToLowerInvariant() ?? "";
-                    tool = tools.OrderByDescending(t => latest.Contains(t.name.ToLowerInvariant()) ? 3 : lower.Contains(t.name.ToLowerInvariant()) ? 2 : Overlap(lower, t.description)).First();
+                    tool = tools.OrderByDescending(t => System.Text.RegularExpressions.Regex.IsMatch(focus ?? "", $@"\b{System.Text.RegularExpressions.Regex.Escape(t.name)}\b") ? 4
+                        : latest.Contains(t.name.ToLowerInvariant()) ? 3 : lower.Contains(t.name.ToLowerInvariant()) ? 2 : Overlap(lower, t.description)).First();
                 }
                 answer.ToolName = tool.name;
                 answer.Arguments = new SchemaFiller(text, tool.parameters, focus).Fill(tool.parameters ?? new JObject { ["type"] = "object" }, tool.name).ToString(Formatting.None);
