@@ -51,6 +51,8 @@ public static class CompanionScene
 
                 var header = Child(main, "headerController", typeof(HeaderController));
                 Text(header, "headerText", "");
+                Set(header.GetComponent<HeaderController>(), "rectTransform", header.transform);
+                Set(header.GetComponent<HeaderController>(), "parentRectTransform", main.transform);
 
                 var shrink = Child(root, "shrinkPanel", typeof(CanvasGroup));
                 ButtonWithLabel(shrink, "shrinkMicButton", "Mic");
@@ -163,6 +165,10 @@ public static class CompanionScene
     public static SceneRoot SpeechBubbles() =>
         SceneLoader.Root(nameof(SpeechBubbleManagerUI), typeof(RectTransform), typeof(Canvas), typeof(SpeechBubbleManagerUI))
             .With(root => root.GetComponent<Canvas>().sortingOrder = 25);
+
+    private static void Set(object target, string field, object value) =>
+        target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+            .SetValue(target, value);
 
     private static GameObject Child(GameObject parent, string name, params Type[] components)
     {
