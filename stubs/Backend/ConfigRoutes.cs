@@ -144,7 +144,7 @@ namespace Backend
             var chains = new (string[] categories, string[] lite, string[] high)[]
             {
                 (new[] { "StoryLLM", "GameplayLLM" }, new[] { "Gemini:2.5Flash", "OpenAI:GPT4oMini" }, new[] { "Gemini:2.5Pro", "OpenAI:GPT4o" }),
-                (new[] { "CompanionLLM" }, new[] { "OpenAI:GPT4oMini", "Gemini:2.5Flash" }, new[] { "OpenAI:GPT4o", "Gemini:2.5Pro" }),
+                (new[] { "CompanionLLM" }, new[] { "Gemini:3Flash", "OpenAI:GPT54Mini" }, new[] { "Gemini:3Flash", "OpenAI:GPT55" }),
                 (new[] { "CoverImage", "CutsceneImage", "MeshInputImage", "CharacterRefImage", "RoomTexture", "UIRestyler", "UIStyle" },
                     new[] { "Gemini:Flash", "Fal:FluxSchnell" }, new[] { "Gemini:Pro", "OpenAI:GPTImage2" }),
                 (new[] { "ObjectMesh", "CharacterMesh" }, new[] { "Trellis", "Tripo" }, new[] { "Tripo", "Meshy" }),
