@@ -270,5 +270,35 @@ namespace Game.Tests
             Assert.Contains("Test 6 Results: MoveObject | Calls: 1 | Objects: player", log);
             Assert.Contains("Test 8: Function 'CompleteLead' not called yet", log);
         }
+
+        [Fact]
+        public void SfxLibraryTesterFindsAndPlaysASoundEffect()
+        {
+            var log = Logged("menu SfxLibraryTester \"1. Search SFX Library (Single)\"", 30, "Playing clip", "MISS");
+
+            Assert.Contains("HIT</color> -- \"door creaking open slowly\" -> 5.0s clip", log);
+        }
+
+        [Fact]
+        public void SlackTestSendsTheGameCreatedMessageThroughTheServer()
+        {
+            // The developer's files and game the tool names (Windows paths: plain file names in the working folder here).
+            File.WriteAllText(@"C:\Users\devuser\Downloads\ForgeConversation.txt", "Forge conversation");
+            File.WriteAllText(@"C:\Users\devuser\Desktop\Current project WIP\PelnoRo\GenerationCache\LastGameGenSummary.txt", "Generation log");
+            OnLoop(async () =>
+            {
+                await HostEditor.Call("DreamFile.SaveDirectlyToBlob " + Convert.ToBase64String(new Texture2D(8, 8).EncodeToJPG()) + " \"game-D6512A/Cover Image/Chronos_Echo.jpg\"");
+                await HostEditor.Call("DreamFile.SaveDirectlyToBlob AAAAIGZ0eXBpc29t \"game-D6512A/Cover Video/Chronos_Echo.mp4\"");
+                return 0;
+            });
+
+            frame = 0.3f; // the notifier waits 5 s for the generation log
+            try { Logged("menu SlackNotifierTest \"Test Slack Notification\"", 30, "Test notification sent!"); }
+            finally { frame = 1f / 60f; }
+
+            var sent = File.ReadAllText(Path.Combine(s.Host.DataDir, "messages.json"));
+            Assert.Contains("Neon Echoes", sent);
+            Assert.Contains("game-test/ForgeConversation.txt", sent);
+        }
     }
 }

@@ -164,6 +164,7 @@ namespace UnityEngine
             if (t == typeof(string)) return text;
             if (t.IsEnum) return Enum.Parse(t, text, true);
             if (t == typeof(bool)) return bool.Parse(text);
+            if (t == typeof(byte[])) return System.Convert.FromBase64String(text);
             if (t.IsPrimitive || t == typeof(decimal)) return System.Convert.ChangeType(text, t, CultureInfo.InvariantCulture);
             return JsonConvert.DeserializeObject(text, t);
         }
