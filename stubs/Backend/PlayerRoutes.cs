@@ -165,7 +165,7 @@ namespace Backend
                 var updated = DreamScore.Award(state, id, DreamScore.Creations, points, "creations:" + (gameId ?? State.NewId()), gameId, (string)game?["name"], "Created a game");
                 if (body.Value<bool?>("notifyFollowers") == true)
                     foreach (var edge in state.Follows.All(e => (string)e["ownerId"] == id && (bool)e["followedBy"]))
-                        await NotificationRoutes.Add(state, (string)edge["otherId"], "friend_game", "New game", $"{me["displayName"]} made {game?["name"] ?? "a new game"}", id, (string)me["displayName"], gameId, 0);
+                        await NotificationRoutes.Add(state, (string)edge["otherId"], "FollowedPublished", "New game", $"{me["displayName"]} made {game?["name"] ?? "a new game"}", id, (string)me["displayName"], gameId, 0);
                 return Web.Json(WithUnseen(state, updated));
             });
 

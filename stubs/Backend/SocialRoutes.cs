@@ -34,7 +34,7 @@ namespace Backend
                 {
                     state.UpdatePlayer(creator, p => p["likesReceived"] = (int)p["likesReceived"] + 1);
                     DreamScore.Award(state, creator, DreamScore.Likes, DreamScore.PointsPerLike, "likes:" + gameId, gameId, (string)game["name"], "A player liked your game");
-                    _ = NotificationRoutes.Add(state, creator, "like", "New like", $"{me["displayName"]} liked {game["name"]}", myId, (string)me["displayName"], gameId, DreamScore.PointsPerLike);
+                    _ = NotificationRoutes.Add(state, creator, "GameLiked", "New like", $"{me["displayName"]} liked {game["name"]}", myId, (string)me["displayName"], gameId, DreamScore.PointsPerLike);
                 }
                 return Web.Json(new JObject { ["liked"] = liked, ["likeCount"] = state.Likes.All(l => (string)l["gameId"] == gameId).Count });
             });
@@ -64,7 +64,7 @@ namespace Backend
                 {
                     state.UpdatePlayer(creator, p => p["commentsReceived"] = (int)p["commentsReceived"] + 1);
                     DreamScore.Award(state, creator, DreamScore.Comments, DreamScore.PointsPerComment, "comments:" + gameId, gameId, (string)game["name"], "A player commented on your game");
-                    await NotificationRoutes.Add(state, creator, "comment", "New comment", text, (string)me["playerId"], (string)me["displayName"], gameId, DreamScore.PointsPerComment);
+                    await NotificationRoutes.Add(state, creator, "GameCommented", "New comment", text, (string)me["playerId"], (string)me["displayName"], gameId, DreamScore.PointsPerComment);
                 }
                 return Web.Json(Comment(state, row));
             });
@@ -274,7 +274,7 @@ namespace Backend
             var other = state.Players.Get(otherId);
             if (other == null) return Web.Error(404, "no such player");
             var mine = Link(state, me, other, follow);
-            if (follow) _ = NotificationRoutes.Add(state, otherId, "follow", "New follower", $"{me["displayName"]} follows you", myId, (string)me["displayName"], null, 0);
+            if (follow) _ = NotificationRoutes.Add(state, otherId, "NewFollower", "New follower", $"{me["displayName"]} follows you", myId, (string)me["displayName"], null, 0);
             return Web.Json(new JObject { ["following"] = mine["following"], ["followedBy"] = mine["followedBy"], ["blocked"] = mine["blocked"] });
         }
 
