@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Threading;
+using AILib;
+using AILib.Internal;
+using Backend;
+using Cysharp.Threading.Tasks;
+using PelnoRo;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>The game's top-level flow (GlobalControl) from the main scene, against the backend stand-in.</summary>
+    public class FlowTests
+    {
+        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 90)
+        {
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                PlayerLoopRunner.Step();
+                var task = work().AsTask();
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline)
+                {
+                    PlayerLoopRunner.Step();
+                    Thread.Sleep(5);
+                }
+                Assert.True(task.IsCompleted, "timed out");
+                return task.GetAwaiter().GetResult();
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        /// <summary>Signs in as an earlier run would (the session stays in the data folder), lets <paramref name="before"/> act on
+        /// the player, then creates the main scene and runs <paramref name="work"/> once the AI is ready.</summary>
+        static T FromTheStart<T>(Action<BackendHost, string> before, Func<UniTask<T>> work)
+        {
+            var host = BackendHost.Start(0, TempDir());
+            OutsideHosts.BackendUrl = host.BaseUrl;
+            Application.DataRoot = TempDir();
+            HostServicesInstaller.Install();
+            CoreServices.UI = null;
+            try
+            {
+                return OnLoop(async () =>
+                {
+                    var earlier = new GameObject("earlier run", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
+                    await earlier.InitializeAsync();
+                    Assert.True(await earlier.InteractiveLoginAsync());
+                    using (var http = new System.Net.Http.HttpClient())
+                    {
+                        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", await earlier.AcquireTokenAsync());
+                        before(host, (string)Newtonsoft.Json.Linq.JObject.Parse(await http.GetStringAsync(host.BaseUrl + "/players/me"))["playerId"]);
+                    }
+                    UnityEngine.Object.Destroy(earlier);
+                    await UniTask.Yield();
+
+                    bool ready = false;
+                    Action onReady = () => ready = true;
+                    AIManager.AiReady.Handlers += onReady;
+                    var roots = SceneLoader.CreateRoots(Program.MainScene);
+                    try
+                    {
+                        await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
+                        return await work();
+                    }
+                    finally
+                    {
+                        AIManager.AiReady.Handlers -= onReady;
+                        await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
+                        await SwitchboardSync.StopAsync();
+                        await PelnoRo.Shared.NotificationSync.StopAsync();
+                        foreach (var root in roots) UnityEngine.Object.Destroy(root);
+                    }
+                });
+            }
+            finally { host.StopAsync().GetAwaiter().GetResult(); }
+        }
+
+        [Fact]
+        public void AfterSignInTheStartEntersTheCompanionAndThePoolGrantPopupGrantsTheFreeCredits()
+        {
+            var (mode, popup, credits, pending) = FromTheStart((host, player) => host.GrantPoolCredits(player, 25), async () =>
+            {
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30));
+                Assert.StartsWith("clicked", HostUi.ClickElement("playbutton"));
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("Free Credits!")).Timeout(TimeSpan.FromSeconds(30));
+                var shown = HostUi.Describe();
+                Assert.StartsWith("clicked", HostUi.ClickElement("popup-ok"));
+                await UniTask.WaitUntil(() => PlayerManager.Obj.CurrentPlayer?.pendingPoolGrantMessage == null).Timeout(TimeSpan.FromSeconds(15));
+                return (GameFlow.CurrentMode, shown, PlayerManager.Obj.CurrentPlayer.availableCredits, PlayerManager.Obj.CurrentPlayer.pendingPoolGrantMessage);
+            });
+
+            Assert.Equal(GameModeType.LOADING, mode);
+            Assert.Contains("You've been granted 25 free credits", popup);
+            Assert.Equal(PlayerRoutesStartingCredits + 25, credits);
+            Assert.Null(pending);
+        }
+
+        const int PlayerRoutesStartingCredits = 100;
+    }
+}
