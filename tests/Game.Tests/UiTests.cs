@@ -532,5 +532,25 @@ namespace Game.Tests
             Assert.True(shown);
             Assert.Equal(0, after);
         }
+
+        [Fact]
+        public void AnArrivalToastShowsANewFollowerButLeavesALikeToTheScoreToast()
+        {
+            var shown = OnLoop(async () =>
+            {
+                var roots = SceneLoader.CreateRoots(new[] { UiScene.Document(nameof(UI.NewUI.Notifications.NotificationBellHost), typeof(UI.NewUI.Notifications.NotificationBellHost)) });
+                foreach (var t in new[] { typeof(UI.NewUI.DreamScoreToast.DreamScoreToastService), typeof(UI.NewUI.Notifications.NotificationArrivalToast) })
+                    t.GetMethod("Bootstrap", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+                await UniTask.Yield();
+                NotificationManager.Obj.OnLiveNotification(new PelnoRo.Models.NotificationDocument { type = "GameLiked", actorName = "Rook", gameName = "Tide Bell", gameId = "g-tide" });
+                NotificationManager.Obj.OnLiveNotification(new PelnoRo.Models.NotificationDocument { type = "NewFollower", actorName = "Wren" });
+                await UniTask.Yield();
+                var text = HostUi.Describe();
+                foreach (var r in roots.Append(GameObject.Find("DreamScoreToastService"))) UnityEngine.Object.Destroy(r);
+                return text;
+            });
+            Assert.Contains("started following you", shown);
+            Assert.DoesNotContain("Tide Bell", shown);
+        }
     }
 }
