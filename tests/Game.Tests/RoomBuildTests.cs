@@ -11,6 +11,14 @@ namespace Game.Tests
     public class RoomBuildTests
     {
         [Fact]
+        public void AnAnswerNamingAMeshPathLeavesTheVisualToBeGenerated()
+        {
+            var visual = Utils.JsonUtils.DeserializeFromAI<AIVisualObject>("{\"Name\":\"lamp\",\"MeshPath\":\"Brass lamp\",\"Description\":\"A brass lamp\"}");
+            Assert.Equal("lamp", visual.Name);
+            Assert.Null(visual.MeshPath);
+        }
+
+        [Fact]
         public void GeneratedWallTextureTilesEachWallByItsLength()
         {
             var room = Object.Instantiate(Resources.Load<GameObject>("Prefabs/RoomTemplate")).GetComponent<UnityRoom>();

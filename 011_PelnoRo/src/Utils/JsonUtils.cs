@@ -32,6 +32,7 @@ namespace Utils
         }
 
         private static readonly ExclusionResolver AIResolver = new ExclusionResolver(SerializationType.AI);
+        private static readonly ExclusionResolver AIAnswerResolver = new ExclusionResolver(SerializationType.AI | SerializationType.AIObjectLoad);
         private static readonly ExclusionResolver PersistenceResolver = new ExclusionResolver(SerializationType.InternalPersistence);
         private static bool initialized;
 
@@ -62,11 +63,14 @@ namespace Utils
 
         public static string SerializeForAI(object value) => JsonConvert.SerializeObject(value, CreateAIApiSettings());
 
-        /// <summary>Reads an AI answer, first stripping a markdown code fence around it.</summary>
+        /// <summary>Reads an AI answer, first stripping a markdown code fence around it; members not loaded from an AI answer
+        /// (<see cref="SerializationType.AIObjectLoad"/>) keep their values.</summary>
         public static T DeserializeFromAI<T>(string json)
         {
             if (json == null) return default;
-            return JsonConvert.DeserializeObject<T>(StripCodeFence(json), CreateAIApiSettings());
+            var settings = CreateAIApiSettings();
+            settings.ContractResolver = AIAnswerResolver;
+            return JsonConvert.DeserializeObject<T>(StripCodeFence(json), settings);
         }
 
         /// <summary>Reads T from the root, or from the named property when the root wraps it (e.g. {"data": {...}}).</summary>
