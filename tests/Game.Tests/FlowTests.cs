@@ -38,7 +38,7 @@ namespace Game.Tests
 
         /// <summary>Signs in as an earlier run would (the session stays in the data folder), lets <paramref name="before"/> act on
         /// the player, then creates the main scene and runs <paramref name="work"/> once the AI is ready.</summary>
-        static T FromTheStart<T>(Action<BackendHost, string> before, Func<UniTask<T>> work)
+        static T FromTheStart<T>(Action<BackendHost, string, System.Net.Http.HttpClient> before, Func<UniTask<T>> work)
         {
             var host = BackendHost.Start(0, TempDir());
             OutsideHosts.BackendUrl = host.BaseUrl;
@@ -55,7 +55,7 @@ namespace Game.Tests
                     using (var http = new System.Net.Http.HttpClient())
                     {
                         http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", await earlier.AcquireTokenAsync());
-                        before(host, (string)Newtonsoft.Json.Linq.JObject.Parse(await http.GetStringAsync(host.BaseUrl + "/players/me"))["playerId"]);
+                        before(host, (string)Newtonsoft.Json.Linq.JObject.Parse(await http.GetStringAsync(host.BaseUrl + "/players/me"))["playerId"], http);
                     }
                     UnityEngine.Object.Destroy(earlier);
                     await UniTask.Yield();
@@ -85,7 +85,7 @@ namespace Game.Tests
         [Fact]
         public void AfterSignInTheStartEntersTheCompanionAndThePoolGrantPopupGrantsTheFreeCredits()
         {
-            var (mode, popup, credits, pending) = FromTheStart((host, player) => host.GrantPoolCredits(player, 25), async () =>
+            var (mode, popup, credits, pending) = FromTheStart((host, player, _) => host.GrantPoolCredits(player, 25), async () =>
             {
                 await UniTask.WaitUntil(() => HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30));
                 Assert.StartsWith("clicked", HostUi.ClickElement("playbutton"));
@@ -100,6 +100,30 @@ namespace Game.Tests
             Assert.Contains("You've been granted 25 free credits", popup);
             Assert.Equal(PlayerRoutesStartingCredits + 25, credits);
             Assert.Null(pending);
+        }
+
+        [Fact]
+        public void APlayerWithoutCreditsIsStoppedBeforeAConfirmedIdeaIsGenerated()
+        {
+            var (popup, game) = FromTheStart((host, player, http) =>
+            {
+                host.SetPlayerFlags(player, true, false);
+                http.PostAsync(host.BaseUrl + "/players/credits", new System.Net.Http.StringContent("{\"creditAmount\":-1000}", System.Text.Encoding.UTF8, "application/json")).GetAwaiter().GetResult().EnsureSuccessStatusCode();
+                host.SetPlayerFlags(player, false, false);
+            }, async () =>
+            {
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30));
+                HostUi.ClickElement("playbutton");
+                await UniTask.WaitUntil(() => GameCreationLimitTracker.Obj.Limit != null && CompanionManager.Obj.CompanionInit.Initialized).Timeout(TimeSpan.FromSeconds(30));
+                CompanionManager.Obj.GenerationStartedEvent.Invoke(new GamePrompt { GameTitle = "The Clockmaker's Last Hour", Room = "A cluttered clock shop" });
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("Creation Limit")).Timeout(TimeSpan.FromSeconds(10));
+                var shown = HostUi.Describe();
+                HostUi.ClickElement("popup-ok");
+                return (shown, AIGameDefinition.CurrentGame);
+            });
+
+            Assert.Contains("You have no game creations left", popup);
+            Assert.Null(game);
         }
 
         const int PlayerRoutesStartingCredits = 100;
