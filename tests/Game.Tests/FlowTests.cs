@@ -105,7 +105,7 @@ namespace Game.Tests
         [Fact]
         public void APlayerWithoutCreditsIsStoppedBeforeAConfirmedIdeaIsGenerated()
         {
-            var (popup, game) = FromTheStart((host, player, http) =>
+            var (popup, status) = FromTheStart((host, player, http) =>
             {
                 host.SetPlayerFlags(player, true, false);
                 http.PostAsync(host.BaseUrl + "/players/credits", new System.Net.Http.StringContent("{\"creditAmount\":-1000}", System.Text.Encoding.UTF8, "application/json")).GetAwaiter().GetResult().EnsureSuccessStatusCode();
@@ -115,15 +115,16 @@ namespace Game.Tests
                 await UniTask.WaitUntil(() => HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30));
                 HostUi.ClickElement("playbutton");
                 await UniTask.WaitUntil(() => GameCreationLimitTracker.Obj.Limit != null && CompanionManager.Obj.CompanionInit.Initialized).Timeout(TimeSpan.FromSeconds(30));
-                CompanionManager.Obj.GenerationStartedEvent.Invoke(new GamePrompt { GameTitle = "The Clockmaker's Last Hour", Room = "A cluttered clock shop" });
+                var idea = new GamePrompt { GameTitle = "The Clockmaker's Last Hour", Room = "A cluttered clock shop" };
+                CompanionManager.Obj.GenerationStartedEvent.Invoke(idea);
                 await UniTask.WaitUntil(() => HostUi.Describe().Contains("Creation Limit")).Timeout(TimeSpan.FromSeconds(10));
                 var shown = HostUi.Describe();
                 HostUi.ClickElement("popup-ok");
-                return (shown, AIGameDefinition.CurrentGame);
+                return (shown, idea.GenerationStatus);
             });
 
             Assert.Contains("You have no game creations left", popup);
-            Assert.Null(game);
+            Assert.NotEqual(GenerationStatus.InProgress, status);
         }
 
         const int PlayerRoutesStartingCredits = 100;
