@@ -32,6 +32,8 @@ namespace Game.Tests
                 Browser.Install();
                 HostServicesInstaller.Install();
                 SaveGameManager.Init();
+                Utils.JsonUtils.EnsureInitialized();
+                CoreServices.ImageProcessor = new UnityImageProcessor();
                 OnLoop(async () =>
                 {
                     var auth = new GameObject("auth", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
@@ -99,12 +101,15 @@ namespace Game.Tests
             arrested.Ending = new EndingInfo { EndingTitle = "Justice at Midnight" };
             var restored = Step("clock_restored", "confront_otto");
             restored.Ending = new EndingInfo { EndingTitle = "The Clock Chimes Again" };
-            return new AIGameDefinition
+            choice.Verb = new TalkToVerb { Character = "otto" };
+            var game = new AIGameDefinition
             {
                 GameId = gameId,
                 StoryBrief = new AIStoryBrief { StoryTitle = "The Clock Shop" },
                 Steps = new List<AIStep> { Step("enter_shop"), Step("search_bench", "enter_shop"), choice, arrested, restored },
             };
+            game.GetOrAddElement("otto").Visual = new AIVisualCharacter { Name = "otto", VisualDescription = "A grumpy old clockmaker" };
+            return game;
         }
 
         /// <summary>Puts the game in the player's library on the server only, the way a finished generation leaves it.</summary>
@@ -148,6 +153,9 @@ namespace Game.Tests
             Assert.Equal("The Clockmaker's Shop", SaveGameManager.LoadGame(gameId).StoryBrief.StoryTitle);
             var reopened = OnLoop(async () => await GamePersistenceClient.LoadGameDefinition(gameId));
             Assert.Equal("The Clockmaker's Shop", reopened.StoryBrief.StoryTitle);
+            Assert.Equal(new[] { "accuse", "forgive" }, reopened.Steps[2].Branches.Options.Select(o => o.Name));
+            Assert.IsType<TalkToVerb>(reopened.Steps[2].Verb);
+            Assert.IsType<AIVisualCharacter>(reopened.GetElement("otto").Visual);
         }
 
         static VisualElement Shown() => Singleton<GameEditorUI>.Obj.GetComponent<UIDocument>().rootVisualElement;

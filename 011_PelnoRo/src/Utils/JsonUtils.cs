@@ -27,6 +27,16 @@ namespace Utils
                 var property = base.CreateProperty(member, memberSerialization);
                 if (member.GetCustomAttributes<ExcludeFromSerializationAttribute>().Any(a => (a.SerializationType & kind) != 0))
                     property.Ignored = true;
+                // In a save, a game member declared abstract (an element's Visual and Story, a step's Verb) keeps its
+                // concrete type, and so do the items of a collection of them.
+                if (kind == SerializationType.InternalPersistence && member.DeclaringType?.Assembly == typeof(JsonUtils).Assembly)
+                {
+                    static bool Polymorphic(Type t) => t != null && t.IsAbstract && !typeof(System.Collections.IEnumerable).IsAssignableFrom(t);
+                    var type = property.PropertyType;
+                    var item = type.IsArray ? type.GetElementType() : type.IsGenericType ? type.GetGenericArguments().Last() : null;
+                    if (Polymorphic(type)) property.TypeNameHandling = TypeNameHandling.Auto;
+                    else if (typeof(System.Collections.IEnumerable).IsAssignableFrom(type) && Polymorphic(item)) property.ItemTypeNameHandling = TypeNameHandling.Auto;
+                }
                 return property;
             }
         }
@@ -58,7 +68,26 @@ namespace Utils
                 Converters = { new StringEnumConverter() },
                 ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
                 MissingMemberHandling = MissingMemberHandling.Ignore,
+                SerializationBinder = new GameTypesBinder(),
             };
+        }
+
+        /// <summary>Reads only the game's own types (and collections and arrays of them) from "$type": a shared game is
+        /// another player's file.</summary>
+        private sealed class GameTypesBinder : DefaultSerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = base.BindToType(assemblyName, typeName);
+                if (!Allowed(type)) throw new JsonSerializationException($"'{typeName}' is not a game type");
+                return type;
+            }
+
+            private static bool Allowed(Type t) =>
+                t.Assembly == typeof(JsonUtils).Assembly || t.Assembly == typeof(UnityEngine.Vector3).Assembly
+                || t.IsPrimitive || t == typeof(string) || t.IsEnum && Allowed(Enum.GetUnderlyingType(t))
+                || t.IsArray && Allowed(t.GetElementType())
+                || t.IsGenericType && t.Namespace == "System.Collections.Generic" && t.GetGenericArguments().All(Allowed);
         }
 
         public static string SerializeForAI(object value) => JsonConvert.SerializeObject(value, CreateAIApiSettings());
