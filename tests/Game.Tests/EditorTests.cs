@@ -45,7 +45,11 @@ namespace Game.Tests
                 });
             }
 
-            public void Dispose() => Host.StopAsync().GetAwaiter().GetResult();
+            public void Dispose()
+            {
+                if (Singleton<GameEditorUI>.Obj != null) UnityEngine.Object.DestroyImmediate(Singleton<GameEditorUI>.Obj.gameObject);
+                Host.StopAsync().GetAwaiter().GetResult();
+            }
 
             sealed class Bridge : ICoreAuthProvider
             {
