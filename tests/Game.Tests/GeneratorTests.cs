@@ -25,7 +25,7 @@ namespace Game.Tests
             CoreServices.ImageProcessor = new UnityImageProcessor();
         }
 
-        static T OnLoop<T>(Func<UniTask<T>> work, int seconds)
+        internal static T OnLoop<T>(Func<UniTask<T>> work, int seconds)
         {
             var previous = SynchronizationContext.Current;
             try
@@ -44,7 +44,7 @@ namespace Game.Tests
             finally { SynchronizationContext.SetSynchronizationContext(previous); }
         }
 
-        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gen-" + Guid.NewGuid().ToString("N"))).FullName;
+        internal static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gen-" + Guid.NewGuid().ToString("N"))).FullName;
 
         static async UniTask SignIn()
         {
@@ -61,7 +61,7 @@ namespace Game.Tests
         }
 
         /// <summary>Signs in on the backend stand-in and sets up the switchboard the way the game does on a config push.</summary>
-        static async UniTask<AISwitchboard> SignInAndSetUpSwitchboard()
+        internal static async UniTask<AISwitchboard> SignInAndSetUpSwitchboard()
         {
             await SignIn();
             // Read directly: SwitchboardSync would remember this config for the process and skip it for a later test's scene.

@@ -1,4 +1,7 @@
+using System.Collections.Generic;
 using System.Linq;
+using AILib;
+using Backend;
 using LanriNia;
 using LanriNia.Internal.RuleBased;
 using LanriNia.Internal.RuleBased.TabletopPlacement;
@@ -10,6 +13,47 @@ namespace Game.Tests
 {
     public class RoomBuildTests
     {
+        [Fact]
+        public void RoomIsBuiltFromAGeneratedGame()
+        {
+            var host = BackendHost.Start(0, GeneratorTests.TempDir());
+            try
+            {
+                UnityEngine.Networking.OutsideHosts.BackendUrl = host.BaseUrl;
+                Application.DataRoot = GeneratorTests.TempDir();
+                PelnoRo.CoreServices.UI = null; // no player answers the generation cost confirmations
+                List<GameObject> objects = null;
+                var room = GeneratorTests.OnLoop(async () =>
+                {
+                    await GeneratorTests.SignInAndSetUpSwitchboard();
+                    SceneLoader.CreateRoots(new[] { GameScene.Builders() });
+                    var prompt = new GamePrompt
+                    {
+                        GameTitle = "The Lighthouse Keeper", GameVisualStyle = "painterly", Room = "A lighthouse keeper's study",
+                        GameDescription = "Ada must relight the lighthouse lamp before the storm ship reaches the rocks.", Objective = "Relight the lamp",
+                        Characters = new List<AILib.GameCharacter> { new AILib.GameCharacter { Name = "Ada", ShortDescription = "Young keeper", IsPlayer = true },
+                            new AILib.GameCharacter { Name = "Bram", ShortDescription = "Old sailor" } },
+                    };
+                    var game = AIGameDefinition.CreateNew();
+                    AIGameDefinition.SetCurrentGame(game);
+                    var jobs = new VisualJobProcessor(game, prompt);
+                    jobs.Start();
+                    await GameGenerator.Obj.GenerateGame(prompt, game);
+                    jobs.SignalAllVisualsAdded();
+                    objects = await jobs.WaitForCompletion();
+                    return await RoomGenerator.Obj.GenerateRoom(game, objects);
+                }, 300);
+
+                Assert.NotEmpty(objects);
+                Assert.All(objects, o => Assert.Contains(o.GetComponent<PelnoRoObj>(), room.AllObjects));
+                Assert.Equal(room.GetFloorPolygon().Length, room.Walls.Count);
+                var floor = room.GetWorldFloorPolygonXZ();
+                foreach (var o in room.AllObjects.Where(o => o.Placed && o.PlacedOnWallIndex < 0 && o.gameObject.activeInHierarchy))
+                    Assert.True(GeometryUtils.PointInPolygon(new Vector2(o.transform.position.x, o.transform.position.z), floor), o.Name + " is outside the floor");
+            }
+            finally { host.StopAsync().GetAwaiter().GetResult(); }
+        }
+
         [Fact]
         public void AnAnswerNamingAMeshPathLeavesTheVisualToBeGenerated()
         {
