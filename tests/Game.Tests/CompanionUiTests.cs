@@ -3,10 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using AILib;
+using AILib.Internal;
+using Backend;
 using Cysharp.Threading.Tasks;
 using InspirationBar;
 using PelnoRo.Models;
 using UnityEngine;
+using UnityEngine.Networking;
 using UnityEngine.UIElements;
 using Xunit;
 
@@ -17,7 +20,7 @@ namespace Game.Tests
     {
         public CompanionUiTests(UiTests.SignedIn signedIn) { }
 
-        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
+        internal static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
         {
             var previous = SynchronizationContext.Current;
             try
@@ -39,7 +42,7 @@ namespace Game.Tests
             Characters = new List<AILib.GameCharacter> { new() { Name = "Ida", ShortDescription = "Keeper", IsPlayer = true }, new() { Name = "Bram", ShortDescription = "Sailor" } },
         };
 
-        static string Credits(int n) => n.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
+        internal static string Credits(int n) => n.ToString("N0", System.Globalization.CultureInfo.InvariantCulture);
 
         /// <summary>Prices every category at <paramref name="perCategory"/> credits times the tier's rank (Lite 1 … Ultra 5).</summary>
         static PricingOverrides Pricing(int perCategory)
@@ -113,6 +116,64 @@ namespace Game.Tests
             for (int i = 1; i < levels.Count; i++)
                 Assert.True((int)levels[i].ButtonState >= (int)levels[i - 1].ButtonState);
             Assert.Equal(AnimatedButtonController.ButtonState.Maximum, levels[^1].ButtonState);
+        }
+    }
+
+    /// <summary>The companion job from the start: sign in, the intro, a typed idea to Forge, then the game proposal.</summary>
+    public class CompanionJobTests
+    {
+        [Fact]
+        public void AfterSignInTheCompanionTakesATypedIdeaAndProposesAGame()
+        {
+            string Temp() => System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "companion-" + Guid.NewGuid().ToString("N"))).FullName;
+            var host = BackendHost.Start(0, Temp());
+            OutsideHosts.BackendUrl = host.BaseUrl;
+            Application.DataRoot = Temp();
+            HostServicesInstaller.Install();
+            PelnoRo.CoreServices.UI = null;
+            const string idea = "A mystery in a lighthouse during a storm";
+            try
+            {
+                var (script, title, cost) = CompanionUiTests.OnLoop(async () =>
+                {
+                    var earlier = new GameObject("earlier run", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
+                    await earlier.InitializeAsync();
+                    Assert.True(await earlier.InteractiveLoginAsync());
+                    UnityEngine.Object.Destroy(earlier);
+                    await UniTask.Yield();
+                    bool ready = false;
+                    Action onReady = () => ready = true;
+                    AIManager.AiReady.Handlers += onReady;
+                    var roots = SceneLoader.CreateRoots(Program.MainScene);
+                    try
+                    {
+                        await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
+                        await UniTask.Delay(1000);
+                        Assert.StartsWith("clicked", HostUi.ClickElement("playbutton"));
+                        await UniTask.WaitUntil(() => PlayerSpeechUI.Obj.Features.HasFlag(PlayerSpeechFeatures.GameGeneration)).Timeout(TimeSpan.FromSeconds(60));
+                        Assert.StartsWith("typed", HostUi.TypeInto("inputField", idea));
+                        Assert.StartsWith("clicked", HostUi.ClickElement("sendButton"));
+                        await UniTask.WaitUntil(() => CompanionManager.Obj.CompanionData.GetScript()?.Contains(idea) == true).Timeout(TimeSpan.FromSeconds(30));
+
+                        CompanionManager.Obj.StartGameNow();
+                        await UniTask.WaitUntil(() => GameProposalUI.Obj.isActiveAndEnabled).Timeout(TimeSpan.FromSeconds(30));
+                        var root = GameProposalUI.Obj.GetComponent<UIDocument>().rootVisualElement;
+                        return (CompanionManager.Obj.CompanionData.GetScript(), root.Q<Label>("game-title").text, root.Q<Label>("accept-cost").text);
+                    }
+                    finally
+                    {
+                        AIManager.AiReady.Handlers -= onReady;
+                        await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
+                        await SwitchboardSync.StopAsync();
+                        await PelnoRo.Shared.NotificationSync.StopAsync();
+                        foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                    }
+                }, 120);
+                Assert.Contains("Player: " + idea, script);
+                Assert.False(string.IsNullOrEmpty(title));
+                Assert.Equal(CompanionUiTests.Credits(GenerationTierConfig.ComputeTotalCredits(GenerationQuality.Medium)), cost);
+            }
+            finally { host.StopAsync().GetAwaiter().GetResult(); }
         }
     }
 }
