@@ -127,6 +127,29 @@ namespace Game.Tests
             Assert.NotEqual(GenerationStatus.InProgress, status);
         }
 
+        [Fact]
+        public void LeavingAGameOffersFeedbackThenReturnsToTheCompanion()
+        {
+            var (feedback, before, after, mode) = FromTheStart((_, _, _) => { }, async () =>
+            {
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30));
+                HostUi.ClickElement("playbutton");
+                await UniTask.WaitUntil(() => CompanionManager.Obj.CompanionInit.Initialized).Timeout(TimeSpan.FromSeconds(30));
+                var entered = CompanionManager.Obj.ForgeConversationStartTime;
+                GameFlow.ChangeMode(GameModeType.LOADED);
+                GameManager.GameExitEvent.Invoke();
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#cancel-btn")).Timeout(TimeSpan.FromSeconds(10));
+                var shown = HostUi.Describe();
+                Assert.StartsWith("clicked", HostUi.ClickElement("cancel-btn"));
+                await UniTask.WaitUntil(() => CompanionManager.Obj.ForgeConversationStartTime > entered).Timeout(TimeSpan.FromSeconds(30));
+                return (shown, entered, CompanionManager.Obj.ForgeConversationStartTime, GameFlow.CurrentMode);
+            });
+
+            Assert.Contains("#submit-btn", feedback);
+            Assert.True(after > before);
+            Assert.Equal(GameModeType.LOADING, mode);
+        }
+
         const int PlayerRoutesStartingCredits = 100;
     }
 }
