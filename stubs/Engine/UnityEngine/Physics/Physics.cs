@@ -233,8 +233,8 @@ namespace UnityEngine
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapSphere(position, radius, layerMask, q).Length > 0;
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
-            var box = new Bounds(center, halfExtents * 2f);
-            return Candidates(layerMask, q).Where(c => c.bounds.Intersects(box)).ToArray();
+            var box = OrientedBoxBounds(center, halfExtents, orientation);
+            return Candidates(layerMask, q).Where(c => Penetrates(c.bounds, box)).ToArray();
         }
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(OverlapBox(center, halfExtents, orientation, layerMask, q), results);
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapBox(center, halfExtents, orientation, layerMask, q).Length > 0;
@@ -252,6 +252,20 @@ namespace UnityEngine
             distance = overlap[axis];
             return true;
         }
+
+        /// <summary>World box around a box turned by <paramref name="orientation"/>.</summary>
+        private static Bounds OrientedBoxBounds(Vector3 center, Vector3 halfExtents, Quaternion orientation)
+        {
+            if (orientation == default) orientation = Quaternion.identity;
+            Vector3 x = orientation * new Vector3(halfExtents.x, 0, 0), y = orientation * new Vector3(0, halfExtents.y, 0), z = orientation * new Vector3(0, 0, halfExtents.z);
+            var e = new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x), Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y), Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z));
+            return new Bounds(center, e * 2f);
+        }
+
+        /// <summary>Shapes that only touch (a box standing on the floor) do not overlap, as in the physics engine.</summary>
+        private static bool Penetrates(Bounds a, Bounds b) =>
+            a.min.x < b.max.x - 1e-4f && b.min.x < a.max.x - 1e-4f && a.min.y < b.max.y - 1e-4f && b.min.y < a.max.y - 1e-4f
+            && a.min.z < b.max.z - 1e-4f && b.min.z < a.max.z - 1e-4f;
 
         private static int Fill<T>(T[] found, T[] results)
         {
