@@ -55,6 +55,35 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void FloorPlacerKeepsObjectsInsideTheFloorAndApart()
+        {
+            var room = Object.Instantiate(Resources.Load<GameObject>("Prefabs/RoomTemplate")).GetComponent<UnityRoom>();
+            var objs = new List<GameObject>();
+            for (int i = 0; i < 4; i++)
+            {
+                var root = Object.Instantiate(Resources.Load<GameObject>("Prefabs/BaseObject"));
+                root.name = "table_" + i;
+                var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                cube.transform.SetParent(root.transform, false);
+                cube.transform.localPosition = new Vector3(0, 0.5f, 0);
+                var obj = root.GetComponent<PelnoRoObj>();
+                obj.AIVisual = new AIVisualObject { Name = root.name, ObjectType = ObjectType.Table, ObjectMounting = ObjectMounting.Floor, ImmediatelyAvailable = true, SizeX = 1, SizeY = 1, SizeZ = 1 };
+                obj.AIStory = new AIStoryObject { Name = root.name };
+                objs.Add(root);
+            }
+            room.Setup(objs);
+            room.InitializeFromPolygon(RoomShapes.LShape(8, 6), 3f);
+            GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
+
+            var placed = room.AllObjects.Where(o => o.Placed && o.gameObject.activeInHierarchy).Select(o => o.gameObject.Bounds()).ToList();
+            Assert.NotEmpty(placed);
+            Assert.All(placed, b => Assert.True(room.IsBoundsInsideRoomBoundary(b.Shrink(0.05f))));
+            for (int i = 0; i < placed.Count; i++)
+                for (int j = i + 1; j < placed.Count; j++)
+                    Assert.False(placed[i].Shrink(0.01f).Intersects(placed[j].Shrink(0.01f)), $"{i} overlaps {j}");
+        }
+
+        [Fact]
         public void AnAnswerNamingAMeshPathLeavesTheVisualToBeGenerated()
         {
             var visual = Utils.JsonUtils.DeserializeFromAI<AIVisualObject>("{\"Name\":\"lamp\",\"MeshPath\":\"Brass lamp\",\"Description\":\"A brass lamp\"}");

@@ -234,7 +234,8 @@ namespace UnityEngine
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             var box = OrientedBoxBounds(center, halfExtents, orientation);
-            return Candidates(layerMask, q).Where(c => Penetrates(c.bounds, box)).ToArray();
+            // As the game expects of the engine, overlap queries meet a mesh collider only while it is convex.
+            return Candidates(layerMask, q).Where(c => !(c is MeshCollider { convex: false }) && Penetrates(c.bounds, box)).ToArray();
         }
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(OverlapBox(center, halfExtents, orientation, layerMask, q), results);
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapBox(center, halfExtents, orientation, layerMask, q).Length > 0;
