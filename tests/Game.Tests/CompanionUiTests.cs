@@ -163,10 +163,13 @@ namespace Game.Tests
                     finally
                     {
                         AIManager.AiReady.Handlers -= onReady;
+                        CompanionManager.Obj?.Tools?.DisposeToolRegistrations();
                         await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
                         await SwitchboardSync.StopAsync();
                         await PelnoRo.Shared.NotificationSync.StopAsync();
                         foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                        await UniTask.Delay(3000);
+                        FloatingText.DestroyAll();
                     }
                 }, 120);
                 Assert.Contains("Player: " + idea, script);
