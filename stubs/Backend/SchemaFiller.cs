@@ -405,11 +405,11 @@ namespace Backend
             return options.FirstOrDefault(o => TypeOf(o as JObject) != "null") ?? options[0];
         }
 
-        /// <summary>The enum values whose description does not say never to generate them.</summary>
+        /// <summary>The enum values whose description does not say never to generate them or that they mean "not set".</summary>
         static JArray Allowed(JArray values, string description)
         {
             if (description == null) return values;
-            var kept = new JArray(values.Where(v => !Regex.IsMatch(description, $@"'{Regex.Escape((string)v ?? "")}' \([^)]*Never generate", RegexOptions.IgnoreCase)));
+            var kept = new JArray(values.Where(v => !Regex.IsMatch(description, $@"'{Regex.Escape((string)v ?? "")}' \([^)]*(?:Never generate|Not set\.)", RegexOptions.IgnoreCase)));
             return kept.Count > 0 ? kept : values;
         }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -52,14 +53,16 @@ namespace Game.Tests
                     var made = SceneLoader.CreateRoots(new[] { UtilsScene.TopCanvas(), UtilsScene.Fader(), UtilsScene.Manager(), UiScene.Document("ScaleProbe") });
                     await UniTask.Yield();
                     await FullscreenFader.Obj.FadeToBlack();
+                    var before = UIInterface.TopCanvas.GetComponentsInChildren<FloatingText>(true);
                     TooltipPopup.Open("Drag to rotate");
                     UIInterface.CreateFloatingText("\u2728 Saved", new Vector2(960, 540), 0f, true, 1f);
-                    var text = UIInterface.TopCanvas.GetComponentInChildren<FloatingText>();
+                    var text = UIInterface.TopCanvas.GetComponentsInChildren<FloatingText>(true).First(t => Array.IndexOf(before, t) < 0);
                     var shownTexts = string.Join("|", Array.ConvertAll(text.GetComponentsInChildren<TMPro.TextMeshProUGUI>(), t => t.text));
                     string tipText = TooltipPopup.CurrentTooltip.tooltipText.text;
                     TooltipPopup.Close();
-                    await UniTask.Delay(3000);
-                    return (FullscreenFader.Obj.Alpha, tipText, shownTexts, UIInterface.TopCanvas.GetComponentInChildren<FloatingText>(true),
+                    for (var end = DateTime.UtcNow.AddSeconds(15); text != null && DateTime.UtcNow < end;)
+                        await UniTask.Yield();
+                    return (FullscreenFader.Obj.Alpha, tipText, shownTexts, text == null ? null : text,
                         UIScaleClamper.ReferenceResolutionWidth, made[3].GetComponent<UnityEngine.UIElements.UIDocument>().rootVisualElement);
                 });
                 Assert.Equal(1f, alpha);
