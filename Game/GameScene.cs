@@ -26,7 +26,7 @@ public static class GameScene
                 Set(root.GetComponent<FadeManager>(), "targetCamera", root.GetComponent<Camera>());
             });
 
-    /// <summary>The companion ("Forge"): its manager, the spot the avatar stands on and the companion camera with its four framings.</summary>
+    /// <summary>The companion ("Forge"): its manager, the spot the avatar stands on and the companion camera with its five framings (the last for generation).</summary>
     public static SceneRoot Companion() =>
         SceneLoader.Root(nameof(CompanionManager), typeof(CompanionManager))
             .With(root =>
@@ -36,7 +36,7 @@ public static class GameScene
                 manager.AvatarPrefab = Prefab("CompanionAvatar").GetComponent<CompanionAvatar>();
                 var cameraGo = Child(root, "CompanionCamera", typeof(Camera), typeof(CompanionCamera));
                 var settings = new List<CameraSetting>();
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < 5; i++)
                 {
                     var t = Child(cameraGo, "Setting" + i).transform;
                     t.localPosition = new Vector3(0, 1.4f + 0.2f * i, -2.5f - 0.5f * i);

@@ -34,6 +34,7 @@ public static class Program
         CompanionScene.InspirationBar(),
         CompanionScene.InspirationPanels(),
         CompanionScene.GenerationSequence(),
+        SceneLoader.Root(typeof(GameProposalUI_Legacy)),
         UiScene.Document(nameof(GameProposalUI), typeof(GameProposalUI)),
         UiScene.Document(nameof(GenerationQualityInfoUI), typeof(GenerationQualityInfoUI)),
         UiScene.Document("ShowInspirationUI", typeof(InspirationBar.UIToolkit.ShowInspirationUI)),

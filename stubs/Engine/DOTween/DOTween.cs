@@ -370,7 +370,7 @@ namespace DG.Tweening
     public static partial class DOTween
     {
         private static readonly List<Tween> s_Active = new List<Tween>();
-        private static bool s_Hooked;
+        private static int s_HookedAt = -1;
 
         public static Ease defaultEaseType { get; set; } = Ease.OutQuad;
         public static bool defaultAutoKill { get; set; } = true;
@@ -390,9 +390,9 @@ namespace DG.Tweening
         {
             tween.m_AutoKill = defaultAutoKill;
             lock (s_Active) s_Active.Add(tween);
-            if (!s_Hooked)
+            if (s_HookedAt != PlayerLoopRunner.Detaches)
             {
-                s_Hooked = true;
+                s_HookedAt = PlayerLoopRunner.Detaches;
                 PlayerLoopRunner.AddPoller(Tick);
             }
             return tween;

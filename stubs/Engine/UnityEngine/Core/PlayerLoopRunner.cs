@@ -18,6 +18,8 @@ namespace UnityEngine
         private static readonly List<(Object obj, float due)> s_Destroys = new List<(Object, float)>();
         private static readonly ConcurrentQueue<Func<bool>> s_NewPollers = new ConcurrentQueue<Func<bool>>();
         private static readonly List<Func<bool>> s_Pollers = new List<Func<bool>>();
+        /// <summary>How often frame service ended (its pollers dropped): a hook made before must be made again.</summary>
+        internal static int Detaches;
         private static readonly ConcurrentQueue<Func<bool>> s_NewEndOfFramePollers = new ConcurrentQueue<Func<bool>>();
         private static readonly List<Func<bool>> s_EndOfFramePollers = new List<Func<bool>>();
         private static readonly Stopwatch s_FrameClock = new Stopwatch();
@@ -80,6 +82,7 @@ namespace UnityEngine
         public static void Detach(SynchronizationContext restore = null)
         {
             IsActive = false;
+            Detaches++;
             while (s_NewPollers.TryDequeue(out _)) { }
             while (s_NewEndOfFramePollers.TryDequeue(out _)) { }
             s_Pollers.Clear();
