@@ -7,6 +7,7 @@ using InspirationBar;
 using PlayerSpeech.Internal;
 using TMPro;
 using UnityEngine;
+using static UiScene;
 using UnityEngine.UI;
 using UnityEngine.Video;
 using Button = UnityEngine.UI.Button;
@@ -169,28 +170,4 @@ public static class CompanionScene
     private static void Set(object target, string field, object value) =>
         target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
             .SetValue(target, value);
-
-    private static GameObject Child(GameObject parent, string name, params Type[] components)
-    {
-        var types = new Type[components.Length + 1];
-        types[0] = typeof(RectTransform);
-        components.CopyTo(types, 1);
-        var go = new GameObject(name, types);
-        go.transform.SetParent(parent.transform, false);
-        return go;
-    }
-
-    private static TextMeshProUGUI Text(GameObject parent, string name, string text)
-    {
-        var t = Child(parent, name, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
-        t.text = text;
-        return t;
-    }
-
-    private static Button ButtonWithLabel(GameObject parent, string name, string label)
-    {
-        var go = Child(parent, name, typeof(Image), typeof(Button));
-        Text(go, "Label", label);
-        return go.GetComponent<Button>();
-    }
 }

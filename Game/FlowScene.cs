@@ -3,6 +3,7 @@
 using System;
 using TMPro;
 using UnityEngine;
+using static UiScene;
 using UnityEngine.UI;
 using Button = UnityEngine.UI.Button;
 using Image = UnityEngine.UI.Image;
@@ -29,14 +30,4 @@ public static class FlowScene
             control.TopCanvas = GameObject.Find("TopCanvas")?.GetComponent<Canvas>();
             control.DevCanvas = GameObject.Find("DevCanvas")?.GetComponent<Canvas>();
         });
-
-    private static GameObject Child(GameObject parent, string name, params Type[] components)
-    {
-        var types = new Type[components.Length + 1];
-        types[0] = typeof(RectTransform);
-        components.CopyTo(types, 1);
-        var go = new GameObject(name, types);
-        go.transform.SetParent(parent.transform, false);
-        return go;
-    }
 }

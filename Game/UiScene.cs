@@ -80,7 +80,7 @@ public static partial class UiScene
                 manage.SetActive(false);
             });
 
-    private static GameObject Child(GameObject parent, string name, params Type[] components)
+    internal static GameObject Child(GameObject parent, string name, params Type[] components)
     {
         var types = new Type[components.Length + 1];
         types[0] = typeof(RectTransform);
@@ -90,14 +90,14 @@ public static partial class UiScene
         return go;
     }
 
-    private static TextMeshProUGUI Text(GameObject parent, string name, string text)
+    internal static TextMeshProUGUI Text(GameObject parent, string name, string text)
     {
         var t = Child(parent, name, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
         t.text = text;
         return t;
     }
 
-    private static Button ButtonWithLabel(GameObject parent, string name, string label)
+    internal static Button ButtonWithLabel(GameObject parent, string name, string label)
     {
         var go = Child(parent, name, typeof(Image), typeof(Button));
         Text(go, "Label", label);

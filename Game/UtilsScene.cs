@@ -2,6 +2,7 @@
 // fullscreen fader above everything, and UIManager, which hands the floating-text and tooltip prefabs to UIInterface.
 using System;
 using UnityEngine;
+using static UiScene;
 using UnityEngine.UI;
 using Image = UnityEngine.UI.Image;
 
@@ -33,16 +34,6 @@ public static class UtilsScene
 
     public static SceneRoot Manager() =>
         SceneLoader.Root(nameof(UIManager), typeof(UIManager)).With(root => root.GetComponent<UIManager>().UIClaims = new UIClaims());
-
-    private static GameObject Child(GameObject parent, string name, params Type[] components)
-    {
-        var types = new Type[components.Length + 1];
-        types[0] = typeof(RectTransform);
-        components.CopyTo(types, 1);
-        var go = new GameObject(name, types);
-        go.transform.SetParent(parent.transform, false);
-        return go;
-    }
 
     private static void FullScreen(GameObject go)
     {
