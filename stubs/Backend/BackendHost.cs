@@ -78,6 +78,7 @@ namespace Backend
             PaymentRoutes.Map(app, state);
             FeedbackRoutes.Map(app, state);
             GameplayRoutes.Map(app, state);
+            GenerationRoutes.Map(app, state);
             OpenAIProxy.Map(app, state);
             GeminiProxy.Map(app, state);
             MeshProxies.Map(app, state);

@@ -1,5 +1,4 @@
-// Stand-in for the game's server: AI feature requests (kept with the messages) and server-side game generation,
-// which this server does not offer (the client then generates games on the device).
+// Stand-in for the game's server: AI feature requests (kept with the messages).
 using System.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -31,11 +30,6 @@ namespace Backend
                     .OrderByDescending(m => (System.DateTime?)m["createdAt"]).Take(50);
                 return Web.Json(new JArray(recent));
             });
-
-            app.MapGet("/generation/start-check", (HttpContext ctx) =>
-                Web.Json(new JObject { ["available"] = false, ["reason"] = "this server does not generate games; they are generated on the device" }));
-            app.MapGet("/generation/active", (HttpContext ctx) => Web.Json(new JArray()));
-            app.MapPost("/generation/start", (HttpContext ctx) => Web.Error(503, "this server does not generate games"));
         }
     }
 }

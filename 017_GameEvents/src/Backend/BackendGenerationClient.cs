@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using AILib;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
@@ -21,8 +22,11 @@ namespace Backend
         public static event Action<string, string> OnGenerationCompleted;
         public static event Action<string, string> OnGenerationFailed;
 
-        /// <summary>Whether the server said it can generate games (asked when a start is checked).</summary>
+        /// <summary>Whether the server said it can generate games (asked at sign-in and when a start is checked).</summary>
         public static bool ServerGenerationAvailable { get; private set; }
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        private static void AskAtSignIn() => BasicBackendAuthConnection.LoginSuccessful += () => GetStartBlockReason().Forget();
 
         private static readonly HashSet<string> polling = new HashSet<string>();
 
@@ -41,20 +45,26 @@ namespace Backend
         }
         private class ActiveJob { public string jobId; public string gameId; public GamePrompt prompt; }
 
-        /// <summary>Asks the server whether it can start a generation now; null when it can, else the reason.</summary>
+        /// <summary>
+        /// Asks the server whether it can start a generation now; null when it can, else the reason. When the server
+        /// does not take games now (it has no generation or its queue is full) the answer is null too: the game is
+        /// then generated on this device.
+        /// </summary>
         public static async UniTask<string> GetStartBlockReason()
         {
             var check = await BackendUtils.GetAsync<StartCheck>("generation/start-check", silent404: true);
             ServerGenerationAvailable = check?.available == true;
             if (check == null) return "the game server is not reachable";
-            return check.available ? check.reason : check.reason ?? "the server cannot generate games right now";
+            if (!check.available) Debug.Log($"[BackendGeneration] Generating on this device: {check.reason}");
+            return check.available ? check.reason : null;
         }
 
         /// <summary>Starts a generation job; returns null when it started, else why it did not.</summary>
         public static async UniTask<string> StartRemoteGeneration(GamePrompt prompt, string conversationScript, double conversationSeconds)
         {
             var (ok, data) = await BackendUtils.PostWithResultAsync<StartResponse>("generation/start",
-                new { prompt, conversationScript, conversationSeconds });
+                new { prompt, conversationScript, conversationSeconds,
+                      selections = prompt.BuildSelections().ToDictionary(kv => kv.Key.ToString(), kv => kv.Value.ToString()) });
             if (!ok || data == null) return "the server could not start the generation";
             if (!string.IsNullOrEmpty(data.error) || string.IsNullOrEmpty(data.jobId)) return data.error ?? "the server returned no job";
             OnGenerationStarted?.Invoke(data.jobId, data.gameId, prompt);
@@ -90,6 +100,7 @@ namespace Backend
                 while (polling.Contains(jobId))
                 {
                     await UniTask.Delay(TimeSpan.FromSeconds(PollSeconds), ignoreTimeScale: true);
+                    if (!polling.Contains(jobId)) return;
                     var status = await BackendUtils.GetAsync<JobStatus>($"generation/{jobId}/status");
                     if (status == null) continue;
                     foreach (var a in status.assets ?? new List<AssetEvent>())

@@ -1,0 +1,194 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using AILib;
+using Backend;
+using Cysharp.Threading.Tasks;
+using PelnoRo;
+using UI.NewUI.GenerationQueue;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>A game idea generated on the server through its generation queue (BackendGenerationClient, the stand-in's queue).</summary>
+    public class BackendGenerationTests : IClassFixture<BackendGenerationTests.SignedIn>
+    {
+        public sealed class SignedIn : IDisposable
+        {
+            public readonly BackendHost Host;
+
+            public SignedIn()
+            {
+                var settings = new Dictionary<string, string> { ["BACKEND_GENERATION"] = "on", ["BACKEND_GENERATION_SECONDS"] = "4", ["BACKEND_GENERATION_QUEUE"] = "2" };
+                foreach (var kv in settings) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
+                try { Host = BackendHost.Start(0, TempDir()); }
+                finally { foreach (var kv in settings) Environment.SetEnvironmentVariable(kv.Key, null); }
+                s = this;
+                OutsideHosts.BackendUrl = Host.BaseUrl;
+                Application.DataRoot = TempDir();
+                HostServicesInstaller.Install();
+                Utils.JsonUtils.EnsureInitialized();
+                OnLoop(async () =>
+                {
+                    var auth = new GameObject("auth", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
+                    new GameObject("players", typeof(PlayerManager));
+                    CoreServices.Auth = new Bridge();
+                    await auth.InitializeAsync();
+                    Assert.True(await auth.InteractiveLoginAsync());
+                    await Credits(1000);
+                    return await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                });
+            }
+
+            public void Dispose() => Host.StopAsync().GetAwaiter().GetResult();
+
+            sealed class Bridge : ICoreAuthProvider
+            {
+                public string ApiBaseUrl => Singleton<BackendAuthProvider>.Obj.ApiBaseUrl;
+                public async Task<string> AcquireTokenAsync() => await Singleton<BackendAuthProvider>.Obj.AcquireTokenAsync();
+            }
+        }
+
+        private static SignedIn s;
+        public BackendGenerationTests(SignedIn fixture) { s = fixture; }
+
+        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "backendgen-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
+        {
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                PlayerLoopRunner.Step();
+                var task = work().AsTask();
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline)
+                {
+                    PlayerLoopRunner.Step();
+                    Thread.Sleep(5);
+                }
+                Assert.True(task.IsCompleted, "timed out");
+                return task.GetAwaiter().GetResult();
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        /// <summary>Changes the player's credits as an admin would.</summary>
+        static async UniTask Credits(int amount)
+        {
+            var player = (await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend()).playerId;
+            s.Host.SetPlayerFlags(player, true, false);
+            Assert.True((await BackendUtils.PostWithResultAsync<object>("players/credits", new { creditAmount = amount })).Success);
+            s.Host.SetPlayerFlags(player, false, false);
+            await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+        }
+
+        static GamePrompt Idea(string title) => new GamePrompt { GameTitle = title, Room = "A cluttered clock shop", Objective = "Wind the great clock" };
+
+        /// <summary>Starts a generation as GlobalControl does and returns its job id.</summary>
+        static async UniTask<string> Start(GamePrompt prompt)
+        {
+            string jobId = null;
+            Action<string, string, GamePrompt> started = (id, _, p) => { if (p == prompt) jobId = id; };
+            BackendGenerationClient.OnGenerationStarted += started;
+            try { Assert.Null(await BackendGenerationClient.StartRemoteGeneration(prompt, "Player: a clock shop game", 30)); }
+            finally { BackendGenerationClient.OnGenerationStarted -= started; }
+            return jobId;
+        }
+
+        [Fact]
+        public void AConfirmedIdeaWaitsInTheQueueRunsOnTheServerAndItsGameLoads()
+        {
+            var (messages, game, creditsBefore, creditsAfter) = OnLoop(async () =>
+            {
+                Assert.Null(await BackendGenerationClient.GetStartBlockReason());
+                Assert.True(BackendGenerationClient.UseBackendGeneration);
+                int before = Singleton<PlayerManager>.Obj.CurrentPlayer.availableCredits;
+                GenerationTracker.Initialize();
+                var idea = Idea("The Clockmaker's Last Hour");
+                var seen = new List<string>();
+                TrackedGeneration ready = null;
+                Action<string, float, string, string> progress = (id, _, step, msg) => seen.Add(id + " " + step + ": " + msg);
+                Action<TrackedGeneration> onReady = g => { if (g.Title == idea.GameTitle) ready = g; };
+                BackendGenerationClient.OnProgressUpdated += progress;
+                GenerationTracker.OnGameReady += onReady;
+                try
+                {
+                    await Start(Idea("First in line"));
+                    await Start(Idea("Second in line"));
+                    var jobId = await Start(idea);
+                    await UniTask.WaitUntil(() => ready != null).Timeout(TimeSpan.FromSeconds(40));
+                    var loaded = await GamePersistenceClient.LoadGameDefinition(ready.GameId);
+                    var after = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                    return (seen.Where(m => m.StartsWith(jobId)).Select(m => m.Substring(jobId.Length + 1)).Distinct().ToList(), loaded, before, after.availableCredits);
+                }
+                finally
+                {
+                    BackendGenerationClient.OnProgressUpdated -= progress;
+                    GenerationTracker.OnGameReady -= onReady;
+                }
+            });
+
+            Assert.Equal("Queued: Waiting in the queue: position 2", messages.First());
+            Assert.Contains("Queued: Waiting in the queue: position 1", messages);
+            Assert.Equal("GeneratingGameDefinition: Creating game world...", messages.Last());
+            Assert.Equal("The Clockmaker's Last Hour", game.Prompt.GameTitle);
+            Assert.Equal("A cluttered clock shop", game.Prompt.Room);
+            Assert.NotNull(game.CoverImagePath);
+            Assert.True(creditsAfter < creditsBefore);
+        }
+
+        [Fact]
+        public void WithTheQueueFullTheGameIsMadeOnTheDevice()
+        {
+            var (reason, backend, cancelled, again) = OnLoop(async () =>
+            {
+                var jobs = new List<string>();
+                for (int i = 0; i < 3; i++) jobs.Add(await Start(Idea("Filler " + i)));
+                var why = await BackendGenerationClient.GetStartBlockReason();
+                var useBackend = BackendGenerationClient.UseBackendGeneration;
+                bool all = true;
+                foreach (var job in jobs) all &= await BackendGenerationClient.CancelGeneration(job);
+                return (why, useBackend, all, await BackendGenerationClient.CancelGeneration(jobs[0]));
+            });
+
+            Assert.Null(reason);
+            Assert.False(backend);
+            Assert.True(cancelled);
+            Assert.False(again);
+        }
+
+        [Fact]
+        public void AGenerationThePlayerCanNoLongerPayForIsReportedFailed()
+        {
+            var error = OnLoop(async () =>
+            {
+                await BackendGenerationClient.GetStartBlockReason();
+                string failed = null;
+                var idea = Idea("The Unpaid Clock");
+                string jobId = null;
+                Action<string, string> onFailed = (id, e) => { if (id == jobId) failed = e; };
+                BackendGenerationClient.OnGenerationFailed += onFailed;
+                try
+                {
+                    jobId = await Start(idea);
+                    await Credits(-100000);
+                    await UniTask.WaitUntil(() => failed != null).Timeout(TimeSpan.FromSeconds(20));
+                    return failed;
+                }
+                finally
+                {
+                    BackendGenerationClient.OnGenerationFailed -= onFailed;
+                    await Credits(1000);
+                }
+            });
+
+            Assert.StartsWith("not enough credits to finish the game", error);
+        }
+    }
+}
