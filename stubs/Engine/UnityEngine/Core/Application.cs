@@ -58,7 +58,15 @@ namespace UnityEngine
         public static string persistentDataPath => Sub("persistent");
         public static string dataPath => Sub("data");
         public static string temporaryCachePath => Sub("cache");
-        public static string streamingAssetsPath => Sub("streaming");
+        /// <summary>The build's read-only StreamingAssets: GAME_STREAMING_DIR, else `StreamingAssets` beside the Resources folder.</summary>
+        public static string streamingAssetsPath
+        {
+            get
+            {
+                var env = Environment.GetEnvironmentVariable("GAME_STREAMING_DIR");
+                return Path.GetFullPath(!string.IsNullOrEmpty(env) ? env : Path.Combine(Resources.RootPath, "..", "StreamingAssets"));
+            }
+        }
         public static string consoleLogPath => Path.Combine(DataRoot, "Player.log");
         public static string absoluteURL => "";
 

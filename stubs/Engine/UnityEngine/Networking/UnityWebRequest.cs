@@ -103,13 +103,21 @@ namespace UnityEngine.Networking
 
         public void Abort() => m_Abort?.Cancel();
 
+        /// <summary>The local path of a file URL taken as the player does: any number of slashes before an absolute path.</summary>
+        internal static string FileUrlPath(string fileUrl)
+        {
+            var path = Uri.UnescapeDataString(fileUrl.Substring(fileUrl.IndexOf(':') + 1)).TrimStart('/', '\\');
+            return OperatingSystem.IsWindows() ? path : "/" + path;
+        }
+
         private async Task Run(CancellationToken ct)
         {
             try
             {
                 if (Uri.TryCreate(url, UriKind.Absolute, out var fileUri) && fileUri.IsFile)
                 {
-                    if (File.Exists(fileUri.LocalPath)) Finish(200, await File.ReadAllBytesAsync(fileUri.LocalPath, ct), null);
+                    var path = FileUrlPath(url);
+                    if (File.Exists(path)) Finish(200, await File.ReadAllBytesAsync(path, ct), null);
                     else Fail(Result.ConnectionError, 0, "Cannot connect to destination host");
                     return;
                 }

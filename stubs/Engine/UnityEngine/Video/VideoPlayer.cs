@@ -81,7 +81,7 @@ namespace UnityEngine.Video
         {
             if (isPrepared) return;
             if (!HasSource) { errorReceived?.Invoke(this, "No video source"); return; }
-            if (source == VideoSource.Url && Uri.TryCreate(m_Url, UriKind.Absolute, out var u) && u.IsFile && !System.IO.File.Exists(u.LocalPath))
+            if (source == VideoSource.Url && Uri.TryCreate(m_Url, UriKind.Absolute, out var u) && u.IsFile && !System.IO.File.Exists(Networking.UnityWebRequest.FileUrlPath(m_Url)))
             {
                 PlayerLoopRunner.RunOnMainThread(() => errorReceived?.Invoke(this, "Cannot read file."));
                 return;
