@@ -41,7 +41,7 @@ namespace Unity.AI.Navigation
                 .Where(o => o.enabled && o.carving && o.gameObject.activeInHierarchy)
                 .Select(o => new Bounds(o.transform.position + o.center, Vector3.Scale(o.size, o.transform.lossyScale))).ToList();
             data.Build(area, overrideVoxelSize ? voxelSize : 0.25f,
-                b => obstacles.Any(o => o.Intersects(b)) || (NavMesh.ObstacleQuery?.Invoke(b) ?? false), agentRadius, agentHeight);
+                b => obstacles.Any(o => o.Intersects(b)) || (NavMesh.ObstacleQuery?.Invoke(b) ?? false), agentRadius, agentHeight, NavMesh.GroundQuery);
             navMeshData = data;
             AddData();
         }

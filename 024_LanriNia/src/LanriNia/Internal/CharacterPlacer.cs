@@ -24,7 +24,7 @@ namespace LanriNia.Internal
             Physics.SyncTransforms();
             
             var characters = room.AllObjects
-                .Where(obj => obj.AIObjectType == AIObjectType.Visual &&
+                .Where(obj => obj.AIObjectType == AIObjectType.Character &&
                              obj.AIVisualCharacter != null)
                 .ToList();
 

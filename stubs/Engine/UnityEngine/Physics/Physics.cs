@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine physics queries: colliders are their world-space boxes (axis-aligned), and Physics answers
-// ray, sphere and overlap queries against those boxes. There is no simulation.
+// Stand-in for UnityEngine physics queries: colliders are oriented boxes (PhysicsShapes.cs), and Physics answers
+// ray, sphere and overlap queries against them. There is no simulation.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,14 +27,15 @@ namespace UnityEngine
 
         public Bounds bounds => Renderer.TransformBounds(LocalBounds, transform.localToWorldMatrix);
 
-        public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
+        public Vector3 ClosestPoint(Vector3 position) => Box.ClosestPoint(position);
         public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            if (!bounds.IntersectRay(ray, out float d) || d > maxDistance) return false;
-            hitInfo = Physics.MakeHit(this, ray.origin + ray.direction * d, d, ray.direction);
+            var dir = ray.direction.normalized;
+            if (!Cast(ray.origin, dir, 0f, out float d, out var n) || d > maxDistance) return false;
+            hitInfo = new RaycastHit { m_Collider = this, point = ray.origin + dir * d, distance = d, normal = n };
             return true;
         }
     }
@@ -152,22 +153,6 @@ namespace UnityEngine
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
 
-        internal static RaycastHit MakeHit(Collider c, Vector3 point, float distance, Vector3 dir)
-        {
-            var b = c.bounds;
-            var local = point - b.center;
-            var e = b.extents;
-            Vector3 n = -dir.normalized;
-            float best = float.MaxValue;
-            for (int i = 0; i < 3; i++)
-            {
-                if (e[i] <= 0) continue;
-                float gap = Mathf.Abs(Mathf.Abs(local[i]) - e[i]);
-                if (gap < best) { best = gap; n = Vector3.zero; n[i] = Mathf.Sign(local[i]); }
-            }
-            return new RaycastHit { m_Collider = c, point = point, distance = distance, normal = n };
-        }
-
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
             bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
@@ -181,13 +166,8 @@ namespace UnityEngine
             var ray = new Ray(origin, dir);
             var hits = new List<RaycastHit>();
             foreach (var c in Candidates(layerMask, q))
-            {
-                var b = c.bounds;
-                if (radius > 0) b.Expand(radius * 2f);
-                if (b.Contains(origin)) { hits.Add(MakeHit(c, origin, 0f, dir)); continue; }
-                if (b.IntersectRay(ray, out float d) && d <= maxDistance)
-                    hits.Add(MakeHit(c, origin + dir * d, d, dir));
-            }
+                if (c.Cast(origin, dir, radius, out float d, out var n) && d <= maxDistance)
+                    hits.Add(new RaycastHit { m_Collider = c, point = ray.GetPoint(d), distance = d, normal = n });
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
         }
@@ -228,14 +208,14 @@ namespace UnityEngine
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Candidates(layerMask, q).Where(c => c.bounds.SqrDistance(position) <= radius * radius).ToArray();
+            Candidates(layerMask, q).Where(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(OverlapSphere(position, radius, layerMask, q), results);
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapSphere(position, radius, layerMask, q).Length > 0;
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
-            var box = OrientedBoxBounds(center, halfExtents, orientation);
+            var box = OrientedBox.FromQuery(center, halfExtents, orientation);
             // As the game expects of the engine, overlap queries meet a mesh collider only while it is convex.
-            return Candidates(layerMask, q).Where(c => !(c is MeshCollider { convex: false }) && Penetrates(c.bounds, box)).ToArray();
+            return Candidates(layerMask, q).Where(c => !(c is MeshCollider { convex: false }) && c.Box.Penetrates(box, 1e-4f)).ToArray();
         }
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(OverlapBox(center, halfExtents, orientation, layerMask, q), results);
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => OverlapBox(center, halfExtents, orientation, layerMask, q).Length > 0;
@@ -253,20 +233,6 @@ namespace UnityEngine
             distance = overlap[axis];
             return true;
         }
-
-        /// <summary>World box around a box turned by <paramref name="orientation"/>.</summary>
-        private static Bounds OrientedBoxBounds(Vector3 center, Vector3 halfExtents, Quaternion orientation)
-        {
-            if (orientation == default) orientation = Quaternion.identity;
-            Vector3 x = orientation * new Vector3(halfExtents.x, 0, 0), y = orientation * new Vector3(0, halfExtents.y, 0), z = orientation * new Vector3(0, 0, halfExtents.z);
-            var e = new Vector3(Mathf.Abs(x.x) + Mathf.Abs(y.x) + Mathf.Abs(z.x), Mathf.Abs(x.y) + Mathf.Abs(y.y) + Mathf.Abs(z.y), Mathf.Abs(x.z) + Mathf.Abs(y.z) + Mathf.Abs(z.z));
-            return new Bounds(center, e * 2f);
-        }
-
-        /// <summary>Shapes that only touch (a box standing on the floor) do not overlap, as in the physics engine.</summary>
-        private static bool Penetrates(Bounds a, Bounds b) =>
-            a.min.x < b.max.x - 1e-4f && b.min.x < a.max.x - 1e-4f && a.min.y < b.max.y - 1e-4f && b.min.y < a.max.y - 1e-4f
-            && a.min.z < b.max.z - 1e-4f && b.min.z < a.max.z - 1e-4f;
 
         private static int Fill<T>(T[] found, T[] results)
         {
