@@ -176,7 +176,7 @@ namespace UnityEngine
 
     public sealed partial class MeshFilter : Component
     {
-        private Mesh m_Mesh;
+        [SerializeField] private Mesh m_Mesh;
         private bool m_Instanced;
         public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Instanced = false; } }
         public Mesh mesh
@@ -192,9 +192,9 @@ namespace UnityEngine
 
     public partial class Renderer : Component
     {
-        private Material[] m_Materials = Array.Empty<Material>();
+        [SerializeField] private Material[] m_Materials = Array.Empty<Material>();
         private bool m_Instanced;
-        private bool m_Enabled = true;
+        [SerializeField] private bool m_Enabled = true;
         private MaterialPropertyBlock m_Block;
 
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
