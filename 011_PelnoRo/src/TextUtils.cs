@@ -144,7 +144,7 @@ public static class TextUtils
         string pad = new string(' ', indent * 2);
         if (obj == null) { sb.Append(pad).Append("null\n"); return; }
         var t = obj.GetType();
-        if (IsSimple(t) || depth > 8) { sb.Append(pad).Append(obj).Append('\n'); return; }
+        if (IsSimple(t) || depth > 8 || obj is Exception or MemberInfo or Assembly or Module or Delegate) { sb.Append(pad).Append(obj).Append('\n'); return; }
         if (obj is IDictionary dict)
         {
             foreach (DictionaryEntry kv in dict) AppendMember(sb, kv.Key?.ToString(), kv.Value, indent, type, includeNulls, depth);

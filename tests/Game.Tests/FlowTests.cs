@@ -43,8 +43,7 @@ namespace Game.Tests
             var host = BackendHost.Start(0, TempDir());
             OutsideHosts.BackendUrl = host.BaseUrl;
             Application.DataRoot = TempDir();
-            HostServicesInstaller.Install();
-            CoreServices.UI = null;
+            PlayerHost.RunInitializeMethods(typeof(GlobalControl).Assembly, RuntimeInitializeLoadType.BeforeSceneLoad);
             try
             {
                 return OnLoop(async () =>

@@ -79,7 +79,7 @@ namespace UnityEngine
         public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
         public static bool isEditor => false;
         public static bool isPlaying => true;
-        public static bool isBatchMode => true;
+        public static bool isBatchMode => false;
         public static bool isFocused { get; private set; } = true;
         public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
         public static bool isConsolePlatform => false;
