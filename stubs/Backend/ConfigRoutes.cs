@@ -128,9 +128,14 @@ namespace Backend
         public static JObject Config(State state)
         {
             var path = Path.Combine(state.DataDir, "switchboard.json");
-            if (!File.Exists(path)) SaveConfig(state, StartingConfig());
-            return JObject.Parse(File.ReadAllText(path));
+            lock (ConfigFile)
+            {
+                if (!File.Exists(path)) SaveConfig(state, StartingConfig());
+                return JObject.Parse(File.ReadAllText(path));
+            }
         }
+
+        static readonly object ConfigFile = new object();
 
         public static readonly string[] Tiers = { "Draft", "Local", "Lite", "Standard", "Normal", "Medium", "High", "Excellent", "Ultra", "MaxQualityVideo", "Unlimited" };
         public static readonly string[] DisplayCategories = { "StoryStep", "Object", "Mesh", "Voice", "Cutscene", "CutscenePic" };
@@ -175,8 +180,11 @@ namespace Backend
         static void SaveConfig(State state, JObject config)
         {
             var path = Path.Combine(state.DataDir, "switchboard.json");
-            File.WriteAllText(path + ".tmp", config.ToString());
-            File.Move(path + ".tmp", path, true);
+            lock (ConfigFile)
+            {
+                File.WriteAllText(path + ".tmp", config.ToString());
+                File.Move(path + ".tmp", path, true);
+            }
         }
     }
 
