@@ -28,7 +28,10 @@ namespace Game.Tests
 
             public SignedIn()
             {
-                Host = BackendHost.Start(0, TempDir());
+                Environment.SetEnvironmentVariable("BACKEND_GENERATION", "on");
+                Environment.SetEnvironmentVariable("BACKEND_GENERATION_SECONDS", "3");
+                try { Host = BackendHost.Start(0, TempDir()); }
+                finally { Environment.SetEnvironmentVariable("BACKEND_GENERATION", null); Environment.SetEnvironmentVariable("BACKEND_GENERATION_SECONDS", null); }
                 OutsideHosts.BackendUrl = Host.BaseUrl;
                 Application.DataRoot = TempDir();
                 Browser.Install();
@@ -551,6 +554,31 @@ namespace Game.Tests
             });
             Assert.Contains("started following you", shown);
             Assert.DoesNotContain("Tide Bell", shown);
+        }
+
+        [Fact]
+        public void TheGenerationBubbleFollowsAServerGenerationUntilItsGameIsReady()
+        {
+            var (building, ready, cancelShown) = OnLoop(async () =>
+            {
+                var roots = SceneLoader.CreateRoots(new[] { UiScene.Document(nameof(Feedback.FeedbackUI), typeof(Feedback.FeedbackUI)) });
+                UI.NewUI.GenerationQueue.GenerationTracker.Initialize();
+                typeof(UI.NewUI.GenerationQueue.Bubble.GenerationBubbleWidgetUI).GetMethod("Bootstrap", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+                Assert.Null(await Backend.BackendGenerationClient.GetStartBlockReason());
+                Assert.Null(await Backend.BackendGenerationClient.StartRemoteGeneration(new AILib.GamePrompt { GameTitle = "Bell Tower", Room = "A belfry" }, "Player: bells", 10));
+                VisualElement Bubble() => GameObject.Find("GenerationBubbleWidget")?.GetComponent<UIDocument>()?.rootVisualElement;
+                await Until(() => Bubble()?.Q<Label>("primary-status-text") != null);
+                var first = Bubble().Q<Label>("primary-status-text").text;
+                await Until(() => Bubble().Q<Label>("primary-status-text").text == "READY!", 30);
+                var root = Bubble();
+                var result = (first, root.Q<Label>("primary-status-text").text, root.Q("primary-cancel-btn").resolvedStyle.display == DisplayStyle.Flex);
+                foreach (var g in UI.NewUI.GenerationQueue.GenerationTracker.ActiveGenerations.ToList()) UI.NewUI.GenerationQueue.GenerationTracker.Remove(g.JobId);
+                foreach (var r in roots.Append(GameObject.Find("GenerationBubbleWidget"))) UnityEngine.Object.Destroy(r);
+                return result;
+            });
+            Assert.True(building == "BUILDING" || building.EndsWith("%"), building);
+            Assert.Equal("READY!", ready);
+            Assert.False(cancelShown);
         }
     }
 }
