@@ -563,6 +563,8 @@ namespace Game.Tests
             {
                 var roots = SceneLoader.CreateRoots(new[] { UiScene.Document(nameof(Feedback.FeedbackUI), typeof(Feedback.FeedbackUI)) });
                 UI.NewUI.GenerationQueue.GenerationTracker.Initialize();
+                foreach (var g in UI.NewUI.GenerationQueue.GenerationTracker.ActiveGenerations.ToList()) UI.NewUI.GenerationQueue.GenerationTracker.Remove(g.JobId);
+                foreach (var old in UnityEngine.Object.FindObjectsByType<UI.NewUI.GenerationQueue.Bubble.GenerationBubbleWidgetUI>(FindObjectsSortMode.None)) UnityEngine.Object.DestroyImmediate(old.gameObject);
                 typeof(UI.NewUI.GenerationQueue.Bubble.GenerationBubbleWidgetUI).GetMethod("Bootstrap", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
                 Assert.Null(await Backend.BackendGenerationClient.GetStartBlockReason());
                 Assert.Null(await Backend.BackendGenerationClient.StartRemoteGeneration(new AILib.GamePrompt { GameTitle = "Bell Tower", Room = "A belfry" }, "Player: bells", 10));
