@@ -116,12 +116,15 @@ namespace UnityEngine
             foreach (var b in s_Behaviours.ToList()) if (!b.m_Destroyed && b.m_Awoken) Lifecycle.Call(b, "OnApplicationPause", paused);
         }
 
-        /// <summary>Runs the quit sequence: OnApplicationQuit, Application.quitting, then destroys every object.</summary>
+        /// <summary>Runs the quit sequence: OnApplicationQuit, Application.quitting, OnDisable on every script, then destroys every
+        /// object (OnDestroy), as the player unloads its scenes.</summary>
         public static void Shutdown()
         {
             foreach (var b in s_Behaviours.ToList()) if (!b.m_Destroyed) Lifecycle.Call(b, "OnApplicationQuit");
             Application.RaiseQuitting();
-            foreach (var go in GameObject.AllSceneObjects().Where(g => g.transform.parent == null)) go.DestroyNow();
+            var roots = GameObject.AllSceneObjects().Where(g => g.transform.parent == null).ToList();
+            foreach (var go in roots) if (go.LifecycleActive) Lifecycle.Deactivate(go);
+            foreach (var go in roots) go.DestroyNow();
             Context.Drain();
             PlayerPrefs.Save();
         }
