@@ -6,6 +6,7 @@ using LanriNia;
 using LanriNia.Internal.RuleBased;
 using LanriNia.Internal.RuleBased.TabletopPlacement;
 using UnityEngine;
+using UnityEngine.AI;
 using Xunit;
 using static LanriNia.Internal.RuleBased.TabletopPlacementRules;
 
@@ -55,32 +56,71 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void FloorPlacerKeepsObjectsInsideTheFloorAndApart()
+        public void PlacersPutObjectsAndCharactersInsideTheFloorApart()
         {
+            if (Singleton<RoomManager>.Obj == null) SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(RoomManager)) });
             var room = Object.Instantiate(Resources.Load<GameObject>("Prefabs/RoomTemplate")).GetComponent<UnityRoom>();
-            var objs = new List<GameObject>();
-            for (int i = 0; i < 4; i++)
+            try
             {
-                var root = Object.Instantiate(Resources.Load<GameObject>("Prefabs/BaseObject"));
-                root.name = "table_" + i;
-                var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
-                cube.transform.SetParent(root.transform, false);
-                cube.transform.localPosition = new Vector3(0, 0.5f, 0);
-                var obj = root.GetComponent<PelnoRoObj>();
-                obj.AIVisual = new AIVisualObject { Name = root.name, ObjectType = ObjectType.Table, ObjectMounting = ObjectMounting.Floor, ImmediatelyAvailable = true, SizeX = 1, SizeY = 1, SizeZ = 1 };
-                obj.AIStory = new AIStoryObject { Name = root.name };
-                objs.Add(root);
-            }
-            room.Setup(objs);
-            room.InitializeFromPolygon(RoomShapes.LShape(8, 6), 3f);
-            GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
+                var objs = new List<GameObject>
+                {
+                    Thing("cabinet", ObjectType.Cabinet, ObjectMounting.Floor, new Vector3(1.2f, 0.9f, 0.6f)),
+                    Thing("bed", ObjectType.Bed, ObjectMounting.Floor, new Vector3(1.4f, 0.6f, 2f)),
+                    Thing("painting", ObjectType.WallPainting, ObjectMounting.OnWall, new Vector3(1f, 0.8f, 0.05f)),
+                    Thing("books", ObjectType.Books, ObjectMounting.OnSurface, new Vector3(0.3f, 0.2f, 0.2f), "cabinet"),
+                    Character("ada", "bed"), Character("bram", "cabinet"),
+                };
+                room.Setup(objs);
+                room.InitializeFromPolygon(RoomShapes.Hexagon(8, 6), 3f);
+                GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
 
-            var placed = room.AllObjects.Where(o => o.Placed && o.gameObject.activeInHierarchy).Select(o => o.gameObject.Bounds()).ToList();
-            Assert.NotEmpty(placed);
-            Assert.All(placed, b => Assert.True(room.IsBoundsInsideRoomBoundary(b.Shrink(0.05f))));
-            for (int i = 0; i < placed.Count; i++)
-                for (int j = i + 1; j < placed.Count; j++)
-                    Assert.False(placed[i].Shrink(0.01f).Intersects(placed[j].Shrink(0.01f)), $"{i} overlaps {j}");
+                var all = room.AllObjects.ToDictionary(o => o.Name);
+                Assert.All(all.Values, o => Assert.True(o.Placed && o.gameObject.activeInHierarchy, o.Name + " is not placed"));
+                var standing = new[] { "cabinet", "bed" }.Select(n => all[n].gameObject.Bounds()).ToList();
+                Assert.All(standing, b => Assert.True(room.IsBoundsInsideRoomBoundary(b.Shrink(0.05f))));
+                Assert.False(standing[0].Shrink(0.01f).Intersects(standing[1].Shrink(0.01f)));
+
+                var wall = room.Walls[all["painting"].PlacedOnWallIndex];
+                var p = all["painting"].transform.position;
+                Assert.True(GeometryUtils.DistanceToPolygonEdge(new Vector2(p.x, p.z), new[] { wall.Start, wall.End }) < 0.1f);
+
+                Bounds books = all["books"].gameObject.Bounds(), cabinet = standing[0];
+                Assert.Contains(all["books"], all["cabinet"].ObjectsOnSurface);
+                Assert.Equal(cabinet.max.y, books.min.y, 2);
+                Assert.True(cabinet.Contains(new Vector3(books.center.x, cabinet.center.y, books.center.z)));
+
+                var feet = new[] { "ada", "bram" }.Select(n => all[n].transform.position).ToList();
+                Assert.All(feet, f => Assert.True(room.IsPointInsideFloor(f) && NavMesh.SamplePosition(f, out var hit, 0.05f, NavMesh.AllAreas)));
+                Assert.True(Vector3.Distance(feet[0], feet[1]) >= 0.5f);
+            }
+            finally { Object.DestroyImmediate(room.gameObject); }
+        }
+
+        static GameObject Thing(string name, ObjectType type, ObjectMounting mounting, Vector3 size, string on = null)
+        {
+            var root = Object.Instantiate(Resources.Load<GameObject>("Prefabs/BaseObject"));
+            root.name = name;
+            var mesh = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            Object.DestroyImmediate(mesh.GetComponent<BoxCollider>());
+            mesh.AddComponent<MeshCollider>().sharedMesh = mesh.GetComponent<MeshFilter>().sharedMesh;
+            mesh.transform.SetParent(root.transform, false);
+            mesh.transform.localScale = size;
+            var obj = root.GetComponent<PelnoRoObj>();
+            obj.AIVisual = new AIVisualObject { Name = name, ObjectType = type, ObjectMounting = mounting, ParentObject = on, ImmediatelyAvailable = true, SizeX = size.x, SizeY = size.y, SizeZ = size.z };
+            obj.AIStory = new AIStoryObject { Name = name };
+            return root;
+        }
+
+        static GameObject Character(string name, string near)
+        {
+            var root = Object.Instantiate(Resources.Load<GameObject>("Prefabs/BaseObject"));
+            root.name = name;
+            root.AddComponent<CharacterController>();
+            root.AddComponent<NavMeshAgent>();
+            var obj = root.GetComponent<PelnoRoObj>();
+            obj.AIVisual = new AIVisualCharacter { Name = name, StandingNearObject = near };
+            obj.AIStory = new AIStoryCharacterNPC { Name = name, StartsInRoom = true };
+            return root;
         }
 
         [Fact]
