@@ -119,15 +119,19 @@ namespace Backend
             jobs.Put((string)job["jobId"], job);
         }
 
+        /// <summary>The player's credits less what the player's waiting and running games will be charged.</summary>
+        static int Spendable(List<JObject> all, JObject player) => (int)player["availableCredits"] -
+            all.Where(j => (string)j["playerId"] == (string)player["playerId"] && (string)j["status"] is "queued" or "running").Sum(j => (int)j["price"]);
+
         public JObject Check(JObject player)
         {
             lock (gate)
             {
                 if (!On) return new JObject { ["available"] = false, ["reason"] = "this server does not generate games; they are generated on the device" };
-                int waiting = Advance().Count(j => (string)j["status"] == "queued");
-                if (waiting >= Capacity) return new JObject { ["available"] = false, ["reason"] = "the generation queue is full" };
+                var all = Advance();
+                if (all.Count(j => (string)j["status"] == "queued") >= Capacity) return new JObject { ["available"] = false, ["reason"] = "the generation queue is full" };
                 int price = Pricing.GameCreation(state, player, null);
-                return new JObject { ["available"] = true, ["reason"] = (int)player["availableCredits"] < price ? $"you need {price} credits to create a game" : null };
+                return new JObject { ["available"] = true, ["reason"] = Spendable(all, player) < price ? $"you need {price} credits to create a game" : null };
             }
         }
 
@@ -144,8 +148,7 @@ namespace Backend
                 var all = Advance();
                 if (all.Count(j => (string)j["status"] == "queued") >= Capacity) return Refused("the generation queue is full");
                 int price = Pricing.GameCreation(state, player, body["selections"] as JObject);
-                int promised = all.Where(j => (string)j["playerId"] == (string)player["playerId"] && (string)j["status"] is "queued" or "running").Sum(j => (int)j["price"]);
-                if ((int)player["availableCredits"] - promised < price) return Refused($"not enough credits: {price} needed");
+                if (Spendable(all, player) < price) return Refused($"not enough credits: {price} needed");
                 var job = new JObject
                 {
                     ["jobId"] = Guid.NewGuid().ToString(), ["gameId"] = "game-" + Guid.NewGuid().ToString("N").Substring(0, 6).ToUpperInvariant(),

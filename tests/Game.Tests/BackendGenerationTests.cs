@@ -190,5 +190,24 @@ namespace Game.Tests
 
             Assert.StartsWith("not enough credits to finish the game", error);
         }
+
+        [Fact]
+        public void AStartIsRefusedWithTheReasonWhenCreditsAreAlreadyPromisedToWaitingGames()
+        {
+            var (reason, refused) = OnLoop(async () =>
+            {
+                var first = await Start(Idea("The Promised Clock"));
+                await Credits(75 - Singleton<PlayerManager>.Obj.CurrentPlayer.availableCredits + 10);
+                try { return (await BackendGenerationClient.GetStartBlockReason(), await BackendGenerationClient.StartRemoteGeneration(Idea("One Too Many"), "", 0)); }
+                finally
+                {
+                    await BackendGenerationClient.CancelGeneration(first);
+                    await Credits(1000);
+                }
+            });
+
+            Assert.StartsWith("you need", reason);
+            Assert.StartsWith("not enough credits", refused);
+        }
     }
 }
