@@ -209,5 +209,34 @@ namespace Game.Tests
             Assert.StartsWith("you need", reason);
             Assert.StartsWith("not enough credits", refused);
         }
+
+        [Fact]
+        public void AGenerationLeftRunningByAnEarlierRunIsPickedUpAtTheStart()
+        {
+            var (resumed, completed) = OnLoop(async () =>
+            {
+                var (ok, earlier) = await BackendUtils.PostWithResultAsync<Newtonsoft.Json.Linq.JObject>("generation/start", new { prompt = Idea("The Clock Left Ticking") });
+                Assert.True(ok);
+                string title = null, done = null;
+                Action<string, string, GamePrompt> onStarted = (id, _, p) => { if (id == (string)earlier["jobId"]) title = p.GameTitle; };
+                Action<string, string> onCompleted = (id, gameId) => { if (id == (string)earlier["jobId"]) done = gameId; };
+                BackendGenerationClient.OnGenerationStarted += onStarted;
+                BackendGenerationClient.OnGenerationCompleted += onCompleted;
+                try
+                {
+                    await BackendGenerationClient.CheckAndResumeActiveGeneration();
+                    await UniTask.WaitUntil(() => done != null).Timeout(TimeSpan.FromSeconds(20));
+                    return (title, done == (string)earlier["gameId"]);
+                }
+                finally
+                {
+                    BackendGenerationClient.OnGenerationStarted -= onStarted;
+                    BackendGenerationClient.OnGenerationCompleted -= onCompleted;
+                }
+            });
+
+            Assert.Equal("The Clock Left Ticking", resumed);
+            Assert.True(completed);
+        }
     }
 }
