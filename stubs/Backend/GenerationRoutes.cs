@@ -2,7 +2,8 @@
 // (start-check then answers available and the client sends new games here). Jobs wait in one first-in-first-out queue
 // of at most BACKEND_GENERATION_QUEUE waiting jobs (default 10) and run one at a time for BACKEND_GENERATION_SECONDS
 // each (default 20): queued (with its place in line) → running (percent growing with time) → completed, or failed
-// (the player's credits no longer cover the game when it is charged, at the end) or cancelled. The stand-in cannot run
+// (the player's credits no longer cover the game when it is charged, at the end) or cancelled; a completed game counts as
+// the player's creation (games created, creation points). The stand-in cannot run
 // the game's generation pipeline: the game it stores under the job's game id is what it can build from the request —
 // the player's idea (the prompt), generation info and a blank cover — and the client completes the story, cast and
 // room on the device when the game is played.
@@ -115,6 +116,8 @@ namespace Backend
                 ["coverImagePath"] = coverPath, ["gameDefinitionPath"] = defPath, ["qualityTier"] = prompt["QualityTier"]?.ToString(),
                 ["isPublic"] = false, ["archived"] = false, ["acknowledged"] = false,
             });
+            state.UpdatePlayer(playerId, p => p["gamesCreated"] = (int)p["gamesCreated"] + 1);
+            DreamScore.Award(state, playerId, DreamScore.Creations, 25, "creations:" + gameId, gameId, (string)prompt["GameTitle"], "Created a game");
             job["status"] = "completed";
             jobs.Put((string)job["jobId"], job);
         }

@@ -104,11 +104,12 @@ namespace Game.Tests
         [Fact]
         public void AConfirmedIdeaWaitsInTheQueueRunsOnTheServerAndItsGameLoads()
         {
-            var (messages, game, creditsBefore, creditsAfter) = OnLoop(async () =>
+            var (messages, game, charged, created) = OnLoop(async () =>
             {
                 Assert.Null(await BackendGenerationClient.GetStartBlockReason());
                 Assert.True(BackendGenerationClient.UseBackendGeneration);
-                int before = Singleton<PlayerManager>.Obj.CurrentPlayer.availableCredits;
+                var before = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                int spent = before.creditsSpent, games = before.gamesCreated;
                 GenerationTracker.Initialize();
                 var idea = Idea("The Clockmaker's Last Hour");
                 var seen = new List<string>();
@@ -125,7 +126,7 @@ namespace Game.Tests
                     await UniTask.WaitUntil(() => ready != null).Timeout(TimeSpan.FromSeconds(40));
                     var loaded = await GamePersistenceClient.LoadGameDefinition(ready.GameId);
                     var after = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
-                    return (seen.Where(m => m.StartsWith(jobId)).Select(m => m.Substring(jobId.Length + 1)).Distinct().ToList(), loaded, before, after.availableCredits);
+                    return (seen.Where(m => m.StartsWith(jobId)).Select(m => m.Substring(jobId.Length + 1)).Distinct().ToList(), loaded, after.creditsSpent - spent, after.gamesCreated - games);
                 }
                 finally
                 {
@@ -140,7 +141,8 @@ namespace Game.Tests
             Assert.Equal("The Clockmaker's Last Hour", game.Prompt.GameTitle);
             Assert.Equal("A cluttered clock shop", game.Prompt.Room);
             Assert.NotNull(game.CoverImagePath);
-            Assert.True(creditsAfter < creditsBefore);
+            Assert.Equal(3 * 75, charged);
+            Assert.Equal(3, created);
         }
 
         [Fact]
