@@ -25,12 +25,14 @@ public static partial class UiScene
                 EscapeMenu(root);
             });
 
-    /// <summary>The pause menu under <paramref name="parent"/>: its menu button and the UI Toolkit panel it toggles.</summary>
+    /// <summary>The pause menu under <paramref name="parent"/>: the UI Toolkit panel it toggles, and its menu button beside it
+    /// (the UI claims switch the menu's object off while another exclusive screen is up; the button stays).</summary>
     public static void EscapeMenu(GameObject parent)
     {
+        var button = ButtonWithLabel(parent, "menuButton", "Menu");
         var menu = Child(parent, nameof(EscapeMenuUI), typeof(EscapeMenuUI));
-        ButtonWithLabel(menu, "menuButton", "Menu");
         Child(menu, nameof(EscapeMenuPanelUI), typeof(UIDocument), typeof(EscapeMenuPanelUI));
+        SetField(menu.GetComponent<EscapeMenuUI>(), "menuButton", button);
     }
 
     /// <summary>The end-of-game screen: ending title and text, like/share/follow/publish, a comment box, replay and exits.

@@ -450,12 +450,12 @@ namespace Game.Tests
         public void ThePauseMenuOpensTheProfileWithThePlayersDataAndItsNotifications()
         {
             s.Host.NotifyAsync(s.PlayerId, "comment", "New comment", "Someone commented on your game").GetAwaiter().GetResult();
-            var (name, credits, notifications) = OnLoop(async () =>
+            var (name, credits, notifications, menuBack) = OnLoop(async () =>
             {
                 var player = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
                 var roots = SceneLoader.CreateRoots(new[]
                 {
-                    UiScene.BlurBackdrop(), UiScene.DialogPrefabs(nameof(UI.NewUI.Profile.ProfilePanelUI)),
+                    UiScene.BlurBackdrop(), UiScene.DialogPrefabs(nameof(UI.NewUI.Profile.ProfilePanelUI)), UtilsScene.Manager(),
                     SceneLoader.Root("Menu", typeof(RectTransform), typeof(Canvas)).With(UiScene.EscapeMenu),
                 });
                 await UniTask.Yield();
@@ -470,12 +470,15 @@ namespace Game.Tests
                 await Until(() => HostUi.Describe().Contains("New comment"));
                 var list = HostUi.Describe();
                 ((UI.NewUI.Profile.ProfilePanelUI)UnityEngine.Object.FindFirstObjectByType<UI.NewUI.Profile.ProfilePanelUI>()).ClosePopup();
+                await UniTask.Yield();
+                var menuBack = HostUi.Describe().Contains("#menuButton");
                 foreach (var r in roots) UnityEngine.Object.Destroy(r);
-                return (n == player.displayName, c == $"{player.availableCredits} Credits", list);
+                return (n == player.displayName, c == $"{player.availableCredits} Credits", list, menuBack);
             });
             Assert.True(name);
             Assert.True(credits);
             Assert.Contains("New comment", notifications);
+            Assert.True(menuBack);
         }
 
         [Fact]
