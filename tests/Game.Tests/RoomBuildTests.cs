@@ -28,6 +28,7 @@ namespace Game.Tests
                 {
                     await GeneratorTests.SignInAndSetUpSwitchboard();
                     SceneLoader.CreateRoots(new[] { GameScene.Builders() });
+                    if (Singleton<RoomManager>.Obj == null) SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(RoomManager)) });
                     var prompt = new GamePrompt
                     {
                         GameTitle = "The Lighthouse Keeper", GameVisualStyle = "painterly", Room = "A lighthouse keeper's study",
@@ -49,8 +50,15 @@ namespace Game.Tests
                 Assert.All(objects, o => Assert.Contains(o.GetComponent<PelnoRoObj>(), room.AllObjects));
                 Assert.Equal(room.GetFloorPolygon().Length, room.Walls.Count);
                 var floor = room.GetWorldFloorPolygonXZ();
-                foreach (var o in room.AllObjects.Where(o => o.Placed && o.PlacedOnWallIndex < 0 && o.gameObject.activeInHierarchy))
+                foreach (var o in room.AllObjects.Where(o => o.Placed && o.PlacedOnWallIndex < 0 && !o.IsCharacter && o.gameObject.activeInHierarchy))
                     Assert.True(GeometryUtils.PointInPolygon(new Vector2(o.transform.position.x, o.transform.position.z), floor), o.Name + " is outside the floor");
+                foreach (var o in room.AllObjects.Where(o => o.Placed && o.PlacedOnWallIndex >= 0))
+                {
+                    var w = room.Walls[o.PlacedOnWallIndex];
+                    Assert.True(GeometryUtils.DistanceToPolygonEdge(new Vector2(o.transform.position.x, o.transform.position.z), new[] { w.Start, w.End }) <= o.gameObject.Bounds().extents.magnitude + 0.01f, o.Name + " is off its wall");
+                }
+                Assert.All(room.AllObjects.Where(o => o.AIStoryCharacter is { StartsInRoom: true } && o.AIVisualCharacter != null), c => Assert.True(c.Placed, c.Name + " has no place"));
+                Object.DestroyImmediate(room.gameObject);
             }
             finally { host.StopAsync().GetAwaiter().GetResult(); }
         }
@@ -58,8 +66,7 @@ namespace Game.Tests
         [Fact]
         public void PlacersPutObjectsAndCharactersInsideTheFloorApart()
         {
-            if (Singleton<RoomManager>.Obj == null) SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(RoomManager)) });
-            var room = Object.Instantiate(Resources.Load<GameObject>("Prefabs/RoomTemplate")).GetComponent<UnityRoom>();
+            var room = NewRoom();
             try
             {
                 var objs = new List<GameObject>
@@ -96,6 +103,42 @@ namespace Game.Tests
             finally { Object.DestroyImmediate(room.gameObject); }
         }
 
+        [Fact]
+        public void PlacementKeepsAWalkwayTheCeilingAboveTheTallestAndDropsWhatCannotFit()
+        {
+            var room = NewRoom();
+            try
+            {
+                room.Setup(new List<GameObject>
+                {
+                    Thing("wardrobe", ObjectType.Bookcase, ObjectMounting.Floor, new Vector3(1f, 2.9f, 2.7f)),
+                    Thing("chandelier", ObjectType.CeilingLight, ObjectMounting.Ceiling, new Vector3(0.6f, 0.5f, 0.6f)),
+                    Thing("mural", ObjectType.WallPainting, ObjectMounting.OnWall, new Vector3(9f, 1f, 0.05f)),
+                    Character("cora", "wardrobe", startsInRoom: false),
+                });
+                room.InitializeFromPolygon(RoomShapes.Rectangle(8, 3), 3f);
+                GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
+
+                var all = room.AllObjects.ToDictionary(o => o.Name);
+                Assert.True(all["wardrobe"].Placed && Mathf.Abs(all["wardrobe"].transform.position.x - 4f) > 1f);
+                Assert.Equal(1, Utils.NavMeshUtil.GetDisconnectedRegionCount());
+                Assert.Equal(3.2f, room.Dimensions.y, 3);
+                Assert.All(room.Walls, w => Assert.Equal(3.2f, w.Height, 3));
+                Assert.Equal(room.Dimensions.y, all["chandelier"].gameObject.Bounds().max.y, 2);
+                Assert.All(new[] { "mural", "cora" }, n => Assert.False(all[n].Placed || all[n].gameObject.activeSelf, n));
+            }
+            finally { Object.DestroyImmediate(room.gameObject); }
+        }
+
+        /// <summary>A fresh room: rooms and NavMeshes left by earlier tests would stand in its floor and walkable area.</summary>
+        static UnityRoom NewRoom()
+        {
+            foreach (var old in Object.FindObjectsByType<UnityRoom>(FindObjectsSortMode.None)) Object.DestroyImmediate(old.gameObject);
+            NavMesh.RemoveAllNavMeshData();
+            if (Singleton<RoomManager>.Obj == null) SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(RoomManager)) });
+            return Object.Instantiate(Resources.Load<GameObject>("Prefabs/RoomTemplate")).GetComponent<UnityRoom>();
+        }
+
         static GameObject Thing(string name, ObjectType type, ObjectMounting mounting, Vector3 size, string on = null)
         {
             var root = Object.Instantiate(Resources.Load<GameObject>("Prefabs/BaseObject"));
@@ -111,7 +154,7 @@ namespace Game.Tests
             return root;
         }
 
-        static GameObject Character(string name, string near)
+        static GameObject Character(string name, string near, bool startsInRoom = true)
         {
             var root = Object.Instantiate(Resources.Load<GameObject>("Prefabs/BaseObject"));
             root.name = name;
@@ -119,7 +162,7 @@ namespace Game.Tests
             root.AddComponent<NavMeshAgent>();
             var obj = root.GetComponent<PelnoRoObj>();
             obj.AIVisual = new AIVisualCharacter { Name = name, StandingNearObject = near };
-            obj.AIStory = new AIStoryCharacterNPC { Name = name, StartsInRoom = true };
+            obj.AIStory = new AIStoryCharacterNPC { Name = name, StartsInRoom = startsInRoom };
             return root;
         }
 
@@ -134,7 +177,7 @@ namespace Game.Tests
         [Fact]
         public void GeneratedWallTextureTilesEachWallByItsLength()
         {
-            var room = Object.Instantiate(Resources.Load<GameObject>("Prefabs/RoomTemplate")).GetComponent<UnityRoom>();
+            var room = NewRoom();
             room.InitializeFromPolygon(RoomShapes.LShape(8, 6), 3f);
             var wallTex = new LanriNia.Internal.WallTextureResult { BaseColor = new PelnoRo.ImageData(4, 4), MetersPerTile = 2f };
             room.ApplyWallTextures(wallTex, null, null, null);
