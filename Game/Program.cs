@@ -48,7 +48,7 @@ public static class Program
         UiScene.GameCompleted(),
         UiScene.DialogPrefabs(nameof(UI.NewUI.Profile.ProfilePanelUI)),
         UiScene.Document(nameof(UI.NewUI.Notifications.NotificationBellHost), typeof(UI.NewUI.Notifications.NotificationBellHost)),
-        SceneLoader.Root(typeof(GameManager)),
+        GameScene.Manager(),
         SceneLoader.Root(typeof(RoomManager)),
         GameScene.Builders(),
         GameScene.Audio(),

@@ -11,8 +11,8 @@ public enum NPCBehaviorType
     Jobs,
     /// <summary>Relaxes and socialises.</summary>
     Relaxing,
-    /// <summary>Can walk around the room at all.</summary>
-    Movable,
-    /// <summary>Only jobs that accomplish something.</summary>
-    ProductiveJobs
+    /// <summary>Can walk around the room at all: moving about is what the job behaviour does (job generation takes these NPCs).</summary>
+    Movable = Jobs,
+    /// <summary>Only jobs that accomplish something: the job behaviour (ForceJobsOnly expects a JobBehavior).</summary>
+    ProductiveJobs = Jobs
 }

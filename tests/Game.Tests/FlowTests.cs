@@ -38,7 +38,7 @@ namespace Game.Tests
 
         /// <summary>Signs in as an earlier run would (the session stays in the data folder), lets <paramref name="before"/> act on
         /// the player, then creates the main scene and runs <paramref name="work"/> once the AI is ready.</summary>
-        static T FromTheStart<T>(Action<BackendHost, string, System.Net.Http.HttpClient> before, Func<UniTask<T>> work)
+        internal static T FromTheStart<T>(Action<BackendHost, string, System.Net.Http.HttpClient> before, Func<UniTask<T>> work, SceneRoot[] scene = null, int seconds = 90)
         {
             var host = BackendHost.Start(0, TempDir());
             OutsideHosts.BackendUrl = host.BaseUrl;
@@ -62,7 +62,7 @@ namespace Game.Tests
                     bool ready = false;
                     Action onReady = () => ready = true;
                     AIManager.AiReady.Handlers += onReady;
-                    var roots = SceneLoader.CreateRoots(Program.MainScene);
+                    var roots = SceneLoader.CreateRoots(scene ?? Program.MainScene);
                     try
                     {
                         await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
@@ -76,7 +76,7 @@ namespace Game.Tests
                         await PelnoRo.Shared.NotificationSync.StopAsync();
                         foreach (var root in roots) UnityEngine.Object.Destroy(root);
                     }
-                });
+                }, seconds);
             }
             finally { host.StopAsync().GetAwaiter().GetResult(); }
         }

@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AILib;
+using Backend;
+using Cysharp.Threading.Tasks;
+using LanriNia;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class PlayTests
+    {
+        /// <summary>What playing needs of the main scene: sign-in, the AI clients, the UI layers and the game's managers (no companion or screens).</summary>
+        internal static readonly SceneRoot[] PlayScene =
+        {
+            SceneLoader.Root(typeof(BackendAuthProvider)), SceneLoader.Root(typeof(PlayerManager)), SceneLoader.Root(typeof(BasicBackendAuthConnection)),
+            SceneLoader.Root(nameof(AIManager), typeof(AIManager), typeof(AzureSpeechClient)),
+            UtilsScene.TopCanvas(), UtilsScene.Fader(), UtilsScene.Manager(), CompanionScene.SpeechBubbles(),
+            GameScene.Manager(), SceneLoader.Root(typeof(RoomManager)), GameScene.Builders(), GameScene.Audio(), GameScene.Cameras(),
+            SceneLoader.Root(typeof(GameTools)), SceneLoader.Root(typeof(SpeechController)), SceneLoader.Root(typeof(InteractionController)),
+            SceneLoader.Root(typeof(ItemController)), GameScene.Emotes(), SceneLoader.Root(typeof(UIPrefabs)),
+        };
+
+        /// <summary>The start's [RuntimeInitializeOnLoadMethod] hooks that playing rests on (steps, events, menus, popups), once a process as in the player.</summary>
+        static readonly Lazy<bool> Hooks = new(() =>
+        {
+            foreach (var t in new[] { typeof(GameplayStepsManager), typeof(StepCompleter), typeof(Steps.Internal.StepUnlockEffects), typeof(GameEvents.GameEventManager), typeof(InteractionUI), typeof(PopupUI) })
+                foreach (var m in t.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
+                    if (m.GetCustomAttributes(typeof(RuntimeInitializeOnLoadMethodAttribute), false).Length > 0) m.Invoke(null, null);
+            return true;
+        });
+
+        /// <summary>Generates a game and builds its room as GlobalControl's local path does, then shows the room as ShowRoom does.</summary>
+        internal static async UniTask<AIGameDefinition> GenerateAndStart()
+        {
+            PelnoRo.CoreServices.ImageProcessor = new UnityImageProcessor();
+            _ = Hooks.Value;
+            var prompt = new GamePrompt
+            {
+                GameTitle = "The Lighthouse Keeper", GameVisualStyle = "painterly", Room = "A lighthouse keeper's study",
+                GameDescription = "Ada must relight the lighthouse lamp before the storm ship reaches the rocks.", Objective = "Relight the lamp",
+                Characters = new List<AILib.GameCharacter> { new AILib.GameCharacter { Name = "Ada", ShortDescription = "Young keeper", IsPlayer = true },
+                    new AILib.GameCharacter { Name = "Bram", ShortDescription = "Old sailor" } },
+            };
+            var game = AIGameDefinition.CreateNew();
+            AIGameDefinition.SetCurrentGame(game);
+            var jobs = new VisualJobProcessor(game, prompt);
+            jobs.Start();
+            await GameGenerator.Obj.GenerateGame(prompt, game);
+            jobs.SignalAllVisualsAdded();
+            var room = await RoomGenerator.Obj.GenerateRoom(game, await jobs.WaitForCompletion());
+            GameFlow.ChangeMode(GameModeType.LOADED);
+            await GameManager.Obj.StartGame(room, game);
+            GameManager.Obj.GameFadedIn(room, game);
+            await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized).Timeout(TimeSpan.FromSeconds(60));
+            return game;
+        }
+
+        [Fact]
+        public void AGeneratedGameIsPlayedToItsEnding()
+        {
+            bool completed = false;
+            Action onCompleted = () => completed = true;
+            GameFlow.GameCompletionEvent.Handlers += onCompleted;
+            try
+            {
+                var (game, steps) = FlowTests.FromTheStart((_, _, _) => { }, async () =>
+                {
+                    var game = await GenerateAndStart();
+                    int done = 0;
+                    while (!completed && GameplayStepsManager.HintableOpenSteps.FirstOrDefault() is AIStep open)
+                    {
+                        Assert.True(await StepCompleter.Complete(open, false));
+                        await GameFlow.ActionQueue.Enqueue(() => UniTask.CompletedTask, "played");
+                        done++;
+                    }
+                    return (game, done);
+                }, PlayScene, 240);
+                Assert.True(completed);
+                Assert.Contains(game.Steps, s => s.IsFinalStep && s.Complete);
+                Assert.True(steps >= 2);
+            }
+            finally { GameFlow.GameCompletionEvent.Handlers -= onCompleted; }
+        }
+    }
+}
