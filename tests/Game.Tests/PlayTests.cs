@@ -23,10 +23,10 @@ namespace Game.Tests
             SceneLoader.Root(typeof(ItemController)), GameScene.Emotes(), SceneLoader.Root(typeof(UIPrefabs)),
         };
 
-        /// <summary>The start's [RuntimeInitializeOnLoadMethod] hooks that playing rests on (steps, events, menus, popups), once a process as in the player.</summary>
+        /// <summary>The start's [RuntimeInitializeOnLoadMethod] hooks that playing rests on (steps and events; FromTheStart runs the BeforeSceneLoad ones), once a process as in the player.</summary>
         static readonly Lazy<bool> Hooks = new(() =>
         {
-            foreach (var t in new[] { typeof(GameplayStepsManager), typeof(StepCompleter), typeof(Steps.Internal.StepUnlockEffects), typeof(GameEvents.GameEventManager), typeof(InteractionUI), typeof(PopupUI) })
+            foreach (var t in new[] { typeof(GameplayStepsManager), typeof(StepCompleter), typeof(Steps.Internal.StepUnlockEffects), typeof(GameEvents.GameEventManager) })
                 foreach (var m in t.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
                     if (m.GetCustomAttributes(typeof(RuntimeInitializeOnLoadMethodAttribute), false).Length > 0) m.Invoke(null, null);
             return true;
@@ -35,7 +35,7 @@ namespace Game.Tests
         /// <summary>Generates a game and builds its room as GlobalControl's local path does, then shows the room as ShowRoom does.</summary>
         internal static async UniTask<AIGameDefinition> GenerateAndStart()
         {
-            PelnoRo.CoreServices.ImageProcessor = new UnityImageProcessor();
+            PelnoRo.CoreServices.UI = null; // no player answers the generation cost confirmations
             _ = Hooks.Value;
             var prompt = new GamePrompt
             {
