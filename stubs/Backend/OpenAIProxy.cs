@@ -4,6 +4,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 
 namespace Backend
@@ -84,16 +85,19 @@ namespace Backend
             return Web.Json(new JObject { ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["data"] = data, ["output_format"] = "png", ["size"] = $"{w}x{h}" });
         }
 
-        /// <summary>What the model "decides": a tool call (name + arguments), a schema-shaped JSON text, or plain text.</summary>
+        /// <summary>What the model "decides": tool calls (name + arguments), a schema-shaped JSON text, or plain text.</summary>
         internal sealed class Answer
         {
             public string ToolName, Arguments, Text;
+            public List<(string Name, string Arguments)> Calls = new();
             public int InputTokens, OutputTokens;
         }
 
         /// <summary>
         /// Decides the answer for a request. Tools given as (name, description, parameters); a forced tool name when the
-        /// request names one; a response schema when structured output is asked.
+        /// request names one; a response schema when structured output is asked. Free to choose, the model calls the tool
+        /// the latest message names, else the one that message's own words speak of, and then also the tool the
+        /// instructions say to call each time.
         /// </summary>
         internal static Answer Decide(string text, List<(string name, string description, JObject parameters)> tools, bool toolRequired, string forcedTool, JObject schema, bool jsonMode, string focus = null)
         {
@@ -101,15 +105,27 @@ namespace Backend
             var answer = new Answer { InputTokens = Math.Max(1, Web.WordCount(text) * 4 / 3) };
             if (tools.Count > 0 && (toolRequired || forcedTool != null || schema == null))
             {
+                var picked = new List<(string name, string description, JObject parameters)>();
                 var tool = tools.FirstOrDefault(t => t.name == forcedTool);
-                if (tool.name == null)
+                if (tool.name != null) picked.Add(tool);
+                else
                 {
-                    string lower = text.ToLowerInvariant(), latest = focus?.ToLowerInvariant() ?? "";
-                    tool = tools.OrderByDescending(t => System.Text.RegularExpressions.Regex.IsMatch(focus ?? "", $@"\b{System.Text.RegularExpressions.Regex.Escape(t.name)}\b") ? 4
-                        : latest.Contains(t.name.ToLowerInvariant()) ? 3 : lower.Contains(t.name.ToLowerInvariant()) ? 2 : Overlap(lower, t.description)).First();
+                    string latest = focus ?? "";
+                    var named = tools.Where(t => Regex.IsMatch(latest, $@"\b{Regex.Escape(t.name)}\b", RegexOptions.IgnoreCase))
+                        .OrderByDescending(t => Regex.IsMatch(latest, $@"\b{Regex.Escape(t.name)}\b")).ToList();
+                    var everyTime = EveryTimeTool(text, tools);
+                    if (named.Count > 0) picked.Add(named[0]);
+                    else if (SpokenOf(latest, text, tools) is { name: not null } spoken) picked.Add(spoken);
+                    if (everyTime.name != null && !picked.Contains(everyTime)) picked.Add(everyTime);
+                    if (picked.Count == 0)
+                    {
+                        string lower = text.ToLowerInvariant();
+                        picked.Add(tools.OrderByDescending(t => lower.Contains(t.name.ToLowerInvariant()) ? 2 : Overlap(lower, t.description)).First());
+                    }
                 }
-                answer.ToolName = tool.name;
-                answer.Arguments = new SchemaFiller(text, tool.parameters, focus).Fill(tool.parameters ?? new JObject { ["type"] = "object" }, tool.name).ToString(Formatting.None);
+                foreach (var t in picked)
+                    answer.Calls.Add((t.name, new SchemaFiller(text, t.parameters, focus).Fill(t.parameters ?? new JObject { ["type"] = "object" }, t.name).ToString(Formatting.None)));
+                (answer.ToolName, answer.Arguments) = answer.Calls[0];
             }
             else if (schema != null)
                 answer.Text = filler.Fill(schema).ToString(Formatting.None);
@@ -117,12 +133,39 @@ namespace Backend
                 answer.Text = new JObject { ["answer"] = filler.Sentence() }.ToString(Formatting.None);
             else
                 answer.Text = filler.Sentence(16);
-            answer.OutputTokens = Math.Max(1, ((answer.Text ?? answer.Arguments).Length + 3) / 4);
+            answer.OutputTokens = Math.Max(1, ((answer.Text ?? string.Concat(answer.Calls.Select(c => c.Arguments))).Length + 3) / 4);
             return answer;
         }
 
         static int Overlap(string text, string description) =>
             string.IsNullOrEmpty(description) ? 0 : description.ToLowerInvariant().Split(' ').Count(w => w.Length > 3 && text.Contains(w)) > 2 ? 1 : 0;
+
+        /// <summary>The lines of the request that name the tool, less the records of earlier calls to it.</summary>
+        static IEnumerable<string> LinesNaming(string text, string tool) =>
+            text.Split('\n').Where(l => Regex.IsMatch(l, $@"\b{Regex.Escape(tool)}\b") && !l.TrimStart().StartsWith(tool + "("));
+
+        /// <summary>The first tool named on a line of the instructions that asks for a call each time (each turn, every time).</summary>
+        static (string name, string description, JObject parameters) EveryTimeTool(string text, List<(string name, string description, JObject parameters)> tools) =>
+            text.Split('\n').Where(l => Regex.IsMatch(l, @"\b(?:each|every) (?:time|turn)\b", RegexOptions.IgnoreCase))
+                .Select(l => tools.Where(t => Regex.IsMatch(l, $@"\b{Regex.Escape(t.name)}\b")).OrderBy(t => l.IndexOf(t.name, StringComparison.Ordinal)).FirstOrDefault())
+                .FirstOrDefault(t => t.name != null);
+
+        /// <summary>
+        /// The tool the latest message speaks of, by the words it shares with the tool's description and the lines naming
+        /// the tool. A message that relays what someone says ('…') acts on it when those words say something (three or more
+        /// content words): the tool sharing most words with the message. Otherwise the message's words must share at least
+        /// two words, and a third of its words, with the tool.
+        /// </summary>
+        static (string name, string description, JObject parameters) SpokenOf(string latest, string text, List<(string name, string description, JObject parameters)> tools)
+        {
+            var words = SchemaFiller.ContentWords(latest).ToList();
+            var quoted = SchemaFiller.Quoted(latest);
+            var said = SchemaFiller.ContentWords(string.Join(" ", quoted)).Count();
+            if (words.Count == 0 || quoted.Count > 0 && said < 3) return default;
+            return tools.Select(t => (tool: t, shared: SchemaFiller.ContentWords(t.description + "\n" + string.Join("\n", LinesNaming(text, t.name))).Intersect(words).Count()))
+                .Where(x => x.shared >= 2 && (quoted.Count > 0 || x.shared * 3 >= words.Count))
+                .OrderByDescending(x => x.shared).Select(x => x.tool).FirstOrDefault();
+        }
 
         static JObject Responses(State state, JObject req)
         {
@@ -140,9 +183,9 @@ namespace Backend
             var answer = Decide(text, tools, (string)choice == "required", forced, schema, (string)format?["type"] == "json_object", focus);
             var id = "resp_" + State.NewId();
             var output = new JArray();
-            if (answer.ToolName != null)
-                output.Add(new JObject { ["type"] = "function_call", ["id"] = "fc_" + State.NewId(), ["call_id"] = "call_" + State.NewId(), ["name"] = answer.ToolName, ["arguments"] = answer.Arguments, ["status"] = "completed" });
-            else
+            foreach (var (name, arguments) in answer.Calls)
+                output.Add(new JObject { ["type"] = "function_call", ["id"] = "fc_" + State.NewId(), ["call_id"] = "call_" + State.NewId(), ["name"] = name, ["arguments"] = arguments, ["status"] = "completed" });
+            if (answer.ToolName == null)
                 output.Add(new JObject
                 {
                     ["type"] = "message", ["id"] = "msg_" + State.NewId(), ["role"] = "assistant", ["status"] = "completed",
@@ -171,11 +214,11 @@ namespace Backend
             var answer = Decide(text, tools, (string)choice == "required", forced, schema, (string)rf?["type"] == "json_object", lastUser != null ? SchemaFiller.TextOf(lastUser) : null);
             var message = new JObject { ["role"] = "assistant", ["content"] = answer.Text };
             if (answer.ToolName != null)
-                message["tool_calls"] = new JArray(new JObject
+                message["tool_calls"] = new JArray(answer.Calls.Select(c => new JObject
                 {
                     ["id"] = "call_" + State.NewId(), ["type"] = "function",
-                    ["function"] = new JObject { ["name"] = answer.ToolName, ["arguments"] = answer.Arguments },
-                });
+                    ["function"] = new JObject { ["name"] = c.Name, ["arguments"] = c.Arguments },
+                }));
             return new JObject
             {
                 ["id"] = "chatcmpl-" + State.NewId(), ["object"] = "chat.completion", ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["model"] = req["model"],
@@ -194,9 +237,9 @@ namespace Backend
             var schema = req["output_format"]?["schema"] as JObject;
             var answer = Decide(text, tools, (string)choice?["type"] == "any", forced, schema, false);
             var content = new JArray();
-            if (answer.ToolName != null)
-                content.Add(new JObject { ["type"] = "tool_use", ["id"] = "toolu_" + State.NewId(), ["name"] = answer.ToolName, ["input"] = JObject.Parse(answer.Arguments) });
-            else
+            foreach (var (name, arguments) in answer.Calls)
+                content.Add(new JObject { ["type"] = "tool_use", ["id"] = "toolu_" + State.NewId(), ["name"] = name, ["input"] = JObject.Parse(arguments) });
+            if (answer.ToolName == null)
                 content.Add(new JObject { ["type"] = "text", ["text"] = answer.Text });
             return new JObject
             {

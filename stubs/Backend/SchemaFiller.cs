@@ -63,10 +63,20 @@ namespace Backend
                 .Concat(Enumerable.Reverse(lists).SelectMany(l => l.Items).Select(i => i.Id))
                 .Concat(focusQuoted).Concat(names).Distinct().ToList();
             ids = ids.Distinct().ToList();
-            words = Regex.Matches(requestText, @"\p{L}[\p{L}']{2,}").Select(m => m.Value.ToLowerInvariant())
+            // What the instruction relays someone saying comes first.
+            words = Regex.Matches(string.Join(" ", Quoted(focus)) + "\n" + requestText, @"\p{L}[\p{L}']{2,}").Select(m => m.Value.ToLowerInvariant())
                 .Where(w => !Stop.Contains(w)).Distinct().ToList();
             if (words.Count == 0) words.AddRange(new[] { "quiet", "story", "place" });
         }
+
+        /// <summary>The spans of the text that relay what someone says: quoted, at least a few words long.</summary>
+        public static List<string> Quoted(string text) =>
+            Regex.Matches(text ?? "", "(?<!\\p{L})'([^'\\n]{8,})'(?!\\p{L})|\"([^\"\\n]{8,})\"").Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value)
+                .Where(q => q.Contains(' ') && !q.Contains('{') && !q.Contains(':')).ToList();
+
+        /// <summary>The distinct words of the text that carry content (four letters or more, not a common word).</summary>
+        public static IEnumerable<string> ContentWords(string text) =>
+            Regex.Matches(text ?? "", @"\p{L}{4,}").Select(m => m.Value.ToLowerInvariant()).Where(w => !Stop.Contains(w)).Distinct();
 
         /// <summary>All readable text of an LLM request body (prompts, messages, instructions), skipping images and schemas.</summary>
         public static string TextOf(JToken body)
@@ -173,7 +183,10 @@ namespace Backend
                 case "integer":
                     return (long)Clamp(s, s.Value<double?>("minimum") ?? (s.Value<double?>("exclusiveMinimum") + 1) ?? Math.Min(1, s.Value<double?>("maximum") ?? 1));
                 case "number":
-                    return Clamp(s, s.Value<double?>("minimum") is double lo && s.Value<double?>("maximum") is double hi ? (lo + hi) / 2 : s.Value<double?>("minimum") ?? 0.5);
+                    var range = Regex.Match((string)s["description"] ?? "", @"\b(?:from )?(-?\d+(?:\.\d+)?)\s*(?:-|to)\s*(-?\d+(?:\.\d+)?)\b");
+                    double? low = s.Value<double?>("minimum") ?? (range.Success ? double.Parse(range.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : null),
+                        high = s.Value<double?>("maximum") ?? (range.Success ? double.Parse(range.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) : null);
+                    return Clamp(s, low is double lo && high is double hi && hi > lo ? (lo + hi) / 2 : low ?? 0.5);
                 case "boolean":
                     return Flag(name);
                 case "null":
@@ -210,7 +223,10 @@ namespace Backend
                 bool nameLike = idLike || lower.EndsWith("name") || lower.EndsWith("title") || lower.EndsWith("target") || lower.EndsWith("character")
                                 || lower.EndsWith("object") || lower is "speaker" or "item";
                 bool asId = (string)s["description"] is string d && (d.Contains("underscores") || d.Contains(" ID"));
+                // A new entry's own unique identifier is made from what it is about, not taken from the request's names.
+                bool fresh = idLike && Regex.IsMatch((string)s["description"] ?? "", @"\bunique\b", RegexOptions.IgnoreCase);
                 if (nameLike && boundItem is { } bound && !usedNames.Contains(bound.Id)) value = bound.Id;
+                else if (fresh) value = NextWord() + " " + NextWord();
                 else if (idLike && ids.Count > 0) value = ids[cursor++ % ids.Count];
                 // A "Name" names a new entry: one of the listed items not yet used, else new words. Other name-like
                 // fields refer to something the request names.
