@@ -119,7 +119,7 @@ namespace Game.Tests
         }
     }
 
-    /// <summary>The companion job from the start: sign in, the intro, a typed idea to Forge, then the game proposal.</summary>
+    /// <summary>The companion job from the start: sign in, the intro, typed ideas to Forge until Generate shows, then the game proposal.</summary>
     public class CompanionJobTests
     {
         [Fact]
@@ -132,6 +132,7 @@ namespace Game.Tests
             HostServicesInstaller.Install();
             PelnoRo.CoreServices.UI = null;
             const string idea = "A mystery in a lighthouse during a storm";
+            static UniTask Do(Func<string> act) => UniTask.WaitUntil(() => act() is var r && (r.StartsWith("clicked") || r.StartsWith("typed"))).Timeout(TimeSpan.FromSeconds(30));
             try
             {
                 var (script, title, cost) = CompanionUiTests.OnLoop(async () =>
@@ -151,11 +152,16 @@ namespace Game.Tests
                         await UniTask.Delay(1000);
                         Assert.StartsWith("clicked", HostUi.ClickElement("playbutton"));
                         await UniTask.WaitUntil(() => PlayerSpeechUI.Obj.Features.HasFlag(PlayerSpeechFeatures.GameGeneration)).Timeout(TimeSpan.FromSeconds(60));
-                        Assert.StartsWith("typed", HostUi.TypeInto("inputField", idea));
-                        Assert.StartsWith("clicked", HostUi.ClickElement("sendButton"));
-                        await UniTask.WaitUntil(() => CompanionManager.Obj.CompanionData.GetScript()?.Contains(idea) == true).Timeout(TimeSpan.FromSeconds(30));
-
-                        CompanionManager.Obj.StartGameNow();
+                        foreach (var said in new[] { idea, "My grandfather Tom keeps the lamp burning" })
+                        {
+                            await Do(() => HostUi.TypeInto("inputField", said));
+                            await Do(() => HostUi.ClickElement("sendButton"));
+                            await UniTask.WaitUntil(() => CompanionManager.Obj.CompanionData.GetScript()?.Contains(said) == true).Timeout(TimeSpan.FromSeconds(30));
+                        }
+                        await Do(() => HostUi.ClickElement("generateButton"));
+                        await Do(() => HostUi.TypeInto("popup-input", "Ida"));
+                        await Do(() => HostUi.ClickElement("popup-no"));
+                        await Do(() => HostUi.ClickElement("continue-btn"));
                         await UniTask.WaitUntil(() => GameProposalUI.Obj.isActiveAndEnabled).Timeout(TimeSpan.FromSeconds(30));
                         var root = GameProposalUI.Obj.GetComponent<UIDocument>().rootVisualElement;
                         return (CompanionManager.Obj.CompanionData.GetScript(), root.Q<Label>("game-title").text, root.Q<Label>("accept-cost").text);
@@ -171,8 +177,9 @@ namespace Game.Tests
                         await UniTask.Delay(3000);
                         FloatingText.DestroyAll();
                     }
-                }, 120);
+                }, 180);
                 Assert.Contains("Player: " + idea, script);
+                Assert.Contains("Inspiration Added", script);
                 Assert.False(string.IsNullOrEmpty(title));
                 Assert.Equal(CompanionUiTests.Credits(GenerationTierConfig.ComputeTotalCredits(GenerationQuality.Medium)), cost);
             }
