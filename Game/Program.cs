@@ -43,6 +43,7 @@ public static class Program
         UiScene.Document(nameof(GameEditor.GameEditorUI), typeof(GameEditor.GameEditorUI)),
         UiScene.Document(nameof(Feedback.FeedbackUI), typeof(Feedback.FeedbackUI)),
         UiScene.Document(nameof(PasteGameIdPopupUI), typeof(PasteGameIdPopupUI)),
+        UiScene.Document(nameof(ShareGameIdPopupUI), typeof(ShareGameIdPopupUI)),
         UiScene.BlurBackdrop(),
         UiScene.Navigation(),
         UiScene.GameCompleted(),

@@ -81,7 +81,7 @@ namespace Backend
                 state.Games.Update(gameId, g => g["isPublic"] = isPublic);
                 return Web.Json(new JObject
                 {
-                    ["discordPosted"] = false, ["discordAnimated"] = false, ["discordError"] = null,
+                    ["discordPosted"] = false, ["discordAnimated"] = false, ["discordError"] = isPublic ? "no discord channel on this server" : null,
                     ["animationSkipReason"] = isPublic ? "no discord channel on this server" : "game is private",
                     ["sharedUrl"] = isPublic ? state.BaseUrl + "/Public/shared-game/" + Uri.EscapeDataString(gameId) : null,
                 });

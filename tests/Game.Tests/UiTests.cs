@@ -386,6 +386,29 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void PublishingAGameFromItsDetailAsksFirstThenMakesItPublic()
+        {
+            var (asked, shared) = OnLoop(async () =>
+            {
+                var gameId = await Upload("Quiet Mill");
+                var roots = SceneLoader.CreateRoots(new[] { UtilsScene.Fader(), UiScene.Document(nameof(UI.GameViewUI), typeof(UI.GameViewUI)) });
+                UI.GameViewUI.Obj.Open();
+                await Until(() => CardTitles().Contains("Quiet Mill"));
+                HostUi.ClickElement("Quiet Mill");
+                await Until(() => HostUi.Describe().Contains("publish-btn"));
+                HostUi.ClickElement("publish-btn");
+                var question = UI.GameViewUI.Obj.GetComponent<UIDocument>().rootVisualElement.Q<Label>("popup-description")?.text;
+                HostUi.ClickElement("confirm-btn");
+                bool isPublic = false;
+                for (int i = 0; i < 100 && !isPublic; i++) { await UniTask.Delay(50); isPublic = (await Backend.SocialClient.GetSharedGame(gameId))?.isPublic == true; }
+                foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                return (question, isPublic);
+            });
+            Assert.Contains("Are you sure you want to publish \"Quiet Mill\"", asked);
+            Assert.True(shared);
+        }
+
+        [Fact]
         public void TheLibrarySearchFiltersByTitleAndSortsByLikesOrNewest()
         {
             var (older, newer) = OnLoop(async () => (await Upload("Cove of Echoes", true), await Upload("Cove Lantern", true)));
