@@ -160,14 +160,23 @@ namespace UnityEngine
                 .Where(c => c != null && c.enabled && c.gameObject.activeInHierarchy && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger));
         }
 
-        private static List<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        /// <summary>
+        /// A ray (radius 0) or sphere sweep; a hit's point is where the sphere touches the collider. With
+        /// <paramref name="startOverlaps"/> (the sweeps returning all hits), colliders the sphere already overlaps at its start are
+        /// reported at distance 0 with a zero point, as the engine does.
+        /// </summary>
+        private static List<RaycastHit> Cast(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q, bool startOverlaps = false)
         {
             var dir = direction.normalized;
             var ray = new Ray(origin, dir);
             var hits = new List<RaycastHit>();
             foreach (var c in Candidates(layerMask, q))
-                if (c.Cast(origin, dir, radius, out float d, out var n) && d <= maxDistance)
-                    hits.Add(new RaycastHit { m_Collider = c, point = ray.GetPoint(d), distance = d, normal = n });
+            {
+                if (startOverlaps && radius > 0f && (c.ClosestPoint(origin) - origin).sqrMagnitude <= radius * radius)
+                    hits.Add(new RaycastHit { m_Collider = c, point = Vector3.zero, distance = 0f, normal = -dir });
+                else if (c.Cast(origin, dir, radius, out float d, out var n) && d <= maxDistance)
+                    hits.Add(new RaycastHit { m_Collider = c, point = ray.GetPoint(d) - n * radius, distance = d, normal = n });
+            }
             hits.Sort((a, b) => a.distance.CompareTo(b.distance));
             return hits;
         }
@@ -199,7 +208,7 @@ namespace UnityEngine
         }
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, q);
         public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCast(ray.origin, radius, ray.direction, out _, maxDistance, layerMask, q);
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(origin, radius, direction, maxDistance, layerMask, q).ToArray();
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Cast(origin, radius, direction, maxDistance, layerMask, q, true).ToArray();
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, q);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(SphereCastAll(origin, radius, direction, maxDistance, layerMask, q), results);
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => SphereCast((point1 + point2) * 0.5f, radius + Vector3.Distance(point1, point2) * 0.5f, direction, out hitInfo, maxDistance, layerMask, q);
