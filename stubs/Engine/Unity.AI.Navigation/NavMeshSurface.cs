@@ -40,8 +40,8 @@ namespace Unity.AI.Navigation
             var obstacles = FindObjectsByType<NavMeshObstacle>(FindObjectsSortMode.None)
                 .Where(o => o.enabled && o.carving && o.gameObject.activeInHierarchy)
                 .Select(o => new Bounds(o.transform.position + o.center, Vector3.Scale(o.size, o.transform.lossyScale))).ToList();
-            data.Build(area, overrideVoxelSize ? voxelSize : 0.25f,
-                b => obstacles.Any(o => o.Intersects(b)) || (NavMesh.ObstacleQuery?.Invoke(b) ?? false), agentRadius, agentHeight, NavMesh.GroundQuery);
+            var (blocked, ground) = NavMesh.BakeQueries(layerMask);
+            data.Build(area, overrideVoxelSize ? voxelSize : 0.25f, b => obstacles.Any(o => o.Intersects(b)) || blocked(b), agentRadius, agentHeight, ground);
             navMeshData = data;
             AddData();
         }
