@@ -608,5 +608,28 @@ namespace Game.Tests
             Assert.Equal("READY!", ready);
             Assert.False(cancelShown);
         }
+
+        [Fact]
+        public void AnAchievementToastShowsOnlyForAnUnlockThePlayerHasNotSeen()
+        {
+            var (first, second, third) = OnLoop(async () =>
+            {
+                var roots = SceneLoader.CreateRoots(new[] { UiScene.Document(nameof(Feedback.FeedbackUI), typeof(Feedback.FeedbackUI)) });
+                typeof(UI.NewUI.DreamScoreToast.AchievementToastService).GetMethod("Bootstrap", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, null);
+                var player = new PelnoRo.Models.Player { playerId = "ach-" + Guid.NewGuid().ToString("N"), unlockedAchievements = new() { new PelnoRo.Models.AchievementUnlock { id = "create_1" } } };
+                string Shown() { Singleton<PlayerManager>.Obj.UpdatePlayer(player); return HostUi.Describe(); }
+                var a = Shown();
+                player.unlockedAchievements.Add(new PelnoRo.Models.AchievementUnlock { id = "finish_1" });
+                var b = Shown();
+                var c = Shown();
+                foreach (var r in roots.Append(GameObject.Find(nameof(UI.NewUI.DreamScoreToast.AchievementToastService)))) UnityEngine.Object.Destroy(r);
+                await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+                return (a, b, c);
+            });
+            Assert.DoesNotContain("First Dream", first);
+            Assert.Contains("Curtain Call", second);
+            Assert.DoesNotContain("First Dream", second);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(third, "Curtain Call"));
+        }
     }
 }
