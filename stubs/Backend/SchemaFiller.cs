@@ -63,8 +63,8 @@ namespace Backend
                 .Concat(Enumerable.Reverse(lists).SelectMany(l => l.Items).Select(i => i.Id))
                 .Concat(focusQuoted).Concat(names).Distinct().ToList();
             ids = ids.Distinct().ToList();
-            // What the instruction relays someone saying comes first.
-            words = Regex.Matches(string.Join(" ", Quoted(focus)) + "\n" + requestText, @"\p{L}[\p{L}']{2,}").Select(m => m.Value.ToLowerInvariant())
+            // What the instruction relays someone saying comes first, then the instruction, then the rest of the request.
+            words = Regex.Matches(string.Join(" ", Quoted(focus)) + "\n" + focus + "\n" + requestText, @"\p{L}[\p{L}']{2,}").Select(m => m.Value.ToLowerInvariant())
                 .Where(w => !Stop.Contains(w)).Distinct().ToList();
             if (words.Count == 0) words.AddRange(new[] { "quiet", "story", "place" });
         }
@@ -179,6 +179,7 @@ namespace Backend
                     if (bind) reserved.Clear();
                     if (s.Value<bool?>("uniqueItems") == true) arr = new JArray(arr.GroupBy(x => x.ToString()).Select(g => g.First()));
                     SplitTotals(arr);
+                    OnlyOne(arr, itemSchema as JObject);
                     return arr;
                 case "integer":
                     return (long)Clamp(s, s.Value<double?>("minimum") ?? (s.Value<double?>("exclusiveMinimum") + 1) ?? Math.Min(1, s.Value<double?>("maximum") ?? 1));
@@ -405,6 +406,23 @@ namespace Backend
                 if (!m.Success || !int.TryParse(m.Groups[1].Value, out var total) || total < elements.Count) continue;
                 for (int i = 0; i < elements.Count; i++)
                     elements[i][field] = total / elements.Count + (i < total % elements.Count ? 1 : 0);
+            }
+        }
+
+        /// <summary>
+        /// A flag of the array's elements that its description says only one element has ("Only one character can be the
+        /// player", "the one character the player plays") is true on exactly one: the first that set it, else the first.
+        /// </summary>
+        void OnlyOne(JArray arr, JObject itemSchema)
+        {
+            if (itemSchema?["$ref"] is JValue r) itemSchema = Resolve((string)r);
+            var elements = arr.OfType<JObject>().ToList();
+            if (elements.Count == 0 || itemSchema?["properties"] is not JObject props) return;
+            foreach (var p in props.Properties().Where(p => TypeOf(p.Value as JObject) == "boolean"
+                         && Regex.IsMatch((string)p.Value["description"] ?? "", @"\b(?:only|exactly|the) one\b", RegexOptions.IgnoreCase)))
+            {
+                var first = elements.FirstOrDefault(e => e[p.Name]?.Type == JTokenType.Boolean && (bool)e[p.Name]) ?? elements[0];
+                foreach (var e in elements) e[p.Name] = e == first;
             }
         }
 
