@@ -106,6 +106,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACharacterToldAgainMergesByNameUpToFullProgressAndASecondCategoryRaisesTheScore()
+        {
+            var inspiration = new Inspiration();
+            inspiration.AddInspiration(new InspirationEntry { Category = InspirationCategory.Character, CharacterName = "tom", Inspiration = "Keeps the lamp", Progress = 70 });
+            inspiration.AddInspiration(new InspirationEntry { Category = InspirationCategory.Character, CharacterName = "Tom", Inspiration = "My grandfather", Progress = 50 });
+            var tom = Assert.Single(inspiration.InspirationEntries);
+            Assert.Equal(100, tom.Progress);
+            Assert.Equal("Keeps the lamp\nMy grandfather", tom.Inspiration);
+            Assert.Equal(2, inspiration.Score.LevelIndex);
+            inspiration.AddInspiration(new InspirationEntry { Category = InspirationCategory.Location, LocationName = "lamp_room", Progress = 50 });
+            Assert.Equal(150 * InspirationScore.GetCategoryMultiplier(2), inspiration.Score.TotalScore, 3);
+            Assert.Equal(3, inspiration.Score.LevelIndex);
+        }
+
+        [Fact]
         public void InspirationLevelsRiseWithTheScoreAndLightTheButtonBrighter()
         {
             var levels = InspirationLevelSystem.Levels;
