@@ -130,6 +130,64 @@ namespace Game.Tests
             finally { Object.DestroyImmediate(room.gameObject); }
         }
 
+        [Fact]
+        public void AReloadedRoomTakesItsSavedPlacementsBack()
+        {
+            var room = NewRoom();
+            try
+            {
+                room.Setup(new List<GameObject>
+                {
+                    Thing("bed", ObjectType.Bed, ObjectMounting.Floor, new Vector3(1.4f, 0.6f, 2f)),
+                    Thing("painting", ObjectType.WallPainting, ObjectMounting.OnWall, new Vector3(1f, 0.8f, 0.05f)),
+                    Character("ada", "bed"),
+                });
+                room.InitializeFromPolygon(RoomShapes.Rectangle(8, 6), 3f);
+                GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
+                var placed = room.AllObjects.ToDictionary(o => o, o => (o.transform.position, o.transform.rotation, o.PlacedOnWallIndex));
+                foreach (var o in room.AllObjects)
+                {
+                    o.AIVisual.SavePlacement(o.Index, o.transform, o.GetComponentInChildren<MeshRenderer>()?.transform, o.Placed, o.PlacedOnWallIndex, o.PlacedOnCeiling);
+                    o.transform.position = new Vector3(40, 0, 40);
+                }
+
+                Assert.True(LanriNia.Internal.RoomArranger.WillRestoreFromCache(room));
+                GeneratorTests.OnLoop(async () => await LanriNia.Internal.RoomArranger.SetupRoom(room, room.Dimensions, new List<Texture2D>(), true, null), 60);
+                Assert.All(placed, kv =>
+                {
+                    Assert.True(Vector3.Distance(kv.Value.position, kv.Key.transform.position) < 0.01f, kv.Key.Name + " moved");
+                    Assert.Equal(kv.Value.PlacedOnWallIndex, kv.Key.PlacedOnWallIndex);
+                });
+            }
+            finally { Object.DestroyImmediate(room.gameObject); }
+        }
+
+        [Fact]
+        public void WallObjectsHangByKindAndSpreadOverTheWalls()
+        {
+            var room = NewRoom();
+            try
+            {
+                room.Setup(new List<GameObject>
+                {
+                    Thing("door", ObjectType.Door, ObjectMounting.OnWall, new Vector3(1f, 2.1f, 0.1f)),
+                    Thing("window", ObjectType.Window, ObjectMounting.OnWall, new Vector3(1.2f, 1f, 0.1f)),
+                    Thing("map", ObjectType.WallPainting, ObjectMounting.OnWall, new Vector3(1f, 0.8f, 0.05f)),
+                    Thing("portrait", ObjectType.WallPainting, ObjectMounting.OnWall, new Vector3(1f, 0.8f, 0.05f)),
+                    Thing("chart", ObjectType.WallPainting, ObjectMounting.OnWall, new Vector3(1f, 0.8f, 0.05f)),
+                });
+                room.InitializeFromPolygon(RoomShapes.Rectangle(16, 2.5f), 3f);
+                GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
+
+                var all = room.AllObjects.ToDictionary(o => o.Name);
+                Assert.Equal(0f, all["door"].gameObject.Bounds().min.y, 2);
+                Assert.Equal(1.5f, all["window"].gameObject.Bounds().center.y, 2);
+                Assert.Equal(1.6f, all["map"].gameObject.Bounds().center.y, 2);
+                Assert.Equal(3, new[] { "map", "portrait", "chart" }.Select(n => all[n].PlacedOnWallIndex).Distinct().Count());
+            }
+            finally { Object.DestroyImmediate(room.gameObject); }
+        }
+
         /// <summary>A fresh room: rooms and NavMeshes left by earlier tests would stand in its floor and walkable area.</summary>
         static UnityRoom NewRoom()
         {
@@ -149,7 +207,7 @@ namespace Game.Tests
             mesh.transform.SetParent(root.transform, false);
             mesh.transform.localScale = size;
             var obj = root.GetComponent<PelnoRoObj>();
-            obj.AIVisual = new AIVisualObject { Name = name, ObjectType = type, ObjectMounting = mounting, ParentObject = on, ImmediatelyAvailable = true, SizeX = size.x, SizeY = size.y, SizeZ = size.z };
+            obj.AIVisual = new AIVisualObject { Name = name, ObjectType = type, ObjectMounting = mounting, ParentObject = on, CountInRoom = 1, ImmediatelyAvailable = true, SizeX = size.x, SizeY = size.y, SizeZ = size.z };
             obj.AIStory = new AIStoryObject { Name = name };
             return root;
         }
