@@ -2,10 +2,11 @@
 // (start-check then answers available and the client sends new games here). Jobs wait in one first-in-first-out queue
 // of at most BACKEND_GENERATION_QUEUE waiting jobs (default 10) and run one at a time for BACKEND_GENERATION_SECONDS
 // each (default 20): queued (with its place in line) → running (percent growing with time) → completed, or failed
-// (the player's credits no longer cover the game when it is charged, at the end) or cancelled; a completed game counts as
-// the player's creation (games created, creation points). The stand-in cannot run
+// (the player's credits no longer cover the game when it is charged, at the end) or cancelled. The game's record is made
+// when the job starts (the title preview acknowledges it) and archived when the job fails or is cancelled; a completed
+// game counts as the player's creation (games created, creation points). The stand-in cannot run
 // the game's generation pipeline: the game it stores under the job's game id is what it can build from the request —
-// the player's idea (the prompt), generation info and a blank cover — and the client completes the story, cast and
+// the player's idea (the prompt), generation info and blank title media — and the client completes the story, cast and
 // room on the device when the game is played.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -64,13 +65,23 @@ namespace Backend
             return all;
         }
 
-        /// <summary>Makes the game's cover once the job is half done (a blank image of cover size); false when it has one.</summary>
+        /// <summary>
+        /// Makes the game's title media once the job is half done — a blank cover image of cover size, a six-second cover
+        /// video and a silent 35-second theme (the lengths the game asks its providers for); false when it has them.
+        /// </summary>
         bool Cover(JObject job)
         {
             if (job["assets"] is JArray { Count: > 0 }) return false;
-            var path = (string)job["gameId"] + "/Cover Image/cover.png";
-            BlobRoutes.WriteBlob(state, path, Media.Png(1024, 576));
-            job["assets"] = new JArray(new JObject { ["step"] = "CoverImageReady", ["message"] = "Cover image ready!", ["path"] = path });
+            var gameId = (string)job["gameId"];
+            JObject Asset(string step, string message, string path, byte[] bytes)
+            {
+                BlobRoutes.WriteBlob(state, path, bytes);
+                return new JObject { ["step"] = step, ["message"] = message, ["path"] = path };
+            }
+            job["assets"] = new JArray(
+                Asset("CoverImageReady", "Cover image ready!", gameId + "/Cover Image/cover.png", Media.Png(1024, 576)),
+                Asset("CoverVideoReady", "Cover video ready!", gameId + "/Cover Video/cover.mp4", Media.Mp4(6)),
+                Asset("ThemeMusicReady", "Theme music ready!", gameId + "/Audio/ThemeMusic.mp3", Media.Mp3(35)));
             return true;
         }
 
@@ -91,6 +102,7 @@ namespace Backend
                 job["status"] = "failed";
                 job["error"] = $"not enough credits to finish the game: {price} needed";
                 jobs.Put((string)job["jobId"], job);
+                state.Games.Update((string)job["gameId"], g => g["archived"] = true);
                 return;
             }
 
@@ -100,7 +112,7 @@ namespace Backend
             var coverPath = (string)job["assets"][0]["path"];
             var definition = new JObject
             {
-                ["GameId"] = gameId, ["Prompt"] = prompt, ["CoverImagePath"] = coverPath,
+                ["GameId"] = gameId, ["Prompt"] = prompt, ["CoverImagePath"] = coverPath, ["CoverVideoPath"] = job["assets"][1]["path"],
                 ["GenerationInfo"] = new JObject
                 {
                     ["GeneratedAt"] = at, ["GeneratedBy"] = state.Players.Get(playerId)?["displayName"] ?? "Unknown",
@@ -109,12 +121,11 @@ namespace Backend
             };
             var defPath = gameId + ".json";
             BlobRoutes.WriteBlob(state, defPath, System.Text.Encoding.UTF8.GetBytes(definition.ToString(Formatting.None)));
-            state.Games.Put(gameId, new JObject
+            state.Games.Update(gameId, g =>
             {
-                ["id"] = gameId, ["creatingUserId"] = playerId, ["createdAt"] = at, ["updatedAt"] = at,
-                ["name"] = (string)prompt["GameTitle"] ?? "Untitled", ["description"] = prompt["GameDescription"] ?? prompt["GameSummary"],
-                ["coverImagePath"] = coverPath, ["gameDefinitionPath"] = defPath, ["qualityTier"] = prompt["QualityTier"]?.ToString(),
-                ["isPublic"] = false, ["archived"] = false, ["acknowledged"] = false,
+                g["coverImagePath"] = coverPath;
+                g["gameDefinitionPath"] = defPath;
+                g["updatedAt"] = at;
             });
             state.UpdatePlayer(playerId, p => p["gamesCreated"] = (int)p["gamesCreated"] + 1);
             DreamScore.Award(state, playerId, DreamScore.Creations, 25, "creations:" + gameId, gameId, (string)prompt["GameTitle"], "Created a game");
@@ -159,6 +170,13 @@ namespace Backend
                     ["prompt"] = prompt, ["conversationScript"] = body["conversationScript"], ["conversationSeconds"] = body["conversationSeconds"],
                 };
                 jobs.Put((string)job["jobId"], job);
+                var now = DateTime.UtcNow;
+                state.Games.Put((string)job["gameId"], new JObject
+                {
+                    ["id"] = job["gameId"], ["creatingUserId"] = player["playerId"], ["createdAt"] = now, ["updatedAt"] = now,
+                    ["name"] = prompt["GameTitle"], ["description"] = prompt["GameDescription"] ?? prompt["GameSummary"],
+                    ["qualityTier"] = prompt["QualityTier"]?.ToString(), ["isPublic"] = false, ["archived"] = false, ["acknowledged"] = false,
+                });
                 var status = Status((string)player["playerId"], (string)job["jobId"]);
                 return Web.Json(new JObject { ["jobId"] = job["jobId"], ["gameId"] = job["gameId"], ["queuePosition"] = status["queuePosition"] });
             }
@@ -207,6 +225,7 @@ namespace Backend
                 job["error"] = "cancelled by the player";
                 job["finishedAt"] = DateTime.UtcNow;
                 jobs.Put(jobId, job);
+                state.Games.Update((string)job["gameId"], g => g["archived"] = true);
                 return true;
             }
         }
