@@ -45,10 +45,10 @@ public static partial class UiScene
                 Text(root, "endingDescriptionText", "");
                 Text(root, "endingCountText", "");
                 Child(root, "endingEmblemImage", typeof(Image));
+                ButtonWithLabel(root, "likeButton", "Like");
+                Child(root, "likeImage", typeof(Image));
+                ButtonWithLabel(root, "shareButton", "Share");
                 var social = Child(root, "middleSocialSlot");
-                ButtonWithLabel(social, "likeButton", "Like");
-                Child(social, "likeImage", typeof(Image));
-                ButtonWithLabel(social, "shareButton", "Share");
                 ButtonWithLabel(social, "followButton", "Follow");
                 ButtonWithLabel(social, "publishButton", "Publish");
                 Child(root, "commentInput", typeof(TMPro.TMP_InputField));

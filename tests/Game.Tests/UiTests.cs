@@ -507,7 +507,7 @@ namespace Game.Tests
         [Fact]
         public void TheGameCompletedScreenShowsTheEndingAndSendsAComment()
         {
-            var (title, comments) = OnLoop(async () =>
+            var (title, social, comments) = OnLoop(async () =>
             {
                 var gameId = await Upload("Lighthouse Keeper", true);
                 AIGameDefinition.SetCurrentGame(new AIGameDefinition
@@ -519,15 +519,18 @@ namespace Game.Tests
                 GameCompletedUI.Obj.gameObject.SetActive(true);
                 await UniTask.Yield();
                 var t = GameCompletedUI.Obj.transform.Find("endingTitleText").GetComponent<TMPro.TextMeshProUGUI>().text;
+                await Until(() => !HostUi.Describe().Contains("#publishButton"));
+                var social = HostUi.Describe();
                 HostUi.TypeInto("commentInput", "What a finale");
                 HostUi.ClickElement("commentSendButton");
                 var input = GameCompletedUI.Obj.GetComponentInChildren<TMPro.TMP_InputField>();
                 await Until(() => input.text == "");
                 foreach (var r in roots) UnityEngine.Object.Destroy(r);
                 AIGameDefinition.ClearCurrentGame();
-                return (t, await Backend.SocialClient.GetComments(gameId));
+                return (t, social, await Backend.SocialClient.GetComments(gameId));
             });
             Assert.Equal("The Lamp Stays Lit", title);
+            Assert.Contains("#likeButton", social);
             Assert.Contains(comments, c => c.text == "What a finale");
         }
 
