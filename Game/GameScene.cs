@@ -21,6 +21,7 @@ public static class GameScene
                 var follow = Child(interactionRoot, "InteractionFollowTarget");
                 var cam = Child(interactionRoot, "interactableCam", typeof(CinemachineCamera), typeof(CinemachineRotationComposer), typeof(CinemachineFollow));
                 cam.GetComponent<CinemachineCamera>().Follow = follow.transform;
+                cam.GetComponent<CinemachineCamera>().LookAt = Child(interactionRoot, "InteractionLookAtTarget").transform;
                 cam.AddComponent<InteractionCameraController>();
                 Child(root, "SpeechInteractionGo");
                 Set(root.GetComponent<FadeManager>(), "targetCamera", root.GetComponent<Camera>());

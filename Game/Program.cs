@@ -57,6 +57,7 @@ public static class Program
         SceneLoader.Root(typeof(GameTools)),
         SceneLoader.Root(typeof(SpeechController)),
         SceneLoader.Root(typeof(InteractionController)),
+        SceneLoader.Root(typeof(SpeechDisplayUIController)),
         SceneLoader.Root(typeof(ItemController)),
         GameScene.Emotes(),
         GameScene.Companion(),

@@ -119,14 +119,16 @@ public static class StepCompleter
     }
 
     /// <summary>
-    /// Completes the given steps in order under fast-forward: unresolved branches take their first
-    /// option, and the game waits until the queued effects have run. Steps that are blocked are
-    /// skipped unless <paramref name="forceAll"/>. Returns how many steps were completed.
+    /// Completes the given steps in order under fast-forward: an unresolved branch takes the option
+    /// that unlocks one of the given steps (or the exempt one), else its first option, and the game
+    /// waits until the queued effects have run. Steps that are blocked are skipped unless
+    /// <paramref name="forceAll"/>. Returns how many steps were completed.
     /// </summary>
     public static async UniTask<int> FastForwardSteps(IEnumerable<AIStep> steps, bool showSpinner = false, string exemptStepName = null, bool forceAll = false)
     {
         var list = steps.Where(s => s != null && !s.Complete && s.Name != exemptStepName).ToList();
         if (list.Count == 0) return 0;
+        var wanted = list.Select(s => s.Name).Append(exemptStepName).ToHashSet();
         Action release = showSpinner ? UIInterface.ClaimExclusiveUI?.Invoke(typeof(StepCompleter)) : null;
         int completed = 0;
         GameFlow.EnableFastForward();
@@ -137,7 +139,7 @@ public static class StepCompleter
                 if (step.Complete) continue;
                 if (!forceAll && GameplayStepsManager.IsBlocked(step.Name)) continue;
                 if (step.Branches?.Options?.Count > 0 && !step.Branches.HasChosenBranch)
-                    ApplyBranch(step, step.Branches.Options[0]);
+                    ApplyBranch(step, step.Branches.Options.FirstOrDefault(o => o.UnlocksSteps?.Any(wanted.Contains) == true) ?? step.Branches.Options[0]);
                 if (await Complete(step, overrideCheck: true)) completed++;
             }
             await GameFlow.ActionQueue.Enqueue(() => UniTask.CompletedTask, "FastForwardDone");

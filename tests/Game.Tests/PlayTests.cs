@@ -20,7 +20,8 @@ namespace Game.Tests
             UtilsScene.TopCanvas(), UtilsScene.Fader(), UtilsScene.Manager(), CompanionScene.SpeechBubbles(),
             GameScene.Manager(), SceneLoader.Root(typeof(RoomManager)), GameScene.Builders(), GameScene.Audio(), GameScene.Cameras(),
             SceneLoader.Root(typeof(GameTools)), SceneLoader.Root(typeof(SpeechController)), SceneLoader.Root(typeof(InteractionController)),
-            SceneLoader.Root(typeof(ItemController)), GameScene.Emotes(), SceneLoader.Root(typeof(UIPrefabs)),
+            SceneLoader.Root(typeof(ItemController)), GameScene.Emotes(), SceneLoader.Root(typeof(UIPrefabs)), FlowScene.DevCanvas(),
+            CompanionScene.SpeechInput(), SceneLoader.Root(typeof(SpeechDisplayUIController)),
         };
 
         /// <summary>The start's [RuntimeInitializeOnLoadMethod] hooks that playing rests on (steps and events; FromTheStart runs the BeforeSceneLoad ones), once a process as in the player.</summary>
@@ -58,29 +59,45 @@ namespace Game.Tests
             return game;
         }
 
+        /// <summary>Runs host-console lines as the player types them, a few frames apart.</summary>
+        static async UniTask Host(params string[] lines)
+        {
+            foreach (var line in lines)
+            {
+                await UniTask.DelayFrame(3);
+                HostConsole.Execute(line);
+            }
+        }
+
         [Fact]
-        public void AGeneratedGameIsPlayedToItsEnding()
+        public void AGeneratedGameIsPlayedToItsEndingFromTheHostConsole()
         {
             bool completed = false;
             Action onCompleted = () => completed = true;
             GameFlow.GameCompletionEvent.Handlers += onCompleted;
             try
             {
-                var (game, steps) = FlowTests.FromTheStart((_, _, _) => { }, async () =>
+                var (game, final, loaded) = FlowTests.FromTheStart((_, _, _) => { }, async () =>
                 {
                     var game = await GenerateAndStart();
-                    int done = 0;
+                    var final = game.Steps.First(s => s.IsFinalStep);
+                    await Host("click Dev", "click ► Game", "click ► Gameplay", "click Complete Up To Step", $"type popup-dropdown {final.Name}", "click popup-yes");
+                    await UniTask.WaitUntil(() => final.Open).Timeout(TimeSpan.FromSeconds(30));
+                    await Host("click Give Hint", "type popup-dropdown 2 - Moderate", "click popup-yes");
+                    await UniTask.DelayFrame(30);
+                    await UniTask.WaitUntil(() => !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(30));
+                    Assert.Contains("SpeechBubble", HostUi.Describe());
                     while (!completed && GameplayStepsManager.HintableOpenSteps.FirstOrDefault() is AIStep open)
                     {
                         Assert.True(await StepCompleter.Complete(open, false));
                         await GameFlow.ActionQueue.Enqueue(() => UniTask.CompletedTask, "played");
-                        done++;
                     }
-                    return (game, done);
+                    SaveGameManager.SaveGame(game);
+                    return (game, final, SaveGameManager.LoadGame(game.GameId));
                 }, PlayScene, 240);
                 Assert.True(completed);
-                Assert.Contains(game.Steps, s => s.IsFinalStep && s.Complete);
-                Assert.True(steps >= 2);
+                Assert.True(final.Complete);
+                Assert.True(loaded.Steps.Single(s => s.Name == final.Name).Complete);
             }
             finally { GameFlow.GameCompletionEvent.Handlers -= onCompleted; }
         }

@@ -27,6 +27,7 @@ namespace Unity.Cinemachine
         public Quaternion GetFinalOrientation() => RawOrientation;
     }
 
+    [System.Serializable]
     public struct CameraTarget
     {
         public Transform TrackingTarget;

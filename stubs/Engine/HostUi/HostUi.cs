@@ -50,7 +50,7 @@ namespace UnityEngine
             Sources.Add(UiToolkitSource.Roots);
             HostConsole.Register("ui", _ => HostConsole.Out.Write(Describe()), "ui  print the shown UI: panels, element names, kinds and texts");
             HostConsole.Register("click", Click, "click <name|text>  click the shown element with that name or text");
-            HostConsole.Register("type", Type, "type <name> <text>  fill the shown text field with that name (or label) and submit");
+            HostConsole.Register("type", Type, "type <name> <text>  fill the shown text field with that name (or label) and submit; on a dropdown, pick the choice with that text");
         }
 
         public static IEnumerable<HostUiRoot> Roots() =>

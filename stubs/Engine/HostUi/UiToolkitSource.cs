@@ -64,7 +64,7 @@ namespace UnityEngine
                 || e.HasCallback<ClickEvent>() || e.HasCallback<PointerDownEvent>() || e.HasCallback<PointerUpEvent>()
                 || e.HasCallback<MouseDownEvent>() || e.HasCallback<MouseUpEvent>();
 
-            public override bool Typeable => e is TextField;
+            public override bool Typeable => e is TextField || e is DropdownField;
             public override bool IsControl => !hidden && (Clickable || Typeable || e is BaseField<bool> || e is BaseField<float> || e is DropdownField);
 
             public override void Click()
@@ -79,6 +79,13 @@ namespace UnityEngine
 
             public override void Type(string text)
             {
+                if (e is DropdownField dropdown)
+                {
+                    var choice = dropdown.choices?.FirstOrDefault(c => string.Equals(c, text, System.StringComparison.OrdinalIgnoreCase))
+                        ?? dropdown.choices?.FirstOrDefault(c => c != null && c.IndexOf(text, System.StringComparison.OrdinalIgnoreCase) >= 0);
+                    if (choice != null) dropdown.value = choice;
+                    return;
+                }
                 var field = (TextField)e;
                 field.Focus();
                 using (var input = InputEvent.GetPooled())

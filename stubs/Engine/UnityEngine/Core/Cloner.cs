@@ -129,6 +129,12 @@ namespace UnityEngine
                     return nl;
             }
             var type = v.GetType();
+            if (type.IsValueType && !type.IsPrimitive && !type.IsEnum && type.IsSerializable)
+            {
+                var boxed = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
+                CopyFields(v, boxed, map);
+                return boxed;
+            }
             if (type.IsPrimitive || type.IsEnum || type.IsValueType || typeof(Delegate).IsAssignableFrom(type)) return v;
             if (type.IsSerializable && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
             {
