@@ -59,13 +59,16 @@ namespace Game.Tests
             return game;
         }
 
-        /// <summary>Runs host-console lines as the player types them, a few frames apart.</summary>
+        /// <summary>Runs host-console lines as the player types them, each once what it names is shown.</summary>
         static async UniTask Host(params string[] lines)
         {
             foreach (var line in lines)
             {
-                await UniTask.DelayFrame(3);
+                var parts = line.Split(' ', 3);
+                var what = parts[0] == "type" ? parts[1] : parts[1] + (parts.Length > 2 ? " " + parts[2] : "");
+                await UniTask.WaitUntil(() => HostUi.Find(what, parts[0] == "type") != null).Timeout(TimeSpan.FromSeconds(10));
                 HostConsole.Execute(line);
+                await UniTask.DelayFrame(2);
             }
         }
 
@@ -81,7 +84,10 @@ namespace Game.Tests
                 {
                     var game = await GenerateAndStart();
                     var final = game.Steps.First(s => s.IsFinalStep);
-                    await Host("click Dev", "click ► Game", "click ► Gameplay", "click Complete Up To Step", $"type popup-dropdown {final.Name}", "click popup-yes");
+                    if (HostUi.Find("Dev Menu", false) == null) await Host("click Dev");
+                    if (HostUi.Find("▼ Game", false) == null) await Host("click ► Game");
+                    if (HostUi.Find("▼ Gameplay", false) == null) await Host("click ► Gameplay");
+                    await Host("click Complete Up To Step", $"type popup-dropdown {final.Name}", "click popup-yes");
                     await UniTask.WaitUntil(() => final.Open).Timeout(TimeSpan.FromSeconds(30));
                     await Host("click Give Hint", "type popup-dropdown 2 - Moderate", "click popup-yes");
                     await UniTask.DelayFrame(30);
