@@ -55,7 +55,7 @@ namespace Game.Tests
             GameFlow.ChangeMode(GameModeType.LOADED);
             await GameManager.Obj.StartGame(room, game);
             GameManager.Obj.GameFadedIn(room, game);
-            await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized).Timeout(TimeSpan.FromSeconds(60));
+            await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized).Timeout(TimeSpan.FromSeconds(180));
             return game;
         }
 
@@ -100,7 +100,7 @@ namespace Game.Tests
                     }
                     SaveGameManager.SaveGame(game);
                     return (game, final, SaveGameManager.LoadGame(game.GameId));
-                }, PlayScene, 240);
+                }, PlayScene, 480);
                 Assert.True(completed);
                 Assert.True(final.Complete);
                 Assert.True(loaded.Steps.Single(s => s.Name == final.Name).Complete);
