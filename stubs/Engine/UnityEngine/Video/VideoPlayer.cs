@@ -80,10 +80,10 @@ namespace UnityEngine.Video
         public void Prepare()
         {
             if (isPrepared) return;
-            if (!HasSource) { errorReceived?.Invoke(this, "No video source"); return; }
+            if (!HasSource) { PlayerLoopRunner.Context.Post(_ => errorReceived?.Invoke(this, "No video source"), null); return; }
             if (source == VideoSource.Url && Uri.TryCreate(m_Url, UriKind.Absolute, out var u) && u.IsFile && !System.IO.File.Exists(Networking.UnityWebRequest.FileUrlPath(m_Url)))
             {
-                PlayerLoopRunner.RunOnMainThread(() => errorReceived?.Invoke(this, "Cannot read file."));
+                PlayerLoopRunner.Context.Post(_ => errorReceived?.Invoke(this, "Cannot read file."), null);
                 return;
             }
             PlayerLoopRunner.RunOnMainThread(() =>
