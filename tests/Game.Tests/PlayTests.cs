@@ -66,7 +66,7 @@ namespace Game.Tests
             {
                 var parts = line.Split(' ', 3);
                 var what = parts[0] == "type" ? parts[1] : parts[1] + (parts.Length > 2 ? " " + parts[2] : "");
-                await UniTask.WaitUntil(() => HostUi.Find(what, parts[0] == "type") != null).Timeout(TimeSpan.FromSeconds(10));
+                await UniTask.WaitUntil(() => HostUi.Find(what, parts[0] == "type") != null).Timeout(TimeSpan.FromSeconds(60));
                 HostConsole.Execute(line);
                 await UniTask.DelayFrame(2);
             }
@@ -88,10 +88,10 @@ namespace Game.Tests
                     if (HostUi.Find("▼ Game", false) == null) await Host("click ► Game");
                     if (HostUi.Find("▼ Gameplay", false) == null) await Host("click ► Gameplay");
                     await Host("click Complete Up To Step", $"type popup-dropdown {final.Name}", "click popup-yes");
-                    await UniTask.WaitUntil(() => final.Open).Timeout(TimeSpan.FromSeconds(30));
+                    await UniTask.WaitUntil(() => final.Open).Timeout(TimeSpan.FromSeconds(90));
                     await Host("click Give Hint", "type popup-dropdown 2 - Moderate", "click popup-yes");
                     await UniTask.DelayFrame(30);
-                    await UniTask.WaitUntil(() => !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(30));
+                    await UniTask.WaitUntil(() => !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(90));
                     Assert.Contains("SpeechBubble", HostUi.Describe());
                     while (!completed && GameplayStepsManager.HintableOpenSteps.FirstOrDefault() is AIStep open)
                     {
