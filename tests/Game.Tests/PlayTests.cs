@@ -107,5 +107,92 @@ namespace Game.Tests
             }
             finally { GameFlow.GameCompletionEvent.Handlers -= onCompleted; }
         }
+
+        /// <summary>A game of <paramref name="steps"/> set in a room holding only the player, as GameManager.StartGame leaves it; runs <paramref name="play"/> on the loop.</summary>
+        static void PlaySteps(Func<AIGameDefinition, PelnoRoObj, UniTask> play, params AIStep[] steps)
+        {
+            var roots = SceneLoader.CreateRoots(new[] { GameScene.Manager(), SceneLoader.Root(typeof(RoomManager)) });
+            try
+            {
+                GeneratorTests.OnLoop(async () =>
+                {
+                    _ = Hooks.Value;
+                    var game = new AIGameDefinition { GameId = "game-steps", Steps = steps.ToList() };
+                    AIGameDefinition.SetCurrentGame(game);
+                    var player = new GameObject("ada", typeof(PelnoRoObj)).GetComponent<PelnoRoObj>();
+                    player.AIStory = new AIStoryCharacterPlayer { Name = "ada" };
+                    RoomManager.Obj.Player = player;
+                    GameManager.Obj.NameToObject[player.Name] = player;
+                    RoomManager.RoomInitialized.Reset();
+                    RoomManager.RoomInitialized.Initialize();
+                    await play(game, player);
+                    await GameFlow.ActionQueue.Enqueue(() => UniTask.CompletedTask, "played");
+                    return 0;
+                }, 60);
+            }
+            finally { foreach (var root in roots) UnityEngine.Object.Destroy(root); RoomManager.RoomInitialized.Reset(); }
+        }
+
+        static AIStep Step(string name, params string[] requires) =>
+            new AIStep { Name = name, Verb = new ExamineVerb { Target = name }, RequiresSteps = requires.ToList() };
+
+        [Fact]
+        public void CompletingUpToAStepTakesTheBranchThatLeadsThereAndBlocksTheOthers()
+        {
+            var choice = Step("choose");
+            choice.Branches = new StepBranches { Type = BranchType.Explicit, Options = new List<BranchOption> {
+                new BranchOption { Name = "stay", UnlocksSteps = new List<string> { "keep watch" } },
+                new BranchOption { Name = "sail", UnlocksSteps = new List<string> { "launch boat" } } } };
+            var watch = Step("keep watch", "choose");
+            var afterWatch = Step("sleep", "keep watch");
+            var boat = Step("launch boat", "choose");
+            var ending = Step("reach the ship", "launch boat");
+            ending.IsFinalStep = true;
+            bool completed = false;
+            Action onCompleted = () => completed = true;
+            GameFlow.GameCompletionEvent.Handlers += onCompleted;
+            try
+            {
+                PlaySteps(async (game, _) =>
+                {
+                    Assert.Equal(2, await StepCompleter.FastForwardSteps(StepCompleter.GetStepAndPrerequisites(game.Steps, ending, false), exemptStepName: ending.Name));
+                    Assert.False(completed);
+                    Assert.True(await StepCompleter.Complete(ending, false));
+                }, choice, watch, afterWatch, boat, ending);
+            }
+            finally { GameFlow.GameCompletionEvent.Handlers -= onCompleted; }
+
+            Assert.Equal("sail", choice.Branches.ChosenBranch);
+            Assert.True(GameplayStepsManager.IsBlocked("keep watch") && GameplayStepsManager.IsBlocked("sleep"));
+            Assert.False(watch.Open || watch.Complete);
+            Assert.True(completed);
+        }
+
+        [Fact]
+        public void ACompletedStepGivesItsItemsAndTakesWhatItConsumes()
+        {
+            var find = Step("search the desk");
+            find.Verb = new PickUpVerb { Target = "brass key" };
+            find.ReceiveItems = new List<string> { "logbook" };
+            var open = Step("open the lamp room", "search the desk");
+            open.ConsumeItems = new List<string> { "brass key" };
+            List<string> afterFind = null, afterOpen = null;
+            PlaySteps(async (game, player) =>
+            {
+                Assert.False(await StepCompleter.Complete(open, false));
+                Assert.True(await StepCompleter.Complete(find, false));
+                await UniTask.DelayFrame(2);
+                await UniTask.WaitUntil(() => !GameFlow.ActionQueue.IsBusy);
+                afterFind = player.Inventory.Select(i => (string)i).ToList();
+                Assert.True(open.Open);
+                Assert.True(await StepCompleter.Complete(open, false));
+                await UniTask.DelayFrame(2);
+                await UniTask.WaitUntil(() => !GameFlow.ActionQueue.IsBusy);
+                afterOpen = player.Inventory.Select(i => (string)i).ToList();
+            }, find, open);
+
+            Assert.Equal(new[] { "brass key", "logbook" }, afterFind.OrderBy(i => i));
+            Assert.Equal(new[] { "logbook" }, afterOpen);
+        }
     }
 }
