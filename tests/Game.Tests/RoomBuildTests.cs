@@ -188,6 +188,37 @@ namespace Game.Tests
             finally { Object.DestroyImmediate(room.gameObject); }
         }
 
+        [Fact]
+        public void ALightTakesASurfaceWithoutOneAndAStoryObjectNoSurfaceHoldsGoesToTheFloor()
+        {
+            var room = NewRoom();
+            var previous = AIGameDefinition.CurrentGame;
+            var game = AIGameDefinition.CreateNew();
+            game.StoryRelevantObjects.Add("chest");
+            AIGameDefinition.SetCurrentGame(game);
+            try
+            {
+                room.Setup(new List<GameObject>
+                {
+                    Thing("cabinet", ObjectType.Cabinet, ObjectMounting.Floor, new Vector3(2f, 0.9f, 1f)),
+                    Thing("dresser", ObjectType.Dresser, ObjectMounting.Floor, new Vector3(1.2f, 0.9f, 0.6f)),
+                    Thing("lamp", ObjectType.TallTorch, ObjectMounting.OnSurface, new Vector3(0.2f, 0.4f, 0.2f), "cabinet"),
+                    Thing("candle", ObjectType.TallTorch, ObjectMounting.OnSurface, new Vector3(0.2f, 0.4f, 0.2f), "cabinet"),
+                    Thing("chest", ObjectType.Static, ObjectMounting.OnSurface, new Vector3(1.4f, 0.4f, 1.4f), "cabinet"),
+                });
+                room.InitializeFromPolygon(RoomShapes.Rectangle(8, 6), 3f);
+                GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
+
+                var all = room.AllObjects.ToDictionary(o => o.Name);
+                Assert.All(new[] { "cabinet", "dresser" }, n => Assert.Single(all[n].ObjectsOnSurface, o => o.AIVisualObject.ObjectType.IsLight()));
+                var chest = all["chest"];
+                Assert.True(chest.Placed && chest.AIVisualObject.ObjectMounting == ObjectMounting.FloorCentered && chest.AIVisualObject.ParentObject == null);
+                Assert.Equal(0f, chest.gameObject.Bounds().min.y, 2);
+                Assert.True(room.IsBoundsInsideRoomBoundary(chest.gameObject.Bounds().Shrink(0.05f)));
+            }
+            finally { Object.DestroyImmediate(room.gameObject); AIGameDefinition.SetCurrentGame(previous); }
+        }
+
         /// <summary>A fresh room: rooms and NavMeshes left by earlier tests would stand in its floor and walkable area.</summary>
         static UnityRoom NewRoom()
         {
