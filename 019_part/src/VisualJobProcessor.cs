@@ -171,8 +171,8 @@ public class VisualJobProcessor
     }
 
     /// <summary>
-    /// Puts the mesh under a root carrying the PelnoRoObj, scaled to the object's height and standing on the
-    /// root's origin.
+    /// Puts the mesh under a root carrying the PelnoRoObj, scaled to the object's height and centred on the root's
+    /// origin (the placers put an object's position at its bounds' centre).
     /// </summary>
     private static GameObject WrapObject(GameObject mesh, AIVisualObject visual, AIStoryElementBase story)
     {
@@ -192,7 +192,7 @@ public class VisualJobProcessor
             mesh.transform.localScale *= visual.SizeY / bounds.size.y;
             bounds = mesh.Bounds();
         }
-        mesh.transform.position += new Vector3(0f, root.transform.position.y - bounds.min.y, 0f);
+        mesh.transform.position += root.transform.position - bounds.center;
 
         root.SetActive(true);
         return root;

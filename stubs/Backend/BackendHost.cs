@@ -68,6 +68,7 @@ namespace Backend
                 }
             });
 
+            AiOutage.Use(app, state);
             ConfigRoutes.Map(app, state);
             AuthRoutes.Map(app, state);
             PlayerRoutes.Map(app, state);
@@ -120,6 +121,9 @@ namespace Backend
 
         /// <summary>Grants a player free credits from the pool, as the server's pool does; the client shows and claims it.</summary>
         public void GrantPoolCredits(string playerId, int amount) => PoolGrants.Grant(State, playerId, amount);
+
+        /// <summary>The AI providers' outage hits the next <paramref name="count"/> game generations (see AiOutage).</summary>
+        public void FailGenerations(int count) => AiOutage.FailGenerations(State, count);
 
         /// <summary>Accepts a store transaction id, as the store's receipt check would; a later validate-purchase with it succeeds.</summary>
         public void AcceptStoreTransaction(string transactionId) => State.AcceptedTransactions[transactionId] = true;

@@ -149,6 +149,73 @@ namespace Game.Tests
             Assert.Equal(GameModeType.LOADING, mode);
         }
 
+        static GamePrompt Idea() => new GamePrompt
+        {
+            GameTitle = "The Lighthouse Keeper", GameVisualStyle = "painterly", Room = "A lighthouse keeper's study",
+            GameDescription = "Ada must relight the lighthouse lamp before the storm ship reaches the rocks.", Objective = "Relight the lamp",
+            Characters = new System.Collections.Generic.List<AILib.GameCharacter> { new AILib.GameCharacter { Name = "Ada", ShortDescription = "Young keeper", IsPlayer = true },
+                new AILib.GameCharacter { Name = "Bram", ShortDescription = "Old sailor" } },
+        };
+
+        /// <summary>Waits for <paramref name="done"/> while the player answers each 3D object's cost question with Yes.</summary>
+        static UniTask Until(Func<bool> done, int seconds = 300) => UniTask.WaitUntil(() =>
+        {
+            if (Time.frameCount % 10 == 0 && HostUi.Describe().Contains("Generate 3D Object")) HostUi.ClickElement("popup-yes");
+            return done();
+        }).Timeout(TimeSpan.FromSeconds(seconds));
+
+        /// <summary>Enters the companion and confirms <see cref="Idea"/> as the game to make, as the proposal's accept does.</summary>
+        static async UniTask ConfirmIdea()
+        {
+            await UniTask.WaitUntil(() => HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30));
+            HostUi.ClickElement("playbutton");
+            await UniTask.WaitUntil(() => CompanionManager.Obj.CompanionInit.Initialized).Timeout(TimeSpan.FromSeconds(30));
+            CompanionManager.Obj.CompanionData.GamePrompt = Idea();
+            CompanionManager.Obj.GameIdeaConfirmed().Forget();
+        }
+
+        [Fact]
+        public void AGenerationHitByAnAiOutageIsRetriedWhenThePlayerAsks()
+        {
+            var (failure, first, second) = FromTheStart((host, _, _) => host.FailGenerations(1), async () =>
+            {
+                await ConfirmIdea();
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("Generation Failed")).Timeout(TimeSpan.FromSeconds(120));
+                var shown = HostUi.Describe();
+                var first = AIGameDefinition.CurrentGameId;
+                Assert.StartsWith("clicked", HostUi.ClickElement("Retry"));
+                await Until(() => TitleUI.Obj.StartButton.gameObject.activeInHierarchy);
+                return (shown, first, AIGameDefinition.CurrentGame);
+            }, seconds: 400);
+            Assert.Contains("Return to Forge", failure);
+            Assert.NotEqual(first, second.GameId);
+            Assert.NotEmpty(second.StoryBrief.StoryTitle);
+        }
+
+        [Fact]
+        public void InGenerateLastModeTheStartGeneratesTheSavedIdeaWithoutThePlayer()
+        {
+            var saved = Idea();
+            saved.GameSummary = "A keeper races a storm.";
+            saved.Inspiration.InspirationEntries.Add(new InspirationEntry { Category = InspirationCategory.Character, Inspiration = "A young lighthouse keeper", CharacterName = "ada" });
+            try
+            {
+                var game = FromTheStart((_, _, _) =>
+                {
+                    saved.Save();
+                    File.WriteAllText(Path.Combine(Application.persistentDataPath, "game_config.json"), "{\"Mode\":\"GenerateLast\"}");
+                    GameConfig.Obj = null;
+                }, async () =>
+                {
+                    await Until(() => TitleUI.Obj.StartButton.gameObject.activeInHierarchy);
+                    return AIGameDefinition.CurrentGame;
+                }, seconds: 400);
+                Assert.Equal("The Lighthouse Keeper", game.Prompt.GameTitle);
+                Assert.NotEmpty(game.StoryBrief.StoryTitle);
+            }
+            finally { GameConfig.Obj = null; }
+        }
+
         const int PlayerRoutesStartingCredits = 100;
     }
 }
