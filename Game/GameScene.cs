@@ -72,10 +72,6 @@ public static class GameScene
                 characters.NPCPrefab = Prefab("NPC");
             });
 
-    /// <summary>The game manager with the (Odin-serialized, empty) name-to-object map the scene holds.</summary>
-    public static SceneRoot Manager() =>
-        SceneLoader.Root(nameof(GameManager), typeof(GameManager)).With(root => root.GetComponent<GameManager>().NameToObject = new Dictionary<string, LanriNia.PelnoRoObj>());
-
     /// <summary>The emote controller with a clip for every emote.</summary>
     public static SceneRoot Emotes() =>
         SceneLoader.Root(nameof(EmoteController), typeof(EmoteController))

@@ -49,7 +49,7 @@ public static class Program
         UiScene.GameCompleted(),
         UiScene.DialogPrefabs(nameof(UI.NewUI.Profile.ProfilePanelUI)),
         UiScene.Document(nameof(UI.NewUI.Notifications.NotificationBellHost), typeof(UI.NewUI.Notifications.NotificationBellHost)),
-        GameScene.Manager(),
+        SceneLoader.Root(typeof(GameManager)),
         SceneLoader.Root(typeof(RoomManager)),
         GameScene.Builders(),
         GameScene.Audio(),

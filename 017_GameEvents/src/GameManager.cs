@@ -17,7 +17,7 @@ using HighlightPlus;
 public class GameManager : Singleton<GameManager>, ISubscriber
 {
     public string Theme;
-    public Dictionary<string, PelnoRoObj> NameToObject;
+    public Dictionary<string, PelnoRoObj> NameToObject = new();
     public List<UnityRoom> Rooms;
     public bool SkipPlayer;
     public bool TestRoomGeneration;

@@ -18,7 +18,7 @@ namespace Game.Tests
             SceneLoader.Root(typeof(BackendAuthProvider)), SceneLoader.Root(typeof(PlayerManager)), SceneLoader.Root(typeof(BasicBackendAuthConnection)),
             SceneLoader.Root(nameof(AIManager), typeof(AIManager), typeof(AzureSpeechClient)),
             UtilsScene.TopCanvas(), UtilsScene.Fader(), UtilsScene.Manager(), CompanionScene.SpeechBubbles(),
-            GameScene.Manager(), SceneLoader.Root(typeof(RoomManager)), GameScene.Builders(), GameScene.Audio(), GameScene.Cameras(),
+            SceneLoader.Root(typeof(GameManager)), SceneLoader.Root(typeof(RoomManager)), GameScene.Builders(), GameScene.Audio(), GameScene.Cameras(),
             SceneLoader.Root(typeof(GameTools)), SceneLoader.Root(typeof(SpeechController)), SceneLoader.Root(typeof(InteractionController)),
             SceneLoader.Root(typeof(ItemController)), GameScene.Emotes(), SceneLoader.Root(typeof(UIPrefabs)), FlowScene.DevCanvas(),
             CompanionScene.SpeechInput(), SceneLoader.Root(typeof(SpeechDisplayUIController)),
@@ -111,7 +111,7 @@ namespace Game.Tests
         /// <summary>A game of <paramref name="steps"/> set in a room holding only the player, as GameManager.StartGame leaves it; runs <paramref name="play"/> on the loop.</summary>
         static void PlaySteps(Func<AIGameDefinition, PelnoRoObj, UniTask> play, params AIStep[] steps)
         {
-            var roots = SceneLoader.CreateRoots(new[] { GameScene.Manager(), SceneLoader.Root(typeof(RoomManager)) });
+            var roots = SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(GameManager)), SceneLoader.Root(typeof(RoomManager)) });
             try
             {
                 GeneratorTests.OnLoop(async () =>
