@@ -12,6 +12,7 @@ using UI.NewUI.GenerationQueue;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
@@ -24,59 +25,23 @@ namespace Game.Tests
 
             public SignedIn()
             {
-                var settings = new Dictionary<string, string> { ["BACKEND_GENERATION"] = "on", ["BACKEND_GENERATION_SECONDS"] = "4", ["BACKEND_GENERATION_QUEUE"] = "2" };
-                foreach (var kv in settings) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
-                try { Host = BackendHost.Start(0, TempDir()); }
-                finally { foreach (var kv in settings) Environment.SetEnvironmentVariable(kv.Key, null); }
+                Host = StartBackend(("BACKEND_GENERATION", "on"), ("BACKEND_GENERATION_SECONDS", "4"), ("BACKEND_GENERATION_QUEUE", "2"));
                 s = this;
-                OutsideHosts.BackendUrl = Host.BaseUrl;
-                Application.DataRoot = TempDir();
                 HostServicesInstaller.Install();
                 Utils.JsonUtils.EnsureInitialized();
                 OnLoop(async () =>
                 {
-                    var auth = new GameObject("auth", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
-                    new GameObject("players", typeof(PlayerManager));
-                    CoreServices.Auth = new Bridge();
-                    await auth.InitializeAsync();
-                    Assert.True(await auth.InteractiveLoginAsync());
+                    await SignIn();
                     await Credits(1000);
                     return await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
                 });
             }
 
             public void Dispose() => Host.StopAsync().GetAwaiter().GetResult();
-
-            sealed class Bridge : ICoreAuthProvider
-            {
-                public string ApiBaseUrl => Singleton<BackendAuthProvider>.Obj.ApiBaseUrl;
-                public async Task<string> AcquireTokenAsync() => await Singleton<BackendAuthProvider>.Obj.AcquireTokenAsync();
-            }
         }
 
         private static SignedIn s;
         public BackendGenerationTests(SignedIn fixture) { s = fixture; }
-
-        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "backendgen-" + Guid.NewGuid().ToString("N"))).FullName;
-
-        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
-        {
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                PlayerLoopRunner.Step();
-                var task = work().AsTask();
-                var deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < deadline)
-                {
-                    PlayerLoopRunner.Step();
-                    Thread.Sleep(5);
-                }
-                Assert.True(task.IsCompleted, "timed out");
-                return task.GetAwaiter().GetResult();
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
 
         /// <summary>Changes the player's credits as an admin would.</summary>
         static async UniTask Credits(int amount)

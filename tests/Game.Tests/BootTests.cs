@@ -13,32 +13,12 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
     public class BootTests
     {
-        /// <summary>Runs <paramref name="work"/> on the player loop's main thread, stepping frames until it ends.</summary>
-        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
-        {
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                PlayerLoopRunner.Step();
-                var task = work().AsTask();
-                var deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < deadline)
-                {
-                    PlayerLoopRunner.Step();
-                    Thread.Sleep(5);
-                }
-                Assert.True(task.IsCompleted, "timed out");
-                return task.GetAwaiter().GetResult();
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
-
-        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "boot-" + Guid.NewGuid().ToString("N"))).FullName;
 
         [Fact]
         public void VersionWithNoBackendStopsTheStartWithVersionMismatch()
@@ -107,9 +87,7 @@ namespace Game.Tests
         [Fact]
         public void TokenIsRefreshedOnlyWithinTwoMinutesOfExpiry()
         {
-            using var backend = new Disposer(BackendHost.Start(0, TempDir()));
-            OutsideHosts.BackendUrl = backend.Host.BaseUrl;
-            Application.DataRoot = TempDir();
+            using var backend = new Disposer(StartBackend());
             Browser.Install();
             var cache = Path.Combine(Application.persistentDataPath, BackendAuthSettings.CacheFileName);
 
@@ -145,9 +123,7 @@ namespace Game.Tests
         [Fact]
         public void StartWithSavedSessionSignsInAndReachesAiReady()
         {
-            using var backend = new Disposer(BackendHost.Start(0, TempDir()));
-            OutsideHosts.BackendUrl = backend.Host.BaseUrl;
-            Application.DataRoot = TempDir();
+            using var backend = new Disposer(StartBackend());
             HostServicesInstaller.Install();
 
             bool ready = false;

@@ -12,6 +12,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UIElements;
 using Xunit;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
@@ -19,21 +20,6 @@ namespace Game.Tests
     public class CompanionUiTests : IClassFixture<UiTests.SignedIn>
     {
         public CompanionUiTests(UiTests.SignedIn signedIn) { }
-
-        internal static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
-        {
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                PlayerLoopRunner.Step();
-                var task = work().AsTask();
-                var deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < deadline) { PlayerLoopRunner.Step(); Thread.Sleep(5); }
-                Assert.True(task.IsCompleted, "timed out");
-                return task.GetAwaiter().GetResult();
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
 
         static GamePrompt Idea() => new GamePrompt
         {
@@ -140,17 +126,14 @@ namespace Game.Tests
         [Fact]
         public void AfterSignInTheCompanionTakesATypedIdeaAndProposesAGame()
         {
-            string Temp() => System.IO.Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "companion-" + Guid.NewGuid().ToString("N"))).FullName;
-            var host = BackendHost.Start(0, Temp());
-            OutsideHosts.BackendUrl = host.BaseUrl;
-            Application.DataRoot = Temp();
+            var host = StartBackend();
             HostServicesInstaller.Install();
             PelnoRo.CoreServices.UI = null;
             const string idea = "A mystery in a lighthouse during a storm";
             static UniTask Do(Func<string> act) => UniTask.WaitUntil(() => act() is var r && (r.StartsWith("clicked") || r.StartsWith("typed"))).Timeout(TimeSpan.FromSeconds(30));
             try
             {
-                var (script, title, cost) = CompanionUiTests.OnLoop(async () =>
+                var (script, title, cost) = OnLoop(async () =>
                 {
                     var earlier = new GameObject("earlier run", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
                     await earlier.InitializeAsync();

@@ -13,6 +13,7 @@ using Newtonsoft.Json.Linq;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
@@ -29,9 +30,7 @@ namespace Game.Tests
 
             public Started()
             {
-                Host = BackendHost.Start(0, TempDir());
-                OutsideHosts.BackendUrl = Host.BaseUrl;
-                Application.DataRoot = TempDir();
+                Host = StartBackend();
                 HostServicesInstaller.Install();
                 PelnoRo.CoreServices.UI = null; // the tools run unattended: no player answers cost confirmations
                 PelnoRo.CoreServices.ImageProcessor = new UnityImageProcessor();
@@ -73,29 +72,10 @@ namespace Game.Tests
             }
         }
 
-        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N"))).FullName;
-
         /// <summary>Game time a loop step stands for (a test may fast-forward a tool's own waits).</summary>
         static float frame = 1f / 60f;
 
-        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 90)
-        {
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                PlayerLoopRunner.Step();
-                var task = work().AsTask();
-                var deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < deadline)
-                {
-                    PlayerLoopRunner.Step(1, frame);
-                    Thread.Sleep(5);
-                }
-                Assert.True(task.IsCompleted, "timed out");
-                return task.GetAwaiter().GetResult();
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
+        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 90) => Harness.OnLoop(work, seconds, frame);
 
         /// <summary>What the console printed while <paramref name="work"/> ran.</summary>
         static string Printed(Func<UniTask> work)

@@ -14,6 +14,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UIElements;
 using Xunit;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
@@ -26,35 +27,19 @@ namespace Game.Tests
 
             public SignedIn()
             {
-                Host = BackendHost.Start(0, TempDir());
-                OutsideHosts.BackendUrl = Host.BaseUrl;
-                Application.DataRoot = TempDir();
+                Host = StartBackend();
                 Browser.Install();
                 HostServicesInstaller.Install();
                 SaveGameManager.Init();
                 Utils.JsonUtils.EnsureInitialized();
                 CoreServices.ImageProcessor = new UnityImageProcessor();
-                OnLoop(async () =>
-                {
-                    var auth = new GameObject("auth", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
-                    new GameObject("players", typeof(PlayerManager));
-                    CoreServices.Auth = new Bridge();
-                    await auth.InitializeAsync();
-                    Assert.True(await auth.InteractiveLoginAsync());
-                    return await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
-                });
+                OnLoop(SignIn);
             }
 
             public void Dispose()
             {
                 if (Singleton<GameEditorUI>.Obj != null) UnityEngine.Object.DestroyImmediate(Singleton<GameEditorUI>.Obj.gameObject);
                 Host.StopAsync().GetAwaiter().GetResult();
-            }
-
-            sealed class Bridge : ICoreAuthProvider
-            {
-                public string ApiBaseUrl => Singleton<BackendAuthProvider>.Obj.ApiBaseUrl;
-                public async Task<string> AcquireTokenAsync() => await Singleton<BackendAuthProvider>.Obj.AcquireTokenAsync();
             }
         }
 
@@ -64,27 +49,6 @@ namespace Game.Tests
         /// <summary>The definition the server keeps for the game, or null.</summary>
         static string OnServer(string gameId) =>
             Directory.GetFiles(s.Host.DataDir, gameId + ".json", SearchOption.AllDirectories).Select(File.ReadAllText).FirstOrDefault();
-
-        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "editor-" + Guid.NewGuid().ToString("N"))).FullName;
-
-        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
-        {
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                PlayerLoopRunner.Step();
-                var task = work().AsTask();
-                var deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < deadline)
-                {
-                    PlayerLoopRunner.Step();
-                    Thread.Sleep(5);
-                }
-                Assert.True(task.IsCompleted, "timed out");
-                return task.GetAwaiter().GetResult();
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
 
         static async UniTask Frames(int n = 3) { for (int i = 0; i < n; i++) await UniTask.Yield(); }
 

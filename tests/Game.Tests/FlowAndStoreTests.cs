@@ -5,6 +5,7 @@ using System.Threading;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
@@ -13,25 +14,6 @@ namespace Game.Tests
     {
         private readonly UiTests.SignedIn s;
         public FlowAndStoreTests(UiTests.SignedIn fixture) { s = fixture; }
-
-        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
-        {
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                PlayerLoopRunner.Step();
-                var task = work().AsTask();
-                var deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < deadline)
-                {
-                    PlayerLoopRunner.Step();
-                    Thread.Sleep(5);
-                }
-                Assert.True(task.IsCompleted, "timed out");
-                return task.GetAwaiter().GetResult();
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
 
         [Fact]
         public void WithoutSteamACreditPackIsSoldThroughWebCheckoutAndGrantedOnlyOncePaid()

@@ -9,40 +9,19 @@ using PelnoRo;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
     /// <summary>The game's top-level flow (GlobalControl) from the main scene, against the backend stand-in.</summary>
     public class FlowTests
     {
-        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "flow-" + Guid.NewGuid().ToString("N"))).FullName;
-
-        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 90)
-        {
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                PlayerLoopRunner.Step();
-                var task = work().AsTask();
-                var deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < deadline)
-                {
-                    PlayerLoopRunner.Step();
-                    Thread.Sleep(5);
-                }
-                Assert.True(task.IsCompleted, "timed out");
-                return task.GetAwaiter().GetResult();
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
 
         /// <summary>Signs in as an earlier run would (the session stays in the data folder), lets <paramref name="before"/> act on
         /// the player, then creates the main scene and runs <paramref name="work"/> once the AI is ready.</summary>
         internal static T FromTheStart<T>(Action<BackendHost, string, System.Net.Http.HttpClient> before, Func<UniTask<T>> work, SceneRoot[] scene = null, int seconds = 90)
         {
-            var host = BackendHost.Start(0, TempDir());
-            OutsideHosts.BackendUrl = host.BaseUrl;
-            Application.DataRoot = TempDir();
+            var host = StartBackend();
             PlayerHost.RunInitializeMethods(typeof(GlobalControl).Assembly, RuntimeInitializeLoadType.BeforeSceneLoad);
             try
             {

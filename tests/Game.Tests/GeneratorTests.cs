@@ -13,6 +13,7 @@ using PelnoRo.Models;
 using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
@@ -24,27 +25,6 @@ namespace Game.Tests
             HostServicesInstaller.Install();
             CoreServices.ImageProcessor = new UnityImageProcessor();
         }
-
-        internal static T OnLoop<T>(Func<UniTask<T>> work, int seconds)
-        {
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                PlayerLoopRunner.Step();
-                var task = work().AsTask();
-                var deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < deadline)
-                {
-                    PlayerLoopRunner.Step();
-                    Thread.Sleep(5);
-                }
-                Assert.True(task.IsCompleted, "timed out");
-                return task.GetAwaiter().GetResult();
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
-
-        internal static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gen-" + Guid.NewGuid().ToString("N"))).FullName;
 
         static async UniTask SignIn()
         {
@@ -75,12 +55,9 @@ namespace Game.Tests
         [Fact]
         public void GameDefinitionIsGeneratedFromAPrompt()
         {
-            var host = BackendHost.Start(0, TempDir());
+            var host = StartBackend();
             try
             {
-                OutsideHosts.BackendUrl = host.BaseUrl;
-                Application.DataRoot = TempDir();
-
                 var game = OnLoop(async () =>
                 {
                     await SignInAndSetUpSwitchboard();
@@ -194,11 +171,9 @@ namespace Game.Tests
 
         static T WithSignedInBackend<T>(Func<UniTask<T>> work)
         {
-            var host = BackendHost.Start(0, TempDir());
+            var host = StartBackend();
             try
             {
-                OutsideHosts.BackendUrl = host.BaseUrl;
-                Application.DataRoot = TempDir();
                 return OnLoop(async () => { await SignIn(); return await work(); }, 120);
             }
             finally { host.StopAsync().GetAwaiter().GetResult(); }

@@ -7,6 +7,7 @@ using Cysharp.Threading.Tasks;
 using LanriNia;
 using UnityEngine;
 using Xunit;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
@@ -25,7 +26,7 @@ namespace Game.Tests
         };
 
         /// <summary>The start's [RuntimeInitializeOnLoadMethod] hooks that playing rests on (steps and events; FromTheStart runs the BeforeSceneLoad ones), once a process as in the player.</summary>
-        static readonly Lazy<bool> Hooks = new(() =>
+        internal static readonly Lazy<bool> Hooks = new(() =>
         {
             foreach (var t in new[] { typeof(GameplayStepsManager), typeof(StepCompleter), typeof(Steps.Internal.StepUnlockEffects), typeof(GameEvents.GameEventManager) })
                 foreach (var m in t.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
@@ -38,20 +39,7 @@ namespace Game.Tests
         {
             PelnoRo.CoreServices.UI = null; // no player answers the generation cost confirmations
             _ = Hooks.Value;
-            var prompt = new GamePrompt
-            {
-                GameTitle = "The Lighthouse Keeper", GameVisualStyle = "painterly", Room = "A lighthouse keeper's study",
-                GameDescription = "Ada must relight the lighthouse lamp before the storm ship reaches the rocks.", Objective = "Relight the lamp",
-                Characters = new List<AILib.GameCharacter> { new AILib.GameCharacter { Name = "Ada", ShortDescription = "Young keeper", IsPlayer = true },
-                    new AILib.GameCharacter { Name = "Bram", ShortDescription = "Old sailor" } },
-            };
-            var game = AIGameDefinition.CreateNew();
-            AIGameDefinition.SetCurrentGame(game);
-            var jobs = new VisualJobProcessor(game, prompt);
-            jobs.Start();
-            await GameGenerator.Obj.GenerateGame(prompt, game);
-            jobs.SignalAllVisualsAdded();
-            var room = await RoomGenerator.Obj.GenerateRoom(game, await jobs.WaitForCompletion());
+            var (game, _, room) = await GenerateGameAndRoom();
             GameFlow.ChangeMode(GameModeType.LOADED);
             await GameManager.Obj.StartGame(room, game);
             GameManager.Obj.GameFadedIn(room, game);
@@ -114,7 +102,7 @@ namespace Game.Tests
             var roots = SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(GameManager)), SceneLoader.Root(typeof(RoomManager)) });
             try
             {
-                GeneratorTests.OnLoop(async () =>
+                OnLoop(async () =>
                 {
                     _ = Hooks.Value;
                     var game = new AIGameDefinition { GameId = "game-steps", Steps = steps.ToList() };

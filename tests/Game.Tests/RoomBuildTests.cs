@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
 using static LanriNia.Internal.RuleBased.TabletopPlacementRules;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
@@ -17,33 +18,18 @@ namespace Game.Tests
         [Fact]
         public void RoomIsBuiltFromAGeneratedGame()
         {
-            var host = BackendHost.Start(0, GeneratorTests.TempDir());
+            var host = StartBackend();
             try
             {
-                UnityEngine.Networking.OutsideHosts.BackendUrl = host.BaseUrl;
-                Application.DataRoot = GeneratorTests.TempDir();
                 PelnoRo.CoreServices.UI = null; // no player answers the generation cost confirmations
                 List<GameObject> objects = null;
-                var room = GeneratorTests.OnLoop(async () =>
+                var room = OnLoop(async () =>
                 {
                     await GeneratorTests.SignInAndSetUpSwitchboard();
                     SceneLoader.CreateRoots(new[] { GameScene.Builders() });
                     if (Singleton<RoomManager>.Obj == null) SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(RoomManager)) });
-                    var prompt = new GamePrompt
-                    {
-                        GameTitle = "The Lighthouse Keeper", GameVisualStyle = "painterly", Room = "A lighthouse keeper's study",
-                        GameDescription = "Ada must relight the lighthouse lamp before the storm ship reaches the rocks.", Objective = "Relight the lamp",
-                        Characters = new List<AILib.GameCharacter> { new AILib.GameCharacter { Name = "Ada", ShortDescription = "Young keeper", IsPlayer = true },
-                            new AILib.GameCharacter { Name = "Bram", ShortDescription = "Old sailor" } },
-                    };
-                    var game = AIGameDefinition.CreateNew();
-                    AIGameDefinition.SetCurrentGame(game);
-                    var jobs = new VisualJobProcessor(game, prompt);
-                    jobs.Start();
-                    await GameGenerator.Obj.GenerateGame(prompt, game);
-                    jobs.SignalAllVisualsAdded();
-                    objects = await jobs.WaitForCompletion();
-                    return await RoomGenerator.Obj.GenerateRoom(game, objects);
+                    (_, objects, var built) = await GenerateGameAndRoom();
+                    return built;
                 }, 300);
 
                 Assert.NotEmpty(objects);
@@ -79,7 +65,7 @@ namespace Game.Tests
                 };
                 room.Setup(objs);
                 room.InitializeFromPolygon(RoomShapes.Hexagon(8, 6), 3f);
-                GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
+                OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
 
                 var all = room.AllObjects.ToDictionary(o => o.Name);
                 Assert.All(all.Values, o => Assert.True(o.Placed && o.gameObject.activeInHierarchy, o.Name + " is not placed"));
@@ -117,7 +103,7 @@ namespace Game.Tests
                     Character("cora", "wardrobe", startsInRoom: false),
                 });
                 room.InitializeFromPolygon(RoomShapes.Rectangle(8, 3), 3f);
-                GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
+                OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
 
                 var all = room.AllObjects.ToDictionary(o => o.Name);
                 Assert.True(all["wardrobe"].Placed && Mathf.Abs(all["wardrobe"].transform.position.x - 4f) > 1f);
@@ -143,7 +129,7 @@ namespace Game.Tests
                     Character("ada", "bed"),
                 });
                 room.InitializeFromPolygon(RoomShapes.Rectangle(8, 6), 3f);
-                GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
+                OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
                 var placed = room.AllObjects.ToDictionary(o => o, o => (o.transform.position, o.transform.rotation, o.PlacedOnWallIndex));
                 foreach (var o in room.AllObjects)
                 {
@@ -152,7 +138,7 @@ namespace Game.Tests
                 }
 
                 Assert.True(LanriNia.Internal.RoomArranger.WillRestoreFromCache(room));
-                GeneratorTests.OnLoop(async () => await LanriNia.Internal.RoomArranger.SetupRoom(room, room.Dimensions, new List<Texture2D>(), true, null), 60);
+                OnLoop(async () => await LanriNia.Internal.RoomArranger.SetupRoom(room, room.Dimensions, new List<Texture2D>(), true, null), 60);
                 Assert.All(placed, kv =>
                 {
                     Assert.True(Vector3.Distance(kv.Value.position, kv.Key.transform.position) < 0.01f, kv.Key.Name + " moved");
@@ -177,7 +163,7 @@ namespace Game.Tests
                     Thing("chart", ObjectType.WallPainting, ObjectMounting.OnWall, new Vector3(1f, 0.8f, 0.05f)),
                 });
                 room.InitializeFromPolygon(RoomShapes.Rectangle(16, 2.5f), 3f);
-                GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
+                OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
 
                 var all = room.AllObjects.ToDictionary(o => o.Name);
                 Assert.Equal(0f, all["door"].gameObject.Bounds().min.y, 2);
@@ -207,7 +193,7 @@ namespace Game.Tests
                     Thing("chest", ObjectType.Static, ObjectMounting.OnSurface, new Vector3(1.4f, 0.4f, 1.4f), "cabinet"),
                 });
                 room.InitializeFromPolygon(RoomShapes.Rectangle(8, 6), 3f);
-                GeneratorTests.OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
+                OnLoop(async () => { await LanriNia.Internal.RuleBased.RuleBasedObjectPlacer.PlaceObjects(room, room.Dimensions); return 0; }, 60);
 
                 var all = room.AllObjects.ToDictionary(o => o.Name);
                 Assert.All(new[] { "cabinet", "dresser" }, n => Assert.Single(all[n].ObjectsOnSurface, o => o.AIVisualObject.ObjectType.IsLight()));

@@ -12,6 +12,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UIElements;
 using Xunit;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
@@ -28,55 +29,13 @@ namespace Game.Tests
 
             public SignedIn()
             {
-                Environment.SetEnvironmentVariable("BACKEND_GENERATION", "on");
-                Environment.SetEnvironmentVariable("BACKEND_GENERATION_SECONDS", "3");
-                try { Host = BackendHost.Start(0, TempDir()); }
-                finally { Environment.SetEnvironmentVariable("BACKEND_GENERATION", null); Environment.SetEnvironmentVariable("BACKEND_GENERATION_SECONDS", null); }
-                OutsideHosts.BackendUrl = Host.BaseUrl;
-                Application.DataRoot = TempDir();
+                Host = StartBackend(("BACKEND_GENERATION", "on"), ("BACKEND_GENERATION_SECONDS", "3"));
                 Browser.Install();
                 HostServicesInstaller.Install();
-                PlayerId = OnLoop(async () =>
-                {
-                    var auth = new GameObject("auth", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
-                    new GameObject("players", typeof(PlayerManager));
-                    CoreServices.Auth = new Bridge();
-                    await auth.InitializeAsync();
-                    Assert.True(await auth.InteractiveLoginAsync());
-                    var player = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
-                    return player.playerId;
-                });
+                PlayerId = OnLoop(async () => (await SignIn()).playerId);
             }
 
             public void Dispose() => Host.StopAsync().GetAwaiter().GetResult();
-
-            sealed class Bridge : ICoreAuthProvider
-            {
-                public string ApiBaseUrl => Singleton<BackendAuthProvider>.Obj.ApiBaseUrl;
-                public async Task<string> AcquireTokenAsync() => await Singleton<BackendAuthProvider>.Obj.AcquireTokenAsync();
-            }
-        }
-
-        static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ui-" + Guid.NewGuid().ToString("N"))).FullName;
-
-        /// <summary>Runs <paramref name="work"/> on the player loop's main thread, stepping frames until it ends.</summary>
-        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 60)
-        {
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                PlayerLoopRunner.Step();
-                var task = work().AsTask();
-                var deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < deadline)
-                {
-                    PlayerLoopRunner.Step();
-                    Thread.Sleep(5);
-                }
-                Assert.True(task.IsCompleted, "timed out");
-                return task.GetAwaiter().GetResult();
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
         }
 
         /// <summary>Signs another player in straight through the OAuth routes; returns that player's id.</summary>

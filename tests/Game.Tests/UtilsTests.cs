@@ -6,29 +6,13 @@ using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
     public class UtilsTests
     {
-        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 30)
-        {
-            var previous = SynchronizationContext.Current;
-            try
-            {
-                PlayerLoopRunner.Step();
-                var task = work().AsTask();
-                var deadline = DateTime.UtcNow.AddSeconds(seconds);
-                while (!task.IsCompleted && DateTime.UtcNow < deadline)
-                {
-                    PlayerLoopRunner.Step(1, 1f / 30f);
-                    Thread.Sleep(1);
-                }
-                Assert.True(task.IsCompleted, "timed out");
-                return task.GetAwaiter().GetResult();
-            }
-            finally { SynchronizationContext.SetSynchronizationContext(previous); }
-        }
+        static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 30) => Harness.OnLoop(work, seconds, 1f / 30f);
 
         static Texture2D Gradient(int w, int h)
         {

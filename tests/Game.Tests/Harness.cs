@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using AILib;
+using Backend;
+using Cysharp.Threading.Tasks;
+using LanriNia;
+using PelnoRo;
+using UnityEngine;
+using UnityEngine.Networking;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>What the tests share: the player loop, fresh folders, the backend stand-in, sign-in and a generated game.</summary>
+    static class Harness
+    {
+        /// <summary>Runs <paramref name="work"/> on the player loop's main thread, stepping frames of <paramref name="frame"/> game seconds until it ends.</summary>
+        internal static T OnLoop<T>(Func<UniTask<T>> work, int seconds = 90, float frame = 1f / 60f)
+        {
+            var previous = SynchronizationContext.Current;
+            try
+            {
+                PlayerLoopRunner.Step();
+                var task = work().AsTask();
+                var deadline = DateTime.UtcNow.AddSeconds(seconds);
+                while (!task.IsCompleted && DateTime.UtcNow < deadline)
+                {
+                    PlayerLoopRunner.Step(1, frame);
+                    Thread.Sleep(5);
+                }
+                Assert.True(task.IsCompleted, "timed out");
+                return task.GetAwaiter().GetResult();
+            }
+            finally { SynchronizationContext.SetSynchronizationContext(previous); }
+        }
+
+        internal static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"))).FullName;
+
+        /// <summary>Starts the backend stand-in with <paramref name="settings"/> (read at its start), points the game at it and gives the game a fresh data folder.</summary>
+        internal static BackendHost StartBackend(params (string name, string value)[] settings)
+        {
+            foreach (var (name, value) in settings) Environment.SetEnvironmentVariable(name, value);
+            BackendHost host;
+            try { host = BackendHost.Start(0, TempDir()); }
+            finally { foreach (var (name, _) in settings) Environment.SetEnvironmentVariable(name, null); }
+            OutsideHosts.BackendUrl = host.BaseUrl;
+            Application.DataRoot = TempDir();
+            return host;
+        }
+
+        /// <summary>Signs a player in as the sign-in screen does, with the core services asking this provider for tokens.</summary>
+        internal static async UniTask<PelnoRo.Models.Player> SignIn()
+        {
+            var auth = new GameObject("auth", typeof(BackendAuthProvider)).GetComponent<BackendAuthProvider>();
+            new GameObject("players", typeof(PlayerManager));
+            CoreServices.Auth = new Bridge();
+            await auth.InitializeAsync();
+            Assert.True(await auth.InteractiveLoginAsync());
+            return await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
+        }
+
+        sealed class Bridge : ICoreAuthProvider
+        {
+            public string ApiBaseUrl => Singleton<BackendAuthProvider>.Obj.ApiBaseUrl;
+            public async Task<string> AcquireTokenAsync() => await Singleton<BackendAuthProvider>.Obj.AcquireTokenAsync();
+        }
+
+        /// <summary>Generates the lighthouse game as GlobalControl's local path does and builds its room; gives the game, its generated objects and the room.</summary>
+        internal static async UniTask<(AIGameDefinition game, List<GameObject> objects, UnityRoom room)> GenerateGameAndRoom()
+        {
+            var prompt = new GamePrompt
+            {
+                GameTitle = "The Lighthouse Keeper", GameVisualStyle = "painterly", Room = "A lighthouse keeper's study",
+                GameDescription = "Ada must relight the lighthouse lamp before the storm ship reaches the rocks.", Objective = "Relight the lamp",
+                Characters = new List<AILib.GameCharacter> { new AILib.GameCharacter { Name = "Ada", ShortDescription = "Young keeper", IsPlayer = true },
+                    new AILib.GameCharacter { Name = "Bram", ShortDescription = "Old sailor" } },
+            };
+            var game = AIGameDefinition.CreateNew();
+            AIGameDefinition.SetCurrentGame(game);
+            var jobs = new VisualJobProcessor(game, prompt);
+            jobs.Start();
+            await GameGenerator.Obj.GenerateGame(prompt, game);
+            jobs.SignalAllVisualsAdded();
+            var objects = await jobs.WaitForCompletion();
+            return (game, objects, await RoomGenerator.Obj.GenerateRoom(game, objects));
+        }
+    }
+}
