@@ -131,8 +131,8 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorUpdateMode updateMode { get; set; }
         public float speed { get; set; } = 1f;
-        public Vector3 deltaPosition => Vector3.zero;
-        public Quaternion deltaRotation => Quaternion.identity;
+        public Vector3 deltaPosition => m_DeltaPosition;
+        public Quaternion deltaRotation => m_DeltaRotation;
         public Vector3 velocity => Vector3.zero;
         public Vector3 rootPosition { get => transform.position; set => transform.position = value; }
         public Quaternion rootRotation { get => transform.rotation; set => transform.rotation = value; }

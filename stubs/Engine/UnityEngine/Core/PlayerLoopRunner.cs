@@ -161,6 +161,7 @@ namespace UnityEngine
             Context.Drain();
             RunCoroutines(false);
             RunInvokes();
+            Animator.RootMotionPass();
             CallAll("LateUpdate");
             GuiPass();
             Context.Drain();

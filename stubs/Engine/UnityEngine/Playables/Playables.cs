@@ -215,7 +215,7 @@ namespace UnityEngine.Playables
             int i = g.Outputs.FindIndex(x => x.m_Name == o.m_Name && ReferenceEquals(x.m_Target, o.m_Target));
             o.m_Source = value.GetHandle().m_Node;
             if (i >= 0) g.Outputs[i] = o;
-            if (o.m_Target is Animator a) a.hasBoundPlayables = true;
+            if (o.m_Target is Animator a) { a.hasBoundPlayables = true; a.m_BoundSource = o.m_Source; }
         }
         public static void SetWeight<U>(this U output, float value) where U : struct, IPlayableOutput { }
         public static bool IsOutputValid<U>(this U output) where U : struct, IPlayableOutput => output.GetHandle().IsValid();
