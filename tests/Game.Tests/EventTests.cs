@@ -13,10 +13,69 @@ namespace Game.Tests
 {
     public class EventTests
     {
-        static AIGameEvent Event(AIGameEventType type, AIEventTiming timing, string target = null) =>
-            new AIGameEvent { EventType = type, Timing = timing, Target = target };
+        /// <summary>The generated game's room and people, and two of its first steps: completing <see cref="First"/> opens <see cref="Next"/>.</summary>
+        record Cast(UnityRoom Room, PelnoRoObj Player, List<PelnoRoObj> Npcs, AIStep First, AIStep Next);
+
+        /// <summary>Generates the lighthouse game and its room, lets <paramref name="arrange"/> give two steps their events as the generator
+        /// leaves them, starts the game as ShowRoom does and, once the opening's events have run, completes the first step as the player
+        /// would (under fast-forward as the dev menu's Complete Up To Step does when <paramref name="fastForward"/>), calling
+        /// <paramref name="watch"/> every frame until the queued events are done.</summary>
+        static void Play(Action<Cast> arrange, Action<Cast> watch, Action<Cast> after, bool fastForward = false) =>
+            FlowTests.FromTheStart((_, _, _) => { }, async () =>
+            {
+                PelnoRo.CoreServices.UI = null;
+                _ = PlayTests.Hooks.Value;
+                var (game, _, room) = await GenerateGameAndRoom();
+                var people = room.Characters.GetComponentsInChildren<PelnoRoObj>(true);
+                var open = game.Steps.Where(s => !(s.RequiresSteps?.Count > 0) && s.Branches == null && !s.IsFinalStep).ToList();
+                var cast = new Cast(room, people.Single(x => x.AIStory is AIStoryCharacterPlayer), people.Where(x => x.AIStory is AIStoryCharacterNPC && x.Placed).ToList(), open[0], open[1]);
+                cast.Next.RequiresSteps = new List<string> { cast.First.Name };
+                arrange(cast);
+                GameFlow.ChangeMode(GameModeType.LOADED);
+                await GameManager.Obj.StartGame(room, game);
+                GameManager.Obj.GameFadedIn(room, game);
+                await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized && !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(180));
+                var completing = fastForward ? StepCompleter.FastForwardSteps(new[] { cast.First }) : StepCompleter.Complete(cast.First, false).ContinueWith(ok => ok ? 1 : 0);
+                await UniTask.DelayFrame(2);
+                var until = Time.realtimeSinceStartup + 120;
+                while ((GameFlow.ActionQueue.IsBusy || completing.Status == UniTaskStatus.Pending) && Time.realtimeSinceStartup < until)
+                {
+                    watch(cast);
+                    await UniTask.Yield();
+                }
+                Assert.Equal(1, await completing);
+                Assert.False(GameFlow.ActionQueue.IsBusy);
+                await UniTask.DelayFrame(2);
+                Assert.True(cast.Next.Open);
+                after(cast);
+                return 0;
+            }, PlayTests.PlayScene, 400);
 
         static ScriptedDialogLine Line(string speaker, string line) => new ScriptedDialogLine { Speaker = speaker, Line = line };
+
+        /// <summary>The first step's completion events and the next step's opening events of the test games.</summary>
+        static void StoryEvents(Cast c)
+        {
+            var (done, available, leaving) = (AIEventTiming.OnStepCompleted, AIEventTiming.OnStepAvailable, c.Npcs[0].Name);
+            c.First.Events = new List<AIGameEvent>
+            {
+                new AIGameEvent { EventType = AIGameEventType.Narration, Timing = done, NarrationText = "The lamp gutters in the storm." },
+                new AIGameEvent { EventType = AIGameEventType.ApplyRoomEffect, Timing = done, RoomEffectType = RoomEffectType.PowerBlackout },
+                new AIGameEvent { EventType = AIGameEventType.ApplyRoomEffect, Timing = done, RoomEffectType = RoomEffectType.Flood },
+                new AIGameEvent { EventType = AIGameEventType.CharacterExit, Timing = done, Target = leaving },
+                new AIGameEvent { EventType = AIGameEventType.Cutscene, Timing = done, Description = "The lamp blazes over the rocks." },
+            };
+            c.Next.Events = new List<AIGameEvent>
+            {
+                new AIGameEvent { EventType = AIGameEventType.CharacterEntrance, Timing = available, Target = leaving },
+                new AIGameEvent { EventType = AIGameEventType.ScriptedConversation, Timing = available, Target = leaving, SecondaryTarget = c.Player.Name,
+                    DialogLines = new List<ScriptedDialogLine> { Line(leaving, "The ship is close."), Line(c.Player.Name, "Then we light it now.") } },
+                new AIGameEvent { EventType = AIGameEventType.Soliloquy, Timing = available, Target = c.Player.Name, SoliloquyLine = "It burns at last." },
+                new AIGameEvent { EventType = AIGameEventType.RemoveRoomEffect, Timing = available, RoomEffectType = RoomEffectType.Flood },
+            };
+        }
+
+        static readonly string[] Spoken = { "gutters", "blazes", "ship is close", "light it now", "burns at last" };
 
         [Fact]
         public void AStepsEventsRunWhenItCompletesAndWhenTheStepItOpensBecomesAvailable()
@@ -24,68 +83,53 @@ namespace Game.Tests
             var seen = new List<string>();
             void See(string what) { if (!seen.Contains(what)) seen.Add(what); }
             float floodTop = float.MinValue;
-            FlowTests.FromTheStart((_, _, _) => { }, async () =>
+            var ambient = RenderSettings.ambientLight;
+            Play(c =>
             {
-                PelnoRo.CoreServices.UI = null;
-                _ = PlayTests.Hooks.Value;
-                var (game, _, room) = await GenerateGameAndRoom();
-                var people = room.Characters.GetComponentsInChildren<PelnoRoObj>(true);
-                var player = people.Single(x => x.AIStory is AIStoryCharacterPlayer);
-                var npcs = people.Where(x => x.AIStory is AIStoryCharacterNPC && x.Placed).ToList();
-                var leaving = npcs[0];
-                var first = game.Steps.First(s => !(s.RequiresSteps?.Count > 0) && s.Branches == null && !s.IsFinalStep);
-                var next = game.Steps.First(s => s != first && !(s.RequiresSteps?.Count > 0) && s.Branches == null && !s.IsFinalStep);
-                next.RequiresSteps = new List<string> { first.Name };
-                var done = AIEventTiming.OnStepCompleted;
-                first.Events = new List<AIGameEvent>
-                {
-                    new AIGameEvent { EventType = AIGameEventType.Narration, Timing = done, NarrationText = "The lamp gutters in the storm." },
-                    new AIGameEvent { EventType = AIGameEventType.ApplyRoomEffect, Timing = done, RoomEffectType = RoomEffectType.PowerBlackout },
-                    new AIGameEvent { EventType = AIGameEventType.ApplyRoomEffect, Timing = done, RoomEffectType = RoomEffectType.Flood },
-                    Event(AIGameEventType.CharacterExit, done, leaving.Name),
-                        new AIGameEvent { EventType = AIGameEventType.Cutscene, Timing = done, Description = "The lamp blazes over the rocks." },
-                };
-                var available = AIEventTiming.OnStepAvailable;
-                next.Events = new List<AIGameEvent>
-                {
-                    new AIGameEvent { EventType = AIGameEventType.CharacterEntrance, Timing = available, Target = leaving.Name },
-                    new AIGameEvent { EventType = AIGameEventType.ScriptedConversation, Timing = available, Target = leaving.Name, SecondaryTarget = player.Name,
-                        DialogLines = new List<ScriptedDialogLine> { Line(leaving.Name, "The ship is close."), Line(player.Name, "Then we light it now.") } },
-                    new AIGameEvent { EventType = AIGameEventType.Soliloquy, Timing = available, Target = player.Name, SoliloquyLine = "It burns at last." },
-                    new AIGameEvent { EventType = AIGameEventType.RemoveRoomEffect, Timing = available, RoomEffectType = RoomEffectType.PowerBlackout },
-                    new AIGameEvent { EventType = AIGameEventType.RemoveRoomEffect, Timing = available, RoomEffectType = RoomEffectType.Flood },
-                };
-                GameFlow.ChangeMode(GameModeType.LOADED);
-                await GameManager.Obj.StartGame(room, game);
-                GameManager.Obj.GameFadedIn(room, game);
-                await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized && !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(180));
-                var ambient = RenderSettings.ambientLight;
-
-                Assert.True(await StepCompleter.Complete(first, false));
-                await UniTask.DelayFrame(2);
-                var until = Time.realtimeSinceStartup + 120;
-                while (GameFlow.ActionQueue.IsBusy && Time.realtimeSinceStartup < until)
-                {
-                    var ui = HostUi.Describe();
-                    foreach (var text in new[] { "gutters", "blazes", "ship is close", "light it now", "burns at last" }) if (ui.Contains(text)) See(text);
-                    if (RenderSettings.ambientLight != ambient) See("dark");
-                    if (room.GetComponentsInChildren<RoomEffectProperties>().FirstOrDefault() is { } flood) floodTop = Math.Max(floodTop, flood.transform.position.y);
-                    if (!leaving.gameObject.activeSelf && !leaving.Placed) See("left");
-                    if (CutsceneManager.IsPlaying) See("cutscene");
-                    await UniTask.Yield();
-                }
-                Assert.False(GameFlow.ActionQueue.IsBusy);
-                await UniTask.DelayFrame(2);
-                Assert.True(next.Open);
-                Assert.True(leaving.gameObject.activeSelf && leaving.Placed);
+                StoryEvents(c);
+                c.Next.Events.Add(new AIGameEvent { EventType = AIGameEventType.RemoveRoomEffect, Timing = AIEventTiming.OnStepAvailable, RoomEffectType = RoomEffectType.PowerBlackout });
+            }, c =>
+            {
+                var ui = HostUi.Describe();
+                foreach (var text in Spoken) if (ui.Contains(text)) See(text);
+                if (RenderSettings.ambientLight != ambient) See("dark");
+                if (c.Room.GetComponentsInChildren<RoomEffectProperties>().FirstOrDefault() is { } flood) floodTop = Math.Max(floodTop, flood.transform.position.y);
+                if (!c.Npcs[0].gameObject.activeSelf && !c.Npcs[0].Placed) See("left");
+                if (CutsceneManager.IsPlaying) See("cutscene");
+            }, c =>
+            {
+                Assert.True(c.Npcs[0].gameObject.activeSelf && c.Npcs[0].Placed);
                 Assert.Equal(ambient, RenderSettings.ambientLight);
-                Assert.Empty(room.GetComponentsInChildren<RoomEffectProperties>());
+                Assert.Empty(c.Room.GetComponentsInChildren<RoomEffectProperties>());
                 Assert.False(CutsceneManager.IsPlaying);
-                return 0;
-            }, PlayTests.PlayScene, 400);
+            });
 
             Assert.Equal(new[] { "gutters", "dark", "left", "cutscene", "blazes", "ship is close", "light it now", "burns at last" }, seen);
             Assert.True(floodTop > 0.2f, $"flood top {floodTop}");
+        }
+
+        [Fact]
+        public void FastForwardedEventsLeaveTheRoomAsPlayedWithoutSpeakingOrShowingAnything()
+        {
+            var heard = new HashSet<string>();
+            bool cutscene = false, left = false;
+            Play(StoryEvents, c =>
+            {
+                var ui = HostUi.Describe();
+                foreach (var text in Spoken) if (ui.Contains(text)) heard.Add(text);
+                cutscene |= CutsceneManager.IsPlaying;
+                left |= !c.Npcs[0].gameObject.activeSelf;
+            }, c =>
+            {
+                Assert.True(c.Npcs[0].gameObject.activeSelf && c.Npcs[0].Placed);
+                Assert.Equal(new Color(0.3f, 0.3f, 0.35f), RenderSettings.ambientLight);
+                Assert.Empty(c.Room.GetComponentsInChildren<RoomEffectProperties>());
+                c.Room.GetComponent<BlackoutEffectHandler>().RemoveBlackout();
+            }, fastForward: true);
+
+            Assert.Empty(heard);
+            Assert.False(cutscene);
+            Assert.True(left);
         }
     }
 }
