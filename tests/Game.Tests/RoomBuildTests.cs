@@ -18,6 +18,7 @@ namespace Game.Tests
         [Fact]
         public void RoomIsBuiltFromAGeneratedGame()
         {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GeneratorTests).TypeHandle); // its services set-up comes before this test's data folder
             var host = StartBackend();
             try
             {
