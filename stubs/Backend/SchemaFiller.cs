@@ -128,8 +128,9 @@ namespace Backend
             if (schema is not JObject s || depth > 12) return JValue.CreateNull();
             if (s["$ref"] is JValue r) return Fill(Resolve((string)r), name, depth + 1);
             if (s["const"] is JToken c) return c.DeepClone();
+            if (s["enum"] is JArray named && Named(named) is JToken listed) return listed;
             if (Given(s, name) is JToken given) return given;
-            if (s["enum"] is JArray e && e.Count > 0) return PickEnum(Allowed(e, (string)s["description"]), name);
+            if (s["enum"] is JArray e && e.Count > 0) return Suited(Allowed(e, (string)s["description"]), (string)s["description"]) ?? PickEnum(Allowed(e, (string)s["description"]), name);
             foreach (var key in new[] { "anyOf", "oneOf" })
                 if (s[key] is JArray options && options.Count > 0)
                     return Fill(PickOption(options), name, depth + 1);
@@ -145,9 +146,14 @@ namespace Backend
             {
                 case "object":
                     var obj = new JObject();
+                    var outerObject = filling;
                     if (s["properties"] is JObject props)
+                    {
+                        filling = (obj, props);
                         foreach (var p in props.Properties())
                             obj[p.Name] = LeftEmpty(p.Value as JObject, obj) is JToken empty ? empty : Fill(p.Value, p.Name, depth + 1);
+                    }
+                    filling = outerObject;
                     foreach (var req in (s["required"] as JArray ?? new JArray()).Select(x => (string)x))
                         if (!obj.ContainsKey(req)) obj[req] = Sentence(2);
                     return obj;
@@ -185,10 +191,11 @@ namespace Backend
                 case "integer":
                     return (long)Clamp(s, s.Value<double?>("minimum") ?? (s.Value<double?>("exclusiveMinimum") + 1) ?? Math.Min(1, s.Value<double?>("maximum") ?? 1));
                 case "number":
+                    if (Stated(name) is double stated) return Clamp(s, stated);
                     var range = Regex.Match((string)s["description"] ?? "", @"\b(?:from )?(-?\d+(?:\.\d+)?)\s*(?:-|to)\s*(-?\d+(?:\.\d+)?)\b");
                     double? low = s.Value<double?>("minimum") ?? (range.Success ? double.Parse(range.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) : null),
                         high = s.Value<double?>("maximum") ?? (range.Success ? double.Parse(range.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture) : null);
-                    return Clamp(s, low is double lo && high is double hi && hi > lo ? (lo + hi) / 2 : low ?? 0.5);
+                    return Clamp(s, low is double lo && high is double hi && hi > lo ? (lo + hi) / 2 : low ?? Length(s, name) ?? 0.5);
                 case "boolean":
                     return Flag(name);
                 case "null":
@@ -427,16 +434,21 @@ namespace Backend
             }
         }
 
-        /// <summary>The variant of a choice the element's listed item names ("AIVisualCharacter"), else the first non-null one.</summary>
+        /// <summary>
+        /// The variant of a choice the element's listed item names ("AIVisualCharacter"), else the one whose kind's last word
+        /// it uses ("A Counter object": AIVisualObject), else the first non-null one.
+        /// </summary>
         JToken PickOption(JArray options)
         {
             if (boundItem is { } item)
-                foreach (var o in options.OfType<JObject>())
-                {
-                    var kind = o["properties"]?["kind"];
-                    var value = (string)(kind?["const"] ?? (kind?["enum"] as JArray)?.FirstOrDefault());
-                    if (value != null && Regex.IsMatch(item.Line, $@"\b{Regex.Escape(value)}\b")) return o;
-                }
+            {
+                var kinds = options.OfType<JObject>().Select(o => (o, kind: o["properties"]?["kind"]))
+                    .Select(x => (x.o, value: (string)(x.kind?["const"] ?? (x.kind?["enum"] as JArray)?.FirstOrDefault()))).Where(x => x.value != null).ToList();
+                foreach (var (o, value) in kinds)
+                    if (Regex.IsMatch(item.Line, $@"\b{Regex.Escape(value)}\b")) return o;
+                foreach (var (o, value) in kinds)
+                    if (Regex.IsMatch(item.Line, $@"\b{Regex.Escape(Words(value).Split(' ').Last())}\b", RegexOptions.IgnoreCase)) return o;
+            }
             return options.FirstOrDefault(o => TypeOf(o as JObject) != "null") ?? options[0];
         }
 
@@ -447,6 +459,11 @@ namespace Backend
             var kept = new JArray(values.Where(v => !Regex.IsMatch(description, $@"'{Regex.Escape((string)v ?? "")}' \([^)]*(?:Never generate|Not set\.)", RegexOptions.IgnoreCase)));
             return kept.Count > 0 ? kept : values;
         }
+
+        /// <summary>The enum value the element's listed item names as written ("A Counter object"); null when it names none.</summary>
+        JToken Named(JArray values) =>
+            boundItem is { } item && values.FirstOrDefault(v => v.Type == JTokenType.String && ((string)v).Length > 3
+                && Regex.IsMatch(item.Line, $@"\b{Regex.Escape((string)v)}\b")) is JToken named ? named.DeepClone() : null;
 
         /// <summary>An enum value the request mentions, else one chosen by the property name.</summary>
         JToken PickEnum(JArray values, string name)
