@@ -83,11 +83,23 @@ namespace Game.Tests
             var seen = new List<string>();
             void See(string what) { if (!seen.Contains(what)) seen.Add(what); }
             float floodTop = float.MinValue;
+            List<PelnoRoObj> things = null;
+            string destroyed = null;
             var ambient = RenderSettings.ambientLight;
             Play(c =>
             {
                 StoryEvents(c);
+                things = c.Room.AllObjects.Where(x => !x.IsCharacter && x.Placed && x.gameObject.activeInHierarchy).Take(3).ToList();
+                destroyed = things[2].Name;
+                c.First.Events.AddRange(new[]
+                {
+                    new AIGameEvent { EventType = AIGameEventType.ApplyEffect, Timing = AIEventTiming.OnStepCompleted, Target = things[0].Name, EffectType = VisualEffectType.Fire, EffectDurationSeconds = 1 },
+                    new AIGameEvent { EventType = AIGameEventType.ApplyEffect, Timing = AIEventTiming.OnStepCompleted, Target = things[1].Name, EffectType = VisualEffectType.Smoke },
+                    new AIGameEvent { EventType = AIGameEventType.DestroyObject, Timing = AIEventTiming.OnStepCompleted, Target = things[2].Name, EffectType = VisualEffectType.Explosion },
+                    new AIGameEvent { EventType = AIGameEventType.CharacterDeath, Timing = AIEventTiming.OnStepCompleted, Target = c.Npcs[1].Name, Description = "collapses" },
+                });
                 c.Next.Events.Add(new AIGameEvent { EventType = AIGameEventType.RemoveRoomEffect, Timing = AIEventTiming.OnStepAvailable, RoomEffectType = RoomEffectType.PowerBlackout });
+                c.Next.Events.Add(new AIGameEvent { EventType = AIGameEventType.RemoveEffect, Timing = AIEventTiming.OnStepAvailable, Target = things[1].Name, EffectType = VisualEffectType.Smoke });
             }, c =>
             {
                 var ui = HostUi.Describe();
@@ -96,15 +108,21 @@ namespace Game.Tests
                 if (c.Room.GetComponentsInChildren<RoomEffectProperties>().FirstOrDefault() is { } flood) floodTop = Math.Max(floodTop, flood.transform.position.y);
                 if (!c.Npcs[0].gameObject.activeSelf && !c.Npcs[0].Placed) See("left");
                 if (CutsceneManager.IsPlaying) See("cutscene");
+                if (things[0].GetComponentInChildren<EffectProperties>() != null) See("fire");
+                if (things[1].GetComponentInChildren<ParticleSystem>()?.isEmitting == true) See("smoke");
             }, c =>
             {
+                Assert.Null(things[0].GetComponentInChildren<EffectProperties>());
+                Assert.False(things[1].GetComponentInChildren<ParticleSystem>().isEmitting);
+                Assert.True(things[2] == null && !c.Room.AllObjectsDict.ContainsKey(destroyed));
+                Assert.True(c.Npcs[1].IsDead);
                 Assert.True(c.Npcs[0].gameObject.activeSelf && c.Npcs[0].Placed);
                 Assert.Equal(ambient, RenderSettings.ambientLight);
                 Assert.Empty(c.Room.GetComponentsInChildren<RoomEffectProperties>());
                 Assert.False(CutsceneManager.IsPlaying);
             });
 
-            Assert.Equal(new[] { "gutters", "dark", "left", "cutscene", "blazes", "ship is close", "light it now", "burns at last" }, seen);
+            Assert.Equal(new[] { "gutters", "dark", "left", "cutscene", "blazes", "fire", "smoke", "ship is close", "light it now", "burns at last" }, seen);
             Assert.True(floodTop > 0.2f, $"flood top {floodTop}");
         }
 

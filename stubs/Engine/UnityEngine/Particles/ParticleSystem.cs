@@ -26,6 +26,19 @@ namespace UnityEngine
         private bool m_Playing, m_Paused;
         private float m_Time;
 
+        /// <summary>A system set to play on awake starts once its object is active, after the frame that made it.</summary>
+        public ParticleSystem()
+        {
+            var self = this;
+            PlayerLoopRunner.AddPoller(() =>
+            {
+                if (!self || self.gameObject == null) return false;
+                if (!self.gameObject.activeInHierarchy) return true;
+                if (self.m_State.playOnAwake && !self.m_Playing && !self.m_Paused) self.Play();
+                return false;
+            });
+        }
+
         public bool isPlaying => m_Playing;
         public bool isPaused => m_Paused;
         public bool isStopped => !m_Playing && !m_Paused;
