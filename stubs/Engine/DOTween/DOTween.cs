@@ -370,7 +370,7 @@ namespace DG.Tweening
     public static partial class DOTween
     {
         private static readonly List<Tween> s_Active = new List<Tween>();
-        private static int s_HookedAt = -1;
+        private static bool s_Hooked;
 
         public static Ease defaultEaseType { get; set; } = Ease.OutQuad;
         public static bool defaultAutoKill { get; set; } = true;
@@ -390,9 +390,9 @@ namespace DG.Tweening
         {
             tween.m_AutoKill = defaultAutoKill;
             lock (s_Active) s_Active.Add(tween);
-            if (s_HookedAt != PlayerLoopRunner.Detaches)
+            if (!s_Hooked)
             {
-                s_HookedAt = PlayerLoopRunner.Detaches;
+                s_Hooked = true;
                 PlayerLoopRunner.AddPoller(Tick);
             }
             return tween;

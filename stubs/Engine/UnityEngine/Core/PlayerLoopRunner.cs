@@ -18,8 +18,6 @@ namespace UnityEngine
         private static readonly List<(Object obj, float due)> s_Destroys = new List<(Object, float)>();
         private static readonly ConcurrentQueue<Func<bool>> s_NewPollers = new ConcurrentQueue<Func<bool>>();
         private static readonly List<Func<bool>> s_Pollers = new List<Func<bool>>();
-        /// <summary>How often frame service ended (its pollers dropped): a hook made before must be made again.</summary>
-        internal static int Detaches;
         private static readonly ConcurrentQueue<Func<bool>> s_NewEndOfFramePollers = new ConcurrentQueue<Func<bool>>();
         private static readonly List<Func<bool>> s_EndOfFramePollers = new List<Func<bool>>();
         private static readonly Stopwatch s_FrameClock = new Stopwatch();
@@ -78,15 +76,12 @@ namespace UnityEngine
             return Application.s_ExitCode;
         }
 
-        /// <summary>Ends frame service: waits no longer go to the loop, and the calling thread gets <paramref name="restore"/> back as its context.</summary>
+        /// <summary>Ends frame service: new waits no longer go to the loop, and the calling thread gets <paramref name="restore"/> back as its
+        /// context. Waits already pending stay and resume when frames run again, as the engine's loop never drops them (a static
+        /// queue's forever loop, a playing video).</summary>
         public static void Detach(SynchronizationContext restore = null)
         {
             IsActive = false;
-            Detaches++;
-            while (s_NewPollers.TryDequeue(out _)) { }
-            while (s_NewEndOfFramePollers.TryDequeue(out _)) { }
-            s_Pollers.Clear();
-            s_EndOfFramePollers.Clear();
             if (SynchronizationContext.Current == Context) SynchronizationContext.SetSynchronizationContext(restore);
         }
 

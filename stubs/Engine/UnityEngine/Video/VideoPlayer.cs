@@ -41,8 +41,8 @@ namespace UnityEngine.Video
         public event TimeEventHandler clockResyncOccurred;
 
         public VideoSource source { get; set; }
-        public string url { get => m_Url; set { m_Url = value ?? ""; isPrepared = false; } }
-        public VideoClip clip { get => m_Clip; set { m_Clip = value; isPrepared = false; } }
+        public string url { get => m_Url; set { m_Url = value ?? ""; source = VideoSource.Url; isPrepared = false; } }
+        public VideoClip clip { get => m_Clip; set { m_Clip = value; source = VideoSource.VideoClip; isPrepared = false; } }
         public VideoRenderMode renderMode { get; set; } = VideoRenderMode.MaterialOverride;
         public RenderTexture targetTexture { get; set; }
         public Camera targetCamera { get; set; }
