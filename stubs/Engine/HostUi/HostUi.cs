@@ -22,6 +22,8 @@ namespace UnityEngine
         public virtual bool Clickable => false;
         /// <summary>True for text inputs.</summary>
         public virtual bool Typeable => false;
+        /// <summary>A dropdown's choices (what `type` picks from), or null.</summary>
+        public virtual IReadOnlyList<string> Choices => null;
         /// <summary>Worth a line in the listing even without a name or text (controls).</summary>
         public virtual bool IsControl => Clickable || Typeable;
         public virtual void Click() { }
@@ -84,10 +86,19 @@ namespace UnityEngine
                 var line = new StringBuilder(new string(' ', depth * 2)).Append(node.Kind);
                 if (!string.IsNullOrEmpty(node.Name)) line.Append(" #").Append(node.Name);
                 if (!string.IsNullOrEmpty(node.Text)) line.Append(" \"").Append(OneLine(node.Text)).Append('"');
+                if (node.Choices is { Count: > 0 } choices) line.Append(" choices: ").Append(ChoiceList(choices));
                 if (!node.Enabled) line.Append(" (disabled)");
                 lines.Add(line.ToString());
             }
             foreach (var c in node.Children) Walk(c, print ? depth + 1 : depth, lines);
+        }
+
+        /// <summary>A dropdown's choices on one short line: each cut to a few words, at most a dozen.</summary>
+        private static string ChoiceList(IReadOnlyList<string> choices)
+        {
+            const int most = 12, width = 40;
+            var shown = choices.Take(most).Select(c => OneLine(c ?? "")).Select(c => c.Length > width ? c.Substring(0, width - 3) + "..." : c);
+            return "[" + string.Join(" | ", shown) + (choices.Count > most ? $" | +{choices.Count - most} more" : "") + "]";
         }
 
         private static string OneLine(string s)

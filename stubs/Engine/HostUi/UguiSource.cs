@@ -128,7 +128,8 @@ namespace UnityEngine
                 !container && (Get<Button>() != null || Get<Toggle>() != null || Get<TMP_Dropdown>() != null
                 || t.GetComponents<MonoBehaviour>().Any(m => m is IPointerClickHandler || m is IPointerDownHandler));
 
-            public override bool Typeable => Get<TMP_InputField>() != null || Get<InputField>() != null;
+            public override bool Typeable => Get<TMP_InputField>() != null || Get<InputField>() != null || Get<TMP_Dropdown>() != null;
+            public override IReadOnlyList<string> Choices => container ? null : Get<TMP_Dropdown>()?.options?.Select(o => o.text).ToList();
 
             public override void Click()
             {
@@ -143,6 +144,14 @@ namespace UnityEngine
             public override void Type(string text)
             {
                 var es = EventSystem.current;
+                var dropdown = Get<TMP_Dropdown>();
+                if (dropdown != null)
+                {
+                    int at = dropdown.options.FindIndex(o => string.Equals(o.text, text, System.StringComparison.OrdinalIgnoreCase));
+                    if (at < 0) at = dropdown.options.FindIndex(o => o.text != null && o.text.IndexOf(text, System.StringComparison.OrdinalIgnoreCase) >= 0);
+                    if (at >= 0) dropdown.value = at;
+                    return;
+                }
                 var tmpInput = Get<TMP_InputField>();
                 if (tmpInput != null)
                 {

@@ -65,6 +65,7 @@ namespace UnityEngine
                 || e.HasCallback<MouseDownEvent>() || e.HasCallback<MouseUpEvent>();
 
             public override bool Typeable => e is TextField || e is DropdownField;
+            public override IReadOnlyList<string> Choices => e is DropdownField d ? d.choices : null;
             public override bool IsControl => !hidden && (Clickable || Typeable || e is BaseField<bool> || e is BaseField<float> || e is DropdownField);
 
             public override void Click()
