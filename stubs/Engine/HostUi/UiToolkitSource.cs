@@ -43,7 +43,7 @@ namespace UnityEngine
                             var shown = tf.isPasswordField ? new string(tf.maskChar, tf.value?.Length ?? 0) : tf.value;
                             return string.IsNullOrEmpty(tf.label) ? shown : $"{tf.label}: {shown}";
                         case Toggle t: return $"{(t.value ? "[x]" : "[ ]")} {t.label ?? t.text}".Trim();
-                        case DropdownField d: return string.IsNullOrEmpty(d.label) ? d.value : $"{d.label}: {d.value}";
+                        case DropdownField d: return string.IsNullOrEmpty(d.label) ? d.value : $"{d.label.TrimEnd(':', ' ')}: {d.value}";
                         case Slider s: return $"{(string.IsNullOrEmpty(s.label) ? "" : s.label + ": ")}{s.value:0.##}";
                         case SliderInt si: return $"{(string.IsNullOrEmpty(si.label) ? "" : si.label + ": ")}{si.value}";
                         case ProgressBar p: return $"{p.title} {p.value:0.##}/{p.highValue:0.##}".Trim();
