@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using AILib;
 using AILib.Internal;
@@ -18,11 +19,15 @@ namespace Game.Tests
     {
 
         /// <summary>Signs in as an earlier run would (the session stays in the data folder), lets <paramref name="before"/> act on
-        /// the player, then creates the main scene and runs <paramref name="work"/> once the AI is ready.</summary>
+        /// the player, then creates the main scene and runs <paramref name="work"/> once the AI is ready. The scene is left
+        /// afterwards, also when <paramref name="work"/> ran out of time: a game still playing is exited (its queued actions dropped).</summary>
         internal static T FromTheStart<T>(Action<BackendHost, string, System.Net.Http.HttpClient> before, Func<UniTask<T>> work, SceneRoot[] scene = null, int seconds = 90)
         {
             var host = StartBackend();
             PlayerHost.RunInitializeMethods(typeof(GlobalControl).Assembly, RuntimeInitializeLoadType.BeforeSceneLoad);
+            System.Collections.Generic.List<GameObject> roots = null;
+            bool ready = false;
+            Action onReady = () => ready = true;
             try
             {
                 return OnLoop(async () =>
@@ -37,27 +42,31 @@ namespace Game.Tests
                     }
                     UnityEngine.Object.Destroy(earlier);
                     await UniTask.Yield();
-
-                    bool ready = false;
-                    Action onReady = () => ready = true;
                     AIManager.AiReady.Handlers += onReady;
-                    var roots = SceneLoader.CreateRoots(scene ?? Program.MainScene);
-                    try
-                    {
-                        await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
-                        return await work();
-                    }
-                    finally
-                    {
-                        AIManager.AiReady.Handlers -= onReady;
-                        await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
-                        await SwitchboardSync.StopAsync();
-                        await PelnoRo.Shared.NotificationSync.StopAsync();
-                        foreach (var root in roots) UnityEngine.Object.Destroy(root);
-                    }
+                    roots = SceneLoader.CreateRoots(scene ?? Program.MainScene);
+                    await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
+                    return await work();
                 }, seconds);
             }
-            finally { host.StopAsync().GetAwaiter().GetResult(); }
+            finally
+            {
+                AIManager.AiReady.Handlers -= onReady;
+                if (roots != null) OnLoop(async () =>
+                {
+                    if (GameManager.Obj != null && (GameManager.OpeningInProgress || GameManager.OpeningComplete.Initialized || GameFlow.ActionQueue.IsBusy))
+                    {
+                        await GameFlow.ActionQueue.StopAndClear().TimeoutWithoutException(TimeSpan.FromSeconds(30));
+                        GameManager.Obj.Exit();
+                        await UniTask.WaitUntil(() => !GameManager.Obj.Exiting).TimeoutWithoutException(TimeSpan.FromSeconds(30));
+                    }
+                    await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
+                    await SwitchboardSync.StopAsync();
+                    await PelnoRo.Shared.NotificationSync.StopAsync();
+                    foreach (var root in roots) UnityEngine.Object.Destroy(root);
+                    return 0;
+                }, 60);
+                host.StopAsync().GetAwaiter().GetResult();
+            }
         }
 
         [Fact]
@@ -151,6 +160,54 @@ namespace Game.Tests
             await UniTask.WaitUntil(() => CompanionManager.Obj.CompanionInit.Initialized).Timeout(TimeSpan.FromSeconds(30));
             CompanionManager.Obj.CompanionData.GamePrompt = Idea();
             CompanionManager.Obj.GameIdeaConfirmed().Forget();
+        }
+
+        /// <summary>From the title: starts the game, plays its open steps until it ends, and returns what the completed screen shows.</summary>
+        static async UniTask<string> StartAndPlayToTheEnd()
+        {
+            _ = PlayTests.Hooks.Value;
+            Assert.StartsWith("clicked", HostUi.ClickElement("StartButton"));
+            await Until(() => GameFlow.CurrentMode == GameModeType.LOADED && GameManager.OpeningComplete.Initialized, 120);
+            while (!GameCompletedUI.Obj.gameObject.activeInHierarchy && GameplayStepsManager.HintableOpenSteps.FirstOrDefault() is AIStep open)
+            {
+                await StepCompleter.Complete(open, false);
+                await GameFlow.ActionQueue.Enqueue(() => UniTask.CompletedTask, "played");
+            }
+            await UniTask.WaitUntil(() => GameCompletedUI.Obj.gameObject.activeInHierarchy).Timeout(TimeSpan.FromSeconds(30));
+            return HostUi.Describe();
+        }
+
+        [Fact]
+        public void AConfirmedIdeaIsGeneratedTitledBuiltPlayedReplayedThenTheCompanionReturns()
+        {
+            var (title, completed, replayed, feedback, gameId, mode) = FromTheStart((_, _, _) => { }, async () =>
+            {
+                await ConfirmIdea();
+                await Until(() => TitleUI.Obj.StartButton.gameObject.activeInHierarchy);
+                var title = HostUi.Describe();
+                var gameId = AIGameDefinition.CurrentGameId;
+                var completed = await StartAndPlayToTheEnd();
+
+                Assert.StartsWith("clicked", HostUi.ClickElement("replayButton"));
+                await Until(() => TitleUI.Obj.StartButton.gameObject.activeInHierarchy, 120);
+                var replayed = AIGameDefinition.CurrentGameId;
+                await StartAndPlayToTheEnd();
+
+                var entered = CompanionManager.Obj.ForgeConversationStartTime;
+                Assert.StartsWith("clicked", HostUi.ClickElement("ReturnToForgeButton"));
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#cancel-btn") || PopupUI.AnyOpen).Timeout(TimeSpan.FromSeconds(30));
+                if (PopupUI.AnyOpen) HostUi.ClickElement("popup-no");
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#cancel-btn")).Timeout(TimeSpan.FromSeconds(30));
+                var feedback = HostUi.Describe();
+                HostUi.ClickElement("cancel-btn");
+                await UniTask.WaitUntil(() => CompanionManager.Obj.ForgeConversationStartTime > entered).Timeout(TimeSpan.FromSeconds(30));
+                return (title, completed, replayed, feedback, gameId, GameFlow.CurrentMode);
+            }, seconds: 600);
+            Assert.Contains("#StartButton", title);
+            Assert.Contains("#replayButton", completed);
+            Assert.Equal(gameId, replayed);
+            Assert.Contains("#submit-btn", feedback);
+            Assert.Equal(GameModeType.LOADING, mode);
         }
 
         [Fact]
