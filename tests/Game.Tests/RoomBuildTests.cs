@@ -20,6 +20,7 @@ namespace Game.Tests
         {
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(GeneratorTests).TypeHandle); // its services set-up comes before this test's data folder
             var host = StartBackend();
+            HostServicesInstaller.Install();
             try
             {
                 PelnoRo.CoreServices.UI = null; // no player answers the generation cost confirmations
