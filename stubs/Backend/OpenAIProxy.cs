@@ -97,7 +97,8 @@ namespace Backend
         /// Decides the answer for a request. Tools given as (name, description, parameters); a forced tool name when the
         /// request names one; a response schema when structured output is asked. Free to choose, the model calls the tool
         /// the latest message names, else the one that message's own words speak of, and then also the tool the
-        /// instructions say to call each time.
+        /// instructions say to call each time, the one they say to call once a stated result is met (when the relayed words
+        /// carry it) and the one they say to call when done.
         /// </summary>
         internal static Answer Decide(string text, List<(string name, string description, JObject parameters)> tools, bool toolRequired, string forcedTool, JObject schema, bool jsonMode, string focus = null)
         {
@@ -122,6 +123,8 @@ namespace Backend
                         string lower = text.ToLowerInvariant();
                         picked.Add(tools.OrderByDescending(t => lower.Contains(t.name.ToLowerInvariant()) ? 2 : Overlap(lower, t.description)).First());
                     }
+                    if (ResultMetTool(text, latest, tools) is { name: not null } met && !picked.Contains(met)) picked.Add(met);
+                    if ((WhenDoneTool(latest, tools) is { name: not null } d ? d : WhenDoneTool(text, tools)) is { name: not null } done && !picked.Contains(done)) picked.Add(done);
                 }
                 foreach (var t in picked)
                     answer.Calls.Add((t.name, new SchemaFiller(text, t.parameters, focus).Fill(t.parameters ?? new JObject { ["type"] = "object" }, t.name).ToString(Formatting.None)));
@@ -149,6 +152,22 @@ namespace Backend
             text.Split('\n').Where(l => Regex.IsMatch(l, @"\b(?:each|every) (?:time|turn)\b", RegexOptions.IgnoreCase))
                 .Select(l => tools.Where(t => Regex.IsMatch(l, $@"\b{Regex.Escape(t.name)}\b")).OrderBy(t => l.IndexOf(t.name, StringComparison.Ordinal)).FirstOrDefault())
                 .FirstOrDefault(t => t.name != null);
+
+        /// <summary>The tool the instructions say to call once a stated result ('…') is met, when the latest message relays words
+        /// (says '…') carrying every content word of that result.</summary>
+        static (string name, string description, JObject parameters) ResultMetTool(string text, string latest, List<(string name, string description, JObject parameters)> tools)
+        {
+            var said = SchemaFiller.ContentWords(string.Join(" ", SchemaFiller.Quoted(latest))).ToHashSet();
+            var line = said.Count == 0 ? null : text.Split('\n').FirstOrDefault(l => Regex.IsMatch(l, @"\b(?:is|are|been|be) (?:clearly )?(?:met|achieved|reached)\b", RegexOptions.IgnoreCase)
+                && Regex.Matches(l, @"(?<!\p{L})'([^'\n]{3,})'(?!\p{L})").Any(m => SchemaFiller.ContentWords(m.Groups[1].Value).ToList() is { Count: > 0 } need && need.All(said.Contains)));
+            return line == null ? default : Regex.Matches(line, @"(?<!\b(?:not|never) )\bcall (\w+)", RegexOptions.IgnoreCase)
+                .Select(m => tools.FirstOrDefault(t => t.name == m.Groups[1].Value)).FirstOrDefault(t => t.name != null);
+        }
+
+        /// <summary>The tool the instructions say to call last: "When done, call (either) X …" or "… Then call X".</summary>
+        static (string name, string description, JObject parameters) WhenDoneTool(string text, List<(string name, string description, JObject parameters)> tools) =>
+            Regex.Matches(text ?? "", @"\bwhen (?:done|finished),? call (?:either )?(\w+)|(?:^|[.!?]\s+)then call (\w+)", RegexOptions.IgnoreCase | RegexOptions.Multiline)
+                .Select(m => tools.FirstOrDefault(t => t.name == (m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value)).FirstOrDefault(t => t.name != null);
 
         /// <summary>
         /// The tool the latest message speaks of, by the words it shares with the tool's description and the lines naming

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AILib;
+using Cysharp.Threading.Tasks;
+using Gameplay.GameFramework;
+using LanriNia;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class TalkTests
+    {
+        /// <summary>Talks to <paramref name="npc"/> as the action menu's Talk To does: the player types <paramref name="line"/>, sends it, and
+        /// leaves with Escape once the answer has played; gives the speech bubbles' texts shown meanwhile.</summary>
+        static async UniTask<List<string>> Talk(PelnoRoObj npc, string line)
+        {
+            SpeechController.Obj.StartDialog(npc.gameObject);
+            await UniTask.WaitUntil(() => PlayerSpeechUI.Obj.IsOpen()).Timeout(TimeSpan.FromSeconds(30));
+            Assert.StartsWith("typed", HostUi.TypeInto("inputField", line));
+            Assert.StartsWith("clicked", HostUi.ClickElement("Send"));
+            var shown = new List<string>();
+            await UniTask.WaitUntil(() =>
+            {
+                shown.AddRange(HostUi.Describe().Split('\n').SkipWhile(l => !l.Contains("SpeechBubble")).Where(l => l.Contains("Text #Text")).Except(shown));
+                return shown.Count > 1 && !SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles() && !AIManager.Obj.GameplayLLM.IsDoingStuff;
+            }).Timeout(TimeSpan.FromSeconds(60));
+            HostConsole.Execute("key Escape");
+            await UniTask.WaitUntil(() => !PlayerSpeechUI.Obj.IsOpen() && GameState.InteractTargetObj == null).Timeout(TimeSpan.FromSeconds(10));
+            await UniTask.DelayFrame(2);
+            await UniTask.WaitUntil(() => !GameFlow.ActionQueue.IsBusy && !AIManager.Obj.GameplayLLM.IsDoingStuff).Timeout(TimeSpan.FromSeconds(60));
+            return shown;
+        }
+
+        /// <summary>Plays <paramref name="work"/> in the play scene from sign-in; the scene's speech tools register with this run's AI clients.</summary>
+        static T Play<T>(Func<UniTask<T>> work, int seconds)
+        {
+            AIManager.Init.Reset();
+            return FlowTests.FromTheStart((_, _, _) => { }, work, PlayTests.PlayScene, seconds);
+        }
+
+        [Fact]
+        public void InAGeneratedGameTheCharacterAnswersWhatThePlayerTypesAndTheTalkCompletesItsStep()
+        {
+            var (step, shown) = Play(async () =>
+            {
+                await PlayTests.GenerateAndStart();
+                await UniTask.WaitUntil(() => !GameFlow.ActionQueue.HasPendingActions && !GameFlow.ActionQueue.IsBusy && !SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles())
+                    .Timeout(TimeSpan.FromSeconds(120));
+                var step = GameplayStepsManager.OpenSteps.First(s => s.Verb is TalkToVerb t && s.Branches == null && GameManager.Obj.NameToObject.ContainsKey((string)t.Character));
+                var talk = (TalkToVerb)step.Verb;
+                return (step, await Talk(GameManager.Obj.NameToObject[(string)talk.Character], $"I came about {talk.RequiredResultToSucceedTheStep}, tell me."));
+            }, 400);
+
+            Assert.Contains(shown, l => l.Contains("I came about"));
+            Assert.Contains(shown, l => !l.Contains("I came about"));
+            Assert.True(step.Complete);
+        }
+
+        static PelnoRoObj Character(AIStoryCharacter story, float x)
+        {
+            var obj = new GameObject(story.Name, typeof(PelnoRoObj)).GetComponent<PelnoRoObj>();
+            obj.AIStory = story;
+            obj.Placed = true;
+            obj.transform.position = new Vector3(x, 0, 0);
+            GameManager.Obj.NameToObject[story.Name] = obj;
+            return obj;
+        }
+
+        static AIStep TalkStep(string name, string character, string result) =>
+            new AIStep { Name = name, Verb = new TalkToVerb { Character = character, RequiredResultToSucceedTheStep = result }, RequiresSteps = new List<string>() };
+
+        [Fact]
+        public void ATalkCompletesItsOwnStepOnlyOnceItsResultIsMet()
+        {
+            var calm = TalkStep("calm the sailor", "bram", "the storm ship");
+            var ask = TalkStep("ask the keeper", "ida", "the lamp oil");
+            var (afterGreeting, retry) = Play(async () =>
+            {
+                _ = PlayTests.Hooks.Value;
+                AIGameDefinition.SetCurrentGame(new AIGameDefinition { GameId = "game-talk", Steps = new List<AIStep> { calm, ask } });
+                RoomManager.Obj.Player = Character(new AIStoryCharacterPlayer { Name = "ada" }, 3);
+                var bram = Character(new AIStoryCharacterNPC { Name = "bram" }, 0);
+                Character(new AIStoryCharacterNPC { Name = "ida" }, -3);
+                RoomManager.RoomInitialized.Reset();
+                RoomManager.RoomInitialized.Initialize();
+                await UniTask.WaitUntil(() => calm.Open && ask.Open).Timeout(TimeSpan.FromSeconds(10));
+                await Talk(bram, "Good evening to you, old sailor.");
+                var afterGreeting = calm.Open;
+                var retry = HostUi.Describe();
+                await Talk(bram, "The storm ship will break on the rocks tonight.");
+                return (afterGreeting, retry);
+            }, 120);
+
+            Assert.True(afterGreeting);
+            Assert.Contains("Conversation failed.", retry);
+            Assert.True(calm.Complete);
+            Assert.False(ask.Complete);
+            Assert.True(ask.Open);
+        }
+    }
+}
