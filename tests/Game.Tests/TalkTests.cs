@@ -46,8 +46,9 @@ namespace Game.Tests
             var (step, shown) = Play(async () =>
             {
                 await PlayTests.GenerateAndStart();
-                await UniTask.WaitUntil(() => !GameFlow.ActionQueue.HasPendingActions && !GameFlow.ActionQueue.IsBusy && !SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles())
-                    .Timeout(TimeSpan.FromSeconds(120));
+                int quiet = 0; // the opening's events have played: nothing queued, said or asked for two seconds
+                await UniTask.WaitUntil(() => (GameFlow.ActionQueue.HasPendingActions || GameFlow.ActionQueue.IsBusy || SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles()
+                    || AIManager.Obj.GameplayLLM.IsDoingStuff ? quiet = 0 : ++quiet) > 120).Timeout(TimeSpan.FromSeconds(120));
                 var step = GameplayStepsManager.OpenSteps.First(s => s.Verb is TalkToVerb t && s.Branches == null && GameManager.Obj.NameToObject.ContainsKey((string)t.Character));
                 var talk = (TalkToVerb)step.Verb;
                 return (step, await Talk(GameManager.Obj.NameToObject[(string)talk.Character], $"I came about {talk.RequiredResultToSucceedTheStep}, tell me."));
