@@ -2,6 +2,7 @@
 // holds them so that their serialized references resolve; prefabs come from Resources/Prefabs.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Unity.Cinemachine;
 using UnityEngine;
 using UnityEngine.Audio;
@@ -89,6 +90,23 @@ public static class GameScene
                     list.Add(mapping);
                 }
                 field.SetValue(controller, list);
+            });
+
+    /// <summary>Clicks in the room (the pointer's raycast into the action menu); the host's mouse
+    /// sees the room's objects by their names.</summary>
+    public static SceneRoot Interaction() =>
+        SceneLoader.Root("SceneInteraction", typeof(SceneInteractionUIController))
+            .With(_ => HostPointer.Targets = () => UnityEngine.Object.FindObjectsByType<LanriNia.PelnoRoObj>(FindObjectsSortMode.None)
+                .Select(o => (o.gameObject, o.AIVisual?.VisualName ?? o.Name)));
+
+    /// <summary>The inventory bar along the bottom of the screen, on its own canvas.</summary>
+    public static SceneRoot Inventory() =>
+        SceneLoader.Root(nameof(InventoryUI), typeof(RectTransform), typeof(Canvas), typeof(UnityEngine.UI.GraphicRaycaster), typeof(InventoryUI))
+            .With(root =>
+            {
+                var rect = (RectTransform)root.transform;
+                (rect.anchorMin, rect.anchorMax, rect.sizeDelta) = (Vector2.zero, Vector2.one, Vector2.zero);
+                root.GetComponent<Canvas>().sortingOrder = 30;
             });
 
     private static GameObject Prefab(string name) =>

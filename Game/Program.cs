@@ -59,6 +59,8 @@ public static class Program
         SceneLoader.Root(typeof(InteractionController)),
         SceneLoader.Root(typeof(SpeechDisplayUIController)),
         SceneLoader.Root(typeof(ItemController)),
+        GameScene.Interaction(),
+        GameScene.Inventory(),
         GameScene.Emotes(),
         GameScene.Companion(),
         SceneLoader.Root(typeof(UIPrefabs)),

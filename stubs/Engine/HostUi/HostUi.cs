@@ -51,7 +51,7 @@ namespace UnityEngine
         {
             Sources.Add(UiToolkitSource.Roots);
             HostConsole.Register("ui", _ => HostConsole.Out.Write(Describe()), "ui  print the shown UI: panels, element names, kinds and texts");
-            HostConsole.Register("click", Click, "click <name|text>  click the shown element with that name or text");
+            HostConsole.Register("click", Click, "click <name|text>  click the shown element with that name or text; a scene object (`ui` lists them under [scene]) is clicked with the mouse at its spot on screen");
             HostConsole.Register("type", Type, "type <name> <text>  fill the shown text field with that name (or label) and submit; on a dropdown, pick the choice with that text");
         }
 

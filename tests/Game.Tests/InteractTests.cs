@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AILib;
+using Cysharp.Threading.Tasks;
+using Gameplay.GameFramework;
+using LanriNia;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class InteractTests
+    {
+        static readonly SceneRoot[] Scene = PlayTests.PlayScene.Concat(new[] { GameScene.Interaction(), GameScene.Inventory() }).ToArray();
+
+        /// <summary>Clicks <paramref name="what"/> from the host console, again each second (as a player does) until <paramref name="done"/>.</summary>
+        static async UniTask Click(string what, Func<bool> done)
+        {
+            for (int i = 0; i < 120 && !done(); i++)
+            {
+                HostConsole.Execute("click " + what);
+                await UniTask.Delay(1000);
+            }
+            Assert.True(done(), $"click {what}");
+        }
+
+        [Fact]
+        public void AnObjectClickedInTheRoomOpensItsActionMenuAndPickUpStartsThere()
+        {
+            FlowTests.FromTheStart((_, _, _) => { }, async () =>
+            {
+                var game = await PlayTests.GenerateAndStart();
+                var player = RoomManager.Obj.Player;
+                var item = HostPointer.Targets().Select(t => t.obj.GetComponent<PelnoRoObj>())
+                    .First(o => o != player && HostPointer.ScreenPoint(o.gameObject, Camera.main) != null);
+                item.AIStory = new AIStoryObject { Name = item.Name, CanBeInInventories = true };
+                var take = new AIStep { Name = "take", Verb = new PickUpVerb { Target = item.Name } };
+                game.Steps.Add(take);
+                GameplayStepsManager.SetStepOpen(take);
+                (string action, GameObject obj) chosen = default;
+                InteractionController.Obj.OnActionSelected += (action, obj) => chosen = (action, obj);
+                await Click(item.name, () => HostUi.Describe().Contains("Button #PickUp \"Pick Up\""));
+                await Click("Pick Up", () => InteractionUI.Current == null);
+                Assert.Equal(("PickUp", item.gameObject), chosen);
+                return 0;
+            }, Scene, 480);
+        }
+
+        [Fact]
+        public void TheActionMenuOffersWhatTheObjectAndTheSelectedItemAllow()
+        {
+            var roots = SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(GameManager)), SceneLoader.Root(typeof(RoomManager)), SceneLoader.Root(typeof(InteractionController)) });
+            var previous = UIInterface.DoShowInteractions;
+            List<string> shown = null;
+            UIInterface.DoShowInteractions = (options, _, _, _) => { shown = options.Select(o => o.Debug + (o.Gray ? " (gray)" : "")).ToList(); return new GameObject("menu"); };
+            try
+            {
+                var game = new AIGameDefinition { GameId = "game-menu" };
+                game.StoryRelevantObjects.Add("key");
+                AIGameDefinition.SetCurrentGame(game);
+                PelnoRoObj Obj(AIStoryElementBase story, string visualName = null)
+                {
+                    var o = new GameObject(story.Name, typeof(PelnoRoObj)).GetComponent<PelnoRoObj>();
+                    o.AIStory = story;
+                    o.AIVisual = new AIVisualObject { Name = story.Name, VisualName = visualName };
+                    GameManager.Obj.NameToObject[story.Name] = o;
+                    return o;
+                }
+                RoomManager.Obj.Player = Obj(new AIStoryCharacterPlayer { Name = "ada" });
+                var key = Obj(new AIStoryObject { Name = "key", CanBeInInventories = true }, "brass key");
+                var vase = Obj(new AIStoryObject { Name = "vase" });
+                var bram = Obj(new AIStoryCharacterNPC { Name = "bram" });
+                List<string> Menu(PelnoRoObj o) { InteractionController.Obj.InteractWith(o.gameObject); InteractionController.Obj.DestroyDialog(); return shown; }
+
+                Assert.Equal(new[] { "Pick Up", "Examine" }, Menu(key));
+                Assert.Equal(new[] { "Examine Decoration (gray)" }, Menu(vase));
+                Assert.Equal(new[] { "Talk To", "Examine" }, Menu(bram));
+                key.InPlayerInventory = true;
+                Assert.Equal(new[] { "Use On...", "Examine" }, Menu(key));
+                GameState.SelectedItem = "key";
+                Assert.Equal(new[] { "Give 'brass key'", "Talk To", "Examine" }, Menu(bram));
+                Assert.Equal(new[] { "Use 'brass key'", "Examine Decoration (gray)" }, Menu(vase));
+                Assert.Equal(new[] { "Use 'brass key'", "Examine" }, Menu(RoomManager.Obj.Player));
+                bram.IsDead = true;
+                GameState.SelectedItem = null;
+                Assert.Equal(new[] { "Examine" }, Menu(bram));
+            }
+            finally
+            {
+                UIInterface.DoShowInteractions = previous;
+                GameState.SelectedItem = null;
+                foreach (var root in roots) UnityEngine.Object.Destroy(root);
+            }
+        }
+    }
+}
