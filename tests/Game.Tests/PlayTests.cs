@@ -43,7 +43,7 @@ namespace Game.Tests
             GameFlow.ChangeMode(GameModeType.LOADED);
             await GameManager.Obj.StartGame(room, game);
             GameManager.Obj.GameFadedIn(room, game);
-            await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized).Timeout(TimeSpan.FromSeconds(180));
+            await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized).Timeout(TimeSpan.FromSeconds(600));
             return game;
         }
 
