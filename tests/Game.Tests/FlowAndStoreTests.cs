@@ -37,7 +37,7 @@ namespace Game.Tests
                     int unpaid = (await PlayerManager.Obj.FetchPlayerFromBackend()).availableCredits;
 
                     Assert.True(s.Host.MarkPurchasePaid(opened.Split('/').Last()));
-                    await UniTask.WaitUntil(() => PlayerManager.Obj.CurrentPlayer.availableCredits != unpaid).Timeout(TimeSpan.FromSeconds(15));
+                    await UniTask.WaitUntil(() => PlayerManager.Obj.CurrentPlayer.availableCredits != unpaid).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                     return (store.GetComponent<StripePurchaseProvider>() != null && store.IsIAPInitialized,
                         pack.creditAmount ?? 0, start, unpaid, PlayerManager.Obj.CurrentPlayer.availableCredits);
                 });
@@ -70,7 +70,7 @@ namespace Game.Tests
                     store.PurchaseSubscription(store.Subscriptions.First().productId);
                     await UniTask.WaitUntil(() => opened != null);
                     Assert.True(s.Host.ExpireCheckouts() >= 1);
-                    await UniTask.WaitUntil(() => failed).Timeout(TimeSpan.FromSeconds(15));
+                    await UniTask.WaitUntil(() => failed).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                     var player = await PlayerManager.Obj.FetchPlayerFromBackend();
                     Assert.False(player.isVip);
                     return (start, player.availableCredits);

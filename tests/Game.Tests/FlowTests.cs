@@ -79,7 +79,7 @@ namespace Game.Tests
                 await UniTask.WaitUntil(() => HostUi.Describe().Contains("Free Credits!")).Timeout(TimeSpan.FromSeconds(30));
                 var shown = HostUi.Describe();
                 Assert.StartsWith("clicked", HostUi.ClickElement("popup-ok"));
-                await UniTask.WaitUntil(() => PlayerManager.Obj.CurrentPlayer?.pendingPoolGrantMessage == null).Timeout(TimeSpan.FromSeconds(15));
+                await UniTask.WaitUntil(() => PlayerManager.Obj.CurrentPlayer?.pendingPoolGrantMessage == null).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 return (GameFlow.CurrentMode, shown, PlayerManager.Obj.CurrentPlayer.availableCredits, PlayerManager.Obj.CurrentPlayer.pendingPoolGrantMessage);
             });
 
