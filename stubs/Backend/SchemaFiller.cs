@@ -21,6 +21,7 @@ namespace Backend
         readonly List<string> words;
         readonly List<string> names, ids;
         readonly JObject root;
+        readonly string request;
         int cursor;
 
         // The latest instruction: the items it lists (an id and its whole line), and its text.
@@ -35,7 +36,7 @@ namespace Backend
 
         public SchemaFiller(string requestText, JObject rootSchema = null, string focusText = null)
         {
-            requestText ??= "";
+            request = requestText ??= "";
             root = rootSchema;
             focus = focusText ?? "";
             lists = Lists(focus);
@@ -133,7 +134,12 @@ namespace Backend
             if (s["enum"] is JArray e && e.Count > 0) return Suited(Allowed(e, (string)s["description"]), (string)s["description"]) ?? PickEnum(Allowed(e, (string)s["description"]), name);
             foreach (var key in new[] { "anyOf", "oneOf" })
                 if (s[key] is JArray options && options.Count > 0)
-                    return Fill(PickOption(options), name, depth + 1);
+                {
+                    var outerAct = acting;
+                    var filled = Fill(PickOption(options), name, depth + 1);
+                    acting = outerAct;
+                    return filled;
+                }
             if (s["allOf"] is JArray all && all.Count > 0)
             {
                 var merged = new JObject();
@@ -151,7 +157,7 @@ namespace Backend
                     {
                         filling = (obj, props);
                         foreach (var p in props.Properties())
-                            obj[p.Name] = LeftEmpty(p.Value as JObject, obj) is JToken empty ? empty : Fill(p.Value, p.Name, depth + 1);
+                            obj[p.Name] = Received(p.Value as JObject) ?? (LeftEmpty(p.Value as JObject, obj) is JToken empty ? empty : Fill(p.Value, p.Name, depth + 1));
                     }
                     filling = outerObject;
                     foreach (var req in (s["required"] as JArray ?? new JArray()).Select(x => (string)x))
@@ -178,12 +184,14 @@ namespace Backend
                     if (bind) foreach (var item in boundList) reserved.Add(item.Id);
                     for (int i = 0; i < n; i++)
                     {
-                        if (bind) boundItem = boundList[i];
+                        if (bind) (boundItem, acted) = (boundList[i], null);
                         var element = Fill(itemSchema ?? (s["items"] as JArray)?.ElementAtOrDefault(i) ?? new JObject { ["type"] = "string" }, Singular(name), depth + 1);
                         arr.Add(idStrings && element.Type == JTokenType.String ? AsId((string)element) : element);
                     }
                     boundItem = outer;
                     if (bind) reserved.Clear();
+                    if (idStrings && SpokenThings(s).Where(t => !arr.Any(e => (string)e == t)).ToList() is { Count: > 0 } spoken)
+                        arr = new JArray(spoken.Concat(arr.Select(e => (string)e)).Take(Math.Max(max, spoken.Count)));
                     if (s.Value<bool?>("uniqueItems") == true) arr = new JArray(arr.GroupBy(x => x.ToString()).Select(g => g.First()));
                     SplitTotals(arr);
                     OnlyOne(arr, itemSchema as JObject);
@@ -234,7 +242,8 @@ namespace Backend
                 bool asId = (string)s["description"] is string d && (d.Contains("underscores") || d.Contains(" ID"));
                 // A new entry's own unique identifier is made from what it is about, not taken from the request's names.
                 bool fresh = idLike && Regex.IsMatch((string)s["description"] ?? "", @"\bunique\b", RegexOptions.IgnoreCase);
-                if (nameLike && boundItem is { } bound && !usedNames.Contains(bound.Id)) value = bound.Id;
+                if (nameLike && ActingName(s, name) is string acted) value = acted;
+                else if (nameLike && boundItem is { } bound && !usedNames.Contains(bound.Id)) value = bound.Id;
                 else if (fresh) value = NextWord() + " " + NextWord();
                 else if (idLike && ids.Count > 0) value = ids[cursor++ % ids.Count];
                 // A "Name" names a new entry: one of the listed items not yet used, else new words. Other name-like
@@ -448,6 +457,7 @@ namespace Backend
                     if (Regex.IsMatch(item.Line, $@"\b{Regex.Escape(value)}\b")) return o;
                 foreach (var (o, value) in kinds)
                     if (Regex.IsMatch(item.Line, $@"\b{Regex.Escape(Words(value).Split(' ').Last())}\b", RegexOptions.IgnoreCase)) return o;
+                if (ActingOption(kinds) is JObject acts) return acts;
             }
             return options.FirstOrDefault(o => TypeOf(o as JObject) != "null") ?? options[0];
         }

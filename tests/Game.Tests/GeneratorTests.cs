@@ -93,6 +93,38 @@ namespace Game.Tests
             finally { host.StopAsync().GetAwaiter().GetResult(); }
         }
 
+        [Fact]
+        public void AnIdeaAboutFindingAndUsingAnItemGivesAPickUpStepOnItThenAUseStep()
+        {
+            var host = StartBackend();
+            try
+            {
+                var game = OnLoop(async () =>
+                {
+                    await SignInAndSetUpSwitchboard();
+                    var prompt = new GamePrompt
+                    {
+                        GameTitle = "The Lost Key", GameVisualStyle = "painterly", Room = "A captain's cabin", Objective = "Open the sea chest",
+                        GameDescription = "Ada must find the brass key hidden in the cabin and open the sea chest with it.",
+                        Characters = new List<AILib.GameCharacter> { new AILib.GameCharacter { Name = "Ada", IsPlayer = true }, new AILib.GameCharacter { Name = "Bram" } },
+                    };
+                    var def = AIGameDefinition.CreateNew();
+                    AIGameDefinition.SetCurrentGame(def);
+                    await GameGenerator.Obj.GenerateGame(prompt, def);
+                    return def;
+                }, 600);
+
+                var pickUp = game.Steps.Single(s => s.Verb is PickUpVerb);
+                Assert.Equal(("brass_key", false), (((PickUpVerb)pickUp.Verb).Target, pickUp.IsImplicit));
+                Assert.True(((AIStoryObject)game.GetElement("brass_key").Story).CanBeInInventories);
+                Assert.True(((AIVisualObject)game.GetElement("brass_key").Visual).ImmediatelyAvailable);
+                var use = game.Steps.Single(s => s.Verb is UseOnTargetVerb);
+                Assert.Equal(("sea_chest", "brass_key"), (((UseOnTargetVerb)use.Verb).Target, ((UseOnTargetVerb)use.Verb).Item));
+                Assert.Contains(pickUp.Name, use.RequiresSteps);
+            }
+            finally { host.StopAsync().GetAwaiter().GetResult(); }
+        }
+
         static AIGameDefinition Game(params (string name, ObjectType type)[] objects)
         {
             var game = new AIGameDefinition { Steps = new List<AIStep>(), Prompt = new GamePrompt { Room = "clock shop" } };
