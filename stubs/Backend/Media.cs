@@ -89,8 +89,12 @@ namespace Backend
             return (longSide, longSide);
         }
 
-        /// <summary>A minimal valid glTF 2.0 binary: one unit cube mesh (positions, normals, indices) in one node.</summary>
-        public static byte[] Glb(string name = "mesh")
+        /// <summary>
+        /// A minimal valid glTF 2.0 binary: one unit cube mesh (positions, normals, indices) in one node. A rigged one is a
+        /// skinned cube (JOINTS_0/WEIGHTS_0: every vertex on the hip) with a skin over a biped skeleton whose joints carry the
+        /// names the game maps to humanoid bones (Tripo's: Hip, Waist, Head, L_/R_ Upperarm, Forearm, Hand, Thigh, Calf, Foot).
+        /// </summary>
+        public static byte[] Glb(string name = "mesh", bool rigged = false)
         {
             var corners = new List<float>();
             var normals = new List<float>();
@@ -119,6 +123,28 @@ namespace Backend
             foreach (var i in idx) bin.Write(BitConverter.GetBytes(i));
             int idxLen = idx.Count * 2;
             while (bin.Length % 4 != 0) bin.WriteByte(0);
+            // The skeleton: (name, parent, offset from the parent); each side's arm hangs from the waist, its leg from the hip.
+            var bones = new List<(string Name, int Parent, float[] At)> { ("Hip", -1, new[] { 0f, 0f, 0f }), ("Waist", 0, new[] { 0f, 0.1f, 0f }), ("Head", 1, new[] { 0f, 0.3f, 0f }) };
+            foreach (var (side, x) in new[] { ("L", 1f), ("R", -1f) })
+            {
+                int arm = bones.Count;
+                bones.AddRange(new[] { (side + "_Upperarm", 1, new[] { 0.2f * x, 0.2f, 0f }), (side + "_Forearm", arm, new[] { 0.15f * x, 0f, 0f }), (side + "_Hand", arm + 1, new[] { 0.1f * x, 0f, 0f }) });
+                int leg = bones.Count;
+                bones.AddRange(new[] { (side + "_Thigh", 0, new[] { 0.1f * x, -0.05f, 0f }), (side + "_Calf", leg, new[] { 0f, -0.2f, 0f }), (side + "_Foot", leg + 1, new[] { 0f, -0.2f, 0f }) });
+            }
+            int vertexCount = corners.Count / 3, skinAt = (int)bin.Length;
+            if (rigged)
+            {
+                for (int v = 0; v < vertexCount; v++) bin.Write(new byte[] { 0, 0, 0, 0 });
+                for (int v = 0; v < vertexCount; v++) Floats(new[] { 1f, 0f, 0f, 0f });
+                // Each joint's inverse bind matrix (column-major) undoes its rest position: a translation by minus its world offset.
+                foreach (var bone in bones)
+                {
+                    var at = new float[3];
+                    for (var b = bone; ; b = bones[b.Parent]) { for (int k = 0; k < 3; k++) at[k] += b.At[k]; if (b.Parent < 0) break; }
+                    Floats(new[] { 1f, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, -at[0], -at[1], -at[2], 1 });
+                }
+            }
             var binBytes = bin.ToArray();
             var json = new JObject
             {
@@ -142,6 +168,32 @@ namespace Backend
                     new JObject { ["bufferView"] = 1, ["componentType"] = 5126, ["count"] = normals.Count / 3, ["type"] = "VEC3" },
                     new JObject { ["bufferView"] = 2, ["componentType"] = 5123, ["count"] = idx.Count, ["type"] = "SCALAR" }),
             };
+            if (rigged)
+            {
+                var attributes = (JObject)json["meshes"][0]["primitives"][0]["attributes"];
+                attributes["JOINTS_0"] = 3;
+                attributes["WEIGHTS_0"] = 4;
+                json["nodes"][0]["skin"] = 0;
+                json["scenes"][0]["nodes"] = new JArray(0, 1);
+                for (int b = 0; b < bones.Count; b++)
+                {
+                    var children = Enumerable.Range(0, bones.Count).Where(c => bones[c].Parent == b).Select(c => c + 1).ToList();
+                    var node = new JObject { ["name"] = bones[b].Name, ["translation"] = new JArray(bones[b].At) };
+                    if (children.Count > 0) node["children"] = new JArray(children);
+                    ((JArray)json["nodes"]).Add(node);
+                }
+                json["skins"] = new JArray(new JObject { ["inverseBindMatrices"] = 5, ["joints"] = new JArray(Enumerable.Range(1, bones.Count)), ["skeleton"] = 1 });
+                foreach (var (length, target) in new[] { (vertexCount * 4, 34962), (vertexCount * 16, 34962), (bones.Count * 64, 0) })
+                {
+                    var view = new JObject { ["buffer"] = 0, ["byteOffset"] = skinAt, ["byteLength"] = length };
+                    if (target != 0) view["target"] = target;
+                    ((JArray)json["bufferViews"]).Add(view);
+                    skinAt += length;
+                }
+                ((JArray)json["accessors"]).Add(new JObject { ["bufferView"] = 3, ["componentType"] = 5121, ["count"] = vertexCount, ["type"] = "VEC4" });
+                ((JArray)json["accessors"]).Add(new JObject { ["bufferView"] = 4, ["componentType"] = 5126, ["count"] = vertexCount, ["type"] = "VEC4" });
+                ((JArray)json["accessors"]).Add(new JObject { ["bufferView"] = 5, ["componentType"] = 5126, ["count"] = bones.Count, ["type"] = "MAT4" });
+            }
             var jsonBytes = Encoding.UTF8.GetBytes(json.ToString(Newtonsoft.Json.Formatting.None));
             int jsonPad = (4 - jsonBytes.Length % 4) % 4;
             using var glb = new MemoryStream();

@@ -1,6 +1,7 @@
 // Stand-in for the game's server: the 3D mesh / rig / animation provider proxies (tripo, meshy, rodin, trellis,
 // runpodtrellis, uthana). Each task answers as the client expects through its async flow, and its outputs are
-// minimal valid GLB files served from this server.
+// minimal valid GLB files served from this server (a rigged model, an animation or a rigged character skinned to a
+// biped skeleton).
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
@@ -18,7 +19,7 @@ namespace Backend
             MapUthana(app, state);
         }
 
-        static string Glb(State state, string name) => state.SaveMedia(Media.Glb(name), "glb");
+        static string Glb(State state, string name, bool rigged = false) => state.SaveMedia(Media.Glb(name, rigged), "glb");
 
         /// <summary>The id after the last "/" of a status path such as "task/{id}" or "rigging/{id}".</summary>
         static string IdOf(string statusPath) => Uri.UnescapeDataString(statusPath ?? "").TrimEnd('/').Split('/').Last();
@@ -38,7 +39,7 @@ namespace Backend
                     "animate_prerigcheck" => new JObject { ["riggable"] = true, ["rig_type"] = "biped" },
                     "text_to_model" or "image_to_model" or "multiview_to_model" or "import_model" or "refine_model" or "texture_model" or "convert_model"
                         or "animate_rig" or "animate_retarget" or "stylize_model" or "mesh_segmentation" or "smart_lowpoly" =>
-                        new JObject { ["model"] = Glb(state, name), ["pbr_model"] = null, ["base_model"] = null, ["rendered_image"] = state.SaveMedia(Media.Png(512, 512), "png") },
+                        new JObject { ["model"] = Glb(state, name, type is "animate_rig" or "animate_retarget"), ["pbr_model"] = null, ["base_model"] = null, ["rendered_image"] = state.SaveMedia(Media.Png(512, 512), "png") },
                     _ => null,
                 };
                 if (output == null) return Web.Json(new JObject { ["code"] = 2002, ["message"] = "unsupported task type: " + type }, 400);
@@ -118,11 +119,11 @@ namespace Backend
                 {
                     ["result"] = new JObject
                     {
-                        ["rigged_character_fbx_url"] = state.SaveMedia(Media.Fbx(), "fbx"), ["rigged_character_glb_url"] = Glb(state, name),
+                        ["rigged_character_fbx_url"] = state.SaveMedia(Media.Fbx(), "fbx"), ["rigged_character_glb_url"] = Glb(state, name, true),
                         ["basic_animations"] = new JObject
                         {
-                            ["walking_glb_url"] = Glb(state, name + "_walk"), ["walking_fbx_url"] = state.SaveMedia(Media.Fbx(), "fbx"),
-                            ["running_glb_url"] = Glb(state, name + "_run"), ["running_fbx_url"] = state.SaveMedia(Media.Fbx(), "fbx"),
+                            ["walking_glb_url"] = Glb(state, name + "_walk", true), ["walking_fbx_url"] = state.SaveMedia(Media.Fbx(), "fbx"),
+                            ["running_glb_url"] = Glb(state, name + "_run", true), ["running_fbx_url"] = state.SaveMedia(Media.Fbx(), "fbx"),
                         },
                     },
                 };
@@ -137,7 +138,7 @@ namespace Backend
                 if (Tasks.Get(state, rig) == null) return Web.Error(404, "rig task not found");
                 var outputs = new JObject
                 {
-                    ["result"] = new JObject { ["animation_glb_url"] = Glb(state, "anim_" + payload["action_id"]), ["animation_fbx_url"] = state.SaveMedia(Media.Fbx(), "fbx") },
+                    ["result"] = new JObject { ["animation_glb_url"] = Glb(state, "anim_" + payload["action_id"], true), ["animation_fbx_url"] = state.SaveMedia(Media.Fbx(), "fbx") },
                 };
                 Web.RecordAiCall(state, ctx, "meshy", context, 1, 0, 0);
                 return Web.Json(new JObject { ["result"] = Tasks.Create(state, "meshy", "animations", outputs, (JObject)payload) });
@@ -298,17 +299,16 @@ namespace Backend
                 return Web.Json(new JObject { ["errors"] = new JArray(new JObject { ["message"] = "unsupported operation" }) }, 400);
             });
 
-            app.MapGet("/api/uthana/motion/bundle/{characterId}/character.glb", async (HttpContext ctx, string characterId) =>
+            app.MapGet("/api/uthana/motion/bundle/{characterId}/character.glb", (string characterId) =>
             {
                 if (!state.Tasks.TryGetValue("uthana:char:" + characterId, out var c)) return Web.Error(404, "no such character");
-                var file = Path.Combine(state.MediaDir, ((string)c["file"]).Split('/').Last());
-                return Results.File(await File.ReadAllBytesAsync(file), "model/gltf-binary");
+                return Results.File(Media.Glb((string)c["name"] ?? characterId, true), "model/gltf-binary");
             });
 
             app.MapGet("/api/uthana/motion/file/motion_viewer/{characterId}/{motionId}/glb/{fileName}", (string characterId, string motionId) =>
             {
                 if (!state.Tasks.ContainsKey("uthana:char:" + characterId) || !state.Tasks.ContainsKey("uthana:motion:" + motionId)) return Web.Error(404, "no such motion");
-                return Results.File(Media.Glb(motionId), "model/gltf-binary");
+                return Results.File(Media.Glb(motionId, true), "model/gltf-binary");
             });
         }
     }

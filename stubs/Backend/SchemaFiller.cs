@@ -26,6 +26,7 @@ namespace Backend
 
         // The latest instruction: the items it lists (an id and its whole line), and its text.
         readonly string focus;
+        Dictionary<string, string> itemKinds;
         readonly List<(string Id, string Line)> items = new();
         readonly List<(string Heading, List<(string Id, string Line)> Items)> lists;
         readonly HashSet<string> usedNames = new(StringComparer.OrdinalIgnoreCase);
@@ -153,6 +154,8 @@ namespace Backend
                 case "object":
                     var obj = new JObject();
                     var outerObject = filling;
+                    var outerItem = boundItem;
+                    if (depth <= 1 && boundItem == null && OfKind(name)?.FirstOrDefault(i => Kind(i.Id).Contains(Singular(name).ToLowerInvariant())) is { Id: not null } own) boundItem = own;
                     if (s["properties"] is JObject props)
                     {
                         filling = (obj, props);
@@ -160,6 +163,7 @@ namespace Backend
                             obj[p.Name] = Received(p.Value as JObject) ?? (LeftEmpty(p.Value as JObject, obj) is JToken empty ? empty : Fill(p.Value, p.Name, depth + 1));
                     }
                     filling = outerObject;
+                    boundItem = outerItem;
                     foreach (var req in (s["required"] as JArray ?? new JArray()).Select(x => (string)x))
                         if (!obj.ContainsKey(req)) obj[req] = Sentence(2);
                     return obj;
@@ -169,7 +173,7 @@ namespace Backend
                     // for entries, else the count it names for that array ("4-7 beats", "at least 4 ... beats").
                     bool top = depth <= 1;
                     int? asked = top ? AskedCount(name) : null;
-                    var boundList = top && asked == null ? ListBoundTo(name) : null;
+                    var boundList = top && asked == null ? OfKind(name) ?? ListBoundTo(name) : null;
                     bool bind = boundList != null;
                     int n = Math.Min(Math.Max(min, asked ?? (bind ? boundList.Count : Math.Min(2, max))), max);
                     var itemSchema = s["items"] is JArray tuple ? null : s["items"];
@@ -333,6 +337,23 @@ namespace Backend
             if (word.Length <= 3) return null;
             var list = lists.LastOrDefault(l => Regex.IsMatch(l.Heading ?? "", $@"\b{Regex.Escape(word)}\b", RegexOptions.IgnoreCase)).Items;
             return list is { Count: > 0 } ? list : null;
+        }
+
+        /// <summary>What the request's lists say of a listed item besides its id ("ada (the player)", "bram (AIVisualCharacter)").</summary>
+        string Kind(string id) => (itemKinds ??= Lists(request).SelectMany(l => l.Items).GroupBy(i => i.Id)
+            .ToDictionary(g => g.Key, g => string.Concat(g.Select(i => i.Line.Replace(i.Id, ""))).ToLowerInvariant())).GetValueOrDefault(id, "");
+
+        /// <summary>
+        /// The listed items a field of the object being filled stands for, when the request's lists give them kinds that the
+        /// object's fields name (Player: "ada (the player)"; Characters: "bram (AIVisualCharacter)"): the unused items of
+        /// this field's kind or of no field's kind. Null when no listed item has such a kind.
+        /// </summary>
+        List<(string Id, string Line)> OfKind(string field)
+        {
+            if (filling is not { } parent || items.Count == 0) return null;
+            var fields = parent.Properties.Properties().Select(p => Singular(p.Name).ToLowerInvariant()).Where(f => f.Length > 3).ToList();
+            if (!items.Any(i => fields.Any(Kind(i.Id).Contains))) return null;
+            return items.Where(i => !usedNames.Contains(i.Id) && (Kind(i.Id).Contains(Singular(field).ToLowerInvariant()) || !fields.Any(Kind(i.Id).Contains))).ToList();
         }
 
         /// <summary>A word limit the instruction sets for a field on the line that names it ("ChoicePrompt ... Keep it under 8 words").</summary>

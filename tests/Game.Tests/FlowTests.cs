@@ -162,36 +162,39 @@ namespace Game.Tests
             CompanionManager.Obj.GameIdeaConfirmed().Forget();
         }
 
-        /// <summary>From the title: starts the game, plays its open steps until it ends, and returns what the completed screen shows.</summary>
-        static async UniTask<string> StartAndPlayToTheEnd()
+        /// <summary>From the title: starts the game, plays its open steps until it ends, and returns what the completed screen shows
+        /// and the room's characters as the opening left them (whether placed, shown and skinned; the player marked).</summary>
+        static async UniTask<(string completed, string[] cast)> StartAndPlayToTheEnd()
         {
             _ = PlayTests.Hooks.Value;
             Assert.StartsWith("clicked", HostUi.ClickElement("StartButton"));
             await Until(() => GameFlow.CurrentMode == GameModeType.LOADED && GameManager.OpeningComplete.Initialized, 120);
+            var cast = RoomManager.Obj.CurrentRoom.AllObjects.Where(o => o.AIVisualCharacter != null).OrderBy(o => o.Name).Select(o =>
+                $"{o.Name}{(o == RoomManager.Obj.Player ? " (player)" : "")} placed={o.Placed} shown={o.gameObject.activeInHierarchy} skinned={o.GetComponentInChildren<SkinnedMeshRenderer>() != null}").ToArray();
             while (!GameCompletedUI.Obj.gameObject.activeInHierarchy && GameplayStepsManager.HintableOpenSteps.FirstOrDefault() is AIStep open)
             {
                 await StepCompleter.Complete(open, false);
                 await GameFlow.ActionQueue.Enqueue(() => UniTask.CompletedTask, "played");
             }
             await UniTask.WaitUntil(() => GameCompletedUI.Obj.gameObject.activeInHierarchy).Timeout(TimeSpan.FromSeconds(30));
-            return HostUi.Describe();
+            return (HostUi.Describe(), cast);
         }
 
         [Fact]
         public void AConfirmedIdeaIsGeneratedTitledBuiltPlayedReplayedThenTheCompanionReturns()
         {
-            var (title, completed, replayed, feedback, gameId, mode) = FromTheStart((_, _, _) => { }, async () =>
+            var (title, completed, replayed, cast, feedback, gameId, mode) = FromTheStart((_, _, _) => { }, async () =>
             {
                 await ConfirmIdea();
                 await Until(() => TitleUI.Obj.StartButton.gameObject.activeInHierarchy);
                 var title = HostUi.Describe();
                 var gameId = AIGameDefinition.CurrentGameId;
-                var completed = await StartAndPlayToTheEnd();
+                var (completed, _) = await StartAndPlayToTheEnd();
 
                 Assert.StartsWith("clicked", HostUi.ClickElement("replayButton"));
                 await Until(() => TitleUI.Obj.StartButton.gameObject.activeInHierarchy, 120);
                 var replayed = AIGameDefinition.CurrentGameId;
-                await StartAndPlayToTheEnd();
+                var (_, cast) = await StartAndPlayToTheEnd();
 
                 var entered = CompanionManager.Obj.ForgeConversationStartTime;
                 Assert.StartsWith("clicked", HostUi.ClickElement("ReturnToForgeButton"));
@@ -201,11 +204,12 @@ namespace Game.Tests
                 var feedback = HostUi.Describe();
                 HostUi.ClickElement("cancel-btn");
                 await UniTask.WaitUntil(() => CompanionManager.Obj.ForgeConversationStartTime > entered).Timeout(TimeSpan.FromSeconds(30));
-                return (title, completed, replayed, feedback, gameId, GameFlow.CurrentMode);
+                return (title, completed, replayed, cast, feedback, gameId, GameFlow.CurrentMode);
             }, seconds: 600);
             Assert.Contains("#StartButton", title);
             Assert.Contains("#replayButton", completed);
             Assert.Equal(gameId, replayed);
+            Assert.Equal(new[] { "ada (player) placed=True shown=True skinned=True", "bram placed=True shown=True skinned=True" }, cast);
             Assert.Contains("#submit-btn", feedback);
             Assert.Equal(GameModeType.LOADING, mode);
         }

@@ -76,7 +76,7 @@ namespace Game.Tests
                 GameTitle = "The Lighthouse Keeper", GameVisualStyle = "painterly", Room = "A lighthouse keeper's study",
                 GameDescription = "Ada must relight the lighthouse lamp before the storm ship reaches the rocks.", Objective = "Relight the lamp",
                 Characters = new List<AILib.GameCharacter> { new AILib.GameCharacter { Name = "Ada", ShortDescription = "Young keeper", IsPlayer = true },
-                    new AILib.GameCharacter { Name = "Bram", ShortDescription = "Old sailor" } },
+                    new AILib.GameCharacter { Name = "Bram", ShortDescription = "Old sailor" }, new AILib.GameCharacter { Name = "Cora", ShortDescription = "Harbour master" } },
             };
             var game = AIGameDefinition.CreateNew();
             AIGameDefinition.SetCurrentGame(game);

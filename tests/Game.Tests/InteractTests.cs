@@ -33,7 +33,7 @@ namespace Game.Tests
                 var game = await PlayTests.GenerateAndStart();
                 var player = RoomManager.Obj.Player;
                 var item = HostPointer.Targets().Select(t => t.obj.GetComponent<PelnoRoObj>())
-                    .First(o => o != player && HostPointer.ScreenPoint(o.gameObject, Camera.main) != null);
+                    .First(o => o != player && !o.IsCharacter && HostPointer.ScreenPoint(o.gameObject, Camera.main) != null);
                 item.AIStory = new AIStoryObject { Name = item.Name, CanBeInInventories = true };
                 var take = new AIStep { Name = "take", Verb = new PickUpVerb { Target = item.Name } };
                 game.Steps.Add(take);
