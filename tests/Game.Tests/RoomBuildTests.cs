@@ -294,6 +294,25 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ARoomOfFewSmallObjectsKeepsItsSidesBetweenSevenAndFourteenMetres()
+        {
+            var room = NewRoom();
+            try
+            {
+                var objs = new List<GameObject> { Thing("cabinet", ObjectType.Cabinet, ObjectMounting.Floor, new Vector3(1.2f, 0.9f, 0.6f)) };
+                room.Setup(objs);
+                var game = AIGameDefinition.CreateNew();
+                (game.RoomDescription.ApproximateRoomWidth, game.RoomDescription.ApproximateRoomDepth, game.RoomDescription.ApproximateRoomHeight) = (10f, 20f, 3.5f);
+                OnLoop(async () => { await LanriNia.Internal.RoomSizer.CalculateAndApplyRoomDimensions(room, objs, new List<Texture2D>(), false, game); return 0; }, 60);
+
+                Assert.Equal(7f, game.RoomDescription.ApproximateRoomWidth, 3);
+                Assert.Equal(7f, game.RoomDescription.ApproximateRoomDepth, 3);
+                Assert.True(room.Dimensions.x >= 7f - 1e-3f && room.Dimensions.z >= 7f - 1e-3f, room.Dimensions.ToString());
+            }
+            finally { Object.DestroyImmediate(room.gameObject); }
+        }
+
+        [Fact]
         public void RoomShapesKeepTheRequestedFloorArea()
         {
             foreach (var shape in new[] { RoomShapes.LShape(8, 6), RoomShapes.TShape(8, 6), RoomShapes.Cross(8, 6), RoomShapes.Hexagon(8, 6), RoomShapes.CornerColumns(8, 6) })

@@ -97,10 +97,10 @@ namespace LanriNia.Internal
             // then returns the 14 cap.
             game.RoomDescription.ApproximateRoomWidth = Mathf.Clamp(game.RoomDescription.ApproximateRoomWidth, 
                 Mathf.Max(minSideNeeded, 7), 
-                Mathf.Min(maxSide, MaxRoomDimension));
+                Mathf.Clamp(maxSide, 7, MaxRoomDimension));
             game.RoomDescription.ApproximateRoomDepth = Mathf.Clamp(game.RoomDescription.ApproximateRoomDepth,
                 Mathf.Max(minSideNeeded, 7),
-                Mathf.Min(maxSide, MaxRoomDimension));
+                Mathf.Clamp(maxSide, 7, MaxRoomDimension));
         }
 
         private static float EstimateAccessoryFootprint(List<PelnoRoObj> placeableObjects)
