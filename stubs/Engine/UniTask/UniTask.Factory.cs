@@ -32,11 +32,15 @@ namespace Cysharp.Threading.Tasks
         // ---- loop-driven waits ----
         private static bool EndOfFrame(PlayerLoopTiming t) => t >= PlayerLoopTiming.PostLateUpdate && t <= PlayerLoopTiming.LastPostLateUpdate;
 
+        /// <summary>Marks the loop's waits: awaited where the loop's context is not current (a static's forever loop started off the
+        /// loop), they resume on the main thread as UniTask's player-loop waits do, not on the thread pool.</summary>
+        internal static readonly object FrameWait = new object();
+
         /// <summary>Completes when <paramref name="step"/> (called once a frame on the main thread) returns true; fails on its exception; cancels on the token.</summary>
         internal static UniTask Loop(Func<bool> step, PlayerLoopTiming timing, CancellationToken ct)
         {
             if (ct.IsCancellationRequested) return FromCanceled(ct);
-            var tcs = new TaskCompletionSource<bool>();
+            var tcs = new TaskCompletionSource<bool>(FrameWait);
             Func<bool> poll = () =>
             {
                 if (tcs.Task.IsCompleted) return false;

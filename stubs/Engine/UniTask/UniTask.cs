@@ -65,13 +65,16 @@ namespace Cysharp.Threading.Tasks
             public void OnCompleted(Action continuation)
             {
                 if (task == null) continuation();
+                else if (OffLoop(task)) task.ContinueWith(_ => UnityEngine.PlayerLoopRunner.RunOnMainThread(continuation), TaskContinuationOptions.ExecuteSynchronously);
                 else task.GetAwaiter().OnCompleted(continuation);
             }
             public void UnsafeOnCompleted(Action continuation)
             {
                 if (task == null) continuation();
+                else if (OffLoop(task)) task.ContinueWith(_ => UnityEngine.PlayerLoopRunner.RunOnMainThread(continuation), TaskContinuationOptions.ExecuteSynchronously);
                 else task.GetAwaiter().UnsafeOnCompleted(continuation);
             }
+            private static bool OffLoop(Task t) => t.AsyncState == FrameWait && SynchronizationContext.Current != UnityEngine.PlayerLoopRunner.Context;
         }
     }
 
