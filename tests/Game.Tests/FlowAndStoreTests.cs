@@ -71,6 +71,11 @@ namespace Game.Tests
                     await UniTask.WaitUntil(() => opened != null);
                     Assert.True(s.Host.ExpireCheckouts() >= 1);
                     await UniTask.WaitUntil(() => failed).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                    if (UIInterface.PopupOk != null) // the popup stays open for any later test's `popup-ok` unless answered
+                    {
+                        await UniTask.WaitUntil(() => HostUi.Describe().Contains("Purchase Not Completed")).Timeout(TimeSpan.FromSeconds(10));
+                        Assert.StartsWith("clicked", HostUi.ClickElement("popup-ok"));
+                    }
                     var player = await PlayerManager.Obj.FetchPlayerFromBackend();
                     Assert.False(player.isVip);
                     return (start, player.availableCredits);
