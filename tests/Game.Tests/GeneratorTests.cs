@@ -102,12 +102,7 @@ namespace Game.Tests
                 var game = OnLoop(async () =>
                 {
                     await SignInAndSetUpSwitchboard();
-                    var prompt = new GamePrompt
-                    {
-                        GameTitle = "The Lost Key", GameVisualStyle = "painterly", Room = "A captain's cabin", Objective = "Open the sea chest",
-                        GameDescription = "Ada must find the brass key hidden in the cabin and open the sea chest with it.",
-                        Characters = new List<AILib.GameCharacter> { new AILib.GameCharacter { Name = "Ada", IsPlayer = true }, new AILib.GameCharacter { Name = "Bram" } },
-                    };
+                    var prompt = KeyIdea();
                     var def = AIGameDefinition.CreateNew();
                     AIGameDefinition.SetCurrentGame(def);
                     await GameGenerator.Obj.GenerateGame(prompt, def);

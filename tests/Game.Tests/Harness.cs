@@ -68,10 +68,18 @@ namespace Game.Tests
             public async Task<string> AcquireTokenAsync() => await Singleton<BackendAuthProvider>.Obj.AcquireTokenAsync();
         }
 
-        /// <summary>Generates the lighthouse game as GlobalControl's local path does and builds its room; gives the game, its generated objects and the room.</summary>
-        internal static async UniTask<(AIGameDefinition game, List<GameObject> objects, UnityRoom room)> GenerateGameAndRoom()
+        /// <summary>An idea that speaks of finding an item and using it on something.</summary>
+        internal static GamePrompt KeyIdea() => new GamePrompt
         {
-            var prompt = new GamePrompt
+            GameTitle = "The Lost Key", GameVisualStyle = "painterly", Room = "A captain's cabin", Objective = "Open the sea chest",
+            GameDescription = "Ada must find the brass key hidden in the cabin and open the sea chest with it.",
+            Characters = new List<AILib.GameCharacter> { new AILib.GameCharacter { Name = "Ada", IsPlayer = true }, new AILib.GameCharacter { Name = "Bram" } },
+        };
+
+        /// <summary>Generates the lighthouse game (or <paramref name="idea"/>'s) as GlobalControl's local path does and builds its room; gives the game, its generated objects and the room.</summary>
+        internal static async UniTask<(AIGameDefinition game, List<GameObject> objects, UnityRoom room)> GenerateGameAndRoom(GamePrompt idea = null)
+        {
+            var prompt = idea ?? new GamePrompt
             {
                 GameTitle = "The Lighthouse Keeper", GameVisualStyle = "painterly", Room = "A lighthouse keeper's study",
                 GameDescription = "Ada must relight the lighthouse lamp before the storm ship reaches the rocks.", Objective = "Relight the lamp",

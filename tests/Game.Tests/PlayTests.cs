@@ -35,11 +35,11 @@ namespace Game.Tests
         });
 
         /// <summary>Generates a game and builds its room as GlobalControl's local path does, then shows the room as ShowRoom does.</summary>
-        internal static async UniTask<AIGameDefinition> GenerateAndStart()
+        internal static async UniTask<AIGameDefinition> GenerateAndStart(GamePrompt idea = null)
         {
             PelnoRo.CoreServices.UI = null; // no player answers the generation cost confirmations
             _ = Hooks.Value;
-            var (game, _, room) = await GenerateGameAndRoom();
+            var (game, _, room) = await GenerateGameAndRoom(idea);
             GameFlow.ChangeMode(GameModeType.LOADED);
             await GameManager.Obj.StartGame(room, game);
             GameManager.Obj.GameFadedIn(room, game);
@@ -94,6 +94,26 @@ namespace Game.Tests
                 Assert.True(loaded.Steps.Single(s => s.Name == final.Name).Complete);
             }
             finally { GameFlow.GameCompletionEvent.Handlers -= onCompleted; }
+        }
+
+        [Fact]
+        public void InAGameFromAnIdeaAboutFindingAKeyPickingTheKeyUpCompletesItsStep()
+        {
+            var (step, held) = FlowTests.FromTheStart((_, _, _) => { }, async () =>
+            {
+                var game = await GenerateAndStart(KeyIdea());
+                var step = game.Steps.Single(s => s.Verb is PickUpVerb { Target: "brass_key" });
+                await UniTask.WaitUntil(() => step.Open && !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(120));
+                // The player stands beside the key, as the walk there leaves them, and picks it up as the action menu's Pick Up does.
+                var (key, player) = (GameManager.Obj.NameToObject["brass_key"], RoomManager.Obj.Player.transform);
+                player.position = new Vector3(key.transform.position.x + 0.6f, player.position.y, key.transform.position.z);
+                await ItemController.Obj.PickUpItem(key.gameObject);
+                await UniTask.WaitUntil(() => step.Complete).Timeout(TimeSpan.FromSeconds(120));
+                await GameFlow.ActionQueue.Enqueue(() => UniTask.CompletedTask, "played");
+                return (step, RoomManager.Obj.Player.Inventory.Select(i => (string)i).ToList());
+            }, PlayScene, 480);
+            Assert.True(step.Complete);
+            Assert.Contains("brass_key", held);
         }
 
         /// <summary>A game of <paramref name="steps"/> set in a room holding only the player, as GameManager.StartGame leaves it; runs <paramref name="play"/> on the loop.</summary>
