@@ -13,8 +13,9 @@ namespace Game.Tests
 {
     public class EventTests
     {
-        /// <summary>The generated game's room and people, and two of its first steps: completing <see cref="First"/> opens <see cref="Next"/>.</summary>
-        record Cast(UnityRoom Room, PelnoRoObj Player, List<PelnoRoObj> Npcs, AIStep First, AIStep Next);
+        /// <summary>The generated game's room and people, and two of its first steps: completing <see cref="First"/> opens <see cref="Next"/>;
+        /// <see cref="Door"/> is the room's way out (its first portal, as an exit takes it, else the object farthest from the first character made one).</summary>
+        record Cast(UnityRoom Room, PelnoRoObj Player, List<PelnoRoObj> Npcs, AIStep First, AIStep Next, PelnoRoObj Door);
 
         /// <summary>Generates the lighthouse game and its room, lets <paramref name="arrange"/> give two steps their events as the generator
         /// leaves them, starts the game as ShowRoom does and, once the opening's events have run, completes the first step as the player
@@ -28,7 +29,12 @@ namespace Game.Tests
                 var (game, _, room) = await GenerateGameAndRoom();
                 var people = room.Characters.GetComponentsInChildren<PelnoRoObj>(true);
                 var open = game.Steps.Where(s => !(s.RequiresSteps?.Count > 0) && s.Branches == null && !s.IsFinalStep).ToList();
-                var cast = new Cast(room, people.Single(x => x.AIStory is AIStoryCharacterPlayer), people.Where(x => x.AIStory is AIStoryCharacterNPC && x.Placed).ToList(), open[0], open[1]);
+                var npcs = people.Where(x => x.AIStory is AIStoryCharacterNPC && x.Placed).ToList();
+                var door = room.AllObjects.FirstOrDefault(x => x.AIVisualObject?.ObjectType == ObjectType.Portal && x.Placed) ?? room.AllObjects
+                    .Where(x => !x.IsCharacter && x.Placed && x.gameObject.activeInHierarchy && x.AIVisualObject != null)
+                    .OrderBy(x => -VectorUtils.FlatDistance(x.transform.position, npcs[0].transform.position)).First();
+                door.AIVisualObject.ObjectType = ObjectType.Portal;
+                var cast = new Cast(room, people.Single(x => x.AIStory is AIStoryCharacterPlayer), npcs, open[0], open[1], door);
                 cast.Next.RequiresSteps = new List<string> { cast.First.Name };
                 arrange(cast);
                 GameFlow.ChangeMode(GameModeType.LOADED);
@@ -57,6 +63,8 @@ namespace Game.Tests
         static void StoryEvents(Cast c)
         {
             var (done, available, leaving) = (AIEventTiming.OnStepCompleted, AIEventTiming.OnStepAvailable, c.Npcs[0].Name);
+            var far = c.Room.AllObjects.Where(x => !x.IsCharacter && x.Placed && x.gameObject.activeInHierarchy && x != c.Door).Skip(3)
+                .OrderBy(x => -VectorUtils.FlatDistance(x.transform.position, c.Door.transform.position)).First();
             c.First.Events = new List<AIGameEvent>
             {
                 new AIGameEvent { EventType = AIGameEventType.Narration, Timing = done, NarrationText = "The lamp gutters in the storm." },
@@ -71,11 +79,12 @@ namespace Game.Tests
                 new AIGameEvent { EventType = AIGameEventType.ScriptedConversation, Timing = available, Target = leaving, SecondaryTarget = c.Player.Name,
                     DialogLines = new List<ScriptedDialogLine> { Line(leaving, "The ship is close."), Line(c.Player.Name, "Then we light it now.") } },
                 new AIGameEvent { EventType = AIGameEventType.Soliloquy, Timing = available, Target = c.Player.Name, SoliloquyLine = "It burns at last." },
+                new AIGameEvent { EventType = AIGameEventType.ObjectInteraction, Timing = available, Target = leaving, TargetObject = far.Name, InteractLine = "Now the shutters." },
                 new AIGameEvent { EventType = AIGameEventType.RemoveRoomEffect, Timing = available, RoomEffectType = RoomEffectType.Flood },
             };
         }
 
-        static readonly string[] Spoken = { "gutters", "blazes", "ship is close", "light it now", "burns at last" };
+        static readonly string[] Spoken = { "gutters", "blazes", "ship is close", "light it now", "burns at last", "the shutters" };
 
         [Fact]
         public void AStepsEventsRunWhenItCompletesAndWhenTheStepItOpensBecomesAvailable()
@@ -89,7 +98,7 @@ namespace Game.Tests
             Play(c =>
             {
                 StoryEvents(c);
-                things = c.Room.AllObjects.Where(x => !x.IsCharacter && x.Placed && x.gameObject.activeInHierarchy).Take(3).ToList();
+                things = c.Room.AllObjects.Where(x => !x.IsCharacter && x.Placed && x.gameObject.activeInHierarchy && x != c.Door).Take(3).ToList();
                 destroyed = things[2].Name;
                 c.First.Events.AddRange(new[]
                 {
@@ -122,7 +131,7 @@ namespace Game.Tests
                 Assert.False(CutsceneManager.IsPlaying);
             });
 
-            Assert.Equal(new[] { "gutters", "dark", "left", "cutscene", "blazes", "fire", "smoke", "ship is close", "light it now", "burns at last" }, seen);
+            Assert.Equal(new[] { "gutters", "dark", "left", "cutscene", "blazes", "fire", "smoke", "ship is close", "light it now", "burns at last", "the shutters" }, seen);
             Assert.True(floodTop > 0.2f, $"flood top {floodTop}");
         }
 

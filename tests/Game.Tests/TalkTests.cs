@@ -33,6 +33,14 @@ namespace Game.Tests
             return shown;
         }
 
+        /// <summary>Waits until the opening's events have played: nothing queued, said or asked for two seconds.</summary>
+        internal static async UniTask OpeningOver()
+        {
+            int quiet = 0;
+            await UniTask.WaitUntil(() => (GameFlow.ActionQueue.HasPendingActions || GameFlow.ActionQueue.IsBusy || SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles()
+                || AIManager.Obj.GameplayLLM.IsDoingStuff ? quiet = 0 : ++quiet) > 120).Timeout(TimeSpan.FromSeconds(120));
+        }
+
         /// <summary>Plays <paramref name="work"/> in the play scene from sign-in; the scene's speech tools register with this run's AI clients.</summary>
         static T Play<T>(Func<UniTask<T>> work, int seconds)
         {
@@ -46,9 +54,7 @@ namespace Game.Tests
             var (step, shown) = Play(async () =>
             {
                 await PlayTests.GenerateAndStart();
-                int quiet = 0; // the opening's events have played: nothing queued, said or asked for two seconds
-                await UniTask.WaitUntil(() => (GameFlow.ActionQueue.HasPendingActions || GameFlow.ActionQueue.IsBusy || SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles()
-                    || AIManager.Obj.GameplayLLM.IsDoingStuff ? quiet = 0 : ++quiet) > 120).Timeout(TimeSpan.FromSeconds(120));
+                await OpeningOver();
                 var step = GameplayStepsManager.OpenSteps.First(s => s.Verb is TalkToVerb t && s.Branches == null && GameManager.Obj.NameToObject.ContainsKey((string)t.Character));
                 var talk = (TalkToVerb)step.Verb;
                 return (step, await Talk(GameManager.Obj.NameToObject[(string)talk.Character], $"I came about {talk.RequiredResultToSucceedTheStep}, tell me."));

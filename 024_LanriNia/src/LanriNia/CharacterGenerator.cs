@@ -248,6 +248,7 @@ namespace LanriNia
 
             var cc = characterObject.GetOrAddComponent<CharacterController>();
             cc.height = localScaleCapsuleHeight;
+            cc.radius = localScaleCapsuleRadius;
             // The center is raised by half the height so the capsule's bottom sits at the object's
             // origin.
             cc.center = new Vector3(0f, localScaleCapsuleHeight * 0.5f, 0f);

@@ -119,6 +119,9 @@ namespace UnityEngine.AI
             var c = m_Path.corners;
             var pos = SimPos;
             while (m_Corner < c.Length && Vector3.Distance(Flat(pos), Flat(c[m_Corner])) < 0.01f) m_Corner++;
+            // As the engine's corridor pulls the path taut from the agent's position, a corner is passed once the next one is in straight
+            // sight (an agent moved by root motion rarely lands on a grid corner itself, and circled it).
+            while (m_Corner < c.Length - 1 && !NavMesh.Raycast(pos, c[m_Corner + 1], out _, areaMask)) m_Corner++;
             if (m_Corner >= c.Length || remainingDistance <= Mathf.Max(stoppingDistance, 0.01f))
             {
                 desiredVelocity = Vector3.zero; velocity = Vector3.zero;

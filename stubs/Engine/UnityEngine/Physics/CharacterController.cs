@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.CharacterController: a capsule collider that Move() slides along the floor; it stops at
-// (non-trigger) colliders in its way and stays on the ground it stands on. No other simulation.
+// Stand-in for UnityEngine.CharacterController: a capsule collider that Move() slides along the floor; at (non-trigger) colliders in
+// its way it slides along them or stops, unless Physics.IgnoreCollision pairs them, and stays on the ground it stands on. No other simulation.
 using System;
 using System.Linq;
 
@@ -38,6 +38,16 @@ namespace UnityEngine
 
         protected override Bounds LocalBounds => new Bounds(center, new Vector3(radius * 2f, Mathf.Max(height, radius * 2f), radius * 2f));
 
+        /// <summary>As the engine bounds the controller: its upright capsule (turning on the spot does not widen it) and the skin around it.</summary>
+        public override Bounds bounds => Capsule(skinWidth);
+
+        private Bounds Capsule(float skin)
+        {
+            var s = transform.lossyScale;
+            var r = radius * Mathf.Max(Mathf.Abs(s.x), Mathf.Abs(s.z)) + skin;
+            return new Bounds(transform.TransformPoint(center), new Vector3(r * 2f, Mathf.Max(height * Mathf.Abs(s.y) + skin * 2f, r * 2f), r * 2f));
+        }
+
         public CollisionFlags Move(Vector3 motion)
         {
             collisionFlags = CollisionFlags.None;
@@ -45,18 +55,27 @@ namespace UnityEngine
             var start = transform.position;
             var horizontal = new Vector3(motion.x, 0, motion.z);
             var target = start + horizontal;
-            var b = bounds;
-            var moved = new Bounds(b.center + horizontal, b.size);
-            moved.min = new Vector3(moved.min.x, moved.min.y + stepOffset, moved.min.z);
-            var blocker = detectCollisions
-                ? Physics.OverlapBox(moved.center, moved.extents).FirstOrDefault(c => c != this && !c.isTrigger && !c.transform.IsChildOf(transform) && !transform.IsChildOf(c.transform) && !c.bounds.Intersects(Shrunk(b)))
-                : null;
+            var b = Capsule(0f);
+            Collider Blocker(Vector3 step)
+            {
+                var moved = new Bounds(b.center + step, b.size);
+                moved.min = new Vector3(moved.min.x, moved.min.y + stepOffset, moved.min.z);
+                return detectCollisions
+                    ? Physics.OverlapBox(moved.center, moved.extents).FirstOrDefault(c => c != this && !c.isTrigger && !c.transform.IsChildOf(transform) && !transform.IsChildOf(c.transform) && !(c is CharacterController o ? o.Capsule(0f) : c.bounds).Intersects(Shrunk(b)) && !Physics.Ignored(this, c))
+                    : null;
+            }
+            var blocker = Blocker(horizontal);
             if (blocker != null)
             {
                 collisionFlags |= CollisionFlags.Sides;
-                target = start;
-                var hit = new ControllerColliderHit { controller = this, collider = blocker, point = blocker.ClosestPoint(b.center), normal = (b.center - blocker.bounds.center).WithYZero().normalized, moveDirection = horizontal.normalized, moveLength = horizontal.magnitude };
+                var point = blocker.ClosestPoint(b.center);
+                var normal = (b.center - point).WithYZero().normalized;
+                if (normal == Vector3.zero) normal = (b.center - blocker.bounds.center).WithYZero().normalized;
+                var hit = new ControllerColliderHit { controller = this, collider = blocker, point = point, normal = normal, moveDirection = horizontal.normalized, moveLength = horizontal.magnitude };
                 SendMessage("OnControllerColliderHit", hit);
+                // As the engine's controller does, the move slides along what it meets: the part of it into the blocker is dropped.
+                var slide = horizontal - normal * Mathf.Min(0f, Vector3.Dot(horizontal, normal));
+                target = Blocker(slide) == null ? start + slide : start;
             }
             if (motion.y < 0) { collisionFlags |= CollisionFlags.Below; isGrounded = true; }
             else if (motion.y > 0) { target.y += motion.y; isGrounded = false; }

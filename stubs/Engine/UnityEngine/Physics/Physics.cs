@@ -25,7 +25,7 @@ namespace UnityEngine
 
         protected virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
 
-        public Bounds bounds => Renderer.TransformBounds(LocalBounds, transform.localToWorldMatrix);
+        public virtual Bounds bounds => Renderer.TransformBounds(LocalBounds, transform.localToWorldMatrix);
 
         public Vector3 ClosestPoint(Vector3 position) => Box.ClosestPoint(position);
         public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
@@ -150,7 +150,14 @@ namespace UnityEngine
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool autoSyncTransforms { get; set; }
         public static void SyncTransforms() { }
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
+        private static readonly HashSet<(Collider, Collider)> s_Ignored = new HashSet<(Collider, Collider)>();
+        /// <summary>Pairs set to ignore each other: a character controller's move passes through them.</summary>
+        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)
+        {
+            if (ignore) s_Ignored.Add((a, b));
+            else { s_Ignored.Remove((a, b)); s_Ignored.Remove((b, a)); }
+        }
+        internal static bool Ignored(Collider a, Collider b) => s_Ignored.Contains((a, b)) || s_Ignored.Contains((b, a));
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { }
 
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
