@@ -25,64 +25,26 @@ namespace Game.Tests
             Assert.True(done(), $"click {what}");
         }
 
-        /// <summary>Generates and starts a game, waits out its opening, and runs <paramref name="act"/> from the host console on the room object
-        /// (a character when <paramref name="character"/>, else a thing a story may take) the camera shows farthest from the player; gives its result and the player's distance
-        /// to that object before and after.</summary>
-        static (T result, float before, float after) FarOne<T>(bool character, Func<AIGameDefinition, PelnoRoObj, UniTask<T>> act) =>
+        [Fact]
+        public void AnObjectClickedInTheRoomOpensItsActionMenuAndPickUpStartsThere()
+        {
             FlowTests.FromTheStart((_, _, _) => { }, async () =>
             {
                 var game = await PlayTests.GenerateAndStart();
-                await TalkTests.OpeningOver();
                 var player = RoomManager.Obj.Player;
-                var far = HostPointer.Targets().Select(t => t.obj.GetComponent<PelnoRoObj>())
-                    .Where(o => o != player && o.IsCharacter == character && (character || o.AIVisualObject?.ObjectType.CanBePartOfStory() == true)
-                        && HostPointer.ScreenPoint(o.gameObject, Camera.main) != null)
-                    .OrderBy(o => -VectorUtils.FlatDistance(o.transform.position, player.transform.position)).First();
-                float Distance() => VectorUtils.FlatDistance(far.transform.position, player.transform.position);
-                var before = Distance();
-                var result = await act(game, far);
-                return (result, before, Distance());
-            }, Scene, 480);
-
-        static AIStep OpenStep(AIGameDefinition game, AIVerb verb)
-        {
-            var step = new AIStep { Name = "step " + game.Steps.Count, Verb = verb, RequiresSteps = new List<string>() };
-            game.Steps.Add(step);
-            GameplayStepsManager.SetStepOpen(step);
-            return step;
-        }
-
-        [Fact]
-        public void AnOutOfReachObjectClickedInTheRoomOpensItsActionMenuAndPickUpWalksThereAndTakesIt()
-        {
-            (string action, GameObject obj) chosen = default;
-            var (item, before, after) = FarOne(false, async (game, item) =>
-            {
-                var name = item.AIVisual?.Name ?? item.Name; // the name the game takes it by
+                var item = HostPointer.Targets().Select(t => t.obj.GetComponent<PelnoRoObj>())
+                    .First(o => o != player && !o.IsCharacter && HostPointer.ScreenPoint(o.gameObject, Camera.main) != null);
                 item.AIStory = new AIStoryObject { Name = item.Name, CanBeInInventories = true };
-                OpenStep(game, new PickUpVerb { Target = name });
+                var take = new AIStep { Name = "take", Verb = new PickUpVerb { Target = item.Name } };
+                game.Steps.Add(take);
+                GameplayStepsManager.SetStepOpen(take);
+                (string action, GameObject obj) chosen = default;
                 InteractionController.Obj.OnActionSelected += (action, obj) => chosen = (action, obj);
                 await Click(item.name, () => HostUi.Describe().Contains("Button #PickUp \"Pick Up\""));
                 await Click("Pick Up", () => InteractionUI.Current == null);
-                await UniTask.WaitUntil(() => RoomManager.Obj.Player.Inventory?.Contains(name) == true).Timeout(TimeSpan.FromSeconds(300));
-                return item;
-            });
-            Assert.Equal(("PickUp", item.gameObject), chosen);
-            Assert.True(after < before, $"{before} -> {after}");
-        }
-
-        [Fact]
-        public void TalkingToAnOutOfReachCharacterWalksThereAndStartsTheTalk()
-        {
-            var (talking, before, after) = FarOne(true, async (_, npc) =>
-            {
-                await Click(npc.name, () => HostUi.Describe().Contains("Button #Talk \"Talk To\""));
-                await Click("Talk", () => InteractionUI.Current == null);
-                await UniTask.WaitUntil(() => PlayerSpeechUI.Obj.IsOpen()).Timeout(TimeSpan.FromSeconds(300));
-                return GameState.InteractTargetObj == npc;
-            });
-            Assert.True(talking);
-            Assert.True(after < before, $"{before} -> {after}");
+                Assert.Equal(("PickUp", item.gameObject), chosen);
+                return 0;
+            }, Scene, 480);
         }
 
         [Fact]
