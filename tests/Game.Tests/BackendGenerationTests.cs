@@ -88,7 +88,7 @@ namespace Game.Tests
                     await Start(Idea("First in line"));
                     await Start(Idea("Second in line"));
                     var jobId = await Start(idea);
-                    await UniTask.WaitUntil(() => ready != null).Timeout(TimeSpan.FromSeconds(40));
+                    await UniTask.WaitUntil(() => ready != null).Timeout(TimeSpan.FromSeconds(40), DelayType.Realtime);
                     var loaded = await GamePersistenceClient.LoadGameDefinition(ready.GameId);
                     var after = await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend();
                     return (seen.Where(m => m.StartsWith(jobId)).Select(m => m.Substring(jobId.Length + 1)).Distinct().ToList(), loaded, after.creditsSpent - spent, after.gamesCreated - games);
@@ -145,7 +145,7 @@ namespace Game.Tests
                 {
                     jobId = await Start(idea);
                     await Credits(-100000);
-                    await UniTask.WaitUntil(() => failed != null).Timeout(TimeSpan.FromSeconds(20));
+                    await UniTask.WaitUntil(() => failed != null).Timeout(TimeSpan.FromSeconds(20), DelayType.Realtime);
                     return failed;
                 }
                 finally
@@ -192,7 +192,7 @@ namespace Game.Tests
                 try
                 {
                     await BackendGenerationClient.CheckAndResumeActiveGeneration();
-                    await UniTask.WaitUntil(() => done != null).Timeout(TimeSpan.FromSeconds(20));
+                    await UniTask.WaitUntil(() => done != null).Timeout(TimeSpan.FromSeconds(20), DelayType.Realtime);
                     return (title, done == (string)earlier["gameId"]);
                 }
                 finally

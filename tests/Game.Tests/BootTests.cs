@@ -39,7 +39,7 @@ namespace Game.Tests
                 OnLoop(async () =>
                 {
                     SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(BackendAuthProvider)), SceneLoader.Root(typeof(BasicBackendAuthConnection)) });
-                    await UniTask.WaitUntil(() => mismatches > 0).Timeout(TimeSpan.FromSeconds(20));
+                    await UniTask.WaitUntil(() => mismatches > 0).Timeout(TimeSpan.FromSeconds(20), DelayType.Realtime);
                     return 0;
                 });
             }
@@ -71,7 +71,7 @@ namespace Game.Tests
                 OnLoop(async () =>
                 {
                     SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(BackendAuthProvider)), SceneLoader.Root(typeof(BasicBackendAuthConnection)) });
-                    await UniTask.WaitUntil(() => unreachable > 0).Timeout(TimeSpan.FromSeconds(20));
+                    await UniTask.WaitUntil(() => unreachable > 0).Timeout(TimeSpan.FromSeconds(20), DelayType.Realtime);
                     return 0;
                 });
             }
@@ -140,7 +140,7 @@ namespace Game.Tests
                     UnityEngine.Object.Destroy(earlier.gameObject);
 
                     var roots = SceneLoader.CreateRoots(Program.MainScene);
-                    await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
+                    await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
                     var loaded = (PlayerManager.Obj.CurrentPlayer, AIManager.Obj.Switchboard, AIManager.Obj.AzureSpeechClient);
 
                     // Closes the hub connections, so that the backend stand-in stops at once.

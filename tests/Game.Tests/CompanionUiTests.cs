@@ -130,7 +130,7 @@ namespace Game.Tests
             HostServicesInstaller.Install();
             PelnoRo.CoreServices.UI = null;
             const string idea = "A mystery in a lighthouse during a storm";
-            static UniTask Do(Func<string> act) => UniTask.WaitUntil(() => act() is var r && (r.StartsWith("clicked") || r.StartsWith("typed"))).Timeout(TimeSpan.FromSeconds(30));
+            static UniTask Do(Func<string> act) => UniTask.WaitUntil(() => act() is var r && (r.StartsWith("clicked") || r.StartsWith("typed"))).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
             try
             {
                 var (script, title, cost) = OnLoop(async () =>
@@ -146,21 +146,21 @@ namespace Game.Tests
                     var roots = SceneLoader.CreateRoots(Program.MainScene);
                     try
                     {
-                        await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
+                        await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
                         await UniTask.Delay(1000);
                         Assert.StartsWith("clicked", HostUi.ClickElement("playbutton"));
-                        await UniTask.WaitUntil(() => PlayerSpeechUI.Obj.Features.HasFlag(PlayerSpeechFeatures.GameGeneration)).Timeout(TimeSpan.FromSeconds(60));
+                        await UniTask.WaitUntil(() => PlayerSpeechUI.Obj.Features.HasFlag(PlayerSpeechFeatures.GameGeneration)).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
                         foreach (var said in new[] { idea, "My grandfather Tom keeps the lamp burning" })
                         {
                             await Do(() => HostUi.TypeInto("inputField", said));
                             await Do(() => HostUi.ClickElement("sendButton"));
-                            await UniTask.WaitUntil(() => CompanionManager.Obj.CompanionData.GetScript()?.Contains(said) == true).Timeout(TimeSpan.FromSeconds(30));
+                            await UniTask.WaitUntil(() => CompanionManager.Obj.CompanionData.GetScript()?.Contains(said) == true).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                         }
                         await Do(() => HostUi.ClickElement("generateButton"));
                         await Do(() => HostUi.TypeInto("popup-input", "Ida"));
                         await Do(() => HostUi.ClickElement("popup-no"));
                         await Do(() => HostUi.ClickElement("continue-btn"));
-                        await UniTask.WaitUntil(() => GameProposalUI.Obj.isActiveAndEnabled).Timeout(TimeSpan.FromSeconds(30));
+                        await UniTask.WaitUntil(() => GameProposalUI.Obj.isActiveAndEnabled).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                         var root = GameProposalUI.Obj.GetComponent<UIDocument>().rootVisualElement;
                         return (CompanionManager.Obj.CompanionData.GetScript(), root.Q<Label>("game-title").text, root.Q<Label>("accept-cost").text);
                     }

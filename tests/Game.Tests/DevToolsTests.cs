@@ -46,7 +46,7 @@ namespace Game.Tests
                         Assert.True(await earlier.InteractiveLoginAsync());
                         UnityEngine.Object.Destroy(earlier.gameObject);
                         var made = SceneLoader.CreateRoots(Program.MainScene);
-                        await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60));
+                        await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
                         // SwitchboardSync skips a config it already applied in this process (an earlier test's backend
                         // sends the same one), so this scene's AIManager gets it as a first push would give it.
                         var json = await BackendUtils.GetAsync<string>("switchboard/client-config");
@@ -130,7 +130,7 @@ namespace Game.Tests
             int after = OnLoop(async () =>
             {
                 await HostEditor.Menu("PlayerManagerTest \"Add changeCreditAmount Credits\"");
-                await UniTask.WaitUntil(() => PlayerManager.Obj.CurrentPlayer.availableCredits != before).Timeout(TimeSpan.FromSeconds(20));
+                await UniTask.WaitUntil(() => PlayerManager.Obj.CurrentPlayer.availableCredits != before).Timeout(TimeSpan.FromSeconds(20), DelayType.Realtime);
                 return PlayerManager.Obj.CurrentPlayer.availableCredits;
             });
 
@@ -162,9 +162,9 @@ namespace Game.Tests
             var shown = OnLoop(async () =>
             {
                 await HostEditor.Menu("SplatTestController");
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("Backend: signed in.")).Timeout(TimeSpan.FromSeconds(20));
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("Backend: signed in.")).Timeout(TimeSpan.FromSeconds(20), DelayType.Realtime);
                 HostConsole.Execute("click Sync account");
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("Sync complete")).Timeout(TimeSpan.FromSeconds(30));
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("Sync complete")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 var ui = HostUi.Describe();
                 UnityEngine.Object.Destroy(UnityEngine.Object.FindObjectOfType<Splats.SplatTestController>().gameObject);
                 return ui;

@@ -113,7 +113,7 @@ namespace Game.Tests
                 Assert.Contains("typed", HostUi.TypeInto("The Clock Shop", "The Clockmaker's Shop"));
                 await Frames();
                 Assert.Contains("clicked", Click("save-btn"));
-                await UniTask.WaitUntil(() => OnServer(id)?.Contains("The Clockmaker's Shop") == true).Timeout(TimeSpan.FromSeconds(20));
+                await UniTask.WaitUntil(() => OnServer(id)?.Contains("The Clockmaker's Shop") == true).Timeout(TimeSpan.FromSeconds(20), DelayType.Realtime);
                 return id;
             });
 
@@ -161,7 +161,7 @@ namespace Game.Tests
                 Assert.Contains("clicked", Click("Regenerate Downstream"));
                 await Frames();
                 Assert.Contains("clicked", Click("Regenerate"));
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("regeneration failed")).Timeout(TimeSpan.FromSeconds(20));
+                await UniTask.WaitUntil(() => HostUi.Describe().Contains("regeneration failed")).Timeout(TimeSpan.FromSeconds(20), DelayType.Realtime);
                 Assert.Contains("clicked", Click("OK"));
                 return (balance, Singleton<PlayerManager>.Obj.CurrentPlayer.availableCredits, true);
             });

@@ -40,7 +40,7 @@ namespace Game.Tests
                 GameFlow.ChangeMode(GameModeType.LOADED);
                 await GameManager.Obj.StartGame(room, game);
                 GameManager.Obj.GameFadedIn(room, game);
-                await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized && !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(180));
+                await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized && !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(180), DelayType.Realtime);
                 var completing = fastForward ? StepCompleter.FastForwardSteps(new[] { cast.First }) : StepCompleter.Complete(cast.First, false).ContinueWith(ok => ok ? 1 : 0);
                 await UniTask.DelayFrame(2);
                 var until = Time.realtimeSinceStartup + 120;

@@ -73,7 +73,7 @@ namespace Game.Tests
                     await UniTask.WaitUntil(() => failed).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                     if (UIInterface.PopupOk != null) // the popup stays open for any later test's `popup-ok` unless answered
                     {
-                        await UniTask.WaitUntil(() => HostUi.Describe().Contains("Purchase Not Completed")).Timeout(TimeSpan.FromSeconds(10));
+                        await UniTask.WaitUntil(() => HostUi.Describe().Contains("Purchase Not Completed")).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
                         Assert.StartsWith("clicked", HostUi.ClickElement("popup-ok"));
                     }
                     var player = await PlayerManager.Obj.FetchPlayerFromBackend();

@@ -34,7 +34,7 @@ namespace Game.Tests
             try
             {
                 SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(BackendAuthProvider)), SceneLoader.Root(typeof(BasicBackendAuthConnection)) });
-                await UniTask.WaitUntil(() => failures > 0).Timeout(TimeSpan.FromSeconds(20));
+                await UniTask.WaitUntil(() => failures > 0).Timeout(TimeSpan.FromSeconds(20), DelayType.Realtime);
             }
             finally { BasicBackendAuthConnection.LoginFailed -= onFailed; }
             Assert.True(await Singleton<BackendAuthProvider>.Obj.InteractiveLoginAsync());
@@ -251,7 +251,7 @@ namespace Game.Tests
             var (images, votes) = WithSignedInBackend(async () =>
             {
                 var result = await KeyImage(ImageSwitchboard(geminiTimeoutMinutes: 0f));
-                await UniTask.WaitUntil(() => AISwitchboard.GetDemotionLog().Any(d => d.Provider == "Gemini:Flash")).Timeout(TimeSpan.FromSeconds(10));
+                await UniTask.WaitUntil(() => AISwitchboard.GetDemotionLog().Any(d => d.Provider == "Gemini:Flash")).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
                 string votesJson = null;
                 for (int i = 0; i < 50 && (votesJson == null || !votesJson.Contains("Gemini:Flash")); i++)
                 {

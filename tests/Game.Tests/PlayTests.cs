@@ -43,7 +43,7 @@ namespace Game.Tests
             GameFlow.ChangeMode(GameModeType.LOADED);
             await GameManager.Obj.StartGame(room, game);
             GameManager.Obj.GameFadedIn(room, game);
-            await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized).Timeout(TimeSpan.FromSeconds(600));
+            await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized).Timeout(TimeSpan.FromSeconds(600), DelayType.Realtime);
             return game;
         }
 
@@ -54,7 +54,7 @@ namespace Game.Tests
             {
                 var parts = line.Split(' ', 3);
                 var what = parts[0] == "type" ? parts[1] : parts[1] + (parts.Length > 2 ? " " + parts[2] : "");
-                await UniTask.WaitUntil(() => HostUi.Find(what, parts[0] == "type") != null).Timeout(TimeSpan.FromSeconds(60));
+                await UniTask.WaitUntil(() => HostUi.Find(what, parts[0] == "type") != null).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
                 HostConsole.Execute(line);
                 await UniTask.DelayFrame(2);
             }
@@ -76,10 +76,10 @@ namespace Game.Tests
                     if (HostUi.Find("▼ Game", false) == null) await Host("click ► Game");
                     if (HostUi.Find("▼ Gameplay", false) == null) await Host("click ► Gameplay");
                     await Host("click Complete Up To Step", $"type popup-dropdown {final.Name}", "click popup-yes");
-                    await UniTask.WaitUntil(() => final.Open).Timeout(TimeSpan.FromSeconds(90));
+                    await UniTask.WaitUntil(() => final.Open).Timeout(TimeSpan.FromSeconds(90), DelayType.Realtime);
                     await Host("click Give Hint", "type popup-dropdown 2 - Moderate", "click popup-yes");
                     await UniTask.DelayFrame(30);
-                    await UniTask.WaitUntil(() => !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(90));
+                    await UniTask.WaitUntil(() => !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(90), DelayType.Realtime);
                     Assert.Contains("SpeechBubble", HostUi.Describe());
                     while (!completed && GameplayStepsManager.HintableOpenSteps.FirstOrDefault() is AIStep open)
                     {
@@ -103,12 +103,12 @@ namespace Game.Tests
             {
                 var game = await GenerateAndStart(KeyIdea());
                 var step = game.Steps.Single(s => s.Verb is PickUpVerb { Target: "brass_key" });
-                await UniTask.WaitUntil(() => step.Open && !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(120));
+                await UniTask.WaitUntil(() => step.Open && !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(120), DelayType.Realtime);
                 // The player stands beside the key, as the walk there leaves them, and picks it up as the action menu's Pick Up does.
                 var (key, player) = (GameManager.Obj.NameToObject["brass_key"], RoomManager.Obj.Player.transform);
                 player.position = new Vector3(key.transform.position.x + 0.6f, player.position.y, key.transform.position.z);
                 await ItemController.Obj.PickUpItem(key.gameObject);
-                await UniTask.WaitUntil(() => step.Complete).Timeout(TimeSpan.FromSeconds(120));
+                await UniTask.WaitUntil(() => step.Complete).Timeout(TimeSpan.FromSeconds(120), DelayType.Realtime);
                 await GameFlow.ActionQueue.Enqueue(() => UniTask.CompletedTask, "played");
                 return (step, RoomManager.Obj.Player.Inventory.Select(i => (string)i).ToList());
             }, PlayScene, 480);

@@ -17,7 +17,7 @@ namespace Game.Tests
         static async UniTask<List<string>> Talk(PelnoRoObj npc, string line)
         {
             SpeechController.Obj.StartDialog(npc.gameObject);
-            await UniTask.WaitUntil(() => PlayerSpeechUI.Obj.IsOpen()).Timeout(TimeSpan.FromSeconds(30));
+            await UniTask.WaitUntil(() => PlayerSpeechUI.Obj.IsOpen()).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
             Assert.StartsWith("typed", HostUi.TypeInto("inputField", line));
             Assert.StartsWith("clicked", HostUi.ClickElement("Send"));
             var shown = new List<string>();
@@ -25,11 +25,11 @@ namespace Game.Tests
             {
                 shown.AddRange(HostUi.Describe().Split('\n').SkipWhile(l => !l.Contains("SpeechBubble")).Where(l => l.Contains("Text #Text")).Except(shown));
                 return shown.Count > 1 && !SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles() && !AIManager.Obj.GameplayLLM.IsDoingStuff;
-            }).Timeout(TimeSpan.FromSeconds(60));
+            }).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
             HostConsole.Execute("key Escape");
-            await UniTask.WaitUntil(() => !PlayerSpeechUI.Obj.IsOpen() && GameState.InteractTargetObj == null).Timeout(TimeSpan.FromSeconds(10));
+            await UniTask.WaitUntil(() => !PlayerSpeechUI.Obj.IsOpen() && GameState.InteractTargetObj == null).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
             await UniTask.DelayFrame(2);
-            await UniTask.WaitUntil(() => !GameFlow.ActionQueue.IsBusy && !AIManager.Obj.GameplayLLM.IsDoingStuff).Timeout(TimeSpan.FromSeconds(60));
+            await UniTask.WaitUntil(() => !GameFlow.ActionQueue.IsBusy && !AIManager.Obj.GameplayLLM.IsDoingStuff).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
             return shown;
         }
 
@@ -38,7 +38,7 @@ namespace Game.Tests
         {
             int quiet = 0;
             await UniTask.WaitUntil(() => (GameFlow.ActionQueue.HasPendingActions || GameFlow.ActionQueue.IsBusy || SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles()
-                || AIManager.Obj.GameplayLLM.IsDoingStuff ? quiet = 0 : ++quiet) > 120).Timeout(TimeSpan.FromSeconds(120));
+                || AIManager.Obj.GameplayLLM.IsDoingStuff ? quiet = 0 : ++quiet) > 120).Timeout(TimeSpan.FromSeconds(120), DelayType.Realtime);
         }
 
         /// <summary>Plays <paramref name="work"/> in the play scene from sign-in; the scene's speech tools register with this run's AI clients.</summary>
@@ -92,7 +92,7 @@ namespace Game.Tests
                 Character(new AIStoryCharacterNPC { Name = "ida" }, -3);
                 RoomManager.RoomInitialized.Reset();
                 RoomManager.RoomInitialized.Initialize();
-                await UniTask.WaitUntil(() => calm.Open && ask.Open).Timeout(TimeSpan.FromSeconds(10));
+                await UniTask.WaitUntil(() => calm.Open && ask.Open).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
                 await Talk(bram, "Good evening to you, old sailor.");
                 var afterGreeting = calm.Open;
                 var retry = HostUi.Describe();
