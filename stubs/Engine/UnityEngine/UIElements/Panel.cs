@@ -51,11 +51,14 @@ namespace UnityEngine.UIElements
         /// <summary>Theme used when the panel settings name none (Resources/UI/DefaultTheme.uss), as a project's default runtime theme.</summary>
         public const string DefaultThemePath = "UI/DefaultTheme";
 
+        /// <summary>The default theme, loaded once: every resolved style asks for it, and a load lists its folder on disk.</summary>
+        private static StyleSheet s_DefaultTheme;
+
         internal IEnumerable<StyleSheet> ThemeSheets
         {
             get
             {
-                var theme = (StyleSheet)Owner?.panelSettings?.themeStyleSheet ?? Resources.Load<StyleSheet>(DefaultThemePath);
+                var theme = (StyleSheet)Owner?.panelSettings?.themeStyleSheet ?? (s_DefaultTheme ??= Resources.Load<StyleSheet>(DefaultThemePath));
                 if (theme != null) yield return theme;
             }
         }
