@@ -147,8 +147,7 @@ namespace Game.Tests
                     try
                     {
                         await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
-                        await UniTask.Delay(1000);
-                        Assert.StartsWith("clicked", HostUi.ClickElement("playbutton"));
+                        await Do(() => HostUi.ClickElement("playbutton"));
                         await UniTask.WaitUntil(() => PlayerSpeechUI.Obj.Features.HasFlag(PlayerSpeechFeatures.GameGeneration)).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
                         foreach (var said in new[] { idea, "My grandfather Tom keeps the lamp burning" })
                         {

@@ -515,7 +515,7 @@ namespace Game.Tests
                 bool sh = UI.NewUI.LevelUp.LevelUpCelebrationUI.IsShowing && HostUi.Describe().Contains("Continue");
                 HostUi.ClickElement("Continue");
                 await Until(() => !UI.NewUI.LevelUp.LevelUpCelebrationUI.IsShowing);
-                await UniTask.Delay(200);
+                await Until(() => Singleton<PlayerManager>.Obj.CurrentPlayer.pendingLevelUpFrom == 0); // the dismissal's clear is sent without being awaited
                 return (player.pendingLevelUpFrom, r, sh, (await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend()).pendingLevelUpFrom);
             });
             Assert.True(pending > 0);
