@@ -183,13 +183,13 @@ namespace Game.Tests
         [Fact]
         public void AConfirmedIdeaIsGeneratedTitledBuiltPlayedReplayedThenTheCompanionReturns()
         {
-            var (title, completed, replayed, cast, feedback, gameId, mode) = FromTheStart((_, _, _) => { }, async () =>
+            var (title, completed, replayed, (first, cast), feedback, gameId, mode) = FromTheStart((_, _, _) => { }, async () =>
             {
                 await ConfirmIdea();
                 await Until(() => TitleUI.Obj.StartButton.gameObject.activeInHierarchy);
                 var title = HostUi.Describe();
                 var gameId = AIGameDefinition.CurrentGameId;
-                var (completed, _) = await StartAndPlayToTheEnd();
+                var (completed, first) = await StartAndPlayToTheEnd();
 
                 Assert.StartsWith("clicked", HostUi.ClickElement("replayButton"));
                 await Until(() => TitleUI.Obj.StartButton.gameObject.activeInHierarchy, 120);
@@ -204,12 +204,13 @@ namespace Game.Tests
                 var feedback = HostUi.Describe();
                 HostUi.ClickElement("cancel-btn");
                 await UniTask.WaitUntil(() => CompanionManager.Obj.ForgeConversationStartTime > entered).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
-                return (title, completed, replayed, cast, feedback, gameId, GameFlow.CurrentMode);
+                return (title, completed, replayed, (first, cast), feedback, gameId, GameFlow.CurrentMode);
             }, seconds: 600);
             Assert.Contains("#StartButton", title);
             Assert.Contains("#replayButton", completed);
             Assert.Equal(gameId, replayed);
-            Assert.Equal(new[] { "ada (player) placed=True shown=True skinned=True", "bram placed=True shown=True skinned=True" }, cast);
+            Assert.Equal(new[] { "ada (player) placed=True shown=True skinned=True", "bram placed=True shown=True skinned=True" }, first);
+            Assert.Equal(first, cast);
             Assert.Contains("#submit-btn", feedback);
             Assert.Equal(GameModeType.LOADING, mode);
         }

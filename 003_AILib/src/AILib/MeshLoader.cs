@@ -143,8 +143,9 @@ namespace AILib {
         ) {
             // The key is the absolute path with forward slashes, so relative and backslash
             // spellings of one file share a single entry. PreLoad must build the key the same way
-            // or it will never see a hit.
-            string cacheKey = Path.GetFullPath(meshPath).Replace("\\", "/");
+            // or it will never see a hit. A character's parse (skinned) and an object's (collider) of
+            // one path are kept apart: a rigger writes the rigged GLB over the mesh step's file.
+            string cacheKey = Path.GetFullPath(meshPath).Replace("\\", "/") + (isCharacter ? "|character" : "");
             if (_parseCache.TryGetValue(cacheKey, out var cached) && cached != null) {
                 // Instantiate() detaches and sets hideFlags = None on the copy, so always clean after.
                 var candidate = UnityEngine.Object.Instantiate(cached);
@@ -483,7 +484,7 @@ namespace AILib {
         /// Safe to call repeatedly — silently skips if already cached.
         /// </summary>
         public static async UniTask PreLoad(string meshPath, bool isCharacter) {
-            string cacheKey = Path.GetFullPath(meshPath).Replace("\\", "/");
+            string cacheKey = Path.GetFullPath(meshPath).Replace("\\", "/") + (isCharacter ? "|character" : "");
             // This skips only paths that are already cached. A preload that overlaps a regular
             // load still parses the file a second time.
             if (_parseCache.ContainsKey(cacheKey)) return;
