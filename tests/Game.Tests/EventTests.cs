@@ -14,7 +14,8 @@ namespace Game.Tests
     public class EventTests
     {
         /// <summary>The generated game's room and people, and two of its first steps: completing <see cref="First"/> opens <see cref="Next"/>;
-        /// <see cref="Door"/> is the room's way out (its first portal, as an exit takes it, else the object farthest from the first character made one).</summary>
+        /// <see cref="Door"/> is the room's way out (its first portal, as an exit takes it, else the object farthest from the first character made one:
+        /// copies of an object share its visual, so the exit takes the first of them).</summary>
         record Cast(UnityRoom Room, PelnoRoObj Player, List<PelnoRoObj> Npcs, AIStep First, AIStep Next, PelnoRoObj Door);
 
         /// <summary>Generates the lighthouse game and its room, lets <paramref name="arrange"/> give two steps their events as the generator
@@ -34,6 +35,7 @@ namespace Game.Tests
                     .Where(x => !x.IsCharacter && x.Placed && x.gameObject.activeInHierarchy && x.AIVisualObject != null)
                     .OrderBy(x => -VectorUtils.FlatDistance(x.transform.position, npcs[0].transform.position)).First();
                 door.AIVisualObject.ObjectType = ObjectType.Portal;
+                door = room.AllObjects.First(x => x.AIVisualObject?.ObjectType == ObjectType.Portal && x.Placed);
                 var cast = new Cast(room, people.Single(x => x.AIStory is AIStoryCharacterPlayer), npcs, open[0], open[1], door);
                 cast.Next.RequiresSteps = new List<string> { cast.First.Name };
                 arrange(cast);
@@ -95,9 +97,13 @@ namespace Game.Tests
             List<PelnoRoObj> things = null;
             string destroyed = null;
             var ambient = RenderSettings.ambientLight;
+            Vector3? walkEnd = null;
+            float closest = float.MaxValue;
+            (Vector3? walkEnd, float closest, float stop)? exit = null;
             Play(c =>
             {
                 StoryEvents(c);
+                c.Npcs[0].GetComponent<MoveController>().MovementStarting += to => (walkEnd, closest) = (to, VectorUtils.FlatDistance(c.Npcs[0].transform.position, to));
                 things = c.Room.AllObjects.Where(x => !x.IsCharacter && x.Placed && x.gameObject.activeInHierarchy && x != c.Door).Take(3).ToList();
                 destroyed = things[2].Name;
                 c.First.Events.AddRange(new[]
@@ -116,6 +122,8 @@ namespace Game.Tests
                 if (RenderSettings.ambientLight != ambient) See("dark");
                 if (c.Room.GetComponentsInChildren<RoomEffectProperties>().FirstOrDefault() is { } flood) floodTop = Math.Max(floodTop, flood.transform.position.y);
                 if (!c.Npcs[0].gameObject.activeSelf && !c.Npcs[0].Placed) See("left");
+                if (!c.Npcs[0].gameObject.activeSelf) exit ??= (walkEnd, closest, c.Npcs[0].GetComponent<UnityEngine.AI.NavMeshAgent>().stoppingDistance);
+                else if (walkEnd is { } to) closest = Math.Min(closest, VectorUtils.FlatDistance(c.Npcs[0].transform.position, to));
                 if (CutsceneManager.IsPlaying) See("cutscene");
                 if (things[0].GetComponentInChildren<EffectProperties>() != null) See("fire");
                 if (things[1].GetComponentInChildren<ParticleSystem>()?.isEmitting == true) See("smoke");
@@ -129,6 +137,11 @@ namespace Game.Tests
                 Assert.Equal(ambient, RenderSettings.ambientLight);
                 Assert.Empty(c.Room.GetComponentsInChildren<RoomEffectProperties>());
                 Assert.False(CutsceneManager.IsPlaying);
+                // The leaving character walked to the door's approach (MoveTo's probes lie within a metre of its radius) and came within the
+                // stopping distance at which its move counts as arrived before it left.
+                var (end, near, stop) = exit.Value;
+                Assert.True(VectorUtils.FlatDistance(end.Value, c.Door.transform.position) <= Mathf.Max(BoundsUtils.GetBoundingRadius(c.Door.gameObject) + 1.1f, 2f), $"walked to {end} for {c.Door.Name} at {c.Door.transform.position}");
+                Assert.True(near <= stop + 0.01f, $"came within {near:F2} m of {end} (arrives within {stop:F2})");
             });
 
             Assert.Equal(new[] { "gutters", "dark", "left", "cutscene", "blazes", "fire", "smoke", "ship is close", "light it now", "burns at last", "the shutters" }, seen);

@@ -91,7 +91,8 @@ namespace UnityEngine.AI
         {
             if (!NavMesh.SamplePosition(newPosition, out var hit, 1f, areaMask)) return false;
             SimPos = hit.position;
-            if (transform != null) transform.position = hit.position + Vector3.up * baseOffset;
+            // As the engine's agent: with updatePosition off (the game's root-motion walkers) Warp moves the agent, not the transform.
+            if (updatePosition && transform != null) transform.position = hit.position + Vector3.up * baseOffset;
             ResetPath();
             return true;
         }
