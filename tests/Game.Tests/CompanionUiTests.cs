@@ -130,7 +130,9 @@ namespace Game.Tests
             HostServicesInstaller.Install();
             PelnoRo.CoreServices.UI = null;
             const string idea = "A mystery in a lighthouse during a storm";
-            static UniTask Do(Func<string> act) => UniTask.WaitUntil(() => act() is var r && (r.StartsWith("clicked") || r.StartsWith("typed"))).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+            // Tried every tenth frame: a look over the whole main scene's UI is costly, and one each frame slowed a loaded machine's frames,
+            // and with them the companion's game-time entrances, to ~14 a second.
+            static UniTask Do(Func<string> act) => UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && act() is var r && (r.StartsWith("clicked") || r.StartsWith("typed"))).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
             try
             {
                 var (script, title, cost) = OnLoop(async () =>
