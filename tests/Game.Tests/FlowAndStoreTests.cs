@@ -38,6 +38,11 @@ namespace Game.Tests
 
                     Assert.True(s.Host.MarkPurchasePaid(opened.Split('/').Last()));
                     await UniTask.WaitUntil(() => PlayerManager.Obj.CurrentPlayer.availableCredits != unpaid).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                    if (UIInterface.PopupOk != null) // the popup stays open for any later test's `popup-ok` unless answered
+                    {
+                        await UniTask.WaitUntil(() => HostUi.Describe().Contains("Purchase Complete")).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
+                        Assert.StartsWith("clicked", HostUi.ClickElement("popup-ok"));
+                    }
                     return (store.GetComponent<StripePurchaseProvider>() != null && store.IsIAPInitialized,
                         pack.creditAmount ?? 0, start, unpaid, PlayerManager.Obj.CurrentPlayer.availableCredits);
                 });
