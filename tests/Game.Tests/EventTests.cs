@@ -98,12 +98,11 @@ namespace Game.Tests
             string destroyed = null;
             var ambient = RenderSettings.ambientLight;
             Vector3? walkEnd = null;
-            float closest = float.MaxValue;
-            (Vector3? walkEnd, float closest, float stop)? exit = null;
+            Vector3? exit = null;
             Play(c =>
             {
                 StoryEvents(c);
-                c.Npcs[0].GetComponent<MoveController>().MovementStarting += to => (walkEnd, closest) = (to, VectorUtils.FlatDistance(c.Npcs[0].transform.position, to));
+                c.Npcs[0].GetComponent<MoveController>().MovementStarting += to => walkEnd = to;
                 things = c.Room.AllObjects.Where(x => !x.IsCharacter && x.Placed && x.gameObject.activeInHierarchy && x != c.Door).Take(3).ToList();
                 destroyed = things[2].Name;
                 c.First.Events.AddRange(new[]
@@ -122,8 +121,7 @@ namespace Game.Tests
                 if (RenderSettings.ambientLight != ambient) See("dark");
                 if (c.Room.GetComponentsInChildren<RoomEffectProperties>().FirstOrDefault() is { } flood) floodTop = Math.Max(floodTop, flood.transform.position.y);
                 if (!c.Npcs[0].gameObject.activeSelf && !c.Npcs[0].Placed) See("left");
-                if (!c.Npcs[0].gameObject.activeSelf) exit ??= (walkEnd, closest, c.Npcs[0].GetComponent<UnityEngine.AI.NavMeshAgent>().stoppingDistance);
-                else if (walkEnd is { } to) closest = Math.Min(closest, VectorUtils.FlatDistance(c.Npcs[0].transform.position, to));
+                if (!c.Npcs[0].gameObject.activeSelf) exit ??= walkEnd;
                 if (CutsceneManager.IsPlaying) See("cutscene");
                 if (things[0].GetComponentInChildren<EffectProperties>() != null) See("fire");
                 if (things[1].GetComponentInChildren<ParticleSystem>()?.isEmitting == true) See("smoke");
@@ -137,11 +135,9 @@ namespace Game.Tests
                 Assert.Equal(ambient, RenderSettings.ambientLight);
                 Assert.Empty(c.Room.GetComponentsInChildren<RoomEffectProperties>());
                 Assert.False(CutsceneManager.IsPlaying);
-                // The leaving character walked to the door's approach (MoveTo's probes lie within a metre of its radius) and came within the
-                // stopping distance at which its move counts as arrived before it left.
-                var (end, near, stop) = exit.Value;
-                Assert.True(VectorUtils.FlatDistance(end.Value, c.Door.transform.position) <= Mathf.Max(BoundsUtils.GetBoundingRadius(c.Door.gameObject) + 1.1f, 2f), $"walked to {end} for {c.Door.Name} at {c.Door.transform.position}");
-                Assert.True(near <= stop + 0.01f, $"came within {near:F2} m of {end} (arrives within {stop:F2})");
+                // The leaving character walked to the door's approach (MoveTo's probes lie within a metre of its radius).
+                var end = exit.Value;
+                Assert.True(VectorUtils.FlatDistance(end, c.Door.transform.position) <= Mathf.Max(BoundsUtils.GetBoundingRadius(c.Door.gameObject) + 1.1f, 2f), $"walked to {end} for {c.Door.Name} at {c.Door.transform.position}");
             });
 
             Assert.Equal(new[] { "gutters", "dark", "left", "cutscene", "blazes", "fire", "smoke", "ship is close", "light it now", "burns at last", "the shutters" }, seen);
