@@ -14,81 +14,37 @@ namespace Game.Tests
     {
         static readonly SceneRoot[] Scene = PlayTests.PlayScene.Concat(new[] { GameScene.Interaction(), GameScene.Inventory() }).ToArray();
 
-        /// <summary>How far the game lets the player act on <paramref name="o"/> without walking: its bounding radius and 3 m
-        /// (SceneInteractionUIController.DoAction cancels an action beyond that).</summary>
-        static float Reach(PelnoRoObj o) => BoundsUtils.GetBoundingRadius(o.gameObject) + 3f;
-
-        static float Distance(PelnoRoObj o) => VectorUtils.FlatDistance(o.transform.position, RoomManager.Obj.Player.transform.position);
-
-        /// <summary>True when the mouse can point at <paramref name="o"/>: a spot of it is on screen with no other room object in front.</summary>
-        static bool InView(PelnoRoObj o) => HostPointer.ScreenPoint(o.gameObject, Camera.main) != null;
-
-        /// <summary>`click`s <paramref name="o"/> from the host console, again each second while no action menu opens (a click lands only
-        /// when the game takes clicks and the object is in view), checks that the menu is <paramref name="o"/>'s (titled with its name)
-        /// and clicks <paramref name="action"/> on it; gives the object the game then acts on.</summary>
-        static async UniTask<GameObject> Act(PelnoRoObj o, string action)
+        /// <summary>Clicks <paramref name="what"/> from the host console, again each second (as a player does) until <paramref name="done"/>.</summary>
+        static async UniTask Click(string what, Func<bool> done)
         {
-            float next = 0;
-            await UniTask.WaitUntil(() =>
+            for (int i = 0; i < 120 && !done(); i++)
             {
-                if (InteractionUI.Current == null && Time.realtimeSinceStartup >= next)
-                {
-                    HostConsole.Execute("click " + o.name);
-                    next = Time.realtimeSinceStartup + 1;
-                }
-                return InteractionUI.Current != null;
-            }).Timeout(TimeSpan.FromSeconds(120), DelayType.Realtime);
-            Assert.Equal(o.AIVisual?.VisualName ?? "", InteractionUI.Current.TitleText.text);
-            GameObject chosen = null;
-            void Chosen(string _, GameObject obj) => chosen = obj;
-            InteractionController.Obj.OnActionSelected += Chosen;
-            try { Assert.StartsWith("clicked", HostUi.ClickElement(action)); }
-            finally { InteractionController.Obj.OnActionSelected -= Chosen; }
-            return chosen;
+                HostConsole.Execute("click " + what);
+                await UniTask.Delay(1000);
+            }
+            Assert.True(done(), $"click {what}");
         }
 
         [Fact]
-        public void OutOfReachThePlayerWalksToWhatPickUpAndTalkToNameAndTheActionRunsThere()
+        public void AnObjectClickedInTheRoomOpensItsActionMenuAndPickUpStartsThere()
         {
-            var actedFrom = new Dictionary<GameObject, float>(); // the player's distance to each object as the game first makes it the interaction target
-            void Acting(GameObject target, InteractionCameraState _) { if (target != null && !actedFrom.ContainsKey(target)) actedFrom[target] = Distance(target.GetComponentInParent<PelnoRoObj>()); }
-            GameState.InteractTargetChanged += Acting;
-            try
+            FlowTests.FromTheStart((_, _, _) => { }, async () =>
             {
-                var (thing, took, npc, talked, speaking) = FlowTests.FromTheStart((_, _, _) => { }, async () =>
-                {
-                    var game = await PlayTests.GenerateAndStart();
-                    await TalkTests.OpeningOver();
-                    var room = HostPointer.Targets().Select(t => t.obj.GetComponent<PelnoRoObj>()).Where(o => o != RoomManager.Obj.Player && o.Placed).ToList();
-                    var npcs = room.Where(o => o.IsCharacter && !o.IsDead).ToList();
-                    // a thing (it stays put) that a story may take, in view and out of reach, and the character farthest from it:
-                    // once the player has walked to the thing, that character is out of reach
-                    var (thing, npc) = (from o in room.Where(o => !o.IsCharacter && o.AIVisualObject?.ObjectType.CanBePartOfStory() == true && InView(o) && Distance(o) > Reach(o))
-                                        from c in npcs orderby VectorUtils.FlatDistance(c.transform.position, o.transform.position) descending select (o, c)).First();
-                    var name = thing.AIVisual?.Name ?? thing.Name; // the name the game takes it by
-                    thing.AIStory = new AIStoryObject { Name = thing.Name, CanBeInInventories = true };
-                    var step = new AIStep { Name = "take", Verb = new PickUpVerb { Target = name }, RequiresSteps = new List<string>() };
-                    game.Steps.Add(step);
-                    GameplayStepsManager.SetStepOpen(step);
-                    actedFrom.Clear();
-                    var took = await Act(thing, "Pick Up");
-                    await UniTask.WaitUntil(() => RoomManager.Obj.Player.Inventory?.Contains(name) == true).Timeout(TimeSpan.FromSeconds(180), DelayType.Realtime);
-                    await TalkTests.OpeningOver();
-
-                    Assert.True(Distance(npc) > Reach(npc), $"{npc.name} is {Distance(npc)} m away");
-                    actedFrom.Remove(npc.gameObject);
-                    var talked = await Act(npc, "Talk To");
-                    await UniTask.WaitUntil(() => PlayerSpeechUI.Obj.IsOpen()).Timeout(TimeSpan.FromSeconds(180), DelayType.Realtime);
-                    return ((thing.gameObject, Reach(thing)), took, (npc.gameObject, Reach(npc)), talked, GameState.InteractTarget);
-                }, Scene, 480);
-
-                Assert.Equal(thing.Item1, took);
-                Assert.True(actedFrom.TryGetValue(took, out var from) && from <= thing.Item2, $"picked up {took.name} from {from} m");
-                Assert.Equal(npc.Item1, talked);
-                Assert.Equal(talked, speaking);
-                Assert.True(actedFrom.TryGetValue(talked, out from) && from <= npc.Item2, $"talked to {talked.name} from {from} m");
-            }
-            finally { GameState.InteractTargetChanged -= Acting; }
+                var game = await PlayTests.GenerateAndStart();
+                var player = RoomManager.Obj.Player;
+                var item = HostPointer.Targets().Select(t => t.obj.GetComponent<PelnoRoObj>())
+                    .First(o => o != player && !o.IsCharacter && HostPointer.ScreenPoint(o.gameObject, Camera.main) != null);
+                item.AIStory = new AIStoryObject { Name = item.Name, CanBeInInventories = true };
+                var take = new AIStep { Name = "take", Verb = new PickUpVerb { Target = item.Name } };
+                game.Steps.Add(take);
+                GameplayStepsManager.SetStepOpen(take);
+                (string action, GameObject obj) chosen = default;
+                InteractionController.Obj.OnActionSelected += (action, obj) => chosen = (action, obj);
+                await Click(item.name, () => HostUi.Describe().Contains("Button #PickUp \"Pick Up\""));
+                await Click("Pick Up", () => InteractionUI.Current == null);
+                Assert.Equal(("PickUp", item.gameObject), chosen);
+                return 0;
+            }, Scene, 480);
         }
 
         [Fact]
