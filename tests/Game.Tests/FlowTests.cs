@@ -74,9 +74,9 @@ namespace Game.Tests
         {
             var (mode, popup, credits, pending) = FromTheStart((host, player, _) => host.GrantPoolCredits(player, 25), async () =>
             {
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 Assert.StartsWith("clicked", HostUi.ClickElement("playbutton"));
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("Free Credits!")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("Free Credits!")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 var shown = HostUi.Describe();
                 Assert.StartsWith("clicked", HostUi.ClickElement("popup-ok"));
                 await UniTask.WaitUntil(() => PlayerManager.Obj.CurrentPlayer?.pendingPoolGrantMessage == null).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
@@ -99,12 +99,12 @@ namespace Game.Tests
                 host.SetPlayerFlags(player, false, false);
             }, async () =>
             {
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 HostUi.ClickElement("playbutton");
                 await UniTask.WaitUntil(() => GameCreationLimitTracker.Obj.Limit != null && CompanionManager.Obj.CompanionInit.Initialized).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 var idea = new GamePrompt { GameTitle = "The Clockmaker's Last Hour", Room = "A cluttered clock shop" };
                 CompanionManager.Obj.GenerationStartedEvent.Invoke(idea);
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("Creation Limit")).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("Creation Limit")).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
                 var shown = HostUi.Describe();
                 HostUi.ClickElement("popup-ok");
                 return (shown, idea.GenerationStatus);
@@ -119,13 +119,13 @@ namespace Game.Tests
         {
             var (feedback, before, after, mode) = FromTheStart((_, _, _) => { }, async () =>
             {
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 HostUi.ClickElement("playbutton");
                 await UniTask.WaitUntil(() => CompanionManager.Obj.CompanionInit.Initialized).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 var entered = CompanionManager.Obj.ForgeConversationStartTime;
                 GameFlow.ChangeMode(GameModeType.LOADED);
                 GameManager.GameExitEvent.Invoke();
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#cancel-btn")).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("#cancel-btn")).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
                 var shown = HostUi.Describe();
                 Assert.StartsWith("clicked", HostUi.ClickElement("cancel-btn"));
                 await UniTask.WaitUntil(() => CompanionManager.Obj.ForgeConversationStartTime > entered).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
@@ -155,7 +155,7 @@ namespace Game.Tests
         /// <summary>Enters the companion and confirms <see cref="Idea"/> as the game to make, as the proposal's accept does.</summary>
         static async UniTask ConfirmIdea()
         {
-            await UniTask.WaitUntil(() => HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+            await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("#playbutton")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
             HostUi.ClickElement("playbutton");
             await UniTask.WaitUntil(() => CompanionManager.Obj.CompanionInit.Initialized).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
             CompanionManager.Obj.CompanionData.GamePrompt = Idea();
@@ -198,9 +198,9 @@ namespace Game.Tests
 
                 var entered = CompanionManager.Obj.ForgeConversationStartTime;
                 Assert.StartsWith("clicked", HostUi.ClickElement("ReturnToForgeButton"));
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#cancel-btn") || PopupUI.AnyOpen).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("#cancel-btn") || PopupUI.AnyOpen).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 if (PopupUI.AnyOpen) HostUi.ClickElement("popup-no");
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("#cancel-btn")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("#cancel-btn")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 var feedback = HostUi.Describe();
                 HostUi.ClickElement("cancel-btn");
                 await UniTask.WaitUntil(() => CompanionManager.Obj.ForgeConversationStartTime > entered).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
@@ -221,7 +221,7 @@ namespace Game.Tests
             var (failure, first, second) = FromTheStart((host, _, _) => host.FailGenerations(1), async () =>
             {
                 await ConfirmIdea();
-                await UniTask.WaitUntil(() => HostUi.Describe().Contains("Generation Failed")).Timeout(TimeSpan.FromSeconds(120), DelayType.Realtime);
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("Generation Failed")).Timeout(TimeSpan.FromSeconds(120), DelayType.Realtime);
                 var shown = HostUi.Describe();
                 var first = AIGameDefinition.CurrentGameId;
                 Assert.StartsWith("clicked", HostUi.ClickElement("Retry"));
