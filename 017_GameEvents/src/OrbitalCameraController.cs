@@ -69,6 +69,7 @@ public class OrbitalCameraController : MonoBehaviour, ISubscriber
 
         orbitalCamera = GetComponent<CinemachineCamera>();
         orbitalFollow = GetComponent<CinemachineOrbitalFollow>();
+        (MinVerticalAngle, MaxVerticalAngle) = (orbitalFollow.VerticalAxis.Range.x, orbitalFollow.VerticalAxis.Range.y);
         inputController = GetComponent<CinemachineInputAxisController>();
 
         // Added at runtime if absent, so the clamp is always present.
