@@ -144,7 +144,7 @@ namespace Unity.Cinemachine
             var h = HorizontalAxis.Value * Mathf.Deg2Rad;
             var v = VerticalAxis.Value * Mathf.Deg2Rad;
             float r = Radius * RadialAxis.Value;
-            var offset = new Vector3(Mathf.Sin(h) * Mathf.Cos(v), Mathf.Sin(v), Mathf.Cos(h) * Mathf.Cos(v)) * -r;
+            var offset = new Vector3(-Mathf.Sin(h) * Mathf.Cos(v), Mathf.Sin(v), -Mathf.Cos(h) * Mathf.Cos(v)) * r; // a positive vertical angle is above the target
             var pivot = target.position + target.rotation * TargetOffset;
             state.RawPosition = pivot + Quaternion.Euler(0, 0, 0) * offset;
             state.RawOrientation = Quaternion.LookRotation((pivot - state.RawPosition).sqrMagnitude > 1e-6f ? pivot - state.RawPosition : Vector3.forward);
