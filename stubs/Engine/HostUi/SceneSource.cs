@@ -45,13 +45,15 @@ namespace UnityEngine
             if (colliders.Count == 0) return null;
             var b = colliders[0].bounds;
             foreach (var c in colliders.Skip(1)) b.Encapsulate(c.bounds);
-            var listed = Targets().Where(t => t.obj != null && t.obj.activeInHierarchy).Select(t => t.obj.transform).ToList();
+            var listed = new HashSet<Transform>(Targets().Where(t => t.obj != null && t.obj.activeInHierarchy).Select(t => t.obj.transform));
+            // A hit belongs to the nearest listed object above its collider, as a click takes it (a thing held by a character is its own).
+            Transform Owner(Transform t) { while (t != null && !listed.Contains(t)) t = t.parent; return t; }
             foreach (var f in new[] { Vector3.zero, new Vector3(0, .5f, 0), new Vector3(0, -.5f, 0), new Vector3(.5f, 0, .5f), new Vector3(-.5f, 0, -.5f), new Vector3(.5f, 0, -.5f), new Vector3(-.5f, 0, .5f) })
             {
                 var p = cam.WorldToScreenPoint(b.center + Vector3.Scale(b.extents, f * 1.6f));
                 if (p.z <= 0 || p.x < 0 || p.y < 0 || p.x > Screen.width || p.y > Screen.height) continue;
                 var first = Physics.RaycastAll(cam.ScreenPointToRay(p), cam.farClipPlane).OrderBy(h => h.distance)
-                    .Select(h => listed.FirstOrDefault(o => h.collider.transform.IsChildOf(o))).FirstOrDefault(o => o != null);
+                    .Select(h => Owner(h.collider.transform)).FirstOrDefault(o => o != null);
                 if (first == obj.transform) return p;
             }
             return null;
