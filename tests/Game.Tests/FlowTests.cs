@@ -73,6 +73,18 @@ namespace Game.Tests
             }
         }
 
+        /// <summary>Clicks OK until no popup titled <paramref name="title"/> is shown: a popup an earlier test left open lies under it and
+        /// takes the first OK.</summary>
+        static async UniTask Dismiss(string title)
+        {
+            for (int i = 0; i < 5 && HostUi.Describe().Contains(title); i++)
+            {
+                Assert.StartsWith("clicked", HostUi.ClickElement("popup-ok"));
+                await UniTask.DelayFrame(2);
+            }
+            Assert.DoesNotContain(title, HostUi.Describe());
+        }
+
         [Fact]
         public void AfterSignInTheStartEntersTheCompanionAndThePoolGrantPopupGrantsTheFreeCredits()
         {
@@ -82,7 +94,7 @@ namespace Game.Tests
                 Assert.StartsWith("clicked", HostUi.ClickElement("playbutton"));
                 await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("Free Credits!")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 var shown = HostUi.Describe();
-                Assert.StartsWith("clicked", HostUi.ClickElement("popup-ok"));
+                await Dismiss("Free Credits!");
                 await UniTask.WaitUntil(() => PlayerManager.Obj.CurrentPlayer?.pendingPoolGrantMessage == null).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
                 return (GameFlow.CurrentMode, shown, PlayerManager.Obj.CurrentPlayer.availableCredits, PlayerManager.Obj.CurrentPlayer.pendingPoolGrantMessage);
             });
@@ -110,7 +122,7 @@ namespace Game.Tests
                 CompanionManager.Obj.GenerationStartedEvent.Invoke(idea);
                 await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("Creation Limit")).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
                 var shown = HostUi.Describe();
-                HostUi.ClickElement("popup-ok");
+                await Dismiss("Creation Limit");
                 return (shown, idea.GenerationStatus);
             });
 

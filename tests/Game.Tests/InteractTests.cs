@@ -14,15 +14,27 @@ namespace Game.Tests
     {
         static readonly SceneRoot[] Scene = PlayTests.PlayScene.Concat(new[] { GameScene.Interaction(), GameScene.Inventory() }).ToArray();
 
-        /// <summary>Clicks <paramref name="what"/> from the host console, again each second (as a player does) until <paramref name="done"/>.</summary>
-        static async UniTask Click(string what, Func<bool> done)
+        /// <summary>`click`s <paramref name="what"/> from the host console once the room takes clicks (nothing queued, said or asked), again
+        /// every two seconds until <paramref name="done"/>. While the room object of that name is off screen or hidden behind others, the
+        /// player turns the camera with the on-screen stick instead (a thing in the inventory is clicked in the bar).</summary>
+        internal static async UniTask Click(string what, Func<bool> done)
         {
-            for (int i = 0; i < 120 && !done(); i++)
+            var until = DateTime.UtcNow.AddSeconds(240);
+            while (!done())
             {
-                HostConsole.Execute("click " + what);
-                await UniTask.Delay(1000);
+                Assert.True(DateTime.UtcNow < until, $"click {what}");
+                var obj = HostPointer.Targets().Select(t => t.obj).FirstOrDefault(o => o != null && o.activeInHierarchy && o.name == what && !o.GetComponent<PelnoRoObj>().InPlayerInventory);
+                if (obj != null && Camera.main != null && HostPointer.ScreenPoint(obj, Camera.main) == null)
+                {
+                    CameraJoystickUI.Value = Vector2.right;
+                    await UniTask.Delay(500);
+                    CameraJoystickUI.Value = Vector2.zero;
+                    continue;
+                }
+                if (GameFlow.Ready && !GameFlow.ActionQueue.HasPendingActions) HostConsole.Execute("click " + what);
+                var wait = DateTime.UtcNow.AddSeconds(2);
+                await UniTask.WaitUntil(() => done() || DateTime.UtcNow > wait);
             }
-            Assert.True(done(), $"click {what}");
         }
 
         [Fact]
