@@ -41,6 +41,11 @@ namespace Game.Tests
                         before(host, (string)Newtonsoft.Json.Linq.JObject.Parse(await http.GetStringAsync(host.BaseUrl + "/players/me"))["playerId"], http);
                     }
                     UnityEngine.Object.Destroy(earlier);
+                    // A room an earlier test left (built and never played, or not taken down) would stand in this test's room, its
+                    // characters in the way of this one's: the program starts with none.
+                    foreach (var left in UnityEngine.Object.FindObjectsByType<UnityRoom>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                        UnityEngine.Object.Destroy(left.gameObject);
+                    UnityEngine.AI.NavMesh.RemoveAllNavMeshData();
                     await UniTask.Yield();
                     AIManager.AiReady.Handlers += onReady;
                     roots = SceneLoader.CreateRoots(scene ?? Program.MainScene);

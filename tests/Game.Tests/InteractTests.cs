@@ -65,6 +65,7 @@ namespace Game.Tests
             var roots = SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(GameManager)), SceneLoader.Root(typeof(RoomManager)), SceneLoader.Root(typeof(InteractionController)) });
             var previous = UIInterface.DoShowInteractions;
             List<string> shown = null;
+            var made = new List<PelnoRoObj>(); // destroyed after, so no later test's room finds these by name
             UIInterface.DoShowInteractions = (options, _, _, _) => { shown = options.Select(o => o.Debug + (o.Gray ? " (gray)" : "")).ToList(); return new GameObject("menu"); };
             try
             {
@@ -74,6 +75,7 @@ namespace Game.Tests
                 PelnoRoObj Obj(AIStoryElementBase story, string visualName = null)
                 {
                     var o = new GameObject(story.Name, typeof(PelnoRoObj)).GetComponent<PelnoRoObj>();
+                    made.Add(o);
                     o.AIStory = story;
                     o.AIVisual = new AIVisualObject { Name = story.Name, VisualName = visualName };
                     GameManager.Obj.NameToObject[story.Name] = o;
@@ -102,7 +104,7 @@ namespace Game.Tests
             {
                 UIInterface.DoShowInteractions = previous;
                 GameState.SelectedItem = null;
-                foreach (var root in roots) UnityEngine.Object.Destroy(root);
+                foreach (var root in roots.Concat(made.Select(o => o.gameObject))) UnityEngine.Object.Destroy(root);
             }
         }
     }

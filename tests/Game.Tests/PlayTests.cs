@@ -4,6 +4,7 @@ using System.Linq;
 using AILib;
 using Backend;
 using Cysharp.Threading.Tasks;
+using Gameplay.GameFramework;
 using LanriNia;
 using UnityEngine;
 using Xunit;
@@ -96,30 +97,74 @@ namespace Game.Tests
             finally { GameFlow.GameCompletionEvent.Handlers -= onCompleted; }
         }
 
-        [Fact]
-        public void InAGameFromAnIdeaAboutFindingAKeyPickingTheKeyUpCompletesItsStep()
+        /// <summary>True when the action menu is open for <paramref name="obj"/> and offers <paramref name="action"/>.</summary>
+        static bool MenuOf(PelnoRoObj obj, string action) =>
+            InteractionUI.Current != null && InteractionUI.Current.TitleText.text == obj.AIVisual.VisualName && HostUi.Find(action, false) != null;
+
+        /// <summary>Waits until <paramref name="done"/>, failing with <paramref name="what"/> after two minutes.</summary>
+        static async UniTask Until(Func<bool> done, string what)
         {
-            var (step, held) = FlowTests.FromTheStart((_, _, _) => { }, async () =>
+            try { await UniTask.WaitUntil(done).Timeout(TimeSpan.FromSeconds(120), DelayType.Realtime); }
+            catch (TimeoutException) { Assert.Fail("waited for " + what); }
+        }
+
+        [Fact]
+        public void InAGameFromAnIdeaAboutFindingAKeyTheKeyIsPickedUpAndUsedOnTheChestByClicksAndTheGameIsPlayedToItsEnding()
+        {
+            bool completed = false, met = false;
+            Action onCompleted = () => completed = true;
+            Action<string> onMet = _ => met = true;
+            GameFlow.GameCompletionEvent.Handlers += onCompleted;
+            GameFlow.ConversationSucceededEvent += onMet;
+            try
             {
-                var game = await GenerateAndStart(KeyIdea());
-                var step = game.Steps.Single(s => s.Verb is PickUpVerb { Target: "brass_key" });
-                await UniTask.WaitUntil(() => step.Open && !GameFlow.ActionQueue.IsBusy).Timeout(TimeSpan.FromSeconds(120), DelayType.Realtime);
-                // The player stands beside the key, as the walk there leaves them, and picks it up as the action menu's Pick Up does.
-                var (key, player) = (GameManager.Obj.NameToObject["brass_key"], RoomManager.Obj.Player.transform);
-                player.position = new Vector3(key.transform.position.x + 0.6f, player.position.y, key.transform.position.z);
-                await ItemController.Obj.PickUpItem(key.gameObject);
-                await UniTask.WaitUntil(() => step.Complete).Timeout(TimeSpan.FromSeconds(120), DelayType.Realtime);
-                await GameFlow.ActionQueue.Enqueue(() => UniTask.CompletedTask, "played");
-                return (step, RoomManager.Obj.Player.Inventory.Select(i => (string)i).ToList());
-            }, PlayScene, 480);
-            Assert.True(step.Complete);
-            Assert.Contains("brass_key", held);
+                var (pick, use, final, held) = FlowTests.FromTheStart((_, _, _) => { }, async () =>
+                {
+                    var game = await GenerateAndStart(KeyIdea());
+                    var (pick, use) = (game.Steps.Single(s => s.Verb is PickUpVerb), game.Steps.Single(s => s.Verb is UseOnTargetVerb));
+                    var (key, chest) = (((PickUpVerb)pick.Verb).Target, GameManager.Obj.NameToObject[((UseOnTargetVerb)use.Verb).Target]);
+                    // Pick Up from the key's menu: the player walks there and takes it.
+                    await InteractTests.Click(key, () => MenuOf(GameManager.Obj.NameToObject[key], "Pick Up"));
+                    await Host("click Pick Up");
+                    await Until(() => pick.Complete && use.Open, "the Pick Up step");
+                    var held = RoomManager.Obj.Player.Inventory.Select(i => (string)i).ToList();
+                    // The key's button in the inventory bar selects it; the chest's menu then offers to use it there.
+                    await InteractTests.Click(key, () => GameState.SelectedItem == key);
+                    await InteractTests.Click(chest.name, () => MenuOf(chest, "Use '"));
+                    await Host("click Use '");
+                    await Until(() => use.Complete, "the Use step");
+                    // The steps after it talk to Bram and to the player herself, whom no click talks to: the dev menu completes them up to an
+                    // ending talk with Bram, which the player clicks to and speaks.
+                    var final = game.Steps.First(s => s.IsFinalStep && s.Verb is TalkToVerb t && GameManager.Obj.NameToObject.TryGetValue((string)t.Character, out var c) && c != RoomManager.Obj.Player);
+                    var talk = (TalkToVerb)final.Verb;
+                    var npc = GameManager.Obj.NameToObject[(string)talk.Character];
+                    if (HostUi.Find("Dev Menu", false) == null) await Host("click Dev");
+                    if (HostUi.Find("▼ Game", false) == null) await Host("click ► Game");
+                    if (HostUi.Find("▼ Gameplay", false) == null) await Host("click ► Gameplay");
+                    await Host("click Complete Up To Step", $"type popup-dropdown {final.Name}", "click popup-yes");
+                    await Until(() => final.Open, "the ending step open");
+                    if (HostUi.Find("Dev Menu", false) != null) await Host("click Dev");
+                    await InteractTests.Click(npc.name, () => MenuOf(npc, "Talk To"));
+                    await Host("click Talk To");
+                    await Until(() => PlayerSpeechUI.Obj.IsOpen() && HostUi.Find("inputField", true)?.Enabled == true, "the talk");
+                    Assert.StartsWith("typed", HostUi.TypeInto("inputField", $"I came about {talk.RequiredResultToSucceedTheStep}, tell me."));
+                    Assert.StartsWith("clicked", HostUi.ClickElement("Send"));
+                    await Until(() => completed || met && !SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles() && !AIManager.Obj.GameplayLLM.IsDoingStuff, "the answer");
+                    if (!completed) HostConsole.Execute("key Escape"); // the player ends the talk
+                    await Until(() => completed, "the ending");
+                    return (pick, use, final, held);
+                }, PlayScene.Concat(new[] { GameScene.Interaction(), GameScene.Inventory() }).ToArray(), 720);
+                Assert.Contains(((PickUpVerb)pick.Verb).Target, held);
+                Assert.True(use.Complete && final.Complete);
+            }
+            finally { GameFlow.GameCompletionEvent.Handlers -= onCompleted; GameFlow.ConversationSucceededEvent -= onMet; }
         }
 
         /// <summary>A game of <paramref name="steps"/> set in a room holding only the player, as GameManager.StartGame leaves it; runs <paramref name="play"/> on the loop.</summary>
         static void PlaySteps(Func<AIGameDefinition, PelnoRoObj, UniTask> play, params AIStep[] steps)
         {
             var roots = SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(GameManager)), SceneLoader.Root(typeof(RoomManager)) });
+            PelnoRoObj player = null;
             try
             {
                 OnLoop(async () =>
@@ -127,7 +172,7 @@ namespace Game.Tests
                     _ = Hooks.Value;
                     var game = new AIGameDefinition { GameId = "game-steps", Steps = steps.ToList() };
                     AIGameDefinition.SetCurrentGame(game);
-                    var player = new GameObject("ada", typeof(PelnoRoObj)).GetComponent<PelnoRoObj>();
+                    player = new GameObject("ada", typeof(PelnoRoObj)).GetComponent<PelnoRoObj>();
                     player.AIStory = new AIStoryCharacterPlayer { Name = "ada" };
                     RoomManager.Obj.Player = player;
                     GameManager.Obj.NameToObject[player.Name] = player;
@@ -138,7 +183,7 @@ namespace Game.Tests
                     return 0;
                 }, 60);
             }
-            finally { foreach (var root in roots) UnityEngine.Object.Destroy(root); RoomManager.RoomInitialized.Reset(); }
+            finally { foreach (var root in roots) UnityEngine.Object.Destroy(root); if (player != null) UnityEngine.Object.Destroy(player.gameObject); RoomManager.RoomInitialized.Reset(); }
         }
 
         static AIStep Step(string name, params string[] requires) =>

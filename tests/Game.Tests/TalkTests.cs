@@ -68,6 +68,7 @@ namespace Game.Tests
         static PelnoRoObj Character(AIStoryCharacter story, float x)
         {
             var obj = new GameObject(story.Name, typeof(PelnoRoObj)).GetComponent<PelnoRoObj>();
+            obj.transform.SetParent(GameManager.Obj.transform); // goes with the scene, so no later test's room finds it by name
             obj.AIStory = story;
             obj.Placed = true;
             obj.transform.position = new Vector3(x, 0, 0);
