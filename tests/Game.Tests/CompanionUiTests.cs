@@ -172,7 +172,7 @@ namespace Game.Tests
                         await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
                         await SwitchboardSync.StopAsync();
                         await PelnoRo.Shared.NotificationSync.StopAsync();
-                        foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                        await TakeDown(roots);
                         await UniTask.Delay(3000);
                         FloatingText.DestroyAll();
                     }

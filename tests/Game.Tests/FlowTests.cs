@@ -71,7 +71,7 @@ namespace Game.Tests
                     await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
                     await SwitchboardSync.StopAsync();
                     await PelnoRo.Shared.NotificationSync.StopAsync();
-                    foreach (var root in roots) UnityEngine.Object.Destroy(root);
+                    await TakeDown(roots);
                     return 0;
                 }, 60);
                 host.StopAsync().GetAwaiter().GetResult();

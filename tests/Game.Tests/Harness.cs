@@ -37,6 +37,16 @@ namespace Game.Tests
             finally { SynchronizationContext.SetSynchronizationContext(previous); }
         }
 
+        /// <summary>Takes a scene down: speech still running is cleared first, while the AudioManager and the companion stand, and its loop
+        /// given frames to unwind (Clear does nothing without an AudioManager, and the loop would run on into a later test's frames,
+        /// calling a companion that is gone).</summary>
+        internal static async UniTask TakeDown(IEnumerable<GameObject> roots)
+        {
+            SpeechBubbleManagerUI.Obj?.Clear();
+            await UniTask.Delay(TimeSpan.FromSeconds(1), DelayType.Realtime);
+            foreach (var root in roots) UnityEngine.Object.Destroy(root);
+        }
+
         internal static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"))).FullName;
 
         /// <summary>Starts the backend stand-in with <paramref name="settings"/> (read at its start), points the game at it and gives the game a fresh data folder.</summary>
