@@ -143,10 +143,6 @@ namespace Game.Tests
                     await UniTask.WaitUntil(() => ready).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
                     var loaded = (PlayerManager.Obj.CurrentPlayer, AIManager.Obj.Switchboard, AIManager.Obj.AzureSpeechClient);
 
-                    // Closes the hub connections, so that the backend stand-in stops at once.
-                    await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
-                    await SwitchboardSync.StopAsync();
-                    await PelnoRo.Shared.NotificationSync.StopAsync();
                     await TakeDown(roots);
                     return loaded;
                 });

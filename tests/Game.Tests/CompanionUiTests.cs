@@ -169,9 +169,6 @@ namespace Game.Tests
                     {
                         AIManager.AiReady.Handlers -= onReady;
                         CompanionManager.Obj?.Tools?.DisposeToolRegistrations();
-                        await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
-                        await SwitchboardSync.StopAsync();
-                        await PelnoRo.Shared.NotificationSync.StopAsync();
                         await TakeDown(roots);
                         await UniTask.Delay(3000);
                         FloatingText.DestroyAll();

@@ -62,9 +62,6 @@ namespace Game.Tests
             {
                 OnLoop(async () =>
                 {
-                    await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
-                    await SwitchboardSync.StopAsync();
-                    await PelnoRo.Shared.NotificationSync.StopAsync();
                     await TakeDown(roots);
                     return 0;
                 });

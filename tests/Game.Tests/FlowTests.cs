@@ -68,9 +68,6 @@ namespace Game.Tests
                         GameManager.Obj.Exit();
                         await UniTask.WaitUntil(() => !GameManager.Obj.Exiting).TimeoutWithoutException(TimeSpan.FromSeconds(30), DelayType.Realtime);
                     }
-                    await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
-                    await SwitchboardSync.StopAsync();
-                    await PelnoRo.Shared.NotificationSync.StopAsync();
                     await TakeDown(roots);
                     return 0;
                 }, 60);

@@ -37,11 +37,14 @@ namespace Game.Tests
             finally { SynchronizationContext.SetSynchronizationContext(previous); }
         }
 
-        /// <summary>Takes a scene down: speech still running is cleared first, while the AudioManager and the companion stand, and its loop
-        /// given frames to unwind (Clear does nothing without an AudioManager, and the loop would run on into a later test's frames,
-        /// calling a companion that is gone).</summary>
+        /// <summary>Takes the main scene down: the hub connections are closed, so that the backend stand-in stops at once; then speech still
+        /// running is cleared while the AudioManager and the companion stand, and its loop given frames to unwind (Clear does nothing without
+        /// an AudioManager, and the loop would run on into a later test's frames, calling a companion that is gone).</summary>
         internal static async UniTask TakeDown(IEnumerable<GameObject> roots)
         {
+            await ((OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime)).Disconnect();
+            await AILib.Internal.SwitchboardSync.StopAsync();
+            await PelnoRo.Shared.NotificationSync.StopAsync();
             SpeechBubbleManagerUI.Obj?.Clear();
             await UniTask.Delay(TimeSpan.FromSeconds(1), DelayType.Realtime);
             foreach (var root in roots) UnityEngine.Object.Destroy(root);
