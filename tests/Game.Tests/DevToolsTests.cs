@@ -152,7 +152,7 @@ namespace Game.Tests
             using (var http = new HttpClient())
             {
                 var body = new JObject { ["display_name"] = "Quiet Harbor", ["world_prompt"] = new JObject { ["type"] = "text", ["text_prompt"] = "A quiet harbor at dusk" } };
-                var made = http.PostAsync("https://api.worldlabs.ai/marble/v1/worlds:generate", new StringContent(body.ToString(), Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
+                var made = http.PostAsync(s.Host.BaseUrl + "/marble/v1/worlds:generate", new StringContent(body.ToString(), Encoding.UTF8, "application/json")).GetAwaiter().GetResult();
                 Assert.True(made.IsSuccessStatusCode);
             }
 

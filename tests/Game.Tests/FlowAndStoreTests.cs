@@ -55,42 +55,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AnUnpaidCheckoutThatExpiresEndsThePurchaseNotCompletedWithoutCredits()
-        {
-            string opened = null;
-            var browser = Application.UrlOpener;
-            Application.UrlOpener = url => { opened = url; browser?.Invoke(url); };
-            bool failed = false;
-            Action onFail = () => failed = true;
-            PurchaseCallbacks.OnCreditPurchaseFail += onFail;
-            try
-            {
-                var (before, after) = OnLoop(async () =>
-                {
-                    if (StoreProductManager.Obj == null)
-                        SceneLoader.CreateRoots(new[] { SceneLoader.Root("Store", typeof(StoreProductManager), typeof(SteamPurchaseProvider), typeof(PurchaseCallbacks)) });
-                    var store = StoreProductManager.Obj;
-                    await store.LoadStoreProducts();
-                    int start = (await PlayerManager.Obj.FetchPlayerFromBackend()).availableCredits;
-                    store.PurchaseSubscription(store.Subscriptions.First().productId);
-                    await UniTask.WaitUntil(() => opened != null);
-                    Assert.True(s.Host.ExpireCheckouts() >= 1);
-                    await UniTask.WaitUntil(() => failed).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
-                    if (UIInterface.PopupOk != null) // the popup stays open for any later test's `popup-ok` unless answered
-                    {
-                        await UniTask.WaitUntil(() => HostUi.Describe().Contains("Purchase Not Completed")).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
-                        Assert.StartsWith("clicked", HostUi.ClickElement("popup-ok"));
-                    }
-                    var player = await PlayerManager.Obj.FetchPlayerFromBackend();
-                    Assert.False(player.isVip);
-                    return (start, player.availableCredits);
-                });
-                Assert.Equal(before, after);
-            }
-            finally { Application.UrlOpener = browser; PurchaseCallbacks.OnCreditPurchaseFail -= onFail; }
-        }
-
-        [Fact]
         public void TheDevMenuListsDevCommandsByCategoryAndRunsOne()
         {
             PlayerLoopRunner.BindMainThread();

@@ -12,6 +12,9 @@ using UnityEngine;
 using UnityEngine.Networking;
 using Xunit;
 
+// The engine stand-in keeps one player loop and one scene per process, as Unity does: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Game.Tests
 {
     /// <summary>What the tests share: the player loop, fresh folders, the backend stand-in, sign-in and a generated game.</summary>

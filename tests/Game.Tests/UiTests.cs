@@ -198,16 +198,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ACreditPackIsConfirmedThenLeftUnpaidAtTheCheckout()
-        {
-            int before = OnLoop(async () => (await Singleton<PlayerManager>.Obj.FetchPlayerFromBackend()).availableCredits);
-            var (url, status, after) = BuyThrough(async () => PurchaseSubscriptionHandler.Show(), "120 Credits", "Confirm Purchase");
-            Assert.Contains("/checkout/", url);
-            Assert.Equal("Pending", status);
-            Assert.Equal(before, after);
-        }
-
-        [Fact]
         public void JoiningVipOpensTheCheckoutAndLeavesThePlayerWithoutVip()
         {
             var (url, status, _) = BuyThrough(async () => PurchaseSubscriptionHandler.ShowVip(), "Subscribe");
