@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using Cysharp.Threading.Tasks;
 using UnityEngine;
 #endregion
-using static GameFunctionsLib;
 using PelnoRo.Shared;
 
 public class GameTools : Singleton<GameTools>
