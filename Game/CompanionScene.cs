@@ -120,7 +120,7 @@ public static class CompanionScene
                 var popups = Child(root, "textPopupsUI", typeof(InspirationBar.Internal.InspirationTextPopupsUI));
                 Child(popups, "spawnArea");
                 Child(popups, "barTarget");
-                var hint = Child(root, "hintBubble", typeof(HintBubble));
+                var hint = Child(root, "hintBubble", typeof(InspirationBar.HintBubble));
                 Child(ButtonWithLabel(hint, "exclamationButton", "!").gameObject, "exclamationIcon", typeof(Image));
                 var panel = Child(hint, "hintPanel", typeof(CanvasGroup));
                 Text(panel, "hintText", "");
