@@ -228,7 +228,7 @@ public class QuadrupedGenerationPreview : MonoBehaviour
         SetProgress(0.90f, "Importing into Unity...");
         // The animated GLB is imported, not the rigged one, because it carries both the skeleton
         // and the walk clip.
-        var result = await MeshLoader.Do("Animals", safeName, "tripo", animPath);
+        var result = await MeshLoader.Do("Animals", safeName, "tripo", animPath, isCharacter: true);
         if (result == null) { Fail("Mesh import failed"); return; }
 
         // ── Attach walk animation from GLB ──

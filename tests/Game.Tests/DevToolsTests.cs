@@ -188,6 +188,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void QuadrupedPreviewImportsTheRiggedAnimalItMade()
+        {
+            OnLoop(async () => { HostEditor.Set("QuadrupedGenerationPreview animalName Pip animalDescription \"A small grey donkey\""); await UniTask.NextFrame(); return 0; });
+
+            var log = Logged("menu QuadrupedGenerationPreview Generate", 60, "Quadruped generation complete", "✗");
+
+            Assert.DoesNotContain("✗", log);
+            var preview = UnityEngine.Object.FindObjectOfType<QuadrupedGenerationPreview>();
+            Assert.NotNull(preview.GetComponentInChildren<SkinnedMeshRenderer>(true));
+            UnityEngine.Object.Destroy(preview.gameObject);
+        }
+
+        [Fact]
         public void CleanerTesterSizesAndOrientsAMesh()
         {
             var basePath = Path.Combine(TempDir(), "crate");
