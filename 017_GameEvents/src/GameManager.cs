@@ -384,7 +384,7 @@ public class GameManager : Singleton<GameManager>, ISubscriber
 
             if (GameConfig.Obj.SkipRoomIntro)
             {
-                foreach (var evt in openingEvents.Where(e => e.EventType == AIGameEventType.CharacterReveal))
+                foreach (var evt in openingEvents.Where(e => e.EventType == AIGameEventType.CharacterEntrance))
                     SpawnCharacterImmediate((string)evt.Target, room);
             }
             else if (openingEvents.Count > 0)

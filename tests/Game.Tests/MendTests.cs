@@ -1,0 +1,45 @@
+using System;
+using System.Linq;
+using AILib;
+using Cysharp.Threading.Tasks;
+using LanriNia;
+using UnityEngine;
+using Xunit;
+using static Game.Tests.Harness;
+
+namespace Game.Tests
+{
+    /// <summary>Jobs mended after they were seen failing in runs: the opening with SkipRoomIntro.</summary>
+    public class MendTests
+    {
+        [Fact]
+        public void WithSkipRoomIntroTheCharactersTheOpeningBringsInStandInTheRoomAtOnce()
+        {
+            var entering = FlowTests.FromTheStart((_, _, _) => { }, async () =>
+            {
+                PelnoRo.CoreServices.UI = null;
+                _ = PlayTests.Hooks.Value;
+                var (game, _, room) = await GenerateGameAndRoom();
+                GameFlow.ChangeMode(GameModeType.LOADED);
+                await GameManager.Obj.StartGame(room, game);
+                // One of the cast makes an entrance in the opening: the room's placer leaves that character outside (here once the start has
+                // set the characters up: a character hidden before it has no animator found for its walker).
+                var npc = room.AllObjects.First(o => o.AIStory is AIStoryCharacterNPC);
+                ((AIStoryCharacter)npc.AIStory).StartsInRoom = false;
+                game.StoryBrief.Intro.OpeningEvents = new() { new AIGameEvent { EventType = AIGameEventType.CharacterEntrance, Timing = AIEventTiming.Immediate, Target = npc.Name } };
+                await LanriNia.Internal.CharacterPlacer.Apply(room);
+                Assert.False(npc.Placed || npc.gameObject.activeSelf);
+                GameConfig.Obj.SkipRoomIntro = true;
+                try
+                {
+                    GameManager.Obj.GameFadedIn(room, game);
+                    await UniTask.WaitUntil(() => GameManager.OpeningComplete.Initialized).Timeout(TimeSpan.FromSeconds(180), DelayType.Realtime);
+                }
+                finally { GameConfig.Obj.SkipRoomIntro = false; }
+                return $"placed={npc.Placed} shown={npc.gameObject.activeSelf}";
+            }, PlayTests.PlayScene, 400);
+
+            Assert.Equal("placed=True shown=True", entering);
+        }
+    }
+}
