@@ -631,7 +631,7 @@ public class DevMenuUI : MonoBehaviour
             GameFlow.TriggerGameCompletionEvent();
             return;
         }
-        await StepCompleter.Complete(selectedStep, false);
+        await StepCompleter.Complete(selectedStep, true);
     }
 
     public struct DevCommandInfo

@@ -9,7 +9,7 @@ using static Game.Tests.Harness;
 
 namespace Game.Tests
 {
-    /// <summary>Jobs mended after they were seen failing in runs: the opening with SkipRoomIntro.</summary>
+    /// <summary>Jobs mended after they were seen failing in runs: the opening with SkipRoomIntro, the dev menu's Force Ending.</summary>
     public class MendTests
     {
         [Fact]
@@ -40,6 +40,33 @@ namespace Game.Tests
             }, PlayTests.PlayScene, 400);
 
             Assert.Equal("placed=True shown=True", entering);
+        }
+
+        [Fact]
+        public void TheDevMenusForceEndingCompletesAnEndingThatIsNotYetOpen()
+        {
+            bool completed = false;
+            Action onCompleted = () => completed = true;
+            GameFlow.GameCompletionEvent.Handlers += onCompleted;
+            try
+            {
+                var (wasOpen, ending) = FlowTests.FromTheStart((_, _, _) => { }, async () =>
+                {
+                    var game = await PlayTests.GenerateAndStart();
+                    var endings = EndingUtils.GetOrderedEndings(game);
+                    var ending = endings.First(s => !s.Complete);
+                    var wasOpen = ending.Open;
+                    if (HostUi.Find("Dev Menu", false) == null) await PlayTests.Host("click Dev");
+                    if (HostUi.Find("▼ Game", false) == null) await PlayTests.Host("click ► Game");
+                    if (HostUi.Find("▼ Gameplay", false) == null) await PlayTests.Host("click ► Gameplay");
+                    await PlayTests.Host("click Force Ending", $"type popup-dropdown {endings.IndexOf(ending) + 1}. ", "click popup-yes");
+                    await UniTask.WaitUntil(() => completed).Timeout(TimeSpan.FromSeconds(90), DelayType.Realtime);
+                    return (wasOpen, ending);
+                }, PlayTests.PlayScene, 480);
+                Assert.False(wasOpen);
+                Assert.True(ending.Complete);
+            }
+            finally { GameFlow.GameCompletionEvent.Handlers -= onCompleted; }
         }
     }
 }

@@ -49,7 +49,7 @@ namespace Game.Tests
         }
 
         /// <summary>Runs host-console lines as the player types them, each once what it names is shown.</summary>
-        static async UniTask Host(params string[] lines)
+        internal static async UniTask Host(params string[] lines)
         {
             foreach (var line in lines)
             {
