@@ -611,7 +611,7 @@ public class DevMenuUI : MonoBehaviour
         {
             try
             {
-                await PlayerEndingsClient.RecordEnding(forceGameId, endingIndex, forceEndingTitle, allEndings.Count, forceStoryTitle, forceBonus);
+                await PlayerEndingsClient.RecordEnding(forceGameId, endingIndex + 1, forceEndingTitle, allEndings.Count, forceStoryTitle, forceBonus);
                 Debug.Log($"[Endings/ForceEnding] RecordEnding success");
             }
             catch (Exception e)

@@ -50,7 +50,7 @@ namespace Game.Tests
             GameFlow.GameCompletionEvent.Handlers += onCompleted;
             try
             {
-                var (wasOpen, ending) = FlowTests.FromTheStart((_, _, _) => { }, async () =>
+                var (wasOpen, ending, recorded) = FlowTests.FromTheStart((_, _, _) => { }, async () =>
                 {
                     var game = await PlayTests.GenerateAndStart();
                     var endings = EndingUtils.GetOrderedEndings(game);
@@ -61,10 +61,14 @@ namespace Game.Tests
                     if (HostUi.Find("▼ Gameplay", false) == null) await PlayTests.Host("click ► Gameplay");
                     await PlayTests.Host("click Force Ending", $"type popup-dropdown {endings.IndexOf(ending) + 1}. ", "click popup-yes");
                     await UniTask.WaitUntil(() => completed).Timeout(TimeSpan.FromSeconds(90), DelayType.Realtime);
-                    return (wasOpen, ending);
+                    // The server keeps endings numbered from 1, as the game shows them ("Ending N of M").
+                    var summary = await Backend.PlayerEndingsClient.GetSummary();
+                    var recorded = summary.games.Single(g => g.gameId == AIGameDefinition.CurrentGameId).endings.Single().endingIndex;
+                    return (wasOpen, ending, recorded == endings.IndexOf(ending) + 1);
                 }, PlayTests.PlayScene, 480);
                 Assert.False(wasOpen);
                 Assert.True(ending.Complete);
+                Assert.True(recorded);
             }
             finally { GameFlow.GameCompletionEvent.Handlers -= onCompleted; }
         }
