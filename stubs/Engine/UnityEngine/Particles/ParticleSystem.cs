@@ -8,6 +8,7 @@ namespace UnityEngine
     public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
     public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))] // the engine adds a renderer with every particle system
     public partial class ParticleSystem : Component
     {
         internal sealed class State
