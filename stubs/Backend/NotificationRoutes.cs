@@ -69,9 +69,9 @@ namespace Backend
                 string id = (string)me["playerId"], name = (string)me["displayName"];
                 var game = state.Games.All(g => (string)g["creatingUserId"] == id).FirstOrDefault();
                 var gameId = (string)game?["id"];
-                await Add(state, id, "like", "New like", $"{name} liked {game?["name"] ?? "your game"}", id, name, gameId, DreamScore.PointsPerLike);
-                await Add(state, id, "comment", "New comment", $"{name} commented on {game?["name"] ?? "your game"}", id, name, gameId, DreamScore.PointsPerComment);
-                await Add(state, id, "follow", "New follower", $"{name} follows you", id, name, null, 0);
+                await Add(state, id, "GameLiked", "New like", $"{name} liked {game?["name"] ?? "your game"}", id, name, gameId, DreamScore.PointsPerLike);
+                await Add(state, id, "GameCommented", "New comment", $"{name} commented on {game?["name"] ?? "your game"}", id, name, gameId, DreamScore.PointsPerComment);
+                await Add(state, id, "NewFollower", "New follower", $"{name} follows you", id, name, null, 0);
                 return Web.Json(new JObject { ["added"] = 3 });
             });
 
