@@ -44,7 +44,9 @@ namespace Backend
                 var ic = config["imageConfig"] as JObject;
                 int longSide = ((string)ic?["imageSize"]) switch { "2K" => 2048, "4K" => 4096, _ => 1024 };
                 var (w, h) = Media.Size(null, (string)ic?["aspectRatio"] ?? AspectOfFirstImage(contents) ?? "1:1", longSide);
-                parts.Add(new JObject { ["inlineData"] = new JObject { ["mimeType"] = "image/png", ["data"] = Convert.ToBase64String(Media.Png(w, h)) } });
+                var input = FirstImage(contents);
+                var png = (input == null ? null : Media.Resized(input, w, h)) ?? Media.Png(w, h);
+                parts.Add(new JObject { ["inlineData"] = new JObject { ["mimeType"] = "image/png", ["data"] = Convert.ToBase64String(png) } });
                 outTokens = 1290;
             }
             else
@@ -84,6 +86,17 @@ namespace Backend
             var predictions = new JArray(Enumerable.Range(0, n).Select(_ => new JObject { ["bytesBase64Encoded"] = Convert.ToBase64String(Media.Png(w, h)), ["mimeType"] = "image/png" }));
             Web.RecordAiCall(state, ctx, "gemini", context, n, 0, 0);
             return Web.Json(new JObject { ["predictions"] = predictions });
+        }
+
+        /// <summary>The first inline input image's bytes (an edit answers with it), or null when the request carries none.</summary>
+        static byte[] FirstImage(JArray contents)
+        {
+            foreach (var data in contents.SelectTokens("$..data").OfType<JValue>().Select(t => (string)t))
+            {
+                try { return Convert.FromBase64String(data); }
+                catch (FormatException) { }
+            }
+            return null;
         }
 
         /// <summary>The aspect ratio of the first inline PNG input (an edit keeps its input's shape).</summary>

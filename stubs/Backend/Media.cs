@@ -1,5 +1,6 @@
 // Stand-in for the game's server: placeholder media for the AI proxies — blank PNG images of the requested size
-// (own encoder), a minimal valid GLB mesh, a silent WAV of a given length, a minimal MP4 and FBX file.
+// (own encoder; an image edit's answer is its input image at that size), a minimal valid GLB mesh, a silent WAV of a
+// given length, a minimal MP4 and FBX file.
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
@@ -24,6 +25,27 @@ namespace Backend
                     raw[i] = r; raw[i + 1] = g; raw[i + 2] = b; raw[i + 3] = 255;
                 }
             }
+            return Encode(width, height, raw);
+        }
+
+        /// <summary>An image edit's answer: its input image (PNG or JPEG) as a PNG of the given size, by nearest pixel; null when the bytes are no image.</summary>
+        public static byte[] Resized(byte[] image, int width, int height)
+        {
+            StbImageSharp.ImageResult src;
+            try { src = StbImageSharp.ImageResult.FromMemory(image, StbImageSharp.ColorComponents.RedGreenBlueAlpha); }
+            catch (Exception) { return null; }
+            width = Math.Clamp(width, 1, 8192);
+            height = Math.Clamp(height, 1, 8192);
+            var raw = new byte[(width * 4 + 1) * height];
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                    Array.Copy(src.Data, ((long)y * src.Height / height * src.Width + (long)x * src.Width / width) * 4, raw, y * (width * 4 + 1) + 1 + x * 4, 4);
+            return Encode(width, height, raw);
+        }
+
+        /// <summary>PNG bytes of RGBA rows, each led by its filter byte (0).</summary>
+        static byte[] Encode(int width, int height, byte[] raw)
+        {
             using var z = new MemoryStream();
             using (var zs = new ZLibStream(z, CompressionLevel.Fastest, true)) zs.Write(raw);
             var ihdr = new byte[13];

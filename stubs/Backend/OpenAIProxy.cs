@@ -59,7 +59,9 @@ namespace Backend
                     if (kind == "edits" && string.IsNullOrWhiteSpace(form["prompt"])) return Web.Error(400, "prompt is required");
                     JObject context = null;
                     if (!string.IsNullOrEmpty(form["context"])) (_, context) = Web.Unwrap(JToken.Parse(form["context"]));
-                    return Images(state, ctx, context, form["size"], int.TryParse(form["n"], out var n) ? n : 1, form["response_format"]);
+                    byte[] input = null;
+                    if (kind == "edits") using (var ms = new MemoryStream()) { await form.Files[0].CopyToAsync(ms); input = ms.ToArray(); }
+                    return Images(state, ctx, context, form["size"], int.TryParse(form["n"], out var n) ? n : 1, form["response_format"], input);
                 });
 
             app.MapPost("/api/openai/audio/speech", async (HttpContext ctx) =>
@@ -72,13 +74,14 @@ namespace Backend
             });
         }
 
-        static IResult Images(State state, HttpContext ctx, JObject context, string size, int n, string format)
+        /// <summary>Blank images of the asked size; an edit's <paramref name="input"/> image comes back at that size.</summary>
+        static IResult Images(State state, HttpContext ctx, JObject context, string size, int n, string format, byte[] input = null)
         {
             var (w, h) = Media.Size(size == "auto" ? null : size);
             var data = new JArray();
             for (int i = 0; i < Math.Clamp(n, 1, 10); i++)
             {
-                var png = Media.Png(w, h);
+                var png = (input == null ? null : Media.Resized(input, w, h)) ?? Media.Png(w, h);
                 data.Add(format == "url" ? new JObject { ["url"] = state.SaveMedia(png, "png") } : new JObject { ["b64_json"] = Convert.ToBase64String(png) });
             }
             Web.RecordAiCall(state, ctx, "openai", context, n, 0, 0);
