@@ -20,17 +20,19 @@ public enum GameModeType
     Companion,
     Generation,
     Game,
-    Gameplay,
-    RegularGame,
-    Conjuring,
     Dating,
-    Forge,
     MainMenu,
     Remote,
     RPG,
     World,
-    LOADING,
-    LOADED
+    // The game sets LOADING from the companion's entry on through a game's load, and LOADED while the game is played;
+    // its readers read those modes under these names.
+    LOADING = Companion,
+    Conjuring = Companion,
+    Forge = Companion,
+    LOADED = Game,
+    Gameplay = Game,
+    RegularGame = Game
 }
 
 /// <summary>
