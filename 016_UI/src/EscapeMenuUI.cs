@@ -98,7 +98,7 @@ public class EscapeMenuUI : Singleton<EscapeMenuUI>
 			// conjures outside the title flow with backend generation on.
 			var canPublish = isPlaying && ((TitleUI.Obj != null && TitleUI.Obj.IsPreviewActive)
 				|| (avatarConjuring && !titleFlowActive && Backend.BackendGenerationClient.UseBackendGeneration));
-			panel.Show(isConjuring, isPlaying, showPauseToggle, canPublish);
+			panel.Show(isPlaying: isPlaying, isInCompanion: isConjuring, isPrompting: isConjuring, canReturnToForge: canPublish);
 		}
 		else
 			panel.Hide();
@@ -118,9 +118,9 @@ public class EscapeMenuUI : Singleton<EscapeMenuUI>
 
 	async void ConfirmReturnToForge()
 	{
-		// In play mode, returning skips the confirmation popup and only leaves preview or
+		// In the companion, returning skips the confirmation popup and only leaves preview or
 		// conjuring.
-		if (GameFlow.CurrentMode == GameModeType.Gameplay)
+		if (GameFlow.CurrentMode == GameModeType.Conjuring)
 		{
 			ReturnToForgeFromConjuring();
 			return;
