@@ -275,6 +275,54 @@ namespace Game.Tests
             finally { GameConfig.Obj = null; }
         }
 
+        /// <summary>Presses Escape until the escape menu shows (a press first closes what lies over the screen, e.g. the idea's
+        /// inspiration showcase that a test's confirmation leaves open) and gives the menu's section of the visible UI.</summary>
+        static async UniTask<string> Menu()
+        {
+            for (int i = 0; i < 3 && !EscapeMenuUI.Obj.isOpen; i++)
+            {
+                HostConsole.Execute("key Escape");
+                await UniTask.WaitUntil(() => EscapeMenuUI.Obj.isOpen).TimeoutWithoutException(TimeSpan.FromSeconds(10), DelayType.Realtime);
+            }
+            Assert.True(EscapeMenuUI.Obj.isOpen);
+            var shown = HostUi.Describe();
+            var at = shown.IndexOf("[EscapeMenuPanelUI]");
+            Assert.True(at >= 0, shown);
+            var end = shown.IndexOf("\n[", at + 1);
+            return end < 0 ? shown[at..] : shown[at..end];
+        }
+
+        [Fact]
+        public void InAPlayedGameEscapeOffersEditingMovieModeFeedbackAndTheWayBackToTheCompanionWhoseMenuThenOffersFeedback()
+        {
+            var (playing, companion, mode) = FromTheStart((_, _, _) => { }, async () =>
+            {
+                await ConfirmIdea();
+                await Until(() => TitleUI.Obj.StartButton.gameObject.activeInHierarchy);
+                _ = PlayTests.Hooks.Value;
+                Assert.StartsWith("clicked", HostUi.ClickElement("StartButton"));
+                await Until(() => GameManager.OpeningComplete.Initialized && !GameFlow.ActionQueue.IsBusy, 120);
+                var playing = await Menu();
+                var entered = CompanionManager.Obj.ForgeConversationStartTime;
+                Assert.StartsWith("clicked", HostUi.ClickElement("Return to Forge"));
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("Are you sure you want to return to Forge?")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                HostUi.ClickElement("popup-yes");
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && (HostUi.Describe().Contains("#cancel-btn") || HostUi.Describe().Contains("Share Your Game?"))).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                if (HostUi.Describe().Contains("Share Your Game?")) HostUi.ClickElement("popup-no");
+                await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.Describe().Contains("#cancel-btn")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                HostUi.ClickElement("cancel-btn");
+                await UniTask.WaitUntil(() => CompanionManager.Obj.ForgeConversationStartTime > entered).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                var companion = await Menu();
+                EscapeMenuUI.Obj.Toggle(false);
+                return (playing, companion, GameFlow.CurrentMode);
+            }, seconds: 600);
+            foreach (var item in new[] { "Edit Game", "Movie Mode: Off", "Give Feedback", "Return to Forge" })
+                Assert.Contains($"\"{item}\"", playing);
+            Assert.Contains("\"Give Feedback\"", companion);
+            Assert.DoesNotContain("\"Edit Game\"", companion);
+            Assert.Equal(GameModeType.LOADING, mode);
+        }
+
         const int PlayerRoutesStartingCredits = 100;
     }
 }
