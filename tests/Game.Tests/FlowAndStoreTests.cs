@@ -61,16 +61,23 @@ namespace Game.Tests
             var logged = new List<string>();
             Application.LogCallback onLog = (message, _, _) => logged.Add(message);
             Application.logMessageReceived += onLog;
+            var roots = SceneLoader.CreateRoots(new[] { FlowScene.DevCanvas() });
+            string menu;
             try
             {
-                SceneLoader.CreateRoots(new[] { FlowScene.DevCanvas() });
                 PlayerLoopRunner.Step();
                 foreach (var what in new[] { "Dev", "Debug", "► Memory", "Memory Summary" })
                     Assert.StartsWith("clicked", HostUi.ClickElement(what));
+                menu = HostUi.Describe();
             }
-            finally { Application.logMessageReceived -= onLog; }
+            finally
+            {
+                Application.logMessageReceived -= onLog;
+                // A dev menu left open would take a later test's "Dev" click.
+                foreach (var root in roots) UnityEngine.Object.Destroy(root);
+                PlayerLoopRunner.Step();
+            }
 
-            var menu = HostUi.Describe();
             Assert.Contains("\"► Danger\"", menu);
             Assert.Contains("\"▼ Memory\"", menu);
             Assert.Contains(logged, l => l.Contains("<b>Memory:</b>"));
