@@ -135,7 +135,7 @@ namespace Backend
             else if (jsonMode)
                 answer.Text = new JObject { ["answer"] = filler.Sentence() }.ToString(Formatting.None);
             else
-                answer.Text = filler.Sentence(16);
+                answer.Text = filler.Text(16);
             answer.OutputTokens = Math.Max(1, ((answer.Text ?? string.Concat(answer.Calls.Select(c => c.Arguments))).Length + 3) / 4);
             return answer;
         }

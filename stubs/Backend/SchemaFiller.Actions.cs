@@ -14,7 +14,8 @@ namespace Backend
         const string Det = @"(?:the|a|an|his|her|their|its|my|your)\s+";
         const string Thing = @"\p{L}+(?:\s+\p{L}+)?";
         static readonly Regex Taking = new($@"\b(?:find|finds|found|take|takes|took|pick(?:s|ed)? up|grab(?:s|bed)?|collect(?:s|ed)?|retrieves?|fetch(?:es)?|recovers?)\s+{Det}(?<x>{Thing})", RegexOptions.IgnoreCase);
-        static readonly Regex UsingOn = new($@"\b(?:use[sd]?|using)\s+{Det}(?<x>{Thing})\s+(?:on|in)\s+{Det}(?<y>{Thing})|\b(?<verb>\p{{L}}+)\s+{Det}(?<y>{Thing})\s+with\s+(?:{Det}(?<x>{Thing})|(?<it>it))\b", RegexOptions.IgnoreCase);
+        static readonly Regex UsingOn = new($@"\b(?:use[sd]?|using)\s+{Det}(?<x>{Thing})\s+(?:on|in)\s+{Det}(?<y>{Thing})|\b(?<verb>\p{{L}}+)\s+{Det}(?<y>{Thing})\s+with\s+(?:{Det}(?<x>{Thing})|(?<it>it))\b"
+            + $@"|\b(?<verb>\p{{L}}+)\s+(?:{Det}(?<x>{Thing})\s+(?:into|onto|inside)|(?<it>it)\s+(?:into|onto|inside|in|on|to))\s+{Det}(?<y>{Thing}(?:\s+\p{{L}}+)?)", RegexOptions.IgnoreCase);
         static readonly HashSet<string> Generic = new(StringComparer.OrdinalIgnoreCase) { "object", "objects", "item", "items", "thing", "things", "something", "one", "way", "clue", "clues" };
 
         List<(bool Use, string X, string Y)> actions;
@@ -50,7 +51,9 @@ namespace Backend
         static string ThingId(string phrase)
         {
             var parts = phrase.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
-            if (parts.Count > 1 && (Stop.Contains(parts[1]) || Regex.IsMatch(parts[1], "(?:ed|ing|ly)$"))) parts.RemoveAt(1);
+            int cut = parts.FindIndex(1, w => Stop.Contains(w) || Regex.IsMatch(w, "(?:ed|ing|ly)$"));
+            if (cut > 0) parts.RemoveRange(cut, parts.Count - cut);
+            if (parts.Count > 2) parts = parts.Skip(parts.Count - 2).ToList();
             return parts.Count == 0 || Stop.Contains(parts[0]) || Generic.Contains(parts[^1]) ? null : AsId(string.Join(" ", parts));
         }
 

@@ -16,9 +16,10 @@ namespace Backend
             "should","will","can","may","each","every","all","any","some","into","than","only","also","json","schema","return","returns",
             "object","array","string","number","integer","boolean","null","true","false","type","property","properties","field","fields",
             "use","using","following","given","please","make","sure","one","two","per","these","those","there","here","which","what","when",
+            "has","had","have","where","who","whose","before","after","near","under","behind","above","over","while","until","me","my","must","just",
         };
 
-        readonly List<string> words;
+        readonly List<string> words, requestWords;
         readonly List<string> names, ids;
         readonly JObject root;
         readonly string request;
@@ -54,21 +55,27 @@ namespace Backend
                 if (next < requestText.Length && requestText[next] == ':') { lastKey = value; continue; }
                 bool idKey = lastKey != null && Regex.IsMatch(lastKey, "(Id|ID|_id|^id)$");
                 if (idKey) ids.Add(value);
+                else if (IsExample(requestText, m.Index)) { }
                 else if (value.Length is > 1 and <= 40 && !value.Contains('{') && !value.Contains(':')) names.Add(value);
                 lastKey = null;
             }
             foreach (Match m in Regex.Matches(requestText, "\\b\\w*(?:Id|ID)\\s*[:=]\\s*([A-Za-z0-9_\\-]{1,64})\\b")) ids.Add(m.Groups[1].Value);
             // Names the instruction itself gives come first: its lists (the last one first), then its quoted values.
-            var focusQuoted = Regex.Matches(focus, "\"([^\"\\n]{2,40})\"|(?<!\\p{L})'([^'\\n]{2,40})'(?!\\p{L})").Select(m => (m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value.Trim())
+            ReadContent();
+            var focusQuoted = Regex.Matches(focus, "\"([^\"\\n]{2,40})\"|(?<!\\p{L})'([^'\\n]{2,40})'(?!\\p{L})").Where(m => !IsExample(focus, m.Index)).Select(m => (m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value.Trim())
                 .Where(v => !v.Contains('{') && !v.Contains(':'));
             names = items.Select(i => i.Id)
                 .Concat(Enumerable.Reverse(lists).SelectMany(l => l.Items).Select(i => i.Id))
-                .Concat(focusQuoted).Concat(names).Distinct().ToList();
+                .Concat(focusQuoted).Concat(contentNames).Concat(names).Distinct().ToList();
             ids = ids.Distinct().ToList();
             // What the instruction relays someone saying comes first, then the instruction, then the rest of the request.
-            words = Regex.Matches(string.Join(" ", Quoted(focus)) + "\n" + focus + "\n" + requestText, @"\p{L}[\p{L}']{2,}").Select(m => m.Value.ToLowerInvariant())
+            requestWords = Regex.Matches(string.Join(" ", Quoted(focus)) + "\n" + focus + "\n" + requestText, @"\p{L}[\p{L}']{2,}").Select(m => m.Value.ToLowerInvariant())
                 .Where(w => !Stop.Contains(w)).Distinct().ToList();
-            if (words.Count == 0) words.AddRange(new[] { "quiet", "story", "place" });
+            if (requestWords.Count == 0) requestWords.AddRange(new[] { "quiet", "story", "place" });
+            // Strings are made of the request's content (relayed words, its records, the names it lists), else of all its words.
+            words = Regex.Matches(string.Join("\n", spans.Concat(contentNames).Concat(items.Select(i => i.Line))), @"\p{L}[\p{L}']{2,}")
+                .Select(m => m.Value.ToLowerInvariant()).Where(w => !Stop.Contains(w)).Distinct().ToList();
+            if (words.Count < 3) words = requestWords;
         }
 
         /// <summary>The spans of the text that relay what someone says ("… says '…'"): quoted after a verb of saying, a few words long.</summary>
@@ -155,6 +162,8 @@ namespace Backend
                     var obj = new JObject();
                     var outerObject = filling;
                     var outerItem = boundItem;
+                    var outerName = fillingName;
+                    fillingName = name;
                     if (depth <= 1 && boundItem == null && OfKind(name)?.FirstOrDefault(i => Kind(i.Id).Contains(Singular(name).ToLowerInvariant())) is { Id: not null } own) boundItem = own;
                     if (s["properties"] is JObject props)
                     {
@@ -164,6 +173,7 @@ namespace Backend
                     }
                     filling = outerObject;
                     boundItem = outerItem;
+                    fillingName = outerName;
                     foreach (var req in (s["required"] as JArray ?? new JArray()).Select(x => (string)x))
                         if (!obj.ContainsKey(req)) obj[req] = Sentence(2);
                     return obj;
@@ -176,6 +186,8 @@ namespace Backend
                     var boundList = top && asked == null ? OfKind(name) ?? ListBoundTo(name) : null;
                     bool bind = boundList != null;
                     int n = Math.Min(Math.Max(min, asked ?? (bind ? boundList.Count : Math.Min(2, max))), max);
+                    // "zero or one item is typical": none.
+                    if (Regex.IsMatch((string)s["description"] ?? "", @"\bzero or (?:at most )?one\b", RegexOptions.IgnoreCase)) n = min;
                     var itemSchema = s["items"] is JArray tuple ? null : s["items"];
                     if (TypeOf(itemSchema as JObject) == "string" && (itemSchema as JObject)?["enum"] == null && ListFor(name) is { Count: > 0 } introduced)
                     {
@@ -189,6 +201,12 @@ namespace Backend
                     for (int i = 0; i < n; i++)
                     {
                         if (bind) (boundItem, acted) = (boundList[i], null);
+                        if (idStrings && !bind && NextThing(arr) is string thing)
+                        {
+                            usedNames.Add(thing);
+                            arr.Add(thing);
+                            continue;
+                        }
                         var element = Fill(itemSchema ?? (s["items"] as JArray)?.ElementAtOrDefault(i) ?? new JObject { ["type"] = "string" }, Singular(name), depth + 1);
                         arr.Add(idStrings && element.Type == JTokenType.String ? AsId((string)element) : element);
                     }
@@ -248,11 +266,18 @@ namespace Backend
                 bool fresh = idLike && Regex.IsMatch((string)s["description"] ?? "", @"\bunique\b", RegexOptions.IgnoreCase);
                 if (nameLike && ActingName(s, name) is string acted) value = acted;
                 else if (nameLike && boundItem is { } bound && !usedNames.Contains(bound.Id)) value = bound.Id;
+                // The player's own entry is the hero the request names.
+                else if (lower == "name" && hero != null && fillingName?.Contains("Player") == true && !usedNames.Contains(hero)) value = hero;
+                else if (Recorded(name) is string recorded) value = recorded;
+                else if (lower.EndsWith("title") && ContentTitle() is string title) value = title;
                 else if (fresh) value = NextWord() + " " + NextWord();
+                else if (nameLike && lower != "name" && Labelled(name, (string)s["description"]) is { Count: > 0 } labelled)
+                    value = labelled.FirstOrDefault(l => !usedNames.Contains(l)) ?? labelled[0];
                 else if (idLike && ids.Count > 0) value = ids[cursor++ % ids.Count];
                 // A "Name" names a new entry: one of the listed items not yet used, else new words. Other name-like
                 // fields refer to something the request names.
-                else if (lower == "name") value = items.Select(i => i.Id).FirstOrDefault(i => !usedNames.Contains(i) && !reserved.Contains(i));
+                else if (lower == "name") value = items.Select(i => i.Id).FirstOrDefault(i => !usedNames.Contains(i) && !reserved.Contains(i))
+                                               ?? (fillingName?.Contains("Character") == true ? NextPerson() : null);
                 else if (nameLike) value = NextName();
                 if (nameLike)
                 {
@@ -262,8 +287,9 @@ namespace Backend
                     if (asId || lower.EndsWith("id")) value = AsId(value);
                 }
                 else if (lower.Contains("description") || lower.Contains("text") || lower.Contains("summary") || lower.Contains("prompt")
-                         || lower.Contains("dialog") || lower.Contains("line") || lower.Contains("message") || lower.Contains("story") || lower.Contains("content"))
-                    value = Sentence(10);
+                         || lower.Contains("dialog") || lower.Contains("line") || lower.Contains("message") || lower.Contains("story") || lower.Contains("content")
+                         || Regex.IsMatch((string)s["description"] ?? "", @"\b(?:sentences?|detailed|describ\w*)\b", RegexOptions.IgnoreCase))
+                    value = NextSpan() ?? Sentence(10);
                 else value = Title(NextWord()) + " " + NextWord();
             }
             if (WordLimit(name) is int limit && value.Split(' ').Length >= limit)
@@ -302,13 +328,19 @@ namespace Backend
             foreach (var raw in text.Split('\n'))
             {
                 var line = raw.TrimEnd();
+                // A line that continues an item's open bracket belongs to that item.
+                if (current is { Count: > 0 } open && open[^1].Item2.Count(c => c == '[') > open[^1].Item2.Count(c => c == ']'))
+                {
+                    open[^1] = (open[^1].Item1, open[^1].Item2 + " " + line.Trim());
+                    continue;
+                }
                 var m = Regex.Match(line, @"^\s*(?:\d+[.)]|[-*•])\s+(.+)$");
                 string body = m.Success ? m.Groups[1].Value
-                    : underHeading && line.Trim().Length > 0 && line.Trim().Split(' ').Length <= 4 && !line.TrimEnd().EndsWith(":") ? line.Trim() : null;
+                    : underHeading && line.Trim().Length > 0 && line.Trim().Split(' ').Length <= 4 && !line.Contains(':') ? line.Trim() : null;
                 if (body != null)
                 {
                     var id = Regex.Split(body, @"\s*(?:\(|:| - | — )")[0].Trim().Trim('"', '\'');
-                    if (id.Length is > 0 and <= 40 && id.Split(' ').Length <= 4)
+                    if (id.Length is > 0 and <= 40 && id.Split(' ').Length <= 4 && Regex.IsMatch(id, @"\p{L}"))
                     {
                         if (current == null) blocks.Add((previous, current = new List<(string, string)>()));
                         current.Add((id, body));
@@ -419,6 +451,9 @@ namespace Backend
         {
             var set = Regex.Matches(focus, $@"\b{Regex.Escape(name)}\s*[=:]\s*(true|false)\b", RegexOptions.IgnoreCase);
             if (set.Count > 0) return set[^1].Groups[1].Value.ToLowerInvariant() == "true";
+            // The player's flag is set on the hero's entry.
+            if (hero != null && name.Contains("Player") && filling?.Filled.Properties().FirstOrDefault(p => p.Name.EndsWith("Name") && p.Value.Type == JTokenType.String) is { } named)
+                return AsId((string)named.Value) == AsId(hero);
             if (boundItem is { } item)
             {
                 var parts = Regex.Replace(name, "(?<=[a-z])(?=[A-Z])", " ").ToLowerInvariant().Split(' ')
@@ -499,7 +534,7 @@ namespace Backend
         /// <summary>An enum value the request mentions, else one chosen by the property name.</summary>
         JToken PickEnum(JArray values, string name)
         {
-            var mentioned = values.Where(v => v.Type == JTokenType.String && words.Contains(((string)v).ToLowerInvariant())).ToList();
+            var mentioned = values.Where(v => v.Type == JTokenType.String && requestWords.Contains(((string)v).ToLowerInvariant())).ToList();
             // Among many choices, the same field takes the next mentioned value each time, so a list varies.
             if (mentioned.Count > 0)
             {
@@ -508,7 +543,7 @@ namespace Backend
                 return mentioned[k % mentioned.Count].DeepClone();
             }
             int h = 0;
-            foreach (var ch in name + words.Count) h = h * 31 + ch;
+            foreach (var ch in name + requestWords.Count) h = h * 31 + ch;
             return values[Math.Abs(h % values.Count)].DeepClone();
         }
 
