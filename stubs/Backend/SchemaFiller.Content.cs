@@ -106,7 +106,7 @@ namespace Backend
         {
             var people = contentNames.Select(AsId).ToHashSet();
             return spans.SelectMany(s => Regex.Matches(s, $@"\b{Det}(?<x>{Thing}(?:\s+\p{{L}}+)?)", RegexOptions.IgnoreCase).Select(m => ThingId(m.Groups["x"].Value)))
-                .FirstOrDefault(t => t != null && !people.Contains(t) && !usedNames.Contains(t) && !taken.Any(e => (string)e == t));
+                .FirstOrDefault(t => t != null && !t.Split('_').Any(people.Contains) && !usedNames.Contains(t) && !taken.Any(e => (string)e == t));
         }
 
         /// <summary>The text an instruction gives "below:" (or "the following:"): its lines up to the next blank line, less lists and records.</summary>

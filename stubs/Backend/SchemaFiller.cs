@@ -265,6 +265,9 @@ namespace Backend
                 // A new entry's own unique identifier is made from what it is about, not taken from the request's names.
                 bool fresh = idLike && Regex.IsMatch((string)s["description"] ?? "", @"\bunique\b", RegexOptions.IgnoreCase);
                 if (nameLike && ActingName(s, name) is string acted) value = acted;
+                // Another name of an entry whose Name is set is that name as shown ("copper_smoker": "Copper Smoker").
+                else if (lower.EndsWith("name") && lower != "name" && filling?.Filled["Name"] is JValue { Type: JTokenType.String } own && ((string)own).Length > 0)
+                    value = string.Join(" ", ((string)own).Split('_', ' ').Select(Title));
                 else if (nameLike && boundItem is { } bound && !usedNames.Contains(bound.Id)) value = bound.Id;
                 // The player's own entry is the hero the request names.
                 else if (lower == "name" && hero != null && fillingName?.Contains("Player") == true && !usedNames.Contains(hero)) value = hero;

@@ -120,6 +120,45 @@ namespace Game.Tests
             finally { host.StopAsync().GetAwaiter().GetResult(); }
         }
 
+        [Fact]
+        public void AGameFromTheCompanionsIdeaIsTitledAndCastFromItWithTheHeroAsThePlayerAndStepsPlayableByTalkPickUpAndUse()
+        {
+            const string idea = "a beekeeper hut on a windy hillside where my neighbour Fergus guards the hives. I must find the copper smoker and use it on the angry beehive before the storm";
+            var host = StartBackend();
+            try
+            {
+                var (suggestion, game) = OnLoop(async () =>
+                {
+                    var llm = (await SignInAndSetUpSwitchboard()).StoryLLM;
+                    // The idea as the companion files it, and the hero named on the Generate popup; the request as StartGameNow sends it.
+                    var inspiration = new Inspiration();
+                    inspiration.InspirationEntries.Add(new InspirationEntry { Id = "loc_hut", Category = InspirationCategory.Location, Inspiration = idea, InspirationSummary = "A windy beekeeper hut", Progress = 100 });
+                    inspiration.InspirationEntries.Add(new InspirationEntry { Id = "char_player", Category = InspirationCategory.Character, Inspiration = "The player's character in the story.", CharacterName = "Ingrid", IsPlayer = true, Progress = 10 });
+                    var suggestion = await llm.Get<GameSuggestion>("Start a game with the inspiration you have collected:\n" + TextUtils.ToStringPretty(inspiration, 0, SerializationType.SNAKE)
+                        + "\nNotes on the type of game that can be generated:\n- The game must have at least 2 characters (counting the player), preferably 3, and at most 4.\n"
+                        + "- Every character must have a proper given name fitting the genre (e.g. 'Elena', 'Maro', 'Thorne'). Role labels like 'Player', 'Hero', 'Protagonist', or 'Adventurer' are not valid names.", "Start Game Now");
+                    var prompt = new GamePrompt { GameTitle = suggestion.Title, GameSummary = suggestion.StorySummary, GameDescription = suggestion.GameDescription, GameFictionGenre = suggestion.FictionGenre,
+                        GameVisualStyle = suggestion.VisualStyle, Objective = suggestion.Objective, Room = suggestion.Room, Characters = suggestion.Characters, Inspiration = inspiration };
+                    var def = AIGameDefinition.CreateNew();
+                    AIGameDefinition.SetCurrentGame(def);
+                    await GameGenerator.Obj.GenerateGame(prompt, def);
+                    return (suggestion, def);
+                }, 600);
+
+                Assert.All(suggestion.Title.Split(' ').Skip(1), w => Assert.Contains(w.ToLowerInvariant(), idea));
+                Assert.Equal(new[] { ("Ingrid", true), ("Fergus", false) }, suggestion.Characters.Select(c => (c.Name, c.IsPlayer)));
+                Assert.Equal("ingrid", game.PlayerName);
+                Assert.True(((AIStoryCharacterPlayer)game.GetElement("ingrid").Story).InitialItems.Count <= 1);
+                // Every step is a talk to another character, a pick up or a use of what the room holds, and one of them ends the game.
+                Assert.All(game.Steps, s => Assert.True(s.Verb is TalkToVerb t && (string)t.Character == "fergus" || s.Verb is PickUpVerb { Target: "copper_smoker" }
+                    || s.Verb is UseOnTargetVerb { Item: "copper_smoker", Target: "angry_beehive" }, s.Name + ": " + s.Verb.GetType().Name));
+                Assert.Contains(game.Steps, s => s.Verb is PickUpVerb);
+                Assert.Contains(game.Steps, s => s.Verb is UseOnTargetVerb);
+                Assert.Contains(game.Steps, s => s.IsFinalStep);
+            }
+            finally { host.StopAsync().GetAwaiter().GetResult(); }
+        }
+
         static AIGameDefinition Game(params (string name, ObjectType type)[] objects)
         {
             var game = new AIGameDefinition { Steps = new List<AIStep>(), Prompt = new GamePrompt { Room = "clock shop" } };
