@@ -48,6 +48,7 @@ public static class CompanionScene
                 var suggestions = Child(main, "suggestionsController", typeof(SuggestionsController));
                 var suggestionUI = Child(suggestions, "suggestionUI");
                 Child(suggestionUI, "suggestionContainer", typeof(VerticalLayoutGroup));
+                ButtonWithLabel(suggestions, "suggestionPrefab", "").gameObject.SetActive(false);
                 ButtonWithLabel(suggestions, "toggleSuggestionsButton", "Suggestions");
 
                 var header = Child(main, "headerController", typeof(HeaderController));

@@ -93,6 +93,12 @@ public class InteractionUI : MonoBehaviour
         return go.AddComponent<TextMeshProUGUI>();
     }
 
+    // A press in the room, outside the menu, closes it (the scene takes no click while it is open).
+    private void Update()
+    {
+        if (InputUtils.GetPointerDown() && !Utils.UIUtil.IsOverUI()) Destroy(gameObject);
+    }
+
     private void OnDestroy()
     {
         if (Current == this) Current = null;

@@ -156,14 +156,18 @@ namespace Backend
                 .Select(l => tools.Where(t => Regex.IsMatch(l, $@"\b{Regex.Escape(t.name)}\b")).OrderBy(t => l.IndexOf(t.name, StringComparison.Ordinal)).FirstOrDefault())
                 .FirstOrDefault(t => t.name != null);
 
-        /// <summary>The tool the instructions say to call once a stated result ('…') is met, when the latest message relays words
-        /// (says '…') carrying every content word of that result.</summary>
+        /// <summary>The tool the instructions say to call once a stated result ('…') is met (or, on a line quoting none, once the
+        /// player has committed to the result the request states), when the latest message relays words (says '…') carrying
+        /// at least half the content words of that result.</summary>
         static (string name, string description, JObject parameters) ResultMetTool(string text, string latest, List<(string name, string description, JObject parameters)> tools)
         {
             var said = SchemaFiller.ContentWords(string.Join(" ", SchemaFiller.Quoted(latest))).ToHashSet();
-            var line = said.Count == 0 ? null : text.Split('\n').FirstOrDefault(l => Regex.IsMatch(l, @"\b(?:is|are|been|be) (?:clearly )?(?:met|achieved|reached)\b", RegexOptions.IgnoreCase)
-                && Regex.Matches(l, @"(?<!\p{L})'([^'\n]{3,})'(?!\p{L})").Any(m => SchemaFiller.ContentWords(m.Groups[1].Value).ToList() is { Count: > 0 } need && need.All(said.Contains)));
-            return line == null ? default : Regex.Matches(line, @"(?<!\b(?:not|never) )\bcall (\w+)", RegexOptions.IgnoreCase)
+            const string quote = @"(?<!\p{L})'((?:[^'\n]|(?<=\p{L})'(?=\p{L})){3,})'(?!\p{L})";
+            bool Met(IEnumerable<Match> quotes) => quotes.Any(m => SchemaFiller.ContentWords(m.Groups[1].Value).ToList() is { Count: > 0 } need && need.Count(said.Contains) * 2 >= need.Count);
+            var stated = Regex.Matches(text, $@"\bresult\b[^'\n]*{quote}");
+            return said.Count == 0 ? default : text.Split('\n').Where(l => Regex.IsMatch(l, @"\b(?:is|are|been|be) (?:clearly )?(?:met|achieved|reached)\b|\bclearly committed\b", RegexOptions.IgnoreCase)
+                    && Met(Regex.Matches(l, quote) is { Count: > 0 } own ? own : Regex.IsMatch(l, @"\bcommitted\b") ? stated : Enumerable.Empty<Match>()))
+                .SelectMany(l => Regex.Matches(l, @"(?<!\b(?:not|never) )\bcall (\w+)", RegexOptions.IgnoreCase))
                 .Select(m => tools.FirstOrDefault(t => t.name == m.Groups[1].Value)).FirstOrDefault(t => t.name != null);
         }
 

@@ -13,10 +13,10 @@ namespace Backend
     {
         const string Det = @"(?:the|a|an|his|her|their|its|my|your)\s+";
         const string Thing = @"\p{L}+(?:\s+\p{L}+)?";
-        static readonly Regex Taking = new($@"\b(?:find|finds|found|take|takes|took|pick(?:s|ed)? up|grab(?:s|bed)?|collect(?:s|ed)?|retrieves?|fetch(?:es)?|recovers?)\s+{Det}(?<x>{Thing})", RegexOptions.IgnoreCase);
+        static readonly Regex Taking = new($@"\b(?:find|finds|found|take|takes|took|pick(?:s|ed)? up|grab(?:s|bed)?|collect(?:s|ed)?|retrieves?|fetch(?:es)?|recovers?|(?:win|get|bring)s?\s+back)\s+{Det}(?<x>{Thing})", RegexOptions.IgnoreCase);
         static readonly Regex UsingOn = new($@"\b(?:use[sd]?|using)\s+{Det}(?<x>{Thing})\s+(?:on|in)\s+{Det}(?<y>{Thing})|\b(?<verb>\p{{L}}+)\s+{Det}(?<y>{Thing})\s+with\s+(?:{Det}(?<x>{Thing})|(?<it>it))\b"
             + $@"|\b(?<verb>\p{{L}}+)\s+(?:{Det}(?<x>{Thing})\s+(?:into|onto|inside)|(?<it>it)\s+(?:into|onto|inside|in|on|to))\s+{Det}(?<y>{Thing}(?:\s+\p{{L}}+)?)", RegexOptions.IgnoreCase);
-        static readonly HashSet<string> Generic = new(StringComparer.OrdinalIgnoreCase) { "object", "objects", "item", "items", "thing", "things", "something", "one", "way", "clue", "clues" };
+        static readonly HashSet<string> Generic = new(StringComparer.OrdinalIgnoreCase) { "object", "objects", "item", "items", "thing", "things", "something", "one", "way", "clue", "clues", "player", "story" };
 
         List<(bool Use, string X, string Y)> actions;
         int actionTurn;

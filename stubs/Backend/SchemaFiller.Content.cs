@@ -80,7 +80,7 @@ namespace Backend
             {
                 foreach (Match m in Regex.Matches(s, @"\b(?:named|called)\s+(\p{Lu}\p{Ll}+)|\b(?:my|our|his|her|their)\s+\p{Ll}+\s+(\p{Lu}\p{Ll}+)\b"))
                     contentNames.Add((m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value);
-                foreach (Match m in Regex.Matches(s, @"\b(?:a|an|the)\s+(\p{Ll}{3,})\s+(?:has|had|is|was|who|\p{Ll}{2,}(?<!s)s)\s+(?:a|an|the|his|her|its|their|been|just|stolen|hidden|taken|lost)\b"))
+                foreach (Match m in Regex.Matches(s, @"\b(?:a|an|the)\s+(?:\p{Ll}+ing\s+)?(\p{Ll}{3,})\s+(?:has|had|is|was|who|\p{Ll}{2,}(?<!s)s)\s+(?:a|an|the|his|her|its|their|been|just|stolen|hidden|taken|lost)\b"))
                     if (!Stop.Contains(m.Groups[1].Value)) contentNames.Add(Title(m.Groups[1].Value));
             }
             if (hero != null) contentNames.Insert(0, hero);
@@ -101,11 +101,13 @@ namespace Backend
             return value;
         }
 
-        /// <summary>The things the content speaks of ("the honey jar": honey_jar), less its people, not yet used in this answer.</summary>
+        /// <summary>The things the content speaks of ("the honey jar": honey_jar), less its people and what it says they are ("Vera, an old astronomer"), not yet used in this answer.</summary>
         string NextThing(JArray taken)
         {
             var people = contentNames.Select(AsId).ToHashSet();
-            return spans.SelectMany(s => Regex.Matches(s, $@"\b{Det}(?<x>{Thing}(?:\s+\p{{L}}+)?)", RegexOptions.IgnoreCase).Select(m => ThingId(m.Groups["x"].Value)))
+            return spans.SelectMany(s => Regex.Matches(s, $@"\b{Det}(?<x>{Thing}(?:\s+\p{{L}}+)?)", RegexOptions.IgnoreCase)
+                    .Where(m => !(Regex.Match(s[..m.Index], @"(\p{L}+),\s*$") is { Success: true } who && people.Contains(AsId(who.Groups[1].Value))))
+                    .Select(m => ThingId(m.Groups["x"].Value)))
                 .FirstOrDefault(t => t != null && !t.Split('_').Any(people.Contains) && !usedNames.Contains(t) && !taken.Any(e => (string)e == t));
         }
 
@@ -128,11 +130,15 @@ namespace Backend
         /// <summary>The next name of a person the content gives (the hero first) not yet used in this answer.</summary>
         string NextPerson() => contentNames.FirstOrDefault(n => !usedNames.Contains(n) && !reserved.Contains(n));
 
-        /// <summary>The next span of the request's content, as a sentence; null when it has none.</summary>
+        /// <summary>The next span of the request's content, as a sentence (one that speaks of whom or what the entry already names, when one does); null when it has none.</summary>
         string NextSpan()
         {
             if (spans.Count == 0) return null;
-            var s = spans[spanCursor++ % spans.Count];
+            var named = filling?.Filled.Properties().Where(p => p.Value.Type == JTokenType.String && Regex.IsMatch(p.Name, "(?:Character|Target|Speaker)$"))
+                .Select(p => ((string)p.Value).Replace('_', ' ')).Where(n => n.Length > 2).ToList() ?? new List<string>();
+            int k = Enumerable.Range(0, spans.Count).FirstOrDefault(i => named.Any(n => spans[(spanCursor + i) % spans.Count].Contains(n, StringComparison.OrdinalIgnoreCase)));
+            var s = spans[(spanCursor + k) % spans.Count];
+            spanCursor += k + 1;
             return char.ToUpperInvariant(s[0]) + s.Substring(1) + ".";
         }
 
@@ -141,7 +147,7 @@ namespace Backend
         {
             if (recordValues.FirstOrDefault(kv => kv.Key.EndsWith("Title") && kv.Value.Length > 0 && !usedNames.Contains(kv.Value)).Value is string titled) return titled;
             foreach (var s in spans)
-                foreach (Match m in Regex.Matches(s, $@"\b{Det}(?<x>\p{{L}}+(?:'s)?(?:\s+\p{{L}}+)?)", RegexOptions.IgnoreCase))
+                foreach (Match m in Regex.Matches(s, $@"\b{Det}(?<x>\p{{L}}+(?:-\p{{L}}+)*(?:'s)?(?:\s+\p{{L}}+)?)", RegexOptions.IgnoreCase))
                 {
                     var parts = m.Groups["x"].Value.Split(' ').TakeWhile(w => !Stop.Contains(w)).ToList();
                     var title = "The " + string.Join(" ", parts.Select(Title));

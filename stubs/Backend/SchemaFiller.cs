@@ -16,7 +16,7 @@ namespace Backend
             "should","will","can","may","each","every","all","any","some","into","than","only","also","json","schema","return","returns",
             "object","array","string","number","integer","boolean","null","true","false","type","property","properties","field","fields",
             "use","using","following","given","please","make","sure","one","two","per","these","those","there","here","which","what","when",
-            "has","had","have","where","who","whose","before","after","near","under","behind","above","over","while","until","me","my","must","just",
+            "has","had","have","where","who","whose","before","after","near","under","behind","above","over","while","until","me","my","must","just","so",
         };
 
         readonly List<string> words, requestWords;
@@ -55,7 +55,8 @@ namespace Backend
                 if (next < requestText.Length && requestText[next] == ':') { lastKey = value; continue; }
                 bool idKey = lastKey != null && Regex.IsMatch(lastKey, "(Id|ID|_id|^id)$");
                 if (idKey) ids.Add(value);
-                else if (IsExample(requestText, m.Index)) { }
+                // A value under a key that names no one (a hint, an emotion) is no name.
+                else if (IsExample(requestText, m.Index) || lastKey != null && !Regex.IsMatch(lastKey, "(?:name|title|character|speaker|target|item|object)s?$", RegexOptions.IgnoreCase)) { }
                 else if (value.Length is > 1 and <= 40 && !value.Contains('{') && !value.Contains(':')) names.Add(value);
                 lastKey = null;
             }
@@ -213,7 +214,10 @@ namespace Backend
                     boundItem = outer;
                     if (bind) reserved.Clear();
                     if (idStrings && SpokenThings(s).Where(t => !arr.Any(e => (string)e == t)).ToList() is { Count: > 0 } spoken)
+                    {
                         arr = new JArray(spoken.Concat(arr.Select(e => (string)e)).Take(Math.Max(max, spoken.Count)));
+                        usedNames.UnionWith(spoken);
+                    }
                     if (s.Value<bool?>("uniqueItems") == true) arr = new JArray(arr.GroupBy(x => x.ToString()).Select(g => g.First()));
                     SplitTotals(arr);
                     OnlyOne(arr, itemSchema as JObject);

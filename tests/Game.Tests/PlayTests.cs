@@ -133,25 +133,26 @@ namespace Game.Tests
                     await InteractTests.Click(chest.name, () => MenuOf(chest, "Use '"));
                     await Host("click Use '");
                     await Until(() => use.Complete, "the Use step");
-                    // The steps after it talk to Bram and to the player herself, whom no click talks to: the dev menu completes them up to an
-                    // ending talk with Bram, which the player clicks to and speaks.
-                    var final = game.Steps.First(s => s.IsFinalStep && s.Verb is TalkToVerb t && GameManager.Obj.NameToObject.TryGetValue((string)t.Character, out var c) && c != RoomManager.Obj.Player);
-                    var talk = (TalkToVerb)final.Verb;
-                    var npc = GameManager.Obj.NameToObject[(string)talk.Character];
-                    if (HostUi.Find("Dev Menu", false) == null) await Host("click Dev");
-                    if (HostUi.Find("▼ Game", false) == null) await Host("click ► Game");
-                    if (HostUi.Find("▼ Gameplay", false) == null) await Host("click ► Gameplay");
-                    await Host("click Complete Up To Step", $"type popup-dropdown {final.Name}", "click popup-yes");
-                    await Until(() => final.Open, "the ending step open");
-                    if (HostUi.Find("Dev Menu", false) != null) await Host("click Dev");
-                    await InteractTests.Click(npc.name, () => MenuOf(npc, "Talk To"));
-                    await Host("click Talk To");
-                    await Until(() => PlayerSpeechUI.Obj.IsOpen() && HostUi.Find("inputField", true)?.Enabled == true, "the talk");
-                    Assert.StartsWith("typed", HostUi.TypeInto("inputField", $"I came about {talk.RequiredResultToSucceedTheStep}, tell me."));
-                    Assert.StartsWith("clicked", HostUi.ClickElement("Send"));
-                    await Until(() => completed || met && !SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles() && !AIManager.Obj.GameplayLLM.IsDoingStuff, "the answer");
-                    if (!completed) HostConsole.Execute("key Escape"); // the player ends the talk
-                    await Until(() => completed, "the ending");
+                    // The steps after it are talks with Bram (a branching one among them), each played by saying what it asks, until the game ends.
+                    AIStep final = null;
+                    for (AIStep open; !completed; )
+                    {
+                        await Until(() => completed || GameplayStepsManager.OpenSteps.Any(s => s.Verb is TalkToVerb), "a talk step");
+                        if ((open = GameplayStepsManager.OpenSteps.FirstOrDefault(s => s.Verb is TalkToVerb)) == null) break;
+                        var talk = (TalkToVerb)open.Verb;
+                        var npc = GameManager.Obj.NameToObject[(string)talk.Character];
+                        Assert.NotEqual(RoomManager.Obj.Player, npc);
+                        await InteractTests.Click(npc.name, () => MenuOf(npc, "Talk To"));
+                        await Host("click Talk To");
+                        await Until(() => PlayerSpeechUI.Obj.IsOpen() && HostUi.Find("inputField", true)?.Enabled == true, "the talk");
+                        met = false;
+                        Assert.StartsWith("typed", HostUi.TypeInto("inputField", $"I came about {talk.RequiredResultToSucceedTheStep}, tell me."));
+                        Assert.StartsWith("clicked", HostUi.ClickElement("Send"));
+                        await Until(() => completed || met && !SpeechBubbleManagerUI.Obj.AnyActiveOrPendingBubbles() && !AIManager.Obj.GameplayLLM.IsDoingStuff, "the answer");
+                        if (!completed) HostConsole.Execute("key Escape"); // the player ends the talk
+                        await Until(() => completed || open.Complete, "the step " + open.Name);
+                        if (open.IsFinalStep) final = open;
+                    }
                     return (pick, use, final, held);
                 }, PlayScene.Concat(new[] { GameScene.Interaction(), GameScene.Inventory() }).ToArray(), 720);
                 Assert.Contains(((PickUpVerb)pick.Verb).Target, held);
