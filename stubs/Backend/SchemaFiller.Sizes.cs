@@ -54,15 +54,16 @@ namespace Backend
 
         /// <summary>
         /// The words of the element being filled: its listed item, and the descriptions of the kinds chosen for it (only
-        /// those its listed item names, without the item); a carried thing's words when it is one.
+        /// those its listed item names, without the item); a furnishing's or a carried thing's words when it is one.
         /// </summary>
         string ElementWords(bool withItem = true)
         {
             var text = withItem ? boundItem?.Line ?? "" : "";
-            // A thing an earlier answer listed among the items (and not among the furnishings) is carried by hand.
-            if (boundItem is { } listed && Regex.IsMatch(request, $@"""\w*Items\w*""\s*:\s*\[[^\]]*""{Regex.Escape(listed.Id)}""")
-                && !Regex.IsMatch(request, $@"""\w*Furnishings\w*""\s*:\s*\[[^\]]*""{Regex.Escape(listed.Id)}"""))
-                text += "\nA small object, a prop or tool carried by hand.";
+            // A thing an earlier answer listed among the furnishings stands in the room; one listed only among the items is carried by hand.
+            if (boundItem is { } listed && Regex.IsMatch(request, $@"""\w*Furnishings\w*""\s*:\s*\[[^\]]*""{Regex.Escape(listed.Id)}"""))
+                text += "\nA piece of furniture standing on the floor.";
+            else if (boundItem is { } carried && Regex.IsMatch(request, $@"""\w*Items\w*""\s*:\s*\[[^\]]*""{Regex.Escape(carried.Id)}"""))
+                text += "\nA small object, a prop or tool carried by hand; it lies on top of another object.";
             if (filling is var (filled, props))
                 foreach (var p in filled.Properties().Where(p => p.Value.Type == JTokenType.String && props[p.Name]?["enum"] != null
                              && (withItem || boundItem is { } item && Regex.IsMatch(item.Line, $@"\b{Regex.Escape((string)p.Value)}\b"))))
