@@ -1,6 +1,6 @@
 // Stand-in for the game's server: placeholder media for the AI proxies — blank PNG images of the requested size
-// (own encoder; an image edit's answer is its input image at that size), a minimal valid GLB mesh, a silent WAV of a
-// given length, a minimal MP4 and FBX file.
+// (own encoder; an image edit's answer is its input image at that size), a minimal valid GLB mesh (rigged or not, a
+// rigged one with or without one animation clip), a silent WAV of a given length, a minimal MP4 and FBX file.
 using System.Buffers.Binary;
 using System.IO.Compression;
 using System.Text;
@@ -115,8 +115,10 @@ namespace Backend
         /// A minimal valid glTF 2.0 binary: one unit cube mesh (positions, normals, indices) in one node. A rigged one is a
         /// skinned cube (JOINTS_0/WEIGHTS_0: every vertex on the hip) with a skin over a biped skeleton whose joints carry the
         /// names the game maps to humanoid bones (Tripo's: Hip, Waist, Head, L_/R_ Upperarm, Forearm, Hand, Thigh, Calf, Foot).
+        /// A rigged one given a clip name also carries one animation of that name: a one-second walk cycle swinging the thighs
+        /// in turn (rotation keyframes at 0, 0.5 and 1 s, linear).
         /// </summary>
-        public static byte[] Glb(string name = "mesh", bool rigged = false)
+        public static byte[] Glb(string name = "mesh", bool rigged = false, string clip = null)
         {
             var corners = new List<float>();
             var normals = new List<float>();
@@ -165,6 +167,14 @@ namespace Backend
                     var at = new float[3];
                     for (var b = bone; ; b = bones[b.Parent]) { for (int k = 0; k < 3; k++) at[k] += b.At[k]; if (b.Parent < 0) break; }
                     Floats(new[] { 1f, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, -at[0], -at[1], -at[2], 1 });
+                }
+                if (clip != null)
+                {
+                    Floats(new[] { 0f, 0.5f, 1f });
+                    // Each thigh's rotation about X: forward, back, forward (the right one in the opposite phase).
+                    foreach (var phase in new[] { 1f, -1f })
+                        foreach (var swing in new[] { phase, -phase, phase })
+                            Floats(new[] { MathF.Sin(0.2f * swing), 0f, 0f, MathF.Cos(0.2f * swing) });
                 }
             }
             var binBytes = bin.ToArray();
@@ -215,6 +225,20 @@ namespace Backend
                 ((JArray)json["accessors"]).Add(new JObject { ["bufferView"] = 3, ["componentType"] = 5121, ["count"] = vertexCount, ["type"] = "VEC4" });
                 ((JArray)json["accessors"]).Add(new JObject { ["bufferView"] = 4, ["componentType"] = 5126, ["count"] = vertexCount, ["type"] = "VEC4" });
                 ((JArray)json["accessors"]).Add(new JObject { ["bufferView"] = 5, ["componentType"] = 5126, ["count"] = bones.Count, ["type"] = "MAT4" });
+                if (clip != null)
+                {
+                    ((JArray)json["bufferViews"]).Add(new JObject { ["buffer"] = 0, ["byteOffset"] = skinAt, ["byteLength"] = 12 + 2 * 48 });
+                    ((JArray)json["accessors"]).Add(new JObject { ["bufferView"] = 6, ["componentType"] = 5126, ["count"] = 3, ["type"] = "SCALAR", ["min"] = new JArray(0.0), ["max"] = new JArray(1.0) });
+                    var channels = new JArray();
+                    var samplers = new JArray();
+                    foreach (var (thigh, s) in new[] { ("L_Thigh", 0), ("R_Thigh", 1) })
+                    {
+                        ((JArray)json["accessors"]).Add(new JObject { ["bufferView"] = 6, ["byteOffset"] = 12 + s * 48, ["componentType"] = 5126, ["count"] = 3, ["type"] = "VEC4" });
+                        samplers.Add(new JObject { ["input"] = 6, ["output"] = 7 + s, ["interpolation"] = "LINEAR" });
+                        channels.Add(new JObject { ["sampler"] = s, ["target"] = new JObject { ["node"] = 1 + bones.FindIndex(b => b.Name == thigh), ["path"] = "rotation" } });
+                    }
+                    json["animations"] = new JArray(new JObject { ["name"] = clip, ["channels"] = channels, ["samplers"] = samplers });
+                }
             }
             var jsonBytes = Encoding.UTF8.GetBytes(json.ToString(Newtonsoft.Json.Formatting.None));
             int jsonPad = (4 - jsonBytes.Length % 4) % 4;

@@ -1,7 +1,7 @@
 // Stand-in for the game's server: the 3D mesh / rig / animation provider proxies (tripo, meshy, rodin, trellis,
 // runpodtrellis, uthana). Each task answers as the client expects through its async flow, and its outputs are
 // minimal valid GLB files served from this server (a rigged model, an animation or a rigged character skinned to a
-// biped skeleton).
+// biped skeleton; Tripo's retarget task answers with the rigged model carrying one clip named after its preset).
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
@@ -19,7 +19,7 @@ namespace Backend
             MapUthana(app, state);
         }
 
-        static string Glb(State state, string name, bool rigged = false) => state.SaveMedia(Media.Glb(name, rigged), "glb");
+        static string Glb(State state, string name, bool rigged = false, string clip = null) => state.SaveMedia(Media.Glb(name, rigged, clip), "glb");
 
         /// <summary>The id after the last "/" of a status path such as "task/{id}" or "rigging/{id}".</summary>
         static string IdOf(string statusPath) => Uri.UnescapeDataString(statusPath ?? "").TrimEnd('/').Split('/').Last();
@@ -39,7 +39,7 @@ namespace Backend
                     "animate_prerigcheck" => new JObject { ["riggable"] = true, ["rig_type"] = "biped" },
                     "text_to_model" or "image_to_model" or "multiview_to_model" or "import_model" or "refine_model" or "texture_model" or "convert_model"
                         or "animate_rig" or "animate_retarget" or "stylize_model" or "mesh_segmentation" or "smart_lowpoly" =>
-                        new JObject { ["model"] = Glb(state, name, type is "animate_rig" or "animate_retarget"), ["pbr_model"] = null, ["base_model"] = null, ["rendered_image"] = state.SaveMedia(Media.Png(512, 512), "png") },
+                        new JObject { ["model"] = Glb(state, name, type is "animate_rig" or "animate_retarget", type == "animate_retarget" ? ((string)payload["animation"] ?? "").Split(':').Last() : null), ["pbr_model"] = null, ["base_model"] = null, ["rendered_image"] = state.SaveMedia(Media.Png(512, 512), "png") },
                     _ => null,
                 };
                 if (output == null) return Web.Json(new JObject { ["code"] = 2002, ["message"] = "unsupported task type: " + type }, 400);

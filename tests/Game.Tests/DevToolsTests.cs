@@ -188,7 +188,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void QuadrupedPreviewImportsTheRiggedAnimalItMade()
+        public void QuadrupedPreviewImportsTheRiggedAnimalItMadeWalkingOnALoop()
         {
             OnLoop(async () => { HostEditor.Set("QuadrupedGenerationPreview animalName Pip animalDescription \"A small grey donkey\""); await UniTask.NextFrame(); return 0; });
 
@@ -197,6 +197,10 @@ namespace Game.Tests
             Assert.DoesNotContain("✗", log);
             var preview = UnityEngine.Object.FindObjectOfType<QuadrupedGenerationPreview>();
             Assert.NotNull(preview.GetComponentInChildren<SkinnedMeshRenderer>(true));
+            var walk = preview.GetComponentInChildren<Animation>(true);
+            Assert.NotNull(walk);
+            OnLoop(async () => { await UniTask.Delay(TimeSpan.FromSeconds(2 * walk.clip.length)); return 0; });
+            Assert.True(walk.IsPlaying("walk"));
             UnityEngine.Object.Destroy(preview.gameObject);
         }
 
