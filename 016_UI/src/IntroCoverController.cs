@@ -169,8 +169,8 @@ public class IntroCoverController : Singleton<IntroCoverController>
 
     public void SignalSystemReady()
     {
-        // The result is kept until the next ResetTasks. A call before StartEarlyIntro or
-        // SetupIntroCover resets is discarded, and repeat calls are harmless.
+        // The result is kept across ResetTasks, so a call before StartEarlyIntro or
+        // SetupIntroCover resets still counts, and repeat calls are harmless.
         systemReadySource.TrySetResult();
     }
 
@@ -251,7 +251,8 @@ public class IntroCoverController : Singleton<IntroCoverController>
         loopReachedHandler = null;
         onEnterCalled = new UniTaskCompletionSource();
         revealComplete = new UniTaskCompletionSource();
-        systemReadySource = new UniTaskCompletionSource();
+        if (!systemReadySource.UnsafeGetStatus().IsCompleted())
+            systemReadySource = new UniTaskCompletionSource();
         revealStarted = false;
     }
 

@@ -168,7 +168,7 @@ namespace DraveVex.Internal
             if (textPanel != null)
             {
                 textPanel.gameObject.SetActive(true);
-                textPanel.AddText(CompanionManager.Obj.CompanionData.GamePrompt.GameDescription);
+                textPanel.AddText(CompanionManager.Obj.CompanionData.GamePrompt?.GameDescription);
             }
         }
 
