@@ -144,6 +144,7 @@ public class EscapeMenuPanelUI : MonoBehaviour
             v => SetMixer(AudioSourceType.SoundEffect, v));
         AddVolumeSlider(container, "Voice", VOICE_VOLUME_KEY, DEFAULT_VOLUME,
             v => SetMixer(AudioSourceType.Voice, v));
+        BuildDisplayToggle(container);
         // Pushes the saved values into the mixer now, since the slider callbacks fire only when
         // the user moves a slider.
         ApplySavedVolumesToMixer();
