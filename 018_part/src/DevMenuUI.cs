@@ -85,12 +85,13 @@ public class DevMenuUI : MonoBehaviour
 
     private void Update()
     {
-        // This runs every frame, so the button follows the DevMode flag at runtime. It assumes the
-        // button is assigned.
-        ToggleDevMenuButton.gameObject.SetActive(GameConfig.Obj.DevMode);
+        // This runs every frame, so the button follows the DevMode flag (or the mute-toggle unlock)
+        // at runtime. It assumes the button is assigned.
+        bool devMode = GameConfig.Obj.DevMode || UI.Dialogs.Internal.DevModeUnlockTracker.DevModeUnlocked;
+        ToggleDevMenuButton.gameObject.SetActive(devMode);
 
         //Hot Key Debug
-        if (Input.GetKeyDown(KeyCode.F2) && GameConfig.Obj.DevMode)
+        if (Input.GetKeyDown(KeyCode.F2) && devMode)
             ToggleDevMenu();
     }
 
