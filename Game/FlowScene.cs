@@ -11,7 +11,7 @@ using Object = UnityEngine.Object;
 
 public static class FlowScene
 {
-    /// <summary>The dev canvas: DevMenuUI and the "Dev" button that toggles it (shown while GameConfig.DevMode is on).</summary>
+    /// <summary>The dev canvas: DevMenuUI and the "Dev" button that toggles it (shown while GameConfig.DevMode is on or dev mode is unlocked).</summary>
     public static SceneRoot DevCanvas() =>
         SceneLoader.Root("DevCanvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster), typeof(DevMenuUI))
             .With(root =>

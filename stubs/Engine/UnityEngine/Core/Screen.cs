@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Screen: a fixed-size virtual display (GAME_SCREEN=WIDTHxHEIGHT, default 1920x1080).
+// Stand-in for UnityEngine.Screen: a fixed-size virtual display (GAME_SCREEN=WIDTHxHEIGHT, default 1920x1080), full screen at start.
 using System;
 
 namespace UnityEngine
