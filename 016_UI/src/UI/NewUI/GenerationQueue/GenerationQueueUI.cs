@@ -59,7 +59,18 @@ namespace UI.NewUI.GenerationQueue
             _instance != null && _instance._root != null &&
             _instance._root.style.display != DisplayStyle.None;
 
-        public static void Open(string gameId = null) { }
+        public static void Open(string gameId = null)
+        {
+            // An open panel is left as it is, so its events are not subscribed twice.
+            if (_instance == null || IsOpen) return;
+            _instance._pendingGameId = gameId;
+            // Hides the bubble widget while the panel is up; ClosePanel releases it.
+            GenerationBubbleWidgetUI.SetSuppressed(true);
+            // Without a UIDocument to borrow PanelSettings from yet, the open is retried.
+            if (!_instance.EnsureUI()) { _instance.RetryOpen().Forget(); return; }
+            SetVis(_instance._root, true);
+            _instance.OnPanelOpened();
+        }
 
         public static void ClosePanel()
         {

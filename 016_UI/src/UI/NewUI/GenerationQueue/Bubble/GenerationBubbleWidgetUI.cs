@@ -219,6 +219,9 @@ namespace UI.NewUI.GenerationQueue.Bubble
 
             _arrowDown.RegisterCallback<ClickEvent>(_ => ToggleExpand(false).Forget());
 
+            // "View all" opens the full queue panel on the primary generation.
+            _viewAllBtn.clicked += () => GenerationQueueUI.Open(GetPrimary()?.JobId);
+
             Refresh();
         }
 
