@@ -14,7 +14,8 @@ namespace Backend
 
         public static void Map(WebApplication app, State state)
         {
-            // Signs in the user named by login_hint (default: a local player) and redirects back with a code.
+            // Signs in the user named by login_hint (default: BACKEND_SIGN_IN_EMAIL, else a local player) and redirects back
+            // with a code.
             app.MapGet("/oauth/authorize", (HttpContext ctx) =>
             {
                 var q = ctx.Request.Query;
@@ -23,7 +24,7 @@ namespace Backend
                     return Web.Error(400, "redirect_uri is required", "invalid_request");
                 if (!string.IsNullOrEmpty(responseType) && responseType != "code")
                     return Results.Redirect(AddQuery(redirect, ("error", "unsupported_response_type"), ("state", q["state"])));
-                var email = string.IsNullOrEmpty(q["login_hint"]) ? "player@localhost" : q["login_hint"].ToString();
+                var email = string.IsNullOrEmpty(q["login_hint"]) ? Environment.GetEnvironmentVariable("BACKEND_SIGN_IN_EMAIL") ?? "player@localhost" : q["login_hint"].ToString();
                 var code = State.NewId("code_");
                 state.AuthCodes[code] = new AuthCode
                 {

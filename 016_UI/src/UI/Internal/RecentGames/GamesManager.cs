@@ -147,6 +147,8 @@ namespace UI.Internal.RecentGames
 
         void WireCreatorProfileLink(SharedGameDto game)
         {
+            // A click on the creator opens that creator's profile over the details.
+            Wire("creator-block", () => ProfileUI.ShowPopup(game.creatorId));
         }
 
         void ScheduleMobileDetailTypography(VisualElement popup)

@@ -69,18 +69,9 @@ namespace UI.NewUI.Profile
 
         /// <summary>
         /// Instantiates the ProfilePanelUI prefab and returns the component.
-        /// Returns null without spawning when a playerId other than the current player's is passed.
         /// </summary>
         public static ProfilePanelUI ShowPopup(string viewedPlayerId = null)
         {
-            // ShowPopup only spawns for the current player or no id. Any other non-empty id
-            // returns null, so callers must handle a null result when passing another player's id.
-            var currentPlayerId = Singleton<PlayerManager>.Obj?.CurrentPlayer?.playerId;
-            if (!string.IsNullOrEmpty(viewedPlayerId) && viewedPlayerId != currentPlayerId)
-            {
-                return null;
-            }
-
             // This has to be set before Instantiate, because OnEnable runs inside Instantiate and
             // reads this field before this method regains control.
             _pendingViewedPlayerId = viewedPlayerId;
