@@ -1,6 +1,6 @@
 // Stand-in for the game's server: the LLM answer builder's actions. What the request speaks of the player taking
 // ("find the brass key", "picks up a lantern") and of using on something ("use the key on the sea chest", "open the
-// sea chest with it") is what a model would build on: the taken things lead a list of carriable items, the things
+// sea chest with it", "fit the cog on the millstone") is what a model would build on: the taken things lead a list of carriable items, the things
 // they are used on a list of furnishings, and a listed step whose kind is chosen takes these actions in the order the
 // request speaks of them (a Pick Up step on the thing, then a Use step of it on the other), each once in the
 // conversation and only on things the request lists.
@@ -14,7 +14,7 @@ namespace Backend
         const string Det = @"(?:the|a|an|his|her|their|its|my|your)\s+";
         const string Thing = @"\p{L}+(?:\s+\p{L}+)?";
         static readonly Regex Taking = new($@"\b(?:find|finds|found|take|takes|took|pick(?:s|ed)? up|grab(?:s|bed)?|collect(?:s|ed)?|retrieves?|fetch(?:es)?|recovers?|(?:win|get|bring)s?\s+back)\s+{Det}(?<x>{Thing})", RegexOptions.IgnoreCase);
-        static readonly Regex UsingOn = new($@"\b(?:use[sd]?|using)\s+{Det}(?<x>{Thing})\s+(?:on|in)\s+{Det}(?<y>{Thing})|\b(?<verb>\p{{L}}+)\s+{Det}(?<y>{Thing})\s+with\s+(?:{Det}(?<x>{Thing})|(?<it>it))\b"
+        static readonly Regex UsingOn = new($@"\b(?:use[sd]?|using|fit(?:s|ted)?|put(?:s|ting)?|plac(?:e[sd]?|ing))\s+{Det}(?<x>{Thing})\s+(?:on|in|onto|into)\s+{Det}(?<y>{Thing})|\b(?<verb>\p{{L}}+)\s+{Det}(?<y>{Thing})\s+with\s+(?:{Det}(?<x>{Thing})|(?<it>it))\b"
             + $@"|\b(?<verb>\p{{L}}+)\s+(?:{Det}(?<x>{Thing})\s+(?:into|onto|inside)|(?<it>it)\s+(?:into|onto|inside|in|on|to))\s+{Det}(?<y>{Thing}(?:\s+\p{{L}}+)?)", RegexOptions.IgnoreCase);
         static readonly HashSet<string> Generic = new(StringComparer.OrdinalIgnoreCase) { "object", "objects", "item", "items", "thing", "things", "something", "one", "way", "clue", "clues", "player", "story" };
 
@@ -42,6 +42,8 @@ namespace Backend
                 var used = UsingOn.Match(m.Value);
                 if (!used.Success || Taking.IsMatch(used.Groups["verb"].Value + " the x")) continue;
                 string item = used.Groups["it"].Success ? lastTaken : ThingId(used.Groups["x"].Value), on = ThingId(used.Groups["y"].Value);
+                // A taken thing named again by its last word ("find the silver cogwheel … fit the cogwheel") is that thing.
+                item = actions.Select(a => a.X).LastOrDefault(x => item != null && x.EndsWith("_" + item)) ?? item;
                 if (item != null && on != null && item != on) actions.Add((true, item, on));
             }
             return actions = actions.Distinct().ToList();

@@ -18,6 +18,8 @@ namespace Backend
         List<string> spans;
         int spanCursor;
         string hero;
+        // The texts of the hero's own entry (the player's inspiration): they go to no other entry.
+        HashSet<string> heroSpans = new();
         List<string> contentNames;
         List<(string Key, string Value)> recordValues;
 
@@ -60,6 +62,8 @@ namespace Backend
         void ReadContent()
         {
             var records = Records(request);
+            // A latest message with records of its own is read from them: an earlier exchange's records (the voice screen's sample text) are no part of it.
+            if (Records(focus) is { Count: > 0 } latest) records = latest;
             recordValues = records.SelectMany(e => e).Where(kv => kv.Value.Length > 0).ToList();
             spans = Quoted(focus).Concat(Quoted(request)).Concat(Below(focus))
                 .Concat(recordValues.Where(kv => kv.Value.Split(' ').Length >= 3 && !kv.Value.StartsWith("http") && !Regex.IsMatch(kv.Value, @"^[\d\s/:.,-]+$|^\{|^\["))
@@ -78,12 +82,13 @@ namespace Backend
                 .Select(kv => kv.Value).Where(v => v.Length is > 1 and <= 40).ToList();
             foreach (var s in spans)
             {
-                foreach (Match m in Regex.Matches(s, @"\b(?:named|called)\s+(\p{Lu}\p{Ll}+)|\b(?:my|our|his|her|their)\s+\p{Ll}+\s+(\p{Lu}\p{Ll}+)\b"))
+                foreach (Match m in Regex.Matches(s, @"\b(?:named|called)\s+(\p{Lu}\p{Ll}+)|\b(?i:my|our|his|her|their)\s+\p{Ll}+\s+(\p{Lu}\p{Ll}+)\b"))
                     contentNames.Add((m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value);
                 foreach (Match m in Regex.Matches(s, @"\b(?:a|an|the)\s+(?:\p{Ll}+ing\s+)?(\p{Ll}{3,})\s+(?:has|had|is|was|who|\p{Ll}{2,}(?<!s)s)\s+(?:a|an|the|his|her|its|their|been|just|stolen|hidden|taken|lost)\b"))
                     if (!Stop.Contains(m.Groups[1].Value)) contentNames.Add(Title(m.Groups[1].Value));
             }
             if (hero != null) contentNames.Insert(0, hero);
+            heroSpans = records.Where(e => e.Any(kv => kv.Value == hero)).SelectMany(e => e).Select(kv => kv.Value.Trim().TrimEnd('.')).ToHashSet(StringComparer.OrdinalIgnoreCase);
             contentNames = contentNames.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
@@ -136,9 +141,12 @@ namespace Backend
             if (spans.Count == 0) return null;
             var named = filling?.Filled.Properties().Where(p => p.Value.Type == JTokenType.String && Regex.IsMatch(p.Name, "(?:Character|Target|Speaker)$"))
                 .Select(p => ((string)p.Value).Replace('_', ' ')).Where(n => n.Length > 2).ToList() ?? new List<string>();
-            int k = Enumerable.Range(0, spans.Count).FirstOrDefault(i => named.Any(n => spans[(spanCursor + i) % spans.Count].Contains(n, StringComparison.OrdinalIgnoreCase)));
-            var s = spans[(spanCursor + k) % spans.Count];
-            spanCursor += k + 1;
+            bool heros = filling?.Filled["Name"] is JValue { Type: JTokenType.String } own && hero != null && AsId((string)own) == AsId(hero);
+            var order = Enumerable.Range(0, spans.Count).Select(i => (spanCursor + i) % spans.Count).Where(i => heros || !heroSpans.Contains(spans[i])).ToList();
+            if (order.Count == 0) return null;
+            int k = order.FirstOrDefault(i => named.Any(n => spans[i].Contains(n, StringComparison.OrdinalIgnoreCase)), order[0]);
+            var s = spans[k];
+            spanCursor = k + 1;
             return char.ToUpperInvariant(s[0]) + s.Substring(1) + ".";
         }
 

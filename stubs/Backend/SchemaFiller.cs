@@ -47,9 +47,11 @@ namespace Backend
             names = new List<string>();
             ids = new List<string>();
             string lastKey = null;
-            foreach (Match m in Regex.Matches(requestText, "\"((?:[^\"\\\\\\n]|\\\\.){1,80})\""))
+            // Each quoted string is read whole (a long one too), so the text between two quoted names is never taken as one.
+            foreach (Match m in Regex.Matches(requestText, "\"((?:[^\"\\\\\\n]|\\\\.)*)\""))
             {
                 var value = m.Groups[1].Value.Trim();
+                if (value.Length > 80 || !Regex.IsMatch(value, @"\p{L}|\d")) { lastKey = null; continue; }
                 int next = m.Index + m.Length;
                 while (next < requestText.Length && char.IsWhiteSpace(requestText[next])) next++;
                 if (next < requestText.Length && requestText[next] == ':') { lastKey = value; continue; }
@@ -63,8 +65,8 @@ namespace Backend
             foreach (Match m in Regex.Matches(requestText, "\\b\\w*(?:Id|ID)\\s*[:=]\\s*([A-Za-z0-9_\\-]{1,64})\\b")) ids.Add(m.Groups[1].Value);
             // Names the instruction itself gives come first: its lists (the last one first), then its quoted values.
             ReadContent();
-            var focusQuoted = Regex.Matches(focus, "\"([^\"\\n]{2,40})\"|(?<!\\p{L})'([^'\\n]{2,40})'(?!\\p{L})").Where(m => !IsExample(focus, m.Index)).Select(m => (m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value.Trim())
-                .Where(v => !v.Contains('{') && !v.Contains(':'));
+            var focusQuoted = Regex.Matches(focus, "\"([^\"\\n]*)\"|(?<!\\p{L})'([^'\\n]{2,40})'(?!\\p{L})").Where(m => !IsExample(focus, m.Index)).Select(m => (m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value.Trim())
+                .Where(v => v.Length is >= 2 and <= 40 && Regex.IsMatch(v, @"\p{L}") && !v.Contains('{') && !v.Contains(':'));
             names = items.Select(i => i.Id)
                 .Concat(Enumerable.Reverse(lists).SelectMany(l => l.Items).Select(i => i.Id))
                 .Concat(focusQuoted).Concat(contentNames).Concat(names).Distinct().ToList();
@@ -378,9 +380,11 @@ namespace Backend
             return list is { Count: > 0 } ? list : null;
         }
 
-        /// <summary>What the request's lists say of a listed item besides its id ("ada (the player)", "bram (AIVisualCharacter)").</summary>
+        /// <summary>What the request's lists say of a listed item besides its id ("ada (the player)", "bram (AIVisualCharacter)"); when the
+        /// request marks the hero, no other item is of the player's kind, whatever its lines say of the player.</summary>
         string Kind(string id) => (itemKinds ??= Lists(request).SelectMany(l => l.Items).GroupBy(i => i.Id)
-            .ToDictionary(g => g.Key, g => string.Concat(g.Select(i => i.Line.Replace(i.Id, ""))).ToLowerInvariant())).GetValueOrDefault(id, "");
+            .ToDictionary(g => g.Key, g => string.Concat(g.Select(i => i.Line.Replace(i.Id, ""))).ToLowerInvariant()))
+            .GetValueOrDefault(id, "") is var kind && hero != null && AsId(id) != AsId(hero) ? Regex.Replace(kind, @"\bplayer\b", "") : kind;
 
         /// <summary>
         /// The listed items a field of the object being filled stands for, when the request's lists give them kinds that the
