@@ -40,7 +40,8 @@ namespace Backend
                     continue;
                 }
                 var used = UsingOn.Match(m.Value);
-                if (!used.Success || Taking.IsMatch(used.Groups["verb"].Value + " the x")) continue;
+                // "is a fishmonger with a red beard" says what someone is, not what is done.
+                if (!used.Success || Taking.IsMatch(used.Groups["verb"].Value + " the x") || Regex.IsMatch(used.Groups["verb"].Value, "^(?:is|are|was|were|be|been|has|have|had)$", RegexOptions.IgnoreCase)) continue;
                 string item = used.Groups["it"].Success ? lastTaken : ThingId(used.Groups["x"].Value), on = ThingId(used.Groups["y"].Value);
                 // A taken thing named again by its last word ("find the silver cogwheel … fit the cogwheel") is that thing.
                 item = actions.Select(a => a.X).LastOrDefault(x => item != null && x.EndsWith("_" + item)) ?? item;

@@ -81,11 +81,12 @@ namespace Backend
             if (words.Count < 3) words = requestWords;
         }
 
-        /// <summary>The spans of the text that relay what someone says ("… says '…'"): quoted after a verb of saying, a few words long.</summary>
+        /// <summary>The spans of the text that relay what someone says ("… says '…'"): quoted after a verb of saying, a few words long
+        /// (a sentence's colon, "about this: …", is part of it; a key's or a time's is not).</summary>
         public static List<string> Quoted(string text) =>
             Regex.Matches(text ?? "", "\\b(?:say|says|said|ask|asks|asked|write|writes|wrote|type|types|typed|tell|tells|told)\\b[,:]?\\s*(?:'((?:[^'\\n]|(?<=\\p{L})'(?=\\p{L})){8,})'(?!\\p{L})|\"([^\"\\n]{8,})\")", RegexOptions.IgnoreCase)
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value)
-                .Where(q => q.Contains(' ') && !q.Contains('{') && !q.Contains(':')).ToList();
+                .Where(q => q.Contains(' ') && !q.Contains('{') && !Regex.IsMatch(q, @":\S")).ToList();
 
         /// <summary>The distinct words of the text that carry content (four letters or more, not a common word).</summary>
         public static IEnumerable<string> ContentWords(string text) =>
