@@ -54,6 +54,9 @@ namespace Game.Tests
                         static bool IsScreen(Type t) => t != null && (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(UI.BaseUI<>) || IsScreen(t.BaseType));
                         foreach (var screen in made.SelectMany(r => r.GetComponentsInChildren<MonoBehaviour>(true)).Where(c => IsScreen(c.GetType())).Reverse().ToList())
                             screen.gameObject.SetActive(false);
+                        // No popup is open at the program's start (one an earlier test took down with its scene leaves the flag set,
+                        // which hides the navigation bar).
+                        UIInterface.IsPopupOpen = false;
                         // The queue panel and the bubble start after the scene loads, as the program's start makes them (an earlier
                         // test's are taken away with its generations).
                         foreach (var g in GenerationTracker.ActiveGenerations.ToList()) GenerationTracker.Remove(g.JobId);
@@ -150,7 +153,10 @@ namespace Game.Tests
                 await Click("follow-btn");
                 await UniTask.WaitUntil(() => HostUi.Describe().Contains("#follow-btn \"✓ Following\"")).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
                 var vera = (await FollowManager.Obj.GetFollowing()).Any(p => p.playerId == veraId);
-                return (shown, HostUi.Describe(), vera);
+                var described = HostUi.Describe();
+                // The profile is closed, so that no later test finds it standing.
+                UnityEngine.Object.FindFirstObjectByType<UI.NewUI.Profile.ProfilePanelUI>().ClosePopup();
+                return (shown, described, vera);
             });
             Assert.Contains("#follow-btn \"+ Follow\"", profile);
             Assert.Contains("#level-label \"Lvl", profile);
