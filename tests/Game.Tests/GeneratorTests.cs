@@ -127,23 +127,8 @@ namespace Game.Tests
             var host = StartBackend();
             try
             {
-                var (suggestion, game) = OnLoop(async () =>
-                {
-                    var llm = (await SignInAndSetUpSwitchboard()).StoryLLM;
-                    // The idea as the companion files it, and the hero named on the Generate popup; the request as StartGameNow sends it.
-                    var inspiration = new Inspiration();
-                    inspiration.InspirationEntries.Add(new InspirationEntry { Id = "loc_hut", Category = InspirationCategory.Location, Inspiration = idea, InspirationSummary = "A windy beekeeper hut", Progress = 100 });
-                    inspiration.InspirationEntries.Add(new InspirationEntry { Id = "char_player", Category = InspirationCategory.Character, Inspiration = "The player's character in the story.", CharacterName = "Ingrid", IsPlayer = true, Progress = 10 });
-                    var suggestion = await llm.Get<GameSuggestion>("Start a game with the inspiration you have collected:\n" + TextUtils.ToStringPretty(inspiration, 0, SerializationType.SNAKE)
-                        + "\nNotes on the type of game that can be generated:\n- The game must have at least 2 characters (counting the player), preferably 3, and at most 4.\n"
-                        + "- Every character must have a proper given name fitting the genre (e.g. 'Elena', 'Maro', 'Thorne'). Role labels like 'Player', 'Hero', 'Protagonist', or 'Adventurer' are not valid names.", "Start Game Now");
-                    var prompt = new GamePrompt { GameTitle = suggestion.Title, GameSummary = suggestion.StorySummary, GameDescription = suggestion.GameDescription, GameFictionGenre = suggestion.FictionGenre,
-                        GameVisualStyle = suggestion.VisualStyle, Objective = suggestion.Objective, Room = suggestion.Room, Characters = suggestion.Characters, Inspiration = inspiration };
-                    var def = AIGameDefinition.CreateNew();
-                    AIGameDefinition.SetCurrentGame(def);
-                    await GameGenerator.Obj.GenerateGame(prompt, def);
-                    return (suggestion, def);
-                }, 600);
+                var (suggestion, game) = GenerateFromIdea(idea, "loc_hut", "A windy beekeeper hut", "Ingrid", "\n"
+                    + "- Every character must have a proper given name fitting the genre (e.g. 'Elena', 'Maro', 'Thorne'). Role labels like 'Player', 'Hero', 'Protagonist', or 'Adventurer' are not valid names.");
 
                 Assert.All(suggestion.Title.Split(' ').Skip(1), w => Assert.Contains(w.ToLowerInvariant(), idea));
                 Assert.Equal(new[] { ("Ingrid", true), ("Fergus", false) }, suggestion.Characters.Select(c => (c.Name, c.IsPlayer)));
@@ -158,6 +143,24 @@ namespace Game.Tests
             }
             finally { host.StopAsync().GetAwaiter().GetResult(); }
         }
+
+        /// <summary>Generates a game from <paramref name="idea"/> as the companion files it, with <paramref name="hero"/> named on the Generate
+        /// popup: the request as StartGameNow sends it, then the generator.</summary>
+        internal static (GameSuggestion, AIGameDefinition) GenerateFromIdea(string idea, string id, string summary, string hero, string notes = "") => OnLoop(async () =>
+        {
+            var llm = (await SignInAndSetUpSwitchboard()).StoryLLM;
+            var inspiration = new Inspiration();
+            inspiration.InspirationEntries.Add(new InspirationEntry { Id = id, Category = InspirationCategory.Location, Inspiration = idea, InspirationSummary = summary, Progress = 100 });
+            inspiration.InspirationEntries.Add(new InspirationEntry { Id = "char_player", Category = InspirationCategory.Character, Inspiration = "The player's character in the story.", CharacterName = hero, IsPlayer = true, Progress = 10 });
+            var suggestion = await llm.Get<GameSuggestion>("Start a game with the inspiration you have collected:\n" + TextUtils.ToStringPretty(inspiration, 0, SerializationType.SNAKE)
+                + "\nNotes on the type of game that can be generated:\n- The game must have at least 2 characters (counting the player), preferably 3, and at most 4." + notes, "Start Game Now");
+            var prompt = new GamePrompt { GameTitle = suggestion.Title, GameSummary = suggestion.StorySummary, GameDescription = suggestion.GameDescription, GameFictionGenre = suggestion.FictionGenre,
+                GameVisualStyle = suggestion.VisualStyle, Objective = suggestion.Objective, Room = suggestion.Room, Characters = suggestion.Characters, Inspiration = inspiration };
+            var def = AIGameDefinition.CreateNew();
+            AIGameDefinition.SetCurrentGame(def);
+            await GameGenerator.Obj.GenerateGame(prompt, def);
+            return (suggestion, def);
+        }, 600);
 
         static AIGameDefinition Game(params (string name, ObjectType type)[] objects)
         {

@@ -17,22 +17,7 @@ namespace Game.Tests
             var host = StartBackend();
             try
             {
-                var (suggestion, game) = OnLoop(async () =>
-                {
-                    var llm = (await GeneratorTests.SignInAndSetUpSwitchboard()).StoryLLM;
-                    // The idea as the companion files it, and the hero named on the Generate popup; the request as StartGameNow sends it.
-                    var inspiration = new Inspiration();
-                    inspiration.InspirationEntries.Add(new InspirationEntry { Id = "loc_orchard", Category = InspirationCategory.Location, Inspiration = idea, InspirationSummary = "A moonlit orchard", Progress = 100 });
-                    inspiration.InspirationEntries.Add(new InspirationEntry { Id = "char_player", Category = InspirationCategory.Character, Inspiration = "The player's character in the story.", CharacterName = "Benedikt", IsPlayer = true, Progress = 10 });
-                    var suggestion = await llm.Get<GameSuggestion>("Start a game with the inspiration you have collected:\n" + TextUtils.ToStringPretty(inspiration, 0, SerializationType.SNAKE)
-                        + "\nNotes on the type of game that can be generated:\n- The game must have at least 2 characters (counting the player), preferably 3, and at most 4.", "Start Game Now");
-                    var prompt = new GamePrompt { GameTitle = suggestion.Title, GameSummary = suggestion.StorySummary, GameDescription = suggestion.GameDescription, GameFictionGenre = suggestion.FictionGenre,
-                        GameVisualStyle = suggestion.VisualStyle, Objective = suggestion.Objective, Room = suggestion.Room, Characters = suggestion.Characters, Inspiration = inspiration };
-                    var def = AIGameDefinition.CreateNew();
-                    AIGameDefinition.SetCurrentGame(def);
-                    await GameGenerator.Obj.GenerateGame(prompt, def);
-                    return (suggestion, def);
-                }, 600);
+                var (suggestion, game) = GeneratorTests.GenerateFromIdea(idea, "loc_orchard", "A moonlit orchard", "Benedikt");
 
                 Assert.Equal(new[] { ("Benedikt", true), ("Henrike", false) }, suggestion.Characters.Select(c => (c.Name, c.IsPlayer)));
                 Assert.Equal("benedikt", game.PlayerName);
