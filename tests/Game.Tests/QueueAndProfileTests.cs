@@ -135,6 +135,47 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void EachSimulatedGenerationOpensTheQueuePanelOnItsOwnGame()
+        {
+            static string Panel()
+            {
+                var shown = HostUi.Describe();
+                shown = shown.Substring(shown.IndexOf("[GenerationQueueUI"));
+                return shown.Substring(0, shown.IndexOf("\n[") is var end && end > 0 ? end : shown.Length);
+            }
+            var (first, second) = OnLoop(async () =>
+            {
+                var shown = new List<string>();
+                var simulated = new List<TrackedGeneration>();
+                await Click("Dev");
+                await Click("► Generation Queue");
+                // The second simulation starts once the first is ready, as a player runs it again.
+                for (var i = 0; i < 2; i++)
+                {
+                    await Click("Simulate Generation");
+                    await UniTask.WaitUntil(() => GenerationQueueUI.IsOpen).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
+                    simulated.Add(GenerationTracker.ActiveGenerations.Last());
+                    shown.Add(Panel());
+                    await UniTask.WaitUntil(() => simulated[i].IsComplete).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
+                    await Click("close-button");
+                }
+                await Click("Dev");
+                // The made-up games are taken away, so that the server's two stand alone for the other tests.
+                foreach (var g in simulated)
+                {
+                    GenerationTracker.Remove(g.JobId);
+                    UI.NewUI.GenerationQueue.Bubble.GenerationBubbleWidgetUI.RemoveBubble(g.JobId);
+                }
+                return (shown[0], shown[1]);
+            });
+            // Each opens on its own made-up game (the server's games were queued before it), the second still in progress.
+            Assert.Contains("#game-title \"Midnight at the Cotton Club\"", first);
+            Assert.Contains("#game-title \"Midnight at the Cotton Club\"", second);
+            Assert.Contains("#progress-percent", second);
+            Assert.DoesNotContain("#play-button", second);
+        }
+
+        [Fact]
         public void FollowOnTheProfileOfACommunityGamesCreatorStoresTheFollow()
         {
             var other = Token(s.Host, "vera@localhost");

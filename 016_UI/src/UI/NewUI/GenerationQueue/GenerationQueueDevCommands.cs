@@ -40,7 +40,7 @@ namespace UI.NewUI.GenerationQueue
             GenerationTracker.ActiveGenerations.Add(gen);
             GenerationTracker.FireAdded(gen);
             // Opened after the generation is registered, so the tab bar can include and select it.
-            GenerationQueueUI.Open(gen.GameId);
+            GenerationQueueUI.Open(gen.JobId);
             Debug.Log("<color=cyan>[GenSim] Started — placeholder video should be playing</color>");
 
             // Fakes the definitions step in 10% increments, 1.5 seconds apart.
