@@ -82,8 +82,9 @@ namespace Backend
                 .Select(kv => kv.Value).Where(v => v.Length is > 1 and <= 40).ToList();
             foreach (var s in spans)
             {
-                foreach (Match m in Regex.Matches(s, @"\b(?:named|called)\s+(\p{Lu}\p{Ll}+)|\b(?i:my|our|his|her|their)\s+\p{Ll}+\s+(\p{Lu}\p{Ll}+)\b"))
-                    contentNames.Add((m.Groups[1].Success ? m.Groups[1] : m.Groups[2]).Value);
+                // An adjective before the relation hides no name ("my cheerful aunt Philippa").
+                foreach (Match m in Regex.Matches(s, @"\b(?:named|called)\s+(?<n>\p{Lu}\p{Ll}+)|\b(?i:my|our|his|her|their)\s+(?<r>(?:\p{Ll}+\s+)?\p{Ll}+)\s+(?<n>\p{Lu}\p{Ll}+)\b"))
+                    if (!m.Groups["r"].Value.Split(' ').Any(Stop.Contains)) contentNames.Add(m.Groups["n"].Value);
                 foreach (Match m in Regex.Matches(s, @"\b(?:a|an|the)\s+(?:\p{Ll}+ing\s+)?(\p{Ll}{3,})\s+(?:has|had|is|was|who|\p{Ll}{2,}(?<!s)s)\s+(?:a|an|the|his|her|its|their|been|just|stolen|hidden|taken|lost)\b"))
                     if (!Stop.Contains(m.Groups[1].Value)) contentNames.Add(Title(m.Groups[1].Value));
             }
@@ -91,6 +92,12 @@ namespace Backend
             heroSpans = records.Where(e => e.Any(kv => kv.Value == hero)).SelectMany(e => e).Select(kv => kv.Value.Trim().TrimEnd('.')).ToHashSet(StringComparer.OrdinalIgnoreCase);
             contentNames = contentNames.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
+
+        /// <summary>The enum values less the one the request says to create only for a named person ("If the player hasn't named a character,
+        /// don't create a Character entry"), while the content names no one.</summary>
+        JArray Unnamed(JArray values) =>
+            contentNames.Count > 0 || Regex.Match(request, @"\bhas(?:n't| not) named\b[^.]*?\bdon't create an? (\w+) entry", RegexOptions.IgnoreCase) is not { Success: true } m ? values
+                : new JArray(values.Where(v => !string.Equals((string)v, m.Groups[1].Value, StringComparison.OrdinalIgnoreCase)));
 
         readonly HashSet<string> recorded = new(StringComparer.OrdinalIgnoreCase);
         string fillingName;

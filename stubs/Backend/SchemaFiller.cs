@@ -143,7 +143,7 @@ namespace Backend
             if (s["const"] is JToken c) return c.DeepClone();
             if (s["enum"] is JArray named && Named(named) is JToken listed) return listed;
             if (Given(s, name) is JToken given) return given;
-            if (s["enum"] is JArray e && e.Count > 0) return Suited(Allowed(e, (string)s["description"]), (string)s["description"]) ?? PickEnum(Allowed(e, (string)s["description"]), name);
+            if (s["enum"] is JArray e && e.Count > 0) return Suited(Allowed(Unnamed(e), (string)s["description"]), (string)s["description"]) ?? PickEnum(Allowed(Unnamed(e), (string)s["description"]), name);
             foreach (var key in new[] { "anyOf", "oneOf" })
                 if (s[key] is JArray options && options.Count > 0)
                 {
@@ -292,7 +292,8 @@ namespace Backend
                 if (nameLike)
                 {
                     if (value != null) usedNames.Add(value);
-                    else value = Title(NextWord()) + " " + Title(NextWord());
+                    // A name the field says to give only once the player has named someone is left empty while no one is named.
+                    else value = Regex.IsMatch((string)s["description"] ?? "", @"\bhas(?:n't| not) named\b", RegexOptions.IgnoreCase) ? "" : Title(NextWord()) + " " + Title(NextWord());
                     // An id field is written in its own form (lowercase, underscores).
                     if (asId || lower.EndsWith("id")) value = AsId(value);
                 }
@@ -429,6 +430,9 @@ namespace Backend
             if (word.Length < 3) return null;
             var counts = Regex.Matches(focus, $@"\b(?:at least\s+)?(\d+)(?:\s*-\s*\d+)?\s+(?:[A-Za-z]+\s+){{0,3}}?{Regex.Escape(word)}\b", RegexOptions.IgnoreCase)
                 .Select(m => int.TryParse(m.Groups[1].Value, out var n) ? n : 0).Where(n => n is > 0 and <= 20).ToList();
+            // An array of people casts each person the content names, up to the most the instruction allows ("at least 2 characters …, and at most 4").
+            if (counts.Count > 0 && word.StartsWith("character") && Regex.Match(focus, $@"\b{Regex.Escape(word)}\b[^.\n]*?\b(?:at most|never more than|no more than|max(?:imum)?|up to)\s+(\d+)", RegexOptions.IgnoreCase) is { Success: true } most)
+                return Math.Clamp(contentNames.Count, counts.Max(), Math.Max(counts.Max(), int.Parse(most.Groups[1].Value)));
             return counts.Count > 0 ? counts.Max() : null;
         }
 
