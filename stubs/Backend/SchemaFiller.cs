@@ -335,7 +335,7 @@ namespace Backend
             var blocks = new List<(string Heading, List<(string Id, string Line)> Items)>();
             List<(string, string)> current = null;
             bool underHeading = false;
-            string previous = "";
+            string previous = "", earlier = "";
             foreach (var raw in text.Split('\n'))
             {
                 var line = raw.TrimEnd();
@@ -353,6 +353,8 @@ namespace Backend
                     var id = Regex.Split(body, @"\s*(?:\(|:| - | — )")[0].Trim().Trim('"', '\'');
                     if (id.Length is > 0 and <= 40 && id.Split(' ').Length <= 4 && Regex.IsMatch(id, @"\p{L}"))
                     {
+                        // A list under a key of a record ("score: … new_bonuses: - …") is that record's value, not a list of items.
+                        if (current == null && Regex.IsMatch(previous, @"^\s*[A-Za-z]\w*:$") && RecordLine.IsMatch(earlier)) continue;
                         if (current == null) blocks.Add((previous, current = new List<(string, string)>()));
                         current.Add((id, body));
                         continue;
@@ -360,7 +362,7 @@ namespace Backend
                 }
                 current = null;
                 underHeading = line.TrimEnd().EndsWith(":");
-                previous = line;
+                (earlier, previous) = (previous, line);
             }
             return blocks;
         }
