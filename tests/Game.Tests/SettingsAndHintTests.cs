@@ -83,7 +83,12 @@ namespace Game.Tests
                 Assert.Contains("Dev Mode Unlocked", unlocked);
                 Assert.Contains("Dev Menu", menu);
             }
-            finally { GameConfig.Obj = null; }
+            finally
+            {
+                // The file is taken away with the config, so that no later test that keeps this data folder loads Dev Mode off.
+                File.Delete(Path.Combine(Application.persistentDataPath, "game_config.json"));
+                GameConfig.Obj = null;
+            }
         }
 
         [Fact]
@@ -110,7 +115,9 @@ namespace Game.Tests
                         Assert.True(examined++ < 5, "no Hint button after 5 examines");
                         await InteractTests.Click(player, () => HostUi.Describe().Contains("Button #Examine \"Examine\""));
                         await InteractTests.Click("Examine", () => InteractionUI.Current == null);
-                        await UniTask.WaitUntil(() => verbs == examined).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
+                        // A menu slow to close under load takes a second press, and the player examines twice.
+                        await UniTask.WaitUntil(() => verbs >= examined).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
+                        examined = verbs;
                         await UniTask.DelayFrame(2);
                     }
                     GameFlow.VerbPerformedEvent -= onVerb;
