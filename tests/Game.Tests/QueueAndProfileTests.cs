@@ -114,6 +114,14 @@ namespace Game.Tests
         static async UniTask Click(string what) =>
             await UniTask.WaitUntil(() => Time.frameCount % 10 == 0 && HostUi.ClickElement(what).StartsWith("clicked")).Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
 
+        /// <summary>The queue panel's block of the shown UI.</summary>
+        static string Panel()
+        {
+            var shown = HostUi.Describe();
+            shown = shown.Substring(shown.IndexOf("[GenerationQueueUI"));
+            return shown.Substring(0, shown.IndexOf("\n[") is var end && end > 0 ? end : shown.Length);
+        }
+
         [Fact]
         public void ViewAllOnTheExpandedBubbleOpensTheQueuePanelWithATabForEachGame()
         {
@@ -122,9 +130,7 @@ namespace Game.Tests
                 await Click("collapse-arrow-up");
                 await Click("View all");
                 await UniTask.WaitUntil(() => GenerationQueueUI.IsOpen).Timeout(TimeSpan.FromSeconds(10), DelayType.Realtime);
-                var shown = HostUi.Describe();
-                shown = shown.Substring(shown.IndexOf("[GenerationQueueUI"));
-                shown = shown.Substring(0, shown.IndexOf("\n[") is var end && end > 0 ? end : shown.Length);
+                var shown = Panel();
                 await Click("close-button");
                 return (GenerationTracker.ActiveGenerations.Last().Title, shown, GenerationQueueUI.IsOpen);
             });
@@ -137,12 +143,6 @@ namespace Game.Tests
         [Fact]
         public void EachSimulatedGenerationOpensTheQueuePanelOnItsOwnGame()
         {
-            static string Panel()
-            {
-                var shown = HostUi.Describe();
-                shown = shown.Substring(shown.IndexOf("[GenerationQueueUI"));
-                return shown.Substring(0, shown.IndexOf("\n[") is var end && end > 0 ? end : shown.Length);
-            }
             var (first, second) = OnLoop(async () =>
             {
                 var shown = new List<string>();
