@@ -115,7 +115,7 @@ namespace Game.Tests
                         Assert.True(examined++ < 5, "no Hint button after 5 examines");
                         await InteractTests.Click(player, () => HostUi.Describe().Contains("Button #Examine \"Examine\""));
                         await InteractTests.Click("Examine", () => InteractionUI.Current == null);
-                        // A menu slow to close under load takes a second press, and the player examines twice.
+                        // One press was seen to examine twice (two Examine requests in one frame), so the count follows the verbs performed.
                         await UniTask.WaitUntil(() => verbs >= examined).Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
                         examined = verbs;
                         await UniTask.DelayFrame(2);
