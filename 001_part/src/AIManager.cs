@@ -143,8 +143,8 @@ public class AIManager : Singleton<AIManager>
     /// </summary>
     private void RegisterDelegates()
     {
-        // This copies the current reference only once. A later ApplySwitchboardConfig updates LLM
-        // but leaves this value as it was.
+        // This copies the current reference. A later ApplySwitchboardConfig updates LLM and
+        // refreshes this value as well.
         LLMDefault.Instance = LLM;
     }
 
@@ -302,6 +302,7 @@ public class AIManager : Singleton<AIManager>
 
         // Keep LLM accessor properties in sync for existing code
         LLM = Switchboard.StoryLLM;
+        LLMDefault.Instance = LLM;
         GameplayLLM = Switchboard.GameplayLLM;
         companionLLM = Switchboard.CompanionLLM;
 
