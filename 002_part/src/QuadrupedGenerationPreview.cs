@@ -286,7 +286,11 @@ public class QuadrupedGenerationPreview : MonoBehaviour
         }
 
         // Clips are set to legacy because the legacy Animation component only plays legacy clips.
-        var anim = root.GetComponent<Animation>() ?? root.AddComponent<Animation>();
+        var anim = root.GetComponent<Animation>();
+        if (anim == null)
+        {
+            anim = root.AddComponent<Animation>();
+        }
         anim.playAutomatically = true;
 
         foreach (var clip in clips)
