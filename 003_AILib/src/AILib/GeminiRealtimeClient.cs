@@ -162,7 +162,7 @@ namespace AILib
 			toolSchemas[functionName] = schemaObj;
 
 			// Update session to include the new function
-			await UpdateSessionAsync();
+			await UpdateSessionAsync(instructions);
 
             // Send the prompt
 			await SendContentAsync(prompt, images);
@@ -283,8 +283,8 @@ namespace AILib
 		{
             // A null cts means ConnectAsync never got past connecting.
             if (cts == null) return;
-            cts.Cancel();
             await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closing", AppLifecycle.Token);
+            cts.Cancel();
         }
 
         private async UniTask SendAsync(object eventData)
@@ -537,8 +537,10 @@ namespace AILib
 				catch (Exception e)
 				{
 					UnityEngine.Debug.LogError($"[{modelName}] Exception in tool call '{name}': {e}");
-					// Rethrown after logging, so neither a caller result nor a functionResponse is
-					// produced for this call.
+					// A pending Call() task is faulted with the exception, and it is then rethrown,
+					// so no functionResponse is produced for this call.
+					if (pendingCalls != null && pendingCalls.TryGetValue(name, out var failedContext))
+						failedContext.task?.TrySetException(e);
 					throw;
 				}
 
