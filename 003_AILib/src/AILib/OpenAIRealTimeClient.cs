@@ -225,7 +225,8 @@ namespace AILib
             // A null threadId selects an ephemeral request. Any other value, including the default
             // "Default", keeps persistent context.
             var contextMode = threadId == null ? ContextMode.Ephemeral : ContextMode.Persistent;
-            return await Get<T>(contextMode, query, logTitle, images?.ToTextures(), maxImageDimension, instructions);
+            return await Get<T>(contextMode, query, logTitle, images?.ToTextures(), maxImageDimension, instructions,
+                validate == null ? null : (Func<T, UniTask<string>>)(v => validate(v).AsUniTask()));
         }
 
         public Task<T> Get<T>(string query, string logTitle, AILogType logType,
