@@ -160,8 +160,9 @@ public class AzureSpeechClient : MonoBehaviour
                 // initial silence timeout starts counting against an empty stream.
                 StartMicPump();
                 await WaitForMicReady();
+                if (recognizer == null) return;
                 await recognizer.StartContinuousRecognitionAsync();
-                isRunning = true;
+                isRunning = recognizer != null;
             }
             else
             {
