@@ -79,10 +79,15 @@ namespace LanriNia
             if (mesh?.sharedMesh.bounds is Bounds localBounds)
             {
                 var scale = mesh.transform.localScale;
-                // The scaled size is rotated by the mesh's local rotation; a rotated size vector
-                // can have negative components, so Abs below turns it back into extents. The
+                // The scaled size is projected through the absolute values of the mesh's local
+                // rotation matrix, giving the extents of the rotated box. The
                 // bounds are centered at zero, ignoring mesh offset.
-                var oriented = mesh.transform.localRotation * Vector3.Scale(localBounds.size, scale);
+                var scaledSize = Vector3.Scale(localBounds.size, scale);
+                var r = Matrix4x4.Rotate(mesh.transform.localRotation);
+                var oriented = new Vector3(
+                    Mathf.Abs(r.m00) * scaledSize.x + Mathf.Abs(r.m01) * scaledSize.y + Mathf.Abs(r.m02) * scaledSize.z,
+                    Mathf.Abs(r.m10) * scaledSize.x + Mathf.Abs(r.m11) * scaledSize.y + Mathf.Abs(r.m12) * scaledSize.z,
+                    Mathf.Abs(r.m20) * scaledSize.x + Mathf.Abs(r.m21) * scaledSize.y + Mathf.Abs(r.m22) * scaledSize.z);
                 return new Bounds(Vector3.zero, oriented.Abs());
             }
 
@@ -211,16 +216,26 @@ namespace LanriNia
 
         static Bounds TransformToLocal(this Bounds worldBounds, Transform transform)
         {
-            Vector3 localCenter = transform.InverseTransformPoint(worldBounds.center);
-            Vector3 localSize = transform.InverseTransformVector(worldBounds.size).Abs();
-            return new Bounds(localCenter, localSize);
+            return TransformCorners(worldBounds, transform.InverseTransformPoint);
         }
 
         static Bounds TransformToWorld(this Bounds localBounds, Transform transform)
         {
-            Vector3 worldCenter = transform.TransformPoint(localBounds.center);
-            Vector3 worldSize = transform.TransformVector(localBounds.size).Abs();
-            return new Bounds(worldCenter, worldSize);
+            return TransformCorners(localBounds, transform.TransformPoint);
+        }
+
+        private static Bounds TransformCorners(Bounds bounds, Func<Vector3, Vector3> map)
+        {
+            var result = new Bounds(map(bounds.min), Vector3.zero);
+            for (int i = 1; i < 8; i++)
+            {
+                var corner = new Vector3(
+                    (i & 1) == 0 ? bounds.min.x : bounds.max.x,
+                    (i & 2) == 0 ? bounds.min.y : bounds.max.y,
+                    (i & 4) == 0 ? bounds.min.z : bounds.max.z);
+                result.Encapsulate(map(corner));
+            }
+            return result;
         }
     }
 
