@@ -117,7 +117,14 @@ public static class BackendAuthSettings
         // The server chooses the backend from this header, so the config URL itself stays the same
         // for every version.
         request.SetRequestHeader("X-App-Version", appVersion);
-        await request.SendWebRequest();
+        try
+        {
+            await request.SendWebRequest();
+        }
+        catch (UnityWebRequestException)
+        {
+            // The request still holds its result and response code, which are checked below.
+        }
 
         // A transport failure leaves responseCode at 0 and lands in the network error branch; a
         // 200 with a non-success result is also treated as a failure.

@@ -126,6 +126,16 @@ namespace Cysharp.Threading.Tasks
     public static class UnityAsyncExtensions
     {
         public static UniTask.Awaiter GetAwaiter(this AsyncOperation asyncOperation) => asyncOperation.ToUniTask().GetAwaiter();
+        /// <summary>Awaiting a sent request gives the request, and throws UnityWebRequestException when it did not succeed.</summary>
+        public static UniTask<UnityEngine.Networking.UnityWebRequest>.Awaiter GetAwaiter(this UnityEngine.Networking.UnityWebRequestAsyncOperation asyncOperation) =>
+            new UniTask<UnityEngine.Networking.UnityWebRequest>(ThenRequest(asyncOperation)).GetAwaiter();
+        private static async Task<UnityEngine.Networking.UnityWebRequest> ThenRequest(UnityEngine.Networking.UnityWebRequestAsyncOperation asyncOperation)
+        {
+            await ((AsyncOperation)asyncOperation).ToUniTask();
+            var request = asyncOperation.webRequest;
+            if (request.result != UnityEngine.Networking.UnityWebRequest.Result.Success) throw new UnityWebRequestException(request);
+            return request;
+        }
         public static UniTask ToUniTask(this AsyncOperation asyncOperation, IProgress<float> progress = null, PlayerLoopTiming timing = PlayerLoopTiming.Update, CancellationToken cancellationToken = default, bool cancelImmediately = false)
         {
             if (asyncOperation.isDone) return UniTask.CompletedTask;
@@ -166,4 +176,10 @@ namespace Cysharp.Threading.Tasks
 
     /// <summary>Carries a GameObject's destroy token (added on demand).</summary>
     public sealed class AsyncDestroyTrigger : MonoBehaviour { }
+
+    public class UnityWebRequestException : Exception
+    {
+        public UnityEngine.Networking.UnityWebRequest UnityWebRequest { get; }
+        public UnityWebRequestException(UnityEngine.Networking.UnityWebRequest request) : base(request.error) { UnityWebRequest = request; }
+    }
 }
