@@ -112,6 +112,7 @@ public class BasicBackendAuthConnection : MonoBehaviour
     /// </summary>
     public static void NotifyLoginSuccess()
     {
+        PushNotificationService.RegisterWithBackend();
         SetSingularUserId();
         var player = Singleton<PlayerManager>.Obj?.CurrentPlayer;
         if (player != null) InitializeGameAnalytics(player);
