@@ -201,6 +201,20 @@ public static class AIDebugLogger
         {
             // For text responses, show filtered JSON response
             string filteredJsonResponse = FilterLargeDataFromJson(responseContent);
+            if (filteredJsonResponse != responseContent)
+            {
+                // Formatted section: the AI text itself, ahead of the filtered raw JSON
+                try
+                {
+                    string aiText = ExtractAIResponseText(JObject.Parse(responseContent));
+                    if (aiText != null)
+                        sb.AppendLine(aiText);
+                }
+                catch
+                {
+                    // Leave only the filtered JSON when the text cannot be extracted
+                }
+            }
             sb.AppendLine(filteredJsonResponse ?? responseContent);
 
             // Log to UI (filtered)
