@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Threading.Tasks;
 using LanriNia;
@@ -194,11 +195,21 @@ public class AIGameDefinition : IPrettyPrintable
     
     /// <summary>
     /// Replace makes deserialization swap in a new dictionary. That dictionary takes the default
-    /// ordinal comparer, so case-insensitive lookup after loading depends on the serializer
-    /// settings.
+    /// ordinal comparer, so it is rebuilt with the ignore-case comparer once deserialization
+    /// completes.
     /// </summary>
     [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
     private ConcurrentDictionary<string, AIElement> NameToElement = new(StringComparer.OrdinalIgnoreCase);
+
+    [OnDeserialized]
+    private void RestoreNameComparer(StreamingContext context)
+    {
+        if (NameToElement == null) return;
+        var rebuilt = new ConcurrentDictionary<string, AIElement>(StringComparer.OrdinalIgnoreCase);
+        foreach (var pair in NameToElement)
+            rebuilt[pair.Key] = pair.Value;
+        NameToElement = rebuilt;
+    }
 
     /// <summary>
     /// Unique identifier for this game
