@@ -37,10 +37,13 @@ public class Inspiration
     {
         if (string.IsNullOrWhiteSpace(payload.Id))
         {
-            // Generated Ids are based on the count, so they can repeat after removals. Example:
-            // with entries 1 and 2, removing one and adding a character gives character_2 again,
-            // which then matches by Id and replaces.
-            payload.Id = $"{payload.Category.ToString().ToLower()}_{InspirationEntries.Count + 1}";
+            // Generated Ids start from the count and skip any Id already in use, so after removals
+            // they do not repeat an existing entry's Id.
+            var idNumber = InspirationEntries.Count + 1;
+            while (InspirationEntries.Any(e => string.Equals(e.Id,
+                       $"{payload.Category.ToString().ToLower()}_{idNumber}", StringComparison.OrdinalIgnoreCase)))
+                idNumber++;
+            payload.Id = $"{payload.Category.ToString().ToLower()}_{idNumber}";
         }
 
         // Only one player at a time: when a player character is (re)registered, demote any other
@@ -96,6 +99,7 @@ public class Inspiration
             // Falls back to matching by category and summary, so an entry re-sent with a new Id
             // but the same summary replaces the old one instead of adding a duplicate.
             index = InspirationEntries.FindIndex(e =>
+                !string.IsNullOrEmpty(payload.InspirationSummary) &&
                 e.Category == payload.Category &&
                 string.Equals(e.InspirationSummary, payload.InspirationSummary, StringComparison.OrdinalIgnoreCase));
         }
