@@ -137,6 +137,9 @@ namespace AILib.Internal
             if (!passed)
                 return failure;
 
+            if (assetPath == null)
+                return ModelGenerationUtils.Fail("Tripo mesh generation requires an asset path", progress);
+
             var sw = Stopwatch.StartNew();
 
             progress?.Invoke(0.02f, $"Uploading image to Tripo ({assetName})");
@@ -299,6 +302,9 @@ namespace AILib.Internal
             string meshProviderName = null,
             CancellationToken ct = default)
         {
+            if (assetPath == null)
+                return ModelGenerationUtils.Fail("Tripo rigging requires an asset path", progress);
+
             bool filePath = FileUtils.CheckIsFilePath(meshFilePath, ".glb", ".fbx");
 
             string modelTaskId;
