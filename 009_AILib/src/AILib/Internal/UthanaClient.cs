@@ -109,8 +109,11 @@ namespace AILib.Internal
             }
 
             // assetPath is taken relative to the generation cache root. If assetPath is rooted,
-            // Path.Combine returns it unchanged.
-            string baseGlbPath = Path.Combine(PathLocations.GenerationCacheRoot, assetPath);
+            // Path.Combine returns it unchanged. Without an assetPath the base is cached at the
+            // rigged-character path, in the same folder as the motion clips.
+            string baseGlbPath = assetPath != null
+                ? Path.Combine(PathLocations.GenerationCacheRoot, assetPath)
+                : MeshCacheManager.MakeRiggedCharacterPath(category, assetName);
             FileUtils.WriteAllBytesWithDirectory(baseGlbPath, baseDownloadResult.Bytes);
             MeshCacheManager.SaveAssetMetadata(assetName, category, "uthana:rig+motion", baseGlbPath);
 
