@@ -122,7 +122,7 @@ public class AIStep
 		if (Verb is ICharacterTargetVerb charVerb && charVerb.Character.IsSet())
 			yield return charVerb.Character;
 
-		// Verb may be null here, but DescribeSimple assumes it is set.
+		// Verb may be null here.
 		if (Verb != null)
 		{
 			foreach (var item in Verb.AllItemsReferenced)
@@ -162,11 +162,11 @@ public class AIStep
 		var sb = new StringBuilder();
 		sb.AppendLine($"Step: {Name}");
 		sb.AppendLine($"Description: {Description}");
-		sb.AppendLine($"Verb: {Verb.VerbName}");
+		sb.AppendLine($"Verb: {Verb?.VerbName}");
 
 		// Target is called twice and printed as "none" when null or unset.
-		sb.AppendLine($"Target: {(Verb.GetTarget() != null && Verb.GetTarget().IsSet() ? Verb.GetTarget() : "none")}");
-		sb.AppendLine($"Items: {(Verb.AllItemsReferenced.Any() ? string.Join(", ", Verb.AllItemsReferenced) : "none")}");
+		sb.AppendLine($"Target: {(Verb?.GetTarget() != null && Verb.GetTarget().IsSet() ? Verb.GetTarget() : "none")}");
+		sb.AppendLine($"Items: {(Verb?.AllItemsReferenced.Any() == true ? string.Join(", ", Verb.AllItemsReferenced) : "none")}");
 		if (ReceiveItems.Count > 0)
 			sb.AppendLine($"Receive Items: {string.Join(", ", ReceiveItems)}");
 		if (ConsumeItems.Count > 0)
