@@ -342,7 +342,9 @@ public static class AIStepUtils
 				.ToList();
 
 			if (downstreamBranching.Count > 0)
-				EnumeratePathsRecursive(downstreamBranching, 0, forkedPath,
+				EnumeratePathsRecursive(downstreamBranching
+						.Concat(branchingSteps.Skip(branchIdx + 1).Where(b => !downstreamBranching.Contains(b)))
+						.ToList(), 0, forkedPath,
 					governed, allBranchingSteps, results);
 			else
 				EnumeratePathsRecursive(branchingSteps, branchIdx + 1, forkedPath,
@@ -592,9 +594,11 @@ public static class AIStepUtils
 			{
 				string branchStepB = optB[..optB.LastIndexOf(':')];
 				// Two steps are exclusive when some pair of their keys shares a branch step but
-				// picks different options.
+				// picks different options, and no option of that branch step governs both.
 				if (string.Equals(branchStepA, branchStepB, StringComparison.OrdinalIgnoreCase) &&
-					!string.Equals(optA, optB, StringComparison.OrdinalIgnoreCase))
+					!string.Equals(optA, optB, StringComparison.OrdinalIgnoreCase) &&
+					!groupsA.Intersect(groupsB, StringComparer.OrdinalIgnoreCase)
+						.Any(o => string.Equals(o[..o.LastIndexOf(':')], branchStepA, StringComparison.OrdinalIgnoreCase)))
 					return true;
 			}
 		}
