@@ -838,8 +838,8 @@ public class AISwitchboard
         }
 
         /// <summary>
-        /// The dictionary has no lock of its own. One instance is shared by every wrapper built
-        /// from this switchboard, across all categories and tiers.
+        /// The dictionary is guarded by locking on itself. One instance is shared by every wrapper
+        /// built from this switchboard, across all categories and tiers.
         /// </summary>
         readonly Dictionary<string, ProviderState> states = new();
 
@@ -856,15 +856,20 @@ public class AISwitchboard
         public bool IsAvailable(string name)
         {
             if (IsExemptFromCooldown(name)) return true;
+            lock (states)
+            {
             if (!states.TryGetValue(name, out var state)) return true;
             if (!IsTripped(state)) return true;
             // Cooldown has passed — give the provider another chance
             return (DateTime.UtcNow - state.LastFailure) > CooldownDuration;
+            }
         }
 
         public void RecordFailure(string name)
         {
             if (IsExemptFromCooldown(name)) return;
+            lock (states)
+            {
             var state = GetOrCreate(name);
             // Consecutive failures are never cleared by time, only by RecordSuccess.
             state.ConsecutiveFailures++;
@@ -873,22 +878,28 @@ public class AISwitchboard
             // later failure.
             if (state.ConsecutiveFailures == FailuresBeforeCooldown)
                 Logger.LogWarning($"[Switchboard] <b><color=#e96>'{name}' entering {CooldownDuration.TotalMinutes}min cooldown</color></b> after {FailuresBeforeCooldown} consecutive failures — will be skipped until {DateTime.UtcNow.Add(CooldownDuration):HH:mm:ss} UTC");
+            }
         }
 
         public void RecordTimeout(string name)
         {
             if (IsExemptFromCooldown(name)) return;
+            lock (states)
+            {
             var state = GetOrCreate(name);
             // The timeout counter also survives the cooldown and only shrinks on success.
             state.RecentTimeouts++;
             state.LastFailure = DateTime.UtcNow;
             if (state.RecentTimeouts == TimeoutsBeforeCooldown)
                 Logger.LogWarning($"[Switchboard] <b><color=#e96>'{name}' entering {CooldownDuration.TotalMinutes}min cooldown</color></b> after {TimeoutsBeforeCooldown} timeouts — will be skipped until {DateTime.UtcNow.Add(CooldownDuration):HH:mm:ss} UTC");
+            }
         }
 
         public void RecordSuccess(string name)
         {
             // A provider that never failed has no state entry, and none is created on success.
+            lock (states)
+            {
             if (!states.TryGetValue(name, out var state)) return;
             if (IsTripped(state) && SwitchboardVerboseLogs)
                 Logger.Log($"<color=#ADD8E6>[Switchboard]</color> <b><color=#6e6>'{name}' recovered</color></b> — failure count cleared after successful call");
@@ -897,6 +908,7 @@ public class AISwitchboard
             // timeouts, one success drops the count to 1 and the provider is untripped. With 3, it
             // stays tripped until two more successes.
             state.RecentTimeouts = Math.Max(0, state.RecentTimeouts - 1);
+            }
         }
 
         ProviderState GetOrCreate(string name)
@@ -912,6 +924,8 @@ public class AISwitchboard
             // name is returned at once, because a missing entry counts as the best choice.
             string best = null;
             DateTime bestTime = DateTime.MaxValue;
+            lock (states)
+            {
             foreach (var n in names)
             {
                 if (!states.TryGetValue(n, out var s)) return n; // never failed
@@ -920,6 +934,7 @@ public class AISwitchboard
             // names.First() is only reached when no candidate has a state entry, which the early
             // return above prevents in practice. It throws on an empty sequence.
             return best ?? names.First();
+            }
         }
     }
 
