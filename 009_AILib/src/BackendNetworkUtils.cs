@@ -449,7 +449,7 @@ public static class BackendNetworkUtils
         }
 
         // Gemini-shaped error: {"error":{"code","message","status","type"}}
-        var err = json["error"];
+        var err = json["error"] as JObject;
         var geminiMessage = (string)err?["message"];
         // The code falls back from code to status to type, using the first one present.
         var code = (string)(err?["code"] ?? err?["status"] ?? err?["type"]);
