@@ -65,9 +65,8 @@ public static class CacheUtils
 		if (selectedIndex >= 0 && selectedIndex < availableMeshes.Count)
 		{
 			var selectedMesh = availableMeshes[selectedIndex];
-			// Looks up the first mesh with the same name, which may be in another category than
-			// the one chosen.
-			var exactMatch = availableMeshes.FirstOrDefault(x => x.Name == selectedMesh.Name);
+			// Looks up the mesh with the same category and name as the one chosen.
+			var exactMatch = availableMeshes.FirstOrDefault(x => x.Category == selectedMesh.Category && x.Name == selectedMesh.Name);
 			var relativePath = character
 				? MeshCacheManager.MakeBaseMeshPath(selectedMesh.Category, selectedMesh.Name)
 				: MeshCacheManager.MakeObjectPath(selectedMesh.Category, selectedMesh.Name);
