@@ -254,13 +254,21 @@ public static class JsonSchemaBuilder
         return schema;
     }
 
-    private static object BuildTypeSchemaInternal(Type type, string description, SchemaContext context, bool wrapPrimitivesForResponses = false, bool excludeAdditionalProperties = false, bool flatAnyOf = false)
+    private static object BuildTypeSchemaInternal(Type type, string description, SchemaContext context, bool wrapPrimitivesForResponses = false, bool excludeAdditionalProperties = false, bool flatAnyOf = false, bool buildingOwnDefinition = false)
     {
         // Handle nullable types
         var underlyingType = Nullable.GetUnderlyingType(type);
         if (underlyingType != null)
         {
             return BuildTypeSchemaInternal(underlyingType, description, context, wrapPrimitivesForResponses, excludeAdditionalProperties, flatAnyOf);
+        }
+
+        // A type reached again while its own definition is being built becomes a ref to that
+        // definition, which is stored once the build finishes. The call that builds the definition
+        // itself passes buildingOwnDefinition.
+        if (!buildingOwnDefinition && context.TypesBeingDefined.Contains(type) && !IsPrimitiveOrString(type))
+        {
+            return new Dictionary<string, object> { ["$ref"] = $"#/$defs/{context.GetOrCreateRefName(type)}" };
         }
 
         // Check if this type should use a $ref
@@ -298,7 +306,7 @@ public static class JsonSchemaBuilder
                     // it rather than referenced, so each entry in Definitions is self-contained.
                     // OptimizeDefinitionsWithRefs later swaps inlined x/y(/z) shapes back to refs.
                     context.EnableRefs = false; // Disable refs for the definition itself
-                    var definitionSchema = BuildTypeSchemaInternal(type, null, context, wrapPrimitivesForResponses, excludeAdditionalProperties, flatAnyOf);
+                    var definitionSchema = BuildTypeSchemaInternal(type, null, context, wrapPrimitivesForResponses, excludeAdditionalProperties, flatAnyOf, buildingOwnDefinition: true);
                     // The definition is stored only after it is fully built, so the ContainsKey
                     // check above sees only finished entries. A type reached again during its own
                     // build is caught by TypesBeingDefined instead.
@@ -608,7 +616,7 @@ public static class JsonSchemaBuilder
             var paramType = param.ParameterType;
 
             // For complex types, use the entire arguments object directly
-            if (!IsPrimitiveOrString(paramType))
+            if (!IsPrimitiveOrString(paramType) && !paramType.IsEnum)
             {
                 try
                 {
@@ -727,7 +735,7 @@ public static class JsonSchemaBuilder
     }
 
     /// <summary>
-    /// Types not listed here, including short, byte and char, fall through to "object".
+    /// Types not listed here fall through to "object".
     /// </summary>
     static string GetJsonType(Type type)
     {
@@ -736,9 +744,9 @@ public static class JsonSchemaBuilder
         if (underlyingType is not null)
             return GetJsonType(underlyingType);
 
-        if (type == typeof(string))
+        if (type == typeof(string) || type == typeof(char))
             return "string";
-        if (type == typeof(int) || type == typeof(long))
+        if (type == typeof(int) || type == typeof(long) || type == typeof(short) || type == typeof(byte) || type == typeof(uint) || type == typeof(ulong))
             return "integer";
         if (type == typeof(float) || type == typeof(double) || type == typeof(decimal))
             return "number";
