@@ -518,11 +518,15 @@ public static class OpenAIJsonHelper
         }
 
         // When prose comes before the JSON, an object is preferred over an array even if the array
-        // appears first. For "ids: [1] {\"a\":2}" the result is "{\"a\":2}".
+        // appears first, unless the object lies inside that array. For "ids: [1] {\"a\":2}" the
+        // result is "{\"a\":2}"; for "items: [{\"a\":1},{\"a\":2}]" it is the whole array.
         if (s.Length > 0 && s[0] != '{' && s[0] != '[')
         {
             var objExtract = ExtractFirstBalancedBlock(s, '{', '}');
             var arrExtract = ExtractFirstBalancedBlock(s, '[', ']');
+            if (!string.IsNullOrEmpty(arrExtract) && !string.IsNullOrEmpty(objExtract) &&
+                s.IndexOf('[') < s.IndexOf('{') && s.IndexOf('{') < s.IndexOf('[') + arrExtract.Length)
+                return arrExtract;
             if (!string.IsNullOrEmpty(objExtract))
                 return objExtract;
             if (!string.IsNullOrEmpty(arrExtract))
