@@ -133,11 +133,14 @@ public class DiffRhythmClient : IMusicGenerator
         }
 
         // assetPath is combined with the cache root, so it must be a relative path. A null
-        // assetPath reaching this point would fail inside Path.Combine.
-        FileUtils.WriteAllBytesWithDirectory(
-            System.IO.Path.Combine(PathLocations.GenerationCacheRoot, assetPath),
-            audioBytes
-        );
+        // assetPath skips the cache write.
+        if (assetPath != null)
+        {
+            FileUtils.WriteAllBytesWithDirectory(
+                System.IO.Path.Combine(PathLocations.GenerationCacheRoot, assetPath),
+                audioBytes
+            );
+        }
 
         // The stopwatch started before validation in SynthesizeMusic, so the logged time includes
         // the submit, the whole polling wait and the download.
