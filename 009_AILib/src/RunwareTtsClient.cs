@@ -67,6 +67,9 @@ public class RunwareTtsClient : RunwareClient, ITtsGenerator
         AudioData audio = await SynthesizeCore(text, performance, null, cancellationToken);
         if (audio == null) return null;
 
+        text = ExpressiveTextUtils.StripExpressiveTags(text);
+        if (text.Length > MaxTextChars) text = text.Substring(0, MaxTextChars);
+
         // Each sentence gets a share of the clip duration proportional to its length.
         var sentences = SentenceSplitter.SplitLongSentencesAtClauses(SentenceSplitter.SplitIntoSentencesCombined(text));
         int totalChars = sentences.Sum(s => s.Length);
