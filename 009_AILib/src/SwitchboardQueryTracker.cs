@@ -147,7 +147,10 @@ public static class SwitchboardQueryTracker
         // report to pair with this start.
         lock (pendingStarts)
         {
-            pendingStarts.Remove(queryId);
+            if (!pendingStarts.Remove(queryId))
+            {
+                return;
+            }
         }
 
         // When the host hook is set, it alone reports the start and the backend POST is skipped.
