@@ -43,6 +43,10 @@ namespace LanriNia
             AIGameDefinition.SetCurrentGame(game);
             AssetLibraryProvider.ResetUsedAssets();
 
+            // Linked to the caller's token so a failed definition can stop the started streams.
+            CancellationTokenSource generationCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            cancellationToken = generationCts.Token;
+
             List<ImageData> roomImages = prompt.Inspiration.InspirationImages
                 .Where(x => x.ContainsLocations && x.Image != null)
                 .Select(x => x.Image)
@@ -201,9 +205,15 @@ namespace LanriNia
             // Step 1: Generate game definition via GameGenerator with progress
             try
             {
-                // This await faults if generation throws. Streams already started keep running
-                // without being awaited here, and the visual signal is never set.
+                // This await faults if generation throws. The shared token is then cancelled and
+                // the visual signal set, so streams already started wind down.
                 await GameGenerator.Obj.GenerateGame(prompt, game);
+            }
+            catch
+            {
+                generationCts.Cancel();
+                allVisualsSignal.TrySetResult(true);
+                throw;
             }
             finally
             {
