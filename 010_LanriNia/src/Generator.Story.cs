@@ -49,9 +49,9 @@ public static class StoryGenerator
 				// only exists because something carries it.
 				item.CanBeInInventories = true;
 			}
-			// Assumes Objects is non-null here; the described items are appended after the
+			// A null Objects list is treated as empty; the described items are appended after the
 			// screenplay's own objects.
-			aIStoryScreenplay.Objects = aIStoryScreenplay.Objects.Concat(itemList.Items).ToList();
+			aIStoryScreenplay.Objects = (aIStoryScreenplay.Objects ?? Enumerable.Empty<AIStoryObject>()).Concat(itemList.Items).ToList();
 		}
 		return aIStoryScreenplay;
 	}
