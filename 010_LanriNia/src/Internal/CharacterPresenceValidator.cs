@@ -234,10 +234,13 @@ namespace LanriNia.Internal
                 return;
             }
 
-            // StoryBrief and Intro are dereferenced without a null check here. Only OpeningEvents
-            // itself is created when missing.
+            // Without StoryBrief or Intro there is no opening to add to, so the entrance check that
+            // follows places the entrance in the first step. Only OpeningEvents itself is created
+            // when missing.
+            var intro = game.StoryBrief?.Intro;
+            if (intro == null) return;
             if (openingEvents == null)
-                openingEvents = game.StoryBrief.Intro.OpeningEvents = new List<AIGameEvent>();
+                openingEvents = intro.OpeningEvents = new List<AIGameEvent>();
 
             // Inserted at index 0 so the player is present before any other opening event
             // references them.
