@@ -21,7 +21,7 @@ namespace LanriNia.Internal.Fixer
             StripSelfTargetedReceiveItems(steps);
 
             var objectsReceivedInSteps = steps
-                .SelectMany(s => s.ReceiveItems)
+                .SelectMany(s => s.ReceiveItems ?? Enumerable.Empty<string>())
                 .ToHashSet();
 
             var itemsPickedUp = steps
@@ -158,7 +158,7 @@ namespace LanriNia.Internal.Fixer
             if (!implicitStepsByItem.TryGetValue(item, out var requires)) return;
             // A step is never made to require itself.
             if (step.Name == requires) return;
-            if (step.RequiresSteps.Contains(requires)) return;
+            if (step.RequiresSteps?.Contains(requires) == true) return;
             // A link is not added when the step already reaches the implicit step through other
             // prerequisites.
             if (AIStepUtils.IsTransitiveRequirement(step.Name, requires, resolver.StepsByName, resolver.ReachCache)) return;
@@ -171,6 +171,7 @@ namespace LanriNia.Internal.Fixer
                     || AIStepUtils.IsTransitiveRequirement(step.Name, p, resolver.StepsByName, resolver.ReachCache)))
                 return;
 
+            step.RequiresSteps ??= [];
             step.RequiresSteps.Add(requires);
             FixupLog.Log($"Wired implicit step '{requires}' as requirement of '{step.Name}' (needs '{item}')");
         }
