@@ -49,7 +49,8 @@ namespace LanriNia.Internal
 
             foreach (var step in game.Steps)
             {
-                // Unlike the later passes, this assumes every step has a non-null Verb.
+                // Like the later passes, steps without a Verb are skipped.
+                if (step.Verb == null) continue;
                 foreach (string provided in step.Verb.ProvidesItems)
                 {
                     if (!provided.IsSet()) continue;
@@ -196,7 +197,8 @@ namespace LanriNia.Internal
             // 1. Verb-declared ConsumesItems: always auto-consume
             foreach (var step in steps)
             {
-                // Like EnsurePickUpStepsGrantItems, this assumes a non-null Verb on every step.
+                // Like EnsurePickUpStepsGrantItems, steps without a Verb are skipped.
+                if (step.Verb == null) continue;
                 foreach (string consumed in step.Verb.ConsumesItems)
                 {
                     if (step.ConsumeItems?.Contains(consumed, StringComparer.OrdinalIgnoreCase) != true)
