@@ -242,9 +242,10 @@ namespace LanriNia.Internal.StoryBeatGeneration
             lastAction.RequiresSteps ??= new List<string>();
             foreach (var candidate in nonFinalActions)
             {
-                // Any action not already reached is added directly, making every action in the
-                // phase a prerequisite of the final one.
-                if (!transitiveRequirements.Contains(candidate.Name))
+                // Any action not already reached, and not itself depending on the final one, is
+                // added directly as a prerequisite of the final one.
+                if (!transitiveRequirements.Contains(candidate.Name) &&
+                    !ReachesThroughRequirements(beats, candidate, lastAction.Name))
                 {
                     lastAction.RequiresSteps.Add(candidate.Name);
                     AIDebugLogger.Log(
@@ -252,6 +253,33 @@ namespace LanriNia.Internal.StoryBeatGeneration
                         AILogType.Progress);
                 }
             }
+        }
+
+        private static bool ReachesThroughRequirements(List<StoryBeat> beats, StoryBeat start, string targetName)
+        {
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var queue = new Queue<string>(start.RequiresSteps ?? Enumerable.Empty<string>());
+            while (queue.Count > 0)
+            {
+                var name = queue.Dequeue();
+                if (string.Equals(name, targetName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+                if (!seen.Add(name))
+                {
+                    continue;
+                }
+                var b = beats.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
+                if (b?.RequiresSteps != null)
+                {
+                    foreach (var r in b.RequiresSteps)
+                    {
+                        queue.Enqueue(r);
+                    }
+                }
+            }
+            return false;
         }
 
         private static void MarkBranchingOrEnding(StoryBeatGenerator.PhaseResult phase, StoryBeat lastAction)
