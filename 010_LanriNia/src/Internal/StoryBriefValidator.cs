@@ -55,8 +55,9 @@ namespace LanriNia.Internal
                 // regeneration of the overview.
                 var newName = await LLMDefault.Instance.Get<string>(fixPrompt, "Fix Character Name");
                 // The replacement must be non-empty and not itself a role label; a 'REGEN' reply
-                // passes this test and is accepted as the name.
-                if (newName.IsSet() && !ForbiddenCharacterNames.Contains(newName.ToLowerInvariant()))
+                // fails this test and triggers regeneration.
+                if (newName.IsSet() && !ForbiddenCharacterNames.Contains(newName.ToLowerInvariant())
+                    && !string.Equals(newName.Trim(), "REGEN", StringComparison.OrdinalIgnoreCase))
                 {
                     AIDebugLogger.Log($"<color=cyan>[StoryBriefValidator] Micro-fixed character name: '{badName.Name}' -> '{newName}'</color>");
                     // Mutates the overview passed in, so the caller keeps the repaired name even
