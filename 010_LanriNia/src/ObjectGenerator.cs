@@ -288,7 +288,9 @@ namespace LanriNia
                 // RenderedImagePath is set even when no image bytes were saved.
                 Visual.RenderedImagePath = imageMetadata.assetPath;
 
-                // If no image came back, renderedImage is null and reading Value throws here.
+                // If no image came back, renderedImage is null and no texture is returned.
+                if (renderedImage == null)
+                    return default;
                 return renderedImage.Value.Texture;
             }
 
