@@ -180,7 +180,7 @@ Do not create objects that represent the room itself, the floor, the ceiling, or
         {
             // DistinctBy stops ToDictionary from throwing on repeated names. The comparer is
             // case-insensitive, so "Lamp" and "lamp" collapse to the first entry.
-            var nameToImageDesc = styledObjects.Objects.DistinctBy(x => x.NameToUse).ToDictionary(x => x.NameToUse, x => x.ObjectDescriptiveName, StringComparer.OrdinalIgnoreCase);
+            var nameToImageDesc = styledObjects.Objects.DistinctBy(x => x.NameToUse, StringComparer.OrdinalIgnoreCase).ToDictionary(x => x.NameToUse, x => x.ObjectDescriptiveName, StringComparer.OrdinalIgnoreCase);
 
             // Elements whose visual exists but has a blank description are regenerated too.
             var needingVisuals = gameDef.AllElements.Where(x => x.Visual == null || !TextUtils.IsSet(x.Visual.Description)).ToList();
