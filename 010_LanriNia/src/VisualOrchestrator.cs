@@ -24,11 +24,12 @@ namespace LanriNia
             {
                 // Discover newly ready elements
                 var newlyReady = new List<AIElement>();
+                bool allAdded = allVisualsAdded.IsCompleted;
                 // The list is copied because elements may be added to the game while this loop
                 // runs.
                 foreach (var element in game.AllElements.ToList())
                 {
-                    if (IsElementReadyForGeneration(element, processedNames, allVisualsAdded.IsCompleted))
+                    if (IsElementReadyForGeneration(element, processedNames, allAdded))
                     {
                         // Marking the name here makes sure each visual is handed off only once,
                         // even if its element shows up again in a later pass.
@@ -54,7 +55,7 @@ namespace LanriNia
                 onProgress?.Invoke(processedNames.Count, activeTasks.Count);
 
                 // Exit when all visuals discovered and all tasks complete
-                if (allVisualsAdded.IsCompleted && activeTasks.Count == 0)
+                if (allAdded && activeTasks.Count == 0)
                     break;
 
                 // Cancellation is seen only here, and it throws. Tasks already started are not
