@@ -41,10 +41,19 @@ namespace PelnoRo
         {
             // Widening to ulong lets one path handle every underlying type; negative signed values
             // are sign-extended.
-            var k = Convert.ToUInt64(keys);
-            var f = Convert.ToUInt64(flags);
+            var k = ToUInt64Bits(keys);
+            var f = ToUInt64Bits(flags);
             // True if any bit overlaps, not all; a flags argument of zero always gives false.
             return (k & f) != 0;
+        }
+
+        private static ulong ToUInt64Bits<T>(T value) where T : unmanaged, Enum
+        {
+            return Type.GetTypeCode(typeof(T)) switch
+            {
+                TypeCode.SByte or TypeCode.Int16 or TypeCode.Int32 or TypeCode.Int64 => unchecked((ulong)Convert.ToInt64(value)),
+                _ => Convert.ToUInt64(value),
+            };
         }
 
         /// <summary>
@@ -53,8 +62,8 @@ namespace PelnoRo
         public static T RemoveFlag<T>(this T entry, T flag)
             where T : unmanaged, Enum
         {
-            var e = Convert.ToUInt64(entry);
-            var f = Convert.ToUInt64(flag);
+            var e = ToUInt64Bits(entry);
+            var f = ToUInt64Bits(flag);
             // Clears only the bits in the flag and leaves the others as they are.
             var newVal = e & ~f;
 
@@ -79,8 +88,8 @@ namespace PelnoRo
         public static T WithFlagAs<T>(this T entry, T flag, bool set)
             where T : unmanaged, Enum
         {
-            var e = Convert.ToUInt64(entry);
-            var f = Convert.ToUInt64(flag);
+            var e = ToUInt64Bits(entry);
+            var f = ToUInt64Bits(flag);
             // For example, with entry 0b0101 and flag 0b0010, set gives 0b0111 and clear gives
             // 0b0101.
             var newVal = set ? e | f : e & ~f;
