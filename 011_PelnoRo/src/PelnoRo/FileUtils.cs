@@ -24,8 +24,8 @@ namespace PelnoRo
             if (bytes == null || bytes.Length == 0)
                 return;
 
-            // A bare filename has no directory here, so this call throws.
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            // A bare filename has no directory part, so no directory is created for it.
+            EnsureDirectoryExists(path);
             await File.WriteAllBytesAsync(path, bytes);
         }
 
