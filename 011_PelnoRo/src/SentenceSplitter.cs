@@ -68,11 +68,18 @@ public static class SentenceSplitter
 
 		var wordStart = periodIndex - 1;
 
-		// Only letters are collected, so for "Ph.D." the word found before the final period is
-		// "D", not "Ph.D".
-		while (wordStart >= 0 && char.IsLetter(text[wordStart]))
+		// Letters and inner periods between letters are collected, so for "Ph.D." the word found
+		// before the final period is "Ph.D".
+		while (wordStart >= 0 && (char.IsLetter(text[wordStart]) || (text[wordStart] == '.' && wordStart > 0 && char.IsLetter(text[wordStart - 1]) && char.IsLetter(text[wordStart + 1]))))
 		{
 			wordStart--;
+		}
+
+		// An inner period, such as the first one in "e.g.", also takes the letters after it.
+		int wordEnd = periodIndex;
+		while (wordEnd + 1 < text.Length && (char.IsLetter(text[wordEnd + 1]) || (text[wordEnd + 1] == '.' && char.IsLetter(text[wordEnd]) && wordEnd + 2 < text.Length && char.IsLetter(text[wordEnd + 2]))))
+		{
+			wordEnd++;
 		}
 
 		wordStart++;
@@ -85,7 +92,9 @@ public static class SentenceSplitter
 		}
 
 		string word = text.Substring(wordStart, periodIndex - wordStart);
-		return Abbreviations.Contains(word);
+		return Abbreviations.Contains(word)
+			|| Abbreviations.Contains(word.Substring(word.LastIndexOf('.') + 1))
+			|| (wordEnd > periodIndex && Abbreviations.Contains(text.Substring(wordStart, wordEnd + 1 - wordStart)));
 	}
 
 	/// <summary>
