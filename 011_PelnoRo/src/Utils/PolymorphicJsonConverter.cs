@@ -40,6 +40,8 @@ namespace Utils
             if (token is JObject obj)
             {
                 var targetType = InferDerivedType(obj, objectType);
+                if (targetType.IsAbstract || targetType.IsInterface)
+                    throw new JsonSerializationException($"Could not create an instance of type {objectType}.");
                 // Passing the serializer keeps this converter active for nested abstract members
                 // of the chosen type.
                 return obj.ToObject(targetType, serializer);
@@ -81,7 +83,9 @@ namespace Utils
             }
 
             // Primitives, and arrays of concrete element types, take the default path; for an
-            // abstract target this throws unless another converter applies.
+            // abstract target this throws.
+            if (objectType.IsAbstract || objectType.IsInterface)
+                throw new JsonSerializationException($"Could not create an instance of type {objectType}.");
             return token.ToObject(objectType, serializer);
         }
 
