@@ -156,7 +156,7 @@ public static class ProviderCatalog
     /// </summary>
     public static readonly string[] LLMProviderNames =
     {
-        "Gemini:2.5FlashLite", "Gemini:2.5Flash", "Gemini:2.5Pro", "Gemini:3Flash", "Gemini:3.1FlashLite", "Gemini:3Pro", "Gemini:BogusModel",
+        "Gemini:2.5FlashLite", "Gemini:2.5Flash", "Gemini:2.5Pro", "Gemini:3Flash", "Gemini:3.1FlashLite", "Gemini:3Pro",
         "OpenAI:GPT4o", "OpenAI:GPT4oMini", "OpenAI:GPT54Nano", "OpenAI:GPT54Mini", "OpenAI:GPT55",
         "Claude:Opus4", "Claude:Sonnet4", "Claude:Sonnet35", "Claude:Haiku35",
         "Grok:3", "Grok:3Fast",
