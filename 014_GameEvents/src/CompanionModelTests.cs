@@ -132,6 +132,7 @@ public static class CompanionModelTestRunner
             Debug.LogError($"<color=red>  ✗ Could not resolve LLM client for {displayName}</color>");
             // An unresolved client counts as a single failure and is left out of the per-model
             // timing table.
+            totalFailed++;
             return (0, 1);
         }
 
