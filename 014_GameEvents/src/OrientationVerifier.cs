@@ -380,11 +380,10 @@ public class OrientationVerifier : MonoBehaviour
         // gives -180, 2 gives -90, 3 gives 0 and 4 gives 90.
         if (frontIndex > 0)
         {
-            // Only the first MeshRenderer found is rotated. Multi-mesh models keep their other
-            // parts unturned.
-            var renderer = go.GetComponentInChildren<MeshRenderer>();
-            if (renderer != null)
-                renderer.transform.rotation = Quaternion.Euler(0, (frontIndex - 3) * 90, 0);
+            // Every loaded scene root is turned about the object's origin, so all mesh parts of
+            // multi-mesh models stay together.
+            foreach (Transform child in go.transform)
+                child.RotateAround(go.transform.position, Vector3.up, (frontIndex - 3) * 90);
         }
 
         // The grid is 10 columns wide, and rows move along -Z. For example, index 23 goes to col
