@@ -142,7 +142,7 @@ public class PolygonRoomDebugTester : MonoBehaviour
         room.Characters.transform.SetParent(roomGo.transform);
 
         // Set wall template
-        room.WallTemplate = WallTemplate ?? CreateDefaultWallTemplate();
+        room.WallTemplate = WallTemplate != null ? WallTemplate : CreateDefaultWallTemplate();
 
         // Set floor/ceiling materials
         room.FloorMaterial = FloorMaterial;
