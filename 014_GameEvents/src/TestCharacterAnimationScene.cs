@@ -23,9 +23,11 @@ public class TestCharacterAnimationScene : MonoBehaviour
         // that was just created.
         animPlayer = Player.GetComponentInChildren<CharacterAnimationPlayer>();
 
-        // The ?? operator bypasses Unity's overloaded null check, so this relies on GetComponent
-        // returning a true null when the component is missing.
-        FacingController tryFacingComponent = Player.GetComponent<FacingController>() ?? Player.AddComponent<FacingController>() ;
+        // Unity's overloaded null check is used, so a missing component is added even when
+        // GetComponent returns a fake-null object.
+        FacingController tryFacingComponent = Player.GetComponent<FacingController>();
+        if (tryFacingComponent == null)
+            tryFacingComponent = Player.AddComponent<FacingController>();
         tryFacingComponent.LookAt(NPC.transform);
         
         WalkingButton.onClick.AddListener(ToggleWalking);
