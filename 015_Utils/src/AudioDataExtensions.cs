@@ -45,20 +45,28 @@ public static class AudioDataExtensions
 
         // The file is needed because UnityWebRequestMultimedia decodes MP3 and Ogg only from a
         // URI.
-        await FileUtils.WriteAllBytesAsync(tempPath, bytes);
-
-        // Unity file URIs always require a leading slash + three slashes on Windows: file:///C:/...
-        var uri = $"file:///{tempPath.Replace("\\", "/")}";
-        using var req = UnityWebRequestMultimedia.GetAudioClip(uri, unityAudioType);
-        await req.SendWebRequest();
-
-        if (req.result != UnityWebRequest.Result.Success)
+        try
         {
-            Debug.LogError($"[AudioDataExtensions] Failed to decode audio: {req.error}");
-            return null;
-        }
+            await FileUtils.WriteAllBytesAsync(tempPath, bytes);
 
-        return DownloadHandlerAudioClip.GetContent(req);
+            // Unity file URIs always require a leading slash + three slashes on Windows: file:///C:/...
+            var uri = $"file:///{tempPath.Replace("\\", "/")}";
+            using var req = UnityWebRequestMultimedia.GetAudioClip(uri, unityAudioType);
+            await req.SendWebRequest();
+
+            if (req.result != UnityWebRequest.Result.Success)
+            {
+                Debug.LogError($"[AudioDataExtensions] Failed to decode audio: {req.error}");
+                return null;
+            }
+
+            return DownloadHandlerAudioClip.GetContent(req);
+        }
+        finally
+        {
+            if (File.Exists(tempPath))
+                File.Delete(tempPath);
+        }
     }
 
     /// <summary>
