@@ -55,13 +55,12 @@ public static class ImageProcessingUtils
         byte[] imageData = File.ReadAllBytes(fn);
         texture = new Texture2D(1, 1);
         texture.LoadImage(imageData);
-        // The cache stores the full-size texture before any downscale, but ScaleToMaxDim scales in
-        // place, so a lowDetail load also shrinks the cached entry and later full-detail loads of
-        // the same file get the small version.
+        // The cache stores the full-size texture before any downscale, and a lowDetail load scales
+        // a copy, so later full-detail loads of the same file still get the full version.
         fileCache[file] = texture;
         if (lowDetail)
         {
-            texture = ScaleToMaxDim(texture, 512);
+            texture = ScaleToMaxDim(DuplicateTexture(texture), 512);
         }
 
         return texture;
@@ -139,9 +138,9 @@ public static class ImageProcessingUtils
         // Calculate aspect ratios
         float textureAspect = (float)texture.width / texture.height;
         RectTransform rt = rawImage.rectTransform;
-        // The target size is taken from the texture, so rectAspect always equals textureAspect and
-        // the adjustment works out to zero; the rect's own size is not read here.
-        Vector2 rectSize = new Vector2(texture.width, texture.height);
+        // The target size is taken from the rect itself, so the adjustment fits the texture's
+        // aspect ratio inside it.
+        Vector2 rectSize = rt.rect.size;
         float rectAspect = rectSize.x / rectSize.y;
         
         if (textureAspect > rectAspect)
@@ -699,7 +698,7 @@ public static class ImageProcessingUtils
     /// </summary>
     /// <param name="source">The source texture.</param>
     /// <param name="centerX">Center X in normalized coords (0-1).</param>
-    /// <param name="centerY">Center Y in normalized coords (0-1, bottom-left origin).</param>
+    /// <param name="centerY">Center Y in normalized coords (0-1, top-left origin, as CircleCropUI passes it).</param>
     /// <param name="radius">Radius in normalized coords (0-1, relative to the smaller texture dimension).</param>
     /// <param name="outputSize">Output size in pixels (square texture).</param>
     public static Texture2D CropToCircle(Texture2D source, float centerX, float centerY, float radius, int outputSize = 256)
