@@ -11,6 +11,7 @@ public class Initializer
 {
     private DreamEvent onInitialize = new DreamEvent();
     private HashSet<ISubscriber> subscribedTo = new HashSet<ISubscriber>();
+    private HashSet<(ISubscriber, Action)> subscribedActions = new HashSet<(ISubscriber, Action)>();
     private HashSet<Action> permanentActions = new HashSet<Action>();
     public bool Initialized { get; private set; }
     private List<Action> pendingOnceWrappers = new List<Action>();
@@ -32,12 +33,17 @@ public class Initializer
                 onInitialize.SubscribePermanent(action);
             }            
         }
-        else if (!subscribedTo.Contains(subscriber))
+        else if (!subscribedActions.Contains((subscriber, action)))
         {
             subscribedTo.Add(subscriber);
-            // The removal callback drops the subscriber from the set so it can subscribe again
-            // afterwards.
-            SubscriptionTracker.Subscribe(subscriber, onInitialize, action, () => subscribedTo.Remove(subscriber));
+            subscribedActions.Add((subscriber, action));
+            // The removal callback drops the subscriber and action from the sets so they can subscribe
+            // again afterwards.
+            SubscriptionTracker.Subscribe(subscriber, onInitialize, action, () =>
+            {
+                subscribedTo.Remove(subscriber);
+                subscribedActions.Remove((subscriber, action));
+            });
         }
 
         // Already initialized, so the event will not fire again for this caller; run the action
