@@ -30,6 +30,7 @@ public static class MobileLogger
     private static bool isInitialized;
     private static int errorCount;
     private static int warningCount;
+    private static int mainThreadId;
     
     private struct LogEntry
     {
@@ -52,13 +53,14 @@ public static class MobileLogger
         // Guards against subscribing the log callbacks twice.
         if (isInitialized) return;
         isInitialized = true;
+        mainThreadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
         
         InitializeLogFile();
         
         // Subscribe to Unity's log callback - singlethreaded version has better stack traces
         Application.logMessageReceived += OnLogMessageReceived;
         // The threaded callback also receives messages already handled by logMessageReceived, so
-        // errors are written twice.
+        // it skips those raised on the main thread.
         Application.logMessageReceivedThreaded += OnLogMessageReceivedThreaded;
         Application.quitting += OnQuitting;
         Application.focusChanged += OnFocusChanged;
@@ -158,6 +160,9 @@ public static class MobileLogger
     
     private static void OnLogMessageReceivedThreaded(string condition, string stackTrace, LogType type)
     {
+        // Main-thread messages are already handled by OnLogMessageReceived
+        if (System.Threading.Thread.CurrentThread.ManagedThreadId == mainThreadId) return;
+        
         // Always log errors immediately to file in case of crash
         if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
         {
