@@ -36,7 +36,14 @@ namespace Utils.Audio
             }
 
             using var request = UnityWebRequestMultimedia.GetAudioClip(uri, audioType);
-            await request.SendWebRequest();
+            try
+            {
+                await request.SendWebRequest();
+            }
+            catch (UnityWebRequestException)
+            {
+                // Failure is reported through request.result below.
+            }
 
             if (request.result != UnityWebRequest.Result.Success)
             {
@@ -172,8 +179,8 @@ namespace Utils.Audio
             float[] data = new float[clip.samples * clip.channels];
             clip.GetData(data, 0);
 
-            int start = 0;
-            int end = data.Length - 1;
+            int start = data.Length;
+            int end = -1;
 
             for (int i = 0; i < data.Length; i++)
             {
@@ -190,8 +197,10 @@ namespace Utils.Audio
             // clip.
             if (end <= start) return null;
 
-            // Start and end are raw interleaved indices and need not fall on channel boundaries in
+            // Start and end are widened to whole interleaved frames so channels stay aligned in
             // multichannel audio.
+            start -= start % clip.channels;
+            end = end - end % clip.channels + clip.channels - 1;
             int trimmedSize = end - start + 1;
             var trimmed = new float[trimmedSize];
             Array.Copy(data, start, trimmed, 0, trimmedSize);
