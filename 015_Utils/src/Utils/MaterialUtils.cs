@@ -591,7 +591,7 @@ namespace Utils
                 if (material.HasProperty("_Surface"))
                     material.SetFloat("_Surface", 1f);
 
-                material.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.SrcAlpha);
+                material.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.One);
                 material.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
                 material.SetInt("_ZWrite", 0);
                 material.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
@@ -757,6 +757,8 @@ namespace Utils
                     // fade takes about 0.25 s.
                     var nextScale = Mathf.MoveTowards(currentScale, desiredAlpha, distancePerSec * Time.deltaTime);
                     ApplyEmissionFade(mat, nextScale);
+                    if (!OriginalEmission.ContainsKey(id))
+                        continue;
                     isNotDone = true;
                     continue;
                 }
