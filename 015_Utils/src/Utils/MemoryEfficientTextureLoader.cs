@@ -59,7 +59,7 @@ namespace Utils
             // When nonReadable is true, the downloaded texture never has a CPU copy.
             using (var request = UnityWebRequestTexture.GetTexture(url, nonReadable))
             {
-                await request.SendWebRequest();
+                try { await request.SendWebRequest(); } catch (UnityWebRequestException) { }
 
                 if (request.result != UnityWebRequest.Result.Success)
                 {
@@ -294,7 +294,7 @@ namespace Utils
             }
 
             // Load via file:// URL
-            var fileUrl = $"file://{filePath.Replace("\\", "/")}";
+            var fileUrl = $"file://{Path.GetFullPath(filePath).Replace("\\", "/")}";
             
             // A maxDimension of zero or less skips the explicit limit, and only the device-based
             // limits apply.
@@ -321,7 +321,7 @@ namespace Utils
                 // The response is buffered fully in managed memory; the returned array holds the
                 // entire body.
                 request.downloadHandler = new DownloadHandlerBuffer();
-                await request.SendWebRequest();
+                try { await request.SendWebRequest(); } catch (UnityWebRequestException) { }
 
                 if (request.result != UnityWebRequest.Result.Success)
                 {
@@ -354,7 +354,7 @@ namespace Utils
                 // Data is streamed straight to disk without being held in memory. On failure the
                 // function returns false, and a partial file may still be left on disk.
                 request.downloadHandler = new DownloadHandlerFile(savePath);
-                await request.SendWebRequest();
+                try { await request.SendWebRequest(); } catch (UnityWebRequestException) { }
 
                 return request.result == UnityWebRequest.Result.Success;
             }
