@@ -70,9 +70,9 @@ namespace Utils
                             // has no projection.
                             return RectTransformUtility.RectangleContainsScreenPoint(rectTransform, mousePosition, null);
                         case RenderMode.ScreenSpaceCamera:
-                            // The null-coalescing operator skips Unity's destroyed-object check,
-                            // so a destroyed worldCamera is still passed through.
-                            Camera camToUse = canvas.worldCamera ?? camera;
+                            // A missing or destroyed worldCamera makes the canvas render as overlay,
+                            // so it is then tested with no camera.
+                            Camera camToUse = canvas.worldCamera != null ? canvas.worldCamera : null;
                             return RectTransformUtility.RectangleContainsScreenPoint(rectTransform, mousePosition, camToUse);
                         case RenderMode.WorldSpace:
                             return RectTransformUtility.RectangleContainsScreenPoint(rectTransform, mousePosition, camera);
