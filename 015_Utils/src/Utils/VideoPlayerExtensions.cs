@@ -193,7 +193,9 @@ namespace Utils
             var tcs = new UniTaskCompletionSource();
             void OnFirstFrame(VideoPlayer vp, long frameIdx) => tcs.TrySetResult();
             // Any frameReady completes the wait; frame events are only raised if
-            // sendFrameReadyEvents is on, otherwise this always waits out FirstFrameTimeout.
+            // sendFrameReadyEvents is on, so it is switched on for the wait and restored after.
+            bool sentFrameEvents = video.sendFrameReadyEvents;
+            video.sendFrameReadyEvents = true;
             video.frameReady += OnFirstFrame;
             video.Play();
 
@@ -203,6 +205,7 @@ namespace Utils
             );
 
             video.frameReady -= OnFirstFrame;
+            video.sendFrameReadyEvents = sentFrameEvents;
         }
     }
 }
