@@ -22,6 +22,7 @@ namespace ChoiceBranch
         StepBranches currentBranches;
         List<VisualElement> choiceZones = new List<VisualElement>();
         Tweener spinnerTween;
+        Tweener fadeOutTween;
 
         // Subsystems
         Internal.ChoiceBranchAudio choiceAudio;
@@ -71,6 +72,11 @@ namespace ChoiceBranch
 
             try
             {
+                // Finish any fade-out still running from the previous choice so its teardown
+                // happens now rather than on this screen.
+                if (fadeOutTween != null && fadeOutTween.IsActive()) fadeOutTween.Complete(true);
+                fadeOutTween = null;
+
                 // Setup state
                 currentStep = step;
                 currentBranches = step.Branches;
@@ -357,7 +363,7 @@ namespace ChoiceBranch
                 Singleton<FullscreenFader>.Obj.SetBlack();
 
             // Fade root to transparent
-            DOTween.To(() => 1f, v => root.style.opacity = v, 0f, Internal.ChoiceBranchConstants.FadeDuration)
+            fadeOutTween = DOTween.To(() => 1f, v => root.style.opacity = v, 0f, Internal.ChoiceBranchConstants.FadeDuration)
                 .SetEase(Ease.InQuad)
                 .OnComplete(() =>
                 {
