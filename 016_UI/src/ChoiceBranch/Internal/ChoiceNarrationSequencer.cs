@@ -120,6 +120,12 @@ namespace ChoiceBranch.Internal
 				OnNarrationClick,
 				TrickleDown.NoTrickleDown);
 
+			// Cleanup ran during the sequence: selection and the idle pulse stay off.
+			if (narrationSkipCts == null || narrationSkipCts.Token != skipToken)
+			{
+				return;
+			}
+
 			// Stops any line still awaiting so its playback does not outlive the sequence.
 			lineSkipCts?.Cancel();
 			lineSkipCts = null;
