@@ -151,8 +151,11 @@ public class CircleCropUI : UI.BaseUI<CircleCropUI>
     async UniTask<Texture2D> OpenAndWait(Texture2D texture)
     {
         sourceTexture = texture;
-        // A previous open's completion source is replaced and its awaiter is never resolved.
-        completionSource = new UniTaskCompletionSource<Texture2D>();
+        // A previous open's completion source is replaced and its awaiter is resolved with null.
+        var source = new UniTaskCompletionSource<Texture2D>();
+        var previous = completionSource;
+        completionSource = source;
+        previous?.TrySetResult(null);
 
         // Reset state
         imgCenterX = 0.5f;
@@ -162,9 +165,10 @@ public class CircleCropUI : UI.BaseUI<CircleCropUI>
         gameObject.SetActive(true);
         UpdateUI();
 
-        // Resolves on confirm (cropped texture) or cancel (null); the object hides afterwards.
-        var result = await completionSource.Task;
-        gameObject.SetActive(false);
+        // Resolves on confirm (cropped texture) or cancel (null); the object hides afterwards
+        // unless a newer open has taken over.
+        var result = await source.Task;
+        if (completionSource == source) gameObject.SetActive(false);
         return result;
     }
 
