@@ -171,7 +171,13 @@ public class CutscenePanelAnimator : MonoBehaviour
         Debug.Log($"[CutscenePanelAnimator] ZoomToPanel: rect={focusRect}, scale={targetScale}, offset={targetPos}, hasPendingDrift={pendingDrift.HasValue}");
 
         // Animate scale and position
-        await SmoothAnimateTo(startPos, startScale, duration);
+        UniTask move = SmoothAnimateTo(startPos, startScale, duration);
+        var moveTcs = smoothAnimationTcs;
+        await move;
+
+        // The move was stopped or replaced, so the fade-in is skipped.
+        if (smoothAnimationTcs != moveTcs)
+            return;
 
         if (vignetteImage != null)
         {
@@ -301,8 +307,9 @@ public class CutscenePanelAnimator : MonoBehaviour
     {
         isSmoothAnimating = false;
         // Completes any awaiting caller so it does not wait forever.
-        smoothAnimationTcs?.TrySetResult();
+        var tcs = smoothAnimationTcs;
         smoothAnimationTcs = null;
+        tcs?.TrySetResult();
     }
 
     private void KillCurrentTween()
