@@ -105,7 +105,7 @@ namespace DraveVex.Internal
 				if (generationComplete) return;
 				// Asset progress only ever moves forward; a late or out-of-order report with a
 				// lower value is dropped so the bar never jumps backwards. lastAssetProgress is
-				// reset to 0 in OnCompanionStarted.
+				// reset to 0 in OnCompanionStarted and OnGenerationStarted.
 				if (assetProgress < lastAssetProgress) return;
 				lastAssetProgress = assetProgress;
 				// Maps asset progress 0..1 onto the bar range 0.45..0.9. For example, 0.5 gives
@@ -549,6 +549,8 @@ namespace DraveVex.Internal
 		private void OnGenerationStarted()
 		{
 			SpeechBubbleManagerUI.Obj?.Clear();
+			generationComplete = false;
+			lastAssetProgress = 0f;
 			progressBar.Reset();
 			progressBarContainer.SetActive(true);
 			Singleton<InspirationPanelController>.Obj.ClearAllPanels(false);
@@ -778,6 +780,9 @@ namespace DraveVex.Internal
 
 		private void OnRemoteGenFailed(TrackedGeneration gen)
 		{
+			// If a specific generation is targeted, ignore failures of others
+			if (conjuringGen != null && gen != conjuringGen) return;
+
 			ExitConjuringState();
 			CompanionManager.Obj.Avatar.ForgeSpeaks(
 				"Sorry, something went wrong creating your game. Want to try again?",
