@@ -75,6 +75,7 @@ namespace DraveVex.Internal
         private Dictionary<AIVisualBase, CardData> cardData = new();
         private Dictionary<AIVisualBase, GenerationStage> cardStages = new();
         private Dictionary<AIVisualBase, GameObject> pendingOrbMeshes = new();
+        private HashSet<AIVisualBase> failedVisuals = new();
         private Dictionary<string, HolographicLoadingCard> remoteCards = new();
         private Dictionary<string, CardData> remoteCardData = new();
         private Dictionary<string, HolographicModelOrb> remoteOrbs = new();
@@ -188,6 +189,7 @@ namespace DraveVex.Internal
                 return;
 
             var visual = e.Request.Visual;
+            failedVisuals.Remove(visual);
 
             if (TotalCardCount >= MaxCards)
             {
@@ -309,6 +311,10 @@ namespace DraveVex.Internal
 
                 textPanel.AddText($"Generation failed for: {e.Request.Visual.Name}");
             }
+            else
+            {
+                failedVisuals.Add(e.Request.Visual);
+            }
         }
 
         /// <summary>
@@ -349,6 +355,7 @@ namespace DraveVex.Internal
             cardData.Clear();
             cardStages.Clear();
             pendingOrbMeshes.Clear();
+            failedVisuals.Clear();
             remoteCards.Clear();
             remoteCardData.Clear();
             remoteOrbs.Clear();
@@ -438,6 +445,14 @@ namespace DraveVex.Internal
 
         private void SpawnCard(AIVisualBase visual)
         {
+            // A visual whose generation failed while this action waited spawns no card; the
+            // slot goes to the next pending visual.
+            if (failedVisuals.Remove(visual))
+            {
+                TrySpawnPending();
+                return;
+            }
+
             // The card limit is checked again because slots may have filled while this action
             // waited in the queue. An over-limit visual goes back to the pending queue.
             if (TotalCardCount >= MaxCards)
