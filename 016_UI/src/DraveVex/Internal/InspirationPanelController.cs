@@ -197,7 +197,7 @@ namespace DraveVex.Internal
                 // straight away.
                 if (createNewPanel)
                 {
-                    Image textUI = emojiObj.GetComponent<Image>();
+                    Image textUI = panel.GetComponent<Image>();
                     return ShaderUtils.AnimateShaderTrigger(
                         "_FadeAmount", textUI,
                         1f,
@@ -295,6 +295,8 @@ namespace DraveVex.Internal
             // The cached size is removed together with the panel, so size detection never looks at
             // a destroyed RectTransform.
             panelSizes.Remove(panel);
+            spawnedEmoji.RemoveAll(t => t == null || t.transform.IsChildOf(panel));
+            spawnedImages.RemoveAll(img => img == null || img.transform.IsChildOf(panel));
             Destroy(panel.gameObject);
             SavePanelState();
         }
@@ -342,6 +344,16 @@ namespace DraveVex.Internal
                     Destroy(panel.rectTransform.gameObject);
                     activePanels.RemoveAt(i);
                 }
+            }
+
+            foreach (var t in spawnedEmoji)
+            {
+                if (t == null || !removeSet.Contains(t.text))
+                    continue;
+                Transform icon = t.transform;
+                while (icon.parent != null && icon.parent.parent != panelContainer)
+                    icon = icon.parent;
+                Destroy(icon.gameObject);
             }
 
             // Null entries are dropped as well, because their icons were destroyed along with
