@@ -15,9 +15,11 @@ namespace GameEditor.Internal
 
         public static VisualElement BuildStoryBriefInspector(EditSession session)
         {
-            // Assumes StoryBrief is non-null here, unlike the Meta inspector which checks it.
+            // A null StoryBrief yields an empty inspector, as the Meta inspector also checks it.
             var brief = session.Game.StoryBrief;
             var root = NewInspectorRoot();
+            if (brief == null)
+                return root;
             // Getter and setter lambdas capture brief, so undo writes back to the same object even
             // after the UI is rebuilt.
             root.Add(InspectorFields.TextRow(session, "Title", () => brief.StoryTitle, v => brief.StoryTitle = v, multiline: false));
