@@ -34,8 +34,9 @@ namespace GameEditor.Internal
             // stood when the call started.
             var editedOptions = choiceStep.Branches.Options.ToList();
 
-            if (session.ReturnContext == ReturnContext.InPlay
-                && IsPlayedThrough(session.Game, choiceStep))
+            bool playedThrough = session.ReturnContext == ReturnContext.InPlay
+                && IsPlayedThrough(session.Game, choiceStep);
+            if (playedThrough)
             {
                 bool proceed = await PopupUI.YesNo(
                     "Regenerating will discard your current playthrough — you'll return to the "
@@ -88,11 +89,11 @@ namespace GameEditor.Internal
                 return false;
             }
 
-            // In-play sessions need their runtime state reset before dropping back to the library.
-            if (session.ReturnContext == ReturnContext.InPlay)
+            // Played-through in-play sessions need their runtime state reset before dropping back to the library.
+            if (playedThrough)
             {
-                // This runs only after a successful regen; an in-play session is reset even when
-                // the choice was not played through.
+                // This runs only after a successful regen, and only when the player was warned
+                // that the choice had been played through.
                 ResetRuntimeStateForFreshStart(session.Game);
                 Singleton<GameEditorUI>.Obj?.CloseToLibrary();
             }
