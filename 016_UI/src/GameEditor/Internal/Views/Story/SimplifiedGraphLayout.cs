@@ -47,8 +47,8 @@ namespace GameEditor.Internal.Views.Story
                 foreach (var outgoing in current.Outgoing)
                 {
                     // Longest-path depth: a node is pushed down and re-queued whenever a deeper
-                    // parent is found, so a cycle reachable from a root never ends.
-                    if (outgoing.To.Depth < current.Depth + 1)
+                    // parent is found; depth stays below the node count so a cycle still ends.
+                    if (outgoing.To.Depth < current.Depth + 1 && current.Depth + 1 < nodes.Count)
                     {
                         outgoing.To.Depth = current.Depth + 1;
                         queue.Enqueue(outgoing.To);
