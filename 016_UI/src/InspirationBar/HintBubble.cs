@@ -85,7 +85,7 @@ namespace InspirationBar
 
             if (exclamationIcon != null)
             {
-                if (hasHints && !exclamationIcon.activeSelf)
+                if (hasHints && (!exclamationIcon.activeSelf || bobTween == null || !bobTween.IsActive()))
                 {
                     ShowExclamation();
                 }
@@ -104,6 +104,7 @@ namespace InspirationBar
 
         void ShowExclamation()
         {
+            exclamationIcon.transform.DOKill();
             exclamationIcon.SetActive(true);
             // Starts from zero scale so the icon pops in with the OutBack overshoot.
             exclamationIcon.transform.localScale = Vector3.zero;
@@ -124,7 +125,7 @@ namespace InspirationBar
 
         void ToggleHints()
         {
-            if (isShowing)
+            if (isShowing && currentHints.Count <= 1)
             {
                 HideHintPanel();
             }
@@ -166,8 +167,9 @@ namespace InspirationBar
             {
                 // Reset to transparent so the fade-in always starts from zero, even if a fade-out
                 // was still running.
+                hintPanelCanvasGroup.DOKill();
                 hintPanelCanvasGroup.alpha = 0f;
-                DOTween.To(() => hintPanelCanvasGroup.alpha, x => hintPanelCanvasGroup.alpha = x, 1f, fadeInDuration);
+                DOTween.To(() => hintPanelCanvasGroup.alpha, x => hintPanelCanvasGroup.alpha = x, 1f, fadeInDuration).SetTarget(hintPanelCanvasGroup);
                 await UniTask.Delay(System.TimeSpan.FromSeconds(fadeInDuration));
             }
         }
@@ -186,12 +188,13 @@ namespace InspirationBar
         {
             if (hintPanelCanvasGroup != null)
             {
-                DOTween.To(() => hintPanelCanvasGroup.alpha, x => hintPanelCanvasGroup.alpha = x, 0f, fadeOutDuration);
+                hintPanelCanvasGroup.DOKill();
+                DOTween.To(() => hintPanelCanvasGroup.alpha, x => hintPanelCanvasGroup.alpha = x, 0f, fadeOutDuration).SetTarget(hintPanelCanvasGroup);
                 await UniTask.Delay(System.TimeSpan.FromSeconds(fadeOutDuration));
             }
 
             // Deactivated only after the fade delay, so the fade-out stays visible.
-            hintPanel.SetActive(false);
+            if (!isShowing) hintPanel.SetActive(false);
         }
 
         void SetHintText(string hint)
