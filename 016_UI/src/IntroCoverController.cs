@@ -116,6 +116,11 @@ public class IntroCoverController : Singleton<IntroCoverController>
             // Waits one frame after activation before touching the VideoPlayer.
             await UniTask.Yield();
             await StartIntroPreview();
+            if (hasSeenIntroThisRun)
+            {
+                Singleton<FullscreenFader>.Obj?.SetTransparent();
+                return;
+            }
             // The fader is removed only once a real frame is showing, so the player never sees a
             // black video frame.
             await UniTask.WaitUntil(
@@ -158,6 +163,11 @@ public class IntroCoverController : Singleton<IntroCoverController>
         gameObject.SetActive(true);
         await UniTask.Yield();
         await StartIntroPreview();
+        if (hasSeenIntroThisRun)
+        {
+            Singleton<FullscreenFader>.Obj?.SetTransparent();
+            return;
+        }
         await UniTask.WaitUntil(
             () => video.isPlaying && video.frame > 0,
             PlayerLoopTiming.Update
@@ -331,10 +341,14 @@ public class IntroCoverController : Singleton<IntroCoverController>
         }
 
         string playable = await GetPlayableVideoPath();
-        // With no video file the method returns without playing. The frame waits in the callers
-        // then rely on the VideoPlayer's state alone.
+        // With no video file the intro is marked seen and hidden without playing, and the callers
+        // stop before waiting for a frame.
         if (playable == null)
+        {
+            hasSeenIntroThisRun = true;
+            Hide();
             return;
+        }
 
         // Removing before adding keeps exactly one subscription across repeated previews.
         video.errorReceived -= OnIntroVideoError;
