@@ -272,7 +272,7 @@ public class InventoryCloseup : Singleton<InventoryCloseup>
         {
             return;
         }
-        item.transform.localScale = Vector3.one * (targetHeight / maxDim);
+        item.transform.localScale *= targetHeight / maxDim;
         // Bounds are gathered again after scaling because renderer bounds are world-space and
         // changed with the scale.
         renderers = item.GetComponentsInChildren<Renderer>();
