@@ -141,7 +141,7 @@ namespace PlayerSpeech.Internal
 
 		private void ToggleHints()
 		{
-			if (isShowing)
+			if (isShowing && currentHints.Count <= 1)
 			{
 				HideHintPanel();
 			}
@@ -173,8 +173,8 @@ namespace PlayerSpeech.Internal
 		{
 			if (currentHints.Count == 0) return;
 
-			// The flag is set before any await so a second tap in the fade hides the panel instead
-			// of opening it again.
+			// The flag is set before any await so a second tap in the fade acts on the open panel
+			// instead of opening it again.
 			isShowing = true;
 			hideTimer = autoHideDuration;
 
