@@ -42,7 +42,7 @@ public class ImageUploadController : MonoBehaviour
         imageUploadButton.onClick.AddListener(OnUploadButtonClicked);
 
         cancelImageUploadButton.onClick.RemoveAllListeners();
-        cancelImageUploadButton.onClick.AddListener(CancelSelection);
+        cancelImageUploadButton.onClick.AddListener(OnCancelClicked);
 
         cameraButton.onClick.RemoveAllListeners();
         cameraButton.onClick.AddListener(OpenCamera);
@@ -144,6 +144,15 @@ public class ImageUploadController : MonoBehaviour
     #endregion
 
     #region Cancel
+
+    // Only the player's cancel releases the picked texture; after a submit, CancelSelection clears
+    // the selection while the submitted image is still in use.
+    private void OnCancelClicked()
+    {
+        if (selectedImageSprite != null)
+            Destroy(selectedImageSprite.texture);
+        CancelSelection();
+    }
 
     public void CancelSelection()
     {
