@@ -88,17 +88,24 @@ public class SuggestionsController : MonoBehaviour
     private async UniTask ShowSuggestions()
     {
         // Disabled while the request runs, so only one request is in flight per click; re-enabled
-        // only if the await completes normally.
+        // once the await ends, whether it completes normally or throws.
         toggleSuggestionsButton.interactable = false;
         // The prompt limits suggestions to what the player already knows about the character and
         // the story so far.
-        List<string> suggestions = await Singleton<AIManager>.Obj.GameplayLLM.Get<List<string>>(
+        List<string> suggestions;
+        try
+        {
+            suggestions = await Singleton<AIManager>.Obj.GameplayLLM.Get<List<string>>(
             $"Provide up to three suggestions for things the player should say to {characterName}. IMPORTANT: "
              + "Do not include information the player wouldnt know yet:"
              + "\n - Do not reference items they dont know about.\n - If they havent met the person, dont act like he already knows them." +
                     "  - Dont mention goals or information they dont know about yet. Pay close attention to what the player has done so far and if theyve talked to this character before, and consider it in your suggestions."
              , "Suggestions");
-        toggleSuggestionsButton.interactable = true;
+        }
+        finally
+        {
+            toggleSuggestionsButton.interactable = true;
+        }
 
         // Earlier options are destroyed only after new results arrive, so the old list stays
         // visible meanwhile.
