@@ -547,6 +547,7 @@ public class PlayerSpeechUI : Singleton<PlayerSpeechUI>, ISubscriber
 
     void SetCanvasGroupVisible(CanvasGroup group, bool visible)
     {
+        if (!group) return;
         group.alpha = visible ? 1 : 0;
         group.interactable =
         group.blocksRaycasts = visible;
