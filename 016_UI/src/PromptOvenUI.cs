@@ -37,7 +37,12 @@ public class PromptOvenUI : MonoBehaviour
     public void DisplayStarted(LanriNia.GenerationRequest request)
     {
         currentRequest = request;
+        displayedMesh = null;
         Done = false;
+        Prompt.gameObject.SetActive(true);
+        Description.gameObject.SetActive(true);
+        MainDisplayImage.gameObject.SetActive(false);
+        CornerDisplayImage.gameObject.SetActive(false);
         Title.text = request.Title;
         Prompt.text = request.Prompt;
         Status.text = "Starting generation...";
