@@ -398,8 +398,9 @@ public class SpeechBubbleManagerUI : Singleton<SpeechBubbleManagerUI>, ISubscrib
         // This is assigned before the first await, so it runs synchronously inside KickLoop. A
         // second Enqueue in the same frame therefore sees a non-null loopCts and does not start a
         // second loop.
-        loopCts = new CancellationTokenSource();
-        var loopToken = loopCts.Token;
+        var ownLoopCts = new CancellationTokenSource();
+        loopCts = ownLoopCts;
+        var loopToken = ownLoopCts.Token;
         try
         {
             while (pendingRequests.Count > 0)
@@ -407,10 +408,11 @@ public class SpeechBubbleManagerUI : Singleton<SpeechBubbleManagerUI>, ISubscrib
                 var request = pendingRequests.Dequeue();
                 // The token is linked to the loop token, so Clear cancels both.
                 // SkipNonBlockingSpeech cancels only this request's token.
-                requestCts = CancellationTokenSource.CreateLinkedTokenSource(loopToken);
+                var ownRequestCts = CancellationTokenSource.CreateLinkedTokenSource(loopToken);
+                requestCts = ownRequestCts;
                 try
                 {
-                    await ProcessRequest(request, requestCts.Token);
+                    await ProcessRequest(request, ownRequestCts.Token);
                     // false means the request ran to the end without being cancelled.
                     request.OnComplete?.Invoke(false);
                 }
@@ -434,16 +436,19 @@ public class SpeechBubbleManagerUI : Singleton<SpeechBubbleManagerUI>, ISubscrib
                 }
                 finally
                 {
-                    requestCts?.Dispose();
-                    requestCts = null;
+                    ownRequestCts.Dispose();
+                    if (requestCts == ownRequestCts) requestCts = null;
                 }
             }
         }
         finally
         {
             // Clearing loopCts lets the next KickLoop start a fresh loop.
-            loopCts?.Dispose();
-            loopCts = null;
+            if (loopCts == ownLoopCts)
+            {
+                ownLoopCts.Dispose();
+                loopCts = null;
+            }
         }
     }
 
