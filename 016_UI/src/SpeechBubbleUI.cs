@@ -125,6 +125,8 @@ public class SpeechBubbleUI : Dialog
 
     float destroyTime = float.MaxValue;
     AudioSource playbackSource;
+    AudioClip playbackClip;
+    float playbackEndTime = float.MaxValue;
     StreamingAudioPlayer currentStreamingPlayer;
 
 
@@ -135,6 +137,10 @@ public class SpeechBubbleUI : Dialog
         {
             mouseWasReleasedSinceLastSkip = true;
         }
+
+        // Stop a timed segment once it reaches its end time.
+        if (playbackSource != null && playbackSource.isPlaying && playbackSource.clip == playbackClip && playbackSource.time >= playbackEndTime)
+            playbackSource.Stop();
 
         // 2. Handle timed auto-expiry before evaluating manual interrupts
         if (Time.time >= destroyTime)
@@ -207,6 +213,8 @@ public class SpeechBubbleUI : Dialog
     protected override void OnDestroy()
     {
         base.OnDestroy();
+        if (playbackSource != null && playbackSource.isPlaying && playbackSource.clip == playbackClip && playbackSource.time < playbackEndTime)
+            playbackSource.Stop();
         DisposeStreamingPlayer();
         // Raised after the streaming player is disposed, so listeners never see a live player on a
         // destroyed bubble.
@@ -250,7 +258,11 @@ public class SpeechBubbleUI : Dialog
         // While suppressed, the bubble sits at the fallback spot without locking. The lock below
         // is decided on the real speaker position only when not suppressed.
         if (SpeechBubbleManagerUI.BubblesSuppressed)
-            screenPos = NoTargetPosition;
+        {
+            Utils.UIUtil.SetPositionFromScreen(rectTransform, NoTargetPosition);
+            ClampToCanvas();
+            return;
+        }
 
         // A speaker in the bottom quarter would overlap the subtitle area, so the bubble locks to
         // the fallback. For example, y=200 on a 1080-high screen is below 270.
@@ -396,6 +408,8 @@ public class SpeechBubbleUI : Dialog
         {
             AudioSource src = AudioManager.Obj.Sources.GetVoiceSource(characterName);
             playbackSource = src;
+            playbackClip = tClip.Clip;
+            playbackEndTime = tClip.EndTime;
             src.Stop();
             src.clip = tClip.Clip;
             src.time = tClip.StartTime;
