@@ -51,8 +51,10 @@ public class SpeechSettingsController : Singleton<SpeechSettingsController>
         if (!AutoSendEnabled)
             return false;
 
-        // A second call overwrites the handle without stopping the first countdown, so
-        // CancelAutoSubmit would stop only the newest one.
+        // A second call stops the running countdown before starting a new one, so only one
+        // countdown is ever active.
+        if (autoSubmitCoroutine != null)
+            StopCoroutine(autoSubmitCoroutine);
         autoSubmitCoroutine = StartCoroutine(StartSubmitCountdown(autoSendDuration));
         return true;
     }
