@@ -168,8 +168,8 @@ namespace StoryGraph.Internal
 
             // Shift all nodes so the leftmost sits at x=56 (padding).
             // Uniform offset keeps relative layout intact.
-            float minX = positions.Values.Min(r => r.x);
-            float maxRightEdge = positions.Values.Max(r => r.xMax);
+            float minX = positions.Values.Select(r => r.x).DefaultIfEmpty(0f).Min();
+            float maxRightEdge = positions.Values.Select(r => r.xMax).DefaultIfEmpty(0f).Max();
             float canvasWidth = (maxRightEdge - minX) + 2 * 56f; // left + right padding
             // Uses the same 110-unit row pitch as PackLayers. Implicit depths are already in the
             // map at this point, so their rows count toward the height.
