@@ -255,6 +255,7 @@ namespace StoryGraph.Internal
 
             // Despite its name, this set holds the unchosen steps: the direct starts plus every
             // descendant reached from them.
+            directStarts.ExceptWith(chosenStarts);
             var chosen = new HashSet<string>(directStarts);
             var queue = new Queue<string>(directStarts);
             while (queue.Count > 0)
