@@ -436,6 +436,7 @@ public class TitleUI : Singleton<TitleUI>
         // Completes the awaited ShowTitle; TrySetResult makes a second Finish call harmless.
         titleCompletionSource?.TrySetResult(null);
         titleCompletionSource = null;
+        titleSetupSource?.TrySetResult();
         titleSetupSource = null;
 
         if (isPreviewMode)
