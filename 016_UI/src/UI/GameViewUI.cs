@@ -589,7 +589,13 @@ namespace UI
                 game,
                 isPublic,
                 RefreshCardStats,
-                g => PlayGameAsync(g).Forget(),
+                g =>
+                {
+                    AnalyticsService.PendingStartType = isPublic
+                        ? Analytics.SessionStartType.CommunityLibrary
+                        : Analytics.SessionStartType.Generator;
+                    PlayGameAsync(g).Forget();
+                },
                 g => OpenEditorAsync(g).Forget(),
                 (g, isCurrentlyPublic) =>
                     publishPopup.Show(g, isCurrentlyPublic, (_, newPub) => ToggleVisibilityAsync(g, newPub).Forget()),
@@ -727,13 +733,15 @@ namespace UI
 
         private async UniTask PlayGameAsync(SharedGameDto game)
         {
+            // The caller sets the start type before calling; it is kept across the await.
+            var startType = AnalyticsService.PendingStartType;
             var gameDef = await GamePersistenceClient.LoadGameDefinition(game.gameId);
             // If the definition can't be loaded, the library just closes without starting the
             // game.
             if (gameDef == null) { Close(); return; }
 
             // Set before the fade kicks off.
-            AnalyticsService.PendingStartType = Analytics.SessionStartType.Generator;
+            AnalyticsService.PendingStartType = startType;
 
             // The fade is not awaited, so PlayGame starts while the screen is still fading.
             Singleton<FullscreenFader>.Obj.FadeToBlack().Forget();
