@@ -25,6 +25,7 @@ namespace UI.Internal.RecentGames
     {
         private readonly VisualTreeAsset       commentCardTemplate;
         private readonly ButtonFXConfig          fxConfig;
+        private readonly Dictionary<Button, EventCallback<ClickEvent>> pageHandlers = new();
         /// <summary>
         /// Page size of the expanded view; PageCount and the Skip offset both depend on it.
         /// </summary>
@@ -95,14 +96,14 @@ namespace UI.Internal.RecentGames
             commentsPopup.style.display = DisplayStyle.None;
             tab2.style.display = DisplayStyle.None;
 
-            prevPageBtn.RegisterCallback<ClickEvent>(_ =>
+            SetPageHandler(prevPageBtn, _ =>
             {
                 if (popup.userData is not CommentsPageState s) return;
                 // Clamped to page 1 so repeated presses cannot go below the first page.
                 s.CurrentPage = Math.Max(1, s.CurrentPage - 1);
                 RenderExpandedPage(commentsPopup, s);
             });
-            nextPageBtn.RegisterCallback<ClickEvent>(_ =>
+            SetPageHandler(nextPageBtn, _ =>
             {
                 if (popup.userData is not CommentsPageState s) return;
                 // Clamped to the last page; e.g. 23 comments give 3 pages.
@@ -220,6 +221,14 @@ namespace UI.Internal.RecentGames
             pageLabel.text = $"Page {state.CurrentPage} of {totalPages}";
             prevBtn.SetEnabled(state.CurrentPage > 1);
             nextBtn.SetEnabled(state.CurrentPage < totalPages);
+        }
+
+        private void SetPageHandler(Button btn, EventCallback<ClickEvent> handler)
+        {
+            if (pageHandlers.TryGetValue(btn, out var old))
+                btn.UnregisterCallback(old);
+            pageHandlers[btn] = handler;
+            btn.RegisterCallback(handler);
         }
 
         private static int PageCount(int total)
