@@ -96,11 +96,11 @@ namespace UI.Internal.RecentGames
         /// </summary>
         public static async UniTaskVoid LoadVisibleCovers(ScrollView scrollView, VisualElement gridContainer)
         {
-            // Visibility compares worldBound against the scroll offset, which assumes the grid's
-            // world y lines up with content coordinates; a card that is only partly in view still
+            // Visibility compares each card's worldBound against the viewport's worldBound, both in
+            // world coordinates; a card that is only partly in view still
             // counts as visible.
-            float viewTop = scrollView.scrollOffset.y;
-            float viewBottom = viewTop + scrollView.contentViewport.worldBound.height;
+            float viewTop = scrollView.contentViewport.worldBound.yMin;
+            float viewBottom = scrollView.contentViewport.worldBound.yMax;
 
             var needUrls = new List<string>();
             var visibleCards = new Dictionary<string, VisualElement>();
@@ -261,7 +261,7 @@ namespace UI.Internal.RecentGames
             if (ThumbUrlFetchInFlight.TryGetValue(gameId, out var pending))
                 return await pending;
 
-            var task = FetchThumbUrlAsync(gameId);
+            var task = FetchThumbUrlAsync(gameId).Preserve();
             // The task is registered before the first await so that callers arriving during the
             // fetch find it.
             ThumbUrlFetchInFlight[gameId] = task;
