@@ -560,9 +560,9 @@ public class DreamScoreToastCard {
     private void CancelExit() {
         exitTimer?.Pause();
         exitTimer = null;
-        // The remove timer is also paused, so a pointer entering during the exit transition leaves
-        // the card in the exit state but not removed. StartExitTransition will not rerun because
-        // dismissed is already set.
+        // Once dismissed, the pending removal is kept, because StartExitTransition will not rerun
+        // to schedule it again.
+        if (dismissed) return;
         removeTimer?.Pause();
         removeTimer = null;
     }
