@@ -133,6 +133,7 @@ namespace UI.NewUI.GenerationQueue.Bubble
             else
                 _root.AddToClassList("is-desktop");
 
+            SetupBlurPanel();
             CacheAndWire();
             return true;
         }
