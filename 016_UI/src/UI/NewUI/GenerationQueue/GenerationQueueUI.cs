@@ -159,7 +159,8 @@ namespace UI.NewUI.GenerationQueue
             if (panelSettings == null) return false;
 
             // Reuses an existing UIDocument on retry instead of adding a second one.
-            var uiDoc = GetComponent<UIDocument>() ?? gameObject.AddComponent<UIDocument>();
+            var uiDoc = GetComponent<UIDocument>();
+            if (uiDoc == null) uiDoc = gameObject.AddComponent<UIDocument>();
             uiDoc.panelSettings = panelSettings;
             uiDoc.visualTreeAsset = uxml;
             // A high sorting order draws the panel above other UI documents.
