@@ -150,8 +150,8 @@ namespace UI.NewUI.LevelUp
             ui.scoreEntries = entries;
 
             // IsShowing is raised before activation and stays true even if OnEnable bails out
-            // early. In that case only ClearAndCloseAsync lowers it, and that runs only after a
-            // dismiss.
+            // early. In that case only ClearAndCloseAsync, which runs only after a dismiss, or
+            // the object's destruction lowers it.
             IsShowing = true;
             go.SetActive(true); // OnEnable runs here, in the correct order: panelSettings set → UXML there → Resources loadable
         }
@@ -222,6 +222,13 @@ namespace UI.NewUI.LevelUp
             burstRig = null;
             glowRig?.Dispose();
             glowRig = null;
+
+            if (!dismissed)
+            {
+                dismissed = true;
+                IsShowing = false;
+                OnDismissed?.Invoke();
+            }
         }
 
         // ---------- bind + animation ----------
