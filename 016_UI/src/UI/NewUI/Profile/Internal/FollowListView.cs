@@ -18,6 +18,7 @@ namespace UI.NewUI.Profile.Internal
         readonly VisualElement listContainer;
         readonly VisualElement emptyStateLabel;
         readonly System.Action<string> onPersonClicked;
+        int refreshVersion;
 
         public FollowListView(VisualElement listContainer, VisualElement emptyStateLabel,
             System.Action<string> onPersonClicked)
@@ -34,8 +35,9 @@ namespace UI.NewUI.Profile.Internal
 
         async UniTaskVoid RefreshAsync(Filter filter)
         {
-            // The list is cleared before the fetch. Two overlapping refreshes can both append,
-            // which mixes or duplicates rows.
+            // The list is cleared before the fetch. Only the latest of overlapping refreshes
+            // appends rows.
+            int version = ++refreshVersion;
             Clear();
 
             // Anything other than Followers or Friends falls back to Following.
@@ -45,6 +47,7 @@ namespace UI.NewUI.Profile.Internal
                 Filter.Friends => await SingletonNoMono<FollowManager>.Obj.GetFriends(),
                 _ => await SingletonNoMono<FollowManager>.Obj.GetFollowing(),
             };
+            if (version != refreshVersion) return;
 
             bool empty = people.Count == 0;
             // Only the empty label is toggled here. The list container stays visible either way.
