@@ -20,6 +20,9 @@ namespace UI
 
         private static CutoffUpdater updater;
 
+        /// <summary>The highest top viewport Y resolved across all subscriptions and the keyboard.</summary>
+        public static float Cutoff { get; private set; }
+
         /// <summary>
         /// Subscribe an element with its RectTransform and pixel offset from the top
         /// (positive upward, e.g. 100 puts the cutoff 100px above the element's top).
@@ -71,6 +74,8 @@ namespace UI
                 float topY = UIUtil.GetViewportTopY(rect, kvp.Value);
                 if (topY > highestTopY) highestTopY = topY;
             }
+
+            Cutoff = highestTopY;
         }
 
         /// <summary>Clears all subscriptions and resets state. Useful on scene transitions.</summary>
@@ -78,6 +83,7 @@ namespace UI
         {
             subscriptions.Clear();
             keyboardCutoff = 0f;
+            Cutoff = 0f;
         }
 
         private static void EnsureUpdater()
