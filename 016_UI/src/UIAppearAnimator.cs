@@ -33,6 +33,9 @@ public class UIAppearAnimator : MonoBehaviour
         // Kill any running animation
         activeSequence?.Kill();
 
+        if (canvasGroup != null)
+            canvasGroup.alpha = 1f;
+
         // Inactive items are included.
         UIAppearItem[] items = GetComponentsInChildren<UIAppearItem>(true);
         if (items.Length == 0) return;
