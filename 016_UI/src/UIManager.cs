@@ -10,7 +10,7 @@ using Random = UnityEngine.Random;
 /// </summary>
 public class UIManager : Singleton<UIManager>, ISubscriber
 {
-    public UIClaims UIClaims;
+    public UIClaims UIClaims = new UIClaims();
     [Header("Raycast Settings")]
     public Transform Canvas;
     public LayerMask floorLayer;
