@@ -778,6 +778,12 @@ namespace VoiceRecord
 
             if (position <= 0 || currentClip == null)
             {
+                if (currentClip != null)
+                {
+                    Destroy(currentClip);
+                    currentClip = null;
+                }
+
                 SetStatusLabel("Recording failed. Try again.", StatusTone.Error);
                 UpdateButtons();
                 UpdateMicrophoneDropdown();
@@ -892,6 +898,11 @@ namespace VoiceRecord
 
         private void Cancel()
         {
+            if (isBusy)
+            {
+                return;
+            }
+
             Close(false);
         }
 
