@@ -397,6 +397,6 @@ public class AudioSources : MonoBehaviour
         // while layering over sounds already playing.
         source.volume = 0f;
         source.PlayOneShot(clip, normalizedVolume);
-        source.DOFade(normalizedVolume, fadeIn).SetEase(Ease.Linear);
+        source.DOFade(1f, fadeIn).SetEase(Ease.Linear);
     }
 }
