@@ -80,6 +80,9 @@ public class CharacterVoiceSource : MonoBehaviour, PelnoRoObj.IWatchPelnoRo
             () => IsPlaying && audioSource.time < endTime
         );
 
+        if (audioSource == null)
+            return;
+
         Stop();
     }
 }
