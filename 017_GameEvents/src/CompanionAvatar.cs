@@ -208,7 +208,6 @@ public class CompanionAvatar : MonoBehaviour, ISubscriber
     if (GameConfig.Obj?.DebugOpts?.Companion is true)
       Debug.Log("[Forge:Facing] EndGeneration");
 
-    queuedEmotionAfterTurn = DraveVexAnimation.None;
     DisableArmIK();
 
     // Wait until the companion actually completes the Turn animation, so
