@@ -53,9 +53,15 @@ namespace Controllers.PickUp.Internal
                 UnityEngine.Object.Destroy(col);
             }
 
-            // The grab happens only after the reach finishes; a Reset during the reach still lets
-            // this continue to Grab.
+            // The grab happens only after the reach finishes; a Reset during the reach skips
+            // the Grab.
+            var spawned = testObject;
             await ikHandler.ReachAndHold(worldTarget);
+
+            if (spawned == null || testObject != spawned)
+            {
+                return;
+            }
 
             // Hold the cube in the hand — caller releases by invoking this again or calling Reset
             grabHandler?.Grab(testObject.transform);
