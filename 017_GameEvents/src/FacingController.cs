@@ -72,7 +72,8 @@ public class FacingController : MonoBehaviour
             // Body turning is locked; keep the head aware but leave the body alone.
             if (setLookTarget)
             {
-                LookAt(target);
+                lookHandler ??= GetComponent<LookHandler>();
+                lookHandler?.SetTarget(target);
             }
             
             return;
