@@ -41,6 +41,7 @@ public class FadeManager : Singleton<FadeManager>
 
     // Wall plane fade state per wall index (setback-based: camera crossed the placed plane)
     private Dictionary<int, bool> wallFadeState = new Dictionary<int, bool>();
+    private UnityRoom wallFadeRoom;
 
     [SerializeField] private bool debugFade = false;
 
@@ -163,7 +164,7 @@ public class FadeManager : Singleton<FadeManager>
             targetObjectFade,
             targetDfObj,
             isInteractiveCam,
-            includeWalls: !isInteractiveCam,
+            includeWalls: isInteractiveCam,
             Color.yellow);
 
         // 2. Camera to player
@@ -211,6 +212,19 @@ public class FadeManager : Singleton<FadeManager>
         if (debugFade)
         {
             ShapeDebugViewer.ClearByLabel("WallPlane");
+        }
+
+        if (room != wallFadeRoom)
+        {
+            if (wallFadeRoom != null)
+            {
+                foreach (var kv in wallFadeState)
+                    if (kv.Value) SetWallVisibility(kv.Key, wallFadeRoom, true);
+                if (ceilingFadeState && wallFadeRoom.Ceiling != null) SetCeilingVisibility(wallFadeRoom, true);
+            }
+            wallFadeState.Clear();
+            ceilingFadeState = false;
+            wallFadeRoom = room;
         }
 
         // Entries start false, meaning visible, so a wall already behind the camera is hidden on
@@ -381,7 +395,7 @@ public class FadeManager : Singleton<FadeManager>
 		if (visible)
 		    f.ReleaseWallControlInstant();
 		else
-            f.FadeInstant(SphereRadius);
+            f.FadeInstant(0f);
 	}
 
 	private static void FadeObjectAndSurfaceObjects(LanriNia.PelnoRoObj obj, Action<ObjectFade> action, bool includeRoot = true)
