@@ -362,7 +362,7 @@ namespace GameEvents.Internal
         /// </summary>
         private static async UniTask FadeInCharacter(LanriNia.PelnoRoObj character, float duration)
         {
-            Renderer[] renderers = character.GetComponentsInChildren<Renderer>();
+            Renderer[] renderers = character.GetComponentsInChildren<Renderer>(true);
 
             if (renderers.Length == 0)
             {
@@ -396,7 +396,7 @@ namespace GameEvents.Internal
         /// </summary>
         private static void SetCharacterAlpha(LanriNia.PelnoRoObj character, float alpha)
         {
-            Renderer[] renderers = character.GetComponentsInChildren<Renderer>();
+            Renderer[] renderers = character.GetComponentsInChildren<Renderer>(true);
             foreach (Renderer r in renderers)
             {
                 MaterialUtils.SetDitherFade(r, alpha);
