@@ -345,7 +345,7 @@ public static class CharacterInteractionHandler
     {
         float k = Mathf.Max(CollisionRadius(performer), CollisionRadius(receiver)) / 0.3f;
         float lock_ = HandContactLockDist * k, engage = HandContactEngageDist * k;
-        return 1f - Mathf.SmoothStep(lock_, engage, gap);
+        return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(engage, lock_, gap));
     }
 
     private static async UniTask PlayClipAfter(Animator animator, AnimationClip clip, float delaySeconds, float fade)
