@@ -11,6 +11,9 @@ namespace GameEvents.Internal
             if (!text.IsSet())
                 return;
 
+            if (UIInterface.SpeechDisplay == null)
+                return;
+
             var tcs = new UniTaskCompletionSource();
             UIInterface.SpeechDisplay?.Enqueue(
                 character: speaker.Name,
@@ -20,8 +23,8 @@ namespace GameEvents.Internal
                 onComplete: _ => tcs.TrySetResult(),
                 onAudioComplete: () => Gameplay.Animations.Playables.CharacterTalkAnimUtil.SetTalking(speaker, false));
 
-            // Resolves only when the speech display reports completion; if no display exists this
-            // await never ends.
+            // Resolves only when the speech display reports completion; when no display exists the
+            // method has already returned above.
             await tcs.Task;
             // Talking is switched off here as well because onForceDisplayed only fires when the
             // line is forced out early.
