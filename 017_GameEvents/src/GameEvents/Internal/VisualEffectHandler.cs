@@ -210,8 +210,8 @@ namespace GameEvents.Internal
             // Fire-and-forget expiry timer if AI specifies a duration
             if (evt.EffectDurationSeconds > 0f)
             {
-                // If AutoCleanup is also on, skip the timer
-                if (props == null || !props.AutoCleanup)
+                // If AutoCleanup is handling the effect through its ParticleSystem, skip the timer
+                if (props == null || !props.AutoCleanup || instance.GetComponent<ParticleSystem>() == null)
                     RunEffectExpiry(evt.Target, evt.EffectType, evt.EffectDurationSeconds).Forget();
             }
         }
@@ -268,6 +268,14 @@ namespace GameEvents.Internal
         static async UniTaskVoid RunEffectExpiry(string targetName, VisualEffectType effectType, float seconds)
         {
             if (seconds <= 0f) return;
+            GameObject expected = null;
+            var startRoom = RoomManager.Obj.CurrentRoom;
+            if (startRoom != null && startRoom.AllObjectsDict.TryGetValue(targetName, out var startTarget))
+            {
+                var startTracker = startTarget.GetComponent<ActiveEffectsTracker>();
+                if (startTracker != null)
+                    startTracker.ActiveEffects.TryGetValue(effectType, out expected);
+            }
             if (!GameFlow.FastForward)
             {
                 var deadline = Time.time + seconds;
@@ -287,7 +295,8 @@ namespace GameEvents.Internal
 
             var tracker = target.GetComponent<ActiveEffectsTracker>();
             // If the effect was already removed, there is nothing to expire.
-            if (tracker == null || !tracker.ActiveEffects.TryGetValue(effectType, out var instance))
+            if (tracker == null || !tracker.ActiveEffects.TryGetValue(effectType, out var instance)
+                || !ReferenceEquals(instance, expected))
                 return;
 
             DestroyEffectGameObject(instance);
