@@ -244,7 +244,11 @@ public class ActionQueue
     {
         // The running action stays at the head while it finishes, and its dequeue when done
         // assumes the entry is still there.
+        var dropped = actions.ToArray();
         actions.Clear();
+        var start = IsExecuting && dropped.Length > 0 ? 1 : 0;
+        if (start == 1) actions.Enqueue(dropped[0]);
+        for (var i = start; i < dropped.Length; i++) dropped[i].Completion.TrySetCanceled();
         await UniTask.WaitUntil(() => !IsExecuting);
         CheckBusyChanged();
     }

@@ -60,8 +60,7 @@ namespace Game.Tests
                 {
                     if (GameManager.Obj != null && (GameManager.OpeningInProgress || GameManager.OpeningComplete.Initialized || GameFlow.ActionQueue.IsBusy))
                     {
-                        // Fast-forward ends the running action as leaving the game does: clearing the queue under a running action
-                        // would end the queue's loop for every later test.
+                        // Fast-forward ends the running action as leaving the game does.
                         GameFlow.EnableFastForward();
                         await UniTask.WaitUntil(() => !GameFlow.ActionQueue.IsExecuting).TimeoutWithoutException(TimeSpan.FromSeconds(30), DelayType.Realtime);
                         await GameFlow.ActionQueue.StopAndClear().TimeoutWithoutException(TimeSpan.FromSeconds(30), DelayType.Realtime);
