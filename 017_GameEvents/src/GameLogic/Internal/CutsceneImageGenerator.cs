@@ -86,8 +86,8 @@ internal static class CutsceneImageGenerator
         cutscene.HasEmbeddedDialogText = canGenerateText;
         var imageDescription = cutscene.GetDescriptionForImageGenerator(canGenerateText);
 
-        var characterNames = cutscene.Panels
-            .SelectMany(x => x.Lines.Select(y => y.CharacterName));
+        var characterNames = cutscene.Panels?
+            .SelectMany(x => x.Lines.Select(y => y.CharacterName)) ?? Enumerable.Empty<IValidatedReference>();
 
         var referenceImages = CutsceneRenderState
             .ResolveReferences(
