@@ -137,7 +137,8 @@ namespace Gameplay.Animations.Playables
             overlayComplete = null;
             done?.Invoke();
 
-            StopOverlay();
+            // StartOverlay resets overlayEnding, so a callback that started another overlay keeps it.
+            if (overlayEnding) StopOverlay();
         }
 
         /// <summary>Play the chosen variant of an animation state as a looping overlay.</summary>
