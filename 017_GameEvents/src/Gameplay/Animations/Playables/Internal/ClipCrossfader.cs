@@ -34,6 +34,7 @@ namespace Gameplay.Animations.Playables.Internal
         /// <summary>Replace the current clip outright — no blend.</summary>
         public void SetCurrent(AnimationClip clip, bool loop)
         {
+            if (current.IsValid()) { mixer.DisconnectInput(0); current.Destroy(); }
             current = AnimationClipPlayable.Create(graph, clip);
             // A looping clip starts at a random time so several characters playing the same clip
             // don't move in lockstep.
