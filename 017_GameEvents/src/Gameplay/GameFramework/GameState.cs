@@ -13,7 +13,7 @@ namespace Gameplay.GameFramework
     {
         public static string SelectedItem;
         public static GameObject InteractTarget { get; private set; }
-        public static PelnoRoObj InteractTargetObj => InteractTarget?.GetComponentInParent<PelnoRoObj>();
+        public static PelnoRoObj InteractTargetObj => InteractTarget != null ? InteractTarget.GetComponentInParent<PelnoRoObj>() : null;
         public static string CurrentInteractionType { get; private set; }
         public static event Action<GameObject, InteractionCameraState> InteractTargetChanged;
 
