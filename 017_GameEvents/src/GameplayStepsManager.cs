@@ -12,8 +12,9 @@ public static class GameplayStepsManager {
     // The active game's definition; its Steps hold the full step history, completed steps included.
     private static AIGameDefinition Def;
 
-    // Cache of GetOpenStepObjectNames; invalidated by SetStepComplete, SetStepOpen and
-    // AddBlockedSteps so an event subscriber that re-queries sees a fresh post-change set.
+    // Cache of GetOpenStepObjectNames; invalidated by each room's setup, and by SetStepComplete,
+    // SetStepOpen and AddBlockedSteps so an event subscriber that re-queries sees a fresh
+    // post-change set.
     private static HashSet<string> cachedOpenStepObjects;
 
     // Hydration and mutation both need an event so the step UI refreshes without polling.
@@ -107,7 +108,7 @@ public static class GameplayStepsManager {
 
     /// <summary>The hintable open steps' required item ids, non-empty and deduped.</summary>
     public static IEnumerable<string> GetHintableStepInventoryItemNames() =>
-        HintableOpenSteps.SelectMany(s => s.Verb.ObjectsRequired.Select(r => r.Item1))
+        HintableOpenSteps.SelectMany(s => s.Verb?.ObjectsRequired.Select(r => r.Item1) ?? Enumerable.Empty<string>())
             .Where(id => TextUtils.IsSet(id)).Distinct();
 
     /// <summary>Every non-empty name a step acts on — targets, characters and required
@@ -142,6 +143,7 @@ public static class GameplayStepsManager {
 
         // Cache the active game's definition.
         Def = AIGameDefinition.CurrentGame;
+        cachedOpenStepObjects = null;
         // With no steps the blocked set is left as it was, but Def is still replaced.
         if (Def?.Steps == null) return;
 
