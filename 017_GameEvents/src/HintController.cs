@@ -228,14 +228,19 @@ public class HintController
 
         await GameFlow.ActionQueue.Enqueue(async () =>
         {
-            await AIManager.Obj.GameplayLLM.GetToolCallsOnly(ContextMode.Default, prompt, "Player Hint", AILogType.Debug);
-            // Counting restarts only after the model has answered, so verbs made while the hint
-            // was pending don't count toward the next one.
-            this.verbsSinceLastStepCompletion = 0;
-            RollNewThreshold();
-            // This flag is cleared only after the model call returns; if it throws, the flag stays
-            // set and no further hints are requested.
-            this.isRequestingHint = false;
+            try
+            {
+                await AIManager.Obj.GameplayLLM.GetToolCallsOnly(ContextMode.Default, prompt, "Player Hint", AILogType.Debug);
+                // Counting restarts only after the model has answered, so verbs made while the hint
+                // was pending don't count toward the next one.
+                this.verbsSinceLastStepCompletion = 0;
+                RollNewThreshold();
+            }
+            finally
+            {
+                // This flag is cleared once the model call ends, whether it returns or throws.
+                this.isRequestingHint = false;
+            }
         }, "PlayerHint");
     }
 
@@ -328,7 +333,7 @@ public class HintController
         // Levels are 1-based; the list index of the chosen label plus one gives the level.
         int level = levels.IndexOf(pick) + 1;
         // Set one below the target because RequestHint increments it before building the prompt.
-        hintManager.HintController.consecutiveHintCycles = level;
+        hintManager.HintController.consecutiveHintCycles = level - 1;
         // Unlike TriggerHintAtLevel, this skips the in-flight and open-step checks.
         hintManager.HintController.RequestHint().Forget();
     }
