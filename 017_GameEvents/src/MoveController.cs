@@ -212,7 +212,7 @@ public class MoveController : MonoBehaviour, ISubscriber, IDebugMove
         // Stops on reaching contact distance, on the follower ending the move itself (arrival or
         // giving up), or on fast-forward; StopMoving then runs in every case.
         await UniTask.WaitUntil(() =>
-            !IsMoving || GameFlow.FastForward ||
+            !(IsMoving || hasMoveTarget) || GameFlow.FastForward ||
             VectorUtils.FlatDistance(transform.position, target.transform.position) <= stopCenterDist);
 
         StopMoving();
@@ -415,8 +415,8 @@ public class MoveController : MonoBehaviour, ISubscriber, IDebugMove
 
     async UniTask WaitForArrival()
     {
-        // Loop until pathfinding says we've arrived.
-        while (IsMoving && !GameFlow.FastForward)
+        // Loop until any deferred move has started and pathfinding says we've arrived.
+        while ((IsMoving || hasMoveTarget) && !GameFlow.FastForward)
             await UniTask.Yield();
 
         // On fast-forward, stop instead of walking on toward the target.
