@@ -295,8 +295,9 @@ public partial class ObjectiveHighlighter : ISubscriber
             if (Singleton<GameManager>.Obj.NameToObject.TryGetValue(targetName, out var baseObj))
             {
                 if (Log) Debug.Log($"[ObjHighlight] Eligible candidate '{targetName}' found={baseObj != null} hasCustomAction={baseObj?.GetComponent<CustomActionHighlight>() != null}");
-                // Name-table entries are yielded even if they hold null; AddHighlight drops them.
-                yield return baseObj;
+                // Name-table entries that hold null are skipped.
+                if (baseObj != null)
+                    yield return baseObj;
             }
             else
             {
@@ -355,6 +356,10 @@ public partial class ObjectiveHighlighter : ISubscriber
                         highlight.FadeMultiplier = i == 0 ? 1f : 0f;
                     }
                 }
+            }
+            else if (activeHighlights.TryGetValue(copies[0], out var lone))
+            {
+                lone.FadeMultiplier = 1f;
             }
         }
     }
