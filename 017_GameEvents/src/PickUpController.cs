@@ -78,6 +78,7 @@ public class PickUpController : MonoBehaviour, ISubscriber {
     // The reach waits until the character is facing the item, so the IK grab point lies in front
     // of the body.
     await UniTask.WaitUntil(() => facingController.IsAligned);
+    if (!isPickingUp) return;
 
     bodyLock = facingController.LockBody();
     Vector3 grabPoint = GetGrabPoint(target);
