@@ -26,10 +26,10 @@ public class SoundEffectsCommands
 
         if (string.IsNullOrEmpty(durationString)) return;
 
-        // The checks rely on the option labels: "2s" and "20s" both start with "2", but "20s"
-        // never matches since "2" is checked first only for "2s (short)"... any label not starting
-        // with 2, 5 or 10 falls through to 20.
-        int duration = durationString.StartsWith("2") ? 2 :
+        // The checks rely on the option labels: "2s" and "20s" both start with "2", so the short
+        // option is matched on "2s"; any label not starting
+        // with 2s, 5 or 10 falls through to 20.
+        int duration = durationString.StartsWith("2s") ? 2 :
                       durationString.StartsWith("5") ? 5 :
                       durationString.StartsWith("10") ? 10 : 20;
 
