@@ -57,10 +57,11 @@ public class StoreProductManager : Singleton<StoreProductManager>
     {
         // A null response leaves IsLoaded unchanged and raises no event, so listeners keep the
         // previous list.
-        StoreProducts = await BackendUtils.GetAsync<List<StoreProduct>>($"payments/store-products", false);
+        List<StoreProduct> products = await BackendUtils.GetAsync<List<StoreProduct>>($"payments/store-products", false);
 
-        if (StoreProducts != null)
+        if (products != null)
         {
+            StoreProducts = products;
             IsLoaded = true;
             OnProductsLoaded?.Invoke();
         }
