@@ -33,8 +33,8 @@ namespace CSG.Internal
                     return null;
                 }
 
-                // Points from this fallback are unordered. That is fine because the voxel pass
-                // below only needs point positions, not their order.
+                // Points from this fallback are unordered. The voxel pass below links them in list
+                // order and fills the enclosed cells, so the result stays a solid region.
                 silhouette = vertices.Select(v => new Vector2(v.x, v.y)).ToList();
             }
 
@@ -98,11 +98,50 @@ namespace CSG.Internal
             // Add voxels from points
             foreach (var p in points)
             {
-                // Cells are indexed from the bounding-box corner. Only cells holding a point are
-                // marked, so faces that have no vertices inside them stay empty.
+                // Cells are indexed from the bounding-box corner. Cells holding a point are marked
+                // here; edges and the enclosed interior are marked below.
                 int vx = Mathf.FloorToInt((p.x - minX) / voxelSize);
                 int vy = Mathf.FloorToInt((p.y - minY) / voxelSize);
                 occupiedVoxels.Add((vx, vy));
+            }
+
+            // Mark cells along the edges between consecutive points so sparse vertices form a closed outline
+            for (int i = 0; i < points.Count; i++)
+            {
+                var a = points[i];
+                var b = points[(i + 1) % points.Count];
+                int samples = Mathf.CeilToInt(Vector2.Distance(a, b) / (voxelSize * 0.5f)) + 1;
+                for (int s = 0; s <= samples; s++)
+                {
+                    var q = Vector2.Lerp(a, b, (float)s / samples);
+                    occupiedVoxels.Add((Mathf.FloorToInt((q.x - minX) / voxelSize), Mathf.FloorToInt((q.y - minY) / voxelSize)));
+                }
+            }
+
+            // Fill the interior: every grid cell not reachable from outside the outline is occupied
+            var outside = new HashSet<(int, int)>();
+            var queue = new Queue<(int, int)>();
+            outside.Add((-1, -1));
+            queue.Enqueue((-1, -1));
+            while (queue.Count > 0)
+            {
+                var c = queue.Dequeue();
+                for (int d = 0; d < 4; d++)
+                {
+                    var o = GetDirectionOffset(d);
+                    var n = (c.Item1 + o.Item1, c.Item2 + o.Item2);
+                    if (n.Item1 < -1 || n.Item1 > gridWidth || n.Item2 < -1 || n.Item2 > gridHeight) continue;
+                    if (occupiedVoxels.Contains(n) || !outside.Add(n)) continue;
+                    queue.Enqueue(n);
+                }
+            }
+            for (int x = 0; x < gridWidth; x++)
+            {
+                for (int y = 0; y < gridHeight; y++)
+                {
+                    if (!outside.Contains((x, y)))
+                        occupiedVoxels.Add((x, y));
+                }
             }
 
             Debug.Log($"VoxelSilhouetteCreator: Voxel grid: {gridWidth}x{gridHeight}, occupied voxels: {occupiedVoxels.Count}");
