@@ -99,7 +99,7 @@ namespace LanriNia
             altMeshObj.SetActive(false);
 
             if (pelnoRoObj != null)
-                pelnoRoObj.AlternateStateMeshes.Add(altMeshObj);
+                StoreAltMesh(pelnoRoObj, altMeshObj, stateIndex);
         }
 
         /// <summary>
@@ -169,7 +169,17 @@ namespace LanriNia
             altResult.MeshBytes = null;
 
             if (pelnoRoObj != null)
-                pelnoRoObj.AlternateStateMeshes.Add(altMeshObj);
+                StoreAltMesh(pelnoRoObj, altMeshObj, stateIndex);
+        }
+
+        /// <summary>
+        /// Store an alternate state mesh at its state index, leaving empty slots for missing states.
+        /// </summary>
+        private static void StoreAltMesh(PelnoRoObj pelnoRoObj, GameObject altMeshObj, int stateIndex)
+        {
+            while (pelnoRoObj.AlternateStateMeshes.Count <= stateIndex)
+                pelnoRoObj.AlternateStateMeshes.Add(null);
+            pelnoRoObj.AlternateStateMeshes[stateIndex] = altMeshObj;
         }
 
         /// <summary>
