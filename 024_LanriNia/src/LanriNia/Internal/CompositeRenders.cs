@@ -276,9 +276,10 @@ namespace LanriNia.Internal
         /// </summary>
         public static Texture2D GetPerspectiveCompositeRenders(string specifier, GameObject gameObject, float elevationAngle = 45f)
         {
-            // The suffix is added before SaveCachedComposite strips the extension, so "x.fbx"
-            // becomes "x.fbx_perspective" and then "x.fbx_perspective_composite.jpg".
-            string perspectiveSpecifier = specifier + "_perspective";
+            // The suffix is inserted before the extension, so "x.fbx" becomes
+            // "x_perspective.fbx" and then "x_perspective_composite.jpg".
+            string extension = Path.GetExtension(specifier);
+            string perspectiveSpecifier = specifier.Substring(0, specifier.Length - extension.Length) + "_perspective" + extension;
             var texture = GetPerspectiveComposite(gameObject, elevationAngle);
             SaveCachedComposite(texture, perspectiveSpecifier);
             return texture;
