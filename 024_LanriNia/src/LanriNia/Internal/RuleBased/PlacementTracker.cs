@@ -106,6 +106,18 @@ namespace LanriNia.Internal.RuleBased
                 // identical bounds exists, the one removed may be either.
                 allPlacedBounds.Remove(bounds);
                 objectToBounds.Remove(obj);
+                RemoveFromSurfaceAndWallLists(bounds);
+            }
+        }
+
+        private void RemoveFromSurfaceAndWallLists(Bounds bounds)
+        {
+            foreach (var list in surfaceObjects.Values.Concat(wallObjects.Values))
+            {
+                if (list.Remove(bounds))
+                {
+                    break;
+                }
             }
         }
 
@@ -117,6 +129,7 @@ namespace LanriNia.Internal.RuleBased
             // Try to find and remove the exact bounds object first
             if (allPlacedBounds.Remove(bounds))
             {
+                RemoveFromSurfaceAndWallLists(bounds);
                 // Also remove from objectToBounds if it exists there
                 var gameObject = objectToBounds.FirstOrDefault(kvp => kvp.Value.Equals(bounds)).Key;
                 if (gameObject != null)
