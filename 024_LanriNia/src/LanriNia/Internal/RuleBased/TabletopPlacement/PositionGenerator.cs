@@ -44,7 +44,7 @@ namespace LanriNia.Internal.RuleBased.TabletopPlacement
                     localBounds.center +
                     dir.ToVec3()
                         .Mult(localBounds.size / 4)
-                        .WithY(localBounds.max.y);
+                        .WithY(localBounds.extents.y);
         }
     }
 }
