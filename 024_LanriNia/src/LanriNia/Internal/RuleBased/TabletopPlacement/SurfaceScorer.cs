@@ -73,6 +73,10 @@ namespace LanriNia.Internal.RuleBased.TabletopPlacement {
         // scores compare positions only, never angles.
         var angle = RoomPlacementRandom.Rng.Next(0, 4) * 90f;
         var bestSurfaceRot = Quaternion.Euler(0f, angle, 0f) * mountRot;
+        // A quarter turn of 90 or 270 degrees swaps the footprint's X and Z extents.
+        var cornerFootprint = Mathf.Approximately(angle % 180f, 0f)
+            ? mountOffset
+            : new Vector3(mountOffset.z, mountOffset.y, mountOffset.x);
         var bestAngleScore = float.MinValue;
         var candidateScores = new List<(Vector3 pos, float score)>();
 
@@ -122,7 +126,7 @@ namespace LanriNia.Internal.RuleBased.TabletopPlacement {
 
           // Corners are probed at 75% of the footprint so a candidate near an edge still scores if
           // most of the object is supported.
-          var (cornerCenter, cornerScore) = ScoreCornerRaycasts(surface, mountOffset * 0.75f, cornerHeightTol, layerMask, flatCentroid);
+          var (cornerCenter, cornerScore) = ScoreCornerRaycasts(surface, cornerFootprint * 0.75f, cornerHeightTol, layerMask, flatCentroid);
           surfaceScore += cornerScore;
           var finalHorizontal = new Vector3(pushedCenter.x, cornerCenter.y, pushedCenter.z);
           var finalPos = new Vector3(pushedCenter.x, cornerCenter.y + mountOffset.y * 0.5f, pushedCenter.z);
