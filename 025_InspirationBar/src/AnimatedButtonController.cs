@@ -156,6 +156,9 @@ public class AnimatedButtonController : MonoBehaviour, IPointerEnterHandler, IPo
     private bool isSelected;
     private bool isGenerating;
     private float generatingAnimationTime;
+    private Coroutine completionCoroutine;
+    private bool completionAutoTransition;
+    private System.Action completionCallback;
 
     // Shader property IDs
     private static readonly int PropButtonState = Shader.PropertyToID("_ButtonState");
@@ -265,6 +268,24 @@ public class AnimatedButtonController : MonoBehaviour, IPointerEnterHandler, IPo
         if (instanceMaterial != null)
         {
             instanceMaterial.SetFloat(PropButtonState, (float)currentState);
+        }
+    }
+
+    /// <summary>
+    /// A running GenerateToCompletion is finished at once, as GenerateToCompletion does for an
+    /// inactive object.
+    /// </summary>
+    private void OnDisable()
+    {
+        if (completionCoroutine != null)
+        {
+            StopCoroutine(completionCoroutine);
+            completionCoroutine = null;
+            autoStateTransition = completionAutoTransition;
+            System.Action callback = completionCallback;
+            completionCallback = null;
+            StopGenerating();
+            callback?.Invoke();
         }
     }
 
@@ -448,7 +469,7 @@ public class AnimatedButtonController : MonoBehaviour, IPointerEnterHandler, IPo
         if (!autoStateTransition) return;
 
         // Don't override generating state
-        if (currentState == ButtonState.Generating) return;
+        if (isGeneratingMode) return;
 
         ButtonState targetState;
         // Priority is selected, then pressed, then hovered, then idle. A selected button ignores
@@ -470,8 +491,9 @@ public class AnimatedButtonController : MonoBehaviour, IPointerEnterHandler, IPo
             targetState = idleState;
         }
 
-        // Passes updateIdleState as true, so the chosen target is also copied into idleState.
-        SetState(targetState, true, true);
+        // Passes updateIdleState as false, so idleState keeps its own value. Leaving Generating is
+        // applied instantly.
+        SetState(targetState, currentState != ButtonState.Generating, false);
     }
 
     // Pointer event handlers
@@ -691,7 +713,7 @@ public class AnimatedButtonController : MonoBehaviour, IPointerEnterHandler, IPo
             onComplete?.Invoke();
             return;
         }
-        StartCoroutine(GenerateToCompletionCoroutine(onComplete));
+        completionCoroutine = StartCoroutine(GenerateToCompletionCoroutine(onComplete));
     }
 
     /// <summary>
@@ -708,6 +730,8 @@ public class AnimatedButtonController : MonoBehaviour, IPointerEnterHandler, IPo
         // While this is false, pointer handlers and SetSelected don't re-evaluate the state during
         // the run.
         autoStateTransition = false;
+        completionAutoTransition = wasAutoTransitioning;
+        completionCallback = onComplete;
 
         // Animate progress from 0 to 1
         float elapsed = 0f;
@@ -730,6 +754,8 @@ public class AnimatedButtonController : MonoBehaviour, IPointerEnterHandler, IPo
         yield return new WaitForSeconds(0.3f);
 
         // Restore auto-transition setting
+        completionCoroutine = null;
+        completionCallback = null;
         autoStateTransition = wasAutoTransitioning;
 
         // Stop generating
