@@ -193,6 +193,13 @@ public class CurvedUIInteraction : MonoBehaviour
                 ExecuteEvents.Execute(currentHoverObject, pointerEventData, ExecuteEvents.pointerExitHandler);
                 currentHoverObject = null;
             }
+
+            // A press that ends off the mesh still releases the pressed object, without a click.
+            if (currentPressedObject != null && Input.GetMouseButtonUp(0))
+            {
+                ExecuteEvents.Execute(currentPressedObject, pointerEventData, ExecuteEvents.pointerUpHandler);
+                currentPressedObject = null;
+            }
         }
     
     /// <summary>
@@ -493,9 +500,9 @@ public class CurvedUIInteraction : MonoBehaviour
         }
         
         // Handle clicks
-        if (currentHoverObject != null)
+        if (currentHoverObject != null || currentPressedObject != null)
         {
-            if (Input.GetMouseButtonDown(0))
+            if (Input.GetMouseButtonDown(0) && currentHoverObject != null)
             {
                 currentPressedObject = currentHoverObject;
                 pointerEventData.pressPosition = screenPosition;
@@ -515,7 +522,7 @@ public class CurvedUIInteraction : MonoBehaviour
                         distance = 0f,
                         screenPosition = screenPosition,
                         worldPosition = currentPressedObject.transform.position,
-                        worldNormal = -canvasCamera.transform.forward,
+                        worldNormal = canvasCamera != null ? -canvasCamera.transform.forward : -targetCanvas.transform.forward,
                         index = 0f,
                         sortingLayer = 0,
                         sortingOrder = 0
