@@ -79,6 +79,12 @@ public class HolographicPanelWithGlow : MonoBehaviour
     public void SetupGlow()
     {
         // Clean up existing glow
+        if (glowObject == null)
+        {
+            Transform existingGlow = transform.Find("Glow");
+            if (existingGlow != null)
+                glowObject = existingGlow.gameObject;
+        }
         if (glowObject != null)
         {
             if (Application.isPlaying)
@@ -120,6 +126,7 @@ public class HolographicPanelWithGlow : MonoBehaviour
         else
         {
             Debug.LogError("HolographicPanelWithGlow: Could not find 'UI/HolographicBorderGlow' shader!");
+            RemoveGlow();
             return;
         }
 
