@@ -261,6 +261,8 @@ public class HolographicScrollingTextPanel : MonoBehaviour
             lastKnownText = textDisplay.text ?? "";
             revealedText.Clear();
             revealedText.Append(lastKnownText);
+            fullText.Clear();
+            fullText.Append(lastKnownText);
         }
 
         // Find or create canvas group for scroll view
@@ -383,6 +385,12 @@ public class HolographicScrollingTextPanel : MonoBehaviour
 
         fullText.Append(newText);
         UpdateTextDisplay(fullText.ToString());
+        if (textDisplay != null)
+        {
+            lastKnownText = textDisplay.text ?? "";
+            revealedText.Clear();
+            revealedText.Append(lastKnownText);
+        }
 
         if (autoScroll)
         {
@@ -739,6 +747,12 @@ public class HolographicScrollingTextPanel : MonoBehaviour
 
         // Ensure final text is displayed in full color
         UpdateTextDisplay("<color=#" + ColorUtility.ToHtmlStringRGB(textColor) + ">" + targetText + "</color>");
+        if (textDisplay != null)
+        {
+            lastKnownText = textDisplay.text ?? "";
+            revealedText.Clear();
+            revealedText.Append(lastKnownText);
+        }
 
         // Final scroll with delay to ensure everything is fully rendered
         if (autoScroll)
@@ -1229,6 +1243,10 @@ public class HolographicScrollingTextPanel : MonoBehaviour
         bool[] segmentRevealed = new bool[totalSegments];
         int currentSegmentIndex = 0;
 
+        // Text that callers append to the component while this reveal runs
+        string shownText = null;
+        string appendedDuringReveal = "";
+
         // Progressive scroll tracking
         int lastScrolledSegment = -1;
         float timeSinceLastScroll = 0f;
@@ -1285,7 +1303,13 @@ public class HolographicScrollingTextPanel : MonoBehaviour
             // Update display directly without going through AddText
             if (textDisplay != null)
             {
-                textDisplay.text = sb.ToString();
+                string current = textDisplay.text ?? "";
+                if (shownText != null && current != shownText && current.StartsWith(shownText, System.StringComparison.Ordinal))
+                {
+                    appendedDuringReveal += current.Substring(shownText.Length);
+                }
+                shownText = sb.ToString() + appendedDuringReveal;
+                textDisplay.text = shownText;
             }
 
             // Progressive scroll: Update scroll position as content expands
@@ -1336,7 +1360,14 @@ public class HolographicScrollingTextPanel : MonoBehaviour
         string finalText = revealedText.ToString() + newText;
         if (textDisplay != null)
         {
-            textDisplay.text = finalText;
+            string current = textDisplay.text ?? "";
+            if (shownText != null && current != shownText && current.StartsWith(shownText, System.StringComparison.Ordinal))
+            {
+                appendedDuringReveal += current.Substring(shownText.Length);
+            }
+            // Text appended during the reveal stays after the revealed text, and the next poll
+            // animates it as new input.
+            textDisplay.text = finalText + appendedDuringReveal;
         }
         revealedText.Append(newText);
         // Recording the final text as known stops the next poll from treating this reveal's own
