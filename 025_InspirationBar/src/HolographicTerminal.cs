@@ -133,14 +133,17 @@ public class HolographicTerminal : MonoBehaviour
     }
 
     /// <summary>
-    /// The isTyping flag is left as it is here.
+    /// The isTyping flag is reset here so typing can start again when re-enabled.
     /// </summary>
     void OnDisable()
     {
         if (typingCoroutine != null)
         {
             StopCoroutine(typingCoroutine);
+            typingCoroutine = null;
         }
+
+        isTyping = false;
 
         if (cursorCoroutine != null)
         {
@@ -294,8 +297,7 @@ public class HolographicTerminal : MonoBehaviour
             // The number of steps comes from the visible text only, so tags do not add typing
             // time.
             string cleanText = StripRichText(formattedLine);
-            // This is the index in formattedLine just past the last character copied, so each step
-            // continues the scan from there.
+            // This is the index in formattedLine just past the last character copied.
             int richTextOffset = 0;
 
             for (int i = 0; i < cleanText.Length; i++)
@@ -303,14 +305,23 @@ public class HolographicTerminal : MonoBehaviour
                 currentLine.Clear();
                 int visibleChars = i + 1;
                 int charCount = 0;
+                bool inTag = false;
 
                 // Rebuild with proper rich text handling
-                for (int j = richTextOffset; j < formattedLine.Length; j++)
+                for (int j = 0; j < formattedLine.Length; j++)
                 {
                     currentLine.Append(formattedLine[j]);
 
                     // Count visible characters (not rich text tags)
-                    if (formattedLine[j] != '<' && (j == 0 || formattedLine[j-1] != '<'))
+                    if (formattedLine[j] == '<')
+                    {
+                        inTag = true;
+                    }
+                    else if (formattedLine[j] == '>')
+                    {
+                        inTag = false;
+                    }
+                    else if (!inTag)
                     {
                         charCount++;
                     }
