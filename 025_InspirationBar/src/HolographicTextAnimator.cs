@@ -168,8 +168,7 @@ public class HolographicTextAnimator : MonoBehaviour
     /// </summary>
     public void SetText(string newText, bool animate = true)
     {
-        // When animation is off, the text is replaced without stopping any animation that is
-        // running.
+        // When animation is off, any running animation is stopped and the text is replaced.
         fullText = newText;
 
         if (animate)
@@ -178,6 +177,7 @@ public class HolographicTextAnimator : MonoBehaviour
         }
         else if (textComponent != null)
         {
+            StopAnimation();
             textComponent.text = newText;
         }
     }
@@ -331,7 +331,7 @@ public class HolographicTextAnimator : MonoBehaviour
         while (true)
         {
             // Randomly change characters
-            for (int i = 0; i < streamIntensity; i++)
+            for (int i = 0; i < streamIntensity && chars.Length > 0; i++)
             {
                 // The same index can be picked more than once in a frame, so fewer than
                 // streamIntensity characters may change.
