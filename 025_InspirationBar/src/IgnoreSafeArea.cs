@@ -61,9 +61,10 @@ public class IgnoreSafeArea : MonoBehaviour
             float insetTop = screenHeight - (safeArea.y + safeArea.height);
 
             // Negative offsetMin and positive offsetMax push the edges outward by the insets. The
-            // insets are in screen pixels.
-            rectTransform.offsetMin = new Vector2(-insetLeft, -insetBottom);
-            rectTransform.offsetMax = new Vector2(insetRight, insetTop);
+            // insets are in screen pixels and are converted to canvas units by the scale factor.
+            float scale = canvas.scaleFactor;
+            rectTransform.offsetMin = new Vector2(-insetLeft, -insetBottom) / scale;
+            rectTransform.offsetMax = new Vector2(insetRight, insetTop) / scale;
         }
         else
         {
