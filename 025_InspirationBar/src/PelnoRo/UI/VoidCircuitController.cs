@@ -46,6 +46,7 @@ namespace PelnoRo.UI
         private Material materialInstance;
         private Coroutine currentEffect;
         private bool isInitialized;
+        private bool startingAmbient;
         
         // Properties
         public Material MaterialInstance => materialInstance;
@@ -190,6 +191,9 @@ namespace PelnoRo.UI
         
         private IEnumerator PlayEffectRoutine(float intensity, float duration)
         {
+            // Read before the first yield, so only the ambient routine's pulse sees it set.
+            bool isAmbient = startingAmbient;
+            startingAmbient = false;
             float elapsed = 0f;
             
             // t runs from just above 0 to at least 1 and may overshoot on the last frame. For
@@ -197,6 +201,8 @@ namespace PelnoRo.UI
             // is evaluated past its end there.
             while (elapsed < duration)
             {
+                // An ambient pulse gives way to a triggered effect and leaves the trigger to it.
+                if (isAmbient && currentEffect != null) yield break;
                 elapsed += Time.deltaTime;
                 float t = elapsed / duration;
                 
@@ -210,6 +216,8 @@ namespace PelnoRo.UI
                 materialInstance.SetFloat("_TriggerAmount", triggerValue);
                 yield return null;
             }
+            
+            if (isAmbient && currentEffect != null) yield break;
             
             // Always ends at 0, whatever the curve's last value, so the background returns to
             // rest.
@@ -237,6 +245,7 @@ namespace PelnoRo.UI
                 // Waits for the pulse to finish before the next random interval starts. This pulse
                 // is not stored in currentEffect, so IsEffectPlaying does not count it and
                 // StopEffect does not stop it.
+                startingAmbient = true;
                 yield return StartCoroutine(PlayEffectRoutine(intensity, duration));
             }
         }
