@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Cysharp.Threading.Tasks;
 using DG.Tweening;
 using TMPro;
@@ -146,6 +147,8 @@ public class CeremonyController : MonoBehaviour
     private bool isPlaying = false;
     private Sequence currentSequence;
     private CeremonyBadgeVfx badgeVfx;
+    private CancellationTokenSource playCts;
+    private CancellationToken playToken;
     
     private static readonly int PropSweepProgress = Shader.PropertyToID("_SweepProgress");
     private static readonly int PropExpansionProgress = Shader.PropertyToID("_ExpansionProgress");
@@ -179,6 +182,7 @@ public class CeremonyController : MonoBehaviour
     /// </summary>
     private void OnDestroy()
     {
+        playCts?.Cancel();
         CleanupTweens();
         CleanupMaterials();
         badgeVfx?.Dispose();
@@ -392,6 +396,9 @@ public class CeremonyController : MonoBehaviour
         // to false.
         ResetToInitialState();
         isPlaying = true;
+        var cts = new CancellationTokenSource();
+        playCts = cts;
+        playToken = cts.Token;
         
         if (titleText != null && !string.IsNullOrEmpty(victoryMessage))
         {
@@ -428,7 +435,8 @@ public class CeremonyController : MonoBehaviour
         }
         catch (OperationCanceledException)
         {
-            isPlaying = false;
+            if (playCts == cts)
+                isPlaying = false;
         }
     }
     
@@ -439,7 +447,7 @@ public class CeremonyController : MonoBehaviour
             
         if (backdropDelay > 0)
         {
-            await UniTask.Delay(TimeSpan.FromSeconds(backdropDelay));
+            await UniTask.Delay(TimeSpan.FromSeconds(backdropDelay), cancellationToken: playToken);
         }
         
         var tween = DOTween.ToAlpha(
@@ -451,7 +459,7 @@ public class CeremonyController : MonoBehaviour
         
         activeTweens.Add(tween);
         
-        await UniTask.Delay(TimeSpan.FromSeconds(backdropFadeDuration));
+        await UniTask.Delay(TimeSpan.FromSeconds(backdropFadeDuration), cancellationToken: playToken);
     }
     
     private async UniTask PlayPhase2_Sweep()
@@ -461,7 +469,7 @@ public class CeremonyController : MonoBehaviour
         
         if (sweepDelay > 0)
         {
-            await UniTask.Delay(TimeSpan.FromSeconds(sweepDelay));
+            await UniTask.Delay(TimeSpan.FromSeconds(sweepDelay), cancellationToken: playToken);
         }
         
         sweepEffect.gameObject.SetActive(true);
@@ -480,7 +488,7 @@ public class CeremonyController : MonoBehaviour
         // overlap; with 0.6 and 0.2 the expansion begins at 0.4s. If expansionDelay exceeds
         // sweepDuration the span is negative and TimeSpan/UniTask.Delay will not wait as intended,
         // so keep expansionDelay at or below sweepDuration.
-        await UniTask.Delay(TimeSpan.FromSeconds(sweepDuration - expansionDelay));
+        await UniTask.Delay(TimeSpan.FromSeconds(sweepDuration - expansionDelay), cancellationToken: playToken);
         
         var expansionTween = DOTween.To(
             () => sweepMaterial.GetFloat(PropExpansionProgress),
@@ -502,7 +510,7 @@ public class CeremonyController : MonoBehaviour
         
         activeTweens.Add(flashTween);
         
-        await UniTask.Delay(TimeSpan.FromSeconds(sweepFlashDuration * 0.3f));
+        await UniTask.Delay(TimeSpan.FromSeconds(sweepFlashDuration * 0.3f), cancellationToken: playToken);
         
         var fadeOutTween = DOTween.To(
             () => sweepMaterial.GetFloat(PropFlashIntensity),
@@ -517,7 +525,7 @@ public class CeremonyController : MonoBehaviour
         // = 0.34s with the defaults. The sweep image is hidden right after, so the flash fade-out
         // (0.7 of sweepFlashDuration) must fit inside this window or it is cut off while
         // invisible.
-        await UniTask.Delay(TimeSpan.FromSeconds(expansionDuration - sweepFlashDuration * 0.3f));
+        await UniTask.Delay(TimeSpan.FromSeconds(expansionDuration - sweepFlashDuration * 0.3f), cancellationToken: playToken);
         
         if (sweepEffect != null)
         {
@@ -532,7 +540,7 @@ public class CeremonyController : MonoBehaviour
             
         if (panelFadeDelay > 0)
         {
-            await UniTask.Delay(TimeSpan.FromSeconds(panelFadeDelay));
+            await UniTask.Delay(TimeSpan.FromSeconds(panelFadeDelay), cancellationToken: playToken);
         }
         
         var tween = DOTween.ToAlpha(
@@ -544,7 +552,7 @@ public class CeremonyController : MonoBehaviour
         
         activeTweens.Add(tween);
         
-        await UniTask.Delay(TimeSpan.FromSeconds(panelFadeDuration));
+        await UniTask.Delay(TimeSpan.FromSeconds(panelFadeDuration), cancellationToken: playToken);
     }
     
     private async UniTask PlayPhase4_Bars()
@@ -556,7 +564,7 @@ public class CeremonyController : MonoBehaviour
         
         if (barsDelay > 0)
         {
-            await UniTask.Delay(TimeSpan.FromSeconds(barsDelay));
+            await UniTask.Delay(TimeSpan.FromSeconds(barsDelay), cancellationToken: playToken);
         }
         
         if (topBar != null)
@@ -593,7 +601,7 @@ public class CeremonyController : MonoBehaviour
             activeTweens.Add(bottomBarTween);
         }
         
-        await UniTask.Delay(TimeSpan.FromSeconds(barsRevealDuration));
+        await UniTask.Delay(TimeSpan.FromSeconds(barsRevealDuration), cancellationToken: playToken);
     }
     
     private async UniTask PlayPhase5_TextReveal()
@@ -603,7 +611,7 @@ public class CeremonyController : MonoBehaviour
         
         if (textDelay > 0)
         {
-            await UniTask.Delay(TimeSpan.FromSeconds(textDelay));
+            await UniTask.Delay(TimeSpan.FromSeconds(textDelay), cancellationToken: playToken);
         }
         
         PlaySound(impactSound);
@@ -663,7 +671,7 @@ public class CeremonyController : MonoBehaviour
         
         // Waits for the longer of the title scale-in and the subtitle fade. The title's own alpha
         // tween runs for only half of textScaleInDuration, so it is always covered.
-        await UniTask.Delay(TimeSpan.FromSeconds(Mathf.Max(textScaleInDuration, subtitleFadeDuration)));
+        await UniTask.Delay(TimeSpan.FromSeconds(Mathf.Max(textScaleInDuration, subtitleFadeDuration)), cancellationToken: playToken);
     }
     
     private async UniTask PlayPhase6_Buttons()
@@ -677,7 +685,7 @@ public class CeremonyController : MonoBehaviour
             
         if (buttonsDelay > 0)
         {
-            await UniTask.Delay(TimeSpan.FromSeconds(buttonsDelay));
+            await UniTask.Delay(TimeSpan.FromSeconds(buttonsDelay), cancellationToken: playToken);
         }
         
         // Elements are started in this order within the same frame; the order decides only which
@@ -703,7 +711,7 @@ public class CeremonyController : MonoBehaviour
         // Phase 6 waits one scale-in duration only; nothing here staggers, and buttonStaggerDelay
         // is not read by this method, so every element starts together and finishes at about the
         // same time.
-        await UniTask.Delay(TimeSpan.FromSeconds(buttonScaleInDuration));
+        await UniTask.Delay(TimeSpan.FromSeconds(buttonScaleInDuration), cancellationToken: playToken);
     }
 
     // Lazily constructs the badge VFX driver against the badge reveal. The
@@ -856,6 +864,7 @@ public class CeremonyController : MonoBehaviour
     /// </summary>
     public void Stop()
     {
+        playCts?.Cancel();
         CleanupTweens();
         ResetToInitialState();
         gameObject.SetActive(false);
@@ -871,6 +880,7 @@ public class CeremonyController : MonoBehaviour
         if (ceremonyCanvasGroup == null)
             return;
             
+        playCts?.Cancel();
         var tween = DOTween.To(
             () => ceremonyCanvasGroup.alpha,
             x => ceremonyCanvasGroup.alpha = x,
