@@ -367,13 +367,12 @@ namespace Splats.Internal
             if (!string.IsNullOrEmpty(filePath))
             {
                 var (base64, ext) = ReadFileAsBase64(filePath, fieldDesc);
-                // This serializes as "type", not "$type", unless the serializer settings rename
-                // it.
-                return new { @type = "data_base64", data = base64, extension = ext };
+                // A dictionary is used so the discriminator key can be written as "$type".
+                return new Dictionary<string, object> { { "$type", "data_base64" }, { "data", base64 }, { "extension", ext } };
             }
             if (!string.IsNullOrEmpty(url))
             {
-                return new { @type = "uri", uri = url };
+                return new Dictionary<string, object> { { "$type", "uri" }, { "uri", url } };
             }
             // The error names the field, for example "The image prompt requires either a file path
             // or a URL."
