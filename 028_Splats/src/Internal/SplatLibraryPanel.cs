@@ -106,6 +106,13 @@ namespace Splats.Internal
                 statusLabel.text = "Loading library…";
                 // Old cells leave the panel now, so their pending thumbnail loads find panel ==
                 // null and drop the texture.
+                grid.Query<Image>().ForEach(img =>
+                {
+                    if (img.image == null) return;
+                    if (Application.isPlaying) UnityEngine.Object.Destroy(img.image);
+                    else UnityEngine.Object.DestroyImmediate(img.image);
+                    img.image = null;
+                });
                 grid.Clear();
 
                 // Only the newest 200 splats are requested and nothing pages further, so older
