@@ -210,7 +210,7 @@ namespace Splats.Internal
                     {
                         // DeltaAngle wraps the step to [-180, 180], so crossing the ±180° seam of
                         // Atan2 gives a small turn, not nearly a full spin.
-                        target.Rotate(Vector3.up, Mathf.DeltaAngle(grabAngle, a), Space.World);
+                        target.Rotate(Vector3.up, -Mathf.DeltaAngle(grabAngle, a), Space.World);
                         grabAngle = a;
                     }
                     break;
