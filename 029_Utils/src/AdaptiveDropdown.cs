@@ -59,13 +59,14 @@ public class AdaptiveDropdown : MonoBehaviour
 
     private void Update()
     {
-        // Adapt once each time the template list becomes visible
-        if (templateRect != null && templateRect.gameObject.activeInHierarchy && !hasAdapted)
+        // Adapt once each time the shown list (the clone of the template) becomes visible
+        RectTransform shownList = FindShownList();
+        if (shownList != null && shownList.gameObject.activeInHierarchy && !hasAdapted)
         {
             StartCoroutine(AdaptNextFrame());
             hasAdapted = true;
         }
-        else if (templateRect != null && !templateRect.gameObject.activeInHierarchy)
+        else if (templateRect != null && (shownList == null || !shownList.gameObject.activeInHierarchy))
         {
             // Clearing the flag on hide is what makes each new opening adapt once more.
             hasAdapted = false;
@@ -75,7 +76,18 @@ public class AdaptiveDropdown : MonoBehaviour
     private IEnumerator AdaptNextFrame()
     {
         yield return null;
+        RectTransform shownList = FindShownList();
+        if (shownList == null) yield break;
+        RectTransform template = templateRect;
+        templateRect = shownList;
         AdaptDropdownPosition();
+        templateRect = template;
+    }
+
+    private RectTransform FindShownList()
+    {
+        if (templateRect == null || templateRect.parent == null) return null;
+        return templateRect.parent.Find("Dropdown List") as RectTransform;
     }
 
     public void AdaptDropdownPosition()
@@ -87,7 +99,7 @@ public class AdaptiveDropdown : MonoBehaviour
 
         // A null worldCamera suits a Screen Space Overlay canvas, where screen points need no
         // camera; falling back to Camera.main gives the camera used otherwise.
-        Camera cam = parentCanvas.worldCamera ?? Camera.main;
+        Camera cam = parentCanvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : (parentCanvas.worldCamera ?? Camera.main);
         Vector2 bottomScreen = RectTransformUtility.WorldToScreenPoint(cam, dropdownCorners[0]);
         float topScreenY = RectTransformUtility.WorldToScreenPoint(cam, dropdownCorners[1]).y;
 
@@ -100,12 +112,12 @@ public class AdaptiveDropdown : MonoBehaviour
         bool openUpward = spaceAbove > spaceBelow && spaceAbove >= MinHeight;
         // Clamp never returns below MinHeight, so the branch below runs only if MinHeight exceeds
         // MaxHeight.
-        float height = Mathf.Clamp(openUpward ? spaceAbove : spaceBelow, MinHeight, MaxHeight);
+        float height = Mathf.Clamp((openUpward ? spaceAbove : spaceBelow) / parentCanvas.scaleFactor, MinHeight, MaxHeight);
 
         if (height < MinHeight)
         {
             openUpward = spaceAbove > spaceBelow;
-            height = Mathf.Max(spaceAbove, spaceBelow);
+            height = Mathf.Max(spaceAbove, spaceBelow) / parentCanvas.scaleFactor;
             height = Mathf.Max(height, 50f);
         }
 
@@ -131,7 +143,7 @@ public class AdaptiveDropdown : MonoBehaviour
                 // Shifting by the overflow keeps the top edge at the margin, e.g. top at 1100 on a
                 // 1080 screen with margin 20 moves it down 40.
                 float overflow = topLeft.y - (Screen.height - ScreenMargin);
-                templateRect.anchoredPosition = new Vector2(0f, -overflow);
+                templateRect.anchoredPosition = new Vector2(0f, -overflow / parentCanvas.scaleFactor);
             }
         }
         else
@@ -153,7 +165,7 @@ public class AdaptiveDropdown : MonoBehaviour
             if (bottomLeft.y < ScreenMargin)
             {
                 float overflow = ScreenMargin - bottomLeft.y;
-                templateRect.anchoredPosition = new Vector2(0f, overflow);
+                templateRect.anchoredPosition = new Vector2(0f, overflow / parentCanvas.scaleFactor);
             }
         }
     }
