@@ -292,9 +292,11 @@ public class MobileClipboardMenu : MonoBehaviour, IPointerDownHandler, IPointerU
     private void OnDisable() => DismissMenu();
 
     /// <summary>UI click target that does NOT modify/deselect TMP_InputField.</summary>
-    class NonSelectableClick : MonoBehaviour, IPointerClickHandler
+    class NonSelectableClick : MonoBehaviour, IPointerClickHandler, IPointerDownHandler
     {
         public System.Action onClick;
+        // Handling the press here keeps it from reaching the parent input field.
+        public void OnPointerDown(PointerEventData eventData) { }
         public void OnPointerClick(PointerEventData eventData) => onClick?.Invoke();
     }
 }
