@@ -40,7 +40,7 @@ public class TooltipPopup : MonoBehaviour
         var prev = targetObject;
         if (prev != null) TooltipClosedForObject.Invoke(prev);
 
-        CurrentTooltip ??= Instantiate(UIInterface.TooltipPrefab, UIInterface.TopCanvas.transform);
+        if (CurrentTooltip == null) CurrentTooltip = Instantiate(UIInterface.TooltipPrefab, UIInterface.TopCanvas.transform);
         CurrentTooltip.tooltipText.text = text;
         CurrentTooltip.tooltipText.alignment = alignment;
         // A plain Open clears the target, so IsShowingObjectTooltip becomes false even if an
@@ -60,7 +60,7 @@ public class TooltipPopup : MonoBehaviour
         var prev = targetObject;
         if (prev != null) TooltipClosedForObject.Invoke(prev);
 
-        CurrentTooltip ??= Instantiate(UIInterface.TooltipPrefab, UIInterface.TopCanvas.transform);
+        if (CurrentTooltip == null) CurrentTooltip = Instantiate(UIInterface.TooltipPrefab, UIInterface.TopCanvas.transform);
         CurrentTooltip.tooltipText.text = text;
         CurrentTooltip.tooltipText.alignment = alignment;
         targetObject = target;
