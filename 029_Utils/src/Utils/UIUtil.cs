@@ -134,7 +134,7 @@ namespace Utils
             if (rect == null) return fallback;
             // The result is clamped to the 0 to 1 range after the margin is added, so a large
             // margin pins it at the top.
-            return Mathf.Clamp01(((rect.position.y + rect.rect.yMax) / Screen.height) + margin);
+            return Mathf.Clamp01((rect.GetTopCenterScreen().y / Screen.height) + margin);
         }
     }
 }
