@@ -17,7 +17,7 @@ public static class VignetteUtils
     public static Image GetOrCreateVignette(Transform parent, string name = "Vignette", bool asSibling = true)
     {
         // 如果 asSibling 就找 parent.parent，否則找 parent
-        var searchParent = asSibling ? parent.parent : parent;
+        var searchParent = asSibling && parent.parent != null ? parent.parent : parent;
 
         // 查找是否已存在暈影物件
         var existing = searchParent?.Find(name);
@@ -30,7 +30,7 @@ public static class VignetteUtils
         var vignetteObj = new GameObject(name);
 
         // 設置父級
-        if (asSibling)
+        if (asSibling && parent.parent != null)
         {
             vignetteObj.transform.SetParent(parent.parent, false);
             vignetteObj.transform.SetAsLastSibling(); // 放在最後，確保渲染在最上層
