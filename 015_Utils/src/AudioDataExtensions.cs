@@ -52,7 +52,7 @@ public static class AudioDataExtensions
             // Unity file URIs always require a leading slash + three slashes on Windows: file:///C:/...
             var uri = $"file:///{tempPath.Replace("\\", "/")}";
             using var req = UnityWebRequestMultimedia.GetAudioClip(uri, unityAudioType);
-            await req.SendWebRequest();
+            try { await req.SendWebRequest(); } catch (UnityWebRequestException) { }
 
             if (req.result != UnityWebRequest.Result.Success)
             {

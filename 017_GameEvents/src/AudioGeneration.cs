@@ -269,7 +269,7 @@ public class AudioGeneration
         var uri = "file:///" + fullPath.Replace("\\", "/");
         using var request = new UnityWebRequest(uri, UnityWebRequest.kHttpVerbGET);
         request.downloadHandler = new DownloadHandlerAudioClip(uri, audioType);
-        await request.SendWebRequest();
+        try { await request.SendWebRequest(); } catch (UnityWebRequestException) { }
         
         if (request.result != UnityWebRequest.Result.Success)
         {

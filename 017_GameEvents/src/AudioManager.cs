@@ -277,7 +277,7 @@ public class AudioManager : Singleton<AudioManager>, ISubscriber
 
         using (var www = UnityWebRequestMultimedia.GetAudioClip($"file://{filePath}", type))
         {
-            await www.SendWebRequest();
+            try { await www.SendWebRequest(); } catch (UnityWebRequestException) { }
 
             if (www.result != UnityWebRequest.Result.Success)
             {

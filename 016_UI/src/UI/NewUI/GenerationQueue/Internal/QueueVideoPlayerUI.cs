@@ -186,7 +186,7 @@ namespace UI.NewUI.GenerationQueue.Internal
             _audioSource.Stop();
 
             var req = UnityWebRequestMultimedia.GetAudioClip("file://" + path, AudioType.MPEG);
-            await req.SendWebRequest();
+            try { await req.SendWebRequest(); } catch (UnityWebRequestException) { }
 
             if (req.result != UnityWebRequest.Result.Success)
             {
