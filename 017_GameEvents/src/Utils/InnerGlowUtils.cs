@@ -10,7 +10,8 @@ namespace Utils
         public static HighlightEffect CreateInnerGlow(GameObject target, Color color, float glow, float width)
         {
             if (target == null) return null;
-            var effect = target.GetComponent<HighlightEffect>() ?? target.AddComponent<HighlightEffect>();
+            var effect = target.GetComponent<HighlightEffect>();
+            if (effect == null) effect = target.AddComponent<HighlightEffect>();
             effect.outline = 0f;
             effect.glow = 0f;
             effect.overlay = 0f;
