@@ -13,7 +13,8 @@ namespace LanriNia.Internal.RuleBased
         public static void Build(UnityRoom room)
         {
             if (room?.Floor == null) return;
-            var surface = room.Floor.GetComponent<NavMeshSurface>() ?? room.Floor.AddComponent<NavMeshSurface>();
+            var surface = room.Floor.GetComponent<NavMeshSurface>();
+            if (surface == null) surface = room.Floor.AddComponent<NavMeshSurface>();
             Physics.SyncTransforms();
             surface.BuildNavMesh();
             surface.RemoveData();
