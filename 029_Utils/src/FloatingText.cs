@@ -984,8 +984,8 @@ public class FloatingText : MonoBehaviour
         // Ensure CanvasGroup exists
         if (canvasGroup == null)
         {
-            canvasGroup = gameObject.GetComponent<CanvasGroup>()
-                          ?? gameObject.AddComponent<CanvasGroup>();
+            canvasGroup = gameObject.GetComponent<CanvasGroup>();
+            if (canvasGroup == null) canvasGroup = gameObject.AddComponent<CanvasGroup>();
         }
     }
 
