@@ -324,11 +324,15 @@ namespace LanriNia
                 // Bounds are stored relative to the root bone when present, because skinned
                 // renderer bounds are expressed in that space.
                 var anchor = rend.rootBone != null ? rend.rootBone : rend.transform;
-                var localCenter = anchor.InverseTransformPoint(bounds.center);
-                // Abs is needed because transforming the size vector through a mirrored or rotated
-                // transform can give negative components.
-                var localSize = anchor.InverseTransformVector(bounds.size).Abs();
-                rend.localBounds = new Bounds(localCenter, localSize);
+                // The eight world corners are taken into the anchor's space, so a rotated or mirrored
+                // anchor still gets a box that holds the whole shape.
+                var localBounds = new Bounds(anchor.InverseTransformPoint(bounds.min), Vector3.zero);
+                for (int i = 1; i < 8; i++)
+                    localBounds.Encapsulate(anchor.InverseTransformPoint(new Vector3(
+                        (i & 1) == 0 ? bounds.min.x : bounds.max.x,
+                        (i & 2) == 0 ? bounds.min.y : bounds.max.y,
+                        (i & 4) == 0 ? bounds.min.z : bounds.max.z)));
+                rend.localBounds = localBounds;
             }
         }
         
