@@ -173,5 +173,12 @@ namespace Game.Tests
             }
             Assert.Equal(12f, total, 3);
         }
+
+        [Fact]
+        public void SpokenTextSplitsIntoBubblesAtSentenceEndsNotInsideDottedAbbreviations()
+        {
+            var bubbles = SentenceSplitter.SplitIntoSentencesCombined("The ferry leaves at 9 p.m. from the old pier. Bring a lantern, e.g. the brass one from the shed.");
+            Assert.Equal(new[] { "The ferry leaves at 9 p.m. from the old pier.", "Bring a lantern, e.g. the brass one from the shed." }, bubbles);
+        }
     }
 }
