@@ -293,8 +293,8 @@ public static class AlternateStateMeshGenerator
             imageKeywords = generated?.Keywords;
             if (generated.HasValue && generated.Value.ImageBytes != null && generated.Value.ImageBytes.Length > 0)
                 DreamFile.Save(generated.Value.ImageBytes, imageMetadata);
-            // Throws when no image was generated, because generated has no value in that case.
-            return generated.Value.Texture;
+            // Null when no image was generated, so the pipeline retries the image.
+            return generated?.Texture;
         }
 
         public async Task<ModelGenerationResult> ImageToMesh(ImageData image, Action<float, string> setProgress, bool forceGen)
