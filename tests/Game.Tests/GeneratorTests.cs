@@ -228,6 +228,29 @@ namespace Game.Tests
             Assert.Null(beats[2].BranchType);
         }
 
+        [Fact]
+        public void APhasesLastActionIsNotMadeToRequireAnActionThatRequiresIt()
+        {
+            // The model lists "open_case" first, though it needs the key the phase's last action finds.
+            var phase = new LanriNia.Internal.StoryBeatGenerator.PhaseResult
+            {
+                IsEnding = true,
+                Beats = new List<StoryBeat>
+                {
+                    new StoryBeat { Name = "open_case", Description = "Open the clock case", Type = BeatType.PlayerAction, RequiresSteps = new List<string> { "find_key" } },
+                    new StoryBeat { Name = "find_key", Description = "Find the brass key", Type = BeatType.PlayerAction },
+                },
+            };
+
+            typeof(GameGenerator).Assembly.GetType("LanriNia.Internal.StoryBeatGeneration.BeatPhaseAssembler")
+                .GetMethod("AssemblePhase", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(null, new object[] { phase, new HashSet<string>() });
+
+            Assert.Equal(new[] { "find_key" }, phase.Beats[0].RequiresSteps);
+            Assert.Empty(phase.Beats[1].RequiresSteps);
+            Assert.True(phase.Beats[1].IsEndingStep);
+        }
+
         /// <summary>A switchboard whose mesh-input images go to Gemini first, then to fal.</summary>
         static AISwitchboard ImageSwitchboard(float? geminiTimeoutMinutes = null)
         {
