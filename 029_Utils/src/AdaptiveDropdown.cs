@@ -97,9 +97,11 @@ public class AdaptiveDropdown : MonoBehaviour
         Vector3[] dropdownCorners = new Vector3[4];
         dropdownRect.GetWorldCorners(dropdownCorners);
 
-        // A null worldCamera suits a Screen Space Overlay canvas, where screen points need no
-        // camera; falling back to Camera.main gives the camera used otherwise.
-        Camera cam = parentCanvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : (parentCanvas.worldCamera ?? Camera.main);
+        // A null camera suits a Screen Space Overlay canvas, and a Screen Space Camera canvas
+        // without a live worldCamera, which renders as overlay; a World Space canvas falls back
+        // to Camera.main.
+        Camera cam = parentCanvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : parentCanvas.worldCamera;
+        if (cam == null) cam = parentCanvas.renderMode == RenderMode.WorldSpace ? Camera.main : null;
         Vector2 bottomScreen = RectTransformUtility.WorldToScreenPoint(cam, dropdownCorners[0]);
         float topScreenY = RectTransformUtility.WorldToScreenPoint(cam, dropdownCorners[1]).y;
 
