@@ -145,6 +145,41 @@ namespace Game.Tests
             Assert.Equal(2, single);
         }
 
+        sealed class Watcher : ISubscriber { public List<Action> UnsubscribeActions { get; set; } }
+
+        [Fact]
+        public void OneSubscriberWaitingTwiceOnAnInitializerRunsBothActionsAndWhenAll()
+        {
+            var room = new Initializer();
+            var other = new Initializer();
+            var watcher = new Watcher();
+            int highlighted = 0, all = 0;
+            room.RunIfOrWhenInitialized(watcher, () => highlighted++);
+            room.RunIfOrWhenInitialized(watcher, () => highlighted += 10);
+            Initializer.WhenAll(watcher, new[] { room, other }, () => all++);
+            other.Initialize();
+            room.Initialize();
+            Assert.Equal((11, 1), (highlighted, all));
+        }
+
+        [Fact]
+        public void VideoSetupPausesOnTheFirstFrameWithoutWaitingOutTheTimeout()
+        {
+            string file = System.IO.Path.Combine(TempDir(), "cover.mp4");
+            System.IO.File.WriteAllBytes(file, new byte[16]);
+            var (prepared, waited) = OnLoop(async () =>
+            {
+                var video = new GameObject("cover").AddComponent<UnityEngine.Video.VideoPlayer>();
+                float start = Time.time;
+                bool ok = await Utils.VideoPlayerExtensions.SetupAndPrepareAsync(video, file, loop: true);
+                float took = Time.time - start;
+                UnityEngine.Object.Destroy(video.gameObject);
+                return (ok, took);
+            });
+            Assert.True(prepared);
+            Assert.True(waited < 1f, $"setup took {waited} s");
+        }
+
         [Fact]
         public void TypographySnapsToTheNearestTokenAndUnsetToBody()
         {
