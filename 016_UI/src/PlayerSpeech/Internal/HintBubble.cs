@@ -101,7 +101,7 @@ namespace PlayerSpeech.Internal
 			// Show/hide the exclamation based on whether there are hints
 			if (exclamationIcon != null)
 			{
-				if (hasHints && !exclamationIcon.activeSelf)
+				if (hasHints && (!exclamationIcon.activeSelf || bobTween == null || !bobTween.IsActive()))
 				{
 					ShowExclamation();
 				}
@@ -121,6 +121,7 @@ namespace PlayerSpeech.Internal
 
 		private void ShowExclamation()
 		{
+			exclamationIcon.transform.DOKill();
 			exclamationIcon.SetActive(true);
 			exclamationIcon.transform.localScale = Vector3.zero;
 			exclamationIcon.transform.DOScale(1f, 0.3f).SetEase(Ease.OutBack);
@@ -184,10 +185,11 @@ namespace PlayerSpeech.Internal
 			// Animate in
 			if (hintPanelCanvasGroup != null)
 			{
+				hintPanelCanvasGroup.DOKill();
 				hintPanelCanvasGroup.alpha = 0f;
 				DOTween.To(() => hintPanelCanvasGroup.alpha, 
 					x => hintPanelCanvasGroup.alpha = x, 
-					1f, fadeInDuration);
+					1f, fadeInDuration).SetTarget(hintPanelCanvasGroup);
 				
 				await UniTask.Delay(TimeSpan.FromSeconds(fadeInDuration));
 			}
@@ -206,14 +208,15 @@ namespace PlayerSpeech.Internal
 		{
 			if (hintPanelCanvasGroup != null)
 			{
+				hintPanelCanvasGroup.DOKill();
 				DOTween.To(() => hintPanelCanvasGroup.alpha, 
 					x => hintPanelCanvasGroup.alpha = x, 
-					0f, fadeOutDuration);
+					0f, fadeOutDuration).SetTarget(hintPanelCanvasGroup);
 				
 				await UniTask.Delay(TimeSpan.FromSeconds(fadeOutDuration));
 			}
 
-			hintPanel.SetActive(false);
+			if (!isShowing) hintPanel.SetActive(false);
 		}
 
 		private void SetHintText(string hint)
