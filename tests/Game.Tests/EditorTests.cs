@@ -81,10 +81,11 @@ namespace Game.Tests
         }
 
         /// <summary>Puts the game in the player's library on the server only, the way a finished generation leaves it.</summary>
-        static async UniTask<string> InLibrary()
+        static async UniTask<string> InLibrary(Action<AIGameDefinition> change = null)
         {
             var gameId = "game-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             var game = ClockShop(gameId);
+            change?.Invoke(game);
             AIGameDefinition.SetCurrentGame(game);
             await GamePersistenceClient.UpdateGameDefinition(game);
             AIGameDefinition.ClearCurrentGame();
@@ -144,6 +145,31 @@ namespace Game.Tests
             Assert.Equal(cards[2].top, cards[3].top);
             Assert.NotEqual(cards[2].left, cards[3].left);
             Assert.Equal(new[] { "Accuse him", "Forgive him" }, Shown().Query<Label>(className: "story-edge__label").ToList().Select(l => l.text).OrderBy(t => t));
+        }
+
+        [Fact]
+        public void StoryGraphShowsAChoiceWhoseOptionLeadsBackToAnEarlierChoice()
+        {
+            var titles = OnLoop(async () =>
+            {
+                // Forgiving Otto leads to a second choice, whose "reconsider" goes back to the first one.
+                await NewEditor().Open(await InLibrary(game =>
+                {
+                    var again = new AIStep { Name = "ask_again", Description = "ask_again", RequiresSteps = new List<string> { "confront_otto" }, Events = new List<AIGameEvent>() };
+                    again.Branches = new StepBranches
+                    {
+                        StepName = again.Name, ChoicePrompt = "Ask Otto once more?",
+                        Options = { new BranchOption { Name = "reconsider", Description = "Reconsider", UnlocksSteps = { "confront_otto" } },
+                                    new BranchOption { Name = "leave", Description = "Leave him be", UnlocksSteps = { "clock_restored" } } },
+                    };
+                    game.Steps[2].Branches.Options[1].UnlocksSteps = new List<string> { "ask_again" };
+                    game.Steps.Insert(3, again);
+                }));
+                await Frames();
+                return Shown().Query<Label>(className: "story-node__title").ToList().Select(l => l.text).ToList();
+            }, seconds: 30);
+
+            Assert.Equal(new[] { "Ask Again", "Confront Otto", "Enter Shop", "Justice at Midnight", "The Clock Chimes Again" }, titles.OrderBy(t => t));
         }
 
         [Fact]
