@@ -76,6 +76,27 @@ namespace Game.Tests
             return obj;
         }
 
+        [Fact]
+        public void AVoicedSentencePlaysOnlyItsSliceOfTheLineAndItsBubbleThenCloses()
+        {
+            var (open, voiced) = Harness.OnLoop(async () =>
+            {
+                var roots = SceneLoader.CreateRoots(new[] { UtilsScene.TopCanvas(), CompanionScene.SpeechBubbles(), GameScene.Audio(), GameScene.Cameras(), SceneLoader.Root(typeof(UIPrefabs)) });
+                await UniTask.DelayFrame(2);
+                // The first of four seconds of synthesised speech is this sentence's, as the speech manager plays a line sentence by sentence.
+                var bubble = SpeechBubbleUI.Open("Mind the rocks.", null, characterName: "Bram");
+                bubble.Play(new TimedAudioClip { Clip = AudioClip.Create("line", 4 * 16000, 1, 16000, false), StartTime = 0f, EndTime = 1f }, "Mind the rocks.", "Bram");
+                var voice = AudioManager.Obj.Sources.GetVoiceSource("Bram");
+                await UniTask.Delay(TimeSpan.FromSeconds(2));
+                var result = (bubble != null, voice.isPlaying);
+                foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                return result;
+            });
+
+            Assert.False(open);
+            Assert.False(voiced);
+        }
+
         static AIStep TalkStep(string name, string character, string result) =>
             new AIStep { Name = name, Verb = new TalkToVerb { Character = character, RequiredResultToSucceedTheStep = result }, RequiresSteps = new List<string>() };
 
