@@ -56,7 +56,8 @@ public class IntroCoverController : Singleton<IntroCoverController>
                 return null;
             if (introVideoAudio != null)
                 return introVideoAudio;
-            return video.GetComponent<AudioSource>() ?? video.gameObject.AddComponent<AudioSource>();
+            var source = video.GetComponent<AudioSource>();
+            return source != null ? source : video.gameObject.AddComponent<AudioSource>();
         }
     }
 
