@@ -642,7 +642,8 @@ namespace DraveVex.Internal
             var go = textUI.gameObject;
             // An existing TooltipOpener on the prefab is reused; one is only added when none
             // exists.
-            TooltipOpener tooltipOpener = go.GetComponent<TooltipOpener>() ?? go.AddComponent<TooltipOpener>();
+            TooltipOpener tooltipOpener = go.GetComponent<TooltipOpener>();
+            if (tooltipOpener == null) tooltipOpener = go.AddComponent<TooltipOpener>();
             tooltipOpener.SetText(tooltip);
             return textUI;
         }
@@ -657,7 +658,8 @@ namespace DraveVex.Internal
             spawnedImages.Add(inspirationImage);
 
             var go = inspirationImage.gameObject;
-            TooltipOpener tooltipOpener = go.GetComponent<TooltipOpener>() ?? go.AddComponent<TooltipOpener>();
+            TooltipOpener tooltipOpener = go.GetComponent<TooltipOpener>();
+            if (tooltipOpener == null) tooltipOpener = go.AddComponent<TooltipOpener>();
             tooltipOpener.SetText(payload.Describe());
             // VisualName is used when it has text, and Name otherwise.
             photoUI.InspirationText.text = !string.IsNullOrEmpty(payload.VisualName) ? payload.VisualName : payload.Name;
