@@ -142,7 +142,8 @@ public class InventoryCloseup : Singleton<InventoryCloseup>
 
             // Reuses a hover component if the template already carries one, so handlers are not
             // doubled.
-            var hover = btn.GetComponent<InventoryItemHover>() ?? btn.AddComponent<InventoryItemHover>();
+            var hover = btn.GetComponent<InventoryItemHover>();
+            if (hover == null) hover = btn.AddComponent<InventoryItemHover>();
             hover.OnEnter = () => { entry.Hovered = true; };
             hover.OnExit = () => { entry.Hovered = false; };
 
