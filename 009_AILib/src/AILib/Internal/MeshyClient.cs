@@ -57,6 +57,8 @@ public class MeshyClient : IMeshGenerator, ICharacterRigger {
 		// and they return their own result.
 		var (preCheckComplete, preCheckResult) = await GenerationHelper.PerformPreGenerationChecks(category, assetName, flags);
 		if (!preCheckComplete) return preCheckResult;
+		if (assetPath == null)
+			return ModelGenerationUtils.Fail("Meshy mesh generation requires an asset path", progress);
 
 		var generationStopwatch = Stopwatch.StartNew();
 
@@ -177,6 +179,8 @@ public class MeshyClient : IMeshGenerator, ICharacterRigger {
 		// The mesh file must exist even when rigging reuses an earlier task id.
 		if (string.IsNullOrEmpty(meshPath) || !File.Exists(meshPath))
 			return ModelGenerationUtils.Fail($"MeshyClient: mesh not found at {meshPath}", progress);
+		if (assetPath == null)
+			return ModelGenerationUtils.Fail("Meshy rigging requires an asset path", progress);
 
 		// Read and convert mesh file to data URI
 
