@@ -294,6 +294,8 @@ namespace AILib.Internal
         {
             var preCheck = await GenerationHelper.PerformPreGenerationChecks(category, assetName, flags);
             if (!preCheck.shouldGenerate) return preCheck.cacheResult;
+            if (assetPath == null)
+                return ModelGenerationUtils.Fail("Rodin mesh generation requires an asset path", progress);
 
             var sw = System.Diagnostics.Stopwatch.StartNew();
 
@@ -349,8 +351,7 @@ namespace AILib.Internal
                 if (meshBytes == null || meshBytes.Length == 0)
                     return ModelGenerationUtils.Fail("Download failed from " + modelPoll.ModelUrl, progress);
 
-                // assetPath is combined under the cache root, so it must be a relative path; a
-                // null assetPath makes Path.Combine throw.
+                // assetPath is combined under the cache root, so it must be a relative path.
                 string savedPath = Path.Combine(PathLocations.GenerationCacheRoot, assetPath);
                 FileUtils.WriteAllBytesWithDirectory(savedPath, meshBytes);
 
