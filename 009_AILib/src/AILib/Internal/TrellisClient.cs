@@ -78,6 +78,7 @@ namespace AILib.Internal
 			// Cache check / cancel / availability.
 			var pre = await GenerationHelper.PerformPreGenerationChecks(category, assetName, flags, null);
 			if (!pre.shouldGenerate) return pre.cacheResult;
+			if (assetPath == null) return ModelGenerationUtils.Fail("Trellis mesh generation requires an asset path", progress);
 
 			var stopWatch = Stopwatch.StartNew();
 			progress?.Invoke(0f, $"Submitting Trellis job ({assetName})");
@@ -140,6 +141,7 @@ namespace AILib.Internal
 		{
 			var pre = await GenerationHelper.PerformPreGenerationChecks(category, assetName, flags, "RunPod Trellis");
 			if (!pre.shouldGenerate) return pre.cacheResult;
+			if (assetPath == null) return ModelGenerationUtils.Fail("Trellis mesh generation requires an asset path", progress);
 
 			var stopWatch = Stopwatch.StartNew();
 			progress?.Invoke(0f, $"Submitting RunPod Trellis job ({assetName})");
@@ -206,6 +208,7 @@ namespace AILib.Internal
 			// Cache check / cancel / availability.
 			var pre = await GenerationHelper.PerformPreGenerationChecks(category, assetName, flags, null);
 			if (!pre.shouldGenerate) return pre.cacheResult;
+			if (assetPath == null) return ModelGenerationUtils.Fail("Trellis mesh generation requires an asset path", progress);
 
 			var stopWatch = Stopwatch.StartNew();
 			progress?.Invoke(0f, $"Submitting Trellis job ({assetName})");
