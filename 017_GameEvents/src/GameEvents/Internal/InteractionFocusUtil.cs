@@ -85,7 +85,8 @@ namespace GameEvents.Internal
                 player.gameObject.GetComponent<FacingController>()?.Face(null);
             // The target may also carry a facing controller, so it is reset before the target is
             // cleared.
-            GameState.InteractTarget?.GetComponent<FacingController>()?.Face(null);
+            if (GameState.InteractTarget != null)
+                GameState.InteractTarget.GetComponent<FacingController>()?.Face(null);
             GameState.SetInteractTarget(null);
         }
     }
