@@ -245,8 +245,14 @@ namespace Behaviour.NPC
             string performance,
             System.Action onComplete)
         {
-            // If no speech display exists, nothing is enqueued and onComplete never fires, so the
-            // awaiting loop waits without end.
+            // If no speech display exists, nothing is enqueued, so onComplete fires at once and the
+            // awaiting loop goes on.
+            if (UIInterface.SpeechDisplay == null)
+            {
+                onComplete?.Invoke();
+                return;
+            }
+
             UIInterface.SpeechDisplay?.Enqueue(
                 character: speaker.PelnoRoObj.Name,
                 text: text,
