@@ -222,6 +222,7 @@ namespace GameLogic.Internal
     {
       List<UniTask> tasks = new();
       string stepFolder = "Cutscenes/" + FileUtils.FileFriendlyName(ctx.Name);
+      if (ctx.CutsceneDescription.Panels == null) return tasks;
 
       for (int panelIndex = 0; panelIndex < ctx.CutsceneDescription.Panels.Count; panelIndex++)
       {
@@ -277,6 +278,7 @@ namespace GameLogic.Internal
     private static async UniTask AssignSoundEffects(CutsceneContext ctx, AIGameDefinition game)
     {
       string stepFolder = "Cutscenes/" + FileUtils.FileFriendlyName(ctx.Name);
+      if (ctx.CutsceneDescription.Panels == null) return;
       for (int panelIndex = 0; panelIndex < ctx.CutsceneDescription.Panels.Count; panelIndex++)
       {
         var panel = ctx.CutsceneDescription.Panels[panelIndex];
