@@ -156,7 +156,7 @@ namespace Managers.Internal {
             // Matches are found through Verb.Matches against a verb carrying only the character,
             // so any open TalkTo step for that character is picked.
             TalkToVerb talkToVerb = new TalkToVerb { Character = targetName };
-            var step = GameplayStepsManager.OpenSteps.FirstOrDefault(s => s.Verb.Matches(talkToVerb));
+            var step = GameplayStepsManager.OpenSteps.FirstOrDefault(s => s.Verb?.Matches(talkToVerb) == true);
 
             // Skip: close the dialog and complete the matching step directly.
             if (devInput == "skip") {
@@ -249,7 +249,7 @@ namespace Managers.Internal {
         public static string AppendQueryForVerb(string query, AIVerb verb) {
             // The first open step whose verb matches drives the guidance; with no match, the model
             // is told to keep the action inconsequential.
-            var openStep = GameplayStepsManager.OpenSteps.FirstOrDefault(s => s.Verb.Matches(verb));
+            var openStep = GameplayStepsManager.OpenSteps.FirstOrDefault(s => s.Verb?.Matches(verb) == true);
 
             if (openStep == null) {
                 query += "\n\nIMPORTANT: This action is NOT part of any current objective or step. ";
@@ -337,7 +337,7 @@ namespace Managers.Internal {
             // Cleared first, so a late DeclareObjectiveReached from this conversation can no
             // longer set the flag.
             conversationActive = false;
-            var openStep = GameplayStepsManager.OpenSteps.FirstOrDefault(s => s.Verb.Matches(verb));
+            var openStep = GameplayStepsManager.OpenSteps.FirstOrDefault(s => s.Verb?.Matches(verb) == true);
             if (openStep == null) return;
 
             GameFlow.DisableFastForward();
@@ -479,7 +479,7 @@ namespace Managers.Internal {
         /// </summary>
         static void OnConversationSucceededDeclared() {
             TalkToVerb talkTo = new TalkToVerb { Character = currentConversationTarget };
-            var step = GameplayStepsManager.OpenSteps.FirstOrDefault(s => s.Verb.Matches(talkTo));
+            var step = GameplayStepsManager.OpenSteps.FirstOrDefault(s => s.Verb?.Matches(talkTo) == true);
 
             // For an unresolved branch, the popup waits for CompleteStepForCurrentConversation,
             // since the evaluator may still reject the conversation.
