@@ -66,7 +66,7 @@ namespace Steps.Internal
                 // Only an open step whose verb matches and that names a required item reaches the
                 // item check; a matching open step with no required item falls through to the
                 // general check, where it is allowed.
-                var activeConversation = GameplayStepsManager.OpenSteps.FirstOrDefault(s => s.Verb.Matches(verb));
+                var activeConversation = GameplayStepsManager.OpenSteps.FirstOrDefault(s => s.Verb?.Matches(verb) == true);
                 if (activeConversation?.Verb is TalkToVerb activeTalk
                     && TextUtils.IsSet(activeTalk.RequiredInventoryItem))
                 {
@@ -95,13 +95,13 @@ namespace Steps.Internal
             }
 
             // If a step is already open for this verb, always allow it
-            if (GameplayStepsManager.OpenSteps.Any(s => s.Verb.Matches(verb)))
+            if (GameplayStepsManager.OpenSteps.Any(s => s.Verb?.Matches(verb) == true))
                 return false;
 
             // Find any locked steps (not open, not complete) that match this verb
             var lockedSteps = GameplayStepsManager.AllSteps
                 .Where(s => !s.Complete && !s.Open)
-                .Where(s => s.Verb.Matches(verb))
+                .Where(s => s.Verb?.Matches(verb) == true)
                 .ToList();
 
             // An action with no locked step at all, for example one that matches only completed
