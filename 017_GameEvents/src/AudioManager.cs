@@ -209,11 +209,11 @@ public class AudioManager : Singleton<AudioManager>, ISubscriber
     public async UniTask<AudioClip> Load(string filePath)
     {
         // Determine if this is a full path or a relative asset path
-        bool isFullPath = !Path.IsPathRooted(filePath);
-        // Despite its name, isFullPath is true for relative paths. Those are used as the asset key
+        bool isRelativePath = !Path.IsPathRooted(filePath);
+        // Relative paths are used as the asset key
         // as they are and are resolved under GenerationCacheRoot for local reads.
-        string relativeAssetPath = isFullPath ? filePath : ExtractRelativeAssetPath(filePath);
-        string localPath = isFullPath ? Path.Combine(PathLocations.GenerationCacheRoot, filePath) : filePath;
+        string relativeAssetPath = isRelativePath ? filePath : ExtractRelativeAssetPath(filePath);
+        string localPath = isRelativePath ? Path.Combine(PathLocations.GenerationCacheRoot, filePath) : filePath;
 
         // 1. Check if file exists locally
         if (File.Exists(localPath))
