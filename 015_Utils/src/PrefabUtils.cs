@@ -123,16 +123,15 @@ public static class PrefabUtils
             if (!sourceComp) return;
 
             var isNavMeshAgent = componentType == typeof(NavMeshAgent);
-            // Despite its name, this is true when the target does NOT yet have the component.
-            var targetHadCollider = target.GetComponent(componentType) == null;
-            if (isNavMeshAgent && targetHadCollider) target.SetActive(false);
+            var targetLacksComponent = target.GetComponent(componentType) == null;
+            if (isNavMeshAgent && targetLacksComponent) target.SetActive(false);
 
             var targetComp = target.GetOrAddComponent(componentType);
 
             if (isNavMeshAgent)
             {
                 ((NavMeshAgent)targetComp).enabled = false;
-                if (targetHadCollider) target.SetActive(true);
+                if (targetLacksComponent) target.SetActive(true);
             }
 
             CopyComponentValues(sourceComp, targetComp);
