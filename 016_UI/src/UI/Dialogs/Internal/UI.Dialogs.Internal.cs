@@ -476,11 +476,11 @@ namespace UI.Dialogs.Internal
 
         private void RefreshVisibility()
         {
-            // This is true when no exclusive UI claim is held, despite its name. The hideable
+            // This is true when no exclusive UI claim is held. The hideable
             // container and several buttons only show then.
-            var isClaimed = !UIManager.Obj.UIClaims.HasExclusiveClaim;
+            var isUnclaimed = !UIManager.Obj.UIClaims.HasExclusiveClaim;
 
-            hideFromGameView.SetActive(isClaimed);
+            hideFromGameView.SetActive(isUnclaimed);
 
             var gameMode = GameFlow.CurrentMode;
             var isGameplay = gameMode == GameModeType.Gameplay;
@@ -496,8 +496,8 @@ namespace UI.Dialogs.Internal
             bool escapeMenuOpen = EscapeMenuUI.Obj?.isOpen ?? false;
             bool navActive = !overlayMode && !escapeMenuOpen && !UIInterface.IsPopupOpen;
 
-            gamesButton.gameObject.SetActive(navActive && isClaimed && !isGameplay && !genericGaming && !titleOpen && !(CompanionManager.Obj?.IsConjuring ?? false) && !(GameViewUI.Obj?.IsOpen ?? false));
-            menuButton.SetActive(navActive && (isClaimed || (GameViewUI.Obj?.IsOpen ?? false)));
+            gamesButton.gameObject.SetActive(navActive && isUnclaimed && !isGameplay && !genericGaming && !titleOpen && !(CompanionManager.Obj?.IsConjuring ?? false) && !(GameViewUI.Obj?.IsOpen ?? false));
+            menuButton.SetActive(navActive && (isUnclaimed || (GameViewUI.Obj?.IsOpen ?? false)));
 
             // Music mute is offered in gameplay or on the title, and never in overlay mode or
             // while the game-completed screen is active.
