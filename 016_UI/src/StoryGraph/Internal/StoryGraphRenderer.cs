@@ -253,10 +253,10 @@ namespace StoryGraph.Internal
                 }
             }
 
-            // Despite its name, this set holds the unchosen steps: the direct starts plus every
+            // This set holds the unchosen steps: the direct starts plus every
             // descendant reached from them.
             directStarts.ExceptWith(chosenStarts);
-            var chosen = new HashSet<string>(directStarts);
+            var unchosen = new HashSet<string>(directStarts);
             var queue = new Queue<string>(directStarts);
             while (queue.Count > 0)
             {
@@ -264,15 +264,15 @@ namespace StoryGraph.Internal
                 if (!childrenOfParent.TryGetValue(name, out var kids)) continue;
                 foreach (var kid in kids)
                 {
-                    if (chosen.Contains(kid)) continue;
+                    if (unchosen.Contains(kid)) continue;
                     // Stops the walk at a chosen-branch target, so a step that both paths feed
                     // into stays active, along with its own subtree.
                     if (chosenStarts.Contains(kid)) continue;
-                    chosen.Add(kid);
+                    unchosen.Add(kid);
                     queue.Enqueue(kid);
                 }
             }
-            return chosen;
+            return unchosen;
         }
     }
 }
