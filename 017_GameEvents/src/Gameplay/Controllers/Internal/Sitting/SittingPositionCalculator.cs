@@ -84,10 +84,8 @@ namespace Gameplay.Controllers.Internal.Sitting
 
             _occupiedSlots.TryGetValue(furniture, out var occupied);
 
-            // bestSqrDist actually holds a plain distance, not a squared one; only the comparison
-            // order matters here.
             int bestIndex   = -1;
-            float bestSqrDist = float.MaxValue;
+            float bestDistance = float.MaxValue;
 
             for (int i = 0; i < candidates.Count; i++)
             {
@@ -96,9 +94,9 @@ namespace Gameplay.Controllers.Internal.Sitting
                 if (occupied != null && occupied.Contains(i)) continue;
 
                 float distance = Vector3.Distance(characterPosition, candidates[i]);
-                if (distance < bestSqrDist)
+                if (distance < bestDistance)
                 {
-                    bestSqrDist = distance;
+                    bestDistance = distance;
                     bestIndex = i;
                 }
             }
