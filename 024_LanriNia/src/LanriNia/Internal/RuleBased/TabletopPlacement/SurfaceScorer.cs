@@ -38,9 +38,7 @@ namespace LanriNia.Internal.RuleBased.TabletopPlacement {
       var objType = obj.AIVisualObject?.ObjectType ?? ObjectType.Unknown;
       var objMounting = obj.AIVisualObject?.ObjectMounting ?? ObjectMounting.None;
       var pref = TabletopPlacementRules.GetPreference(objType, objMounting);
-      // mountOffset is used below as the object's footprint and height after mounting, not as a
-      // translation.
-      var (mountRot, mountOffset) = MountingCorrection.Get(objSize, objMounting);
+      var (mountRot, mountedSize) = MountingCorrection.Get(objSize, objMounting);
 
       if (debug) {
         PlacementDebugState.DetailLine2 = surface.AIVisualObject?.Name ?? surface.name;
@@ -64,7 +62,7 @@ namespace LanriNia.Internal.RuleBased.TabletopPlacement {
 
         // The sphere radius scales with the smaller horizontal side, so narrow objects probe with
         // a narrower sphere.
-        var supportSize = Mathf.Min(mountOffset.x, mountOffset.z);
+        var supportSize = Mathf.Min(mountedSize.x, mountedSize.z);
         var sphereRadius = supportSize * PlacementConstants.SphereRadiusFraction;
         var cornerHeightTol = 0.1f;
         var layerMask = Utils.LayerUtils.ExcludeAllExceptWall;
@@ -75,8 +73,8 @@ namespace LanriNia.Internal.RuleBased.TabletopPlacement {
         var bestSurfaceRot = Quaternion.Euler(0f, angle, 0f) * mountRot;
         // A quarter turn of 90 or 270 degrees swaps the footprint's X and Z extents.
         var cornerFootprint = Mathf.Approximately(angle % 180f, 0f)
-            ? mountOffset
-            : new Vector3(mountOffset.z, mountOffset.y, mountOffset.x);
+            ? mountedSize
+            : new Vector3(mountedSize.z, mountedSize.y, mountedSize.x);
         var bestAngleScore = float.MinValue;
         var candidateScores = new List<(Vector3 pos, float score)>();
 
@@ -115,7 +113,7 @@ namespace LanriNia.Internal.RuleBased.TabletopPlacement {
           var surfPtVal = surfacePoint.Value;
           // Lifting by half the mounted height places the bounds' bottom on the hit point before
           // rotation and wall pushing.
-          var surfaceYPlusObjHalf = surfPtVal + Vector3.up * mountOffset.y * 0.5f;
+          var surfaceYPlusObjHalf = surfPtVal + Vector3.up * mountedSize.y * 0.5f;
           var rotatedBounds = objBounds.WithPosition(surfaceYPlusObjHalf).Rotate(bestSurfaceRot);
           // Push bounds away from walls before corner scoring so both shape and placement get a gap
           var pushedBounds = room != null
@@ -129,8 +127,8 @@ namespace LanriNia.Internal.RuleBased.TabletopPlacement {
           var (cornerCenter, cornerScore) = ScoreCornerRaycasts(surface, cornerFootprint * 0.75f, cornerHeightTol, layerMask, flatCentroid);
           surfaceScore += cornerScore;
           var finalHorizontal = new Vector3(pushedCenter.x, cornerCenter.y, pushedCenter.z);
-          var finalPos = new Vector3(pushedCenter.x, cornerCenter.y + mountOffset.y * 0.5f, pushedCenter.z);
-          var finalBounds = new Bounds(finalPos, mountOffset).Rotate(bestSurfaceRot);
+          var finalPos = new Vector3(pushedCenter.x, cornerCenter.y + mountedSize.y * 0.5f, pushedCenter.z);
+          var finalBounds = new Bounds(finalPos, mountedSize).Rotate(bestSurfaceRot);
           // The rotated bounds must fit the mesh extents on both axes, for example 0.6 m wide on a
           // 0.5 m deep mesh is rejected.
           if (finalBounds.size.x > surfaceMeshBounds.size.x
@@ -152,7 +150,7 @@ namespace LanriNia.Internal.RuleBased.TabletopPlacement {
 
           if (debug && !PlacementDebugState.SkipRemainingDebugSteps) {
             ShapeDebugViewer.LogBounds(
-                new Bounds(finalPos, mountOffset),
+                new Bounds(finalPos, mountedSize),
                 existing ? Color.red : Color.green,
                 existing ? "Invalid Collision" : $"Valid - Score: {surfaceScore:F1}",
                 rotation: bestSurfaceRot
