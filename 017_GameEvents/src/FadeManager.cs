@@ -578,7 +578,7 @@ public class FadeManager : Singleton<FadeManager>
         // Filter by object height: only fade objects at or above the threshold.
         // Targets near full height (2.0) → higher threshold, fewer objects qualify.
         // Targets at lower heights → lower threshold, more objects qualify.
-        if (objectFade.Height < blockTopThresholdY)
+        if (objectFade.TopY < blockTopThresholdY)
             return;
        
         // castDistance is 0 for overlap hits and always below spherecastDistance for cast hits, so
@@ -627,7 +627,7 @@ public class ObjectFade : MonoBehaviour
 
     // Caches
     private bool isWallMounted;
-    private float height;
+    private float topY;
     private LanriNia.PelnoRoObj dfObj;
 
     [SerializeField] private GameObject attachedObject;
@@ -671,9 +671,9 @@ public class ObjectFade : MonoBehaviour
             }
         }
 
-        // This stores the world top y at Awake, not the height; it is compared to world thresholds
+        // This stores the world top y at Awake; it is compared to world thresholds
         // and not refreshed if the object moves.
-        height = gameObject.Bounds().max.y;
+        topY = gameObject.Bounds().max.y;
     }
 
     private void OnEnable()
@@ -917,7 +917,7 @@ public class ObjectFade : MonoBehaviour
 
     public bool IsWallMounted => isWallMounted;
 
-	public float Height => height;
+	public float TopY => topY;
 
     public GameObject AttachedObject => attachedObject;
 
