@@ -35,7 +35,7 @@ public class AIManager : Singleton<AIManager>
     private OpenAIRealTimeClient OAIRealTimeClient;
     private GeminiClient geminiClient;
     private TripoClient TripoClient;
-    private TrellisClient TrelisClient;
+    private TrellisClient TrellisClient;
     private MeshyClient MeshyClient;
     private UthanaClient UthanaClient;
     private RodinClient RodinClient;
@@ -109,7 +109,7 @@ public class AIManager : Singleton<AIManager>
         MeshyClient = new MeshyClient(4, 0.7f, 0.25f) { ProviderName = "Meshy" };
         UthanaClient = new UthanaClient() { ProviderName = "Uthana" };
         TripoClient = new TripoClient(3f) { ProviderName = "Tripo" };
-        TrelisClient = new TrellisClient(2f, 4, 0.7f, 0.25f) { ProviderName = "Trellis" };
+        TrellisClient = new TrellisClient(2f, 4, 0.7f, 0.25f) { ProviderName = "Trellis" };
         RodinClient = new RodinClient() { ProviderName = "Rodin" };
         diffRhythmClient = new DiffRhythmClient(5f) { ProviderName = "DiffRhythm" };
         elevenlabsClient = new ElevenlabsClient("JBFqnCBsd6RMkjVDRZzb") { ProviderName = "ElevenLabs" };
@@ -346,7 +346,7 @@ public class AIManager : Singleton<AIManager>
             MeshGeneratorOption.Tripo => TripoClient,
             MeshGeneratorOption.Rodin => RodinClient,
             MeshGeneratorOption.Meshy => MeshyClient,
-            _ => TrelisClient
+            _ => TrellisClient
         };
     }
 
