@@ -116,7 +116,7 @@ public class DiffRhythmClient : IMusicGenerator
             return (null, null);
         }
 
-        string audioUrl = await PollRupodDiffRhythmStatus(submitResponse.status_url, audioName, assetPath);
+        string audioUrl = await PollRunPodDiffRhythmStatus(submitResponse.status_url, audioName, assetPath);
       
         if (audioUrl == null)
         {
@@ -157,7 +157,7 @@ public class DiffRhythmClient : IMusicGenerator
     }
 
 
-    private async Task<string> PollRupodDiffRhythmStatus(string statusUrl, string audioName, string assetPath = null)
+    private async Task<string> PollRunPodDiffRhythmStatus(string statusUrl, string audioName, string assetPath = null)
     {
 
         // There is no attempt limit or timeout, so the loop ends only on a transport error, a
