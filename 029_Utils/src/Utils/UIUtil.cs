@@ -119,11 +119,11 @@ namespace Utils
         {
             var root = canvas.rootCanvas;
             // Overlay canvases convert with a null camera, as in GetScreenPositionAt.
-            var campera = root.renderMode == RenderMode.ScreenSpaceOverlay ? null : root.worldCamera;
+            var camera = root.renderMode == RenderMode.ScreenSpaceOverlay ? null : root.worldCamera;
             RectTransformUtility.ScreenPointToLocalPointInRectangle(
                 root.GetComponent<RectTransform>(),
                 screenPos,
-                campera,
+                camera,
                 out var localPoint
             );
             return localPoint;
