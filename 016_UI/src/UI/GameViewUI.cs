@@ -839,9 +839,9 @@ namespace UI
             if (step != "GoalIconComplete") return;
             if (!_genCards.TryGetValue(gen.JobId, out var card)) return;
             if (!gen.Textures.TryGetValue("GoalIconComplete", out var tex)) return;
-            var bubleIcon = card.Q(null, "bubble-icon");
-            bubleIcon.style.backgroundImage = new StyleBackground(tex);
-            bubleIcon.AddToClassList("full-fill");
+            var bubbleIcon = card.Q(null, "bubble-icon");
+            bubbleIcon.style.backgroundImage = new StyleBackground(tex);
+            bubbleIcon.AddToClassList("full-fill");
         }
 
         private void OnGenReady(TrackedGeneration gen)
@@ -904,9 +904,9 @@ namespace UI
             ringPlaceholder.RemoveFromHierarchy();
             if (gen.Textures.TryGetValue("GoalIconComplete", out var tex))
             {
-                var bubleIcon = card.Q("bubble-icon");
-                bubleIcon.style.backgroundImage = new StyleBackground(tex);
-                bubleIcon.AddToClassList("full-fill");
+                var bubbleIcon = card.Q("bubble-icon");
+                bubbleIcon.style.backgroundImage = new StyleBackground(tex);
+                bubbleIcon.AddToClassList("full-fill");
             }
 
             card.Q<Label>("gen-title").text       = gen.Title ?? "Generating…";
