@@ -169,19 +169,19 @@ namespace LanriNia
             List<AIVisualBase> allVisuals, objectsToInclude;
             using (var prompt = GenerationTimingTracker.TrackSubTask("Cover Image", "Prompt"))
             {
-                string getcoverPromptPrompt = "Now create a prompt for an exciting, dynamic cover image for this story, featuring the characters and objects in the story, and the specific objects you chose too:\n" +
-                                              TextUtils.ToStringPretty(game.StoryBrief) + "\n";
-                getcoverPromptPrompt +=
+                string coverPromptRequest = "Now create a prompt for an exciting, dynamic cover image for this story, featuring the characters and objects in the story, and the specific objects you chose too:\n" +
+                                            TextUtils.ToStringPretty(game.StoryBrief) + "\n";
+                coverPromptRequest +=
                     "Pose them in a dynamic and exciting way in the image, an action shot (dont put them in their T poses).\n";
-                getcoverPromptPrompt +=
+                coverPromptRequest +=
                     "Do NOT describe specific clothing or outfits for any character — reference images will define their appearance. Describe characters by name, role, and action only.\n";
-                getcoverPromptPrompt +=
+                coverPromptRequest +=
                     "Use a low camera angle so characters and action fill the lower portion of the frame, leaving the upper edge of the image as continuous sky or atmosphere that flows naturally from the scene (no hard dividing line or separate strip).\n";
-                getcoverPromptPrompt +=
+                coverPromptRequest +=
                     "The image should contain no text, titles, or lettering of any kind — not even stylized or decorative text.\n";
-                getcoverPromptPrompt += "Return just the prompt, no other text.";
+                coverPromptRequest += "Return just the prompt, no other text.";
 
-                coverPrompt = await LLMDefault.Instance.Get<string>(getcoverPromptPrompt, "Cover Image Prompt Generation");
+                coverPrompt = await LLMDefault.Instance.Get<string>(coverPromptRequest, "Cover Image Prompt Generation");
 
                 if (canGenerateText)
                 {
