@@ -395,8 +395,7 @@ namespace LanriNia
                 $"Atmosphere: {game.StoryBrief.Overview?.Atmosphere}\n" +
                 $"Theme: {game.StoryBrief.Overview?.Theme}\n" +
                 $"Pick a font and style that captures the mood. Readability is the top priority — the text is overlaid on a busy cover image, so keep colors bright and high-contrast, spacing conservative, and outlines thin.";
-            var dresult = await LLMDefault.Instance.Get<TitleTextStyle>(prompt, "Title Text Style Generation");
-            game.TitleStyle = dresult;
+            game.TitleStyle = await LLMDefault.Instance.Get<TitleTextStyle>(prompt, "Title Text Style Generation");
         }
     }
 }
