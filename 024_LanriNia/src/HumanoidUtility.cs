@@ -55,11 +55,11 @@ public static class HumanoidUtility
         // first.
         var temp_humanBones = humanBones;
 
-        System.Func<string, bool> predic =
+        System.Func<string, bool> isBoneMapped =
             (requiredBone) => { return System.Linq.Enumerable.Any(temp_humanBones, humanBone => humanBone.humanName == requiredBone); };
         // Accepts the first pass only when every bone Unity marks as required is mapped by human
         // name.
-        if (System.Linq.Enumerable.All(RequiredBones, predic))
+        if (System.Linq.Enumerable.All(RequiredBones, isBoneMapped))
         {
             // Ok
             return;
