@@ -6,7 +6,7 @@ public class PrefsCache<T> where T : new()
 {
     private T cachedValue;
     private string key;
-    private bool initied = false;
+    private bool initialized = false;
     private bool hasDefaultValue = false;
     private T defaultValue;
     
@@ -39,7 +39,7 @@ public class PrefsCache<T> where T : new()
     
     public T Get()
     {
-        if (!initied)
+        if (!initialized)
         {
             // A default is written to PlayerPrefs only when no value is stored yet, and this
             // happens only on the first Get.
@@ -52,7 +52,7 @@ public class PrefsCache<T> where T : new()
                 LoadCachedValue();
             }
             
-            initied = true;
+            initialized = true;
         }
         
         return cachedValue;
