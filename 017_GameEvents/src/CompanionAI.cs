@@ -26,7 +26,7 @@ public class CompanionAI
 	/// </summary>
 	private ILLM CompanionClient => Singleton<AIManager>.Obj.GetCompanionClient();
 	private bool speedRun;
-	private bool ludicruousSpeed;
+	private bool ludicrousSpeed;
 	private bool yielded = true;
 
 	public CompanionAI(CompanionData data, CompanionTools tools, CompanionAvatar avatar)
@@ -281,7 +281,7 @@ public class CompanionAI
 		companionData.AddToScript("Player: " + response);
 		// The first 3000 ms pause is skipped in ludicrous mode and when starting fast; the second
 		// pause, after the floating text, is skipped only in ludicrous mode.
-		if (!ludicruousSpeed && !startFast)
+		if (!ludicrousSpeed && !startFast)
 		{
 			await UniTask.Delay(3000);
 		}
@@ -289,7 +289,7 @@ public class CompanionAI
 		// Shown at half the screen width and 20% of the screen height for 5 seconds, so a viewer
 		// can read the made-up reply.
 		UIInterface.CreateFloatingText.Invoke("FAST TALK REPLY: " + response, new Vector2(Screen.width * 0.5f, Screen.height * 0.2f), 0, true, 5f);
-		if (!ludicruousSpeed)
+		if (!ludicrousSpeed)
 		{
 			await UniTask.Delay(3000);
 		}
@@ -297,10 +297,10 @@ public class CompanionAI
 		SubmitSpeech(response);
 	}
 
-	public void SetSpeedRun(bool enableSpeedRun, bool enableLudicruousSpeed)
+	public void SetSpeedRun(bool enableSpeedRun, bool enableLudicrousSpeed)
 	{
 		speedRun = enableSpeedRun;
-		ludicruousSpeed = enableLudicruousSpeed;
+		ludicrousSpeed = enableLudicrousSpeed;
 		// A fast reply starts at once only while the client is idle. Otherwise the loop picks up
 		// at the next HandleYieldToPlayer.
 		if (enableSpeedRun && !CompanionClient.IsDoingStuff)
