@@ -12,7 +12,7 @@ public class SpeechSettingsController : Singleton<SpeechSettingsController>
     /// Auto-send defaults to on and the microphone to off when nothing has been stored yet.
     /// </summary>
     PrefsCache<bool> AutoSendCache = new PrefsCache<bool>("AutoSendCache", true);
-    PrefsCache<bool> IsMicPreferedOn = new PrefsCache<bool>("IsMicPreferedOn", false);
+    PrefsCache<bool> micPreferredOn = new PrefsCache<bool>("IsMicPreferedOn", false);
 
     /// <summary>
     /// Read from the cache once at initialisation. A change made to the cache elsewhere is not seen
@@ -22,7 +22,7 @@ public class SpeechSettingsController : Singleton<SpeechSettingsController>
     public float AutoSendDurationValue => autoSendDuration;
     public System.Action OnAutoSubmitTriggered;
     public System.Action<float> OnAutoSubmitCountdownUpdate;
-    public bool IsMicPreferred => IsMicPreferedOn.Get();
+    public bool IsMicPreferred => micPreferredOn.Get();
     public bool IsAutoSubmitCountingDown => autoSubmitCoroutine != null;
 
     protected override void Initialize()
@@ -43,7 +43,7 @@ public class SpeechSettingsController : Singleton<SpeechSettingsController>
 
     public void SaveMicrophonePreference(bool isOn)
     {
-        IsMicPreferedOn.Set(isOn);
+        micPreferredOn.Set(isOn);
     }
 
     public bool TryStartAutoSubmit()
