@@ -31,7 +31,7 @@ namespace UI.NewUI.Notifications
         /// <summary>
         /// Current layout scale, set by <see cref="Build"/> for its build pass.
         /// </summary>
-        private static float s = 1f;
+        private static float rowScale = 1f;
 
         /// <summary>
         /// Full notification row: avatar, text block (actor line over the
@@ -42,8 +42,8 @@ namespace UI.NewUI.Notifications
         /// the row multiplies through it.</param>
         public static VisualElement Build(NotificationDocument n, Action dismiss, float scale = 1f)
         {
-            // Must be set before any helper runs, because each of them sizes through s.
-            s = scale;
+            // Must be set before any helper runs, because each of them sizes through rowScale.
+            rowScale = scale;
             var row = new VisualElement();
             row.AddToClassList("df-fx");
             row.style.flexDirection = FlexDirection.Row;
@@ -51,8 +51,8 @@ namespace UI.NewUI.Notifications
             row.style.alignItems = Align.Center;
             // Let the text block shrink and wrap instead of widening the row.
             row.style.minWidth = 0;
-            row.style.paddingTop = row.style.paddingBottom = 6f * s;
-            row.style.paddingLeft = row.style.paddingRight = 10f * s;
+            row.style.paddingTop = row.style.paddingBottom = 6f * rowScale;
+            row.style.paddingLeft = row.style.paddingRight = 10f * rowScale;
 
             if (!string.IsNullOrEmpty(n.actorId))
                 row.Add(BuildAvatar(n));
@@ -64,8 +64,8 @@ namespace UI.NewUI.Notifications
             // No avatar → nothing to separate from: reclaim the 9px gap.
             col.style.marginLeft = string.IsNullOrEmpty(n.actorId)
                 ? 0f
-                : 9f * s;
-            col.style.marginRight = 8f * s;
+                : 9f * rowScale;
+            col.style.marginRight = 8f * rowScale;
             col.Add(BuildLine(n, dismiss));
             if (!string.IsNullOrEmpty(n.detail))
                 col.Add(BuildDetail(n.detail));
@@ -96,12 +96,12 @@ namespace UI.NewUI.Notifications
         {
             var slot = new VisualElement { name = "notif-avatar" };
             // A radius of half the 44px side makes the slot a circle at any scale.
-            slot.style.width = slot.style.height = 44f * s;
+            slot.style.width = slot.style.height = 44f * rowScale;
             slot.style.flexShrink = 0;
             slot.style.alignSelf = Align.Center;
             slot.style.backgroundColor = SlotBg;
             slot.style.backgroundSize = new StyleBackgroundSize(new BackgroundSize(BackgroundSizeType.Contain));
-            SetBorderRadius(slot, 22f * s);
+            SetBorderRadius(slot, 22f * rowScale);
             ProfileImageLoader.Load(slot, n.actorId).Forget();
             return slot;
         }
@@ -139,7 +139,7 @@ namespace UI.NewUI.Notifications
             line.Add(actorRun);
 
             var wording = InlineRow();
-            wording.style.marginTop = 1f * s;
+            wording.style.marginTop = 1f * rowScale;
             wording.Add(Span(Verb(n.type), TextDim));
             if (!string.IsNullOrEmpty(n.gameName))
             {
@@ -160,8 +160,8 @@ namespace UI.NewUI.Notifications
                 wording.Add(Span(" ", TextDim));
                 var icon = new VisualElement();
                 icon.AddToClassList("notif-points-icon");
-                icon.style.width = icon.style.height = 26f * s;
-                icon.style.marginRight = 1f * s;
+                icon.style.width = icon.style.height = 26f * rowScale;
+                icon.style.marginRight = 1f * rowScale;
                 wording.Add(icon);
                 wording.Add(Span($"+{n.points}", PointsColor, bold: true));
             }
@@ -178,9 +178,9 @@ namespace UI.NewUI.Notifications
         {
             var l = new Label("“" + text + "”");
             l.style.color = TextDim;
-            l.style.fontSize = 12f * s;
+            l.style.fontSize = 12f * rowScale;
             l.style.whiteSpace = WhiteSpace.Normal;
-            l.style.marginTop = 2f * s;
+            l.style.marginTop = 2f * rowScale;
             l.style.unityFontStyleAndWeight = FontStyle.Italic;
             return l;
         }
@@ -207,7 +207,7 @@ namespace UI.NewUI.Notifications
         {
             var l = new Label(text);
             l.style.color = color;
-            l.style.fontSize = 13f * s;
+            l.style.fontSize = 13f * rowScale;
             l.style.whiteSpace = WhiteSpace.Normal; // wrap
             l.style.flexShrink = 1;                 // let wrapping labels shrink with their column
             l.style.minWidth = 0;
@@ -249,15 +249,15 @@ namespace UI.NewUI.Notifications
                 name = "notif-cover",
                 style =
                 {
-                    width = 74f * s,
-                    height = 54f * s,
+                    width = 74f * rowScale,
+                    height = 54f * rowScale,
                     flexShrink = 0,
                     alignSelf = Align.Center,
                     backgroundColor = SlotBg,
                     backgroundSize = new StyleBackgroundSize(new BackgroundSize(BackgroundSizeType.Contain)),
                 }
             };
-            SetBorderRadius(cover, 9f * s);
+            SetBorderRadius(cover, 9f * rowScale);
             GameCoverLoader.LoadCoverAsBackgroundAsync(cover, n.gameId).Forget();
             cover.RegisterCallback<ClickEvent>(evt =>
             {
