@@ -173,10 +173,10 @@ public class PromptOvenUI : MonoBehaviour
         if (displayedMesh != null)
         {
             // cleanup
-            OrienterBox orienterbox = displayedMesh.GetComponentInChildren<OrienterBox>();
-            if (orienterbox != null)
+            OrienterBox orienterBox = displayedMesh.GetComponentInChildren<OrienterBox>();
+            if (orienterBox != null)
             {
-                DestroyImmediate(orienterbox.gameObject);
+                DestroyImmediate(orienterBox.gameObject);
             }
 
             displayedMesh.transform.localRotation = Quaternion.identity;
