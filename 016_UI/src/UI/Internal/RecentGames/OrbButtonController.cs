@@ -56,7 +56,7 @@ namespace UI.Internal.RecentGames
             float angle = 0f;
             // Real time rather than scaled time keeps the spin going while the game's time scale
             // is paused or slowed.
-            float lastTime = (float)Time.realtimeSinceStartup;
+            float lastTime = Time.realtimeSinceStartup;
 
             orbWrap.RegisterCallback<PointerEnterEvent>(_ =>
             {
@@ -70,7 +70,7 @@ namespace UI.Internal.RecentGames
 
             orbWrap.schedule.Execute(() =>
             {
-                float currentTime = (float)Time.realtimeSinceStartup;
+                float currentTime = Time.realtimeSinceStartup;
                 // The scheduler interval is only a minimum, so motion is scaled by measured
                 // elapsed time rather than assuming 16 ms.
                 float dt = currentTime - lastTime;
