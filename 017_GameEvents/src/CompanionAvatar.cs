@@ -96,11 +96,11 @@ public class CompanionAvatar : MonoBehaviour, ISubscriber
 
     // Weight climbs to 100 over half the duration and falls back to 0 over the other half; with
     // duration 1 that is 0.5s up and 0.5s down.
-    sequence.Append(DOTween.To(() => SkinnedMeshRenderer.GetBlendShapeWeight((int) blendShapeIndex),
-                               x => SkinnedMeshRenderer.SetBlendShapeWeight((int) blendShapeIndex, x), 100,
+    sequence.Append(DOTween.To(() => SkinnedMeshRenderer.GetBlendShapeWeight(blendShapeIndex),
+                               x => SkinnedMeshRenderer.SetBlendShapeWeight(blendShapeIndex, x), 100,
                                duration / 2).SetEase(Ease.InOutQuad));
-    sequence.Append(DOTween.To(() => SkinnedMeshRenderer.GetBlendShapeWeight((int) blendShapeIndex),
-                               x => SkinnedMeshRenderer.SetBlendShapeWeight((int) blendShapeIndex, x), 0f,
+    sequence.Append(DOTween.To(() => SkinnedMeshRenderer.GetBlendShapeWeight(blendShapeIndex),
+                               x => SkinnedMeshRenderer.SetBlendShapeWeight(blendShapeIndex, x), 0f,
                                duration / 2).SetEase(Ease.InOutQuad));
 
     await sequence.AsyncWaitForCompletion();
