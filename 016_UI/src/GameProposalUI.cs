@@ -191,7 +191,7 @@ public class GameProposalUI : BaseUI<GameProposalUI>
         // Last pass waits 100 + 20 * 20 = 500ms plus 5ms, so the tier strip is re-centered once
         // more after the staggered entrance has laid cards out.
         const long rbStaggerMs = 100 + 20 * 20;
-        root.schedule.Execute(recenter).ExecuteLater((long)rbStaggerMs + 5);
+        root.schedule.Execute(recenter).ExecuteLater(rbStaggerMs + 5);
     }
 
     void CenterQualityTierInScroll(GenerationQuality tier)
