@@ -89,8 +89,7 @@ public static class VisualGenerator
             // calling the model.
             if (!fullImagesWithLocations.Any())
             {
-                var result = new StyledObjects();
-                return result;
+                return new StyledObjects();
             }
 
             var prompt2 = @"Look at the inspiration image(s), and describe each indoor object thats placed in the room.
