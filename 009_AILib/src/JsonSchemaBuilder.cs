@@ -1062,8 +1062,7 @@ public static class JsonSchemaBuilder
         var fromRuntime = AppDomain.CurrentDomain.GetAssemblies()
             .Where(a => a != baseType.Assembly)
             .SelectMany(GetAssemblyConcreteTypes);
-        var all = fromBaseAssembly.Concat(fromRuntime).Distinct();
-        return all;
+        return fromBaseAssembly.Concat(fromRuntime).Distinct();
 
         IEnumerable<Type> GetAssemblyConcreteTypes(Assembly assembly)
         {
