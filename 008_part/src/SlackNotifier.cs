@@ -185,8 +185,7 @@ public static class SlackNotifier
         blocks.Add(new { type = "section", fields });
         blocks.Add(new { type = "section", text = new { type = "mrkdwn", text = $"<{playLink}|Play Game> | <{forgeConversationUrl}|Forge Conversation> | <{generationSummaryUrl}|Generation Summary>" } });
         var payload = new { blocks };
-        string message = JsonConvert.SerializeObject(payload, jsonSettings);
-        return message;
+        return JsonConvert.SerializeObject(payload, jsonSettings);
     }
     
     private static string FormatFailureSlackMessage(
@@ -243,8 +242,7 @@ public static class SlackNotifier
         if (links.Count > 0)
             blocks.Add(new { type = "section", text = new { type = "mrkdwn", text = string.Join(" | ", links) } });
         var payload = new { blocks, channel = "#failed-games" };
-        string message = JsonConvert.SerializeObject(payload, jsonSettings);
-        return message;
+        return JsonConvert.SerializeObject(payload, jsonSettings);
     }
 
     /// <summary>
