@@ -211,8 +211,7 @@ public class GameConfig
         {
             string json = File.ReadAllText(path);
             // A file containing just "null" deserializes to null, which this returns unchanged.
-            var config = JsonConvert.DeserializeObject<GameConfig>(json);
-            return config;
+            return JsonConvert.DeserializeObject<GameConfig>(json);
         }
         catch (Exception ex)
         {
