@@ -422,8 +422,7 @@ namespace DraveVex.Internal
 				return new Vector2(Screen.width * 0.5f, Screen.height * 0.5f);
 			}
 
-			Vector3 screen = Camera.main.WorldToScreenPoint(target.position);
-			return screen;
+			return Camera.main.WorldToScreenPoint(target.position);
 		}
 
 		public void CleanupSubscriptions()
