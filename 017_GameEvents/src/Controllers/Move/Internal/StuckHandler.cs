@@ -18,7 +18,7 @@ namespace Controllers.Move.Internal
         /// <summary>
         /// Ring buffer of the last 10 positions, one sample per Tick.
         /// </summary>
-        readonly Vector3[] positionSamples = new Vector3[10];
+        readonly Vector3[] positionSamples = new Vector3[SAMPLE_COUNT];
         readonly System.Collections.Generic.HashSet<Collider> bypassedColliders = new();
         int sampleIndex;
         /// <summary>
