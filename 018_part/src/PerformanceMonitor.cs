@@ -104,7 +104,7 @@ public class PerformanceMonitor : MonoBehaviour
     readonly StringBuilder overlayBuilder = new StringBuilder(512);
 
     // Pre-allocated lists to avoid GC in hot paths
-    readonly List<PerformanceSnapshot> tempSnapshotList = new(60);
+    readonly List<PerformanceSnapshot> tempSnapshotList = new(MaxHistorySize);
 
     GUIStyle overlayStyle;
     Rect overlayRect;
