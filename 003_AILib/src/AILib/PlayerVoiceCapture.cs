@@ -131,12 +131,12 @@ namespace AILib
             if (snapshot.Length == 0) return null;
 
             // Integer division drops a trailing odd byte, if there is one.
-            var samples = new float[snapshot.Length / 2];
+            var samples = new float[snapshot.Length / BytesPerSample];
             for (int i = 0; i < samples.Length; i++)
             {
                 // Little-endian signed 16-bit. Bytes 0x00,0x80 give −32768, which becomes −1.0;
                 // the range is [−1, 1).
-                short s = (short)(snapshot[i * 2] | (snapshot[i * 2 + 1] << 8));
+                short s = (short)(snapshot[i * BytesPerSample] | (snapshot[i * BytesPerSample + 1] << 8));
                 samples[i] = s / 32768f;
             }
 
