@@ -1,5 +1,5 @@
 // Stand-in for the game's server: DreamScore, Dream Levels and achievements, by the rules of the shared models
-// (012_PelnoRoModels: DreamScoreAwarder, DreamLevelConfig, AchievementCatalog). Every player change settles here:
+// (PelnoRo.Models: DreamScoreAwarder, DreamLevelConfig, AchievementCatalog). Every player change settles here:
 // newly met achievements unlock and pay their score, the level follows the score, level-ups pay credits.
 using Newtonsoft.Json.Linq;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's server: players (the Player DTO of 012_PelnoRoModels), profile images, claims and credits.
+// Stand-in for the game's server: players (the Player DTO of PelnoRo.Models), profile images, claims and credits.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
