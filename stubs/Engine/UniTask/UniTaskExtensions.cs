@@ -179,7 +179,6 @@ namespace Cysharp.Threading.Tasks
 
     public class UnityWebRequestException : Exception
     {
-        public UnityEngine.Networking.UnityWebRequest UnityWebRequest { get; }
-        public UnityWebRequestException(UnityEngine.Networking.UnityWebRequest request) : base(request.error) { UnityWebRequest = request; }
+        public UnityWebRequestException(UnityEngine.Networking.UnityWebRequest request) : base(request.error) { }
     }
 }
