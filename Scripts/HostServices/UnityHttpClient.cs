@@ -19,13 +19,13 @@ public class UnityHttpClient : ICoreHttpClient
 {
     static readonly HttpClient Client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
 
-    public async Task<byte[]> GetBytesAsync(string url, CancellationToken ct = default)
+    public async Task<byte[]> GetBytesAsync(string url, CancellationToken ct = default, Dictionary<string, string> headers = null)
     {
         try
         {
             if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.IsFile)
                 return await File.ReadAllBytesAsync(uri.LocalPath, ct);
-            using var response = await Send(HttpMethod.Get, url, null, null, ct);
+            using var response = await Send(HttpMethod.Get, url, null, headers, ct);
             if (!response.IsSuccessStatusCode)
             {
                 Debug.LogWarning($"[Http] GET {url}: HTTP {(int)response.StatusCode}");

@@ -16,7 +16,7 @@ namespace PelnoRo
     /// <summary>Plain HTTP the library uses for downloads and JSON posts; null on failure.</summary>
     public interface ICoreHttpClient
     {
-        Task<byte[]> GetBytesAsync(string url, CancellationToken ct = default);
+        Task<byte[]> GetBytesAsync(string url, CancellationToken ct = default, Dictionary<string, string> headers = null);
         Task<string> PostJsonAsync(string url, string json, Dictionary<string, string> headers = null, CancellationToken ct = default);
         /// <summary>Like PostJsonAsync, also returning the response headers. A non-success status throws BackendHttpException.</summary>
         Task<(string body, IReadOnlyDictionary<string, string> headers)> PostJsonWithHeadersAsync(string url, string json, Dictionary<string, string> headers = null, CancellationToken ct = default);

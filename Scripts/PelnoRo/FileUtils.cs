@@ -213,7 +213,7 @@ namespace PelnoRo
                     ? new Dictionary<string, string> { ["Authorization"] = authorizationHeader }
                     : null;
                 // Surrounding whitespace in the URL is trimmed before the request is made.
-                var data = await CoreServices.Http.GetBytesAsync(url.Trim());
+                var data = await CoreServices.Http.GetBytesAsync(url.Trim(), headers: headers);
                 File.WriteAllBytes(savePath, data);
                 return (true, null);
             }
