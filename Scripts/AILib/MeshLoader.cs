@@ -144,17 +144,16 @@ namespace AILib {
             // The key is the absolute path with forward slashes, so relative and backslash
             // spellings of one file share a single entry. PreLoad must build the key the same way
             // or it will never see a hit. A character's parse (skinned) and an object's (collider) of
-            // one path are kept apart: a rigger writes the rigged GLB over the mesh step's file.
-            string cacheKey = Path.GetFullPath(meshPath).Replace("\\", "/") + (isCharacter ? "|character" : "");
+            // one path are kept apart: a rigger writes the rigged GLB over the mesh step's file. So are
+            // parses for different alpha modes, since copies of one parse share its materials.
+            string cacheKey = Path.GetFullPath(meshPath).Replace("\\", "/") + (isCharacter ? "|character" : "") + "|" + alphaMode;
             if (_parseCache.TryGetValue(cacheKey, out var cached) && cached != null) {
                 // Instantiate() detaches and sets hideFlags = None on the copy, so always clean after.
                 var candidate = UnityEngine.Object.Instantiate(cached);
                 candidate.SetActive(true);
                 candidate.name = name;
-                // This call is still needed even though the cached copy was already fixed: the
-                // alpha mode of this request can differ from the one the cached copy was built
-                // with. Materials are shared assets, so this also changes the cached copy's
-                // materials.
+                // Materials are shared assets, so this also touches the cached copy's materials;
+                // the alpha mode is part of the key, so they keep the mode they were built with.
                 FixMaterials(candidate, alphaMode);
                 // This records only the caller-supplied fields. SourceTriangleCount, GeneratedAt
                 // and the other values stay as they were copied from the cached object or as their
@@ -484,7 +483,7 @@ namespace AILib {
         /// Safe to call repeatedly — silently skips if already cached.
         /// </summary>
         public static async UniTask PreLoad(string meshPath, bool isCharacter) {
-            string cacheKey = Path.GetFullPath(meshPath).Replace("\\", "/") + (isCharacter ? "|character" : "");
+            string cacheKey = Path.GetFullPath(meshPath).Replace("\\", "/") + (isCharacter ? "|character" : "") + "|" + PelnoRo.MeshAlphaMode.Opaque;
             // This skips only paths that are already cached. A preload that overlaps a regular
             // load still parses the file a second time.
             if (_parseCache.ContainsKey(cacheKey)) return;

@@ -217,6 +217,26 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void MeshLoadedAgainInAnotherAlphaModeLeavesTheFirstCopysMaterials()
+        {
+            var path = Path.Combine(TempDir(), "vase.glb");
+            File.WriteAllBytes(path, BackendHost.PlaceholderMesh("vase"));
+
+            var (opaque, blend) = OnLoop(async () =>
+            {
+                var first = await MeshLoader.Do("Objects", "vase", "", path, false, PelnoRo.MeshAlphaMode.Opaque);
+                var second = await MeshLoader.Do("Objects", "glass vase", "", path, false, PelnoRo.MeshAlphaMode.Blend);
+                var queues = (first.GetComponentInChildren<Renderer>().sharedMaterial.renderQueue, second.GetComponentInChildren<Renderer>().sharedMaterial.renderQueue);
+                UnityEngine.Object.Destroy(first);
+                UnityEngine.Object.Destroy(second);
+                return queues;
+            });
+
+            Assert.Equal((int)UnityEngine.Rendering.RenderQueue.Geometry, opaque);
+            Assert.Equal((int)UnityEngine.Rendering.RenderQueue.Transparent, blend);
+        }
+
+        [Fact]
         public void SwitchboardDemotionTesterDemotesAtQuorumOne()
         {
             s.Host.SetPlayerFlags(PlayerManager.Obj.CurrentPlayer.playerId, isInternal: true, canEditSwitchboard: true);
