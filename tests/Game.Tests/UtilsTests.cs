@@ -78,6 +78,29 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void DecimationBringsAMeshOverItsCapUnderIt()
+        {
+            // A 20 x 20 grid of quads: 800 triangles, the collider cap is 100.
+            var vertices = new List<Vector3>();
+            var triangles = new List<int>();
+            for (int z = 0; z <= 20; z++)
+                for (int x = 0; x <= 20; x++)
+                    vertices.Add(new Vector3(x * 0.1f, 0f, z * 0.1f));
+            for (int z = 0; z < 20; z++)
+                for (int x = 0; x < 20; x++)
+                {
+                    int i = z * 21 + x;
+                    triangles.AddRange(new[] { i, i + 21, i + 1, i + 1, i + 21, i + 22 });
+                }
+            var grid = new Mesh { name = "grid", vertices = vertices.ToArray(), triangles = triangles.ToArray() };
+
+            var decimated = OnLoop(async () => await AILib.Utils.MeshDecimationUtils.DecimateToCap(grid, 100, preserveSurface: false));
+
+            Assert.Equal(800, AILib.Utils.MeshDecimationUtils.TriangleCount(grid));
+            Assert.InRange(AILib.Utils.MeshDecimationUtils.TriangleCount(decimated), 1, 100);
+        }
+
+        [Fact]
         public void ProgressEstimateFillsHalfLinearlyThenStoresElapsedPlusFifteenPercent()
         {
             ProgressWaiter.timingCache.Remove("utils-test");

@@ -10,7 +10,7 @@ namespace AILib.Utils
     /// </summary>
     public static class MeshDecimationUtils
     {
-        public static readonly bool Enabled;
+        public static readonly bool Enabled = true;
 
         /// <summary>Cap applied to non-character geometry meshes (world, weapons, gear).</summary>
         public const int ObjectRenderTriangleCap = 10_000;
