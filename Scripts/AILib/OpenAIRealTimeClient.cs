@@ -340,10 +340,13 @@ namespace AILib
                         var schema = toolRegistry.GetToolSchema(name);
 
                         // The validation message is sent back as the user text while the same
-                        // tool's schema is forced. The new calls join the list and are validated
-                        // in turn.
-                        var response = await transport.Send(validationResult, forcedToolSchema: schema);
-                        calls.AddRange(response.FunctionCalls);
+                        // tool's schema is forced, at most DEFAULT_MAX_RETRIES times a batch. The
+                        // new calls join the list and are validated in turn.
+                        if (validationFailures < LLMRetryHelper.DEFAULT_MAX_RETRIES)
+                        {
+                            var response = await transport.Send(validationResult, forcedToolSchema: schema);
+                            calls.AddRange(response.FunctionCalls);
+                        }
 
                         validationFailures++;
                         continue;

@@ -285,6 +285,33 @@ namespace Game.Tests
             Assert.Contains("Test 8: Function 'CompleteLead' not called yet", log);
         }
 
+        public class AlwaysInvalid : IValidated
+        {
+            public string Name;
+            public string Validate() => "No item is ever valid here.";
+        }
+
+        static int rejectedRuns;
+        static void Rejected(AlwaysInvalid item) => rejectedRuns++;
+
+        [Fact]
+        public void RealtimeRequestEndsWhenTheModelKeepsSendingArgumentsThatFailValidation()
+        {
+            var client = (OpenAIRealTimeClient)AIManager.Obj.GetClientForTesting(LLMClient.OpenAIRealtime);
+            using var registration = client.RegisterTool(new Action<AlwaysInvalid>(Rejected));
+
+            OnLoop(async () =>
+            {
+                await client.UpdateSession("Call the tool the player names.");
+                await client.GetToolCallsOnly(ContextMode.Ephemeral, "Call Rejected with an item named cup.", "rejected", AILogType.Test).AsUniTask()
+                    .Timeout(TimeSpan.FromSeconds(60), DelayType.Realtime);
+                return 0;
+            }, 90);
+
+            Assert.False(client.IsDoingStuff);
+            Assert.Equal(0, rejectedRuns);
+        }
+
         [Fact]
         public void SfxLibraryTesterFindsAndPlaysASoundEffect()
         {
