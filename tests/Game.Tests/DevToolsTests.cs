@@ -313,6 +313,28 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AnEarlierRealtimeSendStillWaitingEndsWhenANewSendStarts()
+        {
+            var transport = new RealTimeTransport(new RealTimeToolRegistry(), new RealTimeLoggingConfig(), () => null, _ => { });
+
+            var firstEnded = OnLoop(async () =>
+            {
+                await transport.Connect("gpt-realtime", "openai", RealTimeContext.Game);
+                var first = transport.Send("Tell me about the lighthouse.", instructions: "Answer briefly.", ephemeral: true).AsTask();
+                var second = transport.Send("Tell me about the harbour.", instructions: "Answer briefly.", ephemeral: true).AsTask();
+                try
+                {
+                    await second.AsUniTask().Timeout(TimeSpan.FromSeconds(30), DelayType.Realtime);
+                    await UniTask.WhenAny(first.AsUniTask(), UniTask.Delay(TimeSpan.FromSeconds(10), DelayType.Realtime));
+                    return first.IsCompleted;
+                }
+                finally { await transport.Disconnect(); }
+            }, 60);
+
+            Assert.True(firstEnded);
+        }
+
+        [Fact]
         public void SfxLibraryTesterFindsAndPlaysASoundEffect()
         {
             var log = Logged("menu SfxLibraryTester \"1. Search SFX Library (Single)\"", 30, "Playing clip", "MISS");

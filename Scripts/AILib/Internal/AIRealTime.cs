@@ -385,8 +385,9 @@ namespace AILib.Internal
                 currentResponse = new RealTimeResponse();
                 currentRequestIsEphemeral = ephemeral;
 
-                // Reset per-response state to avoid stale response IDs bleeding into tool outputs
-                responseQueue.Clear();
+                // Reset per-response state to avoid stale response IDs bleeding into tool outputs;
+                // a request still waiting gets an empty response rather than waiting forever.
+                while (responseQueue.Count > 0) responseQueue.Dequeue().TrySetResult(new RealTimeResponse());
 
                 // Set up response completion first
                 var responseTask = new UniTaskCompletionSource<RealTimeResponse>();
