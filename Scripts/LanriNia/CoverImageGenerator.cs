@@ -69,9 +69,9 @@ namespace LanriNia
 
             // Skip video generation if video already exists and we're not regenerating
             bool skipVideoGeneration = false;
-            // A saved video is reused unless RegenerateCoverImage is set. Its game path is
-            // recorded even though it is not loaded here.
-            if (!GameConfig.Obj.RegenerateCoverImage)
+            // A saved video is reused unless RegenerateCoverVideo or RegenerateCoverImage is set.
+            // Its game path is recorded even though it is not loaded here.
+            if (!regenerateCoverVideo && !GameConfig.Obj.RegenerateCoverImage)
             {
                 var (existingVideo, _) = await DreamFile.Load(coverVideoPath).Track("Load CoverVideo");
                 if (existingVideo != null && existingVideo.Length > 0)
