@@ -38,27 +38,27 @@ public class ImageGenerationAPI
         try
         {
             // Squaring pads the image with transparent pixels and centres it, and the edit is then
-            // sent from the squared copy.
+            // sent from the squared copy; the mask is squared alike so that it still matches.
             image = MakeTextureSquare(image);
             // Alpha is cleared on every pixel after squaring; the later JPG encoding keeps no
             // alpha channel in any case.
             MakeTextureFullyTransparent(image);
             var imageBytes = ImageToBytes(image, "jpg");
-            byte[] maskBytes = mask != null ? ImageToBytes(mask, "jpg") : null;
+            byte[] maskBytes = mask != null ? MakeTextureSquare(mask).EncodeToPNG() : null;
 
             using (var content = new MultipartFormDataContent())
             {
                 var imageContent = new ByteArrayContent(imageBytes);
-                // Each part's content type is set to image/jpg to match the JPG bytes from
-                // ImageToBytes.
+                // The image part's content type is set to image/jpg to match the JPG bytes from
+                // ImageToBytes; the mask is PNG, whose alpha marks the area to edit.
                 imageContent.Headers.Add("Content-Type", "image/jpg");
                 content.Add(imageContent, "image", "image.jpg");
 
                 if (mask != null)
                 {
                     var maskContent = new ByteArrayContent(maskBytes);
-                    maskContent.Headers.Add("Content-Type", "image/jpg");
-                    content.Add(maskContent, "mask", "mask.jpg");
+                    maskContent.Headers.Add("Content-Type", "image/png");
+                    content.Add(maskContent, "mask", "mask.png");
                 }
 
                 content.Add(new StringContent(prompt), "prompt");

@@ -144,6 +144,42 @@ namespace Game.Tests
             finally { host.StopAsync().GetAwaiter().GetResult(); }
         }
 
+        /// <summary>Sends each request on to the backend stand-in, keeping the mask part of the last one.</summary>
+        sealed class MaskCapture : System.Net.Http.DelegatingHandler
+        {
+            public byte[] Mask;
+            public MaskCapture() : base(new System.Net.Http.HttpClientHandler()) { }
+
+            protected override async System.Threading.Tasks.Task<System.Net.Http.HttpResponseMessage> SendAsync(System.Net.Http.HttpRequestMessage request, CancellationToken ct)
+            {
+                var part = ((System.Net.Http.MultipartFormDataContent)request.Content).First(p => p.Headers.ContentDisposition.Name.Trim('"') == "mask");
+                Mask = await part.ReadAsByteArrayAsync(ct);
+                return await base.SendAsync(request, ct);
+            }
+        }
+
+        [Fact]
+        public void AnEditOfAWideImageSendsItsMaskSquaredLikeTheImageWithItsClearAreaKept()
+        {
+            var capture = new MaskCapture();
+            var response = WithSignedInBackend(async () =>
+            {
+                var image = new ImageData(300, 200) { name = "shop" };
+                var mask = new ImageData(300, 200);
+                var pixels = mask.GetPixels();
+                for (int i = 0; i < pixels.Length; i++) pixels[i] = new PelnoRo.Color(1, 1, 1, i % 300 < 150 ? 0 : 1);
+                mask.SetPixels(pixels);
+                return await new ImageGenerationAPI(new System.Net.Http.HttpClient(capture), null).EditImage(image, "Paint a lamp on the left", mask, 1, "256x256");
+            });
+
+            Assert.Single(response.Data);
+            var sent = new ImageData(2, 2);
+            Assert.True(sent.LoadImage(capture.Mask));
+            Assert.Equal((300, 300), (sent.width, sent.height));
+            // The clear left half marks the edit area; the opaque right half keeps the picture.
+            Assert.Equal((0f, 1f), (sent.GetPixel(10, 150).a, sent.GetPixel(290, 150).a));
+        }
+
         /// <summary>Generates a game from <paramref name="idea"/> as the companion files it, with <paramref name="hero"/> named on the Generate
         /// popup: the request as StartGameNow sends it, then the generator.</summary>
         internal static (GameSuggestion, AIGameDefinition) GenerateFromIdea(string idea, string id, string summary, string hero, string notes = "") => OnLoop(async () =>
