@@ -23,7 +23,7 @@ public static class PrefabUtils
             "isMatchingTargetActiveInHierarchy"
         }},
         { typeof(NavMeshAgent), new HashSet<string> {
-            "destination", "isStopped", "path"
+            "destination", "isStopped", "path", "enabled"
         }},
         { typeof(AudioSource), new HashSet<string> {
             "rolloffFactor", "minVolume", "maxVolume"

@@ -60,6 +60,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ANavMeshAgentCopiedOntoAnActiveObjectStaysDisabled()
+        {
+            var source = new GameObject("source", typeof(UnityEngine.AI.NavMeshAgent));
+            var target = new GameObject("target");
+            try
+            {
+                PrefabUtils.CopyComponent(source, target, typeof(UnityEngine.AI.NavMeshAgent));
+                var agent = target.GetComponent<UnityEngine.AI.NavMeshAgent>();
+                Assert.True(target.activeSelf);
+                Assert.NotNull(agent);
+                Assert.False(agent.enabled);
+            }
+            finally { UnityEngine.Object.Destroy(source); UnityEngine.Object.Destroy(target); }
+        }
+
+        [Fact]
         public void TheActionMenuOffersWhatTheObjectAndTheSelectedItemAllow()
         {
             var roots = SceneLoader.CreateRoots(new[] { SceneLoader.Root(typeof(GameManager)), SceneLoader.Root(typeof(RoomManager)), SceneLoader.Root(typeof(InteractionController)) });
