@@ -24,6 +24,8 @@ public class OvenManagerUI : Singleton<OvenManagerUI>
     protected override void Awake()
     {
         base.Awake();
+        // Subscribed here, because Start does not run while the object is hidden.
+        SubscribeToGenerators();
         // Starts hidden; the first OnGenerationStarted makes it visible again.
         gameObject.SetActive(false);
     }
@@ -39,7 +41,7 @@ public class OvenManagerUI : Singleton<OvenManagerUI>
         // adding handlers twice.
         if (isSubscribed) return;
 
-        // A generator whose Obj or Pipeline is null at Start is skipped and never subscribed
+        // A generator whose Obj or Pipeline is null at Awake is skipped and never subscribed
         // later, because isSubscribed is set anyway.
         SubscribeToPipeline(CharacterGenerator.Obj?.Pipeline);
         SubscribeToPipeline(ObjectGenerator.Obj?.Pipeline);

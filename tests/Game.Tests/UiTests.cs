@@ -562,6 +562,38 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheOvenPanelShowsACardForEachGenerationThePipelinesStart()
+        {
+            var (shown, titles, status) = OnLoop(async () =>
+            {
+                var roots = SceneLoader.CreateRoots(new[] { SceneLoader.Root(nameof(OvenManagerUI), typeof(RectTransform), typeof(OvenManagerUI)).With(root =>
+                {
+                    var panel = root.GetComponent<OvenManagerUI>();
+                    panel.OvenContainer = new GameObject("OvenContainer", typeof(RectTransform));
+                    panel.OvenContainer.transform.SetParent(root.transform, false);
+                    var prefab = new GameObject("PromptOven", typeof(RectTransform));
+                    prefab.SetActive(false);
+                    var oven = prefab.AddComponent<PromptOvenUI>();
+                    T Part<T>(string name) where T : Component { var o = new GameObject(name, typeof(RectTransform), typeof(T)); o.transform.SetParent(prefab.transform, false); return o.GetComponent<T>(); }
+                    (oven.Title, oven.Description, oven.Prompt, oven.Status) = (Part<TMPro.TextMeshProUGUI>("Title"), Part<TMPro.TextMeshProUGUI>("Description"), Part<TMPro.TextMeshProUGUI>("Prompt"), Part<TMPro.TextMeshProUGUI>("Status"));
+                    (oven.MainDisplayImage, oven.CornerDisplayImage, oven.ProgressSlider) = (Part<UnityEngine.UI.RawImage>("Main"), Part<UnityEngine.UI.RawImage>("Corner"), Part<UnityEngine.UI.Slider>("Progress"));
+                    panel.OvenPrefab = prefab;
+                }) });
+                var ovens = roots[0].GetComponent<OvenManagerUI>();
+                await UniTask.Yield();
+                var request = new LanriNia.GenerationRequest { Title = "Brass Key", Prompt = "a brass key", SkipImageGeneration = true, Metadata = new PelnoRo.Models.AssetMetadata() };
+                await LanriNia.ObjectGenerator.Obj.Pipeline.Generate(request, (_, _, _) => Task.FromResult<ImageData>(null), (_, _, _) => Task.FromResult<AILib.ModelGenerationResult>(null));
+                var cards = ovens.OvenContainer.GetComponentsInChildren<PromptOvenUI>(true);
+                var result = (roots[0].activeSelf, cards.Select(c => c.Title.text).ToList(), cards.Select(c => c.Status.text).FirstOrDefault());
+                foreach (var r in roots) UnityEngine.Object.Destroy(r);
+                return result;
+            });
+            Assert.True(shown);
+            Assert.Equal(new[] { "Brass Key" }, titles);
+            Assert.Contains("Failed", status);
+        }
+
+        [Fact]
         public void AnAchievementToastShowsOnlyForAnUnlockThePlayerHasNotSeen()
         {
             var (first, second, third) = OnLoop(async () =>
