@@ -94,7 +94,7 @@ public class SceneInteractionUIController : MonoBehaviour, ISubscriber
             // A wall in front means the click walks toward it, even when interactables lie behind
             // it.
             bool hitWall = allHits.Length > 0 && allHits[0].collider.gameObject.layer == LayerUtils.WallLayer;
-            RaycastHit[] hits = allHits.Where(IsInteractableHit).ToArray();
+            RaycastHit[] hits = hitWall ? new RaycastHit[0] : allHits.Where(IsInteractableHit).ToArray();
 
             if (allHits.Length > 0)
             {
