@@ -118,6 +118,8 @@ public class HolographicGlow : BaseMeshEffect
             );
 
             ApplyShadowZeroAlloc(verts, color, start, start + count, offset.x, offset.y);
+            // The originals now sit after this sample's copy, so the next sample starts there.
+            start += count;
         }
     }
 
@@ -128,10 +130,12 @@ public class HolographicGlow : BaseMeshEffect
         if (verts.Capacity < count)
             verts.Capacity = count;
 
-        // Add new vertices by copying and modifying existing ones directly
+        // Each original is copied to the end, where it draws over the glow, and its old place
+        // becomes the offset glow copy.
         for (int i = start; i < end; ++i)
         {
             UIVertex vt = verts[i];
+            verts.Add(vt);
 
             // Apply position offset
             Vector3 pos = vt.position;
@@ -145,7 +149,7 @@ public class HolographicGlow : BaseMeshEffect
                 resultColor.a = (byte)((resultColor.a * verts[i].color.a) / 255);
             vt.color = resultColor;
 
-            verts.Add(vt);
+            verts[i] = vt;
         }
     }
 }

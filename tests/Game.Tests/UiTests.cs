@@ -594,6 +594,39 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheHolographicGlowDrawsItsOffsetCopiesBehindTheGraphic()
+        {
+            var go = new GameObject("Glowing", typeof(RectTransform), typeof(UnityEngine.UI.Image), typeof(HolographicGlow));
+            try
+            {
+                ((RectTransform)go.transform).sizeDelta = new Vector2(100, 50);
+                var glow = go.GetComponent<HolographicGlow>();
+                glow.samples = 4;
+                var graphic = go.GetComponent<UnityEngine.UI.Image>();
+                System.Collections.Generic.List<UnityEngine.UIVertex> Stream() { var v = new System.Collections.Generic.List<UnityEngine.UIVertex>(); graphic.BuildMesh().GetUIVertexStream(v); return v; }
+                glow.enabled = false;
+                var plain = Stream();
+                glow.enabled = true;
+                var glowing = Stream();
+                Assert.Equal(plain.Count * 5, glowing.Count);
+                for (int sample = 0; sample < 4; sample++)
+                {
+                    float angle = sample * 90f * Mathf.Deg2Rad, reach = 1f + sample * glow.blurSpread / 4;
+                    var offset = new UnityEngine.Vector3(Mathf.Cos(angle) * glow.effectDistance.x * reach, Mathf.Sin(angle) * glow.effectDistance.y * reach, 0);
+                    for (int i = 0; i < plain.Count; i++)
+                    {
+                        var copy = glowing[sample * plain.Count + i];
+                        Assert.True(UnityEngine.Vector3.Distance(plain[i].position + offset, copy.position) < 1e-3f, $"sample {sample} vertex {i} at {copy.position}");
+                        Assert.Equal((Color32)glow.effectColor, copy.color);
+                    }
+                }
+                // The graphic itself comes last, so it draws over its glow.
+                Assert.Equal(plain.Select(v => (v.position, v.color)), glowing.Skip(plain.Count * 4).Select(v => (v.position, v.color)));
+            }
+            finally { UnityEngine.Object.Destroy(go); }
+        }
+
+        [Fact]
         public void AnAchievementToastShowsOnlyForAnUnlockThePlayerHasNotSeen()
         {
             var (first, second, third) = OnLoop(async () =>
