@@ -52,8 +52,8 @@ public class HolographicLoadingCard : MonoBehaviour
     [SerializeField] private CardState currentState = CardState.Idle;
 
     /// <summary>
-    /// This value is kept in step with the shader's _Progress by the public setters and by
-    /// AnimateProgress. The transitions call SetProgress directly and leave this field unchanged.
+    /// This value is kept in step with the shader's _Progress by SetProgress, which the public
+    /// setters, AnimateProgress and the transitions all go through.
     /// </summary>
     [Tooltip("Current progress value (0-1)")]
     [Range(0f, 1f)]
@@ -733,6 +733,7 @@ public class HolographicLoadingCard : MonoBehaviour
 
     private void SetProgress(float value)
     {
+        progress = value;
         if (panelMaterial != null && panelMaterial.HasProperty(PropProgress))
             panelMaterial.SetFloat(PropProgress, value);
     }

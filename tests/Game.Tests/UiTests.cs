@@ -627,6 +627,30 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheLoadingCardsBarFillsFromEmptyForTheModelAfterTheImage()
+        {
+            var (field, bar) = OnLoop(async () =>
+            {
+                var card = UnityEngine.Object.Instantiate(Resources.Load<GameObject>("Prefabs/HolographicLoadingCard")).GetComponent<HolographicLoadingCard>();
+                var material = card.GetComponent<UnityEngine.UI.Image>().material;
+                card.StartImageLoading();
+                card.AnimateProgressTo(1f, 0.5f);
+                await UniTask.Delay(TimeSpan.FromSeconds(1));
+                card.OnImageReady(new Texture2D(4, 4));
+                await UniTask.Delay(TimeSpan.FromSeconds(4));
+                card.StartModelGeneration();
+                await UniTask.Delay(TimeSpan.FromSeconds(1));
+                card.AnimateProgressTo(1f, 2f);
+                await UniTask.Delay(TimeSpan.FromSeconds(0.5));
+                var result = (card.Progress, material.GetFloat("_Progress"));
+                UnityEngine.Object.Destroy(card.gameObject);
+                return result;
+            });
+            Assert.InRange(bar, 0.01f, 0.9f);
+            Assert.Equal(bar, field);
+        }
+
+        [Fact]
         public void AnAchievementToastShowsOnlyForAnUnlockThePlayerHasNotSeen()
         {
             var (first, second, third) = OnLoop(async () =>
