@@ -145,6 +145,28 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void EveryOpeningCutsceneOfTheIntroIsPreRendered()
+        {
+            var openings = FlowTests.FromTheStart((_, _, _) => { }, async () =>
+            {
+                PelnoRo.CoreServices.UI = null;
+                var (game, _, _) = await GenerateGameAndRoom();
+                var events = new List<AIGameEvent>
+                {
+                    new AIGameEvent { EventType = AIGameEventType.Cutscene, Description = "The storm ship looms on the horizon." },
+                    new AIGameEvent { EventType = AIGameEventType.Cutscene, Description = "Ada climbs the lighthouse stairs." },
+                };
+                (game.StoryBrief.Intro ??= new AIStoryIntro()).OpeningEvents = events;
+                var mode = GameConfig.Obj.CutsceneMode;
+                GameConfig.Obj.CutsceneMode = CutsceneMode.Generate;
+                try { await CutsceneManager.PreRenderCutscenesAsync(); }
+                finally { GameConfig.Obj.CutsceneMode = mode; }
+                return events;
+            }, PlayTests.PlayScene, 400);
+            Assert.All(openings, e => Assert.NotNull(e.CutsceneData));
+        }
+
+        [Fact]
         public void FastForwardedEventsLeaveTheRoomAsPlayedWithoutSpeakingOrShowingAnything()
         {
             var heard = new HashSet<string>();

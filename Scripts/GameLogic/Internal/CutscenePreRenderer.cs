@@ -191,8 +191,9 @@ namespace GameLogic.Internal
 					if (openingEvents[i].EventType == AIGameEventType.Cutscene)
 					{
 						// Null step name and null option index mark this as an opening cutscene
-						// rather than one owned by a step.
-						var ctx = openingEvents[i].ToCutsceneContext(null, i, null, "opening_cutscene");
+						// rather than one owned by a step. The first keeps the name the played opening
+						// cutscene has, so playing it joins its render; the index keeps the later ones apart.
+						var ctx = openingEvents[i].ToCutsceneContext(null, i, null, i == 0 ? "opening_cutscene" : $"opening_cutscene_{i}");
 						if (CutsceneRenderState.IsRendered(ctx))
 							log.AddSkipped(ctx.Name, "cutscene", "already rendered");
 						else if (!renderingInProgress.Add(ctx.Name))
