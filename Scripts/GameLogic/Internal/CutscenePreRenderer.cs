@@ -36,8 +36,8 @@ namespace GameLogic.Internal
 		static bool isPreRendering = false;
 		/// <summary>
 		/// Names currently queued or rendering, shared across overlapping sessions. An entry is
-		/// removed only by RenderAsync's finally, so a session that throws before rendering leaves
-		/// its names registered and later sessions skip them.
+		/// removed by RenderAsync's finally, or by PreRenderAllAsync's catch when its session
+		/// throws before the ready signal.
 		/// </summary>
 		static HashSet<string> renderingInProgress = new HashSet<string>();
 
@@ -136,24 +136,32 @@ namespace GameLogic.Internal
 				return;
 			}
 
+			// Names this session registers, and whether it has signalled ready.
+			var claimed = new HashSet<string>();
+			bool ready = false;
 			try
 			{
-				// If this throws before the essential phase completes, onReadyToStart is not
-				// invoked by the catch below.
-				await PreRenderAllAsyncInternal(onReadyToStart);
+				await PreRenderAllAsyncInternal(() => { ready = true; onReadyToStart?.Invoke(); }, claimed);
 			}
 			catch (Exception ex)
 			{
 				Debug.LogError($"[CutscenePreRenderer] Pre-render failed: {ex.Message}\n{ex.StackTrace}");
 				// Reset here because the inner method's own reset is skipped when it throws.
 				isPreRendering = false;
+				// Thrown before the essential phase completed: its names are released for later
+				// sessions and the caller is released, so start-up never waits forever.
+				if (!ready)
+				{
+					renderingInProgress.ExceptWith(claimed);
+					onReadyToStart?.Invoke();
+				}
 			}
 		}
 
 		/// <summary>
 		/// Core pre-render logic, wrapped by PreRenderAllAsync.
 		/// </summary>
-		static async UniTask PreRenderAllAsyncInternal(Action? onReadyToStart)
+		static async UniTask PreRenderAllAsyncInternal(Action? onReadyToStart, HashSet<string> claimed)
 		{
 			var game = AIGameDefinition.CurrentGame;
 			var pristineGame = AIGameDefinition.CurrentPristineGame;
@@ -200,6 +208,7 @@ namespace GameLogic.Internal
 							log.AddSkipped(ctx.Name, "cutscene", "render already in progress");
 						else
 						{
+							claimed.Add(ctx.Name);
 							log.AddWillRender(ctx.Name, "cutscene", "essential", "opening event cutscene");
 							essentialItems.Add(new CutscenePreRenderItem(ctx));
 						}
@@ -336,6 +345,7 @@ namespace GameLogic.Internal
 				// is dropped rather than rendered twice.
 				if (renderingInProgress.Add(item.PreRenderName))
 				{
+					claimed.Add(item.PreRenderName);
 					if (isEssential)
 						essentialItems.Add(item);
 					else
