@@ -176,7 +176,6 @@ public class NPCJobController : MonoBehaviour {
         // first tick that follows.
         if (workTimeRemaining >= 0) return false;
 
-        currentJobIndex++;
         ReleaseTarget();
         currentTarget = null;
         currentJob = null;

@@ -161,6 +161,37 @@ namespace Game.Tests
             finally { GameFlow.GameCompletionEvent.Handlers -= onCompleted; GameFlow.ConversationSucceededEvent -= onMet; }
         }
 
+        [Fact]
+        public void ACharacterWithTwoJobsTakesThemInTurn()
+        {
+            var (spots, worked) = FlowTests.FromTheStart((_, _, _) => { }, async () =>
+            {
+                await GenerateAndStart();
+                var needed = GameplayStepsManager.GetOpenStepObjectNames();
+                var spots = RoomManager.Obj.CurrentRoom.AllObjects.Where(o => o != null && !o.IsCharacter && o.Placed && o.gameObject.activeInHierarchy &&
+                        !needed.Contains(o.Name) && UnityEngine.AI.NavMesh.SamplePosition(o.transform.position, out _, 2f, UnityEngine.AI.NavMesh.AllAreas))
+                    .Select(o => o.Name).Distinct().Take(2).ToList();
+                var worker = new GameObject("worker", typeof(PelnoRoObj), typeof(NPCJobController));
+                var obj = worker.GetComponent<PelnoRoObj>();
+                obj.AIStory = new AIStoryCharacterNPC { Name = "worker", Jobs = spots.Select(s => new NPCJob { TargetItem = (PelnoRoObjRef)s, DurationSeconds = 1 }).ToList() };
+                var jobs = worker.GetComponent<NPCJobController>();
+                jobs.Init(obj);
+                // Each job as JobBehavior runs it: picked, arrived at, worked until done.
+                var worked = new List<string>();
+                for (int i = 0; i < 3; i++)
+                {
+                    Assert.True(jobs.TryBeginNextJob(out var target, out _));
+                    worked.Add(target.Name);
+                    jobs.OnArrivedAtTarget();
+                    Assert.True(jobs.TickWorking(2f));
+                }
+                UnityEngine.Object.Destroy(worker);
+                return (spots, worked);
+            }, PlayScene, 480);
+            Assert.Equal(2, spots.Count);
+            Assert.Equal(new[] { spots[0], spots[1], spots[0] }, worked);
+        }
+
         /// <summary>A game of <paramref name="steps"/> set in a room holding only the player, as GameManager.StartGame leaves it; runs <paramref name="play"/> on the loop.</summary>
         static void PlaySteps(Func<AIGameDefinition, PelnoRoObj, UniTask> play, params AIStep[] steps)
         {
