@@ -167,9 +167,8 @@ public class GameCommands
 		if (string.IsNullOrEmpty(newVoiceDescription))
 			return;
 
-		// Voice is dereferenced without a null check here, though line 153 allowed it to be null;
-		// a character with no Voice object will throw at this point.
-		selectedCharacter.Voice.Description = newVoiceDescription;
+		// A character with no Voice object gets a new one to hold the edited description.
+		(selectedCharacter.Voice ??= new DreamVoice()).Description = newVoiceDescription;
 		// Clearing VoiceId before the call makes GetVoiceIdAsync build a new voice from the edited
 		// description instead of returning the old one.
 		selectedCharacter.Voice.VoiceId = null;
@@ -187,7 +186,7 @@ public class GameCommands
 			// obtained, so a failed attempt changes just the running game.
 			if (AIGameDefinition.CurrentPristineGame?.GetElement(selectedCharacter.Name)?.Visual is AIVisualCharacter staticChar)
 			{
-				staticChar.Voice.Description = newVoiceDescription;
+				(staticChar.Voice ??= new DreamVoice()).Description = newVoiceDescription;
 				staticChar.Voice.VoiceId = newVoiceId;
 				GamePersistenceClient.PersistPristineGame();
 			}
