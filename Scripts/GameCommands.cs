@@ -31,7 +31,7 @@ public class GameCommands
 		}
 
 		var selectedItem = await UIInterface.PopupDropdown("Select an item to give to the player:", "Give Item", availableItems);
-		if (selectedItem != null)
+		if (selectedItem != null && RoomManager.Obj.Player != null)
 		{
 			// A null source lets the item be given even though no one holds it; the pick-up event
 			// then lets game logic react as if the player took it.

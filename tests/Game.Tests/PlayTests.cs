@@ -192,6 +192,29 @@ namespace Game.Tests
             Assert.Equal(new[] { spots[0], spots[1], spots[0] }, worked);
         }
 
+        [Fact]
+        public void WithNoPlayerGiveItemGivesNothingAndChangeVoiceGivesAVoicelessCharacterItsNewVoice()
+        {
+            var bram = new AIVisualCharacter { Name = "bram", VisualName = "Bram", Voice = null };
+            FlowTests.FromTheStart((_, _, _) => { }, async () =>
+            {
+                var game = new AIGameDefinition { GameId = "game-dev-commands" };
+                game.SetElement("brass key", new AIElement { Story = new AIStoryObject { Name = "brass key", CanBeInInventories = true } });
+                game.SetElement("bram", new AIElement { Story = new AIStoryCharacterNPC { Name = "bram" }, Visual = bram });
+                AIGameDefinition.SetCurrentGame(game);
+                Assert.Null(RoomManager.Obj.Player);
+                var give = GameCommands.GiveItem();
+                await Host("type popup-dropdown brass key", "click popup-yes");
+                await give;
+                var change = GameCommands.ChangeVoice();
+                await Host("type popup-dropdown Bram", "click popup-yes", "type popup-input A gravelly old sea captain");
+                await change;
+                return 0;
+            }, PlayScene);
+            Assert.Equal("A gravelly old sea captain", bram.Voice.Description);
+            Assert.True(bram.Voice.VoiceId.IsSet());
+        }
+
         /// <summary>A game of <paramref name="steps"/> set in a room holding only the player, as GameManager.StartGame leaves it; runs <paramref name="play"/> on the loop.</summary>
         static void PlaySteps(Func<AIGameDefinition, PelnoRoObj, UniTask> play, params AIStep[] steps)
         {
