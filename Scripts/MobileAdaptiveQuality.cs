@@ -259,9 +259,9 @@ public class MobileAdaptiveQuality : MonoBehaviour
         if (isRecoveryProbing)
         {
             isRecoveryProbing = false;
-            // The probe succeeds only if FPS reaches 85% of the original target, for example 51 of
-            // 60.
-            if (fpsRatio >= RecoverFpsThreshold)
+            // The probe succeeds only if FPS reaches 85% of the probe's raised cap, for example 51
+            // of 60 from Warm or 38 of 45 from Hot.
+            if (averageFps >= Application.targetFrameRate * RecoverFpsThreshold)
             {
                 ThermalTier recoverTier = currentTier - 1;
                 Debug.Log($"[MobileAdaptiveQuality] Recovery probe succeeded (ratio: {fpsRatio:P0}), recovering to {recoverTier}");
