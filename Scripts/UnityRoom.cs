@@ -283,6 +283,7 @@ public class UnityRoom : MonoBehaviour
         }
         go.name = $"Wall {index}";
         go.tag = "Wall";
+        go.layer = Utils.LayerUtils.WallLayer;
         if (go.GetComponentInChildren<ObjectFade>() == null) go.AddComponent<ObjectFade>();
         return go;
     }

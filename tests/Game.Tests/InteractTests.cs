@@ -60,6 +60,62 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AClickOnAWallWalksThereThoughAnObjectLiesBehindIt()
+        {
+            FlowTests.FromTheStart((_, _, _) => { }, async () =>
+            {
+                await PlayTests.GenerateAndStart();
+                var player = RoomManager.Obj.Player;
+                var item = HostPointer.Targets().Select(t => t.obj.GetComponent<PelnoRoObj>())
+                    .First(o => o != player && !o.IsCharacter && o.GetComponentInChildren<Collider>() != null);
+                bool walked = false;
+                UnityEngine.Object.FindFirstObjectByType<SceneInteractionUIController>().MoveStarted += () => walked = true;
+                var until = DateTime.UtcNow.AddSeconds(240);
+                while (!walked && InteractionUI.Current == null)
+                {
+                    Assert.True(DateTime.UtcNow < until, "click on a wall");
+                    // A spot of a wall that the click's ray meets first (faded-out walls and door clearances left out, as the game leaves them),
+                    // with the object set just behind the wall on that ray.
+                    var cam = Camera.main;
+                    (Vector3 screen, Ray ray, RaycastHit hit)? spot = null;
+                    foreach (var wall in RoomManager.Obj.CurrentRoom.GetAllWallObjects())
+                        foreach (var f in new[] { 0f, .5f, -.5f, .8f, -.8f })
+                        {
+                            var b = wall.GetComponent<Collider>().bounds;
+                            var p = cam.WorldToScreenPoint(b.center + Vector3.Scale(b.extents, new Vector3(f, f / 2, f)));
+                            if (spot != null || p.z <= 0 || p.x < 0 || p.y < 0 || p.x > Screen.width || p.y > Screen.height) continue;
+                            var ray = cam.ScreenPointToRay(p);
+                            var first = Physics.RaycastAll(ray, 1000f, Utils.LayerUtils.DefaultQueryLayers, QueryTriggerInteraction.Collide)
+                                .Where(h => !(h.collider.gameObject.GetComponentInParentOrChildren<ObjectFade>()?.IsFadedOut ?? false) && !h.collider.CompareTag("DoorClearance"))
+                                .OrderBy(h => h.distance).FirstOrDefault();
+                            if (first.collider != null && first.collider.gameObject == wall) spot = (p, ray, first);
+                        }
+                    if (spot == null)
+                    {
+                        CameraJoystickUI.Value = Vector2.right;
+                        await UniTask.Delay(500);
+                        CameraJoystickUI.Value = Vector2.zero;
+                        continue;
+                    }
+                    var bounds = item.GetComponentsInChildren<Collider>().Select(c => c.bounds).Aggregate((a, b) => { a.Encapsulate(b); return a; });
+                    var behind = spot.Value.hit.point + spot.Value.ray.direction * (RoomManager.Obj.CurrentRoom.WallThickness + bounds.extents.magnitude + 0.1f);
+                    item.transform.position += behind - bounds.center;
+                    Assert.Contains(Physics.RaycastAll(spot.Value.ray, cam.farClipPlane), h => h.collider.GetComponentInParent<PelnoRoObj>() == item);
+                    if (GameFlow.Ready && !GameFlow.ActionQueue.HasPendingActions)
+                    {
+                        Input.mousePosition = spot.Value.screen;
+                        Input.PressKey(KeyCode.Mouse0);
+                    }
+                    var wait = DateTime.UtcNow.AddSeconds(2);
+                    await UniTask.WaitUntil(() => walked || InteractionUI.Current != null || DateTime.UtcNow > wait);
+                }
+                Assert.Null(InteractionUI.Current);
+                Assert.True(walked);
+                return 0;
+            }, Scene, 480);
+        }
+
+        [Fact]
         public void ANavMeshAgentCopiedOntoAnActiveObjectStaysDisabled()
         {
             var source = new GameObject("source", typeof(UnityEngine.AI.NavMeshAgent));
